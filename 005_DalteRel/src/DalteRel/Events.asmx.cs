@@ -1,0 +1,126 @@
+namespace DalteRel
+{
+    using System;
+    using System.ComponentModel;
+    using System.Web;
+    using System.Web.Services;
+	using System.Configuration;
+	using System.Net;
+	using System.IO;
+	using DalteRio.API;
+
+	public class Events : System.Web.Services.WebService
+	{
+		private IContainer components = null;
+
+		public Events()
+		{
+			InitializeComponent();
+		}
+
+		private void InitializeComponent()
+		{
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && components != null)
+			{
+				components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+
+        [WebMethod(EnableSession=true)]
+		public string SendEvent(string userName, string sessionId, string eventType, string url, string param1, string param2, string userAgent, string clientIP)
+		{
+			try
+			{
+
+                if (Context.Cache["isValidSendEventLicense"] == null)
+                {
+                    setSendEventLicenseStatus();
+                }
+
+                
+                
+                if ((bool)Context.Cache["isValidSendEventLicense"] == false)
+                {                    
+                    throw new Exception("Your product license does not support the 'Send Event' API web method.");
+                }
+                                                
+                string eventCollectorUrl = System.Configuration.ConfigurationSettings.AppSettings["EventCollectorUrl"].ToString();				
+				if (userName == "")
+				{
+					userName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+				}
+				if (sessionId == "")
+				{
+					throw new ApplicationException("missing session id");
+				}
+					string eventsValue = "<events><event><![CDATA[t=-2";
+					if (eventType != "")
+					{
+						eventsValue = eventsValue + "&et=" + eventType;
+					}					
+					if (eventType == "0") //page navigation, parms must be a reportId and seId
+					{
+						if (param1 != "" && Util.IsNumeric(param1))
+						{
+							eventsValue = eventsValue + "&RI=" + param1;
+						}
+						if (param2 != "")
+						{
+							eventsValue = eventsValue + "&X=" + param2;
+						}						
+					}					
+					else
+					{
+						if (param1 != "")
+						{
+							eventsValue = eventsValue + "&X=" + param1;
+						}
+						if (param2 != "")
+						{
+							eventsValue = eventsValue + "&Y=" + param2;
+						}						
+					}
+					if (url != "")
+					{
+						eventsValue = eventsValue + "&u=" + url;                                                                        
+					}
+                    eventsValue += "&]]></event></events>";                                        					
+
+				string paramlist = "?browserType="+ userAgent + "&session=" + sessionId + "&username=" + userName +"&ip="+clientIP+"&events=" + HttpUtility.UrlEncode(eventsValue);								
+				
+				HttpWebRequest req2 = (HttpWebRequest)WebRequest.Create(eventCollectorUrl + paramlist);
+								
+				req2.Credentials = System.Net.CredentialCache.DefaultCredentials;
+				HttpWebResponse httpResponse2 = (HttpWebResponse)req2.GetResponse();
+				StreamReader responseStream2 = new StreamReader(httpResponse2.GetResponseStream());
+				string responseString2 = responseStream2.ReadToEnd();					
+									      
+				return responseString2;   						
+			}
+
+			catch (Exception e)
+			{
+				return "<log><status id='-1'><![CDATA[" + e.Message + "]]></status></log>";			
+			}
+		}
+
+        private void setSendEventLicenseStatus()
+        {
+            
+            if (ProductLicense.ProductFeatures.IsValidSendEvent)
+            {
+                Context.Cache["isValidSendEventLicense"] = true;                
+            }
+            else
+            {
+                Context.Cache["isValidSendEventLicense"] = false;                
+            }
+
+        }
+	}
+}

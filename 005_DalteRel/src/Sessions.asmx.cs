@@ -1,0 +1,14 @@
+using System.Web.Services;
+using DalteRio.API;
+
+
+[WebService(Namespace="http://tempuri.org/")]
+[WebServiceBinding(ConformsTo=WsiProfiles.BasicProfile1_1)] 
+public class SQLSession : System.Web.Services.WebService
+{
+	[WebMethod]
+	public void Kill(string browserSessionId)
+	{
+		SQLSessionManager.Kill(browserSessionId);
+	}
+}

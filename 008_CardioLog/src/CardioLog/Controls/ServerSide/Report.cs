@@ -1,0 +1,9 @@
+namespace CardioLog.Controls.ServerSide
+{
+	/// <summary>
+	/// Summary description for Report.
+	/// </summary>
+	public abstract class Report : ServerControl
+	{
+	}
+}

@@ -1,0 +1,236 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.Profile;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace CardioLog.Management.Services
+{
+	public partial class serviceParams : System.Web.UI.Page
+	{
+		protected System.Web.UI.WebControls.PlaceHolder ControlsPlaceHolder;
+		protected System.Web.UI.WebControls.LinkButton btnCancel;
+		protected System.Web.UI.WebControls.LinkButton btnTest;
+		protected System.Web.UI.WebControls.PlaceHolder TestDiv;
+		protected System.Web.UI.WebControls.LinkButton btnSave;
+		protected System.Web.UI.HtmlControls.HtmlInputHidden txtServiceId;
+		protected System.Web.UI.HtmlControls.HtmlForm Form1;
+		
+		public int serviceId
+		{
+			get { return m_serviceId; }
+			set { m_serviceId = value; }
+		}
+
+		public string serviceName
+		{
+			get { return m_serviceName; }
+			set { m_serviceName = value; }
+		}
+
+
+			
+
+		public Control currControl
+		{
+			get { return m_currControl; }
+			set { m_currControl = value; }
+		}
+
+		private int m_serviceId;
+		private string m_serviceName = "";
+		private Control m_currControl;
+#region Page members
+
+    protected DefaultProfile   Profile  { 
+              get { return (DefaultProfile)Context.Profile;}
+    }
+    protected HttpApplication  ApplicationInstance {
+              get { return Context.ApplicationInstance; }
+    }
+    protected void Page_Load(object sender, System.EventArgs e)
+    {
+        try
+        {
+            if (Request.Params["serviceId"]==null)
+            {
+                throw new Exception("Missing Service Id");
+            }
+            serviceId = Convert.ToInt32(Request.Params["serviceId"]);
+            
+            if (serviceId == 1010)
+            { serviceName = CardioLog.API.Util.GetMonitoringServiceName(); }
+            else
+            { serviceName = API.Handlers.GetHandlerNameByID(serviceId); }
+
+            switch (serviceName)
+            {
+                case "OMAgent":
+                    OMAgent OMAgentControl;
+                    OMAgentControl = (OMAgent)Page.LoadControl("OMAgent.ascx");
+                    ControlsPlaceHolder.Controls.Add(OMAgentControl);
+                    OMAgentControl.Visible = true;
+                    currControl = OMAgentControl;
+
+                    break;
+                case "ADAgent":
+                    TestDiv.Visible = true;
+                    ADAgent ADAgentControl;
+                    ADAgentControl = (ADAgent)Page.LoadControl("ADAgent.ascx");
+                    ControlsPlaceHolder.Controls.Add(ADAgentControl);
+                    ADAgentControl.Visible = true;
+                    currControl = ADAgentControl;
+                    break;
+                case "CategoryAgent":
+                    CategoryAgent CategoryAgentControl;
+                    CategoryAgentControl = (CategoryAgent)Page.LoadControl("CategoryAgent.ascx");
+                    ControlsPlaceHolder.Controls.Add(CategoryAgentControl);
+                    CategoryAgentControl.Visible = true;
+                    currControl = CategoryAgentControl;
+                    break;
+                case "CardioLogScheduler":
+                    Scheduler SchedulerControl;
+                    SchedulerControl = (Scheduler)Page.LoadControl("Scheduler.ascx");
+                    ControlsPlaceHolder.Controls.Add(SchedulerControl);
+                    SchedulerControl.Visible = true;
+                    currControl = SchedulerControl;
+                    break;
+				case "OffsiteAgent":
+                    OffsiteAgent OffsiteAgent;
+					OffsiteAgent = (OffsiteAgent)Page.LoadControl("OffsiteAgent.ascx");
+					ControlsPlaceHolder.Controls.Add(OffsiteAgent);
+					OffsiteAgent.Visible = true;
+					currControl = OffsiteAgent;
+					break;
+
+                default:
+                    Response.Write("<script>alert('Service parameters updated successfully, please restart it for changes to take affect');self.close();</script>");
+                    break;
+            }
+        }
+
+        catch(Exception)
+        {
+        }
+			
+
+    }
+
+		public void updateServiceParams()
+		{
+			try
+			{
+				bool test = true;
+				switch (serviceName)
+				{
+					case "OMAgent":
+						
+						test = ((OMAgent)currControl).updateParams();
+						break;
+					case "ADAgent":
+						test = ((ADAgent)currControl).updateParams();
+						break;
+					case "CategoryAgent":
+						test = ((CategoryAgent)currControl).updateParams();
+						break;
+                    case "CardioLogScheduler":
+						test= ((Scheduler)currControl).updateParams();
+						break;
+					case "OffsiteAgent":
+						test = ((OffsiteAgent)currControl).updateParams();
+						break;
+					default:
+                        Response.Write("<script>self.close();</script>");
+						break;
+				}
+				if (test)
+				{
+					string s = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback(0);</script>";
+					Response.Write(s);
+				}	
+			}
+			catch (Exception e)
+			{
+				string s  = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+e.Message+"');</script>";
+				Response.Write(s);
+			}
+		}
+
+		public void testServiceParams()
+		{
+			try
+			{
+				string res = "";
+				switch (serviceName)
+				{
+					case "OMAgent":
+						break;
+					case "ADAgent":
+						res = ((ADAgent)currControl).testParams();
+						break;
+					case "CategoryAgent":		 
+						break;
+					case "CardioLogScheduler":
+						break;
+					case "OffsiteAgent":
+						break;
+                    
+                    default:
+
+						break;
+				}
+				
+				if (res != "") 
+				{
+					string s = "<script>alert('"+res+"');</script>";
+					Response.Write(s);
+				} 
+				else 
+				{
+					string s = "<script>alert('Test finished successfully.');</script>";
+					Response.Write(s);
+				}
+			}
+			catch (Exception e)
+			{
+				string s = "<script>alert('"+CardioLog.API.Util.encodeJS(e.Message)+"');</script>";
+				Response.Write(s);
+			}
+		}
+
+    #region Web Form Designer generated code
+    override protected void OnInit(EventArgs e)
+    {
+        InitializeComponent();
+        base.OnInit(e);
+    }
+        
+    private void InitializeComponent()
+    {    
+    }
+		#endregion
+		#region Web Form Designer handlers
+		protected void btnSave_Click(object sender, System.EventArgs e)
+		{
+        updateServiceParams();
+		}
+
+		protected void btnTest_Click(object sender, System.EventArgs e)
+		{
+        testServiceParams();
+		}
+
+		protected void btnCancel_Click(object sender, System.EventArgs e)
+		{
+      Response.Write("<script>self.close();</script>");
+		}
+		#endregion
+ 
+#endregion
+
+
+}
+}

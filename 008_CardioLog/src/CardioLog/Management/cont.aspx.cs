@@ -1,0 +1,29 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using System.Web.SessionState;
+namespace CardioLog.Management
+{
+    public partial  class cont : System.Web.UI.Page,IRequiresSessionState
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+
+        }
+
+        override protected void OnInit(EventArgs e)
+        {
+            InitializeComponent();
+            base.OnInit(e);
+        }
+
+        private void InitializeComponent()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+using CardioLog.API;
+
+public class InstallUpdates : System.Web.UI.Page
+{
+    #region Protected Parameters
+        protected System.Web.Profile.DefaultProfile Profile
+        {
+            get { return (System.Web.Profile.DefaultProfile)Context.Profile; }
+        }
+
+        protected System.Web.HttpApplication ApplicationInstance
+        {
+            get { return Context.ApplicationInstance; }
+        }
+        #endregion Protected Parameters
+
+    #region Controls
+
+        protected HtmlHead Head1;
+        protected Label txtRequired;
+        protected HtmlTableCell btnSave;
+        protected PlaceHolder phConnected;
+        protected CheckBox chkNoUpdates;
+        protected PlaceHolder phNotConnected;
+        protected HtmlForm Form1;
+        #endregion Controls
+
+    #region Member
+
+        public string Edition;
+        public string CurrentVersion;
+        public string AvailableVersion;
+        public string Pathx32;
+        public string Pathx64;
+        public string Pathx32FileName;
+        public string Pathx64FileName;
+        public string MainTitle;
+        public string UpdatesPagePath;
+        public bool IsRequired;
+        public bool IsConnected;
+        #endregion Member
+
+        #region Controls Events
+
+        protected void Page_Load(object sender, System.EventArgs e)
+        {
+            IsConnected = Request.Params["c"] != null ? Request.Params["c"].ToString() == "1" ? true : false : false;
+            Edition = Request.Params["e"] != null ? Request.Params["e"].ToString() : "";
+            CurrentVersion = Request.Params["v"] != null ? Request.Params["v"].ToString() : "";
+            AvailableVersion = (Request.Params["uv"] != null && Request.Params["uv"].ToString() != "" ? Request.Params["uv"].ToString() : "Unavailable");
+            Pathx32 = Request.Params["p32"] != null ? Request.Params["p32"].ToString() : "";
+            Pathx64 = Request.Params["p64"] != null ? Request.Params["p64"].ToString() : "";
+            Pathx32FileName = Pathx32.Substring(Pathx32.LastIndexOf("/") + 1);
+            Pathx64FileName = Pathx64.Substring(Pathx64.LastIndexOf("/") + 1);
+            string updatesPagePath = GlobalSettings.Get("CardioLog", "ProductEditionsPath");
+            updatesPagePath = updatesPagePath.ToLower().Replace("cardiologeditions.xml", "updates.asp");
+            UpdatesPagePath = updatesPagePath + "?e=" + Edition;
+
+            IsRequired = Request.Params["r"] != null ? Request.Params["r"].ToString() == "1" ? true : false : false;
+
+            if (!IsPostBack) 
+            {
+                if (IsConnected)
+                {
+                    phNotConnected.Visible = false;
+                    phConnected.Visible = true;
+                    MainTitle = "A New Product Version is Available";
+                    if (IsRequired)
+                    {
+                        btnSave.Visible = false;
+                        txtRequired.Visible = true;
+                    }
+                    else
+                    {
+                        btnSave.Disabled = false;
+                        txtRequired.Visible = false;
+                    }
+                    
+
+                }
+                else
+                {
+                    phConnected.Visible = false;
+                    phNotConnected.Visible = true;
+                    MainTitle = "Unable to Connect to the Internet";
+                }
+            }
+            else
+            {
+                if (chkNoUpdates.Checked)
+                {
+                    // Don't check for updates anymore
+                    GlobalSettings.Set("CardioLog","CheckUpdates","0");
+                    // Redirect
+                   
+                    Response.Redirect("index.aspx");
+                }
+                else
+                {
+                    Context.Cache["cud"] = DateTime.Now.ToString("s");
+                    Context.Cache["cu"] = false;
+                    Response.Redirect("index.aspx");
+                }
+            }
+        }
+        #endregion
+
+    }
