@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.Web;
 using System.Web.SessionState;
 
+using CardioLog.API;
+
 namespace DalteRel
 {
   public class Global : System.Web.HttpApplication

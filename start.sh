@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Starts the web site (nginx in front of fastcgi-mono-server4) and the stand-ins the project runs against.
+# Settings:
+PORT=${CARDIOLOG_PORT:-8080}          # the web site, http://127.0.0.1:$PORT/
+FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
+set -e
+ROOT=$(cd "$(dirname "$0")" && pwd)
+RUN="$ROOT/.run"
+mkdir -p "$RUN/nginx-tmp"
+export MONO_IOMAP=all
+
+# start NAME COMMAND...: runs the command in the background, its pid in .run/NAME.pid, its output in .run/NAME.log
+start() {
+	local name=$1; shift
+	nohup "$@" > "$RUN/$name.log" 2>&1 &
+	echo $! > "$RUN/$name.pid"
+}
+
+# wait_port PORT: waits until something listens on 127.0.0.1:PORT
+wait_port() {
+	for i in $(seq 1 120); do
+		(exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0
+		sleep 0.5
+	done
+	echo "nothing listens on port $1" >&2; return 1
+}
+
+# web applications: virtual path -> site root
+APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
+APPS="$APPS,/CardioLogAPI:$ROOT/005_DalteRel/web"
+APPS="$APPS,/EventCollector:$ROOT/006_ValvaRo/web"
+APPS="$APPS,/ADTree:$ROOT/007_ADTree/web"
+APPS="$APPS,/CardioLogLite:$ROOT/008_CardioLog/web"
+APPS="$APPS,/SP2007Tree:$ROOT/009_part/web"
+for d in 005_DalteRel 006_ValvaRo 007_ADTree 008_CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
+
+start fastcgi fastcgi-mono-server4 /applications="$APPS" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true
+sed -e "s|@RUN@|$RUN|g" -e "s|@PORT@|$PORT|g" -e "s|@FASTCGI_PORT@|$FASTCGI_PORT|g" "$ROOT/nginx.conf" > "$RUN/nginx.conf"
+nginx -c "$RUN/nginx.conf" -p "$RUN"
+wait_port $FASTCGI_PORT
+wait_port $PORT
+echo "started: http://127.0.0.1:$PORT/"

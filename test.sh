@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds everything, starts the site and the stand-ins, runs the tests under Mono and stops what it started.
+# Prints one line "N passed, N failed"; exits non-zero when the build or a test fails.
+ROOT=$(cd "$(dirname "$0")" && pwd)
+cd "$ROOT"
+dotnet build CardioLog.sln -nologo -v q > "$ROOT/.build.log" 2>&1 || { grep -E "error" "$ROOT/.build.log" | sort -u | head -50; echo "build failed"; exit 1; }
+trap "$ROOT/stop.sh" EXIT
+"$ROOT/start.sh" || exit 1
+export MONO_IOMAP=all
+RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+mono "$RUNNER" Tests/bin/Tests.dll -parallel none -noshadow "$@" 2>&1 | tee "$ROOT/.run/tests.log"
+summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$ROOT/.run/tests.log" | tail -1)
+total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
+errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
+failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
+skipped=$(echo "$summary" | sed -E 's/.*Skipped: ([0-9]+).*/\1/')
+[ -n "$summary" ] || { echo "0 passed, 1 failed"; exit 1; }
+failed=$((failed + errors))
+echo "$((total - failed - skipped)) passed, $failed failed"
+[ "$failed" -eq 0 ]
