@@ -1,0 +1,137 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using CardioLog.API.ErrorLoggers;
+
+namespace CardioLog.API
+{
+	/// <summary>
+	/// Shared helpers: the CardioLog database, settings of the running program and logging.
+	/// </summary>
+	public static class Util
+	{
+		#region Database
+
+		/// <summary>
+		/// Connection string of the CardioLog database, from the running program's config (connection string "CardioLog").
+		/// </summary>
+		public static string ConnectionString
+		{
+			get { return ConfigurationManager.ConnectionStrings["CardioLog"].ConnectionString; }
+		}
+
+		/// <summary>
+		/// Command timeouts in seconds (appSettings of the same name, else the default).
+		/// </summary>
+		public static int SQLCommandTimeout { get { return AppSetting("SQLCommandTimeout", 600); } }
+		public static int SQLCommandTimeoutDefault { get { return AppSetting("SQLCommandTimeoutDefault", 30); } }
+		public static int SQLCommandLoaderTimeout { get { return AppSetting("SQLCommandLoaderTimeout", 600); } }
+		public static int SQLDataAdapterLoaderTimeout { get { return AppSetting("SQLDataAdapterLoaderTimeout", 600); } }
+		public static int SQLCommandPersistTimeout { get { return AppSetting("SQLCommandPersistTimeout", 3600); } }
+
+		/// <summary>
+		/// A parameter for the Execute methods; null is sent as NULL.
+		/// </summary>
+		public static SqlParameter Param(string name, object value)
+		{
+			return new SqlParameter(name, value ?? DBNull.Value);
+		}
+
+		public static DataSet ExecuteDataSet(string connectionString, CommandType commandType, string commandText, params SqlParameter[] parameters)
+		{
+			return ExecuteDataSet(new SqlConnection(connectionString), commandType, commandText, parameters);
+		}
+
+		/// <summary>
+		/// Runs the command on the connection (opened and closed here) and returns all its result sets.
+		/// </summary>
+		public static DataSet ExecuteDataSet(SqlConnection connection, CommandType commandType, string commandText, params SqlParameter[] parameters)
+		{
+			using (connection)
+			using (SqlCommand command = CreateCommand(connection, commandType, commandText, SQLCommandTimeoutDefault, parameters))
+			using (SqlDataAdapter adapter = new SqlDataAdapter(command))
+			{
+				DataSet ds = new DataSet();
+				adapter.Fill(ds);
+				return ds;
+			}
+		}
+
+		public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, params SqlParameter[] parameters)
+		{
+			return ExecuteNonQuery(connectionString, commandType, commandText, SQLCommandTimeoutDefault, parameters);
+		}
+
+		/// <summary>
+		/// Runs the command with the timeout in seconds and returns the number of rows it changed.
+		/// </summary>
+		public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, int timeout, params SqlParameter[] parameters)
+		{
+			using (SqlConnection connection = new SqlConnection(connectionString))
+			using (SqlCommand command = CreateCommand(connection, commandType, commandText, timeout, parameters))
+			{
+				connection.Open();
+				return command.ExecuteNonQuery();
+			}
+		}
+
+		/// <summary>
+		/// Runs the command and returns the first column of its first row as text, null when there is none or it is NULL.
+		/// </summary>
+		public static string ExecuteScalar(string connectionString, CommandType commandType, string commandText, params SqlParameter[] parameters)
+		{
+			using (SqlConnection connection = new SqlConnection(connectionString))
+			using (SqlCommand command = CreateCommand(connection, commandType, commandText, SQLCommandTimeoutDefault, parameters))
+			{
+				connection.Open();
+				object value = command.ExecuteScalar();
+				return value == null || value == DBNull.Value ? null : Convert.ToString(value);
+			}
+		}
+
+		private static SqlCommand CreateCommand(SqlConnection connection, CommandType commandType, string commandText, int timeout, SqlParameter[] parameters)
+		{
+			SqlCommand command = new SqlCommand(commandText, connection);
+			command.CommandType = commandType;
+			command.CommandTimeout = timeout;
+			if (parameters != null)
+				command.Parameters.AddRange(parameters);
+			return command;
+		}
+
+		#endregion
+
+		#region Settings
+
+		private static int AppSetting(string key, int defaultValue)
+		{
+			int value;
+			return int.TryParse(ConfigurationManager.AppSettings[key], out value) ? value : defaultValue;
+		}
+
+		#endregion
+
+		#region Log
+
+		/// <summary>
+		/// Writes a debug line to the CardioLog log.
+		/// </summary>
+		public static void WriteLog(string message)
+		{
+			Log.WriteLog(message, Log.LogLevelTypes.Debug, Log.LogStatusTypes.Info, null);
+		}
+
+		public static void WriteLog(string message, Log.LogLevelTypes level, Log.LogStatusTypes status)
+		{
+			Log.WriteLog(message, level, status, null);
+		}
+
+		public static void WriteLog(string message, Log.LogLevelTypes level, Log.LogStatusTypes status, string stackTrace)
+		{
+			Log.WriteLog(message, level, status, stackTrace);
+		}
+
+		#endregion
+	}
+}
