@@ -112,6 +112,60 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Mail
+
+		/// <summary>
+		/// Sends a mail through the SMTP server ("host" or "host:port", port 25 by default) to the recipients (separated
+		/// by ';'), as HTML when the type is HTML, else as plain text; logs in when a user is given. Throws when it fails.
+		/// </summary>
+		public static void SendMail(string server, string user, string password, string from, string recipients, string subject, string body, MessageType type)
+		{
+			string[] hostAndPort = server.Split(':');
+			using (System.Net.Mail.MailMessage message = new System.Net.Mail.MailMessage())
+			{
+				message.From = new System.Net.Mail.MailAddress(from);
+				foreach (string recipient in recipients.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+					message.To.Add(recipient.Trim());
+				message.Subject = subject;
+				message.Body = body;
+				message.IsBodyHtml = type == MessageType.HTML;
+				System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(hostAndPort[0], hostAndPort.Length > 1 ? int.Parse(hostAndPort[1]) : 25);
+				if (!string.IsNullOrEmpty(user))
+					client.Credentials = new System.Net.NetworkCredential(user, password);
+				client.Send(message);
+			}
+		}
+
+		#endregion
+
+		#region Services
+
+		/// <summary>
+		/// The edition installed in the install folder. The installers of these sources register the Lite edition only.
+		/// </summary>
+		public static string GetEditionFromTargetDir(string installDir)
+		{
+			return "Edition Lite";
+		}
+
+		/// <summary>
+		/// The Windows service name the scheduling service is installed under.
+		/// </summary>
+		public static string GetSchedulingServiceName()
+		{
+			return "CardioLog Lite Scheduling Service";
+		}
+
+		/// <summary>
+		/// The Windows service name the diagnostics service is installed under.
+		/// </summary>
+		public static string GetMonitoringServiceName()
+		{
+			return "CardioLog Lite Diagnostics Service";
+		}
+
+		#endregion
+
 		#region Log
 
 		/// <summary>
@@ -130,6 +184,14 @@ namespace CardioLog.API
 		public static void WriteLog(string message, Log.LogLevelTypes level, Log.LogStatusTypes status, string stackTrace)
 		{
 			Log.WriteLog(message, level, status, stackTrace);
+		}
+
+		/// <summary>
+		/// The exception as log text: its type, message and stack trace, with those of its inner exceptions.
+		/// </summary>
+		public static string ConvertExceptionToString(Exception exception)
+		{
+			return exception.ToString();
 		}
 
 		#endregion

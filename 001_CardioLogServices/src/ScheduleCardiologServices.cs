@@ -99,8 +99,8 @@ namespace CardioLog.Services
 			string path = Assembly.GetExecutingAssembly().Location;
 			// path is the executable's folder, and targetDir is its parent. The edition found
 			// there picks the service name used in the failure mail.
-			path = path.Substring(0,path.LastIndexOf("\\"));
-			string targetDir = path.Substring(0, path.LastIndexOf("\\"));
+			path = path.Substring(0,path.LastIndexOf(Path.DirectorySeparatorChar));
+			string targetDir = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
 			string edition = Util.GetEditionFromTargetDir(targetDir);
 			if (edition == "Edition Lite")
 			{
@@ -228,7 +228,7 @@ namespace CardioLog.Services
 			}
 		}
 
-		public void WriteToLog(int serviceId, string message, bool isError)
+		public void WriteToLog(int serviceId, string message, bool isError = false)
 		{
 			try
 			{
@@ -362,10 +362,10 @@ namespace CardioLog.Services
 			switch (timerType)
 			{
 				//	every run - startup and every interval
-				case TimerType.EveryRun:
+				case TimerType.Interval:
 					return 0;
 				//	every hour on the hour plus miliseconds
-				case TimerType.EveryHour:
+				case TimerType.Hourly:
 					DateTime nextHourTime = currentDate.AddHours(1);
 					// Truncates to the top of the hour. At 10:25, +1h gives 11:25, which becomes
 					// 11:00, plus the offset.
@@ -375,13 +375,13 @@ namespace CardioLog.Services
 					// fires at once instead of passing a negative due time to the timer.
 					return Convert.ToInt64(Math.Max((nextHourTime - currentDate).TotalMilliseconds, 0));
 				//	every day on Midnight plus miliseconds
-				case TimerType.EveryDay:
+				case TimerType.Daily:
 					DateTime nextDayTime = currentDate.AddDays(1);
 					nextDayTime = nextDayTime.Date;
 					nextDayTime = nextDayTime.AddMilliseconds(miliseconds);
 					return Convert.ToInt64(Math.Max((nextDayTime - currentDate).TotalMilliseconds, 0));
 				//	every week on Sunday Midnight plus miliseconds
-				case TimerType.EveryWeek:
+				case TimerType.Weekly:
 					DateTime nexWeekTime = currentDate.AddDays(7);
 					nexWeekTime = nexWeekTime.Date;
 					// Steps back to the Sunday on or before the date a week ahead, so the run
@@ -391,7 +391,7 @@ namespace CardioLog.Services
 					nexWeekTime = nexWeekTime.AddMilliseconds(miliseconds);
 					return Convert.ToInt64(Math.Max((nexWeekTime - currentDate).TotalMilliseconds, 0));
 				//	every month on first day Midnight plus miliseconds
-				case TimerType.EveryMonth:
+				case TimerType.Monthly:
 					DateTime nextMonthTime = currentDate.AddMonths(1);
 					// Day 1 of the following month. Starting from 31 Jan, AddMonths gives the end
 					// of February, which becomes 1 Feb.
@@ -399,7 +399,7 @@ namespace CardioLog.Services
 					nextMonthTime = nextMonthTime.AddMilliseconds(miliseconds);
 					return Convert.ToInt64(Math.Max((nextMonthTime - currentDate).TotalMilliseconds, 0));
 				//	every year on first day Midnight plus miliseconds
-				case TimerType.EveryYear:
+				case TimerType.Yearly:
 					DateTime nextYearTime = currentDate.AddYears(1);
 					nextYearTime = new DateTime(nextYearTime.Year, 1, 1);
 					nextYearTime = nextYearTime.AddMilliseconds(miliseconds);

@@ -6,7 +6,7 @@ namespace CardioLog.Services.SystemServices
     /// </summary>
     public interface IService
     {
-        void WriteToLog(int handlerId, string message, bool isError);
+        void WriteToLog(int handlerId, string message, bool isError = false);
 
         void ClipLogFile(int serviceId);
         /// <summary>
