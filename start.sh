@@ -40,3 +40,17 @@ nginx -c "$RUN/nginx.conf" -p "$RUN"
 wait_port $FASTCGI_PORT
 wait_port $PORT
 echo "started: http://127.0.0.1:$PORT/"
+
+# SMTP stand-in: Debian's aiosmtpd (not the python3 first on PATH) on 127.0.0.1:2525; its default handler prints
+# every mail it receives, into .run/smtp.log
+start smtp /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:2525
+wait_port 2525
+
+# scheduling service (001) under mono-service, working directory its bin folder (the handlers' DLL path is relative
+# to it), lock file .run/scheduler.lock, output .run/scheduler.log. Its log folder, setting Maintenance/LogFilesPath,
+# is .run/Logs/ (the handlers and the console read the same setting).
+mkdir -p "$RUN/Logs"
+csharp -r:System.Data -e "using (var c = new System.Data.SqlClient.SqlConnection(\"Data Source=127.0.0.1,1433;Initial Catalog=CardioLog;User ID=cardiolog;Password=cardiolog\")) { c.Open(); var s = new System.Data.SqlClient.SqlCommand(\"stp_settings_set\", c); s.CommandType = System.Data.CommandType.StoredProcedure; s.Parameters.AddWithValue(\"@section\", \"Maintenance\"); s.Parameters.AddWithValue(\"@key\", \"LogFilesPath\"); s.Parameters.AddWithValue(\"@value\", \"$RUN/Logs/\"); s.ExecuteNonQuery(); }"
+SCHEDULER="$ROOT/001_CardioLogServices/bin"
+(cd "$SCHEDULER" && start scheduler env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" mono-service --no-daemon -l:"$RUN/scheduler.lock" -d:"$SCHEDULER" CardioLog.Services.exe)
+echo "started: SMTP 127.0.0.1:2525, scheduling service"

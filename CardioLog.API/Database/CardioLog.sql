@@ -44,3 +44,24 @@ CREATE TABLE tab_handlers_instances (
 	miliseconds bigint NOT NULL
 )
 GO
+
+-- Scheduling service: settings, the handlers and the CPU sampling schedule ----------------
+-- Maintenance/LogFilesPath (the log folder, ending in a separator) is written by start.sh, as it depends on where
+-- the product is; the handlers' DLL path is relative to the scheduling service's folder (its working directory).
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'MaxLogFileSizeInMegabytes', '10')
+GO
+
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (1, 'Maintenance', 'Maintenance Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.Maintenance', 'Maintenance.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (2, 'CPUAgent', 'CPU Usage Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.CPUAgent', 'CPUAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (3, 'OffsiteAgent', 'Offsite Usage Data Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.OffsiteAgent', 'OffsiteAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (4, 'CardioLogScheduler', 'Report Scheduling Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.CardioLogScheduler', 'CardioLogScheduler.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (5, 'CategoryAgent', 'User Categories Updates Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.CategoryAgent', 'CategoryAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (6, 'OMAgent', 'Portal Tree Updates Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.OMAgent', 'OMAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (7, 'ADAgent', 'Active Directory Updates Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.ADAgent', 'ADAgent.log')
+GO
+
+-- CPUAgent samples the CPU every minute (schedule type 0 = Interval) and stores the average every 10 minutes.
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (2, 'verbose', '0')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (2, 0, 60000)
+GO
