@@ -44,3 +44,55 @@ CREATE TABLE tab_handlers_instances (
 	miliseconds bigint NOT NULL
 )
 GO
+
+-- Events ----------------------------------------------------------------------------------
+-- tab_temp_event_log: events as collected (HandleEvent.HandleLog from the collector and SendEvent, and
+-- EventLog.New), keyed by the id the collector answers. The Maintenance handler moves them into
+-- tab_event_log keeping the id, so RI (referrerId) and AlterEvent keep pointing at the same events.
+-- Keys of an event: t, et -> eventtype (0 = page view), u -> url (splocation: url without its query),
+-- RI -> referrerId, X, Y, AlterEvent -> alterEvent, username, session, browser, ip, P3; value (e.g. the CPU
+-- average of a CPU event); entityId/entityType: the portal tree item the event is about (empty until linked).
+
+CREATE TABLE tab_temp_event_log (
+	id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL DEFAULT getdate(),
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+CREATE TABLE tab_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO

@@ -1,0 +1,77 @@
+using System;
+using System.Data;
+
+namespace CardioLog.API
+{
+	/// <summary>
+	/// A usage event. Events are written to tab_temp_event_log (by the collector through HandleEvent.HandleLog, and
+	/// directly by New); the Maintenance handler moves them into tab_event_log keeping their id.
+	/// </summary>
+	public class EventLog
+	{
+		#region Members
+
+		private long m_Id;
+
+		#endregion
+
+		private EventLog(long id)
+		{
+			m_Id = id;
+		}
+
+		#region Props
+
+		/// <summary>
+		/// The event's id, the same in tab_temp_event_log and, once moved, in tab_event_log.
+		/// </summary>
+		public long Id
+		{
+			get { return m_Id; }
+		}
+
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Writes one event to tab_temp_event_log and returns it. Empty texts, an empty entity id, EntityType.Null,
+		/// a referrer id under 1 and a negative alter-event id are stored as NULL.
+		/// </summary>
+		public static EventLog New(Guid entityId, EntityType entityType, EventType eventType, string userName, string session,
+			string url, string value, string x, string y, string browser, long referrerId, string ip, int t, int alterEvent,
+			string p3, string spLocation)
+		{
+			return Insert(eventType.Id, t, url, spLocation, referrerId > 0 ? (object)referrerId : null,
+				alterEvent >= 0 ? (object)(long)alterEvent : null, x, y, value, userName, session, browser, ip, p3,
+				entityId == Guid.Empty ? (object)null : entityId,
+				entityType == null || entityType == EntityType.Null ? (object)null : entityType.Id);
+		}
+
+		/// <summary>
+		/// Inserts a row into tab_temp_event_log and returns the event with its new id.
+		/// </summary>
+		internal static EventLog Insert(int eventType, object t, string url, string spLocation, object referrerId, object alterEvent,
+			string x, string y, string value, string userName, string session, string browser, string ip, string p3,
+			object entityId, object entityType)
+		{
+			string id = Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
+				"INSERT INTO tab_temp_event_log (eventtype, t, url, splocation, referrerId, alterEvent, X, Y, value, username, session, browser, ip, P3, entityId, entityType) " +
+				"VALUES (@eventtype, @t, @url, @splocation, @referrerId, @alterEvent, @X, @Y, @value, @username, @session, @browser, @ip, @P3, @entityId, @entityType); " +
+				"SELECT scope_identity()",
+				Util.Param("@eventtype", eventType), Util.Param("@t", t), Util.Param("@url", Text(url)),
+				Util.Param("@splocation", Text(spLocation)), Util.Param("@referrerId", referrerId), Util.Param("@alterEvent", alterEvent),
+				Util.Param("@X", Text(x)), Util.Param("@Y", Text(y)), Util.Param("@value", Text(value)),
+				Util.Param("@username", Text(userName)), Util.Param("@session", Text(session)), Util.Param("@browser", Text(browser)),
+				Util.Param("@ip", Text(ip)), Util.Param("@P3", Text(p3)), Util.Param("@entityId", entityId), Util.Param("@entityType", entityType));
+			return new EventLog(Convert.ToInt64(Convert.ToDecimal(id)));
+		}
+
+		private static string Text(string value)
+		{
+			return string.IsNullOrEmpty(value) ? null : value;
+		}
+
+		#endregion
+	}
+}
