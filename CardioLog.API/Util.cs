@@ -112,6 +112,26 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Dates
+
+		/// <summary>
+		/// The date's year and month as "yyyyMM".
+		/// </summary>
+		public static string GetYearMonth(DateTime date)
+		{
+			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
+		}
+
+		/// <summary>
+		/// The number with a leading "0" when it has one digit.
+		/// </summary>
+		public static string ConvertToDoubleDigit(string number)
+		{
+			return number.Length >= 2 ? number : "0" + number;
+		}
+
+		#endregion
+
 		#region Log
 
 		/// <summary>
