@@ -11,6 +11,11 @@ namespace CardioLog.API
 	{
 		#region Members
 
+		/// <summary>
+		/// The columns every event table has.
+		/// </summary>
+		private const string Columns = "id, timestamp, eventtype, t, url, splocation, referrerId, alterEvent, X, Y, value, username, session, browser, ip, P3, entityId, entityType";
+
 		private long m_Id;
 
 		#endregion
@@ -46,6 +51,86 @@ namespace CardioLog.API
 				alterEvent >= 0 ? (object)(long)alterEvent : null, x, y, value, userName, session, browser, ip, p3,
 				entityId == Guid.Empty ? (object)null : entityId,
 				entityType == null || entityType == EntityType.Null ? (object)null : entityType.Id);
+		}
+
+		/// <summary>
+		/// The number of events since the date in tab_temp_event_log or tab_event_log (tableName), of the pages under
+		/// url ("" for all); lost: only the events with a page that are not linked to a portal tree item.
+		/// </summary>
+		public static long Count(DateTime from, string url, string tableName, bool lost)
+		{
+			return Convert.ToInt64(Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
+				"SELECT count(*) FROM " + (tableName == "tab_temp_event_log" ? "tab_temp_event_log" : "tab_event_log") +
+				" WHERE timestamp >= @from" + (string.IsNullOrEmpty(url) ? string.Empty : " AND url LIKE @url") +
+				(lost ? " AND url IS NOT NULL AND entityId IS NULL" : string.Empty),
+				Util.Param("@from", from), Util.Param("@url", url + "%")));
+		}
+
+		/// <summary>
+		/// The latest processed events, newest first.
+		/// </summary>
+		public static DataSet EventsDataset(int top)
+		{
+			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
+				"SELECT TOP (@top) " + Columns + " FROM tab_event_log ORDER BY id DESC", Util.Param("@top", top));
+		}
+
+		/// <summary>
+		/// Up to top collected events not processed yet: the given columns (e.g. "Url"), each row once when distinct.
+		/// </summary>
+		public static DataSet TempEventsDataset(int top, bool distinct, string columns)
+		{
+			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
+				"SELECT " + (distinct ? "DISTINCT " : string.Empty) + "TOP (@top) " + columns + " FROM tab_temp_event_log",
+				Util.Param("@top", top));
+		}
+
+		/// <summary>
+		/// Moves the processed events older than GlobalSettings Maintenance/ArchiveAfterMonths months into
+		/// tab_archive_event_log.
+		/// </summary>
+		public static void ArchiveEvents()
+		{
+			DateTime before = DateTime.Now.AddMonths(-Convert.ToInt32(GlobalSettings.Get("Maintenance", "ArchiveAfterMonths")));
+			Move("tab_event_log", "tab_archive_event_log", "timestamp < @value", before);
+		}
+
+		/// <summary>
+		/// Moves the collected usage events (those with a page) into tab_quarantine_event_log, so that they are
+		/// neither processed nor reported.
+		/// </summary>
+		public static void QuarentineEvents()
+		{
+			Move("tab_temp_event_log", "tab_quarantine_event_log", "url IS NOT NULL", null);
+		}
+
+		/// <summary>
+		/// Deletes the collected events that match the filter (T-SQL over the event columns; none when null or "")
+		/// and moves the others into tab_event_log.
+		/// </summary>
+		public static void MigrateTempEvents(string sqlFilter)
+		{
+			// events collected while this runs wait for the next run
+			string maxId = Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT max(id) FROM tab_temp_event_log");
+			if (maxId == null)
+				return;
+			if (!string.IsNullOrEmpty(sqlFilter))
+				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+					"DELETE FROM tab_temp_event_log WHERE id <= @maxId AND (" + sqlFilter + ")", Util.SQLCommandTimeout, Util.Param("@maxId", Convert.ToInt64(maxId)));
+			Move("tab_temp_event_log", "tab_event_log", "id <= @value", Convert.ToInt64(maxId));
+		}
+
+		/// <summary>
+		/// Copies the rows of one event table that match the condition (on the parameter @value) into another, then
+		/// deletes them.
+		/// </summary>
+		private static void Move(string from, string to, string condition, object value)
+		{
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+				"INSERT INTO " + to + " (" + Columns + ") SELECT " + Columns + " FROM " + from + " WHERE " + condition, Util.SQLCommandTimeout,
+				Util.Param("@value", value));
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+				"DELETE FROM " + from + " WHERE " + condition, Util.SQLCommandTimeout, Util.Param("@value", value));
 		}
 
 		/// <summary>

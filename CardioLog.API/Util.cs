@@ -166,6 +166,29 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Text
+
+		/// <summary>
+		/// Whether the text is a number (invariant culture, sign and decimals allowed).
+		/// </summary>
+		public static bool IsNumeric(string value)
+		{
+			double number;
+			return double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
+		}
+
+		/// <summary>
+		/// The portal URL in one form: URL-decoded, its scheme and host in lower case.
+		/// </summary>
+		public static string AnalyzeUrl(string url)
+		{
+			url = Uri.UnescapeDataString(url);
+			System.Text.RegularExpressions.Match root = System.Text.RegularExpressions.Regex.Match(url, "^[a-z]+://[^/?#]*", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			return root.Value.ToLower() + url.Substring(root.Length);
+		}
+
+		#endregion
+
 		#region Dates
 
 		/// <summary>

@@ -117,3 +117,86 @@ CREATE TABLE tab_event_log (
 	entityType smallint NULL
 )
 GO
+
+-- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
+-- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
+CREATE TABLE tab_archive_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+CREATE TABLE tab_quarantine_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+-- Black list (BlackList.GetBlackListFilter): the events of these users or client addresses are not processed.
+CREATE TABLE tab_black_list (
+	blackListId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	username nvarchar(256) NULL,
+	ip nvarchar(50) NULL
+)
+GO
+
+-- Monitored sources (SystemSettings.MonitoredSources): the sites whose events are processed, each with the least
+-- number of events per period the diagnostics expect.
+CREATE TABLE tab_monitored_sources (
+	url nvarchar(450) NOT NULL PRIMARY KEY,
+	title nvarchar(400) NULL,
+	threshold int NOT NULL
+)
+GO
+
+-- SQL statistics (SQLStats.CollectSQLStatistics): the rows of the event tables at each maintenance run.
+CREATE TABLE tab_sql_stats (
+	statDate datetime NOT NULL,
+	tableName nvarchar(128) NOT NULL,
+	rowsCount bigint NOT NULL
+)
+GO
+
+-- The Maintenance handler runs daily at 00:30 (schedule type 2 = Day, 1800000 ms after midnight), verbose so that
+-- its log tells why it stopped; it archives events after 13 months. Its alert mails go through the report
+-- scheduler's (CardioLogScheduler) SMTP parameters, here the SMTP stand-in.
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (1, 'verbose', '1')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (1, 2, 1800000)
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'ArchiveAfterMonths', '13')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@cardiolog.example')
+GO

@@ -7,7 +7,7 @@ namespace DalteRel
 	using System.Configuration;
 	using System.Net;
 	using System.IO;
-	using DalteRio.API;
+	using CardioLog.API;
 
 	public class Events : System.Web.Services.WebService
 	{
@@ -112,7 +112,7 @@ namespace DalteRel
         private void setSendEventLicenseStatus()
         {
             
-            if (ProductLicense.ProductFeatures.IsValidSendEvent)
+            if (CardioLog.API.ProductLicense.ProductFeatures.IsValidSendEvent)
             {
                 Context.Cache["isValidSendEventLicense"] = true;                
             }

@@ -12,7 +12,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Collections.Specialized;
-using DalteRio.API;
+using CardioLog.API;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
@@ -140,7 +140,7 @@ namespace ValvaRo
                     nv.Add("P3", P3);
 
                     string message;
-                    EventLog evLog=DalteRio.API.HandleEvent.HandleLog(nv, out message);
+                    EventLog evLog=CardioLog.API.HandleEvent.HandleLog(nv, out message);
 
                     if (message != "")
                         throw new Exception(message);
@@ -201,7 +201,7 @@ namespace ValvaRo
 
         private string HandleUrl(string url,string username)
         { 
-             url = DalteRio.API.Util.AnalyzeUrl(url);
+             url = CardioLog.API.Util.AnalyzeUrl(url);
 
             if (Regex.Match(url,@"/MySite/default.aspx", RegexOptions.IgnoreCase).Success)
             {
