@@ -121,6 +121,15 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
+		/// Deletes the temporary (context-based) reports of the Lite edition. Those reports are kept in the
+		/// CONTEXT_BASED personal tree, which is not written yet (see VTManager), so there are none to delete.
+		/// </summary>
+		public static void DeleteTempReports(out string result)
+		{
+			result = "No temporary reports to delete.";
+		}
+
+		/// <summary>
 		/// Copies the rows of one event table that match the condition (on the parameter @value) into another, then
 		/// deletes them.
 		/// </summary>

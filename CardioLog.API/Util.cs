@@ -189,6 +189,19 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Trees
+
+		/// <summary>
+		/// Drops the tree cached under the user's or tree's name (e.g. "CONTEXT_BASED") from this program's cache, so it
+		/// is read again when next used.
+		/// </summary>
+		public static void Refresh(string userOrTree)
+		{
+			System.Web.HttpRuntime.Cache.Remove(userOrTree);
+		}
+
+		#endregion
+
 		#region Dates
 
 		/// <summary>

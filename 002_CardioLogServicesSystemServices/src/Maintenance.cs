@@ -119,14 +119,14 @@ namespace CardioLog.Services.SystemServices
 			{
                 // Without a valid license nothing runs; the message is logged only in verbose
                 // mode.
-                if (!ProductLicense.ProductFeatures.IsValidProductLicense)
+                if (!API.ProductLicense.ProductFeatures.IsValidProductLicense)
                 {
                     throw new Exception("Missing or invalid product license.");
                 }
 
                 string blacklistFilter = CardioLog.API.BlackList.BlackList.GetBlackListFilter();
 
-                string monitoredSourcesFilter = SystemSettings.MonitoredSources.GetMonitoredSourcesFilter();
+                string monitoredSourcesFilter = API.SystemSettings.MonitoredSources.GetMonitoredSourcesFilter();
 
                 if (monitoredSourcesFilter != "" && monitoredSourcesFilter != null)
                 {

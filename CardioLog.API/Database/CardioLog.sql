@@ -190,11 +190,12 @@ CREATE TABLE tab_sql_stats (
 GO
 
 -- The Maintenance handler runs daily at 00:30 (schedule type 2 = Day, 1800000 ms after midnight), verbose so that
--- its log tells why it stopped; it archives events after 13 months. Its alert mails go through the report
+-- its log tells why it stopped; it archives events after 13 months; LastRun is the time of its last full run. Its alert mails go through the report
 -- scheduler's (CardioLogScheduler) SMTP parameters, here the SMTP stand-in.
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (1, 'verbose', '1')
 INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (1, 2, 1800000)
 INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'ArchiveAfterMonths', '13')
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'LastRun', '')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
