@@ -3,6 +3,7 @@
 # Settings:
 PORT=${CARDIOLOG_PORT:-8080}          # the web site, http://127.0.0.1:$PORT/
 FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
+SQL_PORT=1433                          # the SQL Server stand-in (the configs' connection strings name it)
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -24,6 +25,14 @@ wait_port() {
 	done
 	echo "nothing listens on port $1" >&2; return 1
 }
+
+# the SQL Server stand-in; the CardioLog database is loaded from the schema when it does not exist yet
+SQL_DATA="$RUN/sqldata"
+mkdir -p "$SQL_DATA"
+SCRIPT=""
+[ -f "$SQL_DATA/cardiolog.db" ] || SCRIPT="--script CardioLog $ROOT/CardioLog.API/Database/CardioLog.sql"
+start sqlserver mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --port $SQL_PORT --data "$SQL_DATA" $SCRIPT
+wait_port $SQL_PORT
 
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"

@@ -5,6 +5,8 @@ ROOT=$(cd "$(dirname "$0")" && pwd)
 cd "$ROOT"
 dotnet build CardioLog.sln -nologo -v q > "$ROOT/.build.log" 2>&1 || { grep -E "error" "$ROOT/.build.log" | sort -u | head -50; echo "build failed"; exit 1; }
 trap "$ROOT/stop.sh" EXIT
+"$ROOT/stop.sh"
+rm -rf "$ROOT/.run/sqldata"   # a fresh database for each run
 "$ROOT/start.sh" || exit 1
 export MONO_IOMAP=all
 RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
