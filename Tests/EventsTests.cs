@@ -6,7 +6,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Web;
 using System.Xml;
 using CardioLog.API;
 using CardioLog.Services.SystemServices;
@@ -71,7 +70,7 @@ namespace Tests
 			string events = "<events>" + Event("t", "1", "et", "0", "u", "http://portal/sites/a/default.aspx?x=1&y=2") +
 				Event("t", "2", "et", "7", "u", "http://portal/sites/a/default.aspx", "X", "a b", "Y", "c", "RI", "5") + "</events>";
 			string answer = Site.Get("EventCollector/monitor.aspx?username=DOMAIN%5Cbob&session=S1&browserType=IE&ip=10.0.0.7&P3=p3&events=" +
-				HttpUtility.UrlEncode(events));
+				Uri.EscapeDataString(events));
 
 			DataRowCollection rows = Rows("SELECT id, eventtype, t, url, splocation, referrerId, X, Y, username, session, browser, ip, P3 FROM tab_temp_event_log ORDER BY id");
 			Assert.Equal(2, rows.Count);
@@ -87,7 +86,7 @@ namespace Tests
 		public void CollectorAnswersErrorForEventWithoutType()
 		{
 			ResetEvents();
-			string answer = Site.Get("EventCollector/monitor.aspx?events=" + HttpUtility.UrlEncode("<events>" + Event("t", "1", "u", "http://portal/") + "</events>"));
+			string answer = Site.Get("EventCollector/monitor.aspx?events=" + Uri.EscapeDataString("<events>" + Event("t", "1", "u", "http://portal/") + "</events>"));
 			Assert.Equal("<log><status id='-1'><![CDATA[Error catched in EventCollector: Invalid event type '']]></status></log>", answer);
 			Assert.Equal(0, Rows("SELECT id FROM tab_temp_event_log").Count);
 		}
@@ -96,8 +95,8 @@ namespace Tests
 		public void TunnelStoresEventsThroughCollector()
 		{
 			ResetEvents();
-			string answer = Site.Get("ValvaRo/tunnel.aspx?u=" + HttpUtility.UrlEncode(CollectorUrl) + "&browserType=Firefox&sessionId=S2&un=DOMAIN%5Cann&events=" +
-				HttpUtility.UrlEncode("<events>" + Event("t", "3", "et", "0", "u", "http://portal/sites/b/page.aspx") + "</events>"));
+			string answer = Site.Get("ValvaRo/tunnel.aspx?u=" + Uri.EscapeDataString(CollectorUrl) + "&browserType=Firefox&sessionId=S2&un=DOMAIN%5Cann&events=" +
+				Uri.EscapeDataString("<events>" + Event("t", "3", "et", "0", "u", "http://portal/sites/b/page.aspx") + "</events>"));
 
 			DataRowCollection rows = Rows("SELECT id, url, username, session, browser, ip FROM tab_temp_event_log");
 			Assert.Equal(1, rows.Count);
