@@ -9,8 +9,13 @@ trap "$ROOT/stop.sh" EXIT
 rm -rf "$ROOT/.run/sqldata"   # a fresh database for each run
 "$ROOT/start.sh" || exit 1
 export MONO_IOMAP=all
-RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-mono "$RUNNER" Tests/bin/Tests.dll -parallel none -noshadow "$@" 2>&1 | tee "$ROOT/.run/tests.log"
+# The tests run in the runner's own application domain with the tests' config as the runner's: under Mono,
+# System.Web swaps the configuration system of a test application domain and the tests' config is lost.
+RUNNER="$ROOT/.run/xunit"
+rm -rf "$RUNNER"
+cp -r "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" "$RUNNER"
+cp Tests/bin/Tests.dll.config "$RUNNER/xunit.console.exe.config"
+mono "$RUNNER/xunit.console.exe" Tests/bin/Tests.dll -parallel none -noshadow -noappdomain "$@" 2>&1 | tee "$ROOT/.run/tests.log"
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$ROOT/.run/tests.log" | tail -1)
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
