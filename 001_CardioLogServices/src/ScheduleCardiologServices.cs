@@ -53,6 +53,8 @@ namespace CardioLog.Services
 		private void InitializeComponent()
 		{
 			this.components = new System.ComponentModel.Container();
+			// The designer's grid is never shown; Mono's Windows Forms need an X display, which a service here has none.
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
 			this.dataGrid1 = new System.Windows.Forms.DataGrid();
 			((System.ComponentModel.ISupportInitialize)(this.dataGrid1)).BeginInit();
 			this.dataGrid1.DataMember = "";
@@ -60,8 +62,9 @@ namespace CardioLog.Services
 			this.dataGrid1.Location = new System.Drawing.Point(17, 17);
 			this.dataGrid1.Name = "dataGrid1";
 			this.dataGrid1.TabIndex = 0;
+			}
 			this.ServiceName = "CardioLogScheduleServices";
-			((System.ComponentModel.ISupportInitialize)(this.dataGrid1)).EndInit();
+			if (this.dataGrid1 != null) ((System.ComponentModel.ISupportInitialize)(this.dataGrid1)).EndInit();
 
 		}
 
