@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -32,6 +33,25 @@ namespace Tests
 			public void ClipLogFile(int serviceId, string logFilePath) { }
 		}
 
+		public SchedulingTests()
+		{
+			// Mono's System.Web, once a test has loaded it (HttpUtility), takes over the configuration of the tests'
+			// application domain and hides Tests.dll.config: give it back to ConfigurationManager.
+			FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+			if (system != null && system.GetValue(null).GetType().Namespace == "System.Web.Configuration")
+				system.SetValue(null, Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
+		}
+
+		/// <summary>
+		/// Waits for the running service's first CPU event (its CPUAgent instance runs at once).
+		/// </summary>
+		static bool ServiceStoredACPUEvent()
+		{
+			for (int i = 0; i < 60 && CPUEvents().Rows.Count - s_StoredHere < 1; i++)
+				Thread.Sleep(500);
+			return CPUEvents().Rows.Count - s_StoredHere >= 1;
+		}
+
 		static DataTable CPUEvents()
 		{
 			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
@@ -48,9 +68,7 @@ namespace Tests
 		public void SchedulingServiceRunsItsHandlers()
 		{
 			// the seeded CPUAgent instance (interval schedule) runs at once, and its first run stores a CPU event
-			for (int i = 0; i < 60 && CPUEvents().Rows.Count - s_StoredHere < 1; i++)
-				Thread.Sleep(500);
-			Assert.True(CPUEvents().Rows.Count - s_StoredHere >= 1, "the service stored no CPU event");
+			Assert.True(ServiceStoredACPUEvent(), "the service stored no CPU event");
 
 			string[] lines = File.ReadAllLines(ServiceLog);
 			int started = Array.FindLastIndex(lines, l => l.EndsWith("\tInfo\tStarted"));
@@ -94,6 +112,7 @@ namespace Tests
 		[Fact]
 		public void CPUAgentStoresTheAverageAtOnceThenEveryTenMinutes()
 		{
+			ServiceStoredACPUEvent();
 			int before = CPUEvents().Rows.Count;
 			CPUAgent agent = new CPUAgent();
 			agent.InitParameters(new NameValueCollection());
