@@ -33,15 +33,6 @@ namespace Tests
 			public void ClipLogFile(int serviceId, string logFilePath) { }
 		}
 
-		public SchedulingTests()
-		{
-			// Mono's System.Web, once a test has loaded it (HttpUtility), takes over the configuration of the tests'
-			// application domain and hides Tests.dll.config: give it back to ConfigurationManager.
-			FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-			if (system != null && system.GetValue(null).GetType().Namespace == "System.Web.Configuration")
-				system.SetValue(null, Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
-		}
-
 		/// <summary>
 		/// Waits for the running service's first CPU event (its CPUAgent instance runs at once).
 		/// </summary>
@@ -137,7 +128,7 @@ namespace Tests
 		public void SchedulingServiceMailsTheAdministratorWhenItCannotStart()
 		{
 			// the service class run here, beside a copy of its exe without Settings.config
-			string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.config");
+			string settings = Path.Combine(Path.GetDirectoryName(typeof(ScheduleCardiologServices).Assembly.Location), "Settings.config");
 			File.Move(settings, settings + ".away");
 			try
 			{

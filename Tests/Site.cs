@@ -26,7 +26,7 @@ namespace Tests
 		/// <summary>
 		/// The repository's folder (the tests run from Tests/bin/).
 		/// </summary>
-		public static readonly string Repository = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../.."));
+		public static readonly string Repository = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Site).Assembly.Location), "../.."));
 
 		/// <summary>
 		/// Puts the keys into a web application's cache and returns which of them it holds, through a page the test
