@@ -3,6 +3,7 @@
 # Settings:
 PORT=${CARDIOLOG_PORT:-8080}          # the web site, http://127.0.0.1:$PORT/
 FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
+LDAP_PORT=${CARDIOLOG_LDAP_PORT:-3890}    # the directory (Active Directory stand-in), ldap://127.0.0.1:$LDAP_PORT/
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -24,6 +25,28 @@ wait_port() {
 	done
 	echo "nothing listens on port $1" >&2; return 1
 }
+
+# Active Directory stand-in: OpenLDAP slapd with its own config folder .run/slapd, loaded afresh at each start with
+# stubs/Directory/corp.ldif (schema stubs/Directory/ad.schema), listening on a socket only; in front of it
+# stubs/Directory/ldapfront.py answers on ldap://127.0.0.1:$LDAP_PORT/ and maps AD bind names (CORP\user) to DNs.
+SLAPD="$RUN/slapd"
+rm -rf "$SLAPD"; mkdir -p "$SLAPD/data"
+cat > "$SLAPD/slapd.conf" <<EOF
+include /etc/ldap/schema/core.schema
+include /etc/ldap/schema/cosine.schema
+include /etc/ldap/schema/inetorgperson.schema
+include $ROOT/stubs/Directory/ad.schema
+modulepath /usr/lib/ldap
+moduleload back_mdb
+database mdb
+suffix "dc=corp,dc=example"
+directory $SLAPD/data
+EOF
+slapadd -q -f "$SLAPD/slapd.conf" -l "$ROOT/stubs/Directory/corp.ldif"
+start slapd /usr/sbin/slapd -d 0 -f "$SLAPD/slapd.conf" -h "ldapi://$(echo "$SLAPD/ldapi" | sed 's|/|%2F|g')"
+for i in $(seq 1 40); do [ -S "$SLAPD/ldapi" ] && break; sleep 0.25; done
+start ldapfront /usr/bin/python3 "$ROOT/stubs/Directory/ldapfront.py" $LDAP_PORT "$SLAPD/ldapi" "$ROOT/stubs/Directory/corp.ldif"
+wait_port $LDAP_PORT
 
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
