@@ -7,6 +7,7 @@ LDAP_PORT=${CARDIOLOG_LDAP_PORT:-3890}    # the directory (Active Directory stan
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
+cd "$ROOT"   # relative paths in the web parts' settings (logFilePath, ...) are relative to the repository
 mkdir -p "$RUN/nginx-tmp"
 export MONO_IOMAP=all
 

@@ -104,6 +104,18 @@ namespace CardioLog.API
 
 		#region Settings
 
+		/// <summary>
+		/// Directory searches: the page size (appSetting ADServerPageSize, default 1000) and the time limit of a page in
+		/// seconds (appSetting ADServerPageTimeLimit, default 120).
+		/// </summary>
+		public static int ADServerPageSize { get { return AppSetting("ADServerPageSize", 1000); } }
+		public static int ADServerPageTimeLimit { get { return AppSetting("ADServerPageTimeLimit", 120); } }
+
+		/// <summary>
+		/// Milliseconds to wait before calling a web service again after a failed call (appSetting of the same name, default 30000).
+		/// </summary>
+		public static int RetryCallWebServiceInterval { get { return AppSetting("RetryCallWebServiceInterval", 30000); } }
+
 		private static int AppSetting(string key, int defaultValue)
 		{
 			int value;

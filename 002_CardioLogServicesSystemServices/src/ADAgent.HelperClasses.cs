@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Xml;
 using System.Xml.Schema;
 using CardioLog.API;
-using CardioLog.API.Logger;
 using CardioLog.API.ErrorLoggers;
 using System.Reflection;
 
@@ -15,7 +14,7 @@ namespace CardioLog.Services.SystemServices
     /// <summary>
     /// AD Agent basic info
     /// </summary>
-    public class ADAgent : API.Handler
+    public class ADAgent : Handler
     {
         #region Consts
 
@@ -77,7 +76,7 @@ namespace CardioLog.Services.SystemServices
             string logFilesPath = string.Empty;
             try
             {
-                if (!ProductLicense.ProductFeatures.IsValidProductLicense)
+                if (!API.ProductLicense.ProductFeatures.IsValidProductLicense)
                 {
                     throw new Exception("Missing or invalid product license.");
                 }
@@ -346,7 +345,7 @@ namespace CardioLog.Services.SystemServices
         /// <returns></returns>
         private string CreatePath(string directory, string OU)
         {
-            StringBuilder sb = new StringBuilder("LDAP://");
+            StringBuilder sb = new StringBuilder("LDAP://" + System.Configuration.ConfigurationManager.AppSettings["adServer"]);
             bool first = true;
             if (!string.IsNullOrEmpty(OU))
             {
@@ -366,7 +365,7 @@ namespace CardioLog.Services.SystemServices
 
         public string CreateConfigurationPath(string directory)
         {
-            StringBuilder sb = new StringBuilder("LDAP://"+ directory +"/");
+            StringBuilder sb = new StringBuilder("LDAP://" + (System.Configuration.ConfigurationManager.AppSettings["adServer"] ?? directory + "/"));
             bool first = true;
             if (first) { first = false; }
             else { sb.Append(","); }
@@ -930,8 +929,8 @@ namespace CardioLog.Services.SystemServices
             private void addItemToDataSet(DataSet ds, string accountName, string userAlias, string displayName, string userMail, string memberOf)
             {
                 ds.Tables[0].Rows.Add(accountName,
-                                       userAlias,
                                        displayName,
+                                       userAlias,
                                        userMail,
                                        memberOf);
             }

@@ -199,7 +199,7 @@ namespace ADTree
         /// <returns></returns>
         private string CreatePath(string directory, string OU)
         {
-            StringBuilder path = new StringBuilder("LDAP://");
+            StringBuilder path = new StringBuilder("LDAP://" + ConfigurationManager.AppSettings["adServer"]);
             bool isFirst = true;
 
             //This step creates the path to the OU
@@ -237,7 +237,7 @@ namespace ADTree
 
         public string CreateConfigurationPath(string directory)
         {
-            StringBuilder path = new StringBuilder("LDAP://" + directory + "/");
+            StringBuilder path = new StringBuilder("LDAP://" + (ConfigurationManager.AppSettings["adServer"] ?? directory + "/"));
             bool isFirst = true;
             
             
