@@ -117,3 +117,74 @@ CREATE TABLE tab_event_log (
 	entityType smallint NULL
 )
 GO
+
+-- Directory users and groups ----------------------------------------------------------------
+-- The AD agent (ADAgent) bulk-copies every user of its users file into tab_users_load, columns by position: account
+-- name (DOMAIN\sam), display name, alias, mail, memberOf (DOMAIN\group names separated by ';', the primary group first,
+-- empty when it has none); stp_users_persist then merges it into tab_users, tab_groups and tab_users_groups.
+-- CardioLog.API.DirectoryServices (Users, Groups) reads them for the console's lookups.
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('ADAgent', 'XmlTreeFileName', 'ADTree.xml')
+INSERT INTO tab_settings (section, [key], value) VALUES ('ADAgent', 'LastRun', '')
+GO
+
+CREATE TABLE tab_users_load (
+	userAccountName nvarchar(256) NULL,
+	userName nvarchar(256) NULL,
+	userAlias nvarchar(256) NULL,
+	userMail nvarchar(256) NULL,
+	memberOf nvarchar(4000) NULL
+)
+GO
+
+CREATE TABLE tab_users (
+	userId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	userAccountName nvarchar(256) NOT NULL UNIQUE,
+	userName nvarchar(256) NULL,
+	userAlias nvarchar(256) NULL,
+	userMail nvarchar(256) NULL
+)
+GO
+
+CREATE TABLE tab_groups (
+	groupId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	groupName nvarchar(256) NOT NULL UNIQUE,
+	groupMail nvarchar(256) NULL
+)
+GO
+
+CREATE TABLE tab_users_groups (
+	userId int NOT NULL,
+	groupId int NOT NULL,
+	CONSTRAINT pk_users_groups PRIMARY KEY (userId, groupId)
+)
+GO
+
+-- Users are added or updated (none is removed: reports keep naming them); each loaded user's memberships are
+-- replaced by those of its memberOf list, taken apart one group a round, and groups met for the first time are added.
+CREATE PROCEDURE stp_users_persist
+AS
+BEGIN
+	UPDATE tab_users SET userName = l.userName, userAlias = l.userAlias, userMail = l.userMail
+		FROM tab_users_load l WHERE tab_users.userAccountName = l.userAccountName
+	INSERT INTO tab_users (userAccountName, userName, userAlias, userMail)
+		SELECT userAccountName, userName, userAlias, userMail FROM tab_users_load
+		WHERE userAccountName NOT IN (SELECT userAccountName FROM tab_users)
+	CREATE TABLE #split (userId int NOT NULL, rest nvarchar(4000) NOT NULL, groupName nvarchar(256) NULL)
+	INSERT INTO #split (userId, rest)
+		SELECT u.userId, isnull(l.memberOf, '') + ';' FROM tab_users_load l, tab_users u WHERE u.userAccountName = l.userAccountName
+	DELETE FROM tab_users_groups WHERE userId IN (SELECT userId FROM #split)
+	WHILE EXISTS (SELECT 1 FROM #split)
+	BEGIN
+		UPDATE #split SET groupName = SUBSTRING(rest, 1, CHARINDEX(';', rest) - 1), rest = SUBSTRING(rest, CHARINDEX(';', rest) + 1, 4000)
+		INSERT INTO tab_groups (groupName)
+			SELECT DISTINCT groupName FROM #split WHERE groupName <> '' AND groupName NOT IN (SELECT groupName FROM tab_groups)
+		INSERT INTO tab_users_groups (userId, groupId)
+			SELECT DISTINCT s.userId, g.groupId FROM #split s, tab_groups g
+			WHERE g.groupName = s.groupName
+			AND NOT EXISTS (SELECT 1 FROM tab_users_groups ug WHERE ug.userId = s.userId AND ug.groupId = g.groupId)
+		DELETE FROM #split WHERE rest = ''
+	END
+	DROP TABLE #split
+END
+GO

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" ContentType="text/xml" Inherits="CardioLog.Data.QueryAD" %><results><%= DoQuery() %></results>
