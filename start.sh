@@ -54,6 +54,7 @@ APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
 APPS="$APPS,/CardioLogAPI:$ROOT/005_DalteRel/web"
 APPS="$APPS,/EventCollector:$ROOT/006_ValvaRo/web"
 APPS="$APPS,/ADTree:$ROOT/007_ADTree/web"
+APPS="$APPS,/adtree:$ROOT/007_ADTree/web"    # IIS ignores case in paths; the AD agent asks for its URL lower-cased
 APPS="$APPS,/CardioLogLite:$ROOT/008_CardioLog/web"
 APPS="$APPS,/SP2007Tree:$ROOT/009_part/web"
 for d in 005_DalteRel 006_ValvaRo 007_ADTree 008_CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done

@@ -673,8 +673,7 @@ namespace CardioLog.Services.SystemServices
                                 }
                                 finally
                                 {
-                                    if (resultEntry != null)
-                                        resultEntry.Close();
+                                    // not closed: Mono gives every result the search's own connection, which Close() would end
                                 }
                             }
                         }

@@ -1,7 +1,7 @@
 #!/usr/bin/python3
 """Active Directory stand-in, the front of slapd: answers LDAP on 127.0.0.1:<port> and passes every message on to
-slapd's socket, except that a simple bind named the Active Directory way (DOMAIN\\sAMAccountName), which slapd
-refuses as an invalid DN, is sent on with the DN of that account, read from the directory's LDIF.
+slapd's socket, except that a simple bind named the Active Directory way (DOMAIN\\sAMAccountName, or the
+sAMAccountName alone), which slapd refuses as an invalid DN, is sent on with the DN of that account from the LDIF.
 Usage: ldapfront.py <port> <slapd unix socket> <ldif>"""
 import asyncio
 import sys
@@ -24,7 +24,7 @@ def tlv(tag, value):
 
 
 def load_names(ldif):
-	"""DOMAIN\\sam (lower case) -> DN of each account in the LDIF."""
+	"""DOMAIN\\sam and sam alone (lower case) -> DN of each account in the LDIF."""
 	entries, netbios = [], ''
 	for block in open(ldif, encoding='utf-8').read().split('\n\n'):
 		attrs = {}
@@ -35,7 +35,9 @@ def load_names(ldif):
 		netbios = attrs.get('netbiosname', netbios)
 		if 'samaccountname' in attrs:
 			entries.append((attrs['samaccountname'], attrs['dn']))
-	return {(netbios + '\\' + sam).lower(): dn for sam, dn in entries}
+	names = {sam.lower(): dn for sam, dn in entries}
+	names.update({(netbios + '\\' + sam).lower(): dn for sam, dn in entries})
+	return names
 
 
 def rewrite(msg, names):

@@ -647,7 +647,7 @@ namespace ADTree
                             }
                             finally
                             {
-                                child.Close();
+                                // not closed: Mono gives every result the search's own connection, which Close() would end
                             }
                         }
                     }
