@@ -4,6 +4,7 @@
 PORT=${CARDIOLOG_PORT:-8080}          # the web site, http://127.0.0.1:$PORT/
 FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
 LDAP_PORT=${CARDIOLOG_LDAP_PORT:-3890}    # the directory (Active Directory stand-in), ldap://127.0.0.1:$LDAP_PORT/
+SQL_PORT=1433                          # the SQL Server stand-in (the configs' connection strings name it)
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -48,6 +49,14 @@ start slapd /usr/sbin/slapd -d 0 -f "$SLAPD/slapd.conf" -h "ldapi://$(echo "$SLA
 for i in $(seq 1 40); do [ -S "$SLAPD/ldapi" ] && break; sleep 0.25; done
 start ldapfront /usr/bin/python3 "$ROOT/stubs/Directory/ldapfront.py" $LDAP_PORT "$SLAPD/ldapi" "$ROOT/stubs/Directory/corp.ldif"
 wait_port $LDAP_PORT
+
+# the SQL Server stand-in; the CardioLog database is loaded from the schema when it does not exist yet
+SQL_DATA="$RUN/sqldata"
+mkdir -p "$SQL_DATA"
+SCRIPT=""
+[ -f "$SQL_DATA/cardiolog.db" ] || SCRIPT="--script CardioLog $ROOT/CardioLog.API/Database/CardioLog.sql"
+start sqlserver mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --port $SQL_PORT --data "$SQL_DATA" $SCRIPT
+wait_port $SQL_PORT
 
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
