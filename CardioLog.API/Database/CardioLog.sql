@@ -166,25 +166,25 @@ CREATE PROCEDURE stp_users_persist
 AS
 BEGIN
 	UPDATE tab_users SET userName = l.userName, userAlias = l.userAlias, userMail = l.userMail
-		FROM tab_users_load l WHERE tab_users.userAccountName = l.userAccountName
+		FROM tab_users, tab_users_load l WHERE tab_users.userAccountName = l.userAccountName
 	INSERT INTO tab_users (userAccountName, userName, userAlias, userMail)
 		SELECT userAccountName, userName, userAlias, userMail FROM tab_users_load
 		WHERE userAccountName NOT IN (SELECT userAccountName FROM tab_users)
-	CREATE TABLE #split (userId int NOT NULL, rest nvarchar(4000) NOT NULL, groupName nvarchar(256) NULL)
-	INSERT INTO #split (userId, rest)
+	CREATE TABLE [#split] (userId int NOT NULL, rest nvarchar(4000) NOT NULL, groupName nvarchar(256) NULL)
+	INSERT INTO [#split] (userId, rest)
 		SELECT u.userId, isnull(l.memberOf, '') + ';' FROM tab_users_load l, tab_users u WHERE u.userAccountName = l.userAccountName
-	DELETE FROM tab_users_groups WHERE userId IN (SELECT userId FROM #split)
-	WHILE EXISTS (SELECT 1 FROM #split)
+	DELETE FROM tab_users_groups WHERE userId IN (SELECT userId FROM [#split])
+	WHILE EXISTS (SELECT 1 FROM [#split])
 	BEGIN
-		UPDATE #split SET groupName = SUBSTRING(rest, 1, CHARINDEX(';', rest) - 1), rest = SUBSTRING(rest, CHARINDEX(';', rest) + 1, 4000)
+		UPDATE [#split] SET groupName = SUBSTRING(rest, 1, CHARINDEX(';', rest) - 1), rest = SUBSTRING(rest, CHARINDEX(';', rest) + 1, 4000)
 		INSERT INTO tab_groups (groupName)
-			SELECT DISTINCT groupName FROM #split WHERE groupName <> '' AND groupName NOT IN (SELECT groupName FROM tab_groups)
+			SELECT DISTINCT groupName FROM [#split] WHERE groupName <> '' AND groupName NOT IN (SELECT groupName FROM tab_groups)
 		INSERT INTO tab_users_groups (userId, groupId)
-			SELECT DISTINCT s.userId, g.groupId FROM #split s, tab_groups g
+			SELECT DISTINCT s.userId, g.groupId FROM [#split] s, tab_groups g
 			WHERE g.groupName = s.groupName
 			AND NOT EXISTS (SELECT 1 FROM tab_users_groups ug WHERE ug.userId = s.userId AND ug.groupId = g.groupId)
-		DELETE FROM #split WHERE rest = ''
+		DELETE FROM [#split] WHERE rest = ''
 	END
-	DROP TABLE #split
+	DROP TABLE [#split]
 END
 GO

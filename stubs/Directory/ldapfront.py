@@ -82,7 +82,11 @@ async def main(port, socket, ldif):
 				pass
 			finally:
 				server_writer.close()
+				client_writer.close()
 
+		# When slapd ends the connection (after an unbind) the client's side is left for the client to close: Mono's LDAP
+		# client (Novell) closes its stream after sending the unbind and would die of an ObjectDisposedException if its
+		# reader thread met the end of the stream first.
 		async def down():
 			try:
 				while data := await server_reader.read(65536):
@@ -90,8 +94,6 @@ async def main(port, socket, ldif):
 					await client_writer.drain()
 			except ConnectionError:
 				pass
-			finally:
-				client_writer.close()
 
 		await asyncio.gather(up(), down())
 
