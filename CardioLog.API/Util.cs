@@ -152,6 +152,14 @@ namespace CardioLog.API
 			Log.WriteLog(message, level, status, stackTrace);
 		}
 
+		/// <summary>
+		/// Writes the exception to the Windows Application event log under the source.
+		/// </summary>
+		public static void WriteEventLogEntry(string source, Exception ex, System.Diagnostics.EventLogEntryType type)
+		{
+			System.Diagnostics.EventLog.WriteEntry(source, ex.Message + Environment.NewLine + ex.StackTrace, type);
+		}
+
 		#endregion
 	}
 }

@@ -8,7 +8,7 @@ namespace DalteRel
   using System.Web.Caching;
   using System.Web.Services;
   using System.Web.Services.Protocols;
-  using DalteRio.API;
+  using CardioLog.API;
 
   [WebService(Namespace="http://tempuri.org/")]
   [WebServiceBinding(ConformsTo=WsiProfiles.BasicProfile1_1)] 
@@ -24,7 +24,7 @@ namespace DalteRel
       try
       {
         getPageViewsByMonth();
-        quota = ProductLicense.ProductFeatures.PageViewsQuota;   
+        quota = CardioLog.API.ProductLicense.ProductFeatures.PageViewsQuota;   
         pageViewsThisMonth = (int) pageViewsByMonth[getYearMonth(DateTime.Now)];
       }
       catch (Exception ex)
