@@ -44,3 +44,19 @@ CREATE TABLE tab_handlers_instances (
 	miliseconds bigint NOT NULL
 )
 GO
+
+-- Licence, registration and product updates ----------------------------------------------
+-- License/RegistrationCode holds the activation code (Registration), empty until one is activated.
+-- The vendor's web site (activation, updates) is not rebuilt: its addresses point at this machine, where nothing
+-- answers (port 9). CardioLog/CheckUpdates is 1 while the console is to look for updates.
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ProductName', 'CardioLog Lite')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'RegistrationCode', '')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ValidateRegCodeUrl', 'http://127.0.0.1:9/activation/validate.asp?p=CardioLogLite')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ManualActivationUrl', 'http://127.0.0.1:9/activation/manual.asp')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ClientInternetConnectionUrl', 'http://127.0.0.1:9/activation/connected.gif')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'Version', '2.0.0.0')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'CheckUpdates', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductUpdatePath', 'http://127.0.0.1:9/updates/checkupdates.asp')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductEditionsPath', 'http://127.0.0.1:9/updates/CardioLogEditions.xml')
+GO
