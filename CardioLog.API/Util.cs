@@ -112,6 +112,96 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Mail
+
+		/// <summary>
+		/// Sends a mail through the SMTP server ("host" or "host:port", port 25 by default) to the recipients (separated
+		/// by ';'), as HTML when the type is HTML, else as plain text; logs in when a user is given. Throws when it fails.
+		/// </summary>
+		public static void SendMail(string server, string user, string password, string from, string recipients, string subject, string body, MessageType type)
+		{
+			string[] hostAndPort = server.Split(':');
+			using (System.Net.Mail.MailMessage message = new System.Net.Mail.MailMessage())
+			{
+				message.From = new System.Net.Mail.MailAddress(from);
+				foreach (string recipient in recipients.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+					message.To.Add(recipient.Trim());
+				message.Subject = subject;
+				message.Body = body;
+				message.IsBodyHtml = type == MessageType.HTML;
+				System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(hostAndPort[0], hostAndPort.Length > 1 ? int.Parse(hostAndPort[1]) : 25);
+				if (!string.IsNullOrEmpty(user))
+					client.Credentials = new System.Net.NetworkCredential(user, password);
+				client.Send(message);
+			}
+		}
+
+		#endregion
+
+		#region Services
+
+		/// <summary>
+		/// The edition installed in the install folder. The installers of these sources register the Lite edition only.
+		/// </summary>
+		public static string GetEditionFromTargetDir(string installDir)
+		{
+			return "Edition Lite";
+		}
+
+		/// <summary>
+		/// The Windows service name the scheduling service is installed under.
+		/// </summary>
+		public static string GetSchedulingServiceName()
+		{
+			return "CardioLog Lite Scheduling Service";
+		}
+
+		/// <summary>
+		/// The Windows service name the diagnostics service is installed under.
+		/// </summary>
+		public static string GetMonitoringServiceName()
+		{
+			return "CardioLog Lite Diagnostics Service";
+		}
+
+		#endregion
+
+		#region Text
+
+		/// <summary>
+		/// Whether the text is a number (invariant culture, sign and decimals allowed).
+		/// </summary>
+		public static bool IsNumeric(string value)
+		{
+			double number;
+			return double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
+		}
+
+		/// <summary>
+		/// The portal URL in one form: URL-decoded, its scheme and host in lower case.
+		/// </summary>
+		public static string AnalyzeUrl(string url)
+		{
+			url = Uri.UnescapeDataString(url);
+			System.Text.RegularExpressions.Match root = System.Text.RegularExpressions.Regex.Match(url, "^[a-z]+://[^/?#]*", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			return root.Value.ToLower() + url.Substring(root.Length);
+		}
+
+		#endregion
+
+		#region Trees
+
+		/// <summary>
+		/// Drops the tree cached under the user's or tree's name (e.g. "CONTEXT_BASED") from this program's cache, so it
+		/// is read again when next used.
+		/// </summary>
+		public static void Refresh(string userOrTree)
+		{
+			System.Web.HttpRuntime.Cache.Remove(userOrTree);
+		}
+
+		#endregion
+
 		#region Dates
 
 		/// <summary>
@@ -158,6 +248,14 @@ namespace CardioLog.API
 		public static void WriteEventLogEntry(string source, Exception ex, System.Diagnostics.EventLogEntryType type)
 		{
 			System.Diagnostics.EventLog.WriteEntry(source, ex.Message + Environment.NewLine + ex.StackTrace, type);
+		}
+
+		/// <summary>
+		/// The exception as log text: its type, message and stack trace, with those of its inner exceptions.
+		/// </summary>
+		public static string ConvertExceptionToString(Exception exception)
+		{
+			return exception.ToString();
 		}
 
 		#endregion

@@ -45,6 +45,163 @@ CREATE TABLE tab_handlers_instances (
 )
 GO
 
+-- Scheduling service: settings, the handlers and the CPU sampling schedule ----------------
+-- Maintenance/LogFilesPath (the log folder, ending in a separator) is written by start.sh, as it depends on where
+-- the product is; the handlers' DLL path is relative to the scheduling service's folder (its working directory).
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'MaxLogFileSizeInMegabytes', '10')
+GO
+
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (1, 'Maintenance', 'Maintenance Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.Maintenance', 'Maintenance.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (2, 'CPUAgent', 'CPU Usage Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.CPUAgent', 'CPUAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (3, 'OffsiteAgent', 'Offsite Usage Data Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.OffsiteAgent', 'OffsiteAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (4, 'CardioLogScheduler', 'Report Scheduling Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.CardioLogScheduler', 'CardioLogScheduler.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (5, 'CategoryAgent', 'User Categories Updates Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.CategoryAgent', 'CategoryAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (6, 'OMAgent', 'Portal Tree Updates Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.OMAgent', 'OMAgent.log')
+INSERT INTO tab_handlers (handlerId, handlerName, handlerFriendlyName, handlerDLLName, className, logFile) VALUES (7, 'ADAgent', 'Active Directory Updates Service', 'CardioLog.Services.SystemServices.dll', 'CardioLog.Services.SystemServices.ADAgent', 'ADAgent.log')
+GO
+
+-- CPUAgent samples the CPU every minute (schedule type 0 = Interval) and stores the average every 10 minutes.
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (2, 'verbose', '0')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (2, 0, 60000)
+GO
+
+-- Events ----------------------------------------------------------------------------------
+-- tab_temp_event_log: events as collected (HandleEvent.HandleLog from the collector and SendEvent, and
+-- EventLog.New), keyed by the id the collector answers. The Maintenance handler moves them into
+-- tab_event_log keeping the id, so RI (referrerId) and AlterEvent keep pointing at the same events.
+-- Keys of an event: t, et -> eventtype (0 = page view), u -> url (splocation: url without its query),
+-- RI -> referrerId, X, Y, AlterEvent -> alterEvent, username, session, browser, ip, P3; value (e.g. the CPU
+-- average of a CPU event); entityId/entityType: the portal tree item the event is about (empty until linked).
+
+CREATE TABLE tab_temp_event_log (
+	id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL DEFAULT getdate(),
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+CREATE TABLE tab_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+-- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
+-- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
+CREATE TABLE tab_archive_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+CREATE TABLE tab_quarantine_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+-- Black list (BlackList.GetBlackListFilter): the events of these users or client addresses are not processed.
+CREATE TABLE tab_black_list (
+	blackListId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	username nvarchar(256) NULL,
+	ip nvarchar(50) NULL
+)
+GO
+
+-- Monitored sources (SystemSettings.MonitoredSources): the sites whose events are processed, each with the least
+-- number of events per period the diagnostics expect.
+CREATE TABLE tab_monitored_sources (
+	url nvarchar(450) NOT NULL PRIMARY KEY,
+	title nvarchar(400) NULL,
+	threshold int NOT NULL
+)
+GO
+
+-- SQL statistics (SQLStats.CollectSQLStatistics): the rows of the event tables at each maintenance run.
+CREATE TABLE tab_sql_stats (
+	statDate datetime NOT NULL,
+	tableName nvarchar(128) NOT NULL,
+	rowsCount bigint NOT NULL
+)
+GO
+
+-- The Maintenance handler runs daily at 00:30 (schedule type 2 = Day, 1800000 ms after midnight), verbose so that
+-- its log tells why it stopped; it archives events after 13 months; LastRun is the time of its last full run. Its alert mails go through the report
+-- scheduler's (CardioLogScheduler) SMTP parameters, here the SMTP stand-in.
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (1, 'verbose', '1')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (1, 2, 1800000)
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'ArchiveAfterMonths', '13')
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'LastRun', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@cardiolog.example')
+GO
+
 -- Licence, registration and product updates ----------------------------------------------
 -- License/RegistrationCode holds the activation code (Registration), empty until one is activated.
 -- The vendor's web site (activation, updates) is not rebuilt: its addresses point at this machine, where nothing
