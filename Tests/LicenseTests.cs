@@ -6,7 +6,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.UI.WebControls;
 using CardioLog.API;
 using CardioLog.API.ProductLicense;
 using Xunit;
@@ -53,38 +52,44 @@ namespace Tests
 		{
 			StringBuilder body = new StringBuilder();
 			foreach (Match m in Regex.Matches(page, "name=\"(__\\w+)\"[^>]*value=\"([^\"]*)\""))
-				body.Append(m.Groups[1].Value + "=" + Uri.EscapeDataString(System.Web.HttpUtility.HtmlDecode(m.Groups[2].Value)) + "&");
+				body.Append(m.Groups[1].Value + "=" + Uri.EscapeDataString(WebUtility.HtmlDecode(m.Groups[2].Value)) + "&");
 			for (int i = 0; i < fields.Length; i += 2)
 				body.Append(fields[i] + "=" + Uri.EscapeDataString(fields[i + 1]) + "&");
 			return Encoding.UTF8.GetBytes(body.ToString());
 		}
 
 		/// <summary>
-		/// A LicenseExpired page outside the site, with a new control in each of its control fields.
+		/// Runs the code inside the console's site, through a page the test writes into its root for the call (a page class
+		/// made outside the site would take over this process's configuration), and returns what it wrote. The code has
+		/// NewPage() (a LicenseExpired with a new control in each control field), Box(page, n) (its TxtACn), Field(page, name)
+		/// and Call(page, method, args).
 		/// </summary>
-		static LicenseExpired NewLicenseExpired()
+		static string InSite(string code)
 		{
-			LicenseExpired page = new LicenseExpired();
-			foreach (FieldInfo field in typeof(LicenseExpired).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-				if (typeof(WebControl).IsAssignableFrom(field.FieldType))
-					field.SetValue(page, Activator.CreateInstance(field.FieldType));
-			return page;
+			string file = Path.Combine(Site.Repository, "008_CardioLog", "web", "licprobe.aspx");
+			File.WriteAllText(file, "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"System.Reflection\" %><%@ Import Namespace=\"System.Web.UI.WebControls\" %>" +
+				"<script runat=\"server\">" + ProbeHelpers + "</script><% " + code + " %>");
+			try
+			{
+				return Site.Get("CardioLogLite/licprobe.aspx");
+			}
+			finally
+			{
+				File.Delete(file);
+			}
 		}
 
-		static T Field<T>(LicenseExpired page, string name)
-		{
-			return (T)typeof(LicenseExpired).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
-		}
-
-		static TextBox Box(LicenseExpired page, int n)
-		{
-			return Field<TextBox>(page, "TxtAC" + n);
-		}
-
-		static void Call(object target, string method, params object[] args)
-		{
-			target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-		}
+		const string ProbeHelpers = @"
+			const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic;
+			LicenseExpired NewPage() {
+				LicenseExpired page = new LicenseExpired();
+				foreach (FieldInfo field in typeof(LicenseExpired).GetFields(Members))
+					if (typeof(WebControl).IsAssignableFrom(field.FieldType)) field.SetValue(page, Activator.CreateInstance(field.FieldType));
+				return page;
+			}
+			object Field(LicenseExpired page, string name) { return typeof(LicenseExpired).GetField(name, Members).GetValue(page); }
+			TextBox Box(LicenseExpired page, int n) { return (TextBox)Field(page, ""TxtAC"" + n); }
+			void Call(LicenseExpired page, string method, params object[] args) { typeof(LicenseExpired).GetMethod(method, Members).Invoke(page, args); }";
 
 		#endregion
 
@@ -102,35 +107,24 @@ namespace Tests
 		[Fact]
 		public void ActivationFormShowsStoredCodeInGroups()
 		{
+			const string show = "LicenseExpired p = NewPage(); Call(p, \"populateCodeBoxes\"); for (int i = 1; i <= 8; i++) Response.Write(Box(p, i).Text + Box(p, i + 10).Text + \";\");";
 			Registration.SetRegistrationCode(Code);
-			LicenseExpired page = NewLicenseExpired();
-			Call(page, "populateCodeBoxes");
-			string[] groups = Code.Split('-');
-			for (int i = 0; i < 8; i++)
-			{
-				Assert.Equal(groups[i], Box(page, i + 1).Text);
-				Assert.Equal(groups[i], Box(page, i + 11).Text);
-			}
-
+			Assert.Equal("AB12AB12;CD34CD34;EF56EF56;GH78GH78;IJ90IJ90;KL12KL12;MN34MN34;OP56OP56;", InSite(show));
 			Registration.SetRegistrationCode("not a code");
-			page = NewLicenseExpired();
-			Call(page, "populateCodeBoxes");
-			Assert.Equal(string.Empty, Box(page, 1).Text + Box(page, 11).Text);
+			Assert.Equal(";;;;;;;;", InSite(show));
 		}
 
 		[Fact]
 		public void ManualActivationIsRefused()
 		{
 			Registration.SetRegistrationCode(string.Empty);
-			LicenseExpired page = NewLicenseExpired();
-			Field<RadioButton>(page, "RbManual").Checked = true;
-			Box(page, 101).Text = Code;
-			Box(page, 102).Text = "QQQQ-QQQQ-QQQQ-QQQQ-QQQQ-QQQQ-QQQQ-QQQQ";
-			Call(page, "ValidateRegCode", null, EventArgs.Empty);
+			GlobalSettings.Set("CardioLog", "CheckUpdates", "1");
+			string answer = InSite(@"LicenseExpired p = NewPage(); ((RadioButton)Field(p, ""RbManual"")).Checked = true;
+				Box(p, 101).Text = """ + Code + @"""; Box(p, 102).Text = ""QQQQ-QQQQ-QQQQ-QQQQ-QQQQ-QQQQ-QQQQ-QQQQ"";
+				Call(p, ""ValidateRegCode"", null, EventArgs.Empty); Response.Write(((Label)Field(p, ""LblError"")).Text + ""|"" + p.Toggle);");
 
-			Assert.StartsWith("Invalid activation and/or manual code. Contact <a", Field<Label>(page, "LblError").Text);
-			Assert.EndsWith(">Dordalio Support</a> for assistance.", Field<Label>(page, "LblError").Text);
-			Assert.Equal("showManual();", page.Toggle);
+			Assert.StartsWith("Invalid activation and/or manual code. Contact <a", answer);
+			Assert.EndsWith(">Dordalio Support</a> for assistance.|showManual();", answer);
 			Assert.Equal(string.Empty, Registration.GetRegistrationCode());
 			Assert.Equal("0", GlobalSettings.Get("CardioLog", "CheckUpdates"));
 		}
@@ -138,19 +132,11 @@ namespace Tests
 		[Fact]
 		public void OnlineActivationAsksVendorForWellFormedCodeOnly()
 		{
-			LicenseExpired page = NewLicenseExpired();
-			Field<RadioButton>(page, "RbOnline").Checked = true;
-			Box(page, 100).Text = Code;
-			Call(page, "ValidateRegCode", null, EventArgs.Empty);
-			Assert.Equal("<iframe style='display:none' src='" + GlobalSettings.Get("License", "ValidateRegCodeUrl") + "&r=" + Code + "'></iframe>", page.ValidateRegCodeHTML);
-			Assert.Equal(string.Empty, Field<Label>(page, "LblError").Text);
-
-			page = NewLicenseExpired();
-			Field<RadioButton>(page, "RbOnline").Checked = true;
-			Box(page, 100).Text = "AB12-CD34";
-			Call(page, "ValidateRegCode", null, EventArgs.Empty);
-			Assert.Equal(string.Empty, page.ValidateRegCodeHTML);
-			Assert.StartsWith("Invalid activation code. Contact", Field<Label>(page, "LblError").Text);
+			const string activate = @"LicenseExpired p = NewPage(); ((RadioButton)Field(p, ""RbOnline"")).Checked = true; ((CheckBox)Field(p, ""CbGetUpdates"")).Checked = true;
+				Box(p, 100).Text = ""{0}""; Call(p, ""ValidateRegCode"", null, EventArgs.Empty); Response.Write(p.ValidateRegCodeHTML + ""|"" + ((Label)Field(p, ""LblError"")).Text);";
+			Assert.Equal("<iframe style='display:none' src='" + GlobalSettings.Get("License", "ValidateRegCodeUrl") + "&r=" + Code + "'></iframe>|", InSite(activate.Replace("{0}", Code)));
+			Assert.StartsWith("|Invalid activation code. Contact", InSite(activate.Replace("{0}", "AB12-CD34")));
+			Assert.Equal("1", GlobalSettings.Get("CardioLog", "CheckUpdates"));
 		}
 
 		[Fact]
@@ -188,7 +174,7 @@ namespace Tests
 			string boundary = "----lic" + Guid.NewGuid().ToString("N");
 			StringBuilder body = new StringBuilder();
 			foreach (Match m in Regex.Matches(page, "name=\"(__\\w+)\"[^>]*value=\"([^\"]*)\""))
-				body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + m.Groups[1].Value + "\"\r\n\r\n" + System.Web.HttpUtility.HtmlDecode(m.Groups[2].Value) + "\r\n");
+				body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + m.Groups[1].Value + "\"\r\n\r\n" + WebUtility.HtmlDecode(m.Groups[2].Value) + "\r\n");
 			body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"BtnInstall\"\r\n\r\nInstall\r\n");
 			body.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"FU\"; filename=\"CardioLog.lic\"\r\nContent-Type: application/octet-stream\r\n\r\nLICENCE\r\n");
 			body.Append("--" + boundary + "--\r\n");

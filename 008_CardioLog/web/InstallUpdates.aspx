@@ -7,8 +7,8 @@
 	<form id="Form1" runat="server">
 		<h2><%= MainTitle %></h2>
 		<asp:PlaceHolder ID="phConnected" runat="server">
-			<p>Installed: <%= Edition %> <%= CurrentVersion %></p>
-			<p>Available: <%= Edition %> <%= AvailableVersion %></p>
+			<p>Installed: <%= Edition + " " + CurrentVersion %></p>
+			<p>Available: <%= Edition + " " + AvailableVersion %></p>
 			<p>Download: <a href="<%= Pathx32 %>"><%= Pathx32FileName %></a> (32-bit), <a href="<%= Pathx64 %>"><%= Pathx64FileName %></a> (64-bit)</p>
 			<p><a href="<%= UpdatesPagePath %>" target="_blank">What is new in this version</a></p>
 			<p><asp:Label ID="txtRequired" runat="server" Text="This update is required." /></p>
