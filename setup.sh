@@ -3,6 +3,8 @@
 set -e
 export DEBIAN_FRONTEND=noninteractive
 PACKAGES="mono-complete mono-fastcgi-server4 nginx-light"
+PACKAGES="$PACKAGES python3-aiosmtpd"        # the SMTP stand-in
+PACKAGES="$PACKAGES slapd ldap-utils"         # the directory stand-in
 missing=""
 for p in $PACKAGES; do
 	dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing="$missing $p"

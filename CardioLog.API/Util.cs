@@ -104,6 +104,18 @@ namespace CardioLog.API
 
 		#region Settings
 
+		/// <summary>
+		/// Directory searches: the page size (appSetting ADServerPageSize, default 1000) and the time limit of a page in
+		/// seconds (appSetting ADServerPageTimeLimit, default 120).
+		/// </summary>
+		public static int ADServerPageSize { get { return AppSetting("ADServerPageSize", 1000); } }
+		public static int ADServerPageTimeLimit { get { return AppSetting("ADServerPageTimeLimit", 120); } }
+
+		/// <summary>
+		/// Milliseconds to wait before calling a web service again after a failed call (appSetting of the same name, default 30000).
+		/// </summary>
+		public static int RetryCallWebServiceInterval { get { return AppSetting("RetryCallWebServiceInterval", 30000); } }
+
 		private static int AppSetting(string key, int defaultValue)
 		{
 			int value;
@@ -240,6 +252,14 @@ namespace CardioLog.API
 		public static void WriteLog(string message, Log.LogLevelTypes level, Log.LogStatusTypes status, string stackTrace)
 		{
 			Log.WriteLog(message, level, status, stackTrace);
+		}
+
+		/// <summary>
+		/// Writes the exception to the Windows Application event log under the source.
+		/// </summary>
+		public static void WriteEventLogEntry(string source, Exception ex, System.Diagnostics.EventLogEntryType type)
+		{
+			System.Diagnostics.EventLog.WriteEntry(source, ex.Message + Environment.NewLine + ex.StackTrace, type);
 		}
 
 		/// <summary>
