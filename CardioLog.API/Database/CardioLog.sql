@@ -187,6 +187,9 @@ BEGIN
 	END
 	DROP TABLE [#split]
 END
+GO
+
+-- Events: archive, quarantine, black list, monitored sources, statistics, Maintenance -------------
 -- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
 -- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
 CREATE TABLE tab_archive_event_log (
