@@ -8,6 +8,7 @@ ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
 mkdir -p "$RUN/nginx-tmp"
 export MONO_IOMAP=all
+export PATH="$ROOT/stubs:$PATH"   # stubs/sc stands in for Windows' sc (the web site and the services control services with it)
 
 # start NAME COMMAND...: runs the command in the background, its pid in .run/NAME.pid, its output in .run/NAME.log
 start() {
@@ -54,3 +55,10 @@ csharp -r:System.Data -e "using (var c = new System.Data.SqlClient.SqlConnection
 SCHEDULER="$ROOT/001_CardioLogServices/bin"
 (cd "$SCHEDULER" && start scheduler env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" mono-service --no-daemon -l:"$RUN/scheduler.lock" -d:"$SCHEDULER" CardioLog.Services.exe)
 echo "started: SMTP 127.0.0.1:2525, scheduling service"
+
+# diagnostics service (003) under mono-service, as stubs/sc starts it: working directory its bin folder, lock file
+# .run/diagnostics.lock, output .run/diagnostics.log; it polls the status feed on the schedule of its
+# CardioLog.System.Monitoring.Services.exe.config and logs to Maintenance/LogFilesPath
+DIAGNOSTICS="$ROOT/003_CardioLogServices/bin"
+(cd "$DIAGNOSTICS" && start diagnostics env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" mono-service --no-daemon -l:"$RUN/diagnostics.lock" -d:"$DIAGNOSTICS" CardioLog.System.Monitoring.Services.exe)
+echo "started: diagnostics service"

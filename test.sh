@@ -7,6 +7,7 @@ dotnet build CardioLog.sln -nologo -v q > "$ROOT/.build.log" 2>&1 || { grep -E "
 trap "$ROOT/stop.sh" EXIT
 "$ROOT/start.sh" || exit 1
 export MONO_IOMAP=all
+export PATH="$ROOT/stubs:$PATH"   # stubs/sc, for the tests that control the services
 RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 mono "$RUNNER" Tests/bin/Tests.dll -parallel none -noshadow "$@" 2>&1 | tee "$ROOT/.run/tests.log"
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$ROOT/.run/tests.log" | tail -1)

@@ -67,6 +67,28 @@ namespace CardioLog.API
 			return new EventLog(Convert.ToInt64(Convert.ToDecimal(id)));
 		}
 
+		/// <summary>
+		/// The number of events since the date in tab_temp_event_log or tab_event_log (tableName), of the pages under
+		/// url ("" for all); lost: only the events with a page that are not linked to a portal tree item.
+		/// </summary>
+		public static long Count(DateTime from, string url, string tableName, bool lost)
+		{
+			return Convert.ToInt64(Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
+				"SELECT count(*) FROM " + (tableName == "tab_temp_event_log" ? "tab_temp_event_log" : "tab_event_log") +
+				" WHERE timestamp >= @from" + (string.IsNullOrEmpty(url) ? string.Empty : " AND url LIKE @url") +
+				(lost ? " AND url IS NOT NULL AND entityId IS NULL" : string.Empty),
+				Util.Param("@from", from), Util.Param("@url", url + "%")));
+		}
+
+		/// <summary>
+		/// The latest processed events, newest first.
+		/// </summary>
+		public static DataSet EventsDataset(int top)
+		{
+			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
+				"SELECT TOP (@top) * FROM tab_event_log ORDER BY id DESC", Util.Param("@top", top));
+		}
+
 		private static string Text(string value)
 		{
 			return string.IsNullOrEmpty(value) ? null : value;

@@ -166,6 +166,93 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Diagnostics
+
+		/// <summary>
+		/// The date of a LastRun setting (written as DateTime.ToString("s")).
+		/// </summary>
+		public static DateTime convertToDate(string value)
+		{
+			return DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>
+		/// When a handler with this schedule (type 0 Interval .. 5 Yearly, and its seconds) runs next: the next hour, day,
+		/// week (Sunday), month or year plus the seconds, as the scheduling service arms its timers; an interval from now.
+		/// </summary>
+		public static DateTime CalculateNextRuntime(int scheduleType, long seconds)
+		{
+			DateTime now = DateTime.Now;
+			if (scheduleType == 0)
+				return now.AddSeconds(seconds);
+			return PeriodStart(scheduleType, Step(now, scheduleType, 1)).AddSeconds(seconds);
+		}
+
+		/// <summary>
+		/// Whether a handler with this schedule ran when it last should have: the last run is no earlier than the latest
+		/// scheduled time (the start of this hour, day, week, month or year plus the seconds, else of the one before);
+		/// for an interval, no earlier than two intervals ago (an interval counts from the end of the run before).
+		/// </summary>
+		public static bool DidServiceRun(int scheduleType, long seconds, DateTime lastRun)
+		{
+			DateTime now = DateTime.Now;
+			if (scheduleType == 0)
+				return lastRun >= now.AddSeconds(-2 * seconds);
+			DateTime due = PeriodStart(scheduleType, now).AddSeconds(seconds);
+			while (due > now)
+				due = PeriodStart(scheduleType, Step(due, scheduleType, -1)).AddSeconds(seconds);
+			return lastRun >= due;
+		}
+
+		private static DateTime PeriodStart(int scheduleType, DateTime time)
+		{
+			switch (scheduleType)
+			{
+				case 1: return time.Date.AddHours(time.Hour);
+				case 2: return time.Date;
+				case 3: return time.Date.AddDays(-(int)time.DayOfWeek);
+				case 4: return new DateTime(time.Year, time.Month, 1);
+				case 5: return new DateTime(time.Year, 1, 1);
+				default: throw new ArgumentOutOfRangeException("scheduleType");
+			}
+		}
+
+		private static DateTime Step(DateTime time, int scheduleType, int count)
+		{
+			switch (scheduleType)
+			{
+				case 1: return time.AddHours(count);
+				case 2: return time.AddDays(count);
+				case 3: return time.AddDays(7 * count);
+				case 4: return time.AddMonths(count);
+				default: return time.AddYears(count);
+			}
+		}
+
+		/// <summary>
+		/// Whether the events processed for the source (url, "" for all) in the last CardioLog/DefaultEventsPeriod hours
+		/// (24 when not set) reach the threshold; none at all never does.
+		/// </summary>
+		public static bool IsSourceMonitored(string url, int threshold)
+		{
+			int hours = 24;
+			string period = GlobalSettings.Get("CardioLog", "DefaultEventsPeriod");
+			if (period != "")
+				hours = Convert.ToInt32(period);
+			long count = EventLog.Count(DateTime.Now.AddHours(-hours), url, "tab_event_log", false);
+			return count > 0 && count >= threshold;
+		}
+
+		/// <summary>
+		/// The text escaped for a single- or double-quoted JavaScript string.
+		/// </summary>
+		public static string encodeJS(string value)
+		{
+			return value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
+		}
+
+		#endregion
+
 		#region Log
 
 		/// <summary>

@@ -53,12 +53,12 @@ namespace Tests
 			Assert.True(CPUEvents().Rows.Count - s_StoredHere >= 1, "the service stored no CPU event");
 
 			string[] lines = File.ReadAllLines(ServiceLog);
-			int started = Array.FindLastIndex(lines, l => l.EndsWith("\tInfo\tStarted"));
+			int started = Array.FindLastIndex(lines, l => l == "Message : Started");
 			Assert.True(started >= 0, "no Started in " + ServiceLog);
 			for (int i = started + 1; i < lines.Length; i++)
-				Assert.DoesNotContain("\tError\t", lines[i]);
+				Assert.DoesNotContain("Error   : ", lines[i]);
 			string cpuLog = GlobalSettings.Get("Maintenance", "LogFilesPath") + new Handlers(2).LogFile;
-			Assert.False(File.Exists(cpuLog) && File.ReadAllText(cpuLog).Contains("\tError\t"), File.Exists(cpuLog) ? File.ReadAllText(cpuLog) : "");
+			Assert.False(File.Exists(cpuLog) && File.ReadAllText(cpuLog).Contains("Error   : "), File.Exists(cpuLog) ? File.ReadAllText(cpuLog) : "");
 		}
 
 		[Theory]

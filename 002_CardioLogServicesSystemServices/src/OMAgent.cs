@@ -217,7 +217,7 @@ namespace CardioLog.Services.SystemServices
                 try
                 {
                     GlobalSettings serviceAccount = new GlobalSettings("CardioLog", "Service Account");
-                    serviceAccount.Value = SystemSettings.WinService.GetServiceAcountName(
+                    serviceAccount.Value = SystemSettings.WinService.GetServiceStartName(
                         API.Util.GetSchedulingServiceName());
                     serviceAccount.Update();
 

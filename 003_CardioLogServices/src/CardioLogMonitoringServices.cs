@@ -95,6 +95,8 @@ namespace CardioLog.Services
 		private void InitializeComponent()
 		{
 			this.components = new System.ComponentModel.Container();
+			// The designer's grid is never shown; Mono's Windows Forms need an X display, which a service here has none.
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
 			this.dataGrid1 = new System.Windows.Forms.DataGrid();
 			((System.ComponentModel.ISupportInitialize)(this.dataGrid1)).BeginInit();
 			// 
@@ -105,6 +107,7 @@ namespace CardioLog.Services
 			this.dataGrid1.Location = new System.Drawing.Point(17, 17);
 			this.dataGrid1.Name = "dataGrid1";
 			this.dataGrid1.TabIndex = 0;
+			}
 			// 
 			// CardioLogMonitoringServices
 			// 
@@ -124,8 +127,8 @@ namespace CardioLog.Services
 			string currentDir = Assembly.GetExecutingAssembly().Location;
 			// Two levels up from the executable: C:\X\Monitor\svc.exe gives currentDir
 			// C:\X\Monitor, targetDir C:\X and scheduleDir C:\X\CardioLogScheduleServices.
-			currentDir = currentDir.Substring(0,currentDir.LastIndexOf("\\"));
-			string targetDir = currentDir.Substring(0,currentDir.LastIndexOf("\\"));
+			currentDir = currentDir.Substring(0,currentDir.LastIndexOf(Path.DirectorySeparatorChar));
+			string targetDir = currentDir.Substring(0,currentDir.LastIndexOf(Path.DirectorySeparatorChar));
 			string scheduleDir = targetDir + "\\CardioLogScheduleServices";
 
 			// The edition only picks the name used as the subject of the start-up failure mail.
@@ -246,7 +249,7 @@ namespace CardioLog.Services
 			catch (Exception exc)
 			{
 				// Log the error into the event log
-				EventLog myEventLog = new EventLog("Application");
+				System.Diagnostics.EventLog myEventLog = new System.Diagnostics.EventLog("Application");
 				// When the file cannot be written, the message and then the exception go to the
 				// Application event log.
 				myEventLog.Source = "CardioLogSystemMonitoringServices";
@@ -505,7 +508,7 @@ namespace CardioLog.Services
 				if (m_Timer != null)
 				{
 					// execute the next ServiceStart in existing intervals
-					m_Timer.Change(CalculateNextTimeInterval((TimerType) m_ScheduleType,  m_Miliseconds), m_Miliseconds);
+					m_Timer.Change(m_ScheduleType == (int)TimerType.Interval ? m_Miliseconds : CalculateNextTimeInterval((TimerType) m_ScheduleType,  m_Miliseconds), m_Miliseconds);
 				}
 			}
 		}

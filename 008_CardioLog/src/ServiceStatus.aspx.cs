@@ -160,9 +160,8 @@ public partial class Management_Monitor_ServiceStatus : System.Web.UI.Page
                     }
                     else
                     {
-                        // When the service is flagged as failing but the feed reports no error,
-                        // the page reports that it did not run.
-                        statusDiv.InnerText = name + " did not run";
+                        statusDiv.Attributes["style"] = "color:black;";
+                        statusDiv.InnerText = "OK";
                     }
                 }
                 else

@@ -8,6 +8,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.Profile;
 using CardioLog.API;
+using SystemSettings = CardioLog.API.SystemSettings;
 
 public partial class Management_Monitor_addMonitoredSource : System.Web.UI.Page
 {

@@ -9,6 +9,7 @@ using System.Web.UI.HtmlControls;
 using System.Text;
 using System.Web.Profile;
 using CardioLog.API;
+using SystemSettings = CardioLog.API.SystemSettings;
 
 public partial class Management_Monitor_default : System.Web.UI.Page
 {

@@ -8,6 +8,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.Profile;
 using CardioLog.API;
+using SystemSettings = CardioLog.API.SystemSettings;
 using System.Net;
 using System.Xml;
 

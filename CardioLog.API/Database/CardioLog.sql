@@ -117,3 +117,24 @@ CREATE TABLE tab_event_log (
 	entityType smallint NULL
 )
 GO
+
+-- Diagnostics -----------------------------------------------------------------------------
+-- tab_monitored_sources: the sites whose processed events the status feed counts against their threshold.
+-- Settings of the diagnostics pages and service: alerts on (1) or off, the default threshold of all events and the
+-- period in hours the events are counted over. The diagnostics service mails through the CardioLogScheduler
+-- handler's SMTP parameters (the SMTP stand-in).
+
+CREATE TABLE tab_monitored_sources (
+	url nvarchar(900) NOT NULL PRIMARY KEY,
+	title nvarchar(400) NULL,
+	threshold int NOT NULL
+)
+GO
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertServices', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertEvents', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsThreshold', '1000')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsPeriod', '24')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@mail.example')
+GO

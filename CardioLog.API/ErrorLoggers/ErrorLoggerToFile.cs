@@ -4,7 +4,8 @@ using System.IO;
 namespace CardioLog.API.ErrorLoggers
 {
 	/// <summary>
-	/// Appends timestamped entries to a log file.
+	/// Appends timestamped entries to a log file, each after a line of underscores, as "Time    : " and then
+	/// "Message : " or "Error   : " lines (the layout the status feed and the configuration wizard read back).
 	/// </summary>
 	public class ErrorLoggerToFile : IErrorLogger
 	{
@@ -17,17 +18,18 @@ namespace CardioLog.API.ErrorLoggers
 
 		public void LogError(string message)
 		{
-			Write("Error", message);
+			Write("Error   : ", message);
 		}
 
 		public void LogInfo(string message)
 		{
-			Write("Info", message);
+			Write("Message : ", message);
 		}
 
-		private void Write(string type, string message)
+		private void Write(string label, string message)
 		{
-			File.AppendAllText(m_FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + type + "\t" + message + Environment.NewLine);
+			File.AppendAllText(m_FilePath, "_____________________________________" + Environment.NewLine
+				+ "Time    : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine + label + message + Environment.NewLine);
 		}
 	}
 }
