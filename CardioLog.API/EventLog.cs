@@ -67,6 +67,22 @@ namespace CardioLog.API
 			return new EventLog(Convert.ToInt64(Convert.ToDecimal(id)));
 		}
 
+		/// <summary>
+		/// Links the events of the period that are about no tree item (lost events) to the portal tree item with their
+		/// url (splocation), now that the tree may hold it; the message says how many were linked.
+		/// </summary>
+		public static void FixLostEvents(DateTime from, DateTime to, out string message)
+		{
+			int fixedEvents = 0;
+			foreach (string table in new string[] { "tab_event_log", "tab_temp_event_log" })
+				fixedEvents += Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+					"UPDATE " + table + " SET entityId = t.id, entityType = t.entityType FROM tab_sharepoint_tree t " +
+					"WHERE " + table + ".entityId IS NULL AND " + table + ".splocation = t.url AND t.isDeleted = 0 " +
+					"AND " + table + ".timestamp >= @from AND " + table + ".timestamp <= @to",
+					Util.Param("@from", from), Util.Param("@to", to));
+			message = fixedEvents + " lost events were linked to the portal tree.";
+		}
+
 		private static string Text(string value)
 		{
 			return string.IsNullOrEmpty(value) ? null : value;

@@ -43,6 +43,14 @@ namespace CardioLog.API
 			set { m_Value = value; }
 		}
 
+		/// <summary>
+		/// The least length of an adaptor's one-line reply that holds a portal tree (setting OMAgent/SP2007TreeMinLength).
+		/// </summary>
+		public static int SP2007TreeMinLength
+		{
+			get { return int.Parse(Get("OMAgent", "SP2007TreeMinLength")); }
+		}
+
 		#endregion
 
 		#region Methods

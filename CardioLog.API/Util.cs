@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Xml;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
@@ -182,6 +184,122 @@ namespace CardioLog.API
 		public static string GetMonitoringServiceName()
 		{
 			return "CardioLog Lite Diagnostics Service";
+		}
+
+		#endregion
+
+		#region Portal tree
+
+		private static SPManagerBase m_SPManager;
+		private static string m_SPManagerLoaded;
+
+		/// <summary>
+		/// The portal tree, loaded again when OMLoader.UpdateTree has stored a newer one (setting OMAgent/TreeUpdated).
+		/// </summary>
+		public static SPManagerBase SPManager
+		{
+			get
+			{
+				string updated = GlobalSettings.Get("OMAgent", "TreeUpdated");
+				if (m_SPManager == null || updated != m_SPManagerLoaded)
+				{
+					m_SPManager = new SPManagerBase();
+					m_SPManagerLoaded = updated;
+				}
+				return m_SPManager;
+			}
+		}
+
+		/// <summary>
+		/// The user's personal tree. The virtual trees belong to the reports' part (VTManager).
+		/// </summary>
+		public static VTManager VTManager(string username, string connectedUsername)
+		{
+			return new VTManager(username, connectedUsername);
+		}
+
+		#endregion
+
+		#region Text and XML
+
+		/// <summary>
+		/// The text escaped for a JavaScript string literal in single or double quotes.
+		/// </summary>
+		public static string ToJavaScript(string text)
+		{
+			return text == null ? string.Empty : text.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
+		}
+
+		/// <summary>
+		/// Maps the keyAttr attribute to the valueAttr attribute of every node of the XML file that matches the XPath.
+		/// </summary>
+		public static Hashtable GetHashtable(string xmlFile, string xpath, string keyAttr, string valueAttr)
+		{
+			return GetHashtable(xmlFile, xpath, keyAttr, valueAttr, new Hashtable());
+		}
+
+		/// <summary>
+		/// The same, added to (and overriding) a copy of baseTable.
+		/// </summary>
+		public static Hashtable GetHashtable(string xmlFile, string xpath, string keyAttr, string valueAttr, Hashtable baseTable)
+		{
+			Hashtable table = new Hashtable(baseTable);
+			XmlDocument doc = new XmlDocument();
+			doc.Load(xmlFile);
+			foreach (XmlNode node in doc.SelectNodes(xpath))
+				if (node.Attributes[keyAttr] != null && node.Attributes[valueAttr] != null)
+					table[node.Attributes[keyAttr].Value] = node.Attributes[valueAttr].Value;
+			return table;
+		}
+
+		/// <summary>
+		/// The inner text of the first node of the XML text that matches the XPath, empty when none does.
+		/// </summary>
+		public static string GetTextNode(string xml, string xpath)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			XmlNode node = doc.SelectSingleNode(xpath);
+			return node == null ? string.Empty : node.InnerText;
+		}
+
+		/// <summary>
+		/// The inner texts of the nodes of the XML text that match the XPath.
+		/// </summary>
+		public static ArrayList GetTextNodes(string xml, string xpath)
+		{
+			ArrayList texts = new ArrayList();
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			foreach (XmlNode node in doc.SelectNodes(xpath))
+				texts.Add(node.InnerText);
+			return texts;
+		}
+
+		#endregion
+
+		#region Log files
+
+		/// <summary>
+		/// The last entry (a line starting with a Log.WriteLog timestamp) of the log file written at or after since;
+		/// with withStackTrace the stack-trace lines that follow it are kept. Empty when there is none, or an
+		/// exception when throwWhenNone.
+		/// </summary>
+		public static string GetLastLogEntry(string file, DateTime since, bool withStackTrace, bool throwWhenNone)
+		{
+			string last = string.Empty;
+			DateTime time;
+			foreach (string line in System.IO.File.ReadAllLines(file))
+			{
+				string[] fields = line.Split('\t');
+				if (fields.Length >= 4 && DateTime.TryParse(fields[0], out time))
+					last = time >= since ? line : string.Empty;
+				else if (withStackTrace && last != string.Empty)
+					last += Environment.NewLine + line;
+			}
+			if (last == string.Empty && throwWhenNone)
+				throw new ApplicationException("No log entry since " + since + " in " + file);
+			return last;
 		}
 
 		#endregion

@@ -117,3 +117,132 @@ CREATE TABLE tab_event_log (
 	entityType smallint NULL
 )
 GO
+
+-- Portal tree ----
+-- tab_sharepoint_tree: the portal tree the OMAgent handler loads (OMLoader) from the adaptors' XML; ids are kept
+-- per url across loads; name is the name given in the console (Rename), title the portal's; items no longer in the
+-- portal are marked isDeleted. tab_sharepoint_tree_load holds one load (dup = 1 for a url seen before in it).
+-- tab_sharepoint_tree_inventory: the number of items of each entity type at each load.
+-- tab_sharepoint_tree_versions(_load): document and item versions the adaptor copies (docVersions=true).
+-- tab_sharepoint_templates: SharePoint site and list template names (005 Settings.asmx, the adaptor).
+-- tab_management: the installed components (directory relative to the program's folder or absolute).
+
+CREATE TABLE tab_sharepoint_tree (
+	id uniqueidentifier NOT NULL PRIMARY KEY,
+	parentId uniqueidentifier NULL,
+	url nvarchar(2000) NOT NULL,
+	title nvarchar(1000) NULL,
+	name nvarchar(1000) NULL,
+	entityType smallint NOT NULL,
+	template nvarchar(200) NULL,
+	owner nvarchar(256) NULL,
+	version nvarchar(50) NULL,
+	created datetime NULL,
+	modified datetime NULL,
+	isDeleted bit NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_sharepoint_tree_load (
+	id uniqueidentifier NOT NULL,
+	parentId uniqueidentifier NULL,
+	url nvarchar(2000) NOT NULL,
+	title nvarchar(1000) NULL,
+	entityType smallint NOT NULL,
+	template nvarchar(200) NULL,
+	owner nvarchar(256) NULL,
+	version nvarchar(50) NULL,
+	created datetime NULL,
+	modified datetime NULL,
+	dup bit NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_sharepoint_tree_inventory (
+	timestamp datetime NOT NULL DEFAULT getdate(),
+	entityType smallint NOT NULL,
+	items int NOT NULL
+)
+GO
+
+CREATE PROCEDURE stp_sharepoint_tree_update
+AS
+	UPDATE tab_sharepoint_tree SET parentId = l.parentId, title = l.title, entityType = l.entityType, template = l.template,
+		owner = l.owner, version = l.version, created = l.created, modified = l.modified, isDeleted = 0
+	FROM tab_sharepoint_tree_load l WHERE l.id = tab_sharepoint_tree.id AND l.dup = 0
+	INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType, template, owner, version, created, modified)
+	SELECT id, parentId, url, title, entityType, template, owner, version, created, modified FROM tab_sharepoint_tree_load
+	WHERE dup = 0 AND id NOT IN (SELECT id FROM tab_sharepoint_tree)
+	UPDATE tab_sharepoint_tree SET isDeleted = 1 WHERE id NOT IN (SELECT id FROM tab_sharepoint_tree_load)
+GO
+
+CREATE TABLE tab_sharepoint_tree_versions_load (
+	spid uniqueidentifier NOT NULL,
+	tp_version int NULL,
+	tp_modified datetime NULL,
+	tp_created datetime NULL,
+	tp_author nvarchar(256) NULL,
+	tp_editor nvarchar(256) NULL,
+	size bigint NULL
+)
+GO
+
+CREATE TABLE tab_sharepoint_tree_versions (
+	spid uniqueidentifier NOT NULL,
+	tp_version int NULL,
+	tp_modified datetime NULL,
+	tp_created datetime NULL,
+	tp_author nvarchar(256) NULL,
+	tp_editor nvarchar(256) NULL,
+	size bigint NULL
+)
+GO
+
+CREATE PROCEDURE stp_sharepoint_tree_versions_load_truncate
+AS
+	DELETE FROM tab_sharepoint_tree_versions_load
+GO
+
+CREATE PROCEDURE stp_sharepoint_tree_versions_get_lastmodified
+AS
+	SELECT isnull(max(tp_modified), '1900-01-01') FROM tab_sharepoint_tree_versions
+GO
+
+CREATE PROCEDURE stp_sharepoint_tree_versions_copy
+AS
+	INSERT INTO tab_sharepoint_tree_versions (spid, tp_version, tp_modified, tp_created, tp_author, tp_editor, size)
+	SELECT spid, tp_version, tp_modified, tp_created, tp_author, tp_editor, size FROM tab_sharepoint_tree_versions_load
+GO
+
+CREATE TABLE tab_sharepoint_templates (
+	template int NOT NULL,
+	configuration int NOT NULL,
+	language int NOT NULL,
+	name nvarchar(256) NOT NULL,
+	PRIMARY KEY (template, configuration, language)
+)
+GO
+
+CREATE TABLE tab_management (
+	id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	componentType int NOT NULL,
+	name nvarchar(100) NOT NULL,
+	url nvarchar(1000) NULL,
+	directory nvarchar(1000) NULL
+)
+GO
+
+INSERT INTO tab_management (componentType, name, url, directory) VALUES (3, 'SP2007Tree', 'http://127.0.0.1:8080/SP2007Tree/default.aspx', '../../009_part/web')
+GO
+INSERT INTO tab_management (componentType, name, url, directory) VALUES (5, 'SP2007Tree', 'http://127.0.0.1:8080/SP2007Tree/default.aspx', '../../009_part/web')
+GO
+INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'XmlTreeFileName', 'OMTree.xml')
+GO
+INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'LastRun', '')
+GO
+INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'LogDupUrls', 'true')
+GO
+INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'ShrinkLogFile', 'false')
+GO
+INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'SP2007TreeMinLength', '100')
+GO

@@ -86,6 +86,20 @@ namespace CardioLog.API.ErrorLoggers
 		}
 
 		/// <summary>
+		/// Throws the last entry the log file got since the time when it is an error (status Error or Failure); an empty
+		/// path or a missing file is passed unless throwWhenMissing.
+		/// </summary>
+		public static void CheckLastLogEntry(string filePath, DateTime since, bool throwWhenMissing)
+		{
+			if (!throwWhenMissing && (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)))
+				return;
+			string entry = Util.GetLastLogEntry(filePath, since, false, false);
+			string[] fields = entry.Split('\t');
+			if (fields.Length >= 4 && (fields[2] == LogStatusTypes.Error.ToString() || fields[2] == LogStatusTypes.Failure.ToString()))
+				throw new ApplicationException(fields[3]);
+		}
+
+		/// <summary>
 		/// When the file is larger than maxMegabytes, keeps only its newest lines, half that size.
 		/// </summary>
 		public static void ClipFileFromBottom(string filePath, int maxMegabytes)
