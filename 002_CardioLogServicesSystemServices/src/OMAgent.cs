@@ -80,7 +80,7 @@ namespace CardioLog.Services.SystemServices
 			{
                 // An invalid license throws here, so nothing is collected, loaded or marked as
                 // run.
-                if (!ProductLicense.ProductFeatures.IsValidProductLicense)
+                if (!API.ProductLicense.ProductFeatures.IsValidProductLicense)
                 {
                     throw new Exception("Missing or invalid product license.");
                 }
@@ -168,7 +168,7 @@ namespace CardioLog.Services.SystemServices
                     LogService.WriteToLog(ServiceId, "Fixing lost events and cached data...", false);
                 }
                 // Lost events are repaired over the span from that earliest LastRun up to now.
-                EventLog.FixLostEvents(lastrun, DateTime.Now, out message);
+                API.EventLog.FixLostEvents(lastrun, DateTime.Now, out message);
                 if (m_Verbose)
                 {
                     LogService.WriteToLog(ServiceId, message, false);
@@ -217,7 +217,7 @@ namespace CardioLog.Services.SystemServices
                 try
                 {
                     GlobalSettings serviceAccount = new GlobalSettings("CardioLog", "Service Account");
-                    serviceAccount.Value = SystemSettings.WinService.GetServiceAcountName(
+                    serviceAccount.Value = API.SystemSettings.WinService.GetServiceAcountName(
                         API.Util.GetSchedulingServiceName());
                     serviceAccount.Update();
 
@@ -272,8 +272,8 @@ namespace CardioLog.Services.SystemServices
                 // clip the tree API log file too, if a separate one is configured
                 try
                 {
-                    SystemSettings.Management[] mcol = SystemSettings.Management.Get(SystemSettings.Management.ComponentType.Tree);
-                    SystemSettings.WebConfig wc = new SystemSettings.WebConfig(mcol[0].Directory + @"\Web.config");
+                    API.SystemSettings.Management[] mcol = API.SystemSettings.Management.Get(API.SystemSettings.Management.ComponentType.Tree);
+                    API.SystemSettings.WebConfig wc = new API.SystemSettings.WebConfig(mcol[0].Directory + @"\Web.config");
                     Dictionary<string, string> webconfigcol = wc.GetAppSettings();
                     // An empty logFilePath means there is no separate API log file to clip.
                     if (webconfigcol["logFilePath"].Length > 0) // "" mean no separate API log file
@@ -298,7 +298,7 @@ namespace CardioLog.Services.SystemServices
             {
                 if(s != adaptorName)
                 {
-                    if(true == ProductLicense.ProductFeatures.IsValidMultipleAdaptors)
+                    if(true == API.ProductLicense.ProductFeatures.IsValidMultipleAdaptors)
                     {
                         break;
                     }
@@ -429,7 +429,7 @@ namespace CardioLog.Services.SystemServices
                 {
                     string[] urlList = S_urlList.Split(C_SEPERATOR);
                     // More than one '*'-separated URL needs the multiple-portals license.
-                    if(urlList.Length > 1 && !ProductLicense.ProductFeatures.IsValidMultiplePortals)
+                    if(urlList.Length > 1 && !API.ProductLicense.ProductFeatures.IsValidMultiplePortals)
                     {
                         throw new Exception("Your product license does not support multiple portals. Make sure you have only " +
                             "one 'tree web service url' in your 'Portal Tree Updates' service settings.");
@@ -460,7 +460,7 @@ namespace CardioLog.Services.SystemServices
                                 validateMultipleAdaptors(C_CUSTOM_ADAPTOR);
 
                                 //validate against the product license
-                                if (!ProductLicense.ProductFeatures.IsValidCustomAdaptors)
+                                if (!API.ProductLicense.ProductFeatures.IsValidCustomAdaptors)
                                 {
                                     throw new Exception("Your product license does not support custom adaptors.");
                                 }
@@ -483,9 +483,7 @@ namespace CardioLog.Services.SystemServices
                                     string resultTree = svc.CallWebMethod(new object[0]);
                                     resultTree = HttpUtility.HtmlDecode(resultTree);
                                     textWriter.WriteRaw(resultTree);
-                                    // This break leaves the URL loop, so the URLs after the first
-                                    // .asmx source are never read.
-                                    break;
+                                    continue;
                                 }
                                 catch (Exception ex)
                                 {
@@ -512,7 +510,7 @@ namespace CardioLog.Services.SystemServices
                                     {
                                         LogService.WriteToLog(ServiceId, urlList[index] + " is a 'MOSS 2007 Adaptor'.", false);
                                     }
-                                    if (!ProductLicense.ProductFeatures.IsValidMOSS2007Adaptor)
+                                    if (!API.ProductLicense.ProductFeatures.IsValidMOSS2007Adaptor)
                                     {
                                         throw new Exception("Your product license does not support the MOSS 2007 Adaptor.");
                                     }
@@ -523,7 +521,7 @@ namespace CardioLog.Services.SystemServices
                                     {
                                         LogService.WriteToLog(ServiceId, urlList[index] + " is a 'SharePoint 2003 Adaptor'.", false);
                                     }
-                                    if (!ProductLicense.ProductFeatures.IsValidSPS2003Adaptor)
+                                    if (!API.ProductLicense.ProductFeatures.IsValidSPS2003Adaptor)
                                     {
                                         throw new Exception("Your product license does not support the SharePoint 2003 Adaptor.");
                                     }
@@ -535,7 +533,7 @@ namespace CardioLog.Services.SystemServices
                                         LogService.WriteToLog(ServiceId, urlList[index] + " is a 'Custom Adaptor'.", false);
                                     }
                                     //validate against the product license
-                                    if (!ProductLicense.ProductFeatures.IsValidCustomAdaptors)
+                                    if (!API.ProductLicense.ProductFeatures.IsValidCustomAdaptors)
                                     {
                                         throw new Exception("Your product license does not support custom adaptors.");
                                     }
@@ -563,7 +561,7 @@ namespace CardioLog.Services.SystemServices
                                     string profile = string.Empty;
 
                                     //get profile name
-                                    string query = hwr.RequestUri.Query;
+                                    string query = hwr.RequestUri.Query.TrimStart('?');
                                     string[] requestParams = query.Split('&');
                                     foreach (string param in requestParams)
                                     {
@@ -579,7 +577,7 @@ namespace CardioLog.Services.SystemServices
                                     }
 
                                     string webconfigPath = CardioLogPath.Physical.SP2007Tree + @"\Web.config";
-                                    SystemSettings.WebConfig wf = new SystemSettings.WebConfig(webconfigPath);
+                                    API.SystemSettings.WebConfig wf = new API.SystemSettings.WebConfig(webconfigPath);
                                     Dictionary<string, string> webConfigValues = wf.GetAppSettings();
 
                                     string apiExeFilePath = webConfigValues["ApiConsolePath"].ToString();
@@ -594,7 +592,7 @@ namespace CardioLog.Services.SystemServices
                                             LogService.WriteToLog(ServiceId, "Start Running " + apiExeFilePath + " " + apiArgs, false);
                                         }
 
-                                        string result = SystemSettings.WinProcess.RunProcess(apiExeFilePath, apiArgs, Environment.NewLine + "Exit" + Environment.NewLine);
+                                        string result = API.SystemSettings.WinProcess.RunProcess(apiExeFilePath, apiArgs, Environment.NewLine + "Exit" + Environment.NewLine);
                                         // Success requires the process output to be exactly
                                         // "working...", then "done", each followed by a newline,
                                         // compared case-insensitively.
@@ -642,10 +640,6 @@ namespace CardioLog.Services.SystemServices
                                             textWriter.WriteElementString("error", m_adaptorName + " has returned an empty portal tree.");
                                         }
 
-                                        // This break also ends the URL loop, so the later URLs and
-                                        // the cached-log check below are skipped.
-                                        break;
-
                                     } // end using
                                 }
 
@@ -681,8 +675,6 @@ namespace CardioLog.Services.SystemServices
                                         {
                                             textWriter.WriteElementString("error", m_adaptorName + " has returned an empty portal tree.");
                                         }
-
-                                        break;
                                     }
                                 }
                             }
@@ -699,12 +691,12 @@ namespace CardioLog.Services.SystemServices
                             if (m_adaptorName == C_MOSS2007_ADAPTOR)
                             {
                                 string webconfigPath = CardioLogPath.Physical.SP2007Tree + @"\Web.config";
-                                SystemSettings.WebConfig wf = new SystemSettings.WebConfig(webconfigPath);
+                                API.SystemSettings.WebConfig wf = new API.SystemSettings.WebConfig(webconfigPath);
                                 Dictionary<string, string> webConfigValues = wf.GetAppSettings();
 
                                 //Remove cached log files that have been excluded by the Q&P Tree XML file
                                 // to avoid missing information when loading log files
-                                ErrorLoggers.Log.CheckLastLogEntry(webConfigValues["logFilePath"], m_logEntryDate, false);
+                                API.ErrorLoggers.Log.CheckLastLogEntry(webConfigValues["logFilePath"], m_logEntryDate, false);
                             }
                         } // end if
                     }
