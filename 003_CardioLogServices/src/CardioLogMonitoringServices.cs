@@ -287,7 +287,7 @@ namespace CardioLog.Services
 				xmlResponse.XmlResolver = null;
 				// The body is HTML-decoded before parsing, so XML returned in escaped form
 				// (&lt;root&gt;) becomes markup.
-				xmlResponse.LoadXml(HttpUtility.HtmlDecode(reader.ReadToEnd()));
+				xmlResponse.LoadXml(WebUtility.HtmlDecode(reader.ReadToEnd()));
 				XmlNode xmlRoot = xmlResponse.DocumentElement;
 
 				try

@@ -264,6 +264,8 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertServ
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertEvents', '1')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsThreshold', '1000')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsPeriod', '24')
+-- the feed and the dashboard read every scheduled handler's LastRun: CPUAgent's is never written
+INSERT INTO tab_settings (section, [key], value) VALUES ('CPUAgent', 'LastRun', '')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@mail.example')
 GO
