@@ -1,5 +1,5 @@
 using System;
-using System.Web;
+using System.Net;
 using Xunit;
 
 namespace Tests
@@ -17,13 +17,13 @@ namespace Tests
 			using (Listener collector = new Listener(CollectorAnswer))
 			{
 				string events = "<event><t>1</t></event>";
-				string answer = Site.Get("ValvaRo/tunnel.aspx?u=" + HttpUtility.UrlEncode(collector.Url + "monitor.aspx") +
-					"&browserType=IE&sessionId=S1&P3=p3&un=DOMAIN%5Cbob&events=" + HttpUtility.UrlEncode(events));
+				string answer = Site.Get("ValvaRo/tunnel.aspx?u=" + WebUtility.UrlEncode(collector.Url + "monitor.aspx") +
+					"&browserType=IE&sessionId=S1&P3=p3&un=DOMAIN%5Cbob&events=" + WebUtility.UrlEncode(events));
 				Assert.Equal(CollectorAnswer, answer);
-				string query = HttpUtility.UrlDecode(collector.Queries[0]);
+				string query = WebUtility.UrlDecode(collector.Queries[0]);
 				Assert.Equal("?browserType=IE&session=S1&username=DOMAIN\\bob&P3=p3&events=" + events, query);
 
-				string js = Site.Get("ValvaRo/tunnel.aspx?format=JS&u=" + HttpUtility.UrlEncode(collector.Url + "monitor.aspx") + "&events=x");
+				string js = Site.Get("ValvaRo/tunnel.aspx?format=JS&u=" + WebUtility.UrlEncode(collector.Url + "monitor.aspx") + "&events=x");
 				Assert.Equal("element.document.currentResponse = {statusId:0, statusText:\"OK\", eventId:42}", js);
 			}
 		}
@@ -31,7 +31,7 @@ namespace Tests
 		[Fact]
 		public void TunnelStopsCallingCollectorThatDidNotAnswer()
 		{
-			string u = HttpUtility.UrlEncode("http://127.0.0.1:1/monitor.aspx");
+			string u = WebUtility.UrlEncode("http://127.0.0.1:1/monitor.aspx");
 			string first = Site.Get("ValvaRo/tunnel.aspx?u=" + u + "&events=x");
 			Assert.StartsWith("<xml><status id='-1'><![CDATA[Error catched in Tunnel: ", first);
 			string second = Site.Get("ValvaRo/tunnel.aspx?u=" + u + "&events=x");
