@@ -9,6 +9,7 @@ trap "$ROOT/stop.sh" EXIT
 rm -rf "$ROOT/.run/sqldata"   # a fresh database for each run
 "$ROOT/start.sh" || exit 1
 export MONO_IOMAP=all
+export PATH="$ROOT/stubs:$PATH"   # stubs/sc, for the tests that control the services
 # The tests run in the runner's own application domain with the tests' config as the runner's: under Mono,
 # System.Web swaps the configuration system of a test application domain and the tests' config is lost.
 RUNNER="$ROOT/.run/xunit"
