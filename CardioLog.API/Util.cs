@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Xml;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
@@ -124,6 +126,26 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Dates
+
+		/// <summary>
+		/// The date's year and month as "yyyyMM".
+		/// </summary>
+		public static string GetYearMonth(DateTime date)
+		{
+			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
+		}
+
+		/// <summary>
+		/// The number with a leading "0" when it has one digit.
+		/// </summary>
+		public static string ConvertToDoubleDigit(string number)
+		{
+			return number.Length >= 2 ? number : "0" + number;
+		}
+
+		#endregion
+
 		#region Mail
 
 		/// <summary>
@@ -178,6 +200,209 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Portal tree
+
+		private static SPManagerBase m_SPManager;
+		private static string m_SPManagerLoaded;
+
+		/// <summary>
+		/// The portal tree, loaded again when OMLoader.UpdateTree has stored a newer one (setting OMAgent/TreeUpdated).
+		/// </summary>
+		public static SPManagerBase SPManager
+		{
+			get
+			{
+				string updated = GlobalSettings.Get("OMAgent", "TreeUpdated");
+				if (m_SPManager == null || updated != m_SPManagerLoaded)
+				{
+					m_SPManager = new SPManagerBase();
+					m_SPManagerLoaded = updated;
+				}
+				return m_SPManager;
+			}
+		}
+
+		/// <summary>
+		/// The user's personal tree. The virtual trees belong to the reports' part (VTManager).
+		/// </summary>
+		public static VTManager VTManager(string username, string connectedUsername)
+		{
+			return new VTManager(username, connectedUsername);
+		}
+
+		#endregion
+
+		#region Text and XML
+
+		/// <summary>
+		/// The text escaped for a JavaScript string literal in single or double quotes.
+		/// </summary>
+		public static string ToJavaScript(string text)
+		{
+			return text == null ? string.Empty : text.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
+		}
+
+		/// <summary>
+		/// Maps the keyAttr attribute to the valueAttr attribute of every node of the XML file that matches the XPath.
+		/// </summary>
+		public static Hashtable GetHashtable(string xmlFile, string xpath, string keyAttr, string valueAttr)
+		{
+			return GetHashtable(xmlFile, xpath, keyAttr, valueAttr, new Hashtable());
+		}
+
+		/// <summary>
+		/// The same, added to (and overriding) a copy of baseTable.
+		/// </summary>
+		public static Hashtable GetHashtable(string xmlFile, string xpath, string keyAttr, string valueAttr, Hashtable baseTable)
+		{
+			Hashtable table = new Hashtable(baseTable);
+			XmlDocument doc = new XmlDocument();
+			doc.Load(xmlFile);
+			foreach (XmlNode node in doc.SelectNodes(xpath))
+				if (node.Attributes[keyAttr] != null && node.Attributes[valueAttr] != null)
+					table[node.Attributes[keyAttr].Value] = node.Attributes[valueAttr].Value;
+			return table;
+		}
+
+		/// <summary>
+		/// The inner text of the first node of the XML text that matches the XPath, empty when none does.
+		/// </summary>
+		public static string GetTextNode(string xml, string xpath)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			XmlNode node = doc.SelectSingleNode(xpath);
+			return node == null ? string.Empty : node.InnerText;
+		}
+
+		/// <summary>
+		/// The inner texts of the nodes of the XML text that match the XPath.
+		/// </summary>
+		public static ArrayList GetTextNodes(string xml, string xpath)
+		{
+			ArrayList texts = new ArrayList();
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			foreach (XmlNode node in doc.SelectNodes(xpath))
+				texts.Add(node.InnerText);
+			return texts;
+		}
+
+		#endregion
+
+		#region Log files
+
+		/// <summary>
+		/// The last entry (a line starting with a Log.WriteLog timestamp) of the log file written at or after since;
+		/// with withStackTrace the stack-trace lines that follow it are kept. Empty when there is none, or an
+		/// exception when throwWhenNone.
+		/// </summary>
+		public static string GetLastLogEntry(string file, DateTime since, bool withStackTrace, bool throwWhenNone)
+		{
+			string last = string.Empty;
+			DateTime time;
+			foreach (string line in System.IO.File.ReadAllLines(file))
+			{
+				string[] fields = line.Split('\t');
+				if (fields.Length >= 4 && DateTime.TryParse(fields[0], out time))
+					last = time >= since ? line : string.Empty;
+				else if (withStackTrace && last != string.Empty)
+					last += Environment.NewLine + line;
+			}
+			if (last == string.Empty && throwWhenNone)
+				throw new ApplicationException("No log entry since " + since + " in " + file);
+			return last;
+		}
+
+		#endregion
+
+		#region Diagnostics
+
+		/// <summary>
+		/// The date of a LastRun setting (written as DateTime.ToString("s")).
+		/// </summary>
+		public static DateTime convertToDate(string value)
+		{
+			return DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>
+		/// When a handler with this schedule (type 0 Interval .. 5 Yearly, and its seconds) runs next: the next hour, day,
+		/// week (Sunday), month or year plus the seconds, as the scheduling service arms its timers; an interval from now.
+		/// </summary>
+		public static DateTime CalculateNextRuntime(int scheduleType, long seconds)
+		{
+			DateTime now = DateTime.Now;
+			if (scheduleType == 0)
+				return now.AddSeconds(seconds);
+			return PeriodStart(scheduleType, Step(now, scheduleType, 1)).AddSeconds(seconds);
+		}
+
+		/// <summary>
+		/// Whether a handler with this schedule ran when it last should have: the last run is no earlier than the latest
+		/// scheduled time (the start of this hour, day, week, month or year plus the seconds, else of the one before);
+		/// for an interval, no earlier than two intervals ago (an interval counts from the end of the run before).
+		/// </summary>
+		public static bool DidServiceRun(int scheduleType, long seconds, DateTime lastRun)
+		{
+			DateTime now = DateTime.Now;
+			if (scheduleType == 0)
+				return lastRun >= now.AddSeconds(-2 * seconds);
+			DateTime due = PeriodStart(scheduleType, now).AddSeconds(seconds);
+			while (due > now)
+				due = PeriodStart(scheduleType, Step(due, scheduleType, -1)).AddSeconds(seconds);
+			return lastRun >= due;
+		}
+
+		private static DateTime PeriodStart(int scheduleType, DateTime time)
+		{
+			switch (scheduleType)
+			{
+				case 1: return time.Date.AddHours(time.Hour);
+				case 2: return time.Date;
+				case 3: return time.Date.AddDays(-(int)time.DayOfWeek);
+				case 4: return new DateTime(time.Year, time.Month, 1);
+				case 5: return new DateTime(time.Year, 1, 1);
+				default: throw new ArgumentOutOfRangeException("scheduleType");
+			}
+		}
+
+		private static DateTime Step(DateTime time, int scheduleType, int count)
+		{
+			switch (scheduleType)
+			{
+				case 1: return time.AddHours(count);
+				case 2: return time.AddDays(count);
+				case 3: return time.AddDays(7 * count);
+				case 4: return time.AddMonths(count);
+				default: return time.AddYears(count);
+			}
+		}
+
+		/// <summary>
+		/// Whether the events processed for the source (url, "" for all) in the last CardioLog/DefaultEventsPeriod hours
+		/// (24 when not set) reach the threshold; none at all never does.
+		/// </summary>
+		public static bool IsSourceMonitored(string url, int threshold)
+		{
+			int hours = 24;
+			string period = GlobalSettings.Get("CardioLog", "DefaultEventsPeriod");
+			if (period != "")
+				hours = Convert.ToInt32(period);
+			long count = EventLog.Count(DateTime.Now.AddHours(-hours), url, "tab_event_log", false);
+			return count > 0 && count >= threshold;
+		}
+
+		/// <summary>
+		/// The text escaped for a single- or double-quoted JavaScript string.
+		/// </summary>
+		public static string encodeJS(string value)
+		{
+			return value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
+		}
+
+		#endregion
+
 		#region Text
 
 		/// <summary>
@@ -210,26 +435,6 @@ namespace CardioLog.API
 		public static void Refresh(string userOrTree)
 		{
 			System.Web.HttpRuntime.Cache.Remove(userOrTree);
-		}
-
-		#endregion
-
-		#region Dates
-
-		/// <summary>
-		/// The date's year and month as "yyyyMM".
-		/// </summary>
-		public static string GetYearMonth(DateTime date)
-		{
-			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
-		}
-
-		/// <summary>
-		/// The number with a leading "0" when it has one digit.
-		/// </summary>
-		public static string ConvertToDoubleDigit(string number)
-		{
-			return number.Length >= 2 ? number : "0" + number;
 		}
 
 		#endregion
