@@ -16,7 +16,7 @@ RUNNER="$ROOT/.run/xunit"
 rm -rf "$RUNNER"
 cp -r "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" "$RUNNER"
 cp Tests/bin/Tests.dll.config "$RUNNER/xunit.console.exe.config"
-mono "$RUNNER/xunit.console.exe" Tests/bin/Tests.dll -parallel none -noshadow -noappdomain "$@" 2>&1 | tee "$ROOT/.run/tests.log"
+timeout 1800 mono "$RUNNER/xunit.console.exe" Tests/bin/Tests.dll -parallel none -noshadow -noappdomain "$@" 2>&1 | tee "$ROOT/.run/tests.log"
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$ROOT/.run/tests.log" | tail -1)
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')

@@ -187,6 +187,8 @@ BEGIN
 	END
 	DROP TABLE [#split]
 END
+GO
+
 -- Portal tree ----
 -- tab_sharepoint_tree: the portal tree the OMAgent handler loads (OMLoader) from the adaptors' XML; ids are kept
 -- per url across loads; name is the name given in the console (Rename), title the portal's; items no longer in the
