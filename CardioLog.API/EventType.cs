@@ -12,6 +12,8 @@ namespace CardioLog.API
 		/// <summary>The server's average CPU usage over ten minutes, written by the CPUAgent handler.</summary>
 		public static readonly EventType CPU = new EventType(100, "CPU Usage");
 
+		private static readonly EventType[] m_All = { PageView, CPU };
+
 		#endregion
 
 		#region Members
@@ -40,5 +42,13 @@ namespace CardioLog.API
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Every kind of event, by id.
+		/// </summary>
+		public static EventType[] GetTypes()
+		{
+			return (EventType[])m_All.Clone();
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace CardioLog.API
 {
@@ -23,6 +24,39 @@ namespace CardioLog.API
 		/// No text.
 		/// </summary>
 		public static readonly string NullString = string.Empty;
+
+		#endregion
+
+		#region Periods
+
+		/// <summary>
+		/// The period of a rule's timeFrame code; a negative code is the previous full period.
+		/// </summary>
+		public static PeriodType GetPeriodType(long timeFrame)
+		{
+			return (PeriodType)timeFrame;
+		}
+
+		/// <summary>
+		/// The bucket unit of a rule's timeInterval code (a timeFrame code gives its period's unit).
+		/// </summary>
+		public static PeriodType GetTimeInterval(long timeInterval)
+		{
+			return (PeriodType)Math.Abs(timeInterval);
+		}
+
+		/// <summary>
+		/// A timeFrame_start/timeFrame_end value: "today" or a date written dd/MM/yyyy (or any invariant form).
+		/// </summary>
+		public static DateTime GetTimeFrame(string value)
+		{
+			DateTime date;
+			if (value.Equals("today"))
+				return DateTime.Today;
+			if (DateTime.TryParseExact(value, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+				return date;
+			return DateTime.Parse(value, CultureInfo.InvariantCulture);
+		}
 
 		#endregion
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text;
 using CardioLog.API.ErrorLoggers;
 
 namespace CardioLog.API
@@ -212,6 +213,39 @@ namespace CardioLog.API
 		public static string ConvertExceptionToString(Exception exception)
 		{
 			return exception.ToString();
+		}
+
+		#endregion
+
+		#region Trace
+
+		[ThreadStatic]
+		private static bool m_DebugMode;
+		[ThreadStatic]
+		private static StringBuilder m_Trace;
+
+		/// <summary>
+		/// Turns tracing on for the current request; setting it starts a new trace.
+		/// </summary>
+		public static bool DebugMode
+		{
+			get { return m_DebugMode; }
+			set { m_DebugMode = value; m_Trace = new StringBuilder(); }
+		}
+
+		/// <summary>
+		/// The trace gathered since DebugMode was set (the SQL the data engine ran).
+		/// </summary>
+		public static string Trace
+		{
+			get { return m_Trace == null ? string.Empty : m_Trace.ToString(); }
+		}
+
+		internal static void AddTrace(string text)
+		{
+			if (m_Trace == null)
+				m_Trace = new StringBuilder();
+			m_Trace.AppendLine(text);
 		}
 
 		#endregion

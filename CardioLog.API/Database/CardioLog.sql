@@ -117,3 +117,123 @@ CREATE TABLE tab_event_log (
 	entityType smallint NULL
 )
 GO
+
+-- Report controls: catalogue, rules, placed controls, special reports, user categories ---------
+-- tab_controls holds the catalogue's folders (type 0) and controls (type 1; controlType report|graph|details|meter);
+-- tab_controls_tree places each under its parent (0 = top; a control may be in several folders). A rule counts
+-- events of one eventtype; its prefs hold timeFrame/timeInterval codes (PeriodType: 1 hourly, 2 daily, 3 weekly,
+-- 4 monthly, 5 quarterly, 6 yearly, 7 time interval, 8 minute; negative: the previous full period).
+-- tab_controls_instances are controls placed on pages, with their own prefs (the id a data call names).
+
+CREATE TABLE tab_controls (
+	controlId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	type int NOT NULL,
+	title nvarchar(200) NOT NULL,
+	description nvarchar(1000) NULL,
+	controlType nvarchar(50) NULL,
+	viewerType nvarchar(50) NULL,
+	prefs nvarchar(4000) NULL,
+	reportPrefs nvarchar(4000) NULL,
+	custom int NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_controls_tree (
+	controlId int NOT NULL,
+	parentId int NOT NULL,
+	[order] int NOT NULL DEFAULT 0,
+	hide int NOT NULL DEFAULT 0,
+	CONSTRAINT pk_controls_tree PRIMARY KEY (controlId, parentId)
+)
+GO
+
+CREATE TABLE tab_rules (
+	ruleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	ruleType int NOT NULL DEFAULT 0,
+	eventType int NOT NULL,
+	userLogMethod int NOT NULL DEFAULT 0,
+	entityLogMethod int NOT NULL DEFAULT 0,
+	entityInfo nvarchar(2000) NULL,
+	prefs nvarchar(4000) NULL,
+	title nvarchar(200) NOT NULL,
+	custom int NOT NULL DEFAULT 0,
+	deleted int NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_controls_rules (
+	controlId int NOT NULL,
+	ruleId int NOT NULL,
+	[order] int NOT NULL DEFAULT 0,
+	CONSTRAINT pk_controls_rules PRIMARY KEY (controlId, ruleId)
+)
+GO
+
+CREATE TABLE tab_controls_instances (
+	controlInstanceId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	controlId int NOT NULL,
+	prefs nvarchar(4000) NULL
+)
+GO
+
+CREATE TABLE tab_special_reports (
+	specialReportId int NOT NULL PRIMARY KEY,
+	description nvarchar(200) NOT NULL
+)
+GO
+
+CREATE TABLE tab_sql_sessions (
+	browserSessionId nvarchar(100) NOT NULL,
+	spid int NOT NULL
+)
+GO
+
+CREATE TABLE tab_categories (
+	categoryId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	categoryName nvarchar(200) NOT NULL,
+	categoryDisplayName nvarchar(200) NOT NULL
+)
+GO
+
+CREATE TABLE tab_category_values (
+	valueId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	categoryId int NOT NULL,
+	valueName nvarchar(400) NOT NULL
+)
+GO
+
+CREATE TABLE tab_category_values_users (
+	valueId int NOT NULL,
+	userName nvarchar(256) NOT NULL,
+	CONSTRAINT pk_category_values_users PRIMARY KEY (valueId, userName)
+)
+GO
+
+-- Seed: a folder "Usage" (1) with a page-views chart (2), meter (3) and table (4) and a CPU chart (5); rules
+-- "Page views" (1, today by hour) and "CPU usage" (2, today by hour); one placed instance of each control (1-4).
+INSERT INTO tab_controls (type, title, description) VALUES (0, 'Usage', 'Portal usage')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'Page Views', 'Page views by hour', 'graph', 'Chart', '<prefs><ctitle>Page views today</ctitle><type>Column</type></prefs>', '<prefs/>')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'Page Views Meter', 'Page views today', 'meter', 'Meter', '<prefs><ctitle>Page views today</ctitle></prefs>', '<prefs/>')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'Page Views Table', 'Page views by hour', 'report', 'Table', '<prefs><ctitle>Page views today</ctitle><column id="startTime" title="Hour" width="50%" type="date"/><column id="count" title="Page views" width="50%" type="number"/></prefs>', '<prefs/>')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'CPU Usage', 'CPU usage samples by hour', 'graph', 'Chart', '<prefs><ctitle>CPU usage samples today</ctitle><type>Line</type></prefs>', '<prefs/>')
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (1, 0, 0, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (2, 1, 0, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (3, 1, 1, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (4, 1, 2, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (5, 1, 3, 0)
+INSERT INTO tab_rules (ruleType, eventType, userLogMethod, entityLogMethod, entityInfo, prefs, title) VALUES (0, 0, 0, 0, '', '<prefs><timeFrame>2</timeFrame><timeInterval>1</timeInterval></prefs>', 'Page views')
+INSERT INTO tab_rules (ruleType, eventType, userLogMethod, entityLogMethod, entityInfo, prefs, title) VALUES (0, 100, 0, 0, '', '<prefs><timeFrame>2</timeFrame><timeInterval>1</timeInterval></prefs>', 'CPU usage')
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (2, 1, 0)
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (3, 1, 0)
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (4, 1, 0)
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (5, 2, 0)
+INSERT INTO tab_controls_instances (controlId) VALUES (2)
+INSERT INTO tab_controls_instances (controlId) VALUES (3)
+INSERT INTO tab_controls_instances (controlId) VALUES (4)
+INSERT INTO tab_controls_instances (controlId) VALUES (5)
+INSERT INTO tab_special_reports (specialReportId, description) VALUES (1, 'Top pages')
+INSERT INTO tab_special_reports (specialReportId, description) VALUES (2, 'Top users')
+INSERT INTO tab_categories (categoryName, categoryDisplayName) VALUES ('department', 'Department')
+INSERT INTO tab_category_values (categoryId, valueName) VALUES (1, 'Sales')
+INSERT INTO tab_category_values (categoryId, valueName) VALUES (1, 'Research and Development')
+GO
