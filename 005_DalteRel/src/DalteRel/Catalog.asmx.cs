@@ -246,7 +246,7 @@ namespace DalteRel
               {
                   DataLayer.CatalogRule c = new DataLayer.CatalogRule(Convert.ToInt32(ids[j]));
                   // Attach all rules. For each rule increse the order with 1.
-                  c.AttachToParent(controlId, j);
+                  c.AttachToParent(controlId, order + j);
               }
               return new Status(0, string.Empty);
           }

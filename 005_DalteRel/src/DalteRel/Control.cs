@@ -1,6 +1,6 @@
 using System.Data;
 using System;
-using DalteRio.API;
+using CardioLog.API;
 
 namespace DalteRel
 {
@@ -69,7 +69,7 @@ namespace DalteRel
             hide = controlRow["hide"].ToString() == "0" ? false:true;
 
 
-            DataRow control = Catalog.GetControl(id);
+            DataRow control = CardioLog.API.Catalog.GetControl(id);
 
             if (control["id"] == System.DBNull.Value)
             {
@@ -86,7 +86,7 @@ namespace DalteRel
             prefs = control["Prefs"].ToString();
             reportPrefs = control["ReportPrefs"].ToString();
 
-            DataSet ds = Catalog.GetControlRules(id);
+            DataSet ds = CardioLog.API.Catalog.GetControlRules(id);
             DataRow[] rows = ds.Tables[0].Select();
             this.rules = new Rule[rows.Length];
             for (int i = 0; i < rows.Length; i++)

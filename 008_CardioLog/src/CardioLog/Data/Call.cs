@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Collections;
 using System.Xml;
-using CardioLog.API.Database.Utils;
 using System.Data.SqlClient;
 using System.Data;
 
@@ -278,6 +277,8 @@ namespace CardioLog.Data
 
 						startTime = GetStartTime();
 						endTime = GetEndTime();
+						report.StartTime = startTime;
+						report.EndTime = endTime;
 
 						initRules();
 						userGroup = GetParam("adgroup","");

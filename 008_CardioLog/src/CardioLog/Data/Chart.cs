@@ -37,8 +37,8 @@ namespace CardioLog.Data
 		public PeriodType    UnitType;
 		public string        Prefs = string.Empty;
 		public string        Error = string.Empty;
-		public Rule[]        Rules;
-		public Rule[]        RulesInQuery;
+		public CardioLog.API.Rule[]        Rules;
+		public CardioLog.API.Rule[]        RulesInQuery;
 		public bool          Dual;
 		public ArrayList     Datasets;
 		public bool          Cached;
@@ -440,22 +440,22 @@ namespace CardioLog.Data
 			switch (UnitType)
 			{
 				//hour
-				case PeriodType.HOUR:
+				case PeriodType.MINUTE:
 					
-					if (Type.Equals(PeriodType.LAST_HOUR))
+					if (Type.Equals(PeriodType.HOUR))
 					{
 						return lpad(value.Minute.ToString());
 					}
 					return value.ToString("HH:mm");
 					
 				//day
-				case PeriodType.DAY:
+				case PeriodType.HOUR:
 					
-					if (Type.Equals(PeriodType.LAST_24_HOURS))
+					if (Type.Equals(PeriodType.DAY))
 					{
 						return value.ToString("HH:00");
 					}
-					if (Type.Equals(PeriodType.LAST_HOUR))
+					if (Type.Equals(PeriodType.HOUR))
 					{
 						return value.ToString("HH:00");
 					}
@@ -466,18 +466,18 @@ namespace CardioLog.Data
 					return value.ToString("yyyyMMddHH");
 					
 				//week
-				case PeriodType.WEEK:
+				case PeriodType.DAY:
 					
-					if (Type.Equals(PeriodType.LAST_WEEK))
+					if (Type.Equals(PeriodType.WEEK))
 					{
 						return value.DayOfWeek.ToString().Substring(0,3)+".";
 					}
 					return value.ToString("yyyyMMdd");
 					
 				//month
-				case PeriodType.MONTH:
+				case PeriodType.WEEK:
 					
-					if (Type.Equals(PeriodType.LAST_30_DAYS))
+					if (Type.Equals(PeriodType.MONTH))
 					{
 						System.Collections.ArrayList weeks       = getWeeks(StartTime);
 						System.Collections.ArrayList weeks_align = getWeeks((value >= ((Range)weeks[0]).From ? StartTime : value));
@@ -510,9 +510,9 @@ namespace CardioLog.Data
 					return value.Day.ToString();
 					
 				//quarter
-				case PeriodType.QUARTER:
+				case PeriodType.MONTH:
 					return lpad(value.Month.ToString())+"/"+value.Year;
-				case PeriodType.YSE:
+				case PeriodType.QUARTER:
 					Range quarter = AlignDateToQuarter(value);
 					return lpad(quarter.From.Month.ToString())+"-"+lpad(quarter.To.Month.ToString())+"/"+quarter.From.Year;
 				default:
@@ -548,9 +548,9 @@ namespace CardioLog.Data
                 switch (UnitType)
                 {
                     //hour
-                    case PeriodType.HOUR:
+                    case PeriodType.MINUTE:
 
-                        if (Type.Equals(PeriodType.LAST_HOUR))
+                        if (Type.Equals(PeriodType.HOUR))
                         {
                             for (int i = 0; i < 60; i++)
                             {
@@ -559,7 +559,7 @@ namespace CardioLog.Data
                         }
                         else
                         {
-                            if (Type.Equals(PeriodType.LAST_24_HOURS))
+                            if (Type.Equals(PeriodType.DAY))
                             {
                                 StartTime = StartTime.AddMinutes(1);
                             }
@@ -571,9 +571,9 @@ namespace CardioLog.Data
                         break;
 
                     //day
-                    case PeriodType.DAY:
+                    case PeriodType.HOUR:
 
-                        if (Type.Equals(PeriodType.LAST_24_HOURS))
+                        if (Type.Equals(PeriodType.DAY))
                         {
                             for (int i = 0; i < 24; i++)
                             {
@@ -601,22 +601,22 @@ namespace CardioLog.Data
                         break;
 
                     //week
-                    case PeriodType.WEEK:
-                        if (Type.Equals(PeriodType.LAST_24_HOURS))
+                    case PeriodType.DAY:
+                        if (Type.Equals(PeriodType.DAY))
                         {
                             for (int i = 0; i <= EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerDay; i++)
                             {
                                 addCategory(StartTime.AddDays(i).ToString("yyyyMMdd"));
                             }
                         }
-                        else if (Type.Equals(PeriodType.LAST_WEEK))
+                        else if (Type.Equals(PeriodType.WEEK))
                         {
                             for (int i = 0; i < 7; i++)
                             {
                                 addCategory(((DayOfWeek)i).ToString().Substring(0, 3) + ".");
                             }
                         }
-                        else if (Type.Equals(PeriodType.LAST_30_DAYS))
+                        else if (Type.Equals(PeriodType.MONTH))
                         {
                             for (int i = 0; i < EndTime.Day; i++)
                             {
@@ -635,9 +635,9 @@ namespace CardioLog.Data
                         break;
 
                     //month
-                    case PeriodType.MONTH:
+                    case PeriodType.WEEK:
 
-                        if (Type.Equals(PeriodType.LAST_30_DAYS))
+                        if (Type.Equals(PeriodType.MONTH))
                         {
                             System.Collections.ArrayList weeks = getWeeks(StartTime);
 
@@ -660,7 +660,7 @@ namespace CardioLog.Data
                         else
                         {
                             DateTime end = EndTime;
-                            if (Type.Equals(PeriodType.YSE))
+                            if (Type.Equals(PeriodType.QUARTER))
                             {
                                 DateTime start = new DateTime(StartTime.Year, StartTime.Month, 1, 0, 0, 0);
                                 DateTime startTemp = start.AddMonths(3);
@@ -688,16 +688,16 @@ namespace CardioLog.Data
                         break;
 
                     //quarter
-                    case PeriodType.QUARTER:
+                    case PeriodType.MONTH:
 
-                        if (Type.Equals(PeriodType.LAST_12_MONTHS))
+                        if (Type.Equals(PeriodType.YEAR))
                         {
                             for (int i = 1; i < 13; i++)
                             {
                                 addCategory(lpad(i.ToString()) + "/" + StartTime.Year);
                             }
                         }
-                        else if (Type.Equals(PeriodType.YSE))
+                        else if (Type.Equals(PeriodType.QUARTER))
                         {
                             for (int i = 0; i < 3; i++)
                             {
@@ -719,9 +719,9 @@ namespace CardioLog.Data
                         }
                         break;
 
-                    case PeriodType.YSE:
+                    case PeriodType.QUARTER:
 
-                        if (Type.Equals(PeriodType.LAST_12_MONTHS))
+                        if (Type.Equals(PeriodType.YEAR))
                         {
                             for (int i = 0; i < 4; i++)
                             {

@@ -31,8 +31,8 @@ namespace CardioLog.Data {
 		public string FullTitle = null;
 		public PeriodType Type;
 		public PeriodType UnitType;
-		public Rule[] Rules;
-		public Rule[] RulesInQuery;
+		public CardioLog.API.Rule[] Rules;
+		public CardioLog.API.Rule[] RulesInQuery;
 		public bool Dual = false;
 		public bool Cached = false;
 		public string Prefs = string.Empty;

@@ -37,8 +37,8 @@ namespace CardioLog.Data
 		/// </summary>
 		public int Direction = -1;
 		public string Sort = string.Empty;
-		public Rule[] Rules;
-		public Rule[] RulesInQuery;
+		public CardioLog.API.Rule[] Rules;
+		public CardioLog.API.Rule[] RulesInQuery;
 		public string Prefs;
 		public bool Cached = false;
 		
@@ -161,21 +161,15 @@ namespace CardioLog.Data
 				// perform a selection using the order parameter
 				DataRow[] dsrows = ((DataSet)this.Datasets[i]).Tables[0].Select("", (this.Sort.Equals(string.Empty) ? "" : this.Sort + (this.Direction == -1 ? " desc" : " asc")));
 				
-				// To is clamped on the field itself, so a later data set can only keep or lower
-				// the limit. For example, To 50 with 30 rows becomes 30 for every data set after
-				// it.
-				if(this.To > dsrows.Length)
-				{
-					this.To = dsrows.Length;
-				}
+				int to = Math.Min(this.To, dsrows.Length);
 
 				// add the tbody
 				if(this.parseType == Call.ParseType.XML || this.parseType == Call.ParseType.DATA)
-					row.AppendFormat("\t<tbody from='{0}' to='{1}' total='{2}'>\n", this.From.ToString(), this.To.ToString(), dsrows.Length);
+					row.AppendFormat("\t<tbody from='{0}' to='{1}' total='{2}'>\n", this.From.ToString(), to.ToString(), dsrows.Length);
 
 				// Rows before From are skipped, so with From 10 and To 20 only rows 10 through 19
 				// are written.
-				for(j = 0; j < this.To; j++) 
+				for(j = 0; j < to; j++) 
 				{
 					if(this.From <= j)
 					{
@@ -412,14 +406,15 @@ namespace CardioLog.Data
 			public Column(string xml)
 			{
 				// Each attribute value may contain only letters and digits, plus a percent sign
-				// for width; any other value leaves that field unset.
+				// for width and any character but a quote for title; any other value leaves that
+				// field unset.
 				if(Regex.Match(xml, "^[^$]*id=['\"]+([a-z0-9]*)['\"]+[^$]*$", RegexOptions.IgnoreCase).Success) 
 				{
 					Id = Regex.Replace(xml, "^[^$]*id=['\"]+([a-z0-9]*)['\"]+[^$]*$", "$1", RegexOptions.IgnoreCase);
 				}
-				if(Regex.Match(xml, "^[^$]*title=['\"]+([a-z0-9]*)['\"]+[^$]*$", RegexOptions.IgnoreCase).Success) 
+				if(Regex.Match(xml, "^[^$]*title=['\"]+([^'\"]*)['\"]+[^$]*$", RegexOptions.IgnoreCase).Success) 
 				{
-					Title = Regex.Replace(xml, "^[^$]*title=['\"]+([a-z0-9]*)['\"]+[^$]*$", "$1", RegexOptions.IgnoreCase);
+					Title = Regex.Replace(xml, "^[^$]*title=['\"]+([^'\"]*)['\"]+[^$]*$", "$1", RegexOptions.IgnoreCase);
 				}
 				if(Regex.Match(xml, "^[^$]*width=['\"]+([a-z0-9%]*)['\"]+[^$]*$", RegexOptions.IgnoreCase).Success) 
 				{

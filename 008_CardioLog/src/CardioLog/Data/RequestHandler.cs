@@ -27,7 +27,7 @@ namespace CardioLog.Data {
 			this.treeType = treeType;
 			
 			xmlObj = new XmlDocument();
-			xmlObj.LoadXml(Regex.Replace(this.xml, "\\&([^(amp;)])", "&amp;"));
+			xmlObj.LoadXml(Regex.Replace(this.xml, "\\&([^(amp;)])", "&amp;$1"));
 
 			XmlNodeList callsXml = xmlObj.SelectNodes(".//call");
 			for (int i=0; i<callsXml.Count; i++)
@@ -35,7 +35,7 @@ namespace CardioLog.Data {
 				Call call = new Call(callsXml[i], catchErrors);
 				if (call.Ready)
 				{
-					this.Calls.Add(new Call(callsXml[i], catchErrors));
+					this.Calls.Add(call);
 				}
 			}
 		}

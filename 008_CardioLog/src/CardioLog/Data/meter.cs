@@ -12,7 +12,7 @@ namespace CardioLog.Data {
 		public string Subtitle;
 		public string FullTitle;
 		public PeriodType Type;
-		public Rule[] Rules;
+		public CardioLog.API.Rule[] Rules;
 
 		public bool Cached = false;
 		public string Prefs = string.Empty;

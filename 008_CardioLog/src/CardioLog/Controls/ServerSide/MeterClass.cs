@@ -1,5 +1,5 @@
 using System;
-using API.CardioLog.DAL;
+using CardioLog.API;
 using System.Xml;
 
 namespace CardioLog.Controls.ServerSide

@@ -1,5 +1,5 @@
 using System;
-using API.CardioLog.DAL;
+using CardioLog.API;
 
 namespace CardioLog.Controls.ServerSide
 {

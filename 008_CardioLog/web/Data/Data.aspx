@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="CardioLog.Data.Migrated_data" ContentType="text/xml" EnableViewState="false" %><root id="root" runat="server" />

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="CardioLog.Data.getPath" ContentType="text/plain" EnableViewState="false" %>
