@@ -144,6 +144,17 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
+		/// The friendly names from below the root down to this item.
+		/// </summary>
+		public string[] Path(SharePointItem root)
+		{
+			ArrayList names = new ArrayList();
+			for (SharePointItem item = this; item != null && item != root; item = item.m_Parent)
+				names.Insert(0, item.FriendlyName);
+			return (string[])names.ToArray(typeof(string));
+		}
+
+		/// <summary>
 		/// The ids from the root down to this item, joined by the separator.
 		/// </summary>
 		public string GetIdPath(string separator)

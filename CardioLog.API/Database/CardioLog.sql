@@ -245,6 +245,7 @@ GO
 INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'ShrinkLogFile', 'false')
 GO
 INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'SP2007TreeMinLength', '100')
+GO
 
 -- Report controls: catalogue, rules, placed controls, special reports, user categories ---------
 -- tab_controls holds the catalogue's folders (type 0) and controls (type 1; controlType report|graph|details|meter);
