@@ -366,3 +366,11 @@ INSERT INTO tab_categories (categoryName, categoryDisplayName) VALUES ('departme
 INSERT INTO tab_category_values (categoryId, valueName) VALUES (1, 'Sales')
 INSERT INTO tab_category_values (categoryId, valueName) VALUES (1, 'Research and Development')
 GO
+
+-- Scheduled reports (read by CLReport.DueReportItems; the reports' part owns them) ----
+CREATE TABLE tab_reports_schedule (
+	reportId uniqueidentifier NOT NULL PRIMARY KEY,
+	treeName nvarchar(256) NOT NULL,
+	nextRun datetime NOT NULL
+)
+GO
