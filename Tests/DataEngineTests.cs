@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Specialized;
+using System.Data;
+using System.Net;
+using System.Text;
+using System.Xml;
+using CardioLog.API;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// 008's data engine: Data.aspx, Export.aspx, Categories.aspx and getPath.aspx over events the tests insert.
+	/// </summary>
+	public class DataEngineTests
+	{
+		static readonly DateTime Now = DateTime.Now;
+		static readonly DateTime LastHour = new DateTime(Now.Year, Now.Month, Now.Day, Now.Hour, 0, 0).AddHours(-1);
+		static readonly DateTime Yesterday = DateTime.Today.AddDays(-1);
+		static readonly DateTime LastMonth = new DateTime(Now.Year, Now.Month, 1).AddMonths(-1);
+
+		/// <summary>
+		/// Page-view events: last hour at :05 (2) and :30 (1), yesterday at 03:10 (2) and 15:00 (1), last month on the
+		/// 2nd (1) and the 10th (3); events outside those windows, and a CPU event, that no window counts.
+		/// </summary>
+		static void InsertEvents()
+		{
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_event_log");
+			DateTime[] times = { LastHour.AddMinutes(5), LastHour.AddMinutes(5).AddSeconds(20), LastHour.AddMinutes(30), LastHour.AddHours(-1),
+				Yesterday.AddHours(3).AddMinutes(10), Yesterday.AddHours(3).AddMinutes(50), Yesterday.AddHours(15), Yesterday.AddDays(-1),
+				LastMonth.AddDays(1), LastMonth.AddDays(9), LastMonth.AddDays(9).AddHours(2), LastMonth.AddDays(9).AddHours(5), LastMonth.AddMonths(-1) };
+			for (int i = 0; i < times.Length; i++)
+				NewEvent(i + 1, times[i], 0);
+			NewEvent(100, LastHour.AddMinutes(5), EventType.CPU.Id);
+		}
+
+		static void NewEvent(int id, DateTime time, int eventType)
+		{
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+				"INSERT INTO tab_event_log (id, timestamp, eventtype, url, splocation, username) VALUES (@id, @time, @type, 'http://portal/a.aspx', 'http://portal/a.aspx', 'CORP\\bob')",
+				Util.Param("@id", id), Util.Param("@time", time), Util.Param("@type", eventType));
+		}
+
+		/// <summary>
+		/// A catalogue control of the type with one page-view rule over the window, placed once; returns the instance id.
+		/// </summary>
+		static int NewControl(string type, string prefs, int timeFrame, int timeInterval)
+		{
+			CatalogControl control = CatalogControl.New("Test " + type, 0, 1, type, "Chart", "", prefs, "<prefs/>", false, true);
+			CatalogRule.New("Views", 0, control.Id, 0, 0, 0, 0, "", "<prefs><timeFrame>" + timeFrame + "</timeFrame>" +
+				(timeInterval == 0 ? "" : "<timeInterval>" + timeInterval + "</timeInterval>") + "</prefs>", true);
+			return Convert.ToInt32(Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
+				"INSERT INTO tab_controls_instances (controlId) VALUES (@id); SELECT SCOPE_IDENTITY()", Util.Param("@id", control.Id)));
+		}
+
+		static string Post(string page, string xml)
+		{
+			using (WebClient client = new WebClient())
+			{
+				NameValueCollection form = new NameValueCollection();
+				form["xml"] = xml;
+				form["username"] = "admin";
+				form["exportTitle"] = "Views";
+				return Encoding.UTF8.GetString(client.UploadValues(Site.Root + "CardioLogLite/Data/" + page, form));
+			}
+		}
+
+		static string Call(int id, string type, string action, string prefs)
+		{
+			return "<call controlId='" + id + "' controlType='" + type + "' action='" + action + "'><prefs>" + prefs + "</prefs></call>";
+		}
+
+		static string Sets(XmlDocument doc, int id)
+		{
+			StringBuilder sets = new StringBuilder();
+			foreach (XmlNode set in doc.SelectNodes("//call[@controlId='" + id + "']/data/dataset/set/@value"))
+				sets.Append(set.Value).Append(',');
+			return sets.ToString();
+		}
+
+		static string Expected(int count, params int[] at)
+		{
+			int[] values = new int[count];
+			for (int i = 0; i < at.Length; i += 2)
+				values[at[i]] = at[i + 1];
+			return string.Join(",", Array.ConvertAll(values, v => v.ToString())) + ",";
+		}
+
+		[Fact]
+		public void DataFeedCountsEventsPerBucketForChartMeterAndTable()
+		{
+			InsertEvents();
+			int hourly = NewControl("graph", "<prefs><ctitle>Last hour</ctitle></prefs>", -1, 8);
+			int daily = NewControl("graph", "<prefs><ctitle>Yesterday</ctitle></prefs>", -2, 1);
+			int monthly = NewControl("graph", "<prefs><ctitle>Last month</ctitle></prefs>", -4, 2);
+			int meter = NewControl("meter", "<prefs/>", -2, 0);
+			int table = NewControl("report", "<prefs><column id='startTime' title='Start time' type='date'/><column id='count' title='Page views' type='number'/></prefs>", -1, 8);
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(Post("Data.aspx", "<calls>" + Call(hourly, "FlexChart", "get", "<prefs/>") + Call(daily, "FlexChart", "get", "<prefs/>") +
+				Call(monthly, "FlexChart", "get", "<prefs/>") + Call(meter, "Meter", "get", "<prefs/>") + Call(table, "Report", "get", "<prefs/>") + "</calls>"));
+
+			Assert.Equal(Expected(60, 5, 2, 30, 1), Sets(doc, hourly));
+			Assert.Equal(Expected(24, 3, 2, 15, 1), Sets(doc, daily));
+			Assert.Equal(Expected(DateTime.DaysInMonth(LastMonth.Year, LastMonth.Month), 1, 1, 9, 3), Sets(doc, monthly));
+			Assert.Equal("3", doc.SelectSingleNode("//call[@controlId='" + meter + "']/data").InnerText.Split(new[] { "<value>", "</value>" }, StringSplitOptions.None)[1]);
+
+			XmlDocument report = new XmlDocument();
+			report.LoadXml(doc.SelectSingleNode("//call[@controlId='" + table + "']/data").InnerText);
+			Assert.Equal("Page views", report.SelectSingleNode("//thead/td[@id='count']").InnerText);
+			Assert.Equal(LastHour.AddMinutes(5).ToString("yyyyMMddHHmmss") + " 2|" + LastHour.AddMinutes(30).ToString("yyyyMMddHHmmss") + " 1|",
+				string.Concat(Array.ConvertAll(new XmlNode[] { report.SelectNodes("//tr")[0], report.SelectNodes("//tr")[1] }, tr => tr.ChildNodes[0].InnerText + " " + tr.ChildNodes[1].InnerText + "|")));
+			Assert.Equal(LastHour.ToString(), report.SelectSingleNode("//startTime").InnerText);
+		}
+
+		[Fact]
+		public void DataFeedSavesPrefsOnceAndPagesTablesPerDataset()
+		{
+			InsertEvents();
+			int table = NewControl("report", "<prefs><column id='count' title='Views'/></prefs>", -1, 8);
+			string saved = "<prefs><ctitle>Saved &amp; kept</ctitle><column id='count' title='Views'/></prefs>";
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(Post("Data.aspx", "<calls><call controlId='" + table + "' controlType='Report' action='save' from='1' to='5'><prefs>" + saved + "</prefs></call></calls>"));
+			Assert.Equal(1, doc.SelectNodes("//call").Count);
+			Assert.Equal("<prefs><ctitle>Saved &amp; kept</ctitle><column id=\"count\" title=\"Views\" /></prefs>", new CLControl(table).Prefs);
+			Assert.Contains("<tbody from='1' to='2' total='2'>", doc.SelectSingleNode("//call/data").InnerText);
+		}
+
+		[Fact]
+		public void ExportWritesTableAsSpreadsheet()
+		{
+			InsertEvents();
+			int table = NewControl("report", "<prefs><ctitle>Hour</ctitle><column id='startTime' title='Start time' type='date'/><column id='count' title='Page views' type='number'/></prefs>", -1, 8);
+			XmlDocument book = new XmlDocument();
+			book.LoadXml(Post("Export.aspx", "<calls>" + Call(table, "Report", "get", "<prefs/>") + "</calls>"));
+			XmlNamespaceManager ns = new XmlNamespaceManager(book.NameTable);
+			ns.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
+			Assert.Equal("1.Test report - Hour", book.SelectSingleNode("//ss:Worksheet/@ss:Name", ns).Value);
+			XmlNodeList rows = book.SelectNodes("//ss:Worksheet/ss:Table/ss:Row", ns);
+			Assert.Equal("Start timePage views", rows[2].InnerText);
+			Assert.Equal("2", rows[3].ChildNodes[1].InnerText);
+			Assert.Equal("1", rows[4].ChildNodes[1].InnerText);
+		}
+
+		[Fact]
+		public void CategoriesAndPathsAnswer()
+		{
+			Assert.Contains("<Category id=\"1\">Department</Category>", Site.Get("CardioLogLite/Data/Categories.aspx"));
+			string values = Site.Get("CardioLogLite/Data/Categories.aspx?action=getCategoryValues&id=1&term=and");
+			Assert.Contains(">Research and Development</value>", values);
+			Assert.DoesNotContain("Sales", values);
+			Assert.Contains("<error>Invalid category ID</error>", Site.Get("CardioLogLite/Data/Categories.aspx?action=getCategoryValues&id=x"));
+
+			Guid root = Guid.NewGuid(), site = Guid.NewGuid(), page = Guid.NewGuid();
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_sharepoint_tree");
+			foreach (object[] item in new[] { new object[] { root, null, "http://portal", "Portal" }, new object[] { site, root, "http://portal/hr", "HR" },
+				new object[] { page, site, "http://portal/hr/a.aspx", "Forms" } })
+				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parentId, @url, @title, 2)",
+					Util.Param("@id", item[0]), Util.Param("@parentId", item[1]), Util.Param("@url", item[2]), Util.Param("@title", item[3]));
+			GlobalSettings.Set("OMAgent", "TreeUpdated", DateTime.Now.Ticks.ToString());
+			Assert.Equal("HR > Forms\nHR\n", Site.Get("CardioLogLite/Data/getPath.aspx?ids=" + page + "," + site + ",bad"));
+		}
+	}
+}
