@@ -128,10 +128,12 @@ namespace Tests
 		[Fact]
 		public void ExportWritesTableAsSpreadsheet()
 		{
+			Assert.Contains("action=\"Export.aspx\"", Site.Get("CardioLogLite/Data/exportForm.aspx"));
 			InsertEvents();
-			int table = NewControl("report", "<prefs><ctitle>Hour</ctitle><column id='startTime' title='Start time' type='date'/><column id='count' title='Page views' type='number'/></prefs>", -1, 8);
+			string prefs = "<prefs><ctitle>Hour</ctitle><column id='startTime' title='Start time' type='date'/><column id='count' title='Page views' type='number'/></prefs>";
+			int table = NewControl("report", "<prefs/>", -1, 8);
 			XmlDocument book = new XmlDocument();
-			book.LoadXml(Post("Export.aspx", "<calls>" + Call(table, "Report", "get", "<prefs/>") + "</calls>"));
+			book.LoadXml(Post("Export.aspx", "<calls>" + Call(table, "Report", "get", prefs) + "</calls>"));
 			XmlNamespaceManager ns = new XmlNamespaceManager(book.NameTable);
 			ns.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
 			Assert.Equal("1.Test report - Hour", book.SelectSingleNode("//ss:Worksheet/@ss:Name", ns).Value);
