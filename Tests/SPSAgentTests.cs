@@ -1,5 +1,5 @@
 using System;
-using System.Web;
+using HttpUtility = System.Net.WebUtility;   // System.Web's HttpUtility starts HttpRuntime, which under Mono hides Tests.dll.config (connection string) from ConfigurationManager
 using Xunit;
 
 namespace Tests
