@@ -4,6 +4,7 @@ using System.Xml;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text;
 using CardioLog.API.ErrorLoggers;
 
 namespace CardioLog.API
@@ -126,26 +127,6 @@ namespace CardioLog.API
 
 		#endregion
 
-		#region Dates
-
-		/// <summary>
-		/// The date's year and month as "yyyyMM".
-		/// </summary>
-		public static string GetYearMonth(DateTime date)
-		{
-			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
-		}
-
-		/// <summary>
-		/// The number with a leading "0" when it has one digit.
-		/// </summary>
-		public static string ConvertToDoubleDigit(string number)
-		{
-			return number.Length >= 2 ? number : "0" + number;
-		}
-
-		#endregion
-
 		#region Mail
 
 		/// <summary>
@@ -196,6 +177,26 @@ namespace CardioLog.API
 		public static string GetMonitoringServiceName()
 		{
 			return "CardioLog Lite Diagnostics Service";
+		}
+
+		#endregion
+
+		#region Dates
+
+		/// <summary>
+		/// The date's year and month as "yyyyMM".
+		/// </summary>
+		public static string GetYearMonth(DateTime date)
+		{
+			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
+		}
+
+		/// <summary>
+		/// The number with a leading "0" when it has one digit.
+		/// </summary>
+		public static string ConvertToDoubleDigit(string number)
+		{
+			return number.Length >= 2 ? number : "0" + number;
 		}
 
 		#endregion
@@ -473,6 +474,39 @@ namespace CardioLog.API
 		public static string ConvertExceptionToString(Exception exception)
 		{
 			return exception.ToString();
+		}
+
+		#endregion
+
+		#region Trace
+
+		[ThreadStatic]
+		private static bool m_DebugMode;
+		[ThreadStatic]
+		private static StringBuilder m_Trace;
+
+		/// <summary>
+		/// Turns tracing on for the current request; setting it starts a new trace.
+		/// </summary>
+		public static bool DebugMode
+		{
+			get { return m_DebugMode; }
+			set { m_DebugMode = value; m_Trace = new StringBuilder(); }
+		}
+
+		/// <summary>
+		/// The trace gathered since DebugMode was set (the SQL the data engine ran).
+		/// </summary>
+		public static string Trace
+		{
+			get { return m_Trace == null ? string.Empty : m_Trace.ToString(); }
+		}
+
+		internal static void AddTrace(string text)
+		{
+			if (m_Trace == null)
+				m_Trace = new StringBuilder();
+			m_Trace.AppendLine(text);
 		}
 
 		#endregion
