@@ -21,6 +21,11 @@ namespace Tests
 	{
 		static readonly string CollectorUrl = Site.Root + "EventCollector/monitor.aspx";
 
+		/// <summary>
+		/// The collected events with a page (the running scheduling service adds CPU events of its own).
+		/// </summary>
+		const string UsageEvents = "SELECT id FROM tab_temp_event_log WHERE url IS NOT NULL";
+
 		static void Sql(string text, params object[] nameValues)
 		{
 			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[nameValues.Length / 2];
@@ -72,7 +77,7 @@ namespace Tests
 			string answer = Site.Get("EventCollector/monitor.aspx?username=DOMAIN%5Cbob&session=S1&browserType=IE&ip=10.0.0.7&P3=p3&events=" +
 				Uri.EscapeDataString(events));
 
-			DataRowCollection rows = Rows("SELECT id, eventtype, t, url, splocation, referrerId, X, Y, username, session, browser, ip, P3 FROM tab_temp_event_log ORDER BY id");
+			DataRowCollection rows = Rows("SELECT id, eventtype, t, url, splocation, referrerId, X, Y, username, session, browser, ip, P3 FROM tab_temp_event_log WHERE url IS NOT NULL ORDER BY id");
 			Assert.Equal(2, rows.Count);
 			Assert.Equal("<log><status id='0'>OK</status><event id='" + rows[0]["id"] + "'/></log>", answer);
 			Assert.Equal("http://portal/sites/a/default.aspx?x=1&y=2", rows[0]["url"]);
@@ -88,7 +93,7 @@ namespace Tests
 			ResetEvents();
 			string answer = Site.Get("EventCollector/monitor.aspx?events=" + Uri.EscapeDataString("<events>" + Event("t", "1", "u", "http://portal/") + "</events>"));
 			Assert.Equal("<log><status id='-1'><![CDATA[Error catched in EventCollector: Invalid event type '']]></status></log>", answer);
-			Assert.Equal(0, Rows("SELECT id FROM tab_temp_event_log").Count);
+			Assert.Equal(0, Rows(UsageEvents).Count);
 		}
 
 		[Fact]
@@ -98,7 +103,7 @@ namespace Tests
 			string answer = Site.Get("ValvaRo/tunnel.aspx?u=" + Uri.EscapeDataString(CollectorUrl) + "&browserType=Firefox&sessionId=S2&un=DOMAIN%5Cann&events=" +
 				Uri.EscapeDataString("<events>" + Event("t", "3", "et", "0", "u", "http://portal/sites/b/page.aspx") + "</events>"));
 
-			DataRowCollection rows = Rows("SELECT id, url, username, session, browser, ip FROM tab_temp_event_log");
+			DataRowCollection rows = Rows("SELECT id, url, username, session, browser, ip FROM tab_temp_event_log WHERE url IS NOT NULL");
 			Assert.Equal(1, rows.Count);
 			Assert.Equal("<log><status id='0'>OK</status><event id='" + rows[0]["id"] + "'/></log>", answer);
 			Assert.Equal(new object[] { "http://portal/sites/b/page.aspx", "DOMAIN\\ann", "S2", "Firefox", "127.0.0.1" },
@@ -135,7 +140,7 @@ namespace Tests
 			typeof(Maintenance).GetMethod("ActivateService", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(maintenance, null);
 
 			Assert.Equal(string.Empty, GlobalSettings.Get("Maintenance", "LastRun"));
-			Assert.Equal(1, Rows("SELECT id FROM tab_temp_event_log").Count);
+			Assert.Equal(1, Rows(UsageEvents).Count);
 		}
 
 		/// <summary>
@@ -167,11 +172,11 @@ namespace Tests
 				lastRun.Update();
 
 				Assert.Equal(1, Rows("SELECT id FROM tab_archive_event_log WHERE id = -1").Count);
-				DataRowCollection moved = Rows("SELECT id, url, value FROM tab_event_log ORDER BY id");
-				Assert.Equal(2, moved.Count);
+				DataRowCollection moved = Rows("SELECT url FROM tab_event_log WHERE url IS NOT NULL");
+				Assert.Equal(1, moved.Count);
 				Assert.Equal("http://portal/sites/a/1.aspx", moved[0]["url"]);
-				Assert.Equal(new object[] { cpu.Id, "12.5" }, new object[] { Convert.ToInt64(moved[1]["id"]), moved[1]["value"] });
-				Assert.Equal(0, Rows("SELECT id FROM tab_temp_event_log").Count);
+				Assert.Equal("12.5", Rows("SELECT value FROM tab_event_log WHERE id = " + cpu.Id)[0]["value"]);
+				Assert.Equal(0, Rows(UsageEvents).Count);
 				Assert.Equal(lastRun.Value, GlobalSettings.Get("Maintenance", "LastRun"));
 			}
 			finally
@@ -202,7 +207,7 @@ namespace Tests
 				}
 			Assert.Contains("Subject: CardioLog Warning: Page Views Limit Exceeded", mail);
 			Assert.Contains("administrator@mail.example", mail);
-			Assert.Equal(0, Rows("SELECT id FROM tab_temp_event_log").Count);
+			Assert.Equal(0, Rows(UsageEvents).Count);
 			Assert.Equal(1, Rows("SELECT id FROM tab_quarantine_event_log").Count);
 			ResetEvents();
 		}
