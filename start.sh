@@ -69,7 +69,12 @@ APPS="$APPS,/CardioLogLite:$ROOT/008_CardioLog/web"
 APPS="$APPS,/SP2007Tree:$ROOT/009_part/web"
 for d in 005_DalteRel 006_ValvaRo 007_ADTree 008_CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
 
-start fastcgi fastcgi-mono-server4 /applications="$APPS" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true
+# fastcgi-mono-server4 runs from a copy whose config keeps the process up when a thread throws, as .NET's legacy
+# policy does: Mono's LDAP client throws on its reader thread when a directory connection is closed.
+mkdir -p "$RUN/fastcgi"
+cp /usr/lib/mono/4.5/fastcgi-mono-server4.exe "$RUN/fastcgi/"
+echo '<configuration><dllmap dll="fpm_helper" target="libfpm_helper.so"/><runtime><legacyUnhandledExceptionPolicy enabled="1"/></runtime></configuration>' > "$RUN/fastcgi/fastcgi-mono-server4.exe.config"
+start fastcgi mono "$RUN/fastcgi/fastcgi-mono-server4.exe" /applications="$APPS" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true
 sed -e "s|@RUN@|$RUN|g" -e "s|@PORT@|$PORT|g" -e "s|@FASTCGI_PORT@|$FASTCGI_PORT|g" "$ROOT/nginx.conf" > "$RUN/nginx.conf"
 nginx -c "$RUN/nginx.conf" -p "$RUN"
 wait_port $FASTCGI_PORT
