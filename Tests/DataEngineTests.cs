@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Collections.Specialized;
 using System.Data;
@@ -82,7 +83,7 @@ namespace Tests
 		{
 			int[] values = new int[count];
 			for (int i = 0; i < at.Length; i += 2)
-				values[at[i]] = at[i + 1];
+				values[at[i]] += at[i + 1];
 			return string.Join(",", Array.ConvertAll(values, v => v.ToString())) + ",";
 		}
 
@@ -100,9 +101,18 @@ namespace Tests
 				Call(monthly, "FlexChart", "get", "<prefs/>") + Call(meter, "Meter", "get", "<prefs/>") + Call(table, "Report", "get", "<prefs/>") + "</calls>"));
 
 			Assert.Equal(Expected(60, 5, 2, 30, 1), Sets(doc, hourly));
-			Assert.Equal(Expected(24, 3, 2, 15, 1), Sets(doc, daily));
+			// in the first hours of a day the last hour's events are yesterday's too
+			List<int> yesterday = new List<int> { 3, 2, 15, 1 };
+			int yesterdayEvents = 3;
+			foreach (DateTime time in new[] { LastHour.AddMinutes(5), LastHour.AddMinutes(5).AddSeconds(20), LastHour.AddMinutes(30), LastHour.AddHours(-1) })
+				if (time.Date == Yesterday)
+				{
+					yesterday.AddRange(new[] { time.Hour, 1 });
+					yesterdayEvents++;
+				}
+			Assert.Equal(Expected(24, yesterday.ToArray()), Sets(doc, daily));
 			Assert.Equal(Expected(DateTime.DaysInMonth(LastMonth.Year, LastMonth.Month), 1, 1, 9, 3), Sets(doc, monthly));
-			Assert.Equal("3", doc.SelectSingleNode("//call[@controlId='" + meter + "']/data").InnerText.Split(new[] { "<value>", "</value>" }, StringSplitOptions.None)[1]);
+			Assert.Equal(yesterdayEvents.ToString(), doc.SelectSingleNode("//call[@controlId='" + meter + "']/data").InnerText.Split(new[] { "<value>", "</value>" }, StringSplitOptions.None)[1]);
 
 			XmlDocument report = new XmlDocument();
 			report.LoadXml(doc.SelectSingleNode("//call[@controlId='" + table + "']/data").InnerText);

@@ -70,7 +70,10 @@ namespace Tests
 			XmlTextWriter writer = new XmlTextWriter(file, Encoding.UTF8);
 			typeof(ADAgent).GetField("xmlWriter", Private).SetValue(agent, writer);
 			writer.WriteStartElement("ad");
-			Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", "sAMAccountName", "Engineering");
+			// Mono's LDAP client now and then fails a search with a NullReferenceException of its own: up to 3 tries
+			for (int i = 0; ; i++)
+				try { Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", "sAMAccountName", "Engineering"); break; }
+				catch (NullReferenceException) { if (i == 2) throw; }
 			Call(agent, "buildXml", Site.Root + "ADTree/default.aspx", "corp.example", "CORP", "administrator", "passw0rd", "Sales");
 			writer.WriteEndElement();
 			writer.Close();

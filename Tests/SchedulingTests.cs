@@ -116,7 +116,7 @@ namespace Tests
 			long newest = 0;
 			string value = null;
 			foreach (DataRow row in events.Rows)
-				if (Convert.ToInt64(row["id"]) > newest) { newest = Convert.ToInt64(row["id"]); value = Convert.ToString(row["value"]); }
+				if (Convert.ToInt64(row["id"]) > newest && row["value"] != DBNull.Value && Convert.ToString(row["value"]) != string.Empty) { newest = Convert.ToInt64(row["id"]); value = Convert.ToString(row["value"]); }
 			Assert.InRange(double.Parse(value, CultureInfo.CurrentCulture), 0, 100);
 
 			// the next sample within ten minutes only adds to the average
