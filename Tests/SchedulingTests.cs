@@ -58,7 +58,12 @@ namespace Tests
 		[Fact]
 		public void SchedulingServiceRunsItsHandlers()
 		{
-			// the seeded CPUAgent instance (interval schedule) runs at once, and its first run stores a CPU event
+			// the seeded CPUAgent instance (interval schedule) runs at once, and its first run stores a CPU event;
+			// the service is started again (through sc) as other tests empty the event tables
+			string service = Util.GetSchedulingServiceName();
+			CardioLog.API.SystemSettings.WinService.StopService(service);
+			s_StoredHere = CPUEvents().Rows.Count;
+			Assert.True(CardioLog.API.SystemSettings.WinService.StartService(service));
 			Assert.True(ServiceStoredACPUEvent(), "the service stored no CPU event");
 
 			string[] lines = File.ReadAllLines(ServiceLog);
