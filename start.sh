@@ -90,6 +90,7 @@ wait_port 2525
 # to it), lock file .run/scheduler.lock, output .run/scheduler.log. Its log folder, setting Maintenance/LogFilesPath,
 # is .run/Logs/ (the handlers and the console read the same setting).
 mkdir -p "$RUN/Logs"
+rm -f "$RUN"/*.lock   # mono-service's lock files, left behind when a service was killed while starting
 csharp -r:System.Data -e "using (var c = new System.Data.SqlClient.SqlConnection(\"Data Source=127.0.0.1,1433;Initial Catalog=CardioLog;User ID=cardiolog;Password=cardiolog\")) { c.Open(); var s = new System.Data.SqlClient.SqlCommand(\"stp_settings_set\", c); s.CommandType = System.Data.CommandType.StoredProcedure; s.Parameters.AddWithValue(\"@section\", \"Maintenance\"); s.Parameters.AddWithValue(\"@key\", \"LogFilesPath\"); s.Parameters.AddWithValue(\"@value\", \"$RUN/Logs/\"); s.ExecuteNonQuery(); }"
 SCHEDULER="$ROOT/001_CardioLogServices/bin"
 (cd "$SCHEDULER" && start scheduler env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" mono-service --no-daemon -l:"$RUN/scheduler.lock" -d:"$SCHEDULER" CardioLog.Services.exe)
