@@ -46,6 +46,13 @@ echo "started: http://127.0.0.1:$PORT/"
 start smtp /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:2525
 wait_port 2525
 
+# SharePoint stand-in: the farm's config database and two content databases in the SQL stand-in, holding a made-up
+# portal (stubs/SharePoint/*.sql, loaded by stubs/SharePoint/Load.cs when they have no tables yet); the SP2007Tree
+# adaptor (009) reads them.
+mkdir -p "$RUN/TreeCache"
+SHAREPOINT_SQL="$ROOT/stubs/SharePoint" csharp -r:System.Data "$ROOT/stubs/SharePoint/Load.cs"
+echo "loaded: SharePoint stand-in databases"
+
 # scheduling service (001) under mono-service, working directory its bin folder (the handlers' DLL path is relative
 # to it), lock file .run/scheduler.lock, output .run/scheduler.log. Its log folder, setting Maintenance/LogFilesPath,
 # is .run/Logs/ (the handlers and the console read the same setting).

@@ -17,10 +17,9 @@ using System.Data.SqlClient;
 using System.Xml;
 using System.IO;
 
-using DalteRio.API;
-using DalteRio.API.ErrorLoggers;
+using CardioLog.API;
+using CardioLog.API.ErrorLoggers;
 
-using SP2007TreeAPI;
 
 public partial class _default : System.Web.UI.Page
 {
@@ -473,7 +472,7 @@ public partial class _default : System.Web.UI.Page
     private System.Globalization.DateTimeFormatInfo dtfi_info = System.Globalization.DateTimeFormatInfo.InvariantInfo;
 
     private XmlTextWriter xml_writer;
-    private SP2007TreeAPI.SharePointTemplates spTemplates;
+    private SharepointTemplates spTemplates;
 
     #endregion
     #region methods
@@ -481,9 +480,6 @@ public partial class _default : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         Log.LogTypes = Log.GetLogTypes();
-
-        if (!DalteRio.API.ProductLicense.ProductFeatures.IsValidMOSS2007Adaptor)
-            throw new Exception("Your product license does not support the MOSS 2007 portal adaptor.");
 
         if (!string.IsNullOrEmpty(Request.Params["key"]))
         {
@@ -504,6 +500,9 @@ public partial class _default : System.Web.UI.Page
                 Response.End();        
             }
         }
+
+        if (!CardioLog.API.ProductLicense.ProductFeatures.IsValidMOSS2007Adaptor)
+            throw new Exception("Your product license does not support the MOSS 2007 portal adaptor.");
 
         // obtain and set initial page parameters
         isTestMode = false;
@@ -659,7 +658,7 @@ public partial class _default : System.Web.UI.Page
             if (Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
                 Util.WriteLog("Get templates", Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
 
-            spTemplates = new SP2007TreeAPI.SharePointTemplates(s_profile);
+            spTemplates = new SharepointTemplates(s_profile);
 
             if (getDocumentVersions)
                 getVersions();
@@ -810,19 +809,18 @@ public partial class _default : System.Web.UI.Page
 
     private void uploadData(string sourceSelectCommand, string sourceDbID)
     {
-        SqlConnection cn = new System.Data.SqlClient.SqlConnection(DalteRio.API.Util.ConnectionString);
+        SqlConnection cn = new System.Data.SqlClient.SqlConnection(CardioLog.API.Util.ConnectionString);
 
         DataSet iterationDataSet = null;
         DataTable sourceDT = null;
 
         try
         {
-            foreach (DictionaryEntry OneContentDB in hash_contentDBs)
             {
-                string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
+                string contentDB = getContentDBConnectionString(sourceDbID);
 
                 // Get data
-                iterationDataSet = DalteRio.API.Util.ExecuteDataset(contentDB, System.Data.CommandType.Text, sourceSelectCommand);
+                iterationDataSet = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, sourceSelectCommand);
                 sourceDT = iterationDataSet.Tables[0].Clone();
 
                 // Create new table
@@ -889,8 +887,8 @@ public partial class _default : System.Web.UI.Page
                 Util.WriteLog("Truncate sharepoint_tree_versions_load.", Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
 
             // Clear destination load table
-            Util.ExecuteNonQuery(Util.ConnectionString, System.Data.CommandType.StoredProcedure, "stp_sharepoint_tree_versions_load_truncate", DalteRio.API.Util.SQLCommandTimeoutDefault);
-            string lastModified = DalteRio.API.Util.ExecuteScalar(Util.ConnectionString, System.Data.CommandType.StoredProcedure, "stp_sharepoint_tree_versions_get_lastmodified");
+            Util.ExecuteNonQuery(Util.ConnectionString, System.Data.CommandType.StoredProcedure, "stp_sharepoint_tree_versions_load_truncate", CardioLog.API.Util.SQLCommandTimeoutDefault);
+            string lastModified = CardioLog.API.Util.ExecuteScalar(Util.ConnectionString, System.Data.CommandType.StoredProcedure, "stp_sharepoint_tree_versions_get_lastmodified");
 
             if (Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
                 Util.WriteLog("Last modified date for tab_sharepoint_tree_versions: " + lastModified, Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
@@ -916,7 +914,7 @@ public partial class _default : System.Web.UI.Page
             if (Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
                 Util.WriteLog("Copy rows to tab_sharepoint_tree_versions", Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
 
-            Util.ExecuteNonQuery(Util.ConnectionString, System.Data.CommandType.StoredProcedure, "stp_sharepoint_tree_versions_copy", DalteRio.API.Util.SQLCommandTimeout);
+            Util.ExecuteNonQuery(Util.ConnectionString, System.Data.CommandType.StoredProcedure, "stp_sharepoint_tree_versions_copy", CardioLog.API.Util.SQLCommandTimeout);
 
             if (Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
                 Util.WriteLog("End Document Versions", Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null); 
@@ -954,7 +952,7 @@ public partial class _default : System.Web.UI.Page
 
                     string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
-                    DataSet tempDS = DalteRio.API.Util.ExecuteDataset(contentDB, System.Data.CommandType.Text, databaseQuery);
+                    DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
                     webds.Merge(tempDS);
                     tempDS.Dispose();
                 }
@@ -1004,7 +1002,7 @@ public partial class _default : System.Web.UI.Page
                     {
                         string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
-                        DataSet tempDS = DalteRio.API.Util.ExecuteDataset(contentDB, System.Data.CommandType.Text, databaseQuery);
+                        DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
                         listsDS.Merge(tempDS);
                         tempDS.Dispose();
                     }
@@ -1051,7 +1049,7 @@ public partial class _default : System.Web.UI.Page
                     {
                         string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
-                        DataSet tempDS = DalteRio.API.Util.ExecuteDataset(contentDB, System.Data.CommandType.Text, databaseQuery);
+                        DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
                         listitemsDS.Merge(tempDS);
                         tempDS.Dispose();
                     }
@@ -1120,7 +1118,7 @@ public partial class _default : System.Web.UI.Page
                     {
                         string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
-                        DataSet tempDS = DalteRio.API.Util.ExecuteDataset(contentDB, System.Data.CommandType.Text, databaseQuery);
+                        DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
                         listitemsDS.Merge(tempDS);
                         tempDS.Dispose();
                     }
@@ -1152,7 +1150,7 @@ public partial class _default : System.Web.UI.Page
                                 }
                                 catch
                                 {
-                                    if (DalteRio.API.ErrorLoggers.Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
+                                    if (CardioLog.API.ErrorLoggers.Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
                                         Util.WriteLog("Cannot add row to listitemsDS, values:" + line.Replace('\t', SEPARATOR), Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
                                 }
                             }
@@ -1638,7 +1636,7 @@ public partial class _default : System.Web.UI.Page
                 {
                     string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
-                    DataSet tempDS = DalteRio.API.Util.ExecuteDataset(contentDB, System.Data.CommandType.Text, databaseQuery);
+                    DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
                     temds.Merge(tempDS);
                     tempDS.Dispose();
                 }
@@ -1705,7 +1703,7 @@ public partial class _default : System.Web.UI.Page
             try
             {
                 // load the site map data set                
-                sitemapDS = DalteRio.API.Util.ExecuteDataset(s_configDBCon, System.Data.CommandType.Text, sitemapQuery);
+                sitemapDS = CardioLog.API.Util.ExecuteDataSet(s_configDBCon, System.Data.CommandType.Text, sitemapQuery);
 
                 foreach (DataRow sitemapDR in sitemapDS.Tables[0].Rows)
                 {
@@ -1911,7 +1909,7 @@ public partial class _default : System.Web.UI.Page
         {
             string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObectID));
 
-            String urlCollXmlField = DalteRio.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
+            String urlCollXmlField = CardioLog.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
 
             string defaultRequestURIPath = "//fld[@name='m_Urls']/fld/object[fld[@name='m_Zone'][text()='Default']]/sFld[@name='m_RequestUri']";
 
@@ -1935,11 +1933,11 @@ public partial class _default : System.Web.UI.Page
         {
             string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObectID));
 
-            String urlCollXmlField = DalteRio.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
+            String urlCollXmlField = CardioLog.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
 
             string responseURIPath = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
 
-            ArrayList httpUrls = DalteRio.API.Util.GetTextNodes(urlCollXmlField, responseURIPath);
+            ArrayList httpUrls = CardioLog.API.Util.GetTextNodes(urlCollXmlField, responseURIPath);
 
             return httpUrls;
         }

@@ -177,7 +177,7 @@ AS
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions_load (
-	spid uniqueidentifier NOT NULL,
+	spid nvarchar(40) NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
@@ -188,7 +188,7 @@ CREATE TABLE tab_sharepoint_tree_versions_load (
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions (
-	spid uniqueidentifier NOT NULL,
+	spid nvarchar(40) NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,

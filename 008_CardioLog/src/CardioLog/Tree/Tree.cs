@@ -156,7 +156,7 @@ namespace CardioLog.Tree
                             + " ondblclick='s()' onclick='c()' oncontextmenu='cm()' state='0'><img src='/CardioLogLite/images/tree/empty.gif' align='absmiddle'> <img onclick='ic()' onerror='this.src=\"/CardioLogLite/images/tree/blank.gif\"' src='/CardioLogLite/images/tree/" + Encode(template) + ".gif' align='absmiddle'> {1}</nobr><ul id='ul{3}{0}' style='display:none;'><li><nobr><img src='/CardioLogLite/images/tree/empty.gif' align='absmiddle'> <img src='/CardioLogLite/images/tree/wait.gif' align='absmiddle'> Please wait...</nobr></li></ul></li>",
                             child.Id,
                             Encode(child.FriendlyName),
-                            Encode(child.Template),
+                            Encode(child.FriendlyName),
                             (int)type,
                             child.Id.ToString(),
                             Encode(child.Url));
