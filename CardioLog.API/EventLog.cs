@@ -76,9 +76,8 @@ namespace CardioLog.API
 			int fixedEvents = 0;
 			foreach (string table in new string[] { "tab_event_log", "tab_temp_event_log" })
 				fixedEvents += Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
-					"UPDATE " + table + " SET entityId = t.id, entityType = t.entityType FROM tab_sharepoint_tree t " +
-					"WHERE " + table + ".entityId IS NULL AND " + table + ".splocation = t.url AND t.isDeleted = 0 " +
-					"AND " + table + ".timestamp >= @from AND " + table + ".timestamp <= @to",
+					"UPDATE e SET entityId = t.id, entityType = t.entityType FROM " + table + " e INNER JOIN tab_sharepoint_tree t " +
+					"ON e.splocation = t.url WHERE e.entityId IS NULL AND t.isDeleted = 0 AND e.timestamp >= @from AND e.timestamp <= @to",
 					Util.Param("@from", from), Util.Param("@to", to));
 			message = fixedEvents + " lost events were linked to the portal tree.";
 		}

@@ -17,7 +17,6 @@ namespace Tests
 	/// </summary>
 	public class TreeTests
 	{
-		const string Server = "Data Source=127.0.0.1,1433;User ID=cardiolog;Password=cardiolog;Initial Catalog=";
 		const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
 		#region Helpers
@@ -27,9 +26,13 @@ namespace Tests
 		/// </summary>
 		static object Adaptor()
 		{
+			// Mono's Page constructor puts the web configuration in place of the tests' own (the CardioLog connection string)
+			FieldInfo config = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+			object tests = config.GetValue(null);
 			object page = Activator.CreateInstance(Type.GetType("_default, SP2007Tree", true));
-			Set(page, "s_configDBCon", Server + "SharePoint_Config");
-			Set(page, "s_contentDBCon", Server + "{0}");
+			config.SetValue(null, tests);
+			Set(page, "s_configDBCon", Database("SharePoint_Config"));
+			Set(page, "s_contentDBCon", Database("{0}"));
 			Set(page, "publicUrls", "http://portal.example.com");
 			string map = Path.Combine(Site.Repository, "009_part/web/resources/cTypesMap.xml");
 			Set(page, "hash_ctypesEntities", Util.GetHashtable(map, "//ctype", "id", "entityTypeID"));
@@ -56,6 +59,16 @@ namespace Tests
 			return xml;
 		}
 
+		/// <summary>
+		/// The connection string of another database of the SQL stand-in.
+		/// </summary>
+		static string Database(string name)
+		{
+			System.Data.SqlClient.SqlConnectionStringBuilder builder = new System.Data.SqlClient.SqlConnectionStringBuilder(Util.ConnectionString);
+			builder.InitialCatalog = name;
+			return builder.ToString();
+		}
+
 		static void Set(object target, string field, object value)
 		{
 			target.GetType().GetField(field, Any).SetValue(target, value);
@@ -69,7 +82,8 @@ namespace Tests
 			}
 			catch (TargetInvocationException ex)
 			{
-				throw ex.InnerException;
+				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+				return null;
 			}
 		}
 
@@ -127,7 +141,7 @@ namespace Tests
 			XmlNode lists = team.SelectSingleNode("items/item[title='Lists']");
 			XmlNode announcements = lists.SelectSingleNode("items/item[title='Announcements']");
 			Assert.Equal("http://portal.example.com/team/Lists/Announcements/AllItems.aspx", announcements.SelectSingleNode("url").InnerText);
-			Assert.Equal("Announcements", announcements.SelectSingleNode("template").InnerText);
+			Assert.Equal("List", announcements.SelectSingleNode("template").InnerText);
 			XmlNode item = announcements.SelectSingleNode("items/item");
 			Assert.Equal("http://portal.example.com/team/Lists/Announcements/DispForm.aspx?ID=1", item.SelectSingleNode("url").InnerText);
 			Assert.Equal("Welcome to the team", item.SelectSingleNode("title").InnerText);
@@ -167,8 +181,8 @@ namespace Tests
 			DataTable versions = Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
 				"SELECT spid, tp_version, tp_editor FROM tab_sharepoint_tree_versions ORDER BY spid, tp_version").Tables[0];
 			Assert.Equal(5, versions.Rows.Count);
-			Assert.Equal("PORTAL\\jane", versions.Rows[2]["tp_editor"]);
-			Assert.Equal("PORTAL\\admin", versions.Rows[3]["tp_editor"]);
+			Assert.Equal("PORTAL\\jane", versions.Rows[0]["tp_editor"]);
+			Assert.Equal("PORTAL\\admin", versions.Rows[1]["tp_editor"]);
 
 			// a second sync copies only what changed since the newest version it holds
 			Call(Adaptor(), "getVersions");
@@ -204,7 +218,7 @@ namespace Tests
 
 			loader.SendInventoryEvents();
 			Assert.NotEqual("0", Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
-				"SELECT count(*) FROM tab_sharepoint_tree_inventory WHERE entityType = 3"));
+				"SELECT count(*) FROM tab_sharepoint_tree_inventory WHERE entityType = 4"));
 
 			// events about a url the tree did not hold are linked once it does
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,

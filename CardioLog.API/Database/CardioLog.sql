@@ -167,9 +167,9 @@ GO
 
 CREATE PROCEDURE stp_sharepoint_tree_update
 AS
-	UPDATE tab_sharepoint_tree SET parentId = l.parentId, title = l.title, entityType = l.entityType, template = l.template,
+	UPDATE t SET parentId = l.parentId, title = l.title, entityType = l.entityType, template = l.template,
 		owner = l.owner, version = l.version, created = l.created, modified = l.modified, isDeleted = 0
-	FROM tab_sharepoint_tree_load l WHERE l.id = tab_sharepoint_tree.id AND l.dup = 0
+	FROM tab_sharepoint_tree t INNER JOIN tab_sharepoint_tree_load l ON l.id = t.id WHERE l.dup = 0
 	INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType, template, owner, version, created, modified)
 	SELECT id, parentId, url, title, entityType, template, owner, version, created, modified FROM tab_sharepoint_tree_load
 	WHERE dup = 0 AND id NOT IN (SELECT id FROM tab_sharepoint_tree)

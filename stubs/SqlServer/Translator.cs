@@ -498,6 +498,28 @@ namespace SqlServer
 				if (name == "@@identity") return "numeric(38,0)";
 				return name.StartsWith("@@") ? "int" : m_Session.VariableType(name);
 			}
+			if (t[x].Is("CASE") && t[y - 1].Is("END"))
+			{
+				// a CASE has its branches' type: text when the first branch (THEN/ELSE) that says a type is text or holds a string
+				for (int i = x + 1, depth = 0; i < y - 1; i++)
+				{
+					if (t[i].Kind == TokenKind.LParen) { i = Match(t, i); continue; }
+					if (t[i].Is("CASE")) depth++;
+					else if (t[i].Is("END")) depth--;
+					if (depth > 0 || !(t[i].Is("THEN") || t[i].Is("ELSE"))) continue;
+					int j = i + 1;
+					for (int d = 0; j < y - 1 && (d > 0 || !(t[j].Is("WHEN") || t[j].Is("ELSE"))); j++)
+						if (t[j].Kind == TokenKind.LParen) j = Match(t, j);
+						else if (t[j].Is("CASE")) d++;
+						else if (t[j].Is("END")) d--;
+					string hint = Hint(t, i + 1, j);
+					bool text = hint != null && hint.Contains("char");
+					for (int k = i + 1; k < j; k++) text |= t[k].Kind == TokenKind.String;
+					if (text) return "nvarchar(4000)";
+					if (hint != null) return hint;
+				}
+				return null;
+			}
 			if (t[x].Kind != TokenKind.Word || x + 1 >= y || t[x + 1].Kind != TokenKind.LParen || Match(t, x + 1) + 1 < y)
 			{
 				// expr AS alias / expr alias
