@@ -264,6 +264,9 @@ namespace Tests
 			teamChildren[0].Rename("Team lists");
 			Assert.DoesNotContain("Team lists", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + team));
 			Assert.Contains("Team lists", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&cached=false&treeType=0&id=" + team));
+			// TreeWF's clear empties the cache too
+			Assert.Contains("<file>", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=clear"));
+			Assert.Empty(Directory.GetFiles(cache));
 		}
 
 		[Fact]
@@ -301,7 +304,7 @@ namespace Tests
 			string template = "<sharepointtemplate><language>1033</language><configuration>0</configuration><template>1</template><name>{0}</name></sharepointtemplate>";
 			foreach (string name in new string[] { "Team Site", "Team Site (2007)" })
 				Assert.Contains("OK", Post("CardioLogAPI/Settings.asmx", "LoadSharePointTemplates",
-					"<LoadSharePointTemplates xmlns=\"http://tempuri.org/\"><xml><templates>" + string.Format(template, name) + "</templates></xml></LoadSharePointTemplates>"));
+					"<LoadSharePointTemplates xmlns=\"http://tempuri.org/\"><xml><templates xmlns=\"\">" + string.Format(template, name) + "</templates></xml></LoadSharePointTemplates>"));
 
 			Assert.Equal("Team Site (2007)", new SharepointTemplates(1, 0, 1033).Name);
 			Assert.Equal("Team Site (2007)", new SharepointTemplates(string.Empty).Templates["1033_1_0"]);

@@ -66,7 +66,7 @@ namespace CardioLog.Tree
 					string path = ConfigurationSettings.AppSettings["cacheDirectory"];
 					if (!path.EndsWith("\\"))
 						path += "\\";
-					string[] files = System.IO.Directory.GetFiles(path);
+					string[] files = System.IO.Directory.GetFiles(path.TrimEnd('\\'));
 					for (int i=0; i<files.Length; i++)
 					{
 						if (System.Text.RegularExpressions.Regex.Match(files[i], System.Text.RegularExpressions.Regex.Replace(this.connectedUsername, @"\\", ".")).Success)

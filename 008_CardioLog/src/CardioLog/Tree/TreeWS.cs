@@ -22,7 +22,7 @@ namespace CardioLog.Tree {
 			try {
 				string cacheDirectory = ConfigurationSettings.AppSettings["cacheDirectory"] as string;
 				if (!cacheDirectory.EndsWith("\\")) cacheDirectory += "\\";
-				string[] files = Directory.GetFiles(cacheDirectory);
+				string[] files = Directory.GetFiles(cacheDirectory.TrimEnd('\\'));
 				foreach (string file in files) {
 					File.Delete(file);
 				}
@@ -38,7 +38,7 @@ namespace CardioLog.Tree {
 			try {
 				string cacheDirectory = ConfigurationSettings.AppSettings["cacheDirectory"] as string;
 				if (!cacheDirectory.EndsWith("\\")) cacheDirectory += "\\";
-				string[] files = Directory.GetFiles(cacheDirectory);
+				string[] files = Directory.GetFiles(cacheDirectory.TrimEnd('\\'));
 				for (int i=0; i<files.Length; i++) {
 					Match m = Regex.Match(files[i], Regex.Replace(username, "\\\\", "."), RegexOptions.IgnoreCase);
 					if (m.Success)
