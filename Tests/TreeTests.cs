@@ -19,18 +19,31 @@ namespace Tests
 	{
 		const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
+		static TreeTests()
+		{
+			OwnConfiguration();
+		}
+
 		#region Helpers
+
+		/// <summary>
+		/// Puts the tests' own configuration (Tests.dll.config: the CardioLog connection string) back in place of the
+		/// web configuration that Mono's Page constructor switches to.
+		/// </summary>
+		static void OwnConfiguration()
+		{
+			Type client = typeof(System.Configuration.ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+			typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)
+				.SetValue(null, Activator.CreateInstance(client, true));
+		}
 
 		/// <summary>
 		/// An adaptor page with what Page_Load sets up for the default profile, past its licence check.
 		/// </summary>
 		static object Adaptor()
 		{
-			// Mono's Page constructor puts the web configuration in place of the tests' own (the CardioLog connection string)
-			FieldInfo config = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-			object tests = config.GetValue(null);
 			object page = Activator.CreateInstance(Type.GetType("_default, SP2007Tree", true));
-			config.SetValue(null, tests);
+			OwnConfiguration();
 			Set(page, "s_configDBCon", Database("SharePoint_Config"));
 			Set(page, "s_contentDBCon", Database("{0}"));
 			Set(page, "publicUrls", "http://portal.example.com");
