@@ -272,14 +272,15 @@ namespace Tests
 			Assert.True(new TreeWS(Site.Root + "CardioLogLite/Tree/TreeWS.asmx").Invalidate());
 			Assert.Empty(Directory.GetFiles(cache));
 
-			// the cache is used until it is invalidated
+			// the cache is used until it is invalidated, also after a tree update
 			Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + team);
 			teamChildren[0].Rename("Team lists");
+			new OMLoader().UpdateTree();
 			Assert.DoesNotContain("Team lists", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + team));
-			Assert.Contains("Team lists", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&cached=false&treeType=0&id=" + team));
 			// TreeWF's clear empties the cache too
 			Assert.Contains("<file>", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=clear"));
 			Assert.Empty(Directory.GetFiles(cache));
+			Assert.Contains("Team lists", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + team));
 		}
 
 		[Fact]
