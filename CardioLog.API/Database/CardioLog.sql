@@ -238,9 +238,9 @@ GO
 
 CREATE PROCEDURE stp_sharepoint_tree_update
 AS
-	UPDATE tab_sharepoint_tree SET parentId = l.parentId, title = l.title, entityType = l.entityType, template = l.template,
+	UPDATE t SET parentId = l.parentId, title = l.title, entityType = l.entityType, template = l.template,
 		owner = l.owner, version = l.version, created = l.created, modified = l.modified, isDeleted = 0
-	FROM tab_sharepoint_tree_load l WHERE l.id = tab_sharepoint_tree.id AND l.dup = 0
+	FROM tab_sharepoint_tree t INNER JOIN tab_sharepoint_tree_load l ON l.id = t.id WHERE l.dup = 0
 	INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType, template, owner, version, created, modified)
 	SELECT id, parentId, url, title, entityType, template, owner, version, created, modified FROM tab_sharepoint_tree_load
 	WHERE dup = 0 AND id NOT IN (SELECT id FROM tab_sharepoint_tree)
@@ -248,7 +248,7 @@ AS
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions_load (
-	spid uniqueidentifier NOT NULL,
+	spid nvarchar(40) NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
@@ -259,7 +259,7 @@ CREATE TABLE tab_sharepoint_tree_versions_load (
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions (
-	spid uniqueidentifier NOT NULL,
+	spid nvarchar(40) NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
