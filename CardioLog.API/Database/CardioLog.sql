@@ -373,6 +373,7 @@ CREATE TABLE tab_reports_schedule (
 	treeName nvarchar(256) NOT NULL,
 	nextRun datetime NOT NULL
 )
+GO
 
 -- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
 -- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
