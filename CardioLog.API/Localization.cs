@@ -21,6 +21,14 @@ namespace CardioLog.API
 		#region Methods
 
 		/// <summary>
+		/// The date as the format writes it.
+		/// </summary>
+		public static string GetDate(DateTime date, DateUtil.CardioLogDateFormat format)
+		{
+			return date.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>
 		/// The text of the key without its '$' marks; a key with no text of its own is its own text.
 		/// </summary>
 		public static string getText(string key)

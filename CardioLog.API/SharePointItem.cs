@@ -21,6 +21,10 @@ namespace CardioLog.API
 		private bool m_IsDeleted;
 		private SharePointItem m_Parent;
 		private ArrayList m_Children = new ArrayList();
+		private bool m_IsTrial;
+		private bool m_InsertPermission = true;
+		private bool m_UpdatePermission = true;
+		private bool m_DeletePermission = true;
 
 		#endregion
 
@@ -37,6 +41,22 @@ namespace CardioLog.API
 			m_Type = EntityType.Get(Convert.ToInt16(row["entityType"])) ?? EntityType.Null;
 			m_Template = row["template"] == DBNull.Value ? null : row["template"].ToString();
 			m_IsDeleted = Convert.ToBoolean(row["isDeleted"]);
+		}
+
+		/// <summary>
+		/// The item of a virtual tree (a row of tab_vt_items).
+		/// </summary>
+		internal SharePointItem(DataRow row, VirtualTreePermissions permissions)
+		{
+			m_Id = (Guid)row["id"];
+			m_ParentId = row["parentId"] == DBNull.Value ? Guid.Empty : (Guid)row["parentId"];
+			m_Url = row["url"].ToString();
+			m_Title = m_Name = row["name"].ToString();
+			m_Type = EntityType.Get(Convert.ToInt16(row["entityType"])) ?? EntityType.Null;
+			m_IsTrial = Convert.ToBoolean(row["isTrial"]);
+			m_InsertPermission = permissions.AllowInsert;
+			m_UpdatePermission = permissions.AllowUpdate;
+			m_DeletePermission = permissions.AllowDelete;
 		}
 
 		#region Props
@@ -57,6 +77,50 @@ namespace CardioLog.API
 		public string Url
 		{
 			get { return m_Url; }
+			set { m_Url = value; }
+		}
+
+		/// <summary>
+		/// The item's name (its friendly name); setting it changes the copy in memory (VTManager.Update stores it).
+		/// </summary>
+		public string Name
+		{
+			get { return FriendlyName; }
+			set { m_Name = value; }
+		}
+
+		/// <summary>
+		/// The portal's title of the item.
+		/// </summary>
+		public string Title
+		{
+			get { return m_Title; }
+		}
+
+		/// <summary>
+		/// True for a report of the trial.
+		/// </summary>
+		public bool IsTrial
+		{
+			get { return m_IsTrial; }
+		}
+
+		/// <summary>
+		/// Whether the connected user may add items under this one, change it or delete it (true for portal items).
+		/// </summary>
+		public bool InsertPermission
+		{
+			get { return m_InsertPermission; }
+		}
+
+		public bool UpdatePermission
+		{
+			get { return m_UpdatePermission; }
+		}
+
+		public bool DeletePermission
+		{
+			get { return m_DeletePermission; }
 		}
 
 		/// <summary>

@@ -119,6 +119,11 @@ namespace CardioLog.API
 		/// </summary>
 		public static int RetryCallWebServiceInterval { get { return AppSetting("RetryCallWebServiceInterval", 30000); } }
 
+		/// <summary>
+		/// Milliseconds to wait for a page this program asks for (appSetting webRequestTimeout, default 14400000 = 4 hours).
+		/// </summary>
+		public static int WebRequestTimeout { get { return AppSetting("webRequestTimeout", 14400000); } }
+
 		private static int AppSetting(string key, int defaultValue)
 		{
 			int value;
@@ -208,11 +213,12 @@ namespace CardioLog.API
 
 		/// <summary>
 		/// Drops the tree cached under the user's or tree's name (e.g. "CONTEXT_BASED") from this program's cache, so it
-		/// is read again when next used.
+		/// is read again when next used; returns the tree as read now.
 		/// </summary>
-		public static void Refresh(string userOrTree)
+		public static VTManager Refresh(string userOrTree)
 		{
 			System.Web.HttpRuntime.Cache.Remove(userOrTree);
+			return new VTManager(userOrTree, userOrTree);
 		}
 
 		#endregion
@@ -267,6 +273,38 @@ namespace CardioLog.API
 			return new VTManager(username, connectedUsername);
 		}
 
+		/// <summary>
+		/// The virtual tree of the name (CARDIOLOG_REPORTS, CONTEXT_BASED or a user), as read now.
+		/// </summary>
+		public static VTManager VTManager(string treeName)
+		{
+			return new VTManager(treeName, treeName);
+		}
+
+		/// <summary>
+		/// The virtual tree of the name, as read now (the flag is not used).
+		/// </summary>
+		public static VTManager VTManager(string treeName, bool reserved)
+		{
+			return new VTManager(treeName, treeName);
+		}
+
+		/// <summary>
+		/// Deletes the cached control data (tab_controls_cache); returns the error text, empty when it went well.
+		/// </summary>
+		public static string DeleteControlsCache()
+		{
+			try
+			{
+				ExecuteNonQuery(ConnectionString, CommandType.Text, "DELETE FROM tab_controls_cache");
+				return string.Empty;
+			}
+			catch (Exception ex)
+			{
+				return ex.Message;
+			}
+		}
+
 		#endregion
 
 		#region Text and XML
@@ -310,6 +348,14 @@ namespace CardioLog.API
 			doc.LoadXml(xml);
 			XmlNode node = doc.SelectSingleNode(xpath);
 			return node == null ? string.Empty : node.InnerText;
+		}
+
+		/// <summary>
+		/// The value of the first attribute of the XML text that matches the XPath, empty when none does.
+		/// </summary>
+		public static string GetAttributeValue(string xml, string xpath)
+		{
+			return GetTextNode(xml, xpath);
 		}
 
 		/// <summary>

@@ -266,9 +266,9 @@ namespace CardioLog.Services.SystemServices
 
                         string baseUrl = m_Params["reportWebService"].ToString();
                         
-                        int apos = baseUrl.ToLower().IndexOf("cardiolog/data", 0, baseUrl.Length);
+                        int apos = baseUrl.ToLower().LastIndexOf("/data/") + 1;
                         baseUrl = baseUrl.Substring(0, apos);
-                        string location = baseUrl + "CardioLog/clreport/index.aspx?entityId=" + reportId;
+                        string location = baseUrl + "clreport/index.aspx?entityId=" + reportId;
                     
                         string body = "";
                         System.Data.DataRow dr = API.CLReport.GetSpecificReportDetails(reportId);

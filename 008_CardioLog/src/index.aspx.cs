@@ -101,7 +101,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
     {
         try
         {
-            if ( !ProductLicense.ProductFeatures.IsValidProductLicense )
+            if ( !CardioLog.API.ProductLicense.ProductFeatures.IsValidProductLicense )
             {
                 Response.Redirect("/CardioLogLite/LicenseExpired.aspx");
             }
@@ -588,7 +588,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             XmlNode dataNode = controlDataNode.SelectSingleNode("data");
             XmlDocument parsedDoc = new XmlDocument();
             parsedDoc.LoadXml(dataNode.InnerText);
-            XmlNode columnsNode = controlDataNode.SelectSingleNode("//columns");
+            XmlNode columnsNode = controlDataNode.SelectSingleNode(".//columns");
             HtmlTableRow tableTitleTR = createTableRowTitle(parsedDoc);
             controlTable.Controls.Add(tableTitleTR);
             HtmlTableRow tableTR = createTable(id, parsedDoc, columnsNode);
@@ -982,7 +982,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             }
             ((ArrayList)layout[column]).Add(rows[i]);
         }
-        if (layout.ContainsKey(0) && rows.Length > controlIndex)
+        if (layout.ContainsKey(0) && ((ArrayList)layout[0]).Count > controlIndex)
         {
             int status = Convert.ToInt32(((DataRow)((ArrayList)layout[0])[controlIndex])["status"].ToString());
             if (status != 0) // active

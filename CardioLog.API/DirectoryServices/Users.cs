@@ -14,6 +14,7 @@ namespace CardioLog.API.DirectoryServices
 		private int m_UserId;
 		private string m_UserAccountName;
 		private string m_UserMail;
+		private string m_UserName;
 
 		#endregion
 
@@ -35,6 +36,14 @@ namespace CardioLog.API.DirectoryServices
 		public string UserMail
 		{
 			get { return m_UserMail; }
+		}
+
+		/// <summary>
+		/// The display name.
+		/// </summary>
+		public string UserName
+		{
+			get { return m_UserName; }
 		}
 
 		#endregion
@@ -59,10 +68,19 @@ namespace CardioLog.API.DirectoryServices
 			return Select("userMail <> '' AND (userMail LIKE '%' + @term + '%' OR userName LIKE '%' + @term + '%') ORDER BY userMail", term);
 		}
 
+		/// <summary>
+		/// The user with the account name (DOMAIN\sam), null when there is none.
+		/// </summary>
+		public static Users GetUser(string userAccountName)
+		{
+			Users[] users = Select("userAccountName = @term", userAccountName);
+			return users.Length == 0 ? null : users[0];
+		}
+
 		private static Users[] Select(string where, string term)
 		{
 			DataSet ds = Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
-				"SELECT userId, userAccountName, userMail FROM tab_users WHERE " + where, Util.Param("@term", term));
+				"SELECT userId, userAccountName, userMail, userName FROM tab_users WHERE " + where, Util.Param("@term", term));
 			List<Users> users = new List<Users>();
 			foreach (DataRow row in ds.Tables[0].Rows)
 			{
@@ -70,6 +88,7 @@ namespace CardioLog.API.DirectoryServices
 				user.m_UserId = Convert.ToInt32(row["userId"]);
 				user.m_UserAccountName = Convert.ToString(row["userAccountName"]);
 				user.m_UserMail = Convert.ToString(row["userMail"]);
+				user.m_UserName = Convert.ToString(row["userName"]);
 				users.Add(user);
 			}
 			return users.ToArray();

@@ -7,7 +7,7 @@ namespace DalteRio.Reports
     using System.Web.Services;
     using System.Web.Services.Protocols;
 	using System.Text;
-	using DalteRio.API;
+	using CardioLog.API;
 
 	public class contextBasedReportWS : System.Web.Services.WebService
 	{
@@ -36,7 +36,7 @@ namespace DalteRio.Reports
         {
             try
             {
-				SPInfo si = Util.SPManager[url];
+				SharePointItem si = Util.SPManager[url];
 				EntityType et = si.Type;
 
 				StringBuilder sb = new StringBuilder();

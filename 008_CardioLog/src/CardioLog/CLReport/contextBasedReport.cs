@@ -20,6 +20,8 @@ using System.Xml.Schema;
 
 namespace CardioLog.CLReport
 {
+    using CLPage = CardioLog.API.CLPage;
+    using Users = CardioLog.API.DirectoryServices.Users;
     public partial class contextBasedReport : System.Web.UI.Page, System.Web.SessionState.IRequiresSessionState
     {
         private String url = String.Empty;
@@ -501,7 +503,7 @@ namespace CardioLog.CLReport
 
                 if (userName != string.Empty)
                 {
-                    Users tmpUser = CardioLog.API.Users.GetUser(userName);
+                    Users tmpUser = Users.GetUser(userName);
                     if (tmpUser != null && tmpUser.UserName != "")
                         contextBasedRptDescription = contextBasedRptDescription + " For " + tmpUser.UserName;
                     else
@@ -536,7 +538,7 @@ namespace CardioLog.CLReport
 
                 if (userName != string.Empty)
                 {
-                    user = CardioLog.API.Users.GetUser(userName);
+                    user = Users.GetUser(userName);
                     if (user != null)
                         userId = user.UserId.ToString();
                 }

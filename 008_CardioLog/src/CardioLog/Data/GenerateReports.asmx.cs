@@ -7,7 +7,7 @@ using System.Net;
 using System.Web.Configuration;
 using System.Configuration;
 using System.IO;
-using API.Window;
+using CardioLog.API;
 using System.Data.SqlClient;
 using System.Globalization;
 
@@ -55,7 +55,7 @@ namespace CardioLog.Data
 				using(HttpWebResponse httpResponse = (HttpWebResponse)webRequest.GetResponse())
 				{
 					DateTime d = new DateTime(executionDate);
-					return "Report for "+ d.ToString("dd/MM/yyyy hh:mm") + " was created";
+					return "Report for "+ d.ToString("dd/MM/yyyy HH:mm") + " was created";
 				}
 			}
 			catch (Exception ex) 
@@ -87,7 +87,7 @@ namespace CardioLog.Data
 		{
 			IFormatProvider format = new CultureInfo("he-IL", false);
 			try{
-			DateTime d = DateTime.ParseExact(executionDate, "yyyyMMddhhmmss",format);
+			DateTime d = DateTime.ParseExact(executionDate, "yyyyMMddHHmmss",format);
 			return GenerateReport(username, password, d.Ticks, reportId);
 			}
 			catch (Exception ex)	{

@@ -17,6 +17,8 @@ using System.Web.UI.HtmlControls;
 using CardioLog.API;
 
 namespace CardioLog.Data {
+    using CLPage = CardioLog.API.CLPage;
+    using CLReport = CardioLog.API.CLReport;
     public class Migrated_GenerateReports : GenerateReports, System.Web.SessionState.IRequiresSessionState
     {
         private string reportId = string.Empty;

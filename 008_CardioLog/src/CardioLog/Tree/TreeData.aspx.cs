@@ -14,6 +14,8 @@ using CardioLog.API;
 
 namespace CardioLog.Tree
 {
+	using CLPage = CardioLog.API.CLPage;
+	using CLReport = CardioLog.API.CLReport;
 	public class TreeData : System.Web.UI.Page
 	{
 		private string action = string.Empty;
@@ -99,7 +101,7 @@ namespace CardioLog.Tree
 
 		public string searchNodes()
 		{
-			if (ProductLicense.ProductFeatures.IsValidAnalysisCenter)
+			if (CardioLog.API.ProductLicense.ProductFeatures.IsValidAnalysisCenter)
 			{
 				StringBuilder xml = new StringBuilder("<call>");
 				string searchOn	= Request.Params["searchon"] != null ? Request.Params["searchOn"].ToString() : "friendlyname";
