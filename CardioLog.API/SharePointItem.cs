@@ -22,6 +22,7 @@ namespace CardioLog.API
 		private SharePointItem m_Parent;
 		private ArrayList m_Children = new ArrayList();
 		private bool m_IsTrial;
+		private bool m_Virtual;
 		private bool m_InsertPermission = true;
 		private bool m_UpdatePermission = true;
 		private bool m_DeletePermission = true;
@@ -54,6 +55,7 @@ namespace CardioLog.API
 			m_Title = m_Name = row["name"].ToString();
 			m_Type = EntityType.Get(Convert.ToInt16(row["entityType"])) ?? EntityType.Null;
 			m_IsTrial = Convert.ToBoolean(row["isTrial"]);
+			m_Virtual = true;
 			m_InsertPermission = permissions.AllowInsert;
 			m_UpdatePermission = permissions.AllowUpdate;
 			m_DeletePermission = permissions.AllowDelete;
@@ -145,11 +147,11 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
-		/// The tree's synthetic root is hidden.
+		/// The portal tree's synthetic root is hidden (a virtual tree's root is its "Reports" folder).
 		/// </summary>
 		public bool Hidden
 		{
-			get { return m_Parent == null; }
+			get { return m_Parent == null && !m_Virtual; }
 		}
 
 		/// <summary>

@@ -6,7 +6,7 @@ namespace CardioLog.API
 {
 	/// <summary>
 	/// A virtual tree (tab_vt_items): the report trees CARDIOLOG_REPORTS and CONTEXT_BASED, or a user's personal tree,
-	/// with the connected user's permissions on each item. Its root is made when the tree is first read.
+	/// with the connected user's permissions on each item. Its root, the folder "Reports", is made when the tree is first read.
 	/// </summary>
 	public class VTManager
 	{
@@ -35,7 +35,7 @@ namespace CardioLog.API
 				"SELECT id, parentId, entityType, name, url, isTrial FROM tab_vt_items WHERE treeName = @treeName", Util.Param("@treeName", m_TreeName)).Tables[0];
 			if (table.Rows.Count == 0)
 			{
-				Insert(Guid.NewGuid(), Guid.Empty, EntityType.Folder, m_TreeName, string.Empty, string.Empty);
+				Insert(Guid.NewGuid(), Guid.Empty, EntityType.Folder, "Reports", string.Empty, string.Empty);
 				Load();
 				return;
 			}

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="CardioLog.Data.Migrated_GenerateReports" ContentType="text/xml" EnableViewState="false" %><root id="root" runat="server" />

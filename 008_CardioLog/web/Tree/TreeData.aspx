@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="CardioLog.Tree.TreeData" ContentType="text/xml" EnableViewState="false" %><%= handleAction() %>
