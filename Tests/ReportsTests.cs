@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Xml;
+using CardioLog.API;
+using CardioLog.Services.SystemServices;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// Reports: snapshots generated and stored (008 GenerateReports), scheduled reports and their mail (002
+	/// CardioLogScheduler, behind its licence check), the Report Center's tables and a context report, the report actions
+	/// of TreeData, and the console home's trees (behind its licence check).
+	/// </summary>
+	public class ReportsTests
+	{
+		#region Helpers
+
+		const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+		static readonly Guid PortalRoot = new Guid("7e570000-0000-0000-0000-000000000001");
+		static readonly Guid PortalSite = new Guid("7e570000-0000-0000-0000-000000000002");
+		static readonly Guid OtherSite = new Guid("7e570000-0000-0000-0000-000000000003");
+		const string SiteUrl = "http://portal.example.com/sites/reports";
+		const string Template = "5a1e0000-0000-0000-0000-000000000001";
+
+		static void Sql(string sql, params object[] args)
+		{
+			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[args.Length / 2];
+			for (int i = 0; i < parameters.Length; i++)
+				parameters[i] = Util.Param((string)args[2 * i], args[2 * i + 1]);
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, sql, parameters);
+		}
+
+		static DataRowCollection Rows(string sql, params object[] args)
+		{
+			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[args.Length / 2];
+			for (int i = 0; i < parameters.Length; i++)
+				parameters[i] = Util.Param((string)args[2 * i], args[2 * i + 1]);
+			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, sql, parameters).Tables[0].Rows;
+		}
+
+		static object Call(object target, string method, params object[] args)
+		{
+			try
+			{
+				return target.GetType().GetMethod(method, Any).Invoke(target, args);
+			}
+			catch (TargetInvocationException ex)
+			{
+				throw ex.InnerException;
+			}
+		}
+
+		/// <summary>
+		/// Empty report trees and history; a portal of a root and two sites; three page views of the site today at
+		/// 10:00 and two yesterday at 13:00.
+		/// </summary>
+		static void Reset()
+		{
+			foreach (string table in new string[] { "tab_vt_items", "tab_vt_permissions", "tab_reports", "tab_reports_schedule", "tab_reports_history",
+				"tab_context_based_reports", "tab_sharepoint_tree", "tab_event_log" })
+				Sql("DELETE FROM " + table);
+			Sql("DELETE FROM tab_pages_controls WHERE owner <> 'DEFAULT'");
+			Sql("DELETE FROM tab_pages WHERE owner <> 'DEFAULT'");
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, NULL, 'http://Root/', 'All', 5)", "@id", PortalRoot);
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parent, @url, 'Reports Site', 2)", "@id", PortalSite, "@parent", PortalRoot, "@url", SiteUrl);
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parent, 'http://portal.example.com/sites/other', 'Other Site', 2)", "@id", OtherSite, "@parent", PortalRoot);
+			GlobalSettings.Set("OMAgent", "TreeUpdated", Guid.NewGuid().ToString());
+			DateTime[] times = { DateTime.Today.AddHours(10), DateTime.Today.AddHours(10), DateTime.Today.AddHours(10), DateTime.Today.AddHours(-11), DateTime.Today.AddHours(-11) };
+			for (int i = 0; i < times.Length; i++)
+				Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url, splocation) VALUES (@id, @time, 0, @url, @url)", "@id", i + 1, "@time", times[i], "@url", SiteUrl + "/default.aspx");
+		}
+
+		static string TreeData(string query)
+		{
+			return Site.Get("CardioLogLite/Tree/TreeData.aspx?userName=CARDIOLOG_REPORTS&treeType=5&" + query);
+		}
+
+		static Guid ReportsRoot
+		{
+			get { return Util.VTManager("CARDIOLOG_REPORTS").Root.Id; }
+		}
+
+		static Guid ReportId(string name)
+		{
+			return (Guid)Rows("SELECT id FROM tab_vt_items WHERE name = @name", "@name", name)[0]["id"];
+		}
+
+		/// <summary>
+		/// A daily report of the site from the template "Site Usage", made through TreeData.
+		/// </summary>
+		static Guid NewReport(string name)
+		{
+			string xml = TreeData("action=createReportFromTemplate&entityName=" + name + "&entityParentId=" + ReportsRoot + "&basedOnId=" + PortalSite +
+				"&basedOnTemplateId=" + Template + "&scheduleType=1");
+			Assert.Contains("<NAME><![CDATA[" + name + "]]></NAME>", xml);
+			return ReportId(name);
+		}
+
+		static string Soap(string path, string action, string body)
+		{
+			using (WebClient client = new WebClient())
+			{
+				client.Headers["Content-Type"] = "text/xml; charset=utf-8";
+				client.Headers["SOAPAction"] = "\"http://tempuri.org/" + action + "\"";
+				return client.UploadString(Site.Root + path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+					"<" + action + " xmlns=\"http://tempuri.org/\">" + body + "</" + action + "></soap:Body></soap:Envelope>");
+			}
+		}
+
+		static string MailsSince(long position, string expected)
+		{
+			string log = Path.Combine(Site.Repository, ".run", "smtp.log");
+			string mail = string.Empty;
+			for (int i = 0; i < 20 && !mail.Contains(expected); i++, Thread.Sleep(250))
+				using (FileStream stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+				{
+					stream.Seek(position, SeekOrigin.Begin);
+					mail = new StreamReader(stream).ReadToEnd();
+				}
+			return mail;
+		}
+
+		#endregion
+
+		[Fact]
+		public void GenerateReports_StoresASnapshotOfEachControl()
+		{
+			Reset();
+			Guid report = NewReport("Usage");
+
+			XmlDocument response = new XmlDocument();
+			response.LoadXml(Site.Get("CardioLogLite/data/GenerateReports.aspx?reportId=" + report));
+			XmlNodeList calls = response.SelectNodes("/root/report/call");
+			Assert.Equal(3, calls.Count);
+			Assert.Equal("0:" + PortalSite, calls[0].SelectSingleNode("prefs/prefs/entityId").InnerText);
+			Assert.Contains("<td>3</td>", calls[1].SelectSingleNode("data").InnerText.Replace(" ", string.Empty));
+
+			DataRowCollection history = Rows("SELECT data, autoGenerated FROM tab_reports_history WHERE reportId = @id", "@id", report);
+			Assert.Equal(1, history.Count);
+			Assert.Equal(3, new XmlDocumentHelper(history[0]["data"].ToString()).Count("/report/call"));
+			Assert.Equal("0", history[0]["autoGenerated"].ToString());
+
+			// a past date at 14:00 through the web service (24-hour clock)
+			DateTime past = DateTime.Today.AddDays(-1).AddHours(14);
+			string answer = Soap("CardioLogLite/data/GenerateReports.asmx", "GenerateReportByDate",
+				"<username/><password/><executionDate>" + past.ToString("yyyyMMddHHmmss") + "</executionDate><reportId>" + report + "</reportId>");
+			Assert.Contains("Report for " + past.ToString("dd/MM/yyyy") + " 14:00 was created", answer);
+			history = Rows("SELECT data FROM tab_reports_history WHERE reportId = @id AND executionDate = @date", "@id", report, "@date", past);
+			Assert.Equal(1, history.Count);
+			Assert.Contains("<td>2</td>", history[0]["data"].ToString().Replace(" ", string.Empty));
+		}
+
+		class XmlDocumentHelper : XmlDocument
+		{
+			public XmlDocumentHelper(string xml) { LoadXml(xml); }
+			public int Count(string xpath) { return SelectNodes(xpath).Count; }
+		}
+
+		[Fact]
+		public void Scheduler_GeneratesDueReportsAndMailsTheirLink()
+		{
+			Reset();
+			Guid report = NewReport("Daily");
+			Sql("UPDATE tab_reports SET recipients = 'manager@mail.example; ;analyst@mail.example' WHERE reportId = @id", "@id", report);
+			Assert.Equal(new Guid[] { report }, CLReport.DueReportItems("CARDIOLOG_REPORTS"));
+
+			string images = Path.Combine(Path.GetTempPath(), "cl-images-" + Guid.NewGuid());
+			Directory.CreateDirectory(images);
+			File.WriteAllText(Path.Combine(images, "old.png"), string.Empty);
+			File.SetCreationTime(Path.Combine(images, "old.png"), DateTime.Now.AddDays(-2));
+			NameValueCollection parameters = new NameValueCollection();
+			parameters["reportWebService"] = HandlersParams.Get(4, "reportWebService");
+			parameters["SMTPMailServer"] = HandlersParams.Get(4, "SMTPMailServer");
+			parameters["tempImagesDir"] = images;
+			CardioLogScheduler scheduler = new CardioLogScheduler();
+			scheduler.InitParameters(parameters);
+
+			// the licence check refuses the run: nothing is generated
+			Call(scheduler, "ActivateService");
+			Assert.Equal(0, Rows("SELECT historyId FROM tab_reports_history").Count);
+
+			// its steps from behind the check
+			Call(scheduler, "DeleteTempImages");
+			Assert.Empty(Directory.GetFiles(images));
+			Assert.Equal(string.Empty, Util.DeleteControlsCache());
+			long before = new FileInfo(Path.Combine(Site.Repository, ".run", "smtp.log")).Length;
+			foreach (Guid id in CLReport.DueReportItems("CARDIOLOG_REPORTS"))
+			{
+				using (WebResponse response = WebRequest.Create(parameters["reportWebService"] + "?reportId=" + id + "&auto=1").GetResponse()) { }
+				Call(scheduler, "SendMail", id.ToString());
+			}
+			string mail = MailsSince(before, "analyst@mail.example");
+			Assert.Contains("manager@mail.example", mail);
+			Assert.Contains("Subject: You've recieved a new report from CardioLog", mail);
+			Assert.Contains("Daily", mail);
+			Assert.Contains("http://127.0.0.1:8080/CardioLogLite/clreport/index.aspx?entityId=" + report, mail);
+			Assert.Equal("1", Rows("SELECT autoGenerated FROM tab_reports_history WHERE reportId = @id", "@id", report)[0][0].ToString());
+			Assert.Empty(CLReport.DueReportItems("CARDIOLOG_REPORTS"));
+			Assert.Equal("No scheduled reports to run.", new XmlDocumentHelper(Soap("CardioLogAPI/Catalog.asmx", "GenerateScheduledReports", string.Empty)).DocumentElement.InnerText);
+			Directory.Delete(images, true);
+		}
+
+		[Fact]
+		public void ReportCenter_ShowsEachTableWithItsOwnColumns()
+		{
+			Reset();
+			Guid report = NewReport("Tables");
+			XmlDocument data = new XmlDocument();
+			data.LoadXml(Site.Get("CardioLogLite/data/GenerateReports.aspx?reportId=" + report));
+
+			ReportCenter_index page = new ReportCenter_index();
+			HtmlTableRow row = new HtmlTableRow();
+			typeof(ReportCenter_index).GetField("ReportTR", Any).SetValue(page, row);
+			Call(page, "DrawReport", new CardioLog.API.CLPage(report, "CARDIOLOG_REPORTS", EntityType.Report), data);
+			StringWriter html = new StringWriter();
+			row.RenderControl(new HtmlTextWriter(html));
+
+			string[] tables = html.ToString().Split(new string[] { "pageViewTab" }, StringSplitOptions.None);
+			Assert.Equal(3, tables.Length);
+			Assert.Contains("FlexChart.swf", tables[0]);
+			Assert.Contains("class='regText'", tables[1]);
+			Assert.DoesNotContain("class='regText'", tables[2]);
+			Assert.Contains("width='100%'><div>3</div>", tables[2]);
+
+			// at run time the Report Center ends at the licence page
+			Assert.Contains("LicenseExpired", GetFinalUrl("CardioLogLite/ReportCenter/index.aspx?entityId=" + report));
+		}
+
+		static string GetFinalUrl(string path)
+		{
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Site.Root + path);
+			using (WebResponse response = request.GetResponse())
+				return response.ResponseUri.ToString();
+		}
+
+		[Fact]
+		public void ContextBasedReport_ForAUrlAndADateRange()
+		{
+			Reset();
+			string answer = Site.Get("CardioLogLite/CLReport/contextBasedReport.aspx?url=" + Uri.EscapeDataString(SiteUrl + ",") + "&templateId=" + Template +
+				"&timeframe=0&startDate=01/01/2025&endDate=31/01/2025&timeInterval=2");
+			Assert.DoesNotContain("Could not get context based report", answer);
+
+			DataRowCollection context = Rows("SELECT reportId, entityId, description FROM tab_context_based_reports");
+			Assert.Equal(1, context.Count);
+			Assert.Equal(PortalSite, (Guid)context[0]["entityId"]);
+			Assert.Equal("01/01/2025 - 31/01/2025", context[0]["description"].ToString());
+			Guid report = (Guid)context[0]["reportId"];
+			Assert.Equal("Site Usage - Reports Site", Rows("SELECT name FROM tab_vt_items WHERE treeName = 'CONTEXT_BASED' AND id = @id", "@id", report)[0][0].ToString());
+			string prefs = new CardioLog.API.CLPage(report, "CONTEXT_BASED", EntityType.Report).Layout.Rows[0]["prefs"].ToString();
+			Assert.Contains("<timeframe_START>01/01/2025</timeframe_START>", prefs);
+			Assert.Contains("<timeframe_END>31/01/2025</timeframe_END>", prefs);
+			Assert.Equal(1, Rows("SELECT historyId FROM tab_reports_history WHERE reportId = @id AND autoGenerated = 1", "@id", report).Count);
+			// 005 lists the site's published templates
+			CardioLog.API.CLPage.PublishTemplate(new Guid(Template), EntityType.Site);
+			Assert.Contains("'" + Template + "','Site Usage';", Soap("CardioLogAPI/Reports/contextBasedReportWS.asmx", "getPublishedTemplates", "<url>" + SiteUrl + "</url>"));
+			CardioLog.API.CLPage.UnPublishTemplate(new Guid(Template), EntityType.Site);
+		}
+
+		[Fact]
+		public void TreeData_CreatesEditsCopiesAndRemovesReports()
+		{
+			Reset();
+			string xml = TreeData("action=newReport&entityName=Empty&entityParentId=" + ReportsRoot + "&numOfColumns=3&scheduleType=0");
+			Guid empty = ReportId("Empty");
+			Assert.Contains("<ID>" + empty + "</ID>", xml);
+			Assert.Equal(3, new CardioLog.API.CLPage(empty, "CARDIOLOG_REPORTS", EntityType.Report).NumberOfColumns);
+
+			xml = TreeData("action=editReport&entityId=" + empty + "&entityName=Weekly&numOfColumns=1&scheduleType=2");
+			Assert.Contains("<NAME><![CDATA[Weekly]]></NAME>", xml);
+			Assert.Equal(2, new CardioLog.API.CLReport(empty, "CARDIOLOG_REPORTS").GetScheduleType());
+
+			Guid usage = NewReport("Usage");
+			xml = TreeData("action=copyReport&reportId=" + usage + "&entityId=" + OtherSite + "&entityName=Other&location=" + ReportsRoot);
+			Guid copy = ReportId("Usage - Other");
+			Assert.Contains("<ID>" + copy + "</ID>", xml);
+			Assert.Contains("<entityId>0:" + OtherSite + "</entityId>", new CardioLog.API.CLPage(copy, "CARDIOLOG_REPORTS", EntityType.Report).Layout.Rows[0]["prefs"].ToString());
+
+			Site.Get("CardioLogLite/data/GenerateReports.aspx?reportId=" + copy);
+			TreeData("action=removeHistoryReport&entityId=" + copy);
+			Assert.Equal(0, Rows("SELECT historyId FROM tab_reports_history WHERE reportId = @id", "@id", copy).Count);
+
+			xml = TreeData("action=removeReport&entityId=" + copy);
+			Assert.DoesNotContain(copy.ToString(), xml);
+			Assert.Equal(0, Rows("SELECT entityId FROM tab_pages WHERE entityId = @id", "@id", copy).Count);
+
+			// the everyone row alone does not allow deleting
+			Sql("DELETE FROM tab_vt_permissions WHERE entityId = @id AND userName <> ''", "@id", usage);
+			Assert.Contains("You are not authorized", TreeData("action=removeReport&entityId=" + usage));
+			Assert.Contains("unknown action", TreeData("action=nothing"));
+		}
+
+		[Fact]
+		public void ConsoleHome_DrawsTheTreesBehindItsCheck()
+		{
+			Reset();
+			NewReport("Usage");
+			CardioLog.index home = new CardioLog.index();
+			typeof(CardioLog.index).GetField("vtReportsTree", Any).SetValue(home, Util.VTManager("CARDIOLOG_REPORTS", true));
+			string reports = home.drawReportsTree();
+			Assert.Contains("callFromTree('Report','" + ReportId("Usage") + "','Usage', this);\">Usage</a>", reports);
+			string administration = home.drawAdministrationTree();
+			Assert.Contains("Product License", administration);
+			Assert.Contains("Reporting Data", administration);
+
+			// at run time the console ends at the licence pages
+			Assert.Contains("LicenseConfigurePermissions", GetFinalUrl("CardioLogLite/index.aspx"));
+			Assert.Contains("LicenseExpired", GetFinalUrl("CardioLogLite/index.aspx?runonce=1"));
+		}
+	}
+}
