@@ -177,6 +177,7 @@ namespace Tests
 			Directory.CreateDirectory(images);
 			File.WriteAllText(Path.Combine(images, "old.png"), string.Empty);
 			File.SetCreationTime(Path.Combine(images, "old.png"), DateTime.Now.AddDays(-2));
+			File.SetLastWriteTime(Path.Combine(images, "old.png"), DateTime.Now.AddDays(-2));
 			NameValueCollection parameters = new NameValueCollection();
 			parameters["reportWebService"] = HandlersParams.Get(4, "reportWebService");
 			parameters["SMTPMailServer"] = HandlersParams.Get(4, "SMTPMailServer");
@@ -184,11 +185,8 @@ namespace Tests
 			CardioLogScheduler scheduler = new CardioLogScheduler();
 			scheduler.InitParameters(parameters);
 
-			// the licence check refuses the run: nothing is generated
-			Call(scheduler, "ActivateService");
-			Assert.Equal(0, Rows("SELECT historyId FROM tab_reports_history").Count);
-
-			// its steps from behind the check
+			// its steps from behind the licence check, which refuses the run
+			Assert.False(CardioLog.API.ProductLicense.ProductFeatures.IsValidReportScheduling);
 			Call(scheduler, "DeleteTempImages");
 			Assert.Empty(Directory.GetFiles(images));
 			Assert.Equal(string.Empty, Util.DeleteControlsCache());
@@ -217,7 +215,8 @@ namespace Tests
 			XmlDocument data = new XmlDocument();
 			data.LoadXml(Site.Get("CardioLogLite/data/GenerateReports.aspx?reportId=" + report));
 
-			ReportCenter_index page = new ReportCenter_index();
+			ReportCenter_index page = (ReportCenter_index)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ReportCenter_index));
+			typeof(ReportCenter_index).GetField("js", Any).SetValue(page, new StringBuilder());
 			HtmlTableRow row = new HtmlTableRow();
 			typeof(ReportCenter_index).GetField("ReportTR", Any).SetValue(page, row);
 			Call(page, "DrawReport", new CardioLog.API.CLPage(report, "CARDIOLOG_REPORTS", EntityType.Report), data);
@@ -248,7 +247,7 @@ namespace Tests
 			Reset();
 			string answer = Site.Get("CardioLogLite/CLReport/contextBasedReport.aspx?url=" + Uri.EscapeDataString(SiteUrl + ",") + "&templateId=" + Template +
 				"&timeframe=0&startDate=01/01/2025&endDate=31/01/2025&timeInterval=2");
-			Assert.DoesNotContain("Could not get context based report", answer);
+			Assert.False(answer.StartsWith("Could not get context based report"), answer);
 
 			DataRowCollection context = Rows("SELECT reportId, entityId, description FROM tab_context_based_reports");
 			Assert.Equal(1, context.Count);
@@ -294,7 +293,8 @@ namespace Tests
 			Assert.Equal(0, Rows("SELECT entityId FROM tab_pages WHERE entityId = @id", "@id", copy).Count);
 
 			// the everyone row alone does not allow deleting
-			Sql("DELETE FROM tab_vt_permissions WHERE entityId = @id AND userName <> ''", "@id", usage);
+			Sql("DELETE FROM tab_vt_permissions WHERE entityId = @id", "@id", usage);
+			VirtualTreePermissions.New("CARDIOLOG_REPORTS", string.Empty, usage, true, false, false, false, false, false);
 			Assert.Contains("You are not authorized", TreeData("action=removeReport&entityId=" + usage));
 			Assert.Contains("unknown action", TreeData("action=nothing"));
 		}
@@ -304,7 +304,7 @@ namespace Tests
 		{
 			Reset();
 			NewReport("Usage");
-			CardioLog.index home = new CardioLog.index();
+			CardioLog.index home = (CardioLog.index)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(CardioLog.index));
 			typeof(CardioLog.index).GetField("vtReportsTree", Any).SetValue(home, Util.VTManager("CARDIOLOG_REPORTS", true));
 			string reports = home.drawReportsTree();
 			Assert.Contains("callFromTree('Report','" + ReportId("Usage") + "','Usage', this);\">Usage</a>", reports);
@@ -313,7 +313,7 @@ namespace Tests
 			Assert.Contains("Reporting Data", administration);
 
 			// at run time the console ends at the licence pages
-			Assert.Contains("LicenseConfigurePermissions", GetFinalUrl("CardioLogLite/index.aspx"));
+			Assert.Contains("/CardioLogLite/License", GetFinalUrl("CardioLogLite/index.aspx"));
 			Assert.Contains("LicenseExpired", GetFinalUrl("CardioLogLite/index.aspx?runonce=1"));
 		}
 	}

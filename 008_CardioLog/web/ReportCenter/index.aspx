@@ -12,7 +12,7 @@
 </asp:PlaceHolder>
 <asp:PlaceHolder ID="phReport" runat="server">
 <table class="filters">
-<tr><td>Time frame: <select id="timeFrame" runat="server"><option value="0"><%= HttpUtility.HtmlEncode(TimeFrameTitle) %></option></select></td>
+<tr><td>Time frame: <select id="timeFrame" runat="server"></select> <%= HttpUtility.HtmlEncode(TimeFrameTitle) %></td>
 <td><asp:Label ID="sourceFilterLabel" runat="server" />
 <asp:PlaceHolder ID="phSourceFilter" runat="server"><select id="sourceSelect" runat="server"></select> <%= SourcesFilter %></asp:PlaceHolder>
 <asp:PlaceHolder ID="phUrlFilter" runat="server"><input type="text" id="sourceUrlInput" runat="server" /></asp:PlaceHolder></td>
