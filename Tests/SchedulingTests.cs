@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -32,6 +33,16 @@ namespace Tests
 			public void ClipLogFile(int serviceId, string logFilePath) { }
 		}
 
+		/// <summary>
+		/// Waits for the running service's first CPU event (its CPUAgent instance runs at once).
+		/// </summary>
+		static bool ServiceStoredACPUEvent()
+		{
+			for (int i = 0; i < 60 && CPUEvents().Rows.Count - s_StoredHere < 1; i++)
+				Thread.Sleep(500);
+			return CPUEvents().Rows.Count - s_StoredHere >= 1;
+		}
+
 		static DataTable CPUEvents()
 		{
 			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
@@ -48,17 +59,15 @@ namespace Tests
 		public void SchedulingServiceRunsItsHandlers()
 		{
 			// the seeded CPUAgent instance (interval schedule) runs at once, and its first run stores a CPU event
-			for (int i = 0; i < 60 && CPUEvents().Rows.Count - s_StoredHere < 1; i++)
-				Thread.Sleep(500);
-			Assert.True(CPUEvents().Rows.Count - s_StoredHere >= 1, "the service stored no CPU event");
+			Assert.True(ServiceStoredACPUEvent(), "the service stored no CPU event");
 
 			string[] lines = File.ReadAllLines(ServiceLog);
-			int started = Array.FindLastIndex(lines, l => l.EndsWith("\tInfo\tStarted"));
+			int started = Array.FindLastIndex(lines, l => l == "Message : Started");
 			Assert.True(started >= 0, "no Started in " + ServiceLog);
 			for (int i = started + 1; i < lines.Length; i++)
-				Assert.DoesNotContain("\tError\t", lines[i]);
+				Assert.DoesNotContain("Error   : ", lines[i]);
 			string cpuLog = GlobalSettings.Get("Maintenance", "LogFilesPath") + new Handlers(2).LogFile;
-			Assert.False(File.Exists(cpuLog) && File.ReadAllText(cpuLog).Contains("\tError\t"), File.Exists(cpuLog) ? File.ReadAllText(cpuLog) : "");
+			Assert.False(File.Exists(cpuLog) && File.ReadAllText(cpuLog).Contains("Error   : "), File.Exists(cpuLog) ? File.ReadAllText(cpuLog) : "");
 		}
 
 		[Theory]
@@ -94,6 +103,7 @@ namespace Tests
 		[Fact]
 		public void CPUAgentStoresTheAverageAtOnceThenEveryTenMinutes()
 		{
+			ServiceStoredACPUEvent();
 			int before = CPUEvents().Rows.Count;
 			CPUAgent agent = new CPUAgent();
 			agent.InitParameters(new NameValueCollection());
@@ -118,7 +128,7 @@ namespace Tests
 		public void SchedulingServiceMailsTheAdministratorWhenItCannotStart()
 		{
 			// the service class run here, beside a copy of its exe without Settings.config
-			string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.config");
+			string settings = Path.Combine(Path.GetDirectoryName(typeof(ScheduleCardiologServices).Assembly.Location), "Settings.config");
 			File.Move(settings, settings + ".away");
 			try
 			{

@@ -118,6 +118,77 @@ CREATE TABLE tab_event_log (
 )
 GO
 
+-- Directory users and groups ----------------------------------------------------------------
+-- The AD agent (ADAgent) bulk-copies every user of its users file into tab_users_load, columns by position: account
+-- name (DOMAIN\sam), display name, alias, mail, memberOf (DOMAIN\group names separated by ';', the primary group first,
+-- empty when it has none); stp_users_persist then merges it into tab_users, tab_groups and tab_users_groups.
+-- CardioLog.API.DirectoryServices (Users, Groups) reads them for the console's lookups.
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('ADAgent', 'XmlTreeFileName', 'ADTree.xml')
+INSERT INTO tab_settings (section, [key], value) VALUES ('ADAgent', 'LastRun', '')
+GO
+
+CREATE TABLE tab_users_load (
+	userAccountName nvarchar(256) NULL,
+	userName nvarchar(256) NULL,
+	userAlias nvarchar(256) NULL,
+	userMail nvarchar(256) NULL,
+	memberOf nvarchar(4000) NULL
+)
+GO
+
+CREATE TABLE tab_users (
+	userId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	userAccountName nvarchar(256) NOT NULL UNIQUE,
+	userName nvarchar(256) NULL,
+	userAlias nvarchar(256) NULL,
+	userMail nvarchar(256) NULL
+)
+GO
+
+CREATE TABLE tab_groups (
+	groupId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	groupName nvarchar(256) NOT NULL UNIQUE,
+	groupMail nvarchar(256) NULL
+)
+GO
+
+CREATE TABLE tab_users_groups (
+	userId int NOT NULL,
+	groupId int NOT NULL,
+	CONSTRAINT pk_users_groups PRIMARY KEY (userId, groupId)
+)
+GO
+
+-- Users are added or updated (none is removed: reports keep naming them); each loaded user's memberships are
+-- replaced by those of its memberOf list, taken apart one group a round, and groups met for the first time are added.
+CREATE PROCEDURE stp_users_persist
+AS
+BEGIN
+	UPDATE tab_users SET userName = l.userName, userAlias = l.userAlias, userMail = l.userMail
+		FROM tab_users, tab_users_load l WHERE tab_users.userAccountName = l.userAccountName
+	INSERT INTO tab_users (userAccountName, userName, userAlias, userMail)
+		SELECT userAccountName, userName, userAlias, userMail FROM tab_users_load
+		WHERE userAccountName NOT IN (SELECT userAccountName FROM tab_users)
+	CREATE TABLE [#split] (userId int NOT NULL, rest nvarchar(4000) NOT NULL, groupName nvarchar(256) NULL)
+	INSERT INTO [#split] (userId, rest)
+		SELECT u.userId, isnull(l.memberOf, '') + ';' FROM tab_users_load l, tab_users u WHERE u.userAccountName = l.userAccountName
+	DELETE FROM tab_users_groups WHERE userId IN (SELECT userId FROM [#split])
+	WHILE EXISTS (SELECT 1 FROM [#split])
+	BEGIN
+		UPDATE [#split] SET groupName = SUBSTRING(rest, 1, CHARINDEX(';', rest) - 1), rest = SUBSTRING(rest, CHARINDEX(';', rest) + 1, 4000)
+		INSERT INTO tab_groups (groupName)
+			SELECT DISTINCT groupName FROM [#split] WHERE groupName <> '' AND groupName NOT IN (SELECT groupName FROM tab_groups)
+		INSERT INTO tab_users_groups (userId, groupId)
+			SELECT DISTINCT s.userId, g.groupId FROM [#split] s, tab_groups g
+			WHERE g.groupName = s.groupName
+			AND NOT EXISTS (SELECT 1 FROM tab_users_groups ug WHERE ug.userId = s.userId AND ug.groupId = g.groupId)
+		DELETE FROM [#split] WHERE rest = ''
+	END
+	DROP TABLE [#split]
+END
+GO
+
 -- Portal tree ----
 -- tab_sharepoint_tree: the portal tree the OMAgent handler loads (OMLoader) from the adaptors' XML; ids are kept
 -- per url across loads; name is the name given in the console (Rename), title the portal's; items no longer in the
@@ -177,7 +248,7 @@ AS
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions_load (
-	spid nvarchar(40) NOT NULL,
+	spid uniqueidentifier NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
@@ -188,7 +259,7 @@ CREATE TABLE tab_sharepoint_tree_versions_load (
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions (
-	spid nvarchar(40) NOT NULL,
+	spid uniqueidentifier NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
@@ -375,6 +446,29 @@ CREATE TABLE tab_reports_schedule (
 )
 GO
 
+-- Diagnostics -----------------------------------------------------------------------------
+-- tab_monitored_sources: the sites whose processed events the status feed counts against their threshold.
+-- Settings of the diagnostics pages and service: alerts on (1) or off, the default threshold of all events and the
+-- period in hours the events are counted over. The diagnostics service mails through the CardioLogScheduler
+-- handler's SMTP parameters (the SMTP stand-in).
+
+CREATE TABLE tab_monitored_sources (
+	url nvarchar(900) NOT NULL PRIMARY KEY,
+	title nvarchar(400) NULL,
+	threshold int NOT NULL
+)
+GO
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertServices', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertEvents', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsThreshold', '1000')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsPeriod', '24')
+-- the feed and the dashboard read every scheduled handler's LastRun: CPUAgent's is never written
+INSERT INTO tab_settings (section, [key], value) VALUES ('CPUAgent', 'LastRun', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@mail.example')
+GO
+
 -- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
 -- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
 CREATE TABLE tab_archive_event_log (
@@ -429,15 +523,6 @@ CREATE TABLE tab_black_list (
 )
 GO
 
--- Monitored sources (SystemSettings.MonitoredSources): the sites whose events are processed, each with the least
--- number of events per period the diagnostics expect.
-CREATE TABLE tab_monitored_sources (
-	url nvarchar(450) NOT NULL PRIMARY KEY,
-	title nvarchar(400) NULL,
-	threshold int NOT NULL
-)
-GO
-
 -- SQL statistics (SQLStats.CollectSQLStatistics): the rows of the event tables at each maintenance run.
 CREATE TABLE tab_sql_stats (
 	statDate datetime NOT NULL,
@@ -453,10 +538,8 @@ INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (1, 'v
 INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (1, 2, 1800000)
 INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'ArchiveAfterMonths', '13')
 INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'LastRun', '')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@cardiolog.example')
 GO
 
 -- Licence, registration and product updates ----------------------------------------------
@@ -473,77 +556,6 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'Version',
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'CheckUpdates', '1')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductUpdatePath', 'http://127.0.0.1:9/updates/checkupdates.asp')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductEditionsPath', 'http://127.0.0.1:9/updates/CardioLogEditions.xml')
-
--- Directory users and groups ----------------------------------------------------------------
--- The AD agent (ADAgent) bulk-copies every user of its users file into tab_users_load, columns by position: account
--- name (DOMAIN\sam), display name, alias, mail, memberOf (DOMAIN\group names separated by ';', the primary group first,
--- empty when it has none); stp_users_persist then merges it into tab_users, tab_groups and tab_users_groups.
--- CardioLog.API.DirectoryServices (Users, Groups) reads them for the console's lookups.
-
-INSERT INTO tab_settings (section, [key], value) VALUES ('ADAgent', 'XmlTreeFileName', 'ADTree.xml')
-INSERT INTO tab_settings (section, [key], value) VALUES ('ADAgent', 'LastRun', '')
-GO
-
-CREATE TABLE tab_users_load (
-	userAccountName nvarchar(256) NULL,
-	userName nvarchar(256) NULL,
-	userAlias nvarchar(256) NULL,
-	userMail nvarchar(256) NULL,
-	memberOf nvarchar(4000) NULL
-)
-GO
-
-CREATE TABLE tab_users (
-	userId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-	userAccountName nvarchar(256) NOT NULL UNIQUE,
-	userName nvarchar(256) NULL,
-	userAlias nvarchar(256) NULL,
-	userMail nvarchar(256) NULL
-)
-GO
-
-CREATE TABLE tab_groups (
-	groupId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-	groupName nvarchar(256) NOT NULL UNIQUE,
-	groupMail nvarchar(256) NULL
-)
-GO
-
-CREATE TABLE tab_users_groups (
-	userId int NOT NULL,
-	groupId int NOT NULL,
-	CONSTRAINT pk_users_groups PRIMARY KEY (userId, groupId)
-)
-GO
-
--- Users are added or updated (none is removed: reports keep naming them); each loaded user's memberships are
--- replaced by those of its memberOf list, taken apart one group a round, and groups met for the first time are added.
-CREATE PROCEDURE stp_users_persist
-AS
-BEGIN
-	UPDATE tab_users SET userName = l.userName, userAlias = l.userAlias, userMail = l.userMail
-		FROM tab_users_load l WHERE tab_users.userAccountName = l.userAccountName
-	INSERT INTO tab_users (userAccountName, userName, userAlias, userMail)
-		SELECT userAccountName, userName, userAlias, userMail FROM tab_users_load
-		WHERE userAccountName NOT IN (SELECT userAccountName FROM tab_users)
-	CREATE TABLE #split (userId int NOT NULL, rest nvarchar(4000) NOT NULL, groupName nvarchar(256) NULL)
-	INSERT INTO #split (userId, rest)
-		SELECT u.userId, isnull(l.memberOf, '') + ';' FROM tab_users_load l, tab_users u WHERE u.userAccountName = l.userAccountName
-	DELETE FROM tab_users_groups WHERE userId IN (SELECT userId FROM #split)
-	WHILE EXISTS (SELECT 1 FROM #split)
-	BEGIN
-		UPDATE #split SET groupName = SUBSTRING(rest, 1, CHARINDEX(';', rest) - 1), rest = SUBSTRING(rest, CHARINDEX(';', rest) + 1, 4000)
-		INSERT INTO tab_groups (groupName)
-			SELECT DISTINCT groupName FROM #split WHERE groupName <> '' AND groupName NOT IN (SELECT groupName FROM tab_groups)
-		INSERT INTO tab_users_groups (userId, groupId)
-			SELECT DISTINCT s.userId, g.groupId FROM #split s, tab_groups g
-			WHERE g.groupName = s.groupName
-			AND NOT EXISTS (SELECT 1 FROM tab_users_groups ug WHERE ug.userId = s.userId AND ug.groupId = g.groupId)
-		DELETE FROM #split WHERE rest = ''
-	END
-	DROP TABLE #split
-END
-GO
 
 -- Reports ----
 -- tab_vt_items: the virtual trees' items (treeName CARDIOLOG_REPORTS, CONTEXT_BASED or a user's name); a tree's root

@@ -1,11 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Data;
-using System.Text;
 
 namespace CardioLog.API.SystemSettings
 {
 	/// <summary>
-	/// A monitored source (a row of tab_monitored_sources keyed by url): a site whose events are processed, with the
-	/// least number of events per period the diagnostics expect from it.
+	/// A monitored source: a site (url) whose processed events the diagnostics watch against its threshold, a row of
+	/// tab_monitored_sources keyed by url.
 	/// </summary>
 	public class MonitoredSources
 	{
@@ -20,19 +21,27 @@ namespace CardioLog.API.SystemSettings
 		#region Ctor
 
 		/// <summary>
-		/// Loads the source with the url.
+		/// Loads the source; throws when it is not there.
 		/// </summary>
 		public MonitoredSources(string url)
-			: this(Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
-				"SELECT url, title, threshold FROM tab_monitored_sources WHERE url = @url", Util.Param("@url", url)).Tables[0].Rows[0])
 		{
+			DataTable table = Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
+				"SELECT url, title, threshold FROM tab_monitored_sources WHERE url = @url", Util.Param("@url", url)).Tables[0];
+			if (table.Rows.Count == 0)
+				throw new ApplicationException("Monitored source " + url + " does not exist");
+			Load(table.Rows[0]);
 		}
 
 		private MonitoredSources(DataRow row)
 		{
+			Load(row);
+		}
+
+		private void Load(DataRow row)
+		{
 			m_Url = (string)row["url"];
-			m_Title = row["title"] as string;
-			m_Threshold = System.Convert.ToInt32(row["threshold"]);
+			m_Title = row["title"] == DBNull.Value ? string.Empty : (string)row["title"];
+			m_Threshold = Convert.ToInt32(row["threshold"]);
 		}
 
 		#endregion
@@ -51,7 +60,7 @@ namespace CardioLog.API.SystemSettings
 		}
 
 		/// <summary>
-		/// The least number of events expected per period.
+		/// The least number of events processed in the period for the source to be OK.
 		/// </summary>
 		public int Threshold
 		{
@@ -80,7 +89,7 @@ namespace CardioLog.API.SystemSettings
 		}
 
 		/// <summary>
-		/// Adds a source; a SqlException numbered 2627 when the url is there already.
+		/// Adds a source; a url already there fails with SqlException 2627.
 		/// </summary>
 		public static void New(string url, string title, int threshold)
 		{
@@ -90,7 +99,7 @@ namespace CardioLog.API.SystemSettings
 		}
 
 		/// <summary>
-		/// All sources: one table with the columns url, title and threshold.
+		/// All sources, one table with the columns url, title and threshold.
 		/// </summary>
 		public static DataSet Dataset()
 		{
@@ -100,23 +109,21 @@ namespace CardioLog.API.SystemSettings
 
 		public static MonitoredSources[] All()
 		{
-			DataRowCollection rows = Dataset().Tables[0].Rows;
-			MonitoredSources[] sources = new MonitoredSources[rows.Count];
-			for (int i = 0; i < rows.Count; i++)
-				sources[i] = new MonitoredSources(rows[i]);
-			return sources;
+			List<MonitoredSources> all = new List<MonitoredSources>();
+			foreach (DataRow row in Dataset().Tables[0].Rows)
+				all.Add(new MonitoredSources(row));
+			return all.ToArray();
 		}
 
 		/// <summary>
-		/// A T-SQL condition, in parentheses, on the event column url that matches the events of pages under none of
-		/// the sources; "" when there are no sources (then every source is processed).
+		/// A WHERE condition on the events' url matching the events outside every monitored source, "" when there is none.
 		/// </summary>
 		public static string GetMonitoredSourcesFilter()
 		{
-			StringBuilder filter = new StringBuilder();
+			List<string> conditions = new List<string>();
 			foreach (MonitoredSources source in All())
-				filter.Append(filter.Length == 0 ? "(" : " AND ").Append("url NOT LIKE N'").Append(source.Url.Replace("'", "''")).Append("%'");
-			return filter.Length == 0 ? string.Empty : filter.Append(")").ToString();
+				conditions.Add("url LIKE '" + source.Url.Replace("'", "''") + "%'");
+			return conditions.Count == 0 ? string.Empty : "NOT (" + string.Join(" OR ", conditions.ToArray()) + ")";
 		}
 
 		#endregion
