@@ -53,15 +53,18 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
-		/// Stores the report's schedule type; a scheduled report is due at nextRun.
+		/// Stores the report's schedule type, keeping its recipients; a scheduled report is due at nextRun.
 		/// </summary>
 		internal static void Schedule(Guid reportId, string treeName, int scheduleType, DateTime nextRun)
 		{
-			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_reports WHERE reportId = @reportId", Util.Param("@reportId", reportId));
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_reports_schedule WHERE reportId = @reportId", Util.Param("@reportId", reportId));
-			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
-				"INSERT INTO tab_reports (reportId, treeName, scheduleType) VALUES (@reportId, @treeName, @scheduleType)",
-				Util.Param("@reportId", reportId), Util.Param("@treeName", treeName), Util.Param("@scheduleType", scheduleType));
+			// the report's row (and its recipients) stays
+			if (Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+				"UPDATE tab_reports SET treeName = @treeName, scheduleType = @scheduleType WHERE reportId = @reportId",
+				Util.Param("@reportId", reportId), Util.Param("@treeName", treeName), Util.Param("@scheduleType", scheduleType)) == 0)
+				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
+					"INSERT INTO tab_reports (reportId, treeName, scheduleType) VALUES (@reportId, @treeName, @scheduleType)",
+					Util.Param("@reportId", reportId), Util.Param("@treeName", treeName), Util.Param("@scheduleType", scheduleType));
 			if (scheduleType > 0)
 				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
 					"INSERT INTO tab_reports_schedule (reportId, treeName, nextRun) VALUES (@reportId, @treeName, @nextRun)",

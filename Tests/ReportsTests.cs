@@ -170,7 +170,7 @@ namespace Tests
 		{
 			Reset();
 			Guid report = NewReport("Daily");
-			Sql("UPDATE tab_reports SET recipients = 'manager@mail.example; ;analyst@mail.example' WHERE reportId = @id", "@id", report);
+			Sql("UPDATE tab_reports SET recipients = ' Manager@mail.example;;analyst@mail.example;' WHERE reportId = @id", "@id", report);
 			Assert.Equal(new Guid[] { report }, CLReport.DueReportItems("CARDIOLOG_REPORTS"));
 
 			string images = Path.Combine(Path.GetTempPath(), "cl-images-" + Guid.NewGuid());
@@ -184,6 +184,7 @@ namespace Tests
 			parameters["tempImagesDir"] = images;
 			CardioLogScheduler scheduler = new CardioLogScheduler();
 			scheduler.InitParameters(parameters);
+			scheduler.LogService = new ThrowingLog();
 
 			// its steps from behind the licence check, which refuses the run
 			Assert.False(CardioLog.API.ProductLicense.ProductFeatures.IsValidReportScheduling);
@@ -205,6 +206,13 @@ namespace Tests
 			Assert.Empty(CLReport.DueReportItems("CARDIOLOG_REPORTS"));
 			Assert.Equal("No scheduled reports to run.", new XmlDocumentHelper(Soap("CardioLogAPI/Catalog.asmx", "GenerateScheduledReports", string.Empty)).DocumentElement.InnerText);
 			Directory.Delete(images, true);
+		}
+
+		class ThrowingLog : IService
+		{
+			public void WriteToLog(int handlerId, string message, bool isError = false) { throw new Exception(message); }
+			public void ClipLogFile(int serviceId) { }
+			public void ClipLogFile(int serviceId, string logFilePath) { }
 		}
 
 		[Fact]
