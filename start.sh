@@ -5,6 +5,7 @@ PORT=${CARDIOLOG_PORT:-8080}          # the web site, http://127.0.0.1:$PORT/
 FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
 LDAP_PORT=${CARDIOLOG_LDAP_PORT:-3890}    # the directory (Active Directory stand-in), ldap://127.0.0.1:$LDAP_PORT/
 SQL_PORT=1433                          # the SQL Server stand-in (the configs' connection strings name it)
+OFFSITE_PORT=8091                      # the offsite collector stand-in, http://127.0.0.1:8091/offsite.aspx
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -58,6 +59,11 @@ SCRIPT=""
 [ -f "$SQL_DATA/cardiolog.db" ] || SCRIPT="--script CardioLog $ROOT/CardioLog.API/Database/CardioLog.sql"
 start sqlserver mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --port $SQL_PORT --data "$SQL_DATA" $SCRIPT
 wait_port $SQL_PORT
+
+# offsite collector stand-in (stubs/Offsite/offsite.py): a remote event collector keeping URL groups and events in
+# .run/offsite.db, answering the URL-mapping pages and the OffsiteAgent handler at http://127.0.0.1:$OFFSITE_PORT/offsite.aspx
+start offsite /usr/bin/python3 "$ROOT/stubs/Offsite/offsite.py" $OFFSITE_PORT "$RUN/offsite.db"
+wait_port $OFFSITE_PORT
 
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"

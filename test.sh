@@ -6,7 +6,7 @@ cd "$ROOT"
 dotnet build CardioLog.sln -nologo -v q > "$ROOT/.build.log" 2>&1 || { grep -E "error" "$ROOT/.build.log" | sort -u | head -50; echo "build failed"; exit 1; }
 trap "$ROOT/stop.sh" EXIT
 "$ROOT/stop.sh"
-rm -rf "$ROOT/.run/sqldata"   # a fresh database for each run
+rm -rf "$ROOT/.run/sqldata" "$ROOT/.run/offsite.db"   # a fresh database (and offsite collector) for each run
 "$ROOT/start.sh" || exit 1
 export MONO_IOMAP=all
 export PATH="$ROOT/stubs:$PATH"   # stubs/sc, for the tests that control the services
