@@ -21,6 +21,11 @@ namespace CardioLog.API
 		private bool m_IsDeleted;
 		private SharePointItem m_Parent;
 		private ArrayList m_Children = new ArrayList();
+		private bool m_IsTrial;
+		private bool m_Virtual;
+		private bool m_InsertPermission = true;
+		private bool m_UpdatePermission = true;
+		private bool m_DeletePermission = true;
 
 		#endregion
 
@@ -37,6 +42,23 @@ namespace CardioLog.API
 			m_Type = EntityType.Get(Convert.ToInt16(row["entityType"])) ?? EntityType.Null;
 			m_Template = row["template"] == DBNull.Value ? null : row["template"].ToString();
 			m_IsDeleted = Convert.ToBoolean(row["isDeleted"]);
+		}
+
+		/// <summary>
+		/// The item of a virtual tree (a row of tab_vt_items).
+		/// </summary>
+		internal SharePointItem(DataRow row, VirtualTreePermissions permissions)
+		{
+			m_Id = (Guid)row["id"];
+			m_ParentId = row["parentId"] == DBNull.Value ? Guid.Empty : (Guid)row["parentId"];
+			m_Url = row["url"].ToString();
+			m_Title = m_Name = row["name"].ToString();
+			m_Type = EntityType.Get(Convert.ToInt16(row["entityType"])) ?? EntityType.Null;
+			m_IsTrial = Convert.ToBoolean(row["isTrial"]);
+			m_Virtual = true;
+			m_InsertPermission = permissions.AllowInsert;
+			m_UpdatePermission = permissions.AllowUpdate;
+			m_DeletePermission = permissions.AllowDelete;
 		}
 
 		#region Props
@@ -57,6 +79,50 @@ namespace CardioLog.API
 		public string Url
 		{
 			get { return m_Url; }
+			set { m_Url = value; }
+		}
+
+		/// <summary>
+		/// The item's name (its friendly name); setting it changes the copy in memory (VTManager.Update stores it).
+		/// </summary>
+		public string Name
+		{
+			get { return FriendlyName; }
+			set { m_Name = value; }
+		}
+
+		/// <summary>
+		/// The portal's title of the item.
+		/// </summary>
+		public string Title
+		{
+			get { return m_Title; }
+		}
+
+		/// <summary>
+		/// True for a report of the trial.
+		/// </summary>
+		public bool IsTrial
+		{
+			get { return m_IsTrial; }
+		}
+
+		/// <summary>
+		/// Whether the connected user may add items under this one, change it or delete it (true for portal items).
+		/// </summary>
+		public bool InsertPermission
+		{
+			get { return m_InsertPermission; }
+		}
+
+		public bool UpdatePermission
+		{
+			get { return m_UpdatePermission; }
+		}
+
+		public bool DeletePermission
+		{
+			get { return m_DeletePermission; }
 		}
 
 		/// <summary>
@@ -81,11 +147,11 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
-		/// The tree's synthetic root is hidden.
+		/// The portal tree's synthetic root is hidden (a virtual tree's root is its "Reports" folder).
 		/// </summary>
 		public bool Hidden
 		{
-			get { return m_Parent == null; }
+			get { return m_Parent == null && !m_Virtual; }
 		}
 
 		/// <summary>
@@ -141,6 +207,17 @@ namespace CardioLog.API
 			for (SharePointItem item = m_Parent; item != null && item != root; item = item.m_Parent)
 				path = item.FriendlyName + " > " + path;
 			return path;
+		}
+
+		/// <summary>
+		/// The friendly names from below the root down to this item.
+		/// </summary>
+		public string[] Path(SharePointItem root)
+		{
+			ArrayList names = new ArrayList();
+			for (SharePointItem item = this; item != null && item != root; item = item.m_Parent)
+				names.Insert(0, item.FriendlyName);
+			return (string[])names.ToArray(typeof(string));
 		}
 
 		/// <summary>

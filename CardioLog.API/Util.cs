@@ -4,6 +4,7 @@ using System.Xml;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text;
 using CardioLog.API.ErrorLoggers;
 
 namespace CardioLog.API
@@ -118,30 +119,15 @@ namespace CardioLog.API
 		/// </summary>
 		public static int RetryCallWebServiceInterval { get { return AppSetting("RetryCallWebServiceInterval", 30000); } }
 
+		/// <summary>
+		/// Milliseconds to wait for a page this program asks for (appSetting webRequestTimeout, default 14400000 = 4 hours).
+		/// </summary>
+		public static int WebRequestTimeout { get { return AppSetting("webRequestTimeout", 14400000); } }
+
 		private static int AppSetting(string key, int defaultValue)
 		{
 			int value;
 			return int.TryParse(ConfigurationManager.AppSettings[key], out value) ? value : defaultValue;
-		}
-
-		#endregion
-
-		#region Dates
-
-		/// <summary>
-		/// The date's year and month as "yyyyMM".
-		/// </summary>
-		public static string GetYearMonth(DateTime date)
-		{
-			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
-		}
-
-		/// <summary>
-		/// The number with a leading "0" when it has one digit.
-		/// </summary>
-		public static string ConvertToDoubleDigit(string number)
-		{
-			return number.Length >= 2 ? number : "0" + number;
 		}
 
 		#endregion
@@ -200,6 +186,63 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Text
+
+		/// <summary>
+		/// Whether the text is a number (invariant culture, sign and decimals allowed).
+		/// </summary>
+		public static bool IsNumeric(string value)
+		{
+			double number;
+			return double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
+		}
+
+		/// <summary>
+		/// The portal URL in one form: URL-decoded, its scheme and host in lower case.
+		/// </summary>
+		public static string AnalyzeUrl(string url)
+		{
+			url = Uri.UnescapeDataString(url);
+			System.Text.RegularExpressions.Match root = System.Text.RegularExpressions.Regex.Match(url, "^[a-z]+://[^/?#]*", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			return root.Value.ToLower() + url.Substring(root.Length);
+		}
+
+		#endregion
+
+		#region Trees
+
+		/// <summary>
+		/// Drops the tree cached under the user's or tree's name (e.g. "CONTEXT_BASED") from this program's cache, so it
+		/// is read again when next used; returns the tree as read now.
+		/// </summary>
+		public static VTManager Refresh(string userOrTree)
+		{
+			System.Web.HttpRuntime.Cache.Remove(userOrTree);
+			return new VTManager(userOrTree, userOrTree);
+		}
+
+		#endregion
+
+		#region Dates
+
+		/// <summary>
+		/// The date's year and month as "yyyyMM".
+		/// </summary>
+		public static string GetYearMonth(DateTime date)
+		{
+			return date.Year.ToString() + ConvertToDoubleDigit(date.Month.ToString());
+		}
+
+		/// <summary>
+		/// The number with a leading "0" when it has one digit.
+		/// </summary>
+		public static string ConvertToDoubleDigit(string number)
+		{
+			return number.Length >= 2 ? number : "0" + number;
+		}
+
+		#endregion
+
 		#region Portal tree
 
 		private static SPManagerBase m_SPManager;
@@ -228,6 +271,38 @@ namespace CardioLog.API
 		public static VTManager VTManager(string username, string connectedUsername)
 		{
 			return new VTManager(username, connectedUsername);
+		}
+
+		/// <summary>
+		/// The virtual tree of the name (CARDIOLOG_REPORTS, CONTEXT_BASED or a user), as read now.
+		/// </summary>
+		public static VTManager VTManager(string treeName)
+		{
+			return new VTManager(treeName, treeName);
+		}
+
+		/// <summary>
+		/// The virtual tree of the name, as read now (the flag is not used).
+		/// </summary>
+		public static VTManager VTManager(string treeName, bool reserved)
+		{
+			return new VTManager(treeName, treeName);
+		}
+
+		/// <summary>
+		/// Deletes the cached control data (tab_controls_cache); returns the error text, empty when it went well.
+		/// </summary>
+		public static string DeleteControlsCache()
+		{
+			try
+			{
+				ExecuteNonQuery(ConnectionString, CommandType.Text, "DELETE FROM tab_controls_cache");
+				return string.Empty;
+			}
+			catch (Exception ex)
+			{
+				return ex.Message;
+			}
 		}
 
 		#endregion
@@ -273,6 +348,14 @@ namespace CardioLog.API
 			doc.LoadXml(xml);
 			XmlNode node = doc.SelectSingleNode(xpath);
 			return node == null ? string.Empty : node.InnerText;
+		}
+
+		/// <summary>
+		/// The value of the first attribute of the XML text that matches the XPath, empty when none does.
+		/// </summary>
+		public static string GetAttributeValue(string xml, string xpath)
+		{
+			return GetTextNode(xml, xpath);
 		}
 
 		/// <summary>
@@ -424,11 +507,52 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
+		/// Writes the exception to the Windows Application event log under the source.
+		/// </summary>
+		public static void WriteEventLogEntry(string source, Exception ex, System.Diagnostics.EventLogEntryType type)
+		{
+			System.Diagnostics.EventLog.WriteEntry(source, ex.Message + Environment.NewLine + ex.StackTrace, type);
+		}
+
+		/// <summary>
 		/// The exception as log text: its type, message and stack trace, with those of its inner exceptions.
 		/// </summary>
 		public static string ConvertExceptionToString(Exception exception)
 		{
 			return exception.ToString();
+		}
+
+		#endregion
+
+		#region Trace
+
+		[ThreadStatic]
+		private static bool m_DebugMode;
+		[ThreadStatic]
+		private static StringBuilder m_Trace;
+
+		/// <summary>
+		/// Turns tracing on for the current request; setting it starts a new trace.
+		/// </summary>
+		public static bool DebugMode
+		{
+			get { return m_DebugMode; }
+			set { m_DebugMode = value; m_Trace = new StringBuilder(); }
+		}
+
+		/// <summary>
+		/// The trace gathered since DebugMode was set (the SQL the data engine ran).
+		/// </summary>
+		public static string Trace
+		{
+			get { return m_Trace == null ? string.Empty : m_Trace.ToString(); }
+		}
+
+		internal static void AddTrace(string text)
+		{
+			if (m_Trace == null)
+				m_Trace = new StringBuilder();
+			m_Trace.AppendLine(text);
 		}
 
 		#endregion

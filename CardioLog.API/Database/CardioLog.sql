@@ -177,7 +177,7 @@ AS
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions_load (
-	spid uniqueidentifier NOT NULL,
+	spid nvarchar(40) NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
@@ -188,7 +188,7 @@ CREATE TABLE tab_sharepoint_tree_versions_load (
 GO
 
 CREATE TABLE tab_sharepoint_tree_versions (
-	spid uniqueidentifier NOT NULL,
+	spid nvarchar(40) NOT NULL,
 	tp_version int NULL,
 	tp_modified datetime NULL,
 	tp_created datetime NULL,
@@ -247,14 +247,192 @@ GO
 INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'SP2007TreeMinLength', '100')
 GO
 
--- Diagnostics -----------------------------------------------------------------------------
--- tab_monitored_sources: the sites whose processed events the status feed counts against their threshold.
--- Settings of the diagnostics pages and service: alerts on (1) or off, the default threshold of all events and the
--- period in hours the events are counted over. The diagnostics service mails through the CardioLogScheduler
--- handler's SMTP parameters (the SMTP stand-in).
+-- Report controls: catalogue, rules, placed controls, special reports, user categories ---------
+-- tab_controls holds the catalogue's folders (type 0) and controls (type 1; controlType report|graph|details|meter);
+-- tab_controls_tree places each under its parent (0 = top; a control may be in several folders). A rule counts
+-- events of one eventtype; its prefs hold timeFrame/timeInterval codes (PeriodType: 1 hourly, 2 daily, 3 weekly,
+-- 4 monthly, 5 quarterly, 6 yearly, 7 time interval, 8 minute; negative: the previous full period).
+-- tab_controls_instances are controls placed on pages, with their own prefs (the id a data call names).
 
+CREATE TABLE tab_controls (
+	controlId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	type int NOT NULL,
+	title nvarchar(200) NOT NULL,
+	description nvarchar(1000) NULL,
+	controlType nvarchar(50) NULL,
+	viewerType nvarchar(50) NULL,
+	prefs nvarchar(4000) NULL,
+	reportPrefs nvarchar(4000) NULL,
+	custom int NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_controls_tree (
+	controlId int NOT NULL,
+	parentId int NOT NULL,
+	[order] int NOT NULL DEFAULT 0,
+	hide int NOT NULL DEFAULT 0,
+	CONSTRAINT pk_controls_tree PRIMARY KEY (controlId, parentId)
+)
+GO
+
+CREATE TABLE tab_rules (
+	ruleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	ruleType int NOT NULL DEFAULT 0,
+	eventType int NOT NULL,
+	userLogMethod int NOT NULL DEFAULT 0,
+	entityLogMethod int NOT NULL DEFAULT 0,
+	entityInfo nvarchar(2000) NULL,
+	prefs nvarchar(4000) NULL,
+	title nvarchar(200) NOT NULL,
+	custom int NOT NULL DEFAULT 0,
+	deleted int NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_controls_rules (
+	controlId int NOT NULL,
+	ruleId int NOT NULL,
+	[order] int NOT NULL DEFAULT 0,
+	CONSTRAINT pk_controls_rules PRIMARY KEY (controlId, ruleId)
+)
+GO
+
+CREATE TABLE tab_controls_instances (
+	controlInstanceId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	controlId int NOT NULL,
+	prefs nvarchar(4000) NULL
+)
+GO
+
+CREATE TABLE tab_special_reports (
+	specialReportId int NOT NULL PRIMARY KEY,
+	description nvarchar(200) NOT NULL
+)
+GO
+
+CREATE TABLE tab_sql_sessions (
+	browserSessionId nvarchar(100) NOT NULL,
+	spid int NOT NULL
+)
+GO
+
+CREATE TABLE tab_categories (
+	categoryId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	categoryName nvarchar(200) NOT NULL,
+	categoryDisplayName nvarchar(200) NOT NULL
+)
+GO
+
+CREATE TABLE tab_category_values (
+	valueId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	categoryId int NOT NULL,
+	valueName nvarchar(400) NOT NULL
+)
+GO
+
+CREATE TABLE tab_category_values_users (
+	valueId int NOT NULL,
+	userName nvarchar(256) NOT NULL,
+	CONSTRAINT pk_category_values_users PRIMARY KEY (valueId, userName)
+)
+GO
+
+-- Seed: a folder "Usage" (1) with a page-views chart (2), meter (3) and table (4) and a CPU chart (5); rules
+-- "Page views" (1, today by hour) and "CPU usage" (2, today by hour); one placed instance of each control (1-4).
+INSERT INTO tab_controls (type, title, description) VALUES (0, 'Usage', 'Portal usage')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'Page Views', 'Page views by hour', 'graph', 'Chart', '<prefs><ctitle>Page views today</ctitle><type>Column</type></prefs>', '<prefs/>')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'Page Views Meter', 'Page views today', 'meter', 'Meter', '<prefs><ctitle>Page views today</ctitle></prefs>', '<prefs/>')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'Page Views Table', 'Page views by hour', 'report', 'Table', '<prefs><ctitle>Page views today</ctitle><column id="startTime" title="Hour" width="50%" type="date"/><column id="count" title="Page views" width="50%" type="number"/></prefs>', '<prefs/>')
+INSERT INTO tab_controls (type, title, description, controlType, viewerType, prefs, reportPrefs) VALUES (1, 'CPU Usage', 'CPU usage samples by hour', 'graph', 'Chart', '<prefs><ctitle>CPU usage samples today</ctitle><type>Line</type></prefs>', '<prefs/>')
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (1, 0, 0, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (2, 1, 0, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (3, 1, 1, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (4, 1, 2, 0)
+INSERT INTO tab_controls_tree (controlId, parentId, [order], hide) VALUES (5, 1, 3, 0)
+INSERT INTO tab_rules (ruleType, eventType, userLogMethod, entityLogMethod, entityInfo, prefs, title) VALUES (0, 0, 0, 0, '', '<prefs><timeFrame>2</timeFrame><timeInterval>1</timeInterval></prefs>', 'Page views')
+INSERT INTO tab_rules (ruleType, eventType, userLogMethod, entityLogMethod, entityInfo, prefs, title) VALUES (0, 100, 0, 0, '', '<prefs><timeFrame>2</timeFrame><timeInterval>1</timeInterval></prefs>', 'CPU usage')
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (2, 1, 0)
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (3, 1, 0)
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (4, 1, 0)
+INSERT INTO tab_controls_rules (controlId, ruleId, [order]) VALUES (5, 2, 0)
+INSERT INTO tab_controls_instances (controlId) VALUES (2)
+INSERT INTO tab_controls_instances (controlId) VALUES (3)
+INSERT INTO tab_controls_instances (controlId) VALUES (4)
+INSERT INTO tab_controls_instances (controlId) VALUES (5)
+INSERT INTO tab_special_reports (specialReportId, description) VALUES (1, 'Top pages')
+INSERT INTO tab_special_reports (specialReportId, description) VALUES (2, 'Top users')
+INSERT INTO tab_categories (categoryName, categoryDisplayName) VALUES ('department', 'Department')
+INSERT INTO tab_category_values (categoryId, valueName) VALUES (1, 'Sales')
+INSERT INTO tab_category_values (categoryId, valueName) VALUES (1, 'Research and Development')
+GO
+
+-- Scheduled reports (read by CLReport.DueReportItems; the reports' part owns them) ----
+CREATE TABLE tab_reports_schedule (
+	reportId uniqueidentifier NOT NULL PRIMARY KEY,
+	treeName nvarchar(256) NOT NULL,
+	nextRun datetime NOT NULL
+)
+GO
+
+-- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
+-- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
+CREATE TABLE tab_archive_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+CREATE TABLE tab_quarantine_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+-- Black list (BlackList.GetBlackListFilter): the events of these users or client addresses are not processed.
+CREATE TABLE tab_black_list (
+	blackListId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	username nvarchar(256) NULL,
+	ip nvarchar(50) NULL
+)
+GO
+
+-- Monitored sources (SystemSettings.MonitoredSources): the sites whose events are processed, each with the least
+-- number of events per period the diagnostics expect.
 CREATE TABLE tab_monitored_sources (
-	url nvarchar(900) NOT NULL PRIMARY KEY,
+	url nvarchar(450) NOT NULL PRIMARY KEY,
 	title nvarchar(400) NULL,
 	threshold int NOT NULL
 )
@@ -266,8 +444,43 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEv
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsPeriod', '24')
 -- the feed and the dashboard read every scheduled handler's LastRun: CPUAgent's is never written
 INSERT INTO tab_settings (section, [key], value) VALUES ('CPUAgent', 'LastRun', '')
+
+-- SQL statistics (SQLStats.CollectSQLStatistics): the rows of the event tables at each maintenance run.
+CREATE TABLE tab_sql_stats (
+	statDate datetime NOT NULL,
+	tableName nvarchar(128) NOT NULL,
+	rowsCount bigint NOT NULL
+)
+GO
+
+-- The Maintenance handler runs daily at 00:30 (schedule type 2 = Day, 1800000 ms after midnight), verbose so that
+-- its log tells why it stopped; it archives events after 13 months; LastRun is the time of its last full run. Its alert mails go through the report
+-- scheduler's (CardioLogScheduler) SMTP parameters, here the SMTP stand-in.
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (1, 'verbose', '1')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (1, 2, 1800000)
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'ArchiveAfterMonths', '13')
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'LastRun', '')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@mail.example')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@cardiolog.example')
+GO
+
+-- Licence, registration and product updates ----------------------------------------------
+-- License/RegistrationCode holds the activation code (Registration), empty until one is activated.
+-- The vendor's web site (activation, updates) is not rebuilt: its addresses point at this machine, where nothing
+-- answers (port 9). CardioLog/CheckUpdates is 1 while the console is to look for updates.
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ProductName', 'CardioLog Lite')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'RegistrationCode', '')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ValidateRegCodeUrl', 'http://127.0.0.1:9/activation/validate.asp?p=CardioLogLite')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ManualActivationUrl', 'http://127.0.0.1:9/activation/manual.asp')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ClientInternetConnectionUrl', 'http://127.0.0.1:9/activation/connected.gif')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'Version', '2.0.0.0')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'CheckUpdates', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductUpdatePath', 'http://127.0.0.1:9/updates/checkupdates.asp')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductEditionsPath', 'http://127.0.0.1:9/updates/CardioLogEditions.xml')
+
 -- Directory users and groups ----------------------------------------------------------------
 -- The AD agent (ADAgent) bulk-copies every user of its users file into tab_users_load, columns by position: account
 -- name (DOMAIN\sam), display name, alias, mail, memberOf (DOMAIN\group names separated by ';', the primary group first,
@@ -337,4 +550,109 @@ BEGIN
 	END
 	DROP TABLE [#split]
 END
+GO
+
+-- Reports ----
+-- tab_vt_items: the virtual trees' items (treeName CARDIOLOG_REPORTS, CONTEXT_BASED or a user's name); a tree's root
+-- has no parent and is made when the tree is first read. tab_vt_permissions: who may view, insert, update, delete an
+-- item of a tree (userName '' = everyone). tab_pages: the page of a tree item or report (owner = its tree) or a template
+-- (owner DEFAULT, entityType = the kind of item it is for), its columns and prefs (<title>, <timeframe>);
+-- tab_pages_controls: the control instances laid out on a page. tab_reports: a report's schedule type (0 none, 1 daily,
+-- 2 weekly, 3 monthly) and mail recipients (';'-separated); due reports are in tab_reports_schedule; tab_reports_history
+-- the snapshots GenerateReports stores. tab_context_based_reports: the reports made from templates or reports for a
+-- source, user or date range (Report Center, context-based reports).
+CREATE TABLE tab_vt_items (
+	id uniqueidentifier NOT NULL,
+	treeName nvarchar(256) NOT NULL,
+	parentId uniqueidentifier NULL,
+	entityType smallint NOT NULL,
+	name nvarchar(400) NOT NULL,
+	url nvarchar(2000) NULL,
+	description nvarchar(2000) NULL,
+	isTrial int NOT NULL DEFAULT 0,
+	CONSTRAINT pk_vt_items PRIMARY KEY (treeName, id)
+)
+GO
+
+CREATE TABLE tab_vt_permissions (
+	treeName nvarchar(256) NOT NULL,
+	userName nvarchar(256) NOT NULL,
+	entityId uniqueidentifier NOT NULL,
+	allowView int NOT NULL,
+	allowInsert int NOT NULL,
+	allowUpdate int NOT NULL,
+	allowDelete int NOT NULL,
+	allowPublish int NOT NULL,
+	allowAdmin int NOT NULL
+)
+GO
+
+CREATE TABLE tab_pages (
+	entityId uniqueidentifier NOT NULL,
+	owner nvarchar(256) NOT NULL,
+	entityType smallint NOT NULL,
+	numberOfColumns int NOT NULL DEFAULT 2,
+	prefs nvarchar(4000) NULL,
+	published int NOT NULL DEFAULT 0,
+	CONSTRAINT pk_pages PRIMARY KEY (entityId, owner)
+)
+GO
+
+CREATE TABLE tab_pages_controls (
+	entityId uniqueidentifier NOT NULL,
+	owner nvarchar(256) NOT NULL,
+	controlInstanceId int NOT NULL,
+	[column] int NOT NULL DEFAULT 0,
+	[order] int NOT NULL DEFAULT 0,
+	status int NOT NULL DEFAULT 1
+)
+GO
+
+CREATE TABLE tab_reports (
+	reportId uniqueidentifier NOT NULL PRIMARY KEY,
+	treeName nvarchar(256) NOT NULL,
+	scheduleType int NOT NULL DEFAULT 0,
+	recipients nvarchar(4000) NULL
+)
+GO
+
+CREATE TABLE tab_reports_history (
+	historyId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	reportId uniqueidentifier NOT NULL,
+	treeName nvarchar(256) NOT NULL,
+	executionDate datetime NOT NULL,
+	data ntext NULL,
+	autoGenerated int NOT NULL DEFAULT 0
+)
+GO
+
+CREATE TABLE tab_context_based_reports (
+	reportId uniqueidentifier NOT NULL PRIMARY KEY,
+	templateId uniqueidentifier NOT NULL,
+	entityId uniqueidentifier NOT NULL,
+	userName nvarchar(256) NULL,
+	description nvarchar(2000) NULL,
+	prefs nvarchar(4000) NULL
+)
+GO
+
+-- Seed: the template "Site Usage" for sites (a page-views chart and two tables of the page views by hour, one showing
+-- the hour and the views, the other only the views); the report scheduler's report generator and request timeout (4 h).
+INSERT INTO tab_controls_instances (controlId, prefs) VALUES (2, '<prefs><ctitle>Page views</ctitle><type>Column</type><entityId></entityId><adgroup></adgroup></prefs>')
+INSERT INTO tab_controls_instances (controlId, prefs) VALUES (4, '<prefs><ctitle>Page views by hour</ctitle><columns><column id="startTime" title="Hour" width="50%" type="date"/><column id="count" title="Page views" width="50%" type="number"/></columns></prefs>')
+INSERT INTO tab_controls_instances (controlId, prefs) VALUES (4, '<prefs><ctitle>Page views only</ctitle><columns><column id="startTime" title="Hour" width="0" type="hidden"/><column id="count" title="Views" width="100%" type="number"/></columns></prefs>')
+INSERT INTO tab_pages (entityId, owner, entityType, numberOfColumns, prefs) VALUES ('5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', 2, 1, '<prefs><title>Site Usage</title><timeframe>2</timeframe></prefs>')
+INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId) - 2, 0, 0 FROM tab_controls_instances
+INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId) - 1, 0, 1 FROM tab_controls_instances
+INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId), 0, 2 FROM tab_controls_instances
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'reportWebService', 'http://127.0.0.1:8080/CardioLogLite/data/GenerateReports.aspx')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'webRequestTimeout', '14400000')
+GO
+
+-- tab_controls_cache: control data kept between requests (cleared by Util.DeleteControlsCache).
+CREATE TABLE tab_controls_cache (
+	controlInstanceId int NOT NULL,
+	created datetime NOT NULL,
+	data ntext NULL
+)
 GO
