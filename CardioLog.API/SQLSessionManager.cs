@@ -16,5 +16,16 @@ namespace CardioLog.API
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
 				"DELETE FROM tab_sql_sessions WHERE browserSessionId = @id", Util.Param("@id", browserSessionId));
 		}
+
+		/// <summary>
+		/// Cancels the SQL work the browser session started: ends each of its SQL sessions (KILL) and forgets them.
+		/// </summary>
+		public static void Kill(string browserSessionId)
+		{
+			foreach (DataRow row in Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
+				"SELECT DISTINCT spid FROM tab_sql_sessions WHERE browserSessionId = @id", Util.Param("@id", browserSessionId)).Tables[0].Rows)
+				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "KILL " + Convert.ToInt32(row["spid"]));
+			Delete(browserSessionId);
+		}
 	}
 }

@@ -83,6 +83,14 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
+		/// The item's url, where its events are (their splocation).
+		/// </summary>
+		public string Location
+		{
+			get { return m_Url; }
+		}
+
+		/// <summary>
 		/// The item's name (its friendly name); setting it changes the copy in memory (VTManager.Update stores it).
 		/// </summary>
 		public string Name

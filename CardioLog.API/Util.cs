@@ -184,6 +184,27 @@ namespace CardioLog.API
 			return "CardioLog Lite Diagnostics Service";
 		}
 
+		/// <summary>
+		/// The folder of the scheduling service's program (CardioLog.Services.exe), ending with a separator.
+		/// </summary>
+		public static string ServicePath
+		{
+			get { return ServiceFolder(GetSchedulingServiceName()); }
+		}
+
+		/// <summary>
+		/// The folder of the diagnostics service's program (CardioLog.System.Monitoring.Services.exe), ending with a separator.
+		/// </summary>
+		public static string MonitoringServicePath
+		{
+			get { return ServiceFolder(GetMonitoringServiceName()); }
+		}
+
+		private static string ServiceFolder(string serviceName)
+		{
+			return System.IO.Path.GetDirectoryName(SystemSettings.WinService.GetServiceBinaryPath(serviceName).Trim('"')) + System.IO.Path.DirectorySeparatorChar;
+		}
+
 		#endregion
 
 		#region Text
@@ -303,6 +324,18 @@ namespace CardioLog.API
 			{
 				return ex.Message;
 			}
+		}
+
+		/// <summary>
+		/// Deletes the usage events (collected and processed) from the begin day to the end day, both whole: those of the
+		/// pages under url, or with lostEvents those linked to no portal tree item.
+		/// </summary>
+		public static void DeleteHistoryRawData(DateTime begin, DateTime end, string url, bool lostEvents)
+		{
+			foreach (string table in new string[] { "tab_temp_event_log", "tab_event_log" })
+				ExecuteNonQuery(ConnectionString, CommandType.Text, "DELETE FROM " + table + " WHERE timestamp >= @begin AND timestamp < @end" +
+					(lostEvents ? " AND entityId IS NULL" : " AND splocation LIKE @url"),
+					Param("@begin", begin.Date), Param("@end", end.Date.AddDays(1)), Param("@url", url + "%"));
 		}
 
 		#endregion

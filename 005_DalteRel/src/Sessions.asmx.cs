@@ -1,5 +1,5 @@
 using System.Web.Services;
-using DalteRio.API;
+using CardioLog.API;
 
 
 [WebService(Namespace="http://tempuri.org/")]

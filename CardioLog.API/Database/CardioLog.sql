@@ -656,3 +656,18 @@ CREATE TABLE tab_controls_cache (
 	data ntext NULL
 )
 GO
+
+-- URL mappings ----
+-- tab_url_groups: the console's local URL mappings (UrlGroup), in their order; allowContinue and default are 0 or 1.
+CREATE TABLE tab_url_groups (
+	pattern nvarchar(450) NOT NULL PRIMARY KEY,
+	action nvarchar(2000) NOT NULL,
+	allowContinue int NOT NULL DEFAULT 0,
+	[order] int NOT NULL DEFAULT 0,
+	[default] int NOT NULL DEFAULT 0
+)
+GO
+
+-- the console's AD agent dialog takes the AD export (ADTree) for its web component
+INSERT INTO tab_management (componentType, name, url, directory) VALUES (0, 'ADTree', 'http://127.0.0.1:8080/ADTree', '../../007_ADTree/web')
+GO

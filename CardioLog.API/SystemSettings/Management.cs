@@ -22,11 +22,13 @@ namespace CardioLog.API.SystemSettings
 		#region Members
 
 		private string m_Directory;
+		private string m_Url;
 
 		#endregion
 
 		private Management(DataRow row)
 		{
+			m_Url = row["url"] == DBNull.Value ? string.Empty : row["url"].ToString();
 			m_Directory = row["directory"] == DBNull.Value ? string.Empty
 				: Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, row["directory"].ToString()));
 		}
@@ -41,6 +43,14 @@ namespace CardioLog.API.SystemSettings
 			get { return m_Directory; }
 		}
 
+		/// <summary>
+		/// The component's address.
+		/// </summary>
+		public string Url
+		{
+			get { return m_Url; }
+		}
+
 		#endregion
 
 		#region Methods
@@ -52,7 +62,7 @@ namespace CardioLog.API.SystemSettings
 		{
 			ArrayList list = new ArrayList();
 			foreach (DataRow row in Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
-				"SELECT directory FROM tab_management WHERE componentType = @type ORDER BY id", Util.Param("@type", (int)type)).Tables[0].Rows)
+				"SELECT directory, url FROM tab_management WHERE componentType = @type ORDER BY id", Util.Param("@type", (int)type)).Tables[0].Rows)
 				list.Add(new Management(row));
 			return (Management[])list.ToArray(typeof(Management));
 		}

@@ -56,6 +56,14 @@ namespace CardioLog.API.SystemSettings
 			return Field(Sc("qc", serviceName), "SERVICE_START_NAME");
 		}
 
+		/// <summary>
+		/// The service's program (BINARY_PATH_NAME). Throws when the service is not installed.
+		/// </summary>
+		public static string GetServiceBinaryPath(string serviceName)
+		{
+			return Field(Sc("qc", serviceName), "BINARY_PATH_NAME");
+		}
+
 		private static string GetState(string serviceName)
 		{
 			// STATE              : 4  RUNNING

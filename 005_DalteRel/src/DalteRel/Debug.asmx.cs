@@ -13,7 +13,7 @@ namespace DalteRel
 	using System.Text;
 	using System.Configuration;
     using System.Data;
-    using DalteRio.API;
+    using CardioLog.API;
 
 	public class Debug : System.Web.Services.WebService
 	{

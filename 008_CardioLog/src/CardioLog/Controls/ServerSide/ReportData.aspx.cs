@@ -94,7 +94,7 @@ public partial class Management_ReportData_ReportData : System.Web.UI.Page,IRequ
     {
         try
         {
-          string errors =  Util.DeleteControlsCacheAll();
+          string errors =  Util.DeleteControlsCache();
           if (errors != "") 
           { 
              LblError.Text = "Failed to delete cache data. Server Response: " + errors;
@@ -165,7 +165,7 @@ public partial class Management_ReportData_ReportData : System.Web.UI.Page,IRequ
                     Util.DeleteHistoryRawData(begin, end, url, isLostEvents);
 
                     //Reload cache data
-                    Util.DeleteControlsCacheAll();
+                    Util.DeleteControlsCache();
 
                     JsScript.Text = "<script>alert('History usage data deleted successfuly.');</script>";
 

@@ -1,10 +1,7 @@
 using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using API.CardioLog.DAL;
 using System.Data.SqlClient;
-using API.Data;
-using API.Utils;
 
 namespace CardioLog.Management.Services
 {

@@ -1,0 +1,12 @@
+// The controls of Management/UrlMappings/EditUrlMapping.aspx that editUrlMapping uses.
+namespace CardioLog.Management.UrlMappings
+{
+	public partial class editUrlMapping
+	{
+		protected global::System.Web.UI.WebControls.DropDownList lstOrder;
+		protected global::System.Web.UI.WebControls.TextBox txtPattern;
+		protected global::System.Web.UI.WebControls.TextBox txtAction;
+		protected global::System.Web.UI.WebControls.CheckBox chkAllowContinue;
+		protected global::System.Web.UI.HtmlControls.HtmlGenericControl errorDiv;
+	}
+}
