@@ -43,7 +43,7 @@ namespace CardioLog.Management.UrlMappings
 					order = CardioLog.API.UrlGroup.Dataset().Tables[0].Rows.Count;
 				}
             
-				for (int i = 0; i < order; i ++) 
+				for (int i = 0; i <= order; i ++) 
 				{
 					lstOrder.Items.Add(i.ToString());
 				}
