@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using CardioLog.API;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The management console's dialogs (service schedule and parameters, URL mappings, reporting data), the cache
+	/// pages of every web part, 005's SQL session services and the error and frame pages, over HTTP.
+	/// </summary>
+	public class ManagementTests
+	{
+		#region Helpers
+
+		const string Offsite = "http://127.0.0.1:8091/offsite.aspx";
+
+		/// <summary>
+		/// A page and its postbacks: each post sends the page's hidden state with the fields (short control ids, matched
+		/// to the names the page renders; "x.x" posts an image button's click) and keeps the answer for the next post.
+		/// </summary>
+		sealed class Form
+		{
+			readonly string m_Path;
+			public string Page;
+
+			public Form(string path)
+			{
+				m_Path = path;
+				Page = Site.Get(path);
+			}
+
+			public string Post(string eventTarget, params string[] fields)
+			{
+				NameValueCollection values = new NameValueCollection();
+				foreach (Match hidden in Regex.Matches(Page, "<input type=\"hidden\" name=\"(__[A-Z]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+					values[hidden.Groups[1].Value] = WebUtility.HtmlDecode(hidden.Groups[2].Value);
+				values["__EVENTTARGET"] = eventTarget == string.Empty ? string.Empty : Name(eventTarget);
+				for (int i = 0; i < fields.Length; i += 2)
+				{
+					string[] parts = fields[i].Split('.');
+					string name = Name(parts[0]) + (parts.Length > 1 ? ".x" : string.Empty);
+					values[name] = fields[i + 1];
+					if (parts.Length > 1)
+						values[Name(parts[0]) + ".y"] = fields[i + 1];
+				}
+				using (WebClient client = new WebClient())
+					Page = Encoding.UTF8.GetString(client.UploadValues(Site.Root + m_Path, values));
+				return Page;
+			}
+
+			string Name(string id)
+			{
+				Match match = Regex.Match(Page, "name=\"([^\"]*\\$)?" + id + "\"");
+				return match.Success ? match.Groups[1].Value + id : id;
+			}
+		}
+
+		static DataRowCollection Rows(string sql, params object[] args)
+		{
+			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[args.Length / 2];
+			for (int i = 0; i < parameters.Length; i++)
+				parameters[i] = Util.Param((string)args[2 * i], args[2 * i + 1]);
+			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, sql, parameters).Tables[0].Rows;
+		}
+
+		static void Sql(string sql, params object[] args)
+		{
+			Rows(sql + "; SELECT 1", args);
+		}
+
+		/// <summary>
+		/// Runs the action and puts the file back as it was.
+		/// </summary>
+		static void KeepingFile(string file, Action action)
+		{
+			string text = File.ReadAllText(file);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				File.WriteAllText(file, text);
+			}
+		}
+
+		static string AppSetting(string file, string key)
+		{
+			Match match = Regex.Match(File.ReadAllText(file), "key=\"" + key + "\" value=\"([^\"]*)\"");
+			return match.Groups[1].Value;
+		}
+
+		/// <summary>
+		/// A request whose page fails after doing its work (EditUrlMapping deletes, then shows the deleted mapping).
+		/// </summary>
+		static void GetIgnoringError(string path)
+		{
+			try
+			{
+				Site.Get(path);
+			}
+			catch (WebException)
+			{
+			}
+		}
+
+		#endregion
+
+		[Fact]
+		public void EditServiceReturnsScheduleAndWritesDiagnosticsConfig()
+		{
+			Form form = new Form("CardioLogLite/Management/Services/editService.aspx?serviceId=2");
+			Assert.Contains("Service next runtime is at", form.Page);
+			Assert.Contains("larger than 60 seconds", form.Post(string.Empty, "rbScheduleList", "Interval", "txtSeconds", "30", "btnSave", "Save"));
+			form = new Form("CardioLogLite/Management/Services/editService.aspx?serviceId=2");
+			Assert.Contains("dialogArguments.callback(2,2,3600000,1, 'CPU Usage Service')",
+				form.Post(string.Empty, "rbScheduleList", "Daily", "txtSeconds", "3600", "chkEnableLogging", "on", "btnSave", "Save"));
+
+			string config = Path.Combine(Site.Repository, "003_CardioLogServices/bin/CardioLog.System.Monitoring.Services.exe.config");
+			KeepingFile(config, delegate
+			{
+				form = new Form("CardioLogLite/Management/Services/editService.aspx?serviceId=1010");
+				Assert.Contains("value=\"30600\"", form.Page);
+				Assert.Contains("Service parameters updated successfully", form.Post(string.Empty, "rbScheduleList", "Hourly", "txtSeconds", "120", "btnSave", "Save"));
+				Assert.Equal("1", AppSetting(config, "scheduleType"));
+				Assert.Equal("120000", AppSetting(config, "miliseconds"));
+			});
+		}
+
+		[Fact]
+		public void SchedulerStoresSmtpSettingsOnlyWhenTheServerAnswers()
+		{
+			string config = Path.Combine(Site.Repository, "001_CardioLogServices/bin/CardioLog.Services.exe.config");
+			string recipients = HandlersParams.Get(4, "SMTPRecipients");
+			KeepingFile(config, delegate
+			{
+				Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=4");
+				Assert.Contains("value=\"127.0.0.1:2525\"", form.Page);
+				Assert.Contains("Recipient email address is not valid", form.Post(string.Empty, "txtEmail", "not a mail", "btnAdd.x", "1"));
+				form.Post(string.Empty, "txtEmail", "ops@mail.example", "btnAdd.x", "1");
+				Assert.Contains("callback(0)", form.Post("btnSave", "txtSMTPServer", "127.0.0.1:2525", "txtSMTPUser", "mailer"));
+				Assert.Equal(recipients + ";ops@mail.example", HandlersParams.Get(4, "SMTPRecipients"));
+				Assert.Equal("mailer", HandlersParams.Get(4, "SMTPUser"));
+				Assert.Equal(recipients + ";ops@mail.example", AppSetting(config, "SMTPRecipients"));
+
+				form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=4");
+				Assert.Contains("Could not connect to smtp mail server", form.Post("btnSave", "txtSMTPServer", "127.0.0.1:9"));
+				Assert.Equal("127.0.0.1:2525", HandlersParams.Get(4, "SMTPMailServer"));
+			});
+			new HandlersParams(4, "SMTPRecipients") { Val = recipients }.Update();
+			new HandlersParams(4, "SMTPUser") { Val = string.Empty }.Update();
+		}
+
+		[Fact]
+		public void OffsiteAndCategoryControlsStoreTheirParameterLists()
+		{
+			Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3");
+			Assert.Contains("Bulk size must be a number", form.Post(string.Empty, "txtOffsiteUrl", Offsite, "txtBulkSize", "many", "btnAdd.x", "1"));
+			form.Post(string.Empty, "txtOffsiteUrl", Offsite, "txtBulkSize", "50", "btnAdd.x", "1");
+			form.Post(string.Empty, "txtOffsiteUrl", "http://127.0.0.1:9/offsite.aspx", "txtBulkSize", "10", "btnAdd.x", "1");
+			Assert.Contains("callback(0)", form.Post("btnSave"));
+			Assert.Equal(Offsite + "*http://127.0.0.1:9/offsite.aspx", HandlersParams.Get(3, "offsiteUrl"));
+			Assert.Equal("50*10", HandlersParams.Get(3, "bulkSize"));
+			Assert.Contains("http://127.0.0.1:9/offsite.aspx*10", Site.Get("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3"));
+
+			form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=5");
+			form.Post(string.Empty, "txtWebServiceUrl", "http://127.0.0.1:8080/CardioLogAPI/Categories.asmx", "txtWebMethod", "GetEmployees", "btnAddUrl.x", "1");
+			form.Post(string.Empty, "txtWebServiceUrl", "http://127.0.0.1:9/categories", "txtWebMethod", string.Empty, "btnAddUrl.x", "1");
+			Assert.Contains("Request timeout must be a number", form.Post("btnSave", "txtTimeout", "soon"));
+			Assert.Contains("callback(0)", form.Post("btnSave", "txtTimeout", "30000"));
+			Assert.Equal("http://127.0.0.1:8080/CardioLogAPI/Categories.asmx*http://127.0.0.1:9/categories", HandlersParams.Get(5, "webServiceUrl"));
+			Assert.Equal("GetEmployees*", HandlersParams.Get(5, "webMethodName"));
+			Assert.Equal("30000", HandlersParams.Get(5, "webRequestTimeout"));
+		}
+
+		[Theory]
+		[InlineData("1001")]
+		[InlineData(Offsite)]
+		public void UrlMappingIsAddedEditedAndDeleted(string id)
+		{
+			string query = "?id=" + Uri.EscapeDataString(id);
+			string list = "CardioLogLite/Management/UrlMappings/UrlMappings.aspx?selectedItem=" + Uri.EscapeDataString(id);
+			Form add = new Form("CardioLogLite/Management/UrlMappings/AddUrlMapping.aspx" + query);
+			Assert.Contains("Please perform IISRESET", add.Post("btnSave", "txtPattern", "/sites/hr/*", "txtAction", "HR", "lstOrder", "0", "chkAllowContinue", "on"));
+			add = new Form("CardioLogLite/Management/UrlMappings/AddUrlMapping.aspx" + query);
+			Assert.Contains("dialogArguments.callback('", add.Post("btnSave", "txtPattern", "/sites/hr/*", "txtAction", "Other", "lstOrder", "0"));
+			Assert.Contains("new Map('/sites/hr/*', 'HR', '1', '0', 0);", Site.Get(list));
+
+			Form edit = new Form("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=" + Uri.EscapeDataString("/sites/hr/*"));
+			Assert.Contains("value=\"HR\"", edit.Page);
+			Assert.Contains("dialogArguments.callback(0)", edit.Post("btnSave", "txtPattern", "/sites/hr/*", "txtAction", "Human resources", "lstOrder", "0"));
+			Assert.Contains("new Map('/sites/hr/*', 'Human resources', '0', '0', 0);", Site.Get(list));
+
+			GetIgnoringError("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=x&mappingsIds=" + Uri.EscapeDataString("/sites/hr/*"));
+			Assert.DoesNotContain("/sites/hr/*", Site.Get(list));
+		}
+
+		[Fact]
+		public void ReportDataSavesCacheSettingsAndDeletesRawDataInRange()
+		{
+			Form form = new Form("CardioLogLite/Management/ReportData/ReportData.aspx");
+			Assert.Contains("Cache settings saved", form.Post(string.Empty, "chkEnableCaching", "on", "txtDays", "7", "btnSave", "Save"));
+			Assert.Equal("1", GlobalSettings.Get("CardioLog", "AnalysisCenterCacheSupport"));
+			Assert.Equal("7", GlobalSettings.Get("CardioLog", "AnalysisCenterCacheLifeTime"));
+			Assert.Contains("Required - Period", form.Post(string.Empty, "btnDeleteRaw", "Delete raw data"));
+
+			Sql("DELETE FROM tab_temp_event_log WHERE url LIKE 'http://raw.example/%'; DELETE FROM tab_event_log WHERE id >= 912000");
+			Sql("INSERT INTO tab_temp_event_log (timestamp, eventtype, url) VALUES ('2020-03-10 23:00:00', 0, 'http://raw.example/in')");
+			Sql("INSERT INTO tab_temp_event_log (timestamp, eventtype, url) VALUES ('2020-03-11 00:00:00', 0, 'http://raw.example/after')");
+			Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url) VALUES (912001, '2020-03-01 00:00:00', 0, 'http://raw.example/first')");
+			Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url, entityId) VALUES (912002, '2020-03-05 00:00:00', 0, 'http://raw.example/linked', @id)", "@id", Guid.NewGuid());
+			Assert.Contains("History usage data deleted", form.Post("btnConfirmDelete", "txtDateRange", "01/03/2020-10/03/2020", "chkLostEvents", "on"));
+			Assert.Equal("http://raw.example/after", Rows("SELECT url FROM tab_temp_event_log WHERE url LIKE 'http://raw.example/%'")[0]["url"]);
+			Assert.Equal("http://raw.example/linked", Rows("SELECT url FROM tab_event_log WHERE id >= 912000")[0]["url"]);
+			Assert.Equal(1, Rows("SELECT url FROM tab_event_log WHERE id >= 912000").Count);
+		}
+
+		[Fact]
+		public void CancellingABrowserSessionForgetsItsSqlSessions()
+		{
+			Sql("DELETE FROM tab_sql_sessions");
+			Site.Get("CardioLogAPI/CancelConnection.aspx?sid=browser-1");
+			using (WebClient client = new WebClient())
+			{
+				client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+				client.UploadString(Site.Root + "CardioLogAPI/Sessions.asmx/Kill", "browserSessionId=browser-2");
+			}
+			Assert.Equal(0, Rows("SELECT browserSessionId FROM tab_sql_sessions").Count);
+		}
+
+		[Fact]
+		public void CachePagesEmptyTheirApplicationsCache()
+		{
+			string[][] pages = {
+				new[] { "004_SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "005_DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
+				new[] { "006_ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "007_ADTree", "ADTree", "RemoveCache.aspx" },
+				new[] { "008_CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "008_CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
+			foreach (string[] page in pages)
+			{
+				Assert.Equal("m12am12b", Site.CacheProbe(page[0], page[1], "m12a,m12b", "m12a,m12b"));
+				if (page[2] == "RemoveCache.aspx")
+				{
+					Site.Get(page[1] + "/" + page[2] + "?key=m12a");
+					Assert.Equal("-m12b", Site.CacheProbe(page[0], page[1], string.Empty, "m12a,m12b"));
+				}
+				Site.Get(page[1] + "/" + page[2]);
+				Assert.Equal("--", Site.CacheProbe(page[0], page[1], string.Empty, "m12a,m12b"));
+			}
+		}
+
+		[Fact]
+		public void ErrorAndFramePagesShowTheirContent()
+		{
+			Assert.Contains("&lt;b&gt;ReportIsMissing", Site.Get("CardioLogLite/generalError.aspx?error=%3Cb%3EReportIsMissing"));
+			Assert.Contains("Error: <i>login failed</i>", Site.Get("CardioLogLite/CustomError.aspx?err=appPoolCannotAccessSQL&message=%3Ci%3Elogin%20failed%3C/i%3E"));
+			Assert.Contains("Reporting Data is Unavailable", Site.Get("CardioLogLite/CustomError.aspx?err=SP2007AdaptorNotConfigured"));
+			double serverTime = double.Parse(Regex.Match(Site.Get("CardioLogLite/test.aspx"), "var serverTime = ([0-9]+);").Groups[1].Value);
+			Assert.InRange(serverTime, (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds - 60000, (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds + 60000);
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Site.Root + "CardioLogLite/default.aspx");
+			request.AllowAutoRedirect = false;
+			using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+				Assert.EndsWith("/CardioLogLite/index.aspx", response.Headers["Location"]);
+			Assert.Contains("intro.aspx", Site.Get("CardioLogLite/Management/cont.aspx"));
+			Assert.Contains("CardioLog Lite Management", Site.Get("CardioLogLite/Management/intro.aspx"));
+			Assert.Contains("not supported", Site.Get("CardioLogLite/NotSupported.aspx"));
+		}
+
+		[Fact]
+		public void DebugAndCategoriesServicesAnswer()
+		{
+			using (WebClient client = new WebClient())
+			{
+				client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+				Assert.Contains("CORP\\jdoe", client.UploadString(Site.Root + "CardioLogAPI/Categories.asmx/GetEmployees", string.Empty));
+				client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+				Assert.Contains("DataSet", client.UploadString(Site.Root + "CardioLogAPI/Debug.asmx/GetLastEvents", "temp=true&numberOfRows=5"));
+			}
+		}
+	}
+}
