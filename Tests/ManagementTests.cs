@@ -215,7 +215,21 @@ namespace Tests
 			Sql("INSERT INTO tab_temp_event_log (timestamp, eventtype, url) VALUES ('2020-03-11 00:00:00', 0, 'http://raw.example/after')");
 			Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url) VALUES (912001, '2020-03-01 00:00:00', 0, 'http://raw.example/first')");
 			Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url, entityId) VALUES (912002, '2020-03-05 00:00:00', 0, 'http://raw.example/linked', @id)", "@id", Guid.NewGuid());
-			Assert.Contains("History usage data deleted", form.Post("btnConfirmDelete", "txtDateRange", "01/03/2020-10/03/2020", "chkLostEvents", "on"));
+			// the page starts from the portal tree's root
+			Guid root = Guid.NewGuid();
+			bool noTree = Rows("SELECT id FROM tab_sharepoint_tree WHERE parentId IS NULL").Count == 0;
+			if (noTree)
+				Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, NULL, 'http://raw.example', 'Raw', 0)", "@id", root);
+			GlobalSettings.Set("OMAgent", "TreeUpdated", Guid.NewGuid().ToString());
+			try
+			{
+				Assert.Contains("History usage data deleted", form.Post("btnConfirmDelete", "txtDateRange", "01/03/2020-10/03/2020", "chkLostEvents", "on"));
+			}
+			finally
+			{
+				Sql("DELETE FROM tab_sharepoint_tree WHERE id = @id", "@id", root);
+				GlobalSettings.Set("OMAgent", "TreeUpdated", Guid.NewGuid().ToString());
+			}
 			Assert.Equal("http://raw.example/after", Rows("SELECT url FROM tab_temp_event_log WHERE url LIKE 'http://raw.example/%'")[0]["url"]);
 			Assert.Equal("http://raw.example/linked", Rows("SELECT url FROM tab_event_log WHERE id >= 912000")[0]["url"]);
 			Assert.Equal(1, Rows("SELECT url FROM tab_event_log WHERE id >= 912000").Count);

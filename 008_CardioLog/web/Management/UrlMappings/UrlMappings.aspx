@@ -13,7 +13,13 @@ function addMapping() { dialog('AddUrlMapping.aspx?id=' + encodeURIComponent(map
 function editMapping(i) { dialog('EditUrlMapping.aspx?id=' + encodeURIComponent(mappingsId) + '&itemId=' + encodeURIComponent(mappings[i].pattern)); }
 function deleteMapping(i) {
 	if (confirm('Delete the url mapping ' + mappings[i].pattern + '?'))
-		dialog('EditUrlMapping.aspx?id=' + encodeURIComponent(mappingsId) + '&itemId=' + encodeURIComponent(mappings[i].pattern) + '&mappingsIds=' + encodeURIComponent(mappings[i].pattern));
+	{
+		// the dialog deletes the mappings first; its answer is not needed
+		var request = new XMLHttpRequest();
+		request.open('GET', 'EditUrlMapping.aspx?id=' + encodeURIComponent(mappingsId) + '&itemId=' + encodeURIComponent(mappings[i].pattern) + '&mappingsIds=' + encodeURIComponent(mappings[i].pattern), false);
+		request.send(null);
+		location.reload();
+	}
 }
 </script>
 </head>
