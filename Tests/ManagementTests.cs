@@ -38,8 +38,8 @@ namespace Tests
 			public string Post(string eventTarget, params string[] fields)
 			{
 				NameValueCollection values = new NameValueCollection();
-				foreach (Match hidden in Regex.Matches(Page, "<input type=\"hidden\" name=\"(__[A-Z]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-					values[hidden.Groups[1].Value] = WebUtility.HtmlDecode(hidden.Groups[2].Value);
+				foreach (Match hidden in Regex.Matches(Page, "<input [^>]*type=\"hidden\"[^>]*>"))
+					values[Regex.Match(hidden.Value, "name=\"([^\"]*)\"").Groups[1].Value] = WebUtility.HtmlDecode(Regex.Match(hidden.Value, "value=\"([^\"]*)\"").Groups[1].Value);
 				values["__EVENTTARGET"] = eventTarget == string.Empty ? string.Empty : Name(eventTarget);
 				for (int i = 0; i < fields.Length; i += 2)
 				{
@@ -143,11 +143,11 @@ namespace Tests
 				Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=4");
 				Assert.Contains("value=\"127.0.0.1:2525\"", form.Page);
 				Assert.Contains("Recipient email address is not valid", form.Post(string.Empty, "txtEmail", "not a mail", "btnAdd.x", "1"));
-				form.Post(string.Empty, "txtEmail", "ops@mail.example", "btnAdd.x", "1");
+				form.Post(string.Empty, "txtEmail", "ops@mail.org", "btnAdd.x", "1");
 				Assert.Contains("callback(0)", form.Post("btnSave", "txtSMTPServer", "127.0.0.1:2525", "txtSMTPUser", "mailer"));
-				Assert.Equal(recipients + ";ops@mail.example", HandlersParams.Get(4, "SMTPRecipients"));
+				Assert.Equal(recipients + ";ops@mail.org", HandlersParams.Get(4, "SMTPRecipients"));
 				Assert.Equal("mailer", HandlersParams.Get(4, "SMTPUser"));
-				Assert.Equal(recipients + ";ops@mail.example", AppSetting(config, "SMTPRecipients"));
+				Assert.Equal(recipients + ";ops@mail.org", AppSetting(config, "SMTPRecipients"));
 
 				form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=4");
 				Assert.Contains("Could not connect to smtp mail server", form.Post("btnSave", "txtSMTPServer", "127.0.0.1:9"));
@@ -187,18 +187,18 @@ namespace Tests
 			string query = "?id=" + Uri.EscapeDataString(id);
 			string list = "CardioLogLite/Management/UrlMappings/UrlMappings.aspx?selectedItem=" + Uri.EscapeDataString(id);
 			Form add = new Form("CardioLogLite/Management/UrlMappings/AddUrlMapping.aspx" + query);
-			Assert.Contains("Please perform IISRESET", add.Post("btnSave", "txtPattern", "/sites/hr/*", "txtAction", "HR", "lstOrder", "0", "chkAllowContinue", "on"));
+			Assert.Contains("Please perform IISRESET", add.Post("btnSave", "txtPattern", "/sites/hr", "txtAction", "HR", "lstOrder", "0", "chkAllowContinue", "on"));
 			add = new Form("CardioLogLite/Management/UrlMappings/AddUrlMapping.aspx" + query);
-			Assert.Contains("dialogArguments.callback('", add.Post("btnSave", "txtPattern", "/sites/hr/*", "txtAction", "Other", "lstOrder", "0"));
-			Assert.Contains("new Map('/sites/hr/*', 'HR', '1', '0', 0);", Site.Get(list));
+			Assert.Contains("dialogArguments.callback('", add.Post("btnSave", "txtPattern", "/sites/hr", "txtAction", "Other", "lstOrder", "0"));
+			Assert.Contains("new Map('/sites/hr', 'HR', '1', '0', 0);", Site.Get(list));
 
-			Form edit = new Form("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=" + Uri.EscapeDataString("/sites/hr/*"));
+			Form edit = new Form("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=" + Uri.EscapeDataString("/sites/hr"));
 			Assert.Contains("value=\"HR\"", edit.Page);
-			Assert.Contains("dialogArguments.callback(0)", edit.Post("btnSave", "txtPattern", "/sites/hr/*", "txtAction", "Human resources", "lstOrder", "0"));
-			Assert.Contains("new Map('/sites/hr/*', 'Human resources', '0', '0', 0);", Site.Get(list));
+			Assert.Contains("dialogArguments.callback(0)", edit.Post("btnSave", "txtPattern", "/sites/hr", "txtAction", "Human resources", "lstOrder", "0"));
+			Assert.Contains("new Map('/sites/hr', 'Human resources', '0', '0', 0);", Site.Get(list));
 
-			GetIgnoringError("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=x&mappingsIds=" + Uri.EscapeDataString("/sites/hr/*"));
-			Assert.DoesNotContain("/sites/hr/*", Site.Get(list));
+			GetIgnoringError("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=x&mappingsIds=" + Uri.EscapeDataString("/sites/hr"));
+			Assert.DoesNotContain("/sites/hr", Site.Get(list));
 		}
 
 		[Fact]
