@@ -107,6 +107,18 @@ namespace CardioLog.API
 
 		#region Settings
 
+		/// <summary>
+		/// Directory searches: the page size (appSetting ADServerPageSize, default 1000) and the time limit of a page in
+		/// seconds (appSetting ADServerPageTimeLimit, default 120).
+		/// </summary>
+		public static int ADServerPageSize { get { return AppSetting("ADServerPageSize", 1000); } }
+		public static int ADServerPageTimeLimit { get { return AppSetting("ADServerPageTimeLimit", 120); } }
+
+		/// <summary>
+		/// Milliseconds to wait before calling a web service again after a failed call (appSetting of the same name, default 30000).
+		/// </summary>
+		public static int RetryCallWebServiceInterval { get { return AppSetting("RetryCallWebServiceInterval", 30000); } }
+
 		private static int AppSetting(string key, int defaultValue)
 		{
 			int value;
@@ -165,6 +177,42 @@ namespace CardioLog.API
 		public static string GetMonitoringServiceName()
 		{
 			return "CardioLog Lite Diagnostics Service";
+		}
+
+		#endregion
+
+		#region Text
+
+		/// <summary>
+		/// Whether the text is a number (invariant culture, sign and decimals allowed).
+		/// </summary>
+		public static bool IsNumeric(string value)
+		{
+			double number;
+			return double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
+		}
+
+		/// <summary>
+		/// The portal URL in one form: URL-decoded, its scheme and host in lower case.
+		/// </summary>
+		public static string AnalyzeUrl(string url)
+		{
+			url = Uri.UnescapeDataString(url);
+			System.Text.RegularExpressions.Match root = System.Text.RegularExpressions.Regex.Match(url, "^[a-z]+://[^/?#]*", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			return root.Value.ToLower() + url.Substring(root.Length);
+		}
+
+		#endregion
+
+		#region Trees
+
+		/// <summary>
+		/// Drops the tree cached under the user's or tree's name (e.g. "CONTEXT_BASED") from this program's cache, so it
+		/// is read again when next used.
+		/// </summary>
+		public static void Refresh(string userOrTree)
+		{
+			System.Web.HttpRuntime.Cache.Remove(userOrTree);
 		}
 
 		#endregion
@@ -323,6 +371,14 @@ namespace CardioLog.API
 		public static void WriteLog(string message, Log.LogLevelTypes level, Log.LogStatusTypes status, string stackTrace)
 		{
 			Log.WriteLog(message, level, status, stackTrace);
+		}
+
+		/// <summary>
+		/// Writes the exception to the Windows Application event log under the source.
+		/// </summary>
+		public static void WriteEventLogEntry(string source, Exception ex, System.Diagnostics.EventLogEntryType type)
+		{
+			System.Diagnostics.EventLog.WriteEntry(source, ex.Message + Environment.NewLine + ex.StackTrace, type);
 		}
 
 		/// <summary>
