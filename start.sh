@@ -59,6 +59,11 @@ SCRIPT=""
 start sqlserver mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --port $SQL_PORT --data "$SQL_DATA" $SCRIPT
 wait_port $SQL_PORT
 
+# category source stand-in (stubs/CategorySource): a user-category application of type "AD Categories" on
+# http://127.0.0.1:8092/ that answers the CategoryAgent handler's key handshake and serves stubs/CategorySource/categories.xml
+start categorysource mono "$ROOT/stubs/CategorySource/bin/Debug/CategorySource.exe" 8092 "AD Categories" "$ROOT/stubs/CategorySource/categories.xml"
+wait_port 8092
+
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
 APPS="$APPS,/CardioLogAPI:$ROOT/005_DalteRel/web"

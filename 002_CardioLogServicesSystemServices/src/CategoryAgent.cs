@@ -1,5 +1,6 @@
 using System;
 using CardioLog.API;
+using ProductLicense = CardioLog.API.ProductLicense;
 using System.Collections.Specialized;
 using System.Net;
 using System.Xml;
@@ -118,6 +119,7 @@ namespace CardioLog.Services.SystemServices
 				string webServicesUrls =  CardioLog.API.HandlersParams.Get(handlerID,"webServiceUrl");
 				string webMethodsNames =  CardioLog.API.HandlersParams.Get(handlerID,"webMethodName");
 
+				writer.WriteStartElement("categories");
 				if((webServicesUrls != null) && (webServicesUrls != ""))
 				{
 
@@ -127,10 +129,6 @@ namespace CardioLog.Services.SystemServices
 					urlNames = webServicesUrls.Split(C_SEPERATOR);
 					string[] methodNames = null;
 					methodNames = webMethodsNames.Split(C_SEPERATOR);
-
-					// With no URLs configured the root element is never started, so the
-					// WriteEndElement after the if throws and the run fails.
-					writer.WriteStartElement("categories");
 
 					for (int i = 0; i < urlNames.Length; i++)
 					{

@@ -45,7 +45,7 @@ namespace CardioLog.Services.SystemServices
 			doc.XmlResolver = null;
 			try
 			{
-				if ( ! ProductLicense.ProductFeatures.IsValidRemoteUsageDataProcessing)
+				if ( ! API.ProductLicense.ProductFeatures.IsValidRemoteUsageDataProcessing)
 				{
 					throw new Exception("Your product license does not support Remote Usage Data Processing.");
 				}
@@ -129,14 +129,14 @@ namespace CardioLog.Services.SystemServices
 													if (parameterNode.Name.ToLower() == "ri")
 													{
 														if (referrersIdFix[parameterNode.InnerText] == null)
-															LogService.WriteToLog(this.InstanceId, "Error while fixing referrer event Ids", true);
+															LogService.WriteToLog(this.ServiceId, "Error while fixing referrer event Ids", true);
 														else											
 															eventParams["RI"] = referrersIdFix[parameterNode.InnerText].ToString();
 													}
 													else if (parameterNode.Name.ToLower() == "alterevent")
 													{
 														if (referrersIdFix[parameterNode.InnerText] == null)
-															LogService.WriteToLog(this.InstanceId, "Error while fixing alter event Ids", true);
+															LogService.WriteToLog(this.ServiceId, "Error while fixing alter event Ids", true);
 														else											
 															eventParams["AlterEvent"] = referrersIdFix[parameterNode.InnerText].ToString();
 													}

@@ -555,3 +555,49 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'CheckUpda
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductUpdatePath', 'http://127.0.0.1:9/updates/checkupdates.asp')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductEditionsPath', 'http://127.0.0.1:9/updates/CardioLogEditions.xml')
 GO
+
+-- Import handlers: user categories (CategoryAgent) and offsite events (OffsiteAgent) ----
+-- CategoryManagerXml.Persist bulk-copies each user's category values of the handler's categories file into
+-- tab_category_values_load; stp_category_values_persist adds the categories and values met for the first time and
+-- replaces the loaded users' values. The sources are the 005 web service Categories.asmx (GetEmployees) and the
+-- category source stand-in (stubs/CategorySource, an "AD Categories" application on port 8092); the offsite source is
+-- the offsite collector stand-in (stubs/Offsite). Both handlers run at the service's start and then every day
+-- (CategoryAgent) or every 10 minutes (OffsiteAgent), verbose, so their logs tell why they stopped.
+
+CREATE TABLE tab_category_values_load (
+	userName nvarchar(256) NOT NULL,
+	categoryName nvarchar(200) NOT NULL,
+	valueName nvarchar(400) NOT NULL
+)
+GO
+
+CREATE PROCEDURE stp_category_values_persist
+AS
+BEGIN
+	INSERT INTO tab_categories (categoryName, categoryDisplayName)
+		SELECT DISTINCT categoryName, categoryName FROM tab_category_values_load
+		WHERE categoryName NOT IN (SELECT categoryName FROM tab_categories)
+	INSERT INTO tab_category_values (categoryId, valueName)
+		SELECT DISTINCT c.categoryId, l.valueName FROM tab_category_values_load l, tab_categories c
+		WHERE c.categoryName = l.categoryName
+		AND NOT EXISTS (SELECT 1 FROM tab_category_values v WHERE v.categoryId = c.categoryId AND v.valueName = l.valueName)
+	DELETE FROM tab_category_values_users WHERE userName IN (SELECT userName FROM tab_category_values_load)
+	INSERT INTO tab_category_values_users (valueId, userName)
+		SELECT DISTINCT v.valueId, l.userName FROM tab_category_values_load l, tab_categories c, tab_category_values v
+		WHERE c.categoryName = l.categoryName AND v.categoryId = c.categoryId AND v.valueName = l.valueName
+END
+GO
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('CategoryAgent', 'XmlTreeFileName', 'Categories.xml')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CategoryAgent', 'LastRun', '')
+INSERT INTO tab_settings (section, [key], value) VALUES ('OffsiteAgent', 'LastRun', '')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (5, 0, 86400000)
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'verbose', '1')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'webServiceUrl', 'http://127.0.0.1:8080/CardioLogAPI/Categories.asmx*http://127.0.0.1:8092/categories.aspx')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'webMethodName', 'GetEmployees*')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (3, 0, 600000)
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (3, 'verbose', '1')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (3, 'statusVerbose', '0')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (3, 'offsiteUrl', 'http://127.0.0.1:8091/offsite.aspx')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (3, 'bulkSize', '100')
+GO
