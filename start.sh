@@ -5,6 +5,8 @@ PORT=${CARDIOLOG_PORT:-8080}          # the web site, http://127.0.0.1:$PORT/
 FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
 LDAP_PORT=${CARDIOLOG_LDAP_PORT:-3890}    # the directory (Active Directory stand-in), ldap://127.0.0.1:$LDAP_PORT/
 SQL_PORT=1433                          # the SQL Server stand-in (the configs' connection strings name it)
+OFFSITE_PORT=8091                      # the offsite collector stand-in, http://127.0.0.1:8091/offsite.aspx
+CATEGORY_PORT=8092                     # the category source stand-in, http://127.0.0.1:8092/ (the CategoryAgent seed names it)
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -59,10 +61,15 @@ SCRIPT=""
 start sqlserver mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --port $SQL_PORT --data "$SQL_DATA" $SCRIPT
 wait_port $SQL_PORT
 
+# offsite collector stand-in (stubs/Offsite/offsite.py): a remote event collector keeping URL groups and events in
+# .run/offsite.db, answering the URL-mapping pages and the OffsiteAgent handler at http://127.0.0.1:$OFFSITE_PORT/offsite.aspx
+start offsite /usr/bin/python3 "$ROOT/stubs/Offsite/offsite.py" $OFFSITE_PORT "$RUN/offsite.db"
+wait_port $OFFSITE_PORT
+
 # category source stand-in (stubs/CategorySource): a user-category application of type "AD Categories" on
-# http://127.0.0.1:8092/ that answers the CategoryAgent handler's key handshake and serves stubs/CategorySource/categories.xml
-start categorysource mono "$ROOT/stubs/CategorySource/bin/Debug/CategorySource.exe" 8092 "AD Categories" "$ROOT/stubs/CategorySource/categories.xml"
-wait_port 8092
+# http://127.0.0.1:$CATEGORY_PORT/ that answers the CategoryAgent handler's key handshake and serves stubs/CategorySource/categories.xml
+start categorysource mono "$ROOT/stubs/CategorySource/bin/Debug/CategorySource.exe" $CATEGORY_PORT "AD Categories" "$ROOT/stubs/CategorySource/categories.xml"
+wait_port $CATEGORY_PORT
 
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"

@@ -198,7 +198,6 @@ namespace Tests
 		public void OffsiteAgentImportsEvents()
 		{
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_temp_event_log WHERE url LIKE 'http://offsite/%'");
-			new WebClient().DownloadString(Offsite + "?requestType=received&from=0&to=2147483647");
 			List<string> offsiteIds = new List<string>();
 			foreach (string query in new string[] { "et=0&u=http%3A%2F%2Foffsite%2Fa.aspx&username=CORP%5Calice", "et=0&u=http%3A%2F%2Foffsite%2Fb.aspx&RI=",
 				"et=1&u=http%3A%2F%2Foffsite%2Fb.aspx&X=10&Y=20&AlterEvent=" })
