@@ -201,7 +201,7 @@ namespace Tests
 					mail = new StreamReader(stream).ReadToEnd();
 				}
 			Assert.Contains("Subject: CardioLog Warning: Page Views Limit Exceeded", mail);
-			Assert.Contains("administrator@cardiolog.example", mail);
+			Assert.Contains("administrator@mail.example", mail);
 			Assert.Equal(0, Rows("SELECT id FROM tab_temp_event_log").Count);
 			Assert.Equal(1, Rows("SELECT id FROM tab_quarantine_event_log").Count);
 			ResetEvents();

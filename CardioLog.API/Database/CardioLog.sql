@@ -187,6 +187,8 @@ BEGIN
 	END
 	DROP TABLE [#split]
 END
+GO
+
 -- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
 -- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
 CREATE TABLE tab_archive_event_log (
