@@ -254,15 +254,28 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Both handlers, scheduled by the seed to run at the service's start, stop at their licence checks in the running
-		/// service's logs and store no LastRun.
+		/// Both handlers, scheduled as the seed schedules them (at the service's start, then every 10 minutes or every
+		/// day), stop at their licence checks in the running service's logs and store no LastRun. The service is started
+		/// again for it, with OffsiteAgent's seeded instance put back: DiagnosticsTests take that handler for their own.
 		/// </summary>
 		[Fact]
 		public void ImportHandlersStopAtLicenceInService()
 		{
-			foreach (string[] handler in new string[][] {
-				new string[] { "CategoryAgent", "Your product license does not support User Categories Updates." },
-				new string[] { "OffsiteAgent", "Exception: Your product license does not support Remote Usage Data Processing." } })
+			HandlersInstances.Delete(3);
+			HandlersInstances.New(3, 0, 600000);
+			if (HandlersParams.Get(3, "verbose") == null)
+				HandlersParams.New(3, "verbose", "1");
+			GlobalSettings.Set("OffsiteAgent", "LastRun", string.Empty);
+			string scheduler = Util.GetSchedulingServiceName();
+			Assert.True(CardioLog.API.SystemSettings.WinService.StopService(scheduler));
+			string[][] handlers = new string[][] {
+				new string[] { "CategoryAgent", "Error   : Your product license does not support User Categories Updates." },
+				new string[] { "OffsiteAgent", "Error   : Exception: Your product license does not support Remote Usage Data Processing." } };
+			foreach (string[] handler in handlers)
+				File.Delete(GlobalSettings.Get("Maintenance", "LogFilesPath") + new Handlers(Handlers.GetHandlerIDByName(handler[0])).LogFile);
+			Assert.True(CardioLog.API.SystemSettings.WinService.StartService(scheduler));
+
+			foreach (string[] handler in handlers)
 			{
 				string log = GlobalSettings.Get("Maintenance", "LogFilesPath") + new Handlers(Handlers.GetHandlerIDByName(handler[0])).LogFile;
 				for (int i = 0; i < 60 && !(File.Exists(log) && File.ReadAllText(log).Contains(handler[1])); i++)

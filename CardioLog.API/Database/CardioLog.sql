@@ -539,7 +539,7 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'LastRun
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@cardiolog.example')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@mail.example')
 GO
 
 -- Licence, registration and product updates ----------------------------------------------
