@@ -6,6 +6,7 @@ FASTCGI_PORT=${CARDIOLOG_FASTCGI_PORT:-9090}
 LDAP_PORT=${CARDIOLOG_LDAP_PORT:-3890}    # the directory (Active Directory stand-in), ldap://127.0.0.1:$LDAP_PORT/
 SQL_PORT=1433                          # the SQL Server stand-in (the configs' connection strings name it)
 OFFSITE_PORT=8091                      # the offsite collector stand-in, http://127.0.0.1:8091/offsite.aspx
+CATEGORY_PORT=8092                     # the category source stand-in, http://127.0.0.1:8092/ (the CategoryAgent seed names it)
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -64,6 +65,11 @@ wait_port $SQL_PORT
 # .run/offsite.db, answering the URL-mapping pages and the OffsiteAgent handler at http://127.0.0.1:$OFFSITE_PORT/offsite.aspx
 start offsite /usr/bin/python3 "$ROOT/stubs/Offsite/offsite.py" $OFFSITE_PORT "$RUN/offsite.db"
 wait_port $OFFSITE_PORT
+
+# category source stand-in (stubs/CategorySource): a user-category application of type "AD Categories" on
+# http://127.0.0.1:$CATEGORY_PORT/ that answers the CategoryAgent handler's key handshake and serves stubs/CategorySource/categories.xml
+start categorysource mono "$ROOT/stubs/CategorySource/bin/Debug/CategorySource.exe" $CATEGORY_PORT "AD Categories" "$ROOT/stubs/CategorySource/categories.xml"
+wait_port $CATEGORY_PORT
 
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
