@@ -160,23 +160,35 @@ namespace Tests
 		[Fact]
 		public void OffsiteAndCategoryControlsStoreTheirParameterLists()
 		{
-			Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3");
-			Assert.Contains("Bulk size must be a number", form.Post(string.Empty, "txtOffsiteUrl", Offsite, "txtBulkSize", "many", "btnAdd.x", "1"));
-			form.Post(string.Empty, "txtOffsiteUrl", Offsite, "txtBulkSize", "50", "btnAdd.x", "1");
-			form.Post(string.Empty, "txtOffsiteUrl", "http://127.0.0.1:9/offsite.aspx", "txtBulkSize", "10", "btnAdd.x", "1");
-			Assert.Contains("callback(0)", form.Post("btnSave"));
-			Assert.Equal(Offsite + "*http://127.0.0.1:9/offsite.aspx", HandlersParams.Get(3, "offsiteUrl"));
-			Assert.Equal("50*10", HandlersParams.Get(3, "bulkSize"));
-			Assert.Contains("http://127.0.0.1:9/offsite.aspx*10", Site.Get("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3"));
+			// the seed's sources are listed (offsite bulk size 100; Categories.asmx and the category source stand-in);
+			// the seeded values are put back for the other tests
+			HandlersParams[] seeded = { new HandlersParams(3, "offsiteUrl"), new HandlersParams(3, "bulkSize"),
+				new HandlersParams(5, "webServiceUrl"), new HandlersParams(5, "webMethodName") };
+			try
+			{
+				Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3");
+				Assert.Contains("Bulk size must be a number", form.Post(string.Empty, "txtOffsiteUrl", Offsite, "txtBulkSize", "many", "btnAdd.x", "1"));
+				Assert.Contains("Selected offsite url already exists", form.Post(string.Empty, "txtOffsiteUrl", Offsite, "txtBulkSize", "50", "btnAdd.x", "1"));
+				form.Post(string.Empty, "txtOffsiteUrl", "http://127.0.0.1:9/offsite.aspx", "txtBulkSize", "10", "btnAdd.x", "1");
+				Assert.Contains("callback(0)", form.Post("btnSave"));
+				Assert.Equal(Offsite + "*http://127.0.0.1:9/offsite.aspx", HandlersParams.Get(3, "offsiteUrl"));
+				Assert.Equal("100*10", HandlersParams.Get(3, "bulkSize"));
+				Assert.Contains("http://127.0.0.1:9/offsite.aspx*10", Site.Get("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3"));
 
-			form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=5");
-			form.Post(string.Empty, "txtWebServiceUrl", "http://127.0.0.1:8080/CardioLogAPI/Categories.asmx", "txtWebMethod", "GetEmployees", "btnAddUrl.x", "1");
-			form.Post(string.Empty, "txtWebServiceUrl", "http://127.0.0.1:9/categories", "txtWebMethod", string.Empty, "btnAddUrl.x", "1");
-			Assert.Contains("Request timeout must be a number", form.Post("btnSave", "txtTimeout", "soon"));
-			Assert.Contains("callback(0)", form.Post("btnSave", "txtTimeout", "30000"));
-			Assert.Equal("http://127.0.0.1:8080/CardioLogAPI/Categories.asmx*http://127.0.0.1:9/categories", HandlersParams.Get(5, "webServiceUrl"));
-			Assert.Equal("GetEmployees*", HandlersParams.Get(5, "webMethodName"));
-			Assert.Equal("30000", HandlersParams.Get(5, "webRequestTimeout"));
+				form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=5");
+				form.Post(string.Empty, "txtWebServiceUrl", "http://127.0.0.1:9/categories", "txtWebMethod", string.Empty, "btnAddUrl.x", "1");
+				Assert.Contains("Request timeout must be a number", form.Post("btnSave", "txtTimeout", "soon"));
+				Assert.Contains("callback(0)", form.Post("btnSave", "txtTimeout", "30000"));
+				Assert.Equal("http://127.0.0.1:8080/CardioLogAPI/Categories.asmx*http://127.0.0.1:8092/categories.aspx*http://127.0.0.1:9/categories", HandlersParams.Get(5, "webServiceUrl"));
+				Assert.Equal("GetEmployees**", HandlersParams.Get(5, "webMethodName"));
+				Assert.Equal("30000", HandlersParams.Get(5, "webRequestTimeout"));
+			}
+			finally
+			{
+				foreach (HandlersParams param in seeded)
+					param.Update();
+				HandlersParams.Delete(5, "webRequestTimeout");
+			}
 		}
 
 		[Theory]
