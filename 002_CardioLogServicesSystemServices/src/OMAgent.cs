@@ -217,7 +217,7 @@ namespace CardioLog.Services.SystemServices
                 try
                 {
                     GlobalSettings serviceAccount = new GlobalSettings("CardioLog", "Service Account");
-                    serviceAccount.Value = API.SystemSettings.WinService.GetServiceAcountName(
+                    serviceAccount.Value = API.SystemSettings.WinService.GetServiceStartName(
                         API.Util.GetSchedulingServiceName());
                     serviceAccount.Update();
 
