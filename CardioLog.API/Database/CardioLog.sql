@@ -315,6 +315,104 @@ BEGIN
 	END
 	DROP TABLE [#split]
 END
+-- Archived events (EventLog.ArchiveEvents: processed events older than Maintenance/ArchiveAfterMonths) and
+-- quarantined events (EventLog.QuarentineEvents: collected usage events while the page-view quota is exceeded).
+CREATE TABLE tab_archive_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+CREATE TABLE tab_quarantine_event_log (
+	id bigint NOT NULL PRIMARY KEY,
+	timestamp datetime NOT NULL,
+	eventtype int NOT NULL,
+	t bigint NULL,
+	url nvarchar(2000) NULL,
+	splocation nvarchar(2000) NULL,
+	referrerId bigint NULL,
+	alterEvent bigint NULL,
+	X nvarchar(4000) NULL,
+	Y nvarchar(4000) NULL,
+	value nvarchar(4000) NULL,
+	username nvarchar(256) NULL,
+	session nvarchar(256) NULL,
+	browser nvarchar(1000) NULL,
+	ip nvarchar(50) NULL,
+	P3 nvarchar(4000) NULL,
+	entityId uniqueidentifier NULL,
+	entityType smallint NULL
+)
+GO
+
+-- Black list (BlackList.GetBlackListFilter): the events of these users or client addresses are not processed.
+CREATE TABLE tab_black_list (
+	blackListId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	username nvarchar(256) NULL,
+	ip nvarchar(50) NULL
+)
+GO
+
+-- Monitored sources (SystemSettings.MonitoredSources): the sites whose events are processed, each with the least
+-- number of events per period the diagnostics expect.
+CREATE TABLE tab_monitored_sources (
+	url nvarchar(450) NOT NULL PRIMARY KEY,
+	title nvarchar(400) NULL,
+	threshold int NOT NULL
+)
+GO
+
+-- SQL statistics (SQLStats.CollectSQLStatistics): the rows of the event tables at each maintenance run.
+CREATE TABLE tab_sql_stats (
+	statDate datetime NOT NULL,
+	tableName nvarchar(128) NOT NULL,
+	rowsCount bigint NOT NULL
+)
+GO
+
+-- The Maintenance handler runs daily at 00:30 (schedule type 2 = Day, 1800000 ms after midnight), verbose so that
+-- its log tells why it stopped; it archives events after 13 months; LastRun is the time of its last full run. Its alert mails go through the report
+-- scheduler's (CardioLogScheduler) SMTP parameters, here the SMTP stand-in.
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (1, 'verbose', '1')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (1, 2, 1800000)
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'ArchiveAfterMonths', '13')
+INSERT INTO tab_settings (section, [key], value) VALUES ('Maintenance', 'LastRun', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPUser', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPPassword', '')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@cardiolog.example')
+GO
+
+-- Licence, registration and product updates ----------------------------------------------
+-- License/RegistrationCode holds the activation code (Registration), empty until one is activated.
+-- The vendor's web site (activation, updates) is not rebuilt: its addresses point at this machine, where nothing
+-- answers (port 9). CardioLog/CheckUpdates is 1 while the console is to look for updates.
+
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ProductName', 'CardioLog Lite')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'RegistrationCode', '')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ValidateRegCodeUrl', 'http://127.0.0.1:9/activation/validate.asp?p=CardioLogLite')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ManualActivationUrl', 'http://127.0.0.1:9/activation/manual.asp')
+INSERT INTO tab_settings (section, [key], value) VALUES ('License', 'ClientInternetConnectionUrl', 'http://127.0.0.1:9/activation/connected.gif')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'Version', '2.0.0.0')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'CheckUpdates', '1')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductUpdatePath', 'http://127.0.0.1:9/updates/checkupdates.asp')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'ProductEditionsPath', 'http://127.0.0.1:9/updates/CardioLogEditions.xml')
 GO
 
 -- Diagnostics -----------------------------------------------------------------------------
@@ -323,19 +421,10 @@ GO
 -- period in hours the events are counted over. The diagnostics service mails through the CardioLogScheduler
 -- handler's SMTP parameters (the SMTP stand-in).
 
-CREATE TABLE tab_monitored_sources (
-	url nvarchar(900) NOT NULL PRIMARY KEY,
-	title nvarchar(400) NULL,
-	threshold int NOT NULL
-)
-GO
-
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertServices', '1')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'AlertEvents', '1')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsThreshold', '1000')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsPeriod', '24')
 -- the feed and the dashboard read every scheduled handler's LastRun: CPUAgent's is never written
 INSERT INTO tab_settings (section, [key], value) VALUES ('CPUAgent', 'LastRun', '')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPMailServer', '127.0.0.1:2525')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'SMTPRecipients', 'administrator@mail.example')
 GO
