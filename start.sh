@@ -59,6 +59,17 @@ SCRIPT=""
 start sqlserver mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --port $SQL_PORT --data "$SQL_DATA" $SCRIPT
 wait_port $SQL_PORT
 
+# SharePoint server stand-in, the parts the configuration wizard reads: the registry values of a SharePoint 2007 (MOSS)
+# install in Mono's registry (HKEY_LOCAL_MACHINE in .run/registry, MONO_REGISTRY_PATH), its config database's
+# connection string, and its TEMPLATE folder .run/SharePoint/12/TEMPLATE, made afresh with a CORE.JS in LAYOUTS/1033
+# and LAYOUTS/1036. The code reaches the folder through the admin share \\<machine>\<Location>TEMPLATE it builds from
+# the registry's Location, which Mono maps to /<machine>/<Location>...: so Location climbs out of /<machine> with ..\
+export MONO_REGISTRY_PATH="$RUN/registry"
+rm -rf "$RUN/SharePoint"
+for lcid in 1033 1036; do mkdir -p "$RUN/SharePoint/12/TEMPLATE/LAYOUTS/$lcid"; cp "$ROOT/stubs/SharePoint/CORE.JS" "$RUN/SharePoint/12/TEMPLATE/LAYOUTS/$lcid/"; done
+SP_LOCATION="..$(echo "$RUN/SharePoint/12/" | tr / '\\')"
+csharp -e "var wss = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\12.0\"); wss.SetValue(\"SharePoint\", \"Installed\"); wss.SetValue(\"Version\", \"12.0.0.6421\"); wss.SetValue(\"Location\", @\"$SP_LOCATION\"); wss.CreateSubKey(@\"Secure\ConfigDb\").SetValue(\"dsn\", \"Data Source=127.0.0.1,1433;Initial Catalog=SharePoint_Config;Integrated Security=True;Enlist=False\"); Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\Microsoft\Office Server\12.0\").SetValue(\"InstallPath\", @\"C:\Program Files\Microsoft Office Servers\12.0\");"
+
 # web applications: virtual path -> site root
 APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
 APPS="$APPS,/CardioLogAPI:$ROOT/005_DalteRel/web"

@@ -326,6 +326,18 @@ namespace CardioLog.API
 
 		#endregion
 
+		#region Files
+
+		/// <summary>
+		/// Replaces every occurrence of oldText with newText in the text file and saves it.
+		/// </summary>
+		public static void UpdateFile(string filePath, string oldText, string newText)
+		{
+			System.IO.File.WriteAllText(filePath, System.IO.File.ReadAllText(filePath).Replace(oldText, newText));
+		}
+
+		#endregion
+
 		#region Log files
 
 		/// <summary>

@@ -13,6 +13,7 @@ using System.Xml;
 using System.Text;
 
 using CardioLog.API;
+using SystemSettings = CardioLog.API.SystemSettings;
 
 public partial class Monitor_Test_TestSP2007Adaptor : System.Web.UI.Page
 {

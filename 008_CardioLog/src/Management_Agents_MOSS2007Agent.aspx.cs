@@ -7,6 +7,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Text.RegularExpressions;
 using CardioLog.API;
+using SystemSettings = CardioLog.API.SystemSettings;
 using System.Text;
 using System.Collections.Generic;
 

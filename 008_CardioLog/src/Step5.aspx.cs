@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections;
 using CardioLog.API;
+using SystemSettings = CardioLog.API.SystemSettings;
 using System.Configuration;
 using System.Data;
 using System.Threading;
@@ -40,6 +41,11 @@ using System.Threading;
          long m_OrigMiliseconds = 1;
 
          public string EventsReportUrl = "";
+
+         /// <summary>
+         /// When this request started; a Maintenance LastRun before it is not this run's.
+         /// </summary>
+         DateTime m_StartTime = DateTime.Now;
 
         
 		/// <summary> 
@@ -235,9 +241,7 @@ using System.Threading;
                                     DomainResult.Append("<br/>" + Server.HtmlEncode(row["Url"].ToString()));
                                 }
                             }
-                            // Both lists are capped at five, so they never reach six and the loop
-                            // always scans every row.
-                            if(protocolMismatch.Count == 6 && domainMismatch.Count == 6)
+                            if(protocolMismatch.Count == 5 && domainMismatch.Count == 5)
                             {
                                 break;
                             }
@@ -463,12 +467,11 @@ using System.Threading;
         {
 	        // Get Last run time from registry	
             GlobalSettings registryLastRun = new GlobalSettings(serviceComponentName, "LastRun");
-	        // Any non-empty LastRun value counts as a completed run; the date is parsed only, so
-	        // an unparseable value throws.
+	        // Only a run since this request started counts; an unparseable value throws.
 	        if(registryLastRun != null && registryLastRun.Value.Trim() != null && registryLastRun.Value.Trim() != "")
 	        {
 		       DateTime lastRun = Util.convertToDate(registryLastRun.Value.Trim());
-		       return true;
+		       return lastRun >= m_StartTime;
 	        }
 	        return false;
         }

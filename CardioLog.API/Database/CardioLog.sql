@@ -227,7 +227,10 @@ CREATE TABLE tab_management (
 	id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
 	componentType int NOT NULL,
 	name nvarchar(100) NOT NULL,
+	description nvarchar(1000) NULL,
 	url nvarchar(1000) NULL,
+	serverName nvarchar(256) NULL,
+	testDate datetime NULL,
 	directory nvarchar(1000) NULL
 )
 GO
@@ -427,4 +430,16 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEv
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'DefaultEventsPeriod', '24')
 -- the feed and the dashboard read every scheduled handler's LastRun: CPUAgent's is never written
 INSERT INTO tab_settings (section, [key], value) VALUES ('CPUAgent', 'LastRun', '')
+GO
+
+-- Configuration wizard ----
+-- The components the wizard and the set-up pages configure (tab_management, componentType as
+-- SystemSettings.Management.ComponentType): the tracking agent (004, whose AgentEmbed.aspx names its own and the event
+-- collector's URLs), the event collector (006) and the API web services (005, DalteRel, which tests the adaptor).
+-- OMAgent's schedule: daily at 01:00 (type 2 = Day, 3600000 ms after midnight); wizard step 4 runs it once.
+
+INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (1, 'ValvaRo', 'SharePoint 2007 tracking agent', 'http://127.0.0.1:8080/ValvaRo', '127.0.0.1', '../../004_SPSAgent/web')
+INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (2, 'EventCollector', 'Event collector', 'http://127.0.0.1:8080/EventCollector', '127.0.0.1', '../../006_ValvaRo/web')
+INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (4, 'DalteRel', 'API web services', 'http://127.0.0.1:8080/CardioLogAPI', '127.0.0.1', '../../005_DalteRel/web')
+INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (6, 2, 3600000)
 GO
