@@ -113,7 +113,7 @@ public partial class Management_Agents_MOSS2007Agent : System.Web.UI.Page
             SystemSettings.Management[] managements = SystemSettings.Management.Get(SystemSettings.Management.ComponentType.Agents);
             string agentURL = managements[0].Url + "/AgentEmbed.aspx";
 
-            string code = System.IO.File.ReadAllText(Server.MapPath("/ValvaRo/core_js_tracking_code.txt"));
+            string code = System.IO.File.ReadAllText(managements[0].Directory + "\\core_js_tracking_code.txt");
                         
             string pattern = "script\\.src[\\s]=[\\s]\"\";";
 

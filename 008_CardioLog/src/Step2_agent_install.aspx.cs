@@ -282,7 +282,7 @@ public class Configuration_Step2 : System.Web.UI.Page
         {
             Management[] management = Management.Get(CardioLog.API.SystemSettings.Management.ComponentType.Agent);
             string agentEmbedFile = management[0].Url + "/AgentEmbed.aspx";
-            string code = System.IO.File.ReadAllText(Server.MapPath("/ValvaRo/core_js_tracking_code.txt"));
+            string code = System.IO.File.ReadAllText(management[0].Directory + @"\core_js_tracking_code.txt");
 
             // replace the script.src tag
             string oldScriptSrc = @"script\.src[\s]=[\s]""\"";";

@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using CardioLog.API;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The configuration wizard (008 Configuration/Step1..5), the agent and adaptor set-up pages and the adaptor self-test
+	/// (005), against the SharePoint server stand-in (start.sh: registry, TEMPLATE folder) and its databases.
+	/// </summary>
+	public class WizardTests
+	{
+		static readonly string Layouts = Path.Combine(Site.Repository, ".run", "SharePoint", "12", "TEMPLATE", "LAYOUTS");
+		static readonly string AdaptorConfig = Path.Combine(Site.Repository, "009_part", "web", "web.config");
+
+		/// <summary>
+		/// Posts the form of the page (as the previous answer rendered it) back with the fields given; a button is a
+		/// field (name = its text), a LinkButton the event target.
+		/// </summary>
+		static string PostBack(string path, string page, NameValueCollection fields)
+		{
+			foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"(__[A-Z]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+				if (fields[hidden.Groups[1].Value] == null)
+					fields[hidden.Groups[1].Value] = WebUtility.HtmlDecode(hidden.Groups[2].Value);
+			using (WebClient client = new WebClient())
+				return Encoding.UTF8.GetString(client.UploadValues(Site.Root + path, fields));
+		}
+
+		static NameValueCollection Fields(params string[] pairs)
+		{
+			NameValueCollection fields = new NameValueCollection();
+			for (int i = 0; i < pairs.Length; i += 2)
+				fields[pairs[i]] = pairs[i + 1];
+			return fields;
+		}
+
+		static void Sql(string text)
+		{
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, text);
+		}
+
+		static void ResetCoreJs()
+		{
+			foreach (string lcid in new string[] { "1033", "1036" })
+			{
+				foreach (string file in Directory.GetFiles(Path.Combine(Layouts, lcid)))
+					File.Delete(file);
+				File.Copy(Path.Combine(Site.Repository, "stubs", "SharePoint", "CORE.JS"), Path.Combine(Layouts, lcid, "CORE.JS"));
+			}
+		}
+
+		[Fact]
+		public void WizardOpensAndFinishes()
+		{
+			Assert.Contains("display:block", Regex.Match(Site.Get("CardioLogLite/Configuration/Step1.aspx?done=true&force=0"), "<input[^>]*btnCancel[^>]*>").Value);
+			Assert.Contains("display:none", Regex.Match(Site.Get("CardioLogLite/Configuration/Step1.aspx?done=true&force=1"), "<input[^>]*btnCancel[^>]*>").Value);
+
+			GlobalSettings.Set("Wizard", "LaunchWizard", "1");
+			string done = Site.Get("CardioLogLite/Configuration/Step5.aspx?done=true");
+			Assert.Contains("src=\"http://127.0.0.1:8080/CardioLogLite/Data/EventsViewer.aspx\"", done);
+			Assert.Contains("Congratulations! You have completed the configuration", done);
+			Assert.Equal("0", GlobalSettings.Get("Wizard", "LaunchWizard"));
+		}
+
+		[Fact]
+		public void Step2AddsTrackingCodeOnceToEachCoreJs()
+		{
+			ResetCoreJs();
+			string original = File.ReadAllText(Path.Combine(Layouts, "1033", "CORE.JS"));
+			string page = Site.Get("CardioLogLite/Configuration/Step2.aspx");
+			// the server is this machine, SharePoint being installed on it (its registry)
+			Assert.Contains("value=\"" + Environment.MachineName + "\"", Regex.Match(page, "<input[^>]*TxtSharePointServerName[^>]*>").Value);
+			NameValueCollection form = Fields("TxtSharePointServerName", Environment.MachineName, "TxtDomainName", "127.0.0.1", "TxtPort", "8080",
+				"radioAddTrackingCode", "1", "btnNext", "Next");
+
+			string added = PostBack("CardioLogLite/Configuration/Step2.aspx", page, form);
+			Assert.Contains("The tracking code was added succesfully", added);
+			foreach (string lcid in new string[] { "1033", "1036" })
+			{
+				string dir = Path.Combine(Layouts, lcid);
+				Assert.Contains(@"\12\TEMPLATE\LAYOUTS/" + lcid + @"\CORE.JS", added);
+				string coreJs = File.ReadAllText(Path.Combine(dir, "CORE.JS"));
+				Assert.StartsWith(original + "//Dordalio tracking code start", coreJs);
+				Assert.Contains("script.src = \"http://127.0.0.1:8080/ValvaRo/AgentEmbed.aspx?env=MOSS2007&r=\"+Math.random()*100000;", coreJs);
+				string[] backups = Directory.GetFiles(dir, "CORE.JS.2*");
+				Assert.Single(backups);
+				Assert.Equal(original, File.ReadAllText(backups[0]));
+			}
+
+			// once only: the wizard and the agent's set-up page leave tracked files alone
+			Assert.Contains("already contain a CardioLog tracking code", PostBack("CardioLogLite/Configuration/Step2.aspx", page, form));
+			string agentPage = Site.Get("CardioLogLite/Management/Agents/MOSS2007Agent.aspx");
+			Assert.Contains("already contain a CardioLog tracking code", PostBack("CardioLogLite/Management/Agents/MOSS2007Agent.aspx", agentPage,
+				Fields("TxtDomainName", "127.0.0.1", "TxtSharePointServerName", Environment.MachineName, "btnAddTrackingCode", "x")));
+			Assert.Equal(1, Regex.Matches(File.ReadAllText(Path.Combine(Layouts, "1036", "CORE.JS")), "//Dordalio tracking code start").Count);
+		}
+
+		[Fact]
+		public void Step2MarksAgentConfiguredOnceEventsArrive()
+		{
+			Sql("DELETE FROM tab_temp_event_log");
+			Sql("DELETE FROM tab_event_log");
+			GlobalSettings.Set("Wizard", "AgentConfigured", "0");
+			string page = Site.Get("CardioLogLite/Configuration/Step2.aspx");
+			string manual = PostBack("CardioLogLite/Configuration/Step2.aspx", page, Fields("TxtSharePointServerName", Environment.MachineName,
+				"TxtDomainName", "127.0.0.1", "radioAddTrackingCode", "0", "btnNext", "Next"));
+			Assert.Contains("Testing the Tracking Agent", manual);
+			Assert.Contains("Warning: no events collected!", PostBack("CardioLogLite/Configuration/Step2.aspx", manual, Fields("__EVENTTARGET", "A1")));
+			Assert.Equal("0", GlobalSettings.Get("Wizard", "AgentConfigured"));
+
+			// a page view sent as the agent (AgentEmbed.aspx) sends it, through its tunnel to the event collector
+			string agent = Site.Get("ValvaRo/AgentEmbed.aspx");
+			string tunnel = Regex.Match(agent, "element.TunnelPath = \"([^\"]*)\"").Groups[1].Value;
+			string collector = Regex.Match(agent, "element.EventCollectorPath = \"([^\"]*)\"").Groups[1].Value;
+			Assert.Contains("statusText:\"OK\"", new WebClient().DownloadString(tunnel + "?format=JS&u=" + Uri.EscapeDataString(collector) +
+				"&events=" + Uri.EscapeDataString("<event><![CDATA[et=0&u=" + Uri.EscapeDataString("http://portal.example.com/default.aspx") + "&]]></event>")));
+			Assert.Contains("Usage events collected successfully!", PostBack("CardioLogLite/Configuration/Step2.aspx", manual, Fields("__EVENTTARGET", "A1")));
+			Assert.Equal("1", GlobalSettings.Get("Wizard", "AgentConfigured"));
+		}
+
+		[Fact]
+		public void Step3ReadsPublicUrlsAndWritesAdaptorWebConfig()
+		{
+			string saved = File.ReadAllText(AdaptorConfig);
+			try
+			{
+				GlobalSettings.Set("Wizard", "TreeConfigured", "0");
+				string page = Site.Get("CardioLogLite/Configuration/Step3.aspx");
+				Assert.Contains("value=\"SharePoint_Config\"", Regex.Match(page, "<input[^>]*TxtSharePointConfigDBName[^>]*>").Value);
+				NameValueCollection form = Fields("txtAdaptorSharePointServerName", Environment.MachineName, "TxtSharePointConfigDBServer", "127.0.0.1,1433",
+					"TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
+					"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "cardiolog");
+				form["btnNext"] = "Next";
+				string urls = PostBack("CardioLogLite/Configuration/Step3.aspx", page, form);
+				// the public URL of the stand-in farm's web application, from its config database
+				Assert.Contains("<option selected=\"selected\" value=\"http://portal.example.com\">http://portal.example.com</option>", urls);
+
+				form.Remove("btnNext");
+				form["listboxSharePointPublicUrls"] = "http://portal.example.com";
+				form["btnSaveNext"] = "Save";
+				string confirm = PostBack("CardioLogLite/Configuration/Step3.aspx", urls, form);
+				Assert.Contains("ConfirmSave()", confirm);   // the selection differs from the saved one (no trailing *)
+				form.Remove("btnSaveNext");
+				form["btnConfirmSave"] = "Save";
+				string done = PostBack("CardioLogLite/Configuration/Step3.aspx", confirm, form);
+				Assert.Contains("The portal structure settings were saved successfully!", done);
+				Assert.Contains("gotoNextStep();", done);
+				Assert.Equal("1", GlobalSettings.Get("Wizard", "TreeConfigured"));
+
+				XmlDocument config = new XmlDocument();
+				config.Load(AdaptorConfig);
+				Assert.Equal("http://portal.example.com*", config.SelectSingleNode("//appSettings/add[@key='includedWebApps']/@value").Value);
+				Assert.Equal(@"\\" + Environment.MachineName + @"\.." + Site.Repository.Replace('/', '\\') + @"\.run\SharePoint\12\TEMPLATE\",
+					config.SelectSingleNode("//appSettings/add[@key='SharePointTemplatePath']/@value").Value);
+				Assert.Equal("Password=cardiolog;Persist Security Info=True;User ID=cardiolog;Initial Catalog=SharePoint_Config;Data Source=\"127.0.0.1,1433\"",
+					config.SelectSingleNode("//connectionStrings/add[@name='configDB']/@connectionString").Value);
+				Assert.Equal("Password=cardiolog;Persist Security Info=True;User ID=cardiolog;Initial Catalog={0};Data Source={1}",
+					config.SelectSingleNode("//connectionStrings/add[@name='contentDB']/@connectionString").Value);
+				Assert.NotEqual(string.Empty, Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT testDate FROM tab_management WHERE componentType = 3"));
+			}
+			finally
+			{
+				File.WriteAllText(AdaptorConfig, saved);
+			}
+		}
+
+		[Fact]
+		public void AdaptorSelfTestAnswersItsChecks()
+		{
+			XmlDocument test = new XmlDocument();
+			test.LoadXml(Site.Get("CardioLogAPI/Monitor/Test/TestSP2007Adaptor.aspx?mode=test&adaptorurl=" + Uri.EscapeDataString("http://127.0.0.1:8080/SP2007Tree/default.aspx") +
+				"&adaptordir=" + Uri.EscapeDataString(Path.Combine(Site.Repository, "009_part", "web")) + "&dbserver=127.0.0.1%2C1433&dbname=SharePoint_Config&dbserverauth=sql"));
+			// nginx serves SP2007Tree anonymously and its web.config does not impersonate: both are fatal, so the adaptor is not called
+			Assert.Equal(2, test.SelectNodes("/test/errors/error").Count);
+			Assert.Contains("should be 'Integrated Windows authentication'", test.SelectSingleNode("/test/errors/error[1]").InnerText);
+			Assert.Contains("Identity impersonation for the SP2007Tree web application should be set to 'true'", test.SelectSingleNode("/test/errors/error[2]").InnerText);
+			Assert.Null(test.SelectSingleNode("/test/successes"));
+
+			// the adaptor's set-up page tests through it and shows its errors
+			string page = Site.Get("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx");
+			string tested = PostBack("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx", page, Fields("txtSharePointServerName", Environment.MachineName,
+				"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
+				"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "cardiolog", "btnTest", "Test"));
+			Assert.Contains("should be 'Integrated Windows authentication'", tested);
+		}
+
+		[Fact]
+		public void Step4RunsOMAgentThroughTheServiceAndReportsItsLog()
+		{
+			string answer = Site.Get("CardioLogLite/Configuration/Step4.aspx");
+			// OMAgent stops at its licence check and logs it; the wizard reports the log's last error
+			Assert.Contains("parent.showerror(4, \"<table><tr><td>Failed to run the Portal Tree Updates Service. <br>Server Response: Exception: Missing or invalid product license.", answer);
+			Assert.DoesNotContain("parent.next(4)", answer);
+			HandlersInstances schedule = new HandlersInstances(Handlers.GetHandlerIDByName("OMAgent"));
+			Assert.Equal(2, schedule.ScheduleType);
+			Assert.Equal(3600000L, schedule.Miliseconds);
+			Assert.True(CardioLog.API.SystemSettings.WinService.IsRunning(Util.GetSchedulingServiceName()));
+			Assert.False(File.Exists(Path.Combine(Site.Repository, "008_CardioLog", "web", "Configuration", "status_step4.js")));
+		}
+
+		[Fact]
+		public void Step5CountsOnlyEventsProcessedByThisRun()
+		{
+			// an earlier run, and events it processed: not this run's
+			GlobalSettings.Set("Maintenance", "LastRun", DateTime.Now.AddHours(-1).ToString("s"));
+			Sql("INSERT INTO tab_event_log (id, eventtype, url, timestamp) VALUES (900000100, 0, 'http://portal.example.com/default.aspx', getdate())");
+			try
+			{
+				string answer = Site.Get("CardioLogLite/Configuration/Step5.aspx");
+				// Maintenance stops at its licence check; the wizard waits for this run and reports the log's error
+				Assert.Contains("parent.showerror(5, \"<table><tr><td>Missing or invalid product license.", answer);
+				Assert.DoesNotContain("parent.next(5)", answer);
+				HandlersInstances schedule = new HandlersInstances(Handlers.GetHandlerIDByName("Maintenance"));
+				Assert.Equal(2, schedule.ScheduleType);
+				Assert.Equal(1800000L, schedule.Miliseconds);
+			}
+			finally
+			{
+				Sql("DELETE FROM tab_event_log WHERE id = 900000100");
+			}
+		}
+	}
+}
