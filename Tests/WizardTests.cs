@@ -142,14 +142,10 @@ namespace Tests
 				// the public URL of the stand-in farm's web application, from its config database
 				Assert.Contains("<option selected=\"selected\" value=\"http://portal.example.com\">http://portal.example.com</option>", urls);
 
-				form.Remove("btnNext");
-				form["listboxSharePointPublicUrls"] = "http://portal.example.com";
-				form["btnSaveNext"] = "Save";
-				string confirm = PostBack("CardioLogLite/Configuration/Step3.aspx", urls, form);
+				// the form now holds the list only; the rest is in the page's view state
+				string confirm = PostBack("CardioLogLite/Configuration/Step3.aspx", urls, Fields("listboxSharePointPublicUrls", "http://portal.example.com", "btnSaveNext", "Save"));
 				Assert.Contains("ConfirmSave()", confirm);   // the selection differs from the saved one (no trailing *)
-				form.Remove("btnSaveNext");
-				form["btnConfirmSave"] = "Save";
-				string done = PostBack("CardioLogLite/Configuration/Step3.aspx", confirm, form);
+				string done = PostBack("CardioLogLite/Configuration/Step3.aspx", confirm, Fields("listboxSharePointPublicUrls", "http://portal.example.com", "btnConfirmSave", "Save"));
 				Assert.Contains("The portal structure settings were saved successfully!", done);
 				Assert.Contains("gotoNextStep();", done);
 				Assert.Equal("1", GlobalSettings.Get("Wizard", "TreeConfigured"));
