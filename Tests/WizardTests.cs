@@ -155,7 +155,7 @@ namespace Tests
 				Assert.Equal("http://portal.example.com*", config.SelectSingleNode("//appSettings/add[@key='includedWebApps']/@value").Value);
 				Assert.Equal(@"\\" + Environment.MachineName + @"\.." + Site.Repository.Replace('/', '\\') + @"\.run\SharePoint\12\TEMPLATE\",
 					config.SelectSingleNode("//appSettings/add[@key='SharePointTemplatePath']/@value").Value);
-				Assert.Equal("Password=cardiolog;Persist Security Info=True;User ID=cardiolog;Initial Catalog=SharePoint_Config;Data Source=\"127.0.0.1,1433\"",
+				Assert.Equal("Password=cardiolog;Persist Security Info=True;User ID=cardiolog;Initial Catalog=SharePoint_Config;Data Source=127.0.0.1,1433",
 					config.SelectSingleNode("//connectionStrings/add[@name='configDB']/@connectionString").Value);
 				Assert.Equal("Password=cardiolog;Persist Security Info=True;User ID=cardiolog;Initial Catalog={0};Data Source={1}",
 					config.SelectSingleNode("//connectionStrings/add[@name='contentDB']/@connectionString").Value);
