@@ -37,7 +37,7 @@ namespace Tests
 
 		public DiagnosticsTests()
 		{
-			Dispose();
+			Clear();
 			MonitoredSources.New(SourceUrl, "HR", 5);
 			for (int i = 1; i <= 2; i++)
 				Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url) VALUES (@id, @now, 0, @url)",
@@ -65,7 +65,7 @@ namespace Tests
 				logger.LogError(error);
 		}
 
-		public void Dispose()
+		static void Clear()
 		{
 			foreach (int handlerId in new int[] { 1, 3 })
 			{
@@ -74,6 +74,18 @@ namespace Tests
 			}
 			Sql("DELETE FROM tab_monitored_sources");
 			Sql("DELETE FROM tab_event_log WHERE id > 900000000");
+		}
+
+		/// <summary>
+		/// Puts the seed's schedules and verbose flags of Maintenance and OffsiteAgent back: other tests run them.
+		/// </summary>
+		public void Dispose()
+		{
+			Clear();
+			HandlersInstances.New(1, 2, 1800000);
+			HandlersInstances.New(3, 0, 600000);
+			HandlersParams.New(1, "verbose", "1");
+			HandlersParams.New(3, "verbose", "1");
 		}
 
 		/// <summary>

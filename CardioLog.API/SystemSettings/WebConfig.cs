@@ -72,7 +72,7 @@ namespace CardioLog.API.SystemSettings
 		}
 
 		/// <summary>
-		/// Adds or replaces the connection strings and appSettings and saves the file.
+		/// Adds or replaces the connection strings and appSettings and saves the file; null leaves that section as it is.
 		/// </summary>
 		public void Modify(Dictionary<string, string> connectionStrings, Dictionary<string, string> appSettings)
 		{
@@ -108,6 +108,8 @@ namespace CardioLog.API.SystemSettings
 
 		private static void Set(XmlDocument doc, string section, string keyAttr, string valueAttr, Dictionary<string, string> values)
 		{
+			if (values == null)
+				return;
 			XmlNode parent = doc.SelectSingleNode("/configuration/" + section);
 			if (parent == null)
 				parent = doc.DocumentElement.AppendChild(doc.CreateElement(section));
