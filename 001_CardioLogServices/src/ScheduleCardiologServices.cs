@@ -306,14 +306,14 @@ namespace CardioLog.Services
 						if (handlerType != null && handlerType is Handler)
 						{
 							m_HandlersList[i].InitParameters(handler.Parameters);
-							// The handler itself is passed as the timer state.
-							m_HandlersList[i].HandlerTimer = CreateNewTimer(handlerInstance.ScheduleType, handlerInstance.Miliseconds, new TimerCallback(((Handler)handlerType).TimerElapsed), handlerType);
 							m_HandlersList[i].InstanceId = handlerInstance.Id;
 							m_HandlersList[i].ServiceId = handlerInstance.HandlerId;
 							m_HandlersList[i].LogService = (IService) this;
 							m_HandlersList[i].LogFileFullPath = Path.Combine(m_LogFilesDirectory, handler.LogFile);
 							m_HandlersList[i].HandlerTimerType = (TimerType) handlerInstance.ScheduleType;
 							m_HandlersList[i].TimerMiliseconds = handlerInstance.Miliseconds;
+							// The handler itself is passed as the timer state; the timer is made last, as an Interval timer runs it at once.
+							m_HandlersList[i].HandlerTimer = CreateNewTimer(handlerInstance.ScheduleType, handlerInstance.Miliseconds, new TimerCallback(((Handler)handlerType).TimerElapsed), handlerType);
 						}
 
 						i++;
