@@ -76,6 +76,23 @@ namespace CardioLog.API
 				Util.Param("@handlerId", handlerId), Util.Param("@paramName", name), Util.Param("@paramValue", val));
 		}
 
+		/// <summary>
+		/// Stores the parameter's value, adding the parameter when it is not there.
+		/// </summary>
+		public static void Set(int handlerId, string name, string val)
+		{
+			if (ParamExists(handlerId, name))
+			{
+				HandlersParams param = new HandlersParams(handlerId, name);
+				param.Val = val;
+				param.Update();
+			}
+			else
+			{
+				New(handlerId, name, val);
+			}
+		}
+
 		public static void Delete(int handlerId, string name)
 		{
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,

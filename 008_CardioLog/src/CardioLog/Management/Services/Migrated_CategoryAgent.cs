@@ -78,25 +78,12 @@ namespace CardioLog.Management.Services  {
 				urls += (urls == string.Empty ? string.Empty : C_SEPERATOR.ToString()) + items[0];
 				meths += (meths == string.Empty ? string.Empty : C_SEPERATOR.ToString()) + items[1];
 			}
-			saveParam("webServiceUrl", urls);
-			saveParam("webMethodName", meths);
-			saveParam("webRequestTimeout", txtTimeout.Text);
+			CardioLog.API.HandlersParams.Set(serviceId, "webServiceUrl", urls);
+			CardioLog.API.HandlersParams.Set(serviceId, "webMethodName", meths);
+			CardioLog.API.HandlersParams.Set(serviceId, "webRequestTimeout", txtTimeout.Text);
 			return true;
 		}
 
-		private void saveParam(string name, string val)
-		{
-			if (CardioLog.API.HandlersParams.Get(serviceId, name) != null)
-			{
-				CardioLog.API.HandlersParams param = new CardioLog.API.HandlersParams(serviceId, name);
-				param.Val = val;
-				param.Update();
-			}
-			else
-			{
-				CardioLog.API.HandlersParams.New(serviceId, name, val);
-			}
-		}
 		#endregion
 
 		#region Web Form Designer generated code

@@ -72,23 +72,9 @@ namespace CardioLog.Management.Services  {
 				urls += (urls == string.Empty ? string.Empty : C_SEPERATOR.ToString()) + items[0];
 				sizes += (sizes == string.Empty ? string.Empty : C_SEPERATOR.ToString()) + items[1];
 			}
-			saveParam("offsiteUrl", urls);
-			saveParam("bulkSize", sizes);
+			CardioLog.API.HandlersParams.Set(serviceId, "offsiteUrl", urls);
+			CardioLog.API.HandlersParams.Set(serviceId, "bulkSize", sizes);
 			return true;
-		}
-
-		private void saveParam(string name, string val)
-		{
-			if (CardioLog.API.HandlersParams.Get(serviceId, name) != null)
-			{
-				CardioLog.API.HandlersParams param = new CardioLog.API.HandlersParams(serviceId, name);
-				param.Val = val;
-				param.Update();
-			}
-			else
-			{
-				CardioLog.API.HandlersParams.New(serviceId, name, val);
-			}
 		}
 
 		public override bool isNumeric(string strNum)
