@@ -116,19 +116,14 @@ mkdir -p "$RUN/TreeCache"
 SHAREPOINT_SQL="$ROOT/stubs/SharePoint" csharp -r:System.Data "$ROOT/stubs/SharePoint/Load.cs"
 echo "loaded: SharePoint stand-in databases"
 
-# scheduling service (001) under mono-service, working directory its bin folder (the handlers' DLL path is relative
-# to it), lock file .run/scheduler.lock, output .run/scheduler.log. Its log folder, setting Maintenance/LogFilesPath,
-# is .run/Logs/ (the handlers and the console read the same setting).
+# the scheduling service (001) and the diagnostics service (003), started as stubs/sc starts them: under mono-service,
+# working directory their bin folders (the handlers' DLL path is relative to it), lock files and output in .run/
+# (scheduler.*, diagnostics.*). Their log folder, setting Maintenance/LogFilesPath, is .run/Logs/ (the handlers and the
+# console read the same setting); the diagnostics service polls the status feed on the schedule of its
+# CardioLog.System.Monitoring.Services.exe.config.
 mkdir -p "$RUN/Logs"
-rm -f "$RUN"/*.lock   # mono-service's lock files, left behind when a service was killed while starting
 csharp -r:System.Data -e "using (var c = new System.Data.SqlClient.SqlConnection(\"Data Source=127.0.0.1,1433;Initial Catalog=CardioLog;User ID=cardiolog;Password=cardiolog\")) { c.Open(); var s = new System.Data.SqlClient.SqlCommand(\"stp_settings_set\", c); s.CommandType = System.Data.CommandType.StoredProcedure; s.Parameters.AddWithValue(\"@section\", \"Maintenance\"); s.Parameters.AddWithValue(\"@key\", \"LogFilesPath\"); s.Parameters.AddWithValue(\"@value\", \"$RUN/Logs/\"); s.ExecuteNonQuery(); }"
-SCHEDULER="$ROOT/001_CardioLogServices/bin"
-(cd "$SCHEDULER" && start scheduler env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" mono-service --no-daemon -l:"$RUN/scheduler.lock" -d:"$SCHEDULER" CardioLog.Services.exe)
+sc start "CardioLog Lite Scheduling Service" > /dev/null
 echo "started: SMTP 127.0.0.1:2525, scheduling service"
-
-# diagnostics service (003) under mono-service, as stubs/sc starts it: working directory its bin folder, lock file
-# .run/diagnostics.lock, output .run/diagnostics.log; it polls the status feed on the schedule of its
-# CardioLog.System.Monitoring.Services.exe.config and logs to Maintenance/LogFilesPath
-DIAGNOSTICS="$ROOT/003_CardioLogServices/bin"
-(cd "$DIAGNOSTICS" && start diagnostics env MONO_EVENTLOG_TYPE="local:$RUN/eventlog" mono-service --no-daemon -l:"$RUN/diagnostics.lock" -d:"$DIAGNOSTICS" CardioLog.System.Monitoring.Services.exe)
+sc start "CardioLog Lite Diagnostics Service" > /dev/null
 echo "started: diagnostics service"

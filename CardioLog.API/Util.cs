@@ -239,7 +239,7 @@ namespace CardioLog.API
 		public static VTManager Refresh(string userOrTree)
 		{
 			System.Web.HttpRuntime.Cache.Remove(userOrTree);
-			return new VTManager(userOrTree, userOrTree);
+			return VTManager(userOrTree);
 		}
 
 		#endregion
@@ -307,7 +307,7 @@ namespace CardioLog.API
 		/// </summary>
 		public static VTManager VTManager(string treeName, bool reserved)
 		{
-			return new VTManager(treeName, treeName);
+			return VTManager(treeName);
 		}
 
 		/// <summary>
