@@ -3,16 +3,17 @@ using System;
 namespace CardioLog.API
 {
 	/// <summary>
-	/// The kind of a tree item or report an event or report is about: one canonical instance per kind.
+	/// The kind of a tree item or report an event or report is about: one canonical instance per kind. The ids are those
+	/// the portal adaptor and OMAgent write into the tree (Site 1, List 2, Folder 5); Area, a kind of its own, takes 3.
 	/// </summary>
 	public class EntityType
 	{
 		#region Instances
 
 		public static readonly EntityType Null = new EntityType(0, "Null", string.Empty);
-		public static readonly EntityType Area = new EntityType(1, "Area", "Area");
-		public static readonly EntityType Site = new EntityType(2, "Site", "Site");
-		public static readonly EntityType List = new EntityType(3, "List", "List");
+		public static readonly EntityType Area = new EntityType(3, "Area", "Area");
+		public static readonly EntityType Site = new EntityType(1, "Site", "Site");
+		public static readonly EntityType List = new EntityType(2, "List", "List");
 		public static readonly EntityType ListItem = new EntityType(4, "ListItem", "List Item");
 		public static readonly EntityType Folder = new EntityType(5, "Folder", "Folder");
 		public static readonly EntityType Report = new EntityType(6, "Report", "Report");

@@ -72,8 +72,8 @@ namespace Tests
 			Sql("DELETE FROM tab_pages_controls WHERE owner <> 'DEFAULT'");
 			Sql("DELETE FROM tab_pages WHERE owner <> 'DEFAULT'");
 			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, NULL, 'http://Root/', 'All', 5)", "@id", PortalRoot);
-			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parent, @url, 'Reports Site', 2)", "@id", PortalSite, "@parent", PortalRoot, "@url", SiteUrl);
-			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parent, 'http://portal.example.com/sites/other', 'Other Site', 2)", "@id", OtherSite, "@parent", PortalRoot);
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parent, @url, 'Reports Site', 1)", "@id", PortalSite, "@parent", PortalRoot, "@url", SiteUrl);
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parent, 'http://portal.example.com/sites/other', 'Other Site', 1)", "@id", OtherSite, "@parent", PortalRoot);
 			GlobalSettings.Set("OMAgent", "TreeUpdated", Guid.NewGuid().ToString());
 			DateTime[] times = { Day.AddHours(10), Day.AddHours(10), Day.AddHours(10), Day.AddHours(-11), Day.AddHours(-11) };
 			for (int i = 0; i < times.Length; i++)

@@ -151,10 +151,12 @@ namespace Tests
 			Assert.Equal("PORTAL\\admin", home.SelectSingleNode("owner").InnerText);
 			XmlNode team = home.SelectSingleNode("items/item[url='http://portal.example.com/team/default.aspx']");
 			Assert.Equal("Team Site", team.SelectSingleNode("title").InnerText);
+			Assert.Equal(EntityType.Site, EntityType.Get(short.Parse(team.SelectSingleNode("entitytype").InnerText)));
 			XmlNode lists = team.SelectSingleNode("items/item[title='Lists']");
 			XmlNode announcements = lists.SelectSingleNode("items/item[title='Announcements']");
 			Assert.Equal("http://portal.example.com/team/Lists/Announcements/AllItems.aspx", announcements.SelectSingleNode("url").InnerText);
 			Assert.Equal("List", announcements.SelectSingleNode("template").InnerText);
+			Assert.Equal(EntityType.List, EntityType.Get(short.Parse(announcements.SelectSingleNode("entitytype").InnerText)));
 			XmlNode item = announcements.SelectSingleNode("items/item");
 			Assert.Equal("http://portal.example.com/team/Lists/Announcements/DispForm.aspx?ID=1", item.SelectSingleNode("url").InnerText);
 			Assert.Equal("Welcome to the team", item.SelectSingleNode("title").InnerText);
@@ -214,6 +216,7 @@ namespace Tests
 			SharePointItem team = tree["http://portal.example.com/team/default.aspx"];
 			Assert.Equal("Team Site", team.FriendlyName);
 			Assert.Equal(EntityType.Site, team.Type);
+			Assert.Equal(EntityType.List, tree["http://portal.example.com/team/Lists/Announcements/AllItems.aspx"].Type);
 			Assert.Equal("Portal Home", team.Parent.FriendlyName);
 			Assert.Equal("MOSS 2007 > SharePoint - 80 > Portal Home > Team Site", team.DisplayPath(tree.Root));
 			Assert.Equal("Lost branches:", loader.CheckTree());
@@ -266,6 +269,8 @@ namespace Tests
 			// a leaf is named after the item, not its template
 			Assert.Contains("name='Welcome to the team'", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" +
 				tree["http://portal.example.com/team/Lists/Announcements/AllItems.aspx"].Id));
+			// TreeData shows the lists as lists
+			Assert.Contains("<BASETYPE>List</BASETYPE>", Site.Get("CardioLogLite/Tree/TreeData.aspx?treeType=4&id=" + teamChildren[0].Id));
 
 			string cache = Path.Combine(Site.Repository, ".run/TreeCache");
 			Assert.NotEmpty(Directory.GetFiles(cache));

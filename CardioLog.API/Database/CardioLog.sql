@@ -650,7 +650,7 @@ GO
 INSERT INTO tab_controls_instances (controlId, prefs) VALUES (2, '<prefs><ctitle>Page views</ctitle><type>Column</type><entityId></entityId><adgroup></adgroup></prefs>')
 INSERT INTO tab_controls_instances (controlId, prefs) VALUES (4, '<prefs><ctitle>Page views by hour</ctitle><columns><column id="startTime" title="Hour" width="50%" type="date"/><column id="count" title="Page views" width="50%" type="number"/></columns></prefs>')
 INSERT INTO tab_controls_instances (controlId, prefs) VALUES (4, '<prefs><ctitle>Page views only</ctitle><columns><column id="startTime" title="Hour" width="0" type="hidden"/><column id="count" title="Views" width="100%" type="number"/></columns></prefs>')
-INSERT INTO tab_pages (entityId, owner, entityType, numberOfColumns, prefs) VALUES ('5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', 2, 1, '<prefs><title>Site Usage</title><timeframe>2</timeframe></prefs>')
+INSERT INTO tab_pages (entityId, owner, entityType, numberOfColumns, prefs) VALUES ('5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', 1, 1, '<prefs><title>Site Usage</title><timeframe>2</timeframe></prefs>')
 INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId) - 2, 0, 0 FROM tab_controls_instances
 INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId) - 1, 0, 1 FROM tab_controls_instances
 INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId), 0, 2 FROM tab_controls_instances
