@@ -55,11 +55,11 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The agent's steps behind its licence check: the users of OU Engineering straight over LDAP and those of OU Sales
-		/// through the ADTree page, into one users file, validated, loaded into tab_users_load and persisted (into emptied
-		/// tables when reset).
+		/// The agent's steps behind its licence check: the users of the OUs ldapOUs (Engineering; none: the whole directory)
+		/// straight over LDAP and those of the OUs pageOUs (Sales; null: none) through the ADTree page, into one users file,
+		/// validated, loaded into tab_users_load and persisted (into emptied tables when reset).
 		/// </summary>
-		static void Import(bool reset)
+		static void Import(bool reset, string ldapOUs = "Engineering", string pageOUs = "Sales")
 		{
 			ADAgent agent = new ADAgent();
 			NameValueCollection parameters = new NameValueCollection();
@@ -72,9 +72,10 @@ namespace Tests
 			writer.WriteStartElement("ad");
 			// Mono's LDAP client now and then fails a search with a NullReferenceException of its own: up to 3 tries
 			for (int i = 0; ; i++)
-				try { Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", "sAMAccountName", "Engineering"); break; }
+				try { Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", "sAMAccountName", ldapOUs); break; }
 				catch (NullReferenceException) { if (i == 2) throw; }
-			Call(agent, "buildXml", Site.Root + "ADTree/default.aspx", "corp.example", "CORP", "administrator", "passw0rd", "Sales");
+			if (pageOUs != null)
+				Call(agent, "buildXml", Site.Root + "ADTree/default.aspx", "corp.example", "CORP", "administrator", "passw0rd", pageOUs);
 			writer.WriteEndElement();
 			writer.Close();
 
@@ -84,6 +85,16 @@ namespace Tests
 			object loader = NewLoader();
 			Call(loader, "Load", file);
 			Call(loader, "Refresh");
+		}
+
+		/// <summary>
+		/// The groups of the imported user, by name.
+		/// </summary>
+		static DataTable Groups(string account)
+		{
+			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
+				"SELECT g.groupName FROM tab_users_groups ug, tab_users u, tab_groups g WHERE ug.userId = u.userId AND ug.groupId = g.groupId " +
+				"AND u.userAccountName = @account ORDER BY g.groupName", Util.Param("@account", account)).Tables[0];
 		}
 
 		[Fact]
@@ -103,6 +114,8 @@ namespace Tests
 			XmlNode dave = sales.SelectSingleNode("//user[accountName='CORP\\dave']");
 			Assert.Equal("Dave Dunn", dave["displayName"].InnerText);
 			Assert.Equal("CORP\\Domain Guests;CORP\\Sales Team", dave["memberOf"].InnerText);
+			// a user in no group keeps his primary group
+			Assert.Equal("CORP\\Domain Users", all.SelectSingleNode("//user[accountName='CORP\\administrator']/memberOf").InnerText);
 		}
 
 		[Fact]
@@ -126,9 +139,7 @@ namespace Tests
 			Assert.Equal(new object[] { "CORP\\alice", "Alice Archer", "alice", "alice@corp.example" }, users.Rows[0].ItemArray);
 			// through the ADTree page, whose URL the agent lower-cases (the domain too)
 			Assert.Equal(new object[] { "corp\\carol", "Carol Clark", "carol", "carol@corp.example" }, users.Rows[2].ItemArray);
-			DataTable daves = Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text,
-				"SELECT g.groupName FROM tab_users_groups ug, tab_users u, tab_groups g WHERE ug.userId = u.userId AND ug.groupId = g.groupId " +
-				"AND u.userAccountName = 'corp\\dave' ORDER BY g.groupName").Tables[0];
+			DataTable daves = Groups("corp\\dave");
 			Assert.Equal(2, daves.Rows.Count);
 			Assert.Equal("corp\\Domain Guests", daves.Rows[0][0]);
 			Assert.Equal("corp\\Sales Team", daves.Rows[1][0]);
@@ -137,6 +148,10 @@ namespace Tests
 			Import(false);
 			Assert.Equal("4", Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT count(*) FROM tab_users"));
 			Assert.Equal("10", Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT count(*) FROM tab_users_groups"));
+
+			// the whole directory over LDAP: a user in no group keeps his primary group
+			Import(false, string.Empty, null);
+			Assert.Equal("CORP\\Domain Users", Groups("CORP\\administrator").Rows[0][0]);
 		}
 
 		[Fact]

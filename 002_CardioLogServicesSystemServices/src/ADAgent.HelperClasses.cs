@@ -611,13 +611,13 @@ namespace CardioLog.Services.SystemServices
                                             strEntry = domainName + '\\' + strEntry;
                                             strBld.AppendFormat("{0};", strEntry);
                                         }
+                                    }
 
                                         if (strBld.Length > 0)
                                         {
                                             strBld.Remove(strBld.Length - 1, 1);
                                             memberOf = strBld.ToString();
                                         }
-                                    }
                                     xmlWriter.WriteStartElement("user");
                                     xmlWriter.WriteStartElement("accountName");
                                     xmlWriter.WriteCData(domainName + '\\' + resultEntry.Properties["samaccountname"][0].ToString());

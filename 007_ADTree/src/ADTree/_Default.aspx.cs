@@ -579,13 +579,13 @@ namespace ADTree
                                         groupName = domainName + "\\" + groupName;
                                         userMemberOfBuilder.AppendFormat("{0};", groupName);                                      
                                     }
+                                }
 
                                     if (userMemberOfBuilder.Length > 0)
                                     {
                                         userMemberOfBuilder.Remove(userMemberOfBuilder.Length - 1, 1);
                                         userMemberOf = userMemberOfBuilder.ToString();
                                     }
-                                }
 
                                 //write the all of the node attributes
                                 xml_writer.WriteStartElement("user");
