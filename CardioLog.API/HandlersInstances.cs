@@ -30,10 +30,10 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
-		/// Loads the handler's schedule; throws when it has none.
+		/// Loads the handler's schedule; a handler with none gets an empty one (Interval, 0 ms, Id 0) that Update() adds.
 		/// </summary>
 		public HandlersInstances(int handlerId)
-			: this(Load("WHERE handlerId = @handlerId", Util.Param("@handlerId", handlerId)).Rows[0])
+			: this(Row(handlerId))
 		{
 		}
 
@@ -80,10 +80,16 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
-		/// Stores the schedule.
+		/// Stores the schedule, adding it when the handler had none.
 		/// </summary>
 		public void Update()
 		{
+			if (m_Id == 0)
+			{
+				New(m_HandlerId, m_ScheduleType, m_Miliseconds);
+				m_Id = new HandlersInstances(m_HandlerId).Id;
+				return;
+			}
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
 				"UPDATE tab_handlers_instances SET handlerId = @handlerId, scheduleType = @scheduleType, miliseconds = @miliseconds WHERE instanceId = @instanceId",
 				Util.Param("@handlerId", m_HandlerId), Util.Param("@scheduleType", m_ScheduleType),
@@ -101,6 +107,12 @@ namespace CardioLog.API
 		{
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
 				"DELETE FROM tab_handlers_instances WHERE handlerId = @handlerId", Util.Param("@handlerId", handlerId));
+		}
+
+		private static DataRow Row(int handlerId)
+		{
+			DataTable table = Load("WHERE handlerId = @handlerId", Util.Param("@handlerId", handlerId));
+			return table.Rows.Count > 0 ? table.Rows[0] : table.Rows.Add(0, handlerId, 0, 0L);
 		}
 
 		private static DataTable Load(string where, params System.Data.SqlClient.SqlParameter[] parameters)

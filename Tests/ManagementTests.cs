@@ -122,6 +122,21 @@ namespace Tests
 			Assert.Contains("dialogArguments.callback(2,2,3600000,1, 'CPU Usage Service')",
 				form.Post(string.Empty, "rbScheduleList", "Daily", "txtSeconds", "3600", "chkEnableLogging", "on", "btnSave", "Save"));
 
+			// a handler with no schedule (ADAgent) opens with an empty one, and the tree's createService stores the dialog's answer
+			try
+			{
+				form = new Form("CardioLogLite/Management/Services/editService.aspx?serviceId=7");
+				Assert.Contains("dialogArguments.callback(7,2,7200000,1, 'Active Directory Updates Service')",
+					form.Post(string.Empty, "rbScheduleList", "Daily", "txtSeconds", "7200", "chkEnableLogging", "on", "btnSave", "Save"));
+				Assert.Contains("<ID>7</ID>", Site.Get("CardioLogLite/Tree/TreeData.aspx?action=createService&serviceId=7&scheduleType=2&miliseconds=7200000"));
+				Assert.Equal(7200000, new HandlersInstances(7).Miliseconds);
+			}
+			finally
+			{
+				HandlersInstances.Delete(7);
+				HandlersParams.Delete(7, "verbose");
+			}
+
 			string config = Path.Combine(Site.Repository, "003_CardioLogServices/bin/CardioLog.System.Monitoring.Services.exe.config");
 			KeepingFile(config, delegate
 			{
