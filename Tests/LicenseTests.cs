@@ -183,6 +183,10 @@ namespace Tests
 			page = Send("CardioLogLite/Management/ProductLicense/default.aspx", null, "multipart/form-data; boundary=" + boundary, Encoding.UTF8.GetBytes(body.ToString()))[2];
 			Assert.Contains("ERROR: The licence file was refused by the licensing runtime.", page);
 			Assert.DoesNotContain("License installed successfuly.", page);
+			// stored in the install's Setup Files\LicenseKeys\ before the runtime refused it
+			string stored = Path.Combine(Site.Repository, "008_CardioLog", "Setup Files", "LicenseKeys", "CardioLog.lic");
+			Assert.Equal("LICENCE", File.ReadAllText(stored));
+			File.Delete(stored);
 
 			Assert.Equal("Success", Site.Get("CardioLogLite/Management/ProductLicense/LicenseConfigurePermissions.aspx").Trim());
 			string[] redirect = Send("CardioLogLite/Management/ProductLicense/LicenseConfigurePermissions.aspx?redir=1");
