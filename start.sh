@@ -120,8 +120,9 @@ echo "loaded: SharePoint stand-in databases"
 # working directory their bin folders (the handlers' DLL path is relative to it), lock files and output in .run/
 # (scheduler.*, diagnostics.*). Their log folder, setting Maintenance/LogFilesPath, is .run/Logs/ (the handlers and the
 # console read the same setting); the diagnostics service polls the status feed on the schedule of its
-# CardioLog.System.Monitoring.Services.exe.config.
-mkdir -p "$RUN/Logs"
+# CardioLog.System.Monitoring.Services.exe.config. The report scheduler's temp images folder (its seeded tempImagesDir)
+# is 008_CardioLog/web/TempImages/.
+mkdir -p "$RUN/Logs" "$ROOT/008_CardioLog/web/TempImages"
 csharp -r:System.Data -e "using (var c = new System.Data.SqlClient.SqlConnection(\"Data Source=127.0.0.1,1433;Initial Catalog=CardioLog;User ID=cardiolog;Password=cardiolog\")) { c.Open(); var s = new System.Data.SqlClient.SqlCommand(\"stp_settings_set\", c); s.CommandType = System.Data.CommandType.StoredProcedure; s.Parameters.AddWithValue(\"@section\", \"Maintenance\"); s.Parameters.AddWithValue(\"@key\", \"LogFilesPath\"); s.Parameters.AddWithValue(\"@value\", \"$RUN/Logs/\"); s.ExecuteNonQuery(); }"
 sc start "CardioLog Lite Scheduling Service" > /dev/null
 echo "started: SMTP 127.0.0.1:2525, scheduling service"

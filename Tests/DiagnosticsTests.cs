@@ -19,7 +19,8 @@ namespace Tests
 	/// <summary>
 	/// The diagnostics: the status feed (005), the diagnostics service (003), the console's diagnostics, service-control
 	/// and events pages (008). Each test starts from: the Maintenance handler ran and logged no error, the OffsiteAgent
-	/// handler ran and its last log entry is an error, one monitored source with 2 processed events under its threshold 5.
+	/// handler ran and its last log entry is an error, the report scheduler is scheduled (weekly, logging off), one monitored
+	/// source with 2 processed events under its threshold 5.
 	/// </summary>
 	public class DiagnosticsTests : IDisposable
 	{
@@ -44,6 +45,7 @@ namespace Tests
 					Util.Param("@id", 900000000 + i), Util.Param("@now", DateTime.Now), Util.Param("@url", SourceUrl + "/default.aspx"));
 			Ran(1, "Starting", null);
 			Ran(3, "Offsite url is http://offsite.example/", "The offsite collector did not answer");
+			HandlersInstances.New(4, 3, 0);
 		}
 
 		/// <summary>
@@ -67,7 +69,7 @@ namespace Tests
 
 		static void Clear()
 		{
-			foreach (int handlerId in new int[] { 1, 3 })
+			foreach (int handlerId in new int[] { 1, 3, 4 })
 			{
 				HandlersInstances.Delete(handlerId);
 				HandlersParams.Delete(handlerId, "verbose");
@@ -113,6 +115,7 @@ namespace Tests
 			Assert.Equal("ERROR", offsite.Attributes["status"].Value);
 			Assert.Equal("The offsite collector did not answer", offsite.SelectSingleNode("error").InnerText.Trim());
 			Assert.Equal("ERROR", feed.SelectSingleNode("//cardiologServices/@status").Value);
+			Assert.Equal("Enable Logging is off, cannot monitor service", feed.SelectSingleNode("//service[@id='CardioLogScheduler']/error").InnerText);
 
 			XmlNode source = feed.SelectSingleNode("//source[@url='" + SourceUrl + "']");
 			Assert.Equal("ERROR", source.Attributes["status"].Value);

@@ -175,10 +175,10 @@ namespace Tests
 		[Fact]
 		public void OffsiteAndCategoryControlsStoreTheirParameterLists()
 		{
-			// the seed's sources are listed (offsite bulk size 100; Categories.asmx and the category source stand-in);
-			// the seeded values are put back for the other tests
+			// the seed's sources are listed (offsite bulk size 100; Categories.asmx and the category source stand-in, timeout
+			// 4 h); the seeded values are put back for the other tests
 			HandlersParams[] seeded = { new HandlersParams(3, "offsiteUrl"), new HandlersParams(3, "bulkSize"),
-				new HandlersParams(5, "webServiceUrl"), new HandlersParams(5, "webMethodName") };
+				new HandlersParams(5, "webServiceUrl"), new HandlersParams(5, "webMethodName"), new HandlersParams(5, "webRequestTimeout") };
 			try
 			{
 				Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3");
@@ -191,8 +191,9 @@ namespace Tests
 				Assert.Contains("http://127.0.0.1:9/offsite.aspx*10", Site.Get("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=3"));
 
 				form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=5");
+				Assert.Contains("value=\"14400000\"", form.Page);
 				form.Post(string.Empty, "txtWebServiceUrl", "http://127.0.0.1:9/categories", "txtWebMethod", string.Empty, "btnAddUrl.x", "1");
-				Assert.Contains("Request timeout must be a number", form.Post("btnSave", "txtTimeout", "soon"));
+				Assert.Contains("Request timeout must be a number", form.Post("btnSave", "txtTimeout", string.Empty));
 				Assert.Contains("callback(0)", form.Post("btnSave", "txtTimeout", "30000"));
 				Assert.Equal("http://127.0.0.1:8080/CardioLogAPI/Categories.asmx*http://127.0.0.1:8092/categories.aspx*http://127.0.0.1:9/categories", HandlersParams.Get(5, "webServiceUrl"));
 				Assert.Equal("GetEmployees**", HandlersParams.Get(5, "webMethodName"));
@@ -202,7 +203,6 @@ namespace Tests
 			{
 				foreach (HandlersParams param in seeded)
 					param.Update();
-				HandlersParams.Delete(5, "webRequestTimeout");
 			}
 		}
 

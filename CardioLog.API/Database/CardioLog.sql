@@ -320,6 +320,8 @@ INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'ShrinkLogFi
 GO
 INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'SP2007TreeMinLength', '100')
 GO
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLog', 'Service Account', '')
+GO
 
 -- Report controls: catalogue, rules, placed controls, special reports, user categories ---------
 -- tab_controls holds the catalogue's folders (type 0) and controls (type 1; controlType report|graph|details|meter);
@@ -646,7 +648,8 @@ CREATE TABLE tab_context_based_reports (
 GO
 
 -- Seed: the template "Site Usage" for sites (a page-views chart and two tables of the page views by hour, one showing
--- the hour and the views, the other only the views); the report scheduler's report generator and request timeout (4 h).
+-- the hour and the views, the other only the views); the report scheduler's report generator and request timeout (4 h),
+-- its temp images folder (relative to the scheduling service's folder, its working directory) and its LastRun.
 INSERT INTO tab_controls_instances (controlId, prefs) VALUES (2, '<prefs><ctitle>Page views</ctitle><type>Column</type><entityId></entityId><adgroup></adgroup></prefs>')
 INSERT INTO tab_controls_instances (controlId, prefs) VALUES (4, '<prefs><ctitle>Page views by hour</ctitle><columns><column id="startTime" title="Hour" width="50%" type="date"/><column id="count" title="Page views" width="50%" type="number"/></columns></prefs>')
 INSERT INTO tab_controls_instances (controlId, prefs) VALUES (4, '<prefs><ctitle>Page views only</ctitle><columns><column id="startTime" title="Hour" width="0" type="hidden"/><column id="count" title="Views" width="100%" type="number"/></columns></prefs>')
@@ -656,6 +659,8 @@ INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [o
 INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId), 0, 2 FROM tab_controls_instances
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'reportWebService', 'http://127.0.0.1:8080/CardioLogLite/data/GenerateReports.aspx')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'webRequestTimeout', '14400000')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'tempImagesDir', '../../008_CardioLog/web/TempImages/')
+INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLogScheduler', 'LastRun', '')
 GO
 
 -- tab_controls_cache: control data kept between requests (cleared by Util.DeleteControlsCache).
@@ -720,6 +725,7 @@ INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'verbose', '1')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'webServiceUrl', 'http://127.0.0.1:8080/CardioLogAPI/Categories.asmx*http://127.0.0.1:8092/categories.aspx')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'webMethodName', 'GetEmployees*')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (5, 'webRequestTimeout', '14400000')
 INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (3, 0, 600000)
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (3, 'verbose', '1')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (3, 'statusVerbose', '0')

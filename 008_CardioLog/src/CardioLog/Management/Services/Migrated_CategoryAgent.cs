@@ -65,7 +65,7 @@ namespace CardioLog.Management.Services  {
 		#region Data Events
 		public override bool updateParams()
 		{
-			if (txtTimeout.Text != "" && !System.Text.RegularExpressions.Regex.IsMatch(txtTimeout.Text, "^[0-9]+$"))
+			if (!System.Text.RegularExpressions.Regex.IsMatch(txtTimeout.Text, "^[0-9]+$"))
 			{
 				Response.Write("<script>alert('Request timeout must be a number of milliseconds');</script>");
 				return false;
