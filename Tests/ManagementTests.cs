@@ -288,10 +288,10 @@ namespace Tests
 			Assert.Contains("Reporting Data is Unavailable", Site.Get("CardioLogLite/CustomError.aspx?err=SP2007AdaptorNotConfigured"));
 			double serverTime = double.Parse(Regex.Match(Site.Get("CardioLogLite/test.aspx"), "var serverTime = ([0-9]+);").Groups[1].Value);
 			Assert.InRange(serverTime, (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds - 60000, (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds + 60000);
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Site.Root + "CardioLogLite/default.aspx");
-			request.AllowAutoRedirect = false;
-			using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-				Assert.EndsWith("/CardioLogLite/index.aspx", response.Headers["Location"]);
+			// the console's address without its slash: the folder's default.aspx, then (through index.aspx) the licence page
+			using (WebResponse response = WebRequest.Create(Site.Root + "CardioLogLite").GetResponse())
+				Assert.Equal(Site.Root + "CardioLogLite/LicenseExpired.aspx", response.ResponseUri.ToString());
+			Assert.Contains("src=\"http://portal/a.aspx\"", Site.Get("CardioLogLite/CLPage/cont.aspx?url=http%3A%2F%2Fportal%2Fa.aspx"));
 			Assert.Contains("intro.aspx", Site.Get("CardioLogLite/Management/cont.aspx"));
 			Assert.Contains("CardioLog Lite Management", Site.Get("CardioLogLite/Management/intro.aspx"));
 			Assert.Contains("not supported", Site.Get("CardioLogLite/NotSupported.aspx"));

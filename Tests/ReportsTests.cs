@@ -281,6 +281,13 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ContextBasedReport_MissingReportEndsOnGeneralError()
+		{
+			Assert.Contains(">ReportIsMissing</span>", Site.Get("CardioLogLite/CLReport/contextBasedReport.aspx?reportId=" + Guid.NewGuid() +
+				"&startDate=01/01/2025&endDate=31/01/2025&timeInterval=2"));
+		}
+
+		[Fact]
 		public void TreeData_CreatesEditsCopiesAndRemovesReports()
 		{
 			Reset();
