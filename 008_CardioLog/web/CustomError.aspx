@@ -1,7 +1,7 @@
 <%@ Page Language="C#" AutoEventWireup="true" Inherits="CustomError" %>
 <html>
 <head><title><%= PageTitle %></title></head>
-<body id="bodyElement" runat="server" style="font-family:verdana;font-size:10pt">
+<body id="bodyElement" runat="server" style="font-family:verdana;font-size:10pt;">
 	<h3><%= PageTitle %></h3>
 	<asp:PlaceHolder ID="phAppPoolCannotAccessSQL" runat="server" Visible="false">
 		<p>The console cannot open the CardioLog Lite database. Check that the database server runs and that the

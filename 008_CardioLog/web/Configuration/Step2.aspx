@@ -6,9 +6,9 @@
 <form id="Form1" runat="server">
 	<uc:WizTopl ID="Left1" runat="server" />
 	<div class="wizSubTitle">Step 2: Install the SharePoint 2007 Tracking Agent</div>
-	<div id="LblSuccess" runat="server" style="color:green"></div>
-	<div id="LblWarning" runat="server" style="color:#b06000"></div>
-	<div id="LblError" runat="server" style="color:red"></div>
+	<div id="LblSuccess" runat="server" style="color:green;"></div>
+	<div id="LblWarning" runat="server" style="color:#b06000;"></div>
+	<div id="LblError" runat="server" style="color:red;"></div>
 	<input type="hidden" id="txtServiceId" runat="server" />
 	<asp:PlaceHolder ID="FormFields" runat="server">
 		<table>

@@ -14,9 +14,9 @@
 <form id="Form1" runat="server">
 	<uc:WizTopl ID="Left1" runat="server" />
 	<div class="wizSubTitle">Step 3: Configure the SharePoint 2007 Portal Adaptor</div>
-	<div id="LblSuccess" runat="server" style="color:green"></div>
-	<div id="LblWarning" runat="server" style="color:#b06000"></div>
-	<div id="LblError" runat="server" style="color:red"></div>
+	<div id="LblSuccess" runat="server" style="color:green;"></div>
+	<div id="LblWarning" runat="server" style="color:#b06000;"></div>
+	<div id="LblError" runat="server" style="color:red;"></div>
 	<table>
 		<tr><td>Adaptor</td><td><asp:Label ID="LblAdaptorName" runat="server" /> <asp:Label ID="LblAdaptorDescription" runat="server" /></td></tr>
 		<tr><td>Url</td><td><asp:Label ID="LblAdaptorUrl" runat="server" /></td></tr>

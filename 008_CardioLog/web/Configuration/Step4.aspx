@@ -35,9 +35,9 @@
 </script>
 </head>
 <body style="font-family:verdana;font-size:10pt">
-	<div id="LblSuccess" runat="server" style="color:green"></div>
-	<div id="LblWarning" runat="server" style="color:#b06000"></div>
-	<div id="LblError" runat="server" style="color:red"></div>
+	<div id="LblSuccess" runat="server" style="color:green;"></div>
+	<div id="LblWarning" runat="server" style="color:#b06000;"></div>
+	<div id="LblError" runat="server" style="color:red;"></div>
 	<asp:PlaceHolder ID="phTreeServiceStatus" runat="server" Visible="false">
 		<uc:WizTopl ID="Left1" runat="server" />
 		<div class="wizSubTitle">Steps 4 and 5: Portal Tree Updates and Usage Data Processing</div>

@@ -5,9 +5,9 @@
 <html>
 <head><title>CardioLog Lite Configuration Wizard - Finish</title></head>
 <body style="font-family:verdana;font-size:10pt">
-	<div id="LblSuccess" runat="server" style="color:green"></div>
-	<div id="LblWarning" runat="server" style="color:#b06000"></div>
-	<div id="LblError" runat="server" style="color:red"></div>
+	<div id="LblSuccess" runat="server" style="color:green;"></div>
+	<div id="LblWarning" runat="server" style="color:#b06000;"></div>
+	<div id="LblError" runat="server" style="color:red;"></div>
 	<asp:PlaceHolder ID="phEvents" runat="server" Visible="false">
 		<iframe id="eventsFrame" runat="server" style="width:100%;height:400px"></iframe>
 		<input type="button" value="Close" onclick="parent.location.href='/CardioLogLite/'" />
