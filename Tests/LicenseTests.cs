@@ -66,19 +66,8 @@ namespace Tests
 		/// </summary>
 		static string InSite(string code)
 		{
-			// a new page each time: Mono's ASP.NET may serve a page written again at once from its earlier compilation
-			string name = "licprobe" + Guid.NewGuid().ToString("N") + ".aspx";
-			string file = Path.Combine(Site.Repository, "008_CardioLog", "web", name);
-			File.WriteAllText(file, "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"System.Reflection\" %><%@ Import Namespace=\"System.Web.UI.WebControls\" %>" +
-				"<script runat=\"server\">" + ProbeHelpers + "</script><% " + code + " %>");
-			try
-			{
-				return Site.Get("CardioLogLite/" + name);
-			}
-			finally
-			{
-				File.Delete(file);
-			}
+			return Site.InSite("008_CardioLog", "CardioLogLite", "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"System.Reflection\" %><%@ Import Namespace=\"System.Web.UI.WebControls\" %>" +
+				"<script runat=\"server\">" + ProbeHelpers + "</script><% " + code + " %>", string.Empty);
 		}
 
 		const string ProbeHelpers = @"

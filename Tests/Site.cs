@@ -29,17 +29,27 @@ namespace Tests
 		public static readonly string Repository = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Site).Assembly.Location), "../.."));
 
 		/// <summary>
-		/// Puts the keys into a web application's cache and returns which of them it holds, through a page the test
-		/// writes into that application's site root for the call.
+		/// Puts the keys into a web application's cache and returns which of them it holds.
 		/// </summary>
 		public static string CacheProbe(string siteFolder, string virtualPath, string setKeys, string readKeys)
 		{
-			string file = System.IO.Path.Combine(Repository, siteFolder, "web", "cacheprobe.aspx");
-			System.IO.File.WriteAllText(file, "<%@ Page Language=\"C#\" %><% foreach (string k in Request[\"set\"].Split(',')) if (k != \"\") Cache[k] = k; " +
-				"foreach (string k in Request[\"read\"].Split(',')) Response.Write(Cache[k] == null ? \"-\" : k); %>");
+			return InSite(siteFolder, virtualPath, "<%@ Page Language=\"C#\" %><% foreach (string k in Request[\"set\"].Split(',')) if (k != \"\") Cache[k] = k; " +
+				"foreach (string k in Request[\"read\"].Split(',')) Response.Write(Cache[k] == null ? \"-\" : k); %>", "?set=" + setKeys + "&read=" + readKeys);
+		}
+
+		/// <summary>
+		/// Gets a page the test writes into a web application's site root for the call. A new page each time: Mono's
+		/// ASP.NET may serve a page written again at once from its earlier compilation, and restarts the application
+		/// (mid-request) once its pages have been compiled again more than numRecompilesBeforeAppRestart times.
+		/// </summary>
+		public static string InSite(string siteFolder, string virtualPath, string page, string query)
+		{
+			string name = "probe" + Guid.NewGuid().ToString("N") + ".aspx";
+			string file = System.IO.Path.Combine(Repository, siteFolder, "web", name);
+			System.IO.File.WriteAllText(file, page);
 			try
 			{
-				return Get(virtualPath + "/cacheprobe.aspx?set=" + setKeys + "&read=" + readKeys);
+				return Get(virtualPath + "/" + name + query);
 			}
 			finally
 			{
