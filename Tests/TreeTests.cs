@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using CardioLog.API;
 using Xunit;
@@ -259,7 +260,11 @@ namespace Tests
 			SharePointItem[] teamChildren = tree["http://portal.example.com/team/default.aspx"].ChildrenByField(new NameComparer());
 
 			Assert.Contains("All", Site.Get("CardioLogLite/Tree/TreeViewer.aspx"));
-			Assert.Contains("oid='" + tree.Root.Id + "'", Site.Get("CardioLogLite/Tree/treesChooser.aspx"));
+			string chooser = Site.Get("CardioLogLite/Tree/treesChooser.aspx");
+			Assert.Contains("oid='" + tree.Root.Id + "'", chooser);
+			// the page's script and images are there, and blank.gif that the branches' icons fall back to
+			foreach (Match src in Regex.Matches(chooser + "src='/CardioLogLite/images/tree/blank.gif'", "src=['\"]([^'\"]+)"))
+				Site.Get(new Uri(new Uri(Site.Root + "CardioLogLite/Tree/"), src.Groups[1].Value).AbsolutePath.Substring(1));
 			string branch = Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + team);
 			Assert.Contains("Lists &#8206(2)", branch);
 			Assert.Contains("name='about.aspx'", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + teamChildren[1].Id));
