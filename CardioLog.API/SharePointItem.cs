@@ -83,11 +83,17 @@ namespace CardioLog.API
 		}
 
 		/// <summary>
-		/// The item's url, where its events are (their splocation).
+		/// Where the item's events are (the start of their splocation): for a site the folder its pages are under (its
+		/// url is its home page), for the root every location, else the item's url.
 		/// </summary>
 		public string Location
 		{
-			get { return m_Url; }
+			get
+			{
+				if (m_ParentId == Guid.Empty)
+					return string.Empty;
+				return m_Type == EntityType.Site ? m_Url.Substring(0, m_Url.LastIndexOf('/') + 1) : m_Url;
+			}
 		}
 
 		/// <summary>

@@ -248,6 +248,34 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ReportDataDeletesASitesEventsOnAllItsPages()
+		{
+			// a root and two sites, each site's url its home page; events on the home pages and on another page
+			Guid root = Guid.NewGuid(), team = Guid.NewGuid(), hr = Guid.NewGuid();
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, NULL, 'http://Root/', 'All', @type)", "@id", root, "@type", EntityType.Folder.Id);
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @root, 'http://sites.example/team/default.aspx', 'Team', @type)", "@id", team, "@root", root, "@type", EntityType.Site.Id);
+			Sql("INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @root, 'http://sites.example/hr/default.aspx', 'HR', @type)", "@id", hr, "@root", root, "@type", EntityType.Site.Id);
+			GlobalSettings.Set("OMAgent", "TreeUpdated", Guid.NewGuid().ToString());
+			Sql("DELETE FROM tab_event_log WHERE id >= 913000");
+			string[] pages = { "http://sites.example/team/default.aspx", "http://sites.example/team/about.aspx", "http://sites.example/hr/default.aspx" };
+			for (int i = 0; i < pages.Length; i++)
+				Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url, splocation) VALUES (@id, '2020-03-05 00:00:00', 0, @url, @url)", "@id", 913000 + i, "@url", pages[i]);
+			try
+			{
+				Form form = new Form("CardioLogLite/Management/ReportData/ReportData.aspx");
+				Assert.Contains("History usage data deleted", form.Post("btnConfirmDelete", "txtDateRange", "01/03/2020-10/03/2020", "txtID", team.ToString()));
+				DataRowCollection kept = Rows("SELECT url FROM tab_event_log WHERE id >= 913000");
+				Assert.Equal(1, kept.Count);
+				Assert.Equal("http://sites.example/hr/default.aspx", kept[0]["url"]);
+			}
+			finally
+			{
+				Sql("DELETE FROM tab_sharepoint_tree WHERE id IN (@root, @team, @hr); DELETE FROM tab_event_log WHERE id >= 913000", "@root", root, "@team", team, "@hr", hr);
+				GlobalSettings.Set("OMAgent", "TreeUpdated", Guid.NewGuid().ToString());
+			}
+		}
+
+		[Fact]
 		public void CancellingABrowserSessionForgetsItsSqlSessions()
 		{
 			Sql("DELETE FROM tab_sql_sessions");

@@ -6,6 +6,11 @@ function ConfirmDelete() {
 	if (confirm('Delete the usage data of the period? This cannot be undone.'))
 		__doPostBack('btnConfirmDelete', '');
 }
+// The tree chooser (Tree/treesChooserCont.aspx) hands the chosen item here.
+function callFromTree(type, id, title) {
+	document.getElementById('txtID').value = id;
+	document.getElementById('itemName').value = title;
+}
 </script>
 </head>
 <body style="font-family:verdana;font-size:10pt">
@@ -18,7 +23,8 @@ function ConfirmDelete() {
 		<p><asp:Label ID="LblError" runat="server" ForeColor="Red" /></p>
 		<h3>Raw usage data</h3>
 		<p>Period (dd/MM/yyyy-dd/MM/yyyy): <asp:TextBox ID="txtDateRange" runat="server" /></p>
-		<p>SharePoint item: <input type="hidden" id="txtID" runat="server" /><span id="itemName"></span></p>
+		<p>SharePoint item: <input type="hidden" id="txtID" runat="server" /><input type="text" id="itemName" runat="server" readonly="readonly" />
+			<a href="javascript:void window.open('../../Tree/treesChooserCont.aspx', 'chooser', 'width=400,height=500')">Choose...</a></p>
 		<p><asp:CheckBox ID="chkLostEvents" runat="server" Text="Lost events (not linked to a SharePoint item)" /></p>
 		<asp:Button ID="btnDeleteRaw" runat="server" Text="Delete raw data" OnClick="DeleteRawReportingData" />
 		<asp:LinkButton ID="btnConfirmDelete" runat="server" OnClick="ConfirmDelete_Click" style="display:none" />
