@@ -22,6 +22,7 @@ namespace CardioLog.API
 		private string m_Type;
 		private string m_ViewerType;
 		private Rule[] m_Rules;
+		private DataTable m_RuleRows;
 
 		#endregion
 
@@ -43,10 +44,45 @@ namespace CardioLog.API
 			m_Title = row["title"].ToString();
 			m_Type = row["controlType"].ToString();
 			m_ViewerType = row["viewerType"].ToString();
-			DataRowCollection rules = Catalog.GetControlRules(Convert.ToInt32(row["controlId"])).Tables[0].Rows;
-			m_Rules = new Rule[rules.Count];
+			m_RuleRows = Catalog.GetControlRules(Convert.ToInt32(row["controlId"])).Tables[0];
+			LoadRules();
+		}
+
+		/// <summary>
+		/// Builds the rules with the time frame of the instance's prefs (as the reports write it) in the rules' own prefs:
+		/// a range (timeframe_START, timeframe_END) as timeFrame 7 (TIMEINTERVAL) with timeFrame_start and timeFrame_end,
+		/// else the timeframe code as timeFrame (0, a custom range, has its dates); timeinterval as timeInterval, ticks as
+		/// the unit they span.
+		/// </summary>
+		private void LoadRules()
+		{
+			string start = CLPage.GetPref(m_Prefs, "timeframe_START");
+			string timeFrame = start.Equals(string.Empty) ? CLPage.GetPref(m_Prefs, "timeframe") : ((int)PeriodType.TIMEINTERVAL).ToString();
+			string[] names = { "timeFrame", "timeFrame_start", "timeFrame_end", "timeInterval" };
+			string[] values = { timeFrame.Equals("0") ? string.Empty : timeFrame, start, start.Equals(string.Empty) ? string.Empty : CLPage.GetPref(m_Prefs, "timeframe_END"),
+				IntervalCode(CLPage.GetPref(m_Prefs, "timeinterval")) };
+			DataTable rules = m_RuleRows.Copy();
+			m_Rules = new Rule[rules.Rows.Count];
 			for (int i = 0; i < m_Rules.Length; i++)
-				m_Rules[i] = new Rule(rules[i]);
+			{
+				for (int j = 0; j < names.Length; j++)
+					if (!values[j].Equals(string.Empty))
+						rules.Rows[i]["prefs"] = CLPage.SetPref(rules.Rows[i]["prefs"].ToString(), names[j], values[j]);
+				m_Rules[i] = new Rule(rules.Rows[i]);
+			}
+		}
+
+		/// <summary>
+		/// A timeinterval pref as a rule's timeInterval code: a code as it is, ticks (the Report Center's form) as the unit
+		/// they span.
+		/// </summary>
+		private static string IntervalCode(string interval)
+		{
+			long ticks = interval.Equals(string.Empty) ? 0 : Convert.ToInt64(interval);
+			if (Math.Abs(ticks) <= (long)PeriodType.MINUTE)
+				return interval;
+			return ((int)(ticks < TimeSpan.TicksPerHour ? PeriodType.MINUTE : ticks < TimeSpan.TicksPerDay ? PeriodType.HOURLY :
+				ticks < 7 * TimeSpan.TicksPerDay ? PeriodType.DAILY : ticks < 28 * TimeSpan.TicksPerDay ? PeriodType.WEEKLY : PeriodType.MONTHLY)).ToString();
 		}
 
 		#endregion
@@ -54,12 +90,17 @@ namespace CardioLog.API
 		#region Props
 
 		/// <summary>
-		/// The instance's prefs (a &lt;prefs&gt; document); setting it changes the copy in memory until Update.
+		/// The instance's prefs (a &lt;prefs&gt; document); setting it changes the copy in memory until Update, and the
+		/// rules' time frame.
 		/// </summary>
 		public string Prefs
 		{
 			get { return m_Prefs; }
-			set { m_Prefs = value; }
+			set
+			{
+				m_Prefs = value;
+				LoadRules();
+			}
 		}
 
 		public string Title

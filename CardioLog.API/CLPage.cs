@@ -165,15 +165,33 @@ namespace CardioLog.API
 		internal static string SetPref(string prefs, string tag, string value)
 		{
 			XmlDocument doc = new XmlDocument();
+			XmlNode node = FindPref(doc, prefs, tag);
+			if (node == null)
+				node = doc.DocumentElement.AppendChild(doc.CreateElement(tag));
+			node.InnerText = value;
+			return doc.OuterXml;
+		}
+
+		/// <summary>
+		/// The value of the tag of the prefs (found ignoring case), empty when it is not there.
+		/// </summary>
+		internal static string GetPref(string prefs, string tag)
+		{
+			XmlNode node = FindPref(new XmlDocument(), prefs, tag);
+			return node == null ? string.Empty : node.InnerText;
+		}
+
+		/// <summary>
+		/// Loads the prefs into the document and finds the tag among its elements ignoring case (the last one), null when none.
+		/// </summary>
+		private static XmlNode FindPref(XmlDocument doc, string prefs, string tag)
+		{
 			doc.LoadXml(prefs == string.Empty ? "<prefs/>" : prefs);
 			XmlNode node = null;
 			foreach (XmlNode child in doc.DocumentElement.ChildNodes)
 				if (string.Compare(child.Name, tag, true) == 0)
 					node = child;
-			if (node == null)
-				node = doc.DocumentElement.AppendChild(doc.CreateElement(tag));
-			node.InnerText = value;
-			return doc.OuterXml;
+			return node;
 		}
 
 		/// <summary>

@@ -54,7 +54,7 @@ namespace Tests
 				"INSERT INTO tab_controls_instances (controlId) VALUES (@id); SELECT SCOPE_IDENTITY()", Util.Param("@id", control.Id)));
 		}
 
-		static string Post(string page, string xml)
+		internal static string Post(string page, string xml)
 		{
 			using (WebClient client = new WebClient())
 			{
