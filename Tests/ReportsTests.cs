@@ -282,6 +282,9 @@ namespace Tests
 				table["prefs"] + "</prefs></call></calls>").Replace(" ", string.Empty);
 			Assert.Contains("<td>3</td>", data);
 			Assert.DoesNotContain("<td>2</td>", data);
+			// the chart's Excel export, of the call the Report Center keeps for the control, holds the range's day
+			Assert.Contains("<Data ss:Type='Number'>3</Data>", DataEngineTests.Post("Export.aspx", "<calls>" +
+				new XmlDocumentHelper(history).SelectSingleNode("//call[@controlType='Chart']").OuterXml + "</calls>"));
 			// 005 lists the site's published templates
 			CardioLog.API.CLPage.PublishTemplate(new Guid(Template), EntityType.Site);
 			Assert.Contains("'" + Template + "','Site Usage';", Soap("CardioLogAPI/Reports/contextBasedReportWS.asmx", "getPublishedTemplates", "<url>" + SiteUrl + "</url>"));

@@ -626,7 +626,7 @@ namespace CardioLog.Data
                         }
                         else
                         {
-                            for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerDay; i++)
+                            for (int i = 0; i <= EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerDay; i++)
                             {
                                 DateTime dt = StartTime.AddDays(i);
                                 addCategory(dt.ToString("yyyyMMdd"));
