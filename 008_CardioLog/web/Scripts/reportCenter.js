@@ -10,8 +10,19 @@ function Control(realId, id, kind, title, xml) {
 	controls[id] = this;
 }
 
+// Opens the export form and, once it is loaded, posts the control's call to Export.aspx, which answers the workbook.
 function exportToExcel(id) {
-	window.open('../Data/exportForm.aspx?controlId=' + id + '&entityId=' + reportId);
+	var c = controls[id];
+	var w = window.open('../Data/exportForm.aspx?controlId=' + id + '&entityId=' + reportId);
+	w.onload = function () {
+		var f = w.document.forms['exportForm'];
+		f.elements['xml'].value = '<calls>' + c.xml + '</calls>';
+		f.elements['username'].value = userName;
+		f.elements['entityId'].value = reportId;
+		f.elements['treeType'].value = 1;
+		f.elements['exportTitle'].value = c.title;
+		f.submit();
+	};
 }
 
 function exportToWebPart(id) {
