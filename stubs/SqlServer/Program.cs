@@ -73,10 +73,12 @@ namespace SqlServer
 		}
 	}
 
-	/// <summary>One client connection: PRELOGIN, LOGIN7, then requests until the client leaves.</summary>
+	/// <summary>One client connection: PRELOGIN, LOGIN7, then requests until the client leaves or is killed.</summary>
 	internal class Connection
 	{
 		const byte c_Batch = 1, c_Rpc = 3, c_Reply = 4, c_Attention = 6, c_BulkLoad = 7, c_Transaction = 14, c_Login = 16, c_PreLogin = 18;
+		static readonly Dictionary<int, Connection> s_Connections = new Dictionary<int, Connection>();
+		static int s_LastSpid = 50;
 
 		readonly TcpClient m_Client;
 		readonly NetworkStream m_Stream;
@@ -84,6 +86,8 @@ namespace SqlServer
 		readonly TdsWriter m_Out = new TdsWriter();
 		Session m_Session;
 		int m_PacketSize = 4096;
+		readonly int m_Spid = Interlocked.Increment(ref s_LastSpid);
+		volatile bool m_Killed;
 
 		public static bool Trace;
 
@@ -92,6 +96,20 @@ namespace SqlServer
 			m_Client = client;
 			m_Stream = client.GetStream();
 			m_Data = data;
+			lock (s_Connections) s_Connections[m_Spid] = this;
+		}
+
+		/// <summary>KILL: the connection's running command stops at its next row and answers error 596, and the connection closes.</summary>
+		public static void Kill(int spid)
+		{
+			lock (s_Connections)
+			{
+				Connection c;
+				if (!s_Connections.TryGetValue(spid, out c)) throw new TsqlException(6106, "Process ID " + spid + " is not an active process ID.");
+				c.m_Killed = true;
+				if (c.m_Session != null) c.m_Session.Cancel();
+				c.m_Client.Client.Shutdown(SocketShutdown.Receive);
+			}
 		}
 
 		public void Serve()
@@ -121,7 +139,14 @@ namespace SqlServer
 						case c_Attention: m_Out.Done(0xFD, 0x20, 0, 0); break;
 						default: throw new InvalidDataException("TDS message type " + type + " is not handled by the stand-in");
 					}
+					if (m_Killed)
+					{
+						m_Out.ToArray();
+						m_Out.Error(596, 21, "Cannot continue the execution because the session is in the kill state.", null, 1);
+						m_Out.Done(0xFD, 0x02, 0, 0);
+					}
 					Send(c_Reply, m_Out.ToArray());
+					if (m_Killed) break;
 				}
 			}
 			catch (IOException) { }
@@ -132,6 +157,7 @@ namespace SqlServer
 			}
 			finally
 			{
+				lock (s_Connections) s_Connections.Remove(m_Spid);
 				if (m_Session != null) m_Session.Close();
 				m_Client.Close();
 			}
@@ -180,7 +206,8 @@ namespace SqlServer
 				packet[1] = (byte)(last ? 1 : 0);
 				packet[2] = (byte)((n + 8) >> 8);
 				packet[3] = (byte)(n + 8);
-				packet[5] = 1;
+				packet[4] = (byte)(m_Spid >> 8);
+				packet[5] = (byte)m_Spid;
 				packet[6] = id++;
 				Array.Copy(data, offset, packet, 8, n);
 				m_Stream.Write(packet, 0, packet.Length);
@@ -222,6 +249,7 @@ namespace SqlServer
 			string database = r.Unicode(dbLength);
 			if (packetSize >= 512 && packetSize <= 32767) m_PacketSize = packetSize;
 			m_Session = new Session(m_Data, m_Out);
+			m_Session.Spid = m_Spid;
 			m_Session.Use(database);
 			m_Out.EnvChange(1, m_Session.Database, "master");
 			m_Out.EnvChangeBinary(7, Column.Collation, new byte[0]);

@@ -59,8 +59,10 @@ namespace SqlServer
 		object m_Identity;
 		long m_RowCount;
 		string m_BulkTable;
+		volatile SqliteCommand m_Running;
 
 		public string Database;
+		public int Spid;
 
 		public Session(string dataFolder, TdsWriter output)
 		{
@@ -107,6 +109,13 @@ namespace SqlServer
 		public void Close()
 		{
 			if (m_Db != null) m_Db.Dispose();
+		}
+
+		/// <summary>Cancels the running command (from another connection's KILL): its next row is not read.</summary>
+		public void Cancel()
+		{
+			SqliteCommand running = m_Running;
+			if (running != null) running.Cancel();
 		}
 
 		int Exec(string sql)
@@ -265,6 +274,7 @@ namespace SqlServer
 					return;
 				case "EXEC": case "EXECUTE": Execute(t); return;
 				case "PRINT": case "GRANT": case "DENY": case "REVOKE": return;
+				case "KILL": Connection.Kill(int.Parse(t[1].Text)); return;
 				case "RAISERROR":
 					List<int[]> args = Translator.Split(t, 2, Translator.Match(t, 1));
 					object message = Evaluate(t, args[0][0], args[0][1]);
@@ -316,6 +326,7 @@ namespace SqlServer
 		SqliteCommand Command(Translation tr, string sql)
 		{
 			SqliteCommand cmd = new SqliteCommand(sql, m_Db);
+			m_Running = cmd;
 			foreach (string name in tr.Variables)
 			{
 				object value;

@@ -73,7 +73,7 @@ namespace SqlServer
 
 		static readonly HashSet<string> s_StatementWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
 			"SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "ALTER", "TRUNCATE", "IF", "ELSE", "BEGIN", "END", "DECLARE",
-			"SET", "RETURN", "EXEC", "EXECUTE", "WHILE", "PRINT", "COMMIT", "ROLLBACK", "RAISERROR", "USE", "GRANT", "DENY", "REVOKE"
+			"SET", "RETURN", "EXEC", "EXECUTE", "WHILE", "PRINT", "COMMIT", "ROLLBACK", "RAISERROR", "USE", "GRANT", "DENY", "REVOKE", "KILL"
 		};
 
 		static readonly HashSet<string> s_ListEnd = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
@@ -696,7 +696,7 @@ namespace SqlServer
 				case "@@identity": v = "@__identity"; break;
 				case "@@trancount": v = "@__trancount"; break;
 				case "@@error": v = "@__error"; break;
-				case "@@spid": return "1";
+				case "@@spid": return m_Session.Spid.ToString();
 				case "@@version": return "'SQL Server stand-in (SQLite)'";
 				case "@@servername": return "'127.0.0.1'";
 				default:
