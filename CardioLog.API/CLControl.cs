@@ -165,7 +165,7 @@ namespace CardioLog.API
 				}
 				if (Util.DebugMode)
 					Util.AddTrace(sql.ToString());
-				DataTable events = Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, sql.ToString(), parameters.ToArray()).Tables[0];
+				DataTable events = Util.ExecuteDataSet(SQLSessionManager.Open(), CommandType.Text, sql.ToString(), parameters.ToArray()).Tables[0];
 				result.Add(Count(events, Types.GetTimeInterval(Convert.ToInt64(rule.Pref("timeInterval", rule.Pref("timeFrame", "2")))), rule.UserLogMethod));
 			}
 			return result;

@@ -4,6 +4,8 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Net;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using CardioLog.API;
 using Xunit;
@@ -40,6 +42,39 @@ namespace Tests
 			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text,
 				"INSERT INTO tab_event_log (id, timestamp, eventtype, url, splocation, username) VALUES (@id, @time, @type, 'http://portal/a.aspx', 'http://portal/a.aspx', 'CORP\\bob')",
 				Util.Param("@id", id), Util.Param("@time", time), Util.Param("@type", eventType));
+		}
+
+		/// <summary>
+		/// Posts to Data.aspx a chart over 2^19 page views of the last hour (it runs seconds), calls during() with the browser
+		/// session its SQL session is recorded under once it is, and returns the answer.
+		/// </summary>
+		static string WhileDataRuns(Action<string> during)
+		{
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_event_log");
+			NewEvent(1, LastHour.AddMinutes(5), 0);
+			for (int n = 1; n < 1 << 19; n *= 2)
+				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "INSERT INTO tab_event_log (id, timestamp, eventtype, url, splocation, username) " +
+					"SELECT id + @n, timestamp, eventtype, url, splocation, username FROM tab_event_log", Util.Param("@n", n));
+			int chart = NewControl("graph", "<prefs/>", -1, 8);
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_sql_sessions");
+			try
+			{
+				Task<string> answer = Task.Run(() => Post("Data.aspx", "<calls>" + Call(chart, "FlexChart", "get", "<prefs/>") + "</calls>"));
+				string session = null;
+				for (int i = 0; i < 600 && session == null && !answer.IsCompleted; i++, Thread.Sleep(20))
+					session = SqlSession();
+				during(session);
+				return answer.Result;
+			}
+			finally
+			{
+				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_event_log");
+			}
+		}
+
+		static string SqlSession()
+		{
+			return Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT browserSessionId FROM tab_sql_sessions");
 		}
 
 		/// <summary>
@@ -151,6 +186,21 @@ namespace Tests
 			Assert.Equal("Start timePage views", rows[2].InnerText);
 			Assert.Equal("2", rows[3].ChildNodes[1].InnerText);
 			Assert.Equal("1", rows[4].ChildNodes[1].InnerText);
+		}
+
+		[Fact]
+		public void DataRequestRecordsItsSqlSessionWhileItRuns()
+		{
+			Assert.Contains("<set value=\"524288\" />", WhileDataRuns(session => Assert.NotNull(session)));
+			Assert.Null(SqlSession());
+		}
+
+		[Fact]
+		public void KillingABrowserSessionEndsItsRunningQuery()
+		{
+			Assert.Contains("Could not retrieve chart data: Cannot continue the execution because the session is in the kill state.",
+				WhileDataRuns(SQLSessionManager.Kill));
+			Assert.Null(SqlSession());
 		}
 
 		[Fact]
