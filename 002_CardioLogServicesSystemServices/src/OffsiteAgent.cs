@@ -116,6 +116,7 @@ namespace CardioLog.Services.SystemServices
 										if (m_StatusVerbose)
 											LogService.WriteToLog(this.ServiceId, "Loading events xml...");
 										doc.LoadXml(HttpUtility.HtmlDecode(breader.ReadToEnd()));
+										response.Close();
 										if (m_StatusVerbose)
 											LogService.WriteToLog(this.ServiceId, "Events " + from + " to " + to + " retrieved");
 

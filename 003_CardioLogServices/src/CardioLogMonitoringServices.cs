@@ -288,6 +288,7 @@ namespace CardioLog.Services
 				// The body is HTML-decoded before parsing, so XML returned in escaped form
 				// (&lt;root&gt;) becomes markup.
 				xmlResponse.LoadXml(WebUtility.HtmlDecode(reader.ReadToEnd()));
+				webResponse.Close();
 				XmlNode xmlRoot = xmlResponse.DocumentElement;
 
 				try

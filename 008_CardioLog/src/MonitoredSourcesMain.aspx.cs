@@ -113,6 +113,7 @@ public partial class Management_Monitor_MonitoredSourcesMain : System.Web.UI.Pag
             StreamReader resultStream = new StreamReader(httpResp.GetResponseStream());
             XmlDocument xmlResult = new XmlDocument();
             xmlResult.LoadXml(HttpUtility.HtmlDecode(resultStream.ReadToEnd()));
+            httpResp.Close();
 
             XmlNode root = xmlResult.DocumentElement;
             XmlNode sourceNode = root.SelectSingleNode("//source[@url='']");

@@ -85,6 +85,7 @@ public partial class Management_Monitor_ServiceMain : System.Web.UI.Page
             StreamReader resultStream = new StreamReader(httpResp.GetResponseStream());
             XmlDocument xmlResult = new XmlDocument();
             xmlResult.LoadXml(HttpUtility.HtmlDecode(resultStream.ReadToEnd()));
+            httpResp.Close();
 
             XmlNode root = xmlResult.DocumentElement;
             XmlNode mainNode = root.SelectSingleNode("cardiologServices");

@@ -143,6 +143,7 @@ public partial class Management_Monitor_ServiceStatus : System.Web.UI.Page
 
                     //the reason to decode the response is if there is any html in the xml parameters (example gui fields)
                     newxml.LoadXml(System.Web.HttpUtility.HtmlDecode(strmread.ReadToEnd()));
+                    WebResponse.Close();
 
 
                     XmlNode xmlnode = newxml.DocumentElement;

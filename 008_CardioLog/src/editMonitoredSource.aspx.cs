@@ -61,6 +61,7 @@ public partial class Management_Monitor_editMonitoredSource : System.Web.UI.Page
                 StreamReader resultStream = new StreamReader(httpResp.GetResponseStream());
                 XmlDocument xmlResult = new XmlDocument();
                 xmlResult.LoadXml(HttpUtility.HtmlDecode(resultStream.ReadToEnd()));
+                httpResp.Close();
 
                 XmlNode root = xmlResult.DocumentElement;
                 XmlNode sourceNode = null;

@@ -887,9 +887,9 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             request.UserAgent = "Java1.2.2";
             request.Credentials = CredentialCache.DefaultCredentials;
             request.Timeout = Util.WebRequestTimeout;
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            StreamReader sr = new StreamReader(response.GetResponseStream());
-            return sr.ReadToEnd();
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                return sr.ReadToEnd();
         }
         catch (Exception ex)
         {

@@ -53,6 +53,7 @@ namespace DalteRel
                  HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                  StreamReader sr = new StreamReader(response.GetResponseStream());
                  string report = sr.ReadToEnd();
+                 response.Close();
                  log += "Report ID: " + id.ToString() + ": " + report + Environment.NewLine;
              }
              catch (Exception err)

@@ -65,7 +65,7 @@ namespace DalteRel
         
 			//Get response 
 			Stream Answer = request.GetResponse().GetResponseStream(); 
-			StreamReader _Answer = new   StreamReader(Answer, System.Text.Encoding.UTF8);
+			using (StreamReader _Answer = new   StreamReader(Answer, System.Text.Encoding.UTF8))
         		
 			return (_Answer.ReadToEnd());
 

@@ -99,6 +99,7 @@ namespace DalteRel
 				HttpWebResponse httpResponse2 = (HttpWebResponse)req2.GetResponse();
 				StreamReader responseStream2 = new StreamReader(httpResponse2.GetResponseStream());
 				string responseString2 = responseStream2.ReadToEnd();					
+				httpResponse2.Close();
 									      
 				return responseString2;   						
 			}

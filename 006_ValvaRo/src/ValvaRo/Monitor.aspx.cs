@@ -175,6 +175,7 @@ namespace ValvaRo
                         StreamReader objReader = new StreamReader(objResponse.GetResponseStream());
 
                         string content = objReader.ReadToEnd();
+                        objResponse.Close();
 
                     }
                     catch (Exception)

@@ -350,6 +350,7 @@ namespace CardioLog.CLReport
 
             StreamReader SpCRespStrm = new StreamReader(WSpCResp.GetResponseStream());
             string html = SpCRespStrm.ReadToEnd();
+            WSpCResp.Close();
 
             if (Log.LogTypes.Contains(Log.LogLevelTypes.Info))
                 Util.WriteLog("End displayReport", Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
@@ -721,6 +722,7 @@ namespace CardioLog.CLReport
 
                 StreamReader SpCRespStrm = new StreamReader(WSpCResp.GetResponseStream());
                 SpCRespStrm.ReadToEnd();
+                WSpCResp.Close();
 
                 if (Log.LogTypes.Contains(Log.LogLevelTypes.Info))
                     Util.WriteLog("Report generated successfully", Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
