@@ -130,6 +130,41 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// The diagnostics service with the settings its start reads: the feed at this URL, every 200 ms.
+		/// </summary>
+		static CardioLogMonitoringServices Diagnostics(string feedUrl)
+		{
+			CardioLogMonitoringServices diagnostics = new CardioLogMonitoringServices();
+			foreach (object[] field in new object[][] {
+				new object[] { "m_MonitorWebServiceUrl", feedUrl }, new object[] { "m_ScheduleType", 0 }, new object[] { "m_Miliseconds", 200L },
+				new object[] { "m_SMTPMailServer", "127.0.0.1:2525" }, new object[] { "m_SMTPRecipients", "administrator@mail.example" },
+				new object[] { "m_LogFilesDirectory", LogFolder } })
+				typeof(CardioLogMonitoringServices).GetField((string)field[0], BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnostics, field[1]);
+			return diagnostics;
+		}
+
+		/// <summary>
+		/// On an Interval schedule the service's timer polls the feed at each tick, the third time and later too: each
+		/// poll gives its connection back (Mono keeps two a host).
+		/// </summary>
+		[Fact]
+		public void DiagnosticsServicePollsOnItsInterval()
+		{
+			using (Listener feed = new Listener(Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx")))
+			{
+				CardioLogMonitoringServices diagnostics = Diagnostics(feed.Url);
+				// as the service's start joins them
+				Timer timer = (Timer)typeof(CardioLogMonitoringServices).GetMethod("CreateNewTimer", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { 0, 200L, new TimerCallback(diagnostics.TimerElapsed), diagnostics });
+				typeof(CardioLogMonitoringServices).GetField("m_Timer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnostics, timer);
+				for (int i = 0; i < 120 && feed.Queries.Count < 3; i++)
+					Thread.Sleep(250);
+				diagnostics.Dispose();
+				Assert.True(feed.Queries.Count >= 3, feed.Queries.Count + " polls");
+			}
+		}
+
 		[Fact]
 		public void DiagnosticsServiceMailsAnAlertForAStoppedSchedulingService()
 		{
@@ -142,12 +177,7 @@ namespace Tests
 			Assert.True(WinService.StopService(scheduler));
 			try
 			{
-				CardioLogMonitoringServices diagnostics = new CardioLogMonitoringServices();
-				foreach (string[] field in new string[][] {
-					new string[] { "m_MonitorWebServiceUrl", Site.Root + "CardioLogAPI/Monitor/Logs/monitor.aspx" },
-					new string[] { "m_SMTPMailServer", "127.0.0.1:2525" }, new string[] { "m_SMTPRecipients", "administrator@mail.example" },
-					new string[] { "m_LogFilesDirectory", LogFolder } })
-					typeof(CardioLogMonitoringServices).GetField(field[0], BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnostics, field[1]);
+				CardioLogMonitoringServices diagnostics = Diagnostics(Site.Root + "CardioLogAPI/Monitor/Logs/monitor.aspx");
 				typeof(CardioLogMonitoringServices).GetMethod("ActivateService", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(diagnostics, null);
 
 				string mail = string.Empty;

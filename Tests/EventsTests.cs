@@ -129,6 +129,24 @@ namespace Tests
 				doc.GetElementsByTagName("SendEventResult")[0].InnerText);
 		}
 
+		/// <summary>
+		/// SendEvent's call behind its licence check, three times in a row: the collector stores each event.
+		/// </summary>
+		[Fact]
+		public void SendEventSendsEventsToCollector()
+		{
+			ResetEvents();
+			DalteRel.Events service = new DalteRel.Events();
+			for (int i = 1; i <= 3; i++)
+				Assert.StartsWith("<log><status id='0'>OK</status>", (string)typeof(DalteRel.Events).GetMethod("SendToCollector", BindingFlags.Instance | BindingFlags.NonPublic)
+					.Invoke(service, new object[] { "bob", "S3", "0", "http://portal/sites/c/" + i + ".aspx", string.Empty, string.Empty, "IE", "10.0.0.3" }));
+
+			DataRowCollection rows = Rows("SELECT url, username, session, browser, ip FROM tab_temp_event_log WHERE url IS NOT NULL ORDER BY id");
+			Assert.Equal(3, rows.Count);
+			Assert.Equal(new object[] { "http://portal/sites/c/3.aspx", "bob", "S3", "IE", "10.0.0.3" },
+				new object[] { rows[2]["url"], rows[2]["username"], rows[2]["session"], rows[2]["browser"], rows[2]["ip"] });
+		}
+
 		[Fact]
 		public void MaintenanceStopsWithoutLicence()
 		{

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
@@ -190,9 +189,9 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The steps of an OffsiteAgent run behind its check, in its order: the count and lowest id, the events in blocks
-		/// of bulkSize, each stored through HandleEvent.HandleLog with its referrer and alter-event ids remapped to the new
-		/// local ids, and the received range, which the collector then deletes.
+		/// An OffsiteAgent run behind its check takes more events than its bulkSize: the count and lowest id, the events
+		/// in blocks, each stored through HandleEvent.HandleLog with its referrer and alter-event ids remapped to the new
+		/// local ids, and each block's received range, which the collector then deletes.
 		/// </summary>
 		[Fact]
 		public void OffsiteAgentImportsEvents()
@@ -203,42 +202,19 @@ namespace Tests
 				"et=1&u=http%3A%2F%2Foffsite%2Fb.aspx&X=10&Y=20&AlterEvent=" })
 				offsiteIds.Add(Store(query + (offsiteIds.Count == 0 ? string.Empty : offsiteIds[offsiteIds.Count - 1])));
 
-			XmlDocument doc = new XmlDocument();
-			Call(typeof(OffsiteAgent), "LoadFromUrl", doc, Offsite + "?requestType=count");
-			int count = Convert.ToInt32(doc["offsite"]["count"].InnerText), minId = Convert.ToInt32(doc["offsite"]["min"].InnerText), bulk = 2;
-			Assert.Equal(new object[] { 3, offsiteIds[0] }, new object[] { count, minId.ToString() });
-			Hashtable referrersIdFix = new Hashtable();
-			for (int i = 0; i <= (int)Math.Round((double)count / bulk, 0); i++)
-			{
-				doc.LoadXml(System.Web.HttpUtility.HtmlDecode(new WebClient().DownloadString(Offsite + "?requestType=retrieve&from=" + (minId + i * bulk) + "&to=" + (minId + (i + 1) * bulk))));
-				long min = long.MaxValue, max = long.MinValue;
-				foreach (XmlNode node in doc["offsite"])
-				{
-					NameValueCollection eventParams = new NameValueCollection();
-					foreach (XmlNode parameter in node)
-						if (parameter.Name == "RI" || parameter.Name == "AlterEvent")
-							eventParams[parameter.Name] = referrersIdFix[parameter.InnerText].ToString();
-						else
-							eventParams.Add(parameter.Name, parameter.InnerText);
-					string error;
-					EventLog stored = HandleEvent.HandleLog(eventParams, out error);
-					Assert.Equal(string.Empty, error);
-					referrersIdFix.Add(eventParams["EventLogId"], stored.Id);
-					min = Math.Min(min, long.Parse(eventParams["EventLogId"]));
-					max = Math.Max(max, long.Parse(eventParams["EventLogId"]));
-				}
-				if (min <= max)
-				{
-					Call(typeof(OffsiteAgent), "LoadFromUrl", doc, Offsite + "?requestType=received&from=" + min + "&to=" + max);
-					Assert.Equal("success", doc["status"].InnerText);
-				}
-			}
+			OffsiteAgent agent = new OffsiteAgent();
+			Logged log = new Logged();
+			agent.LogService = log;
+			agent.InitParameters(new NameValueCollection { { "offsiteUrl", Offsite }, { "bulkSize", "2" } });
+			Call(agent, "TransferEvents", new XmlDocument());
 
+			Assert.Equal(string.Empty, log.Text);
 			DataRowCollection events = Rows("SELECT id, url, referrerId, alterEvent, username, X FROM tab_temp_event_log WHERE url LIKE 'http://offsite/%' ORDER BY id");
 			Assert.Equal(3, events.Count);
 			Assert.Equal(new object[] { "http://offsite/a.aspx", "CORP\\alice" }, new object[] { events[0]["url"], events[0]["username"] });
 			Assert.Equal(events[0]["id"], events[1]["referrerId"]);
 			Assert.Equal(new object[] { events[1]["id"], "10" }, new object[] { events[2]["alterEvent"], events[2]["X"] });
+			XmlDocument doc = new XmlDocument();
 			Call(typeof(OffsiteAgent), "LoadFromUrl", doc, Offsite + "?requestType=count");
 			Assert.Equal("0", doc["offsite"]["count"].InnerText);
 		}

@@ -49,7 +49,8 @@ namespace Tests
 	}
 
 	/// <summary>
-	/// A web server on 127.0.0.1 that the tests point the code at: it notes each request's query and answers a given body.
+	/// A web server on 127.0.0.1 that the tests point the code at: it notes each request's query and answers a given body
+	/// with its length, as a web server does (the client keeps the connection).
 	/// </summary>
 	public sealed class Listener : IDisposable
 	{
@@ -75,6 +76,7 @@ namespace Tests
 					catch (Exception) { return; }
 					lock (Queries) Queries.Add(context.Request.Url.Query);
 					byte[] bytes = Encoding.UTF8.GetBytes(body);
+					context.Response.ContentLength64 = bytes.Length;
 					context.Response.OutputStream.Write(bytes, 0, bytes.Length);
 					context.Response.Close();
 				}

@@ -49,171 +49,7 @@ namespace CardioLog.Services.SystemServices
 				{
 					throw new Exception("Your product license does not support Remote Usage Data Processing.");
 				}
-				if (m_StatusVerbose)
-					LogService.WriteToLog(this.ServiceId , "In extended logs mode");
-
-				if (m_OffsiteUrl != "")
-				{
-					string[] strArr = m_OffsiteUrl.Split(C_SEPERATOR);
-					string[] strBulkSizeArr = m_BulkSize.ToString().Split(C_SEPERATOR);
-					for (int cnt = 0; cnt < strArr.Length; cnt++)
-					{
-						if (strArr[cnt] != "")
-						{
-							if (m_Verbose)
-								LogService.WriteToLog(this.ServiceId, "Offsite url is " + strArr[cnt] + " and bulk size is " + strBulkSizeArr[cnt]);
-
-							//Get count
-							LoadFromUrl(doc, strArr[cnt] + "?requestType=count");
-							int count = Convert.ToInt32(doc["offsite"]["count"].InnerText);
-
-							if (m_Verbose)
-								LogService.WriteToLog(this.ServiceId, "Offsite count is " + count.ToString());
-
-							//check if there's new events
-							if (count > 0)
-							{
-								int minId = Convert.ToInt32(doc["offsite"]["min"].InnerText);
-								if (m_Verbose)
-									LogService.WriteToLog(this.ServiceId, "Starting event transfer...");
-
-								//initialize referrers fixing hashTable
-								Hashtable referrersIdFix = new Hashtable();
-								string currentId = "";
-
-								if (Convert.ToInt32(strBulkSizeArr[cnt]) <= 0)
-									strBulkSizeArr[cnt] = "1";
-								
-								for (int i = 0; i <= (int)(Math.Round(Convert.ToDouble(count) / Convert.ToDouble(Convert.ToInt32(strBulkSizeArr[cnt])),0)); i++)
-								{
-									string from, to;
-
-									string localFrom = (i * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
-									string localTo = ((i+1) * Convert.ToInt32(strBulkSizeArr[cnt])).ToString(); 
-
-									from = (minId + i * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
-									to = (minId + (i+1) * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
-
-									long minIdFromOffsite = Int32.MaxValue;
-									long maxIdFromOffsite = Int32.MinValue;
-
-									Hashtable eventLogHashTable = new Hashtable();
-
-									try
-									{
-										//Request Events
-										if (m_StatusVerbose)
-											LogService.WriteToLog(this.ServiceId, "Requesting events...");
-										HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strArr[cnt] + "?requestType=retrieve&from=" + from + "&to=" + to);
-
-										request.Credentials = CredentialCache.DefaultCredentials;
-										request.Accept = "text/xml";
-
-										HttpWebResponse response = (HttpWebResponse) request.GetResponse();
-										StreamReader breader = new StreamReader(response.GetResponseStream());
-
-										//Load Events XML
-										if (m_StatusVerbose)
-											LogService.WriteToLog(this.ServiceId, "Loading events xml...");
-										doc.LoadXml(HttpUtility.HtmlDecode(breader.ReadToEnd()));
-										response.Close();
-										if (m_StatusVerbose)
-											LogService.WriteToLog(this.ServiceId, "Events " + from + " to " + to + " retrieved");
-
-										if (doc["offsite"].ChildNodes != null && doc["offsite"].InnerXml != "")
-										{
-											foreach(XmlNode node in doc["offsite"])
-											{
-												NameValueCollection eventParams = new NameValueCollection();
-												foreach (XmlNode parameterNode in node)
-												{
-													if (parameterNode.Name.ToLower() == "ri")
-													{
-														if (referrersIdFix[parameterNode.InnerText] == null)
-															LogService.WriteToLog(this.ServiceId, "Error while fixing referrer event Ids", true);
-														else											
-															eventParams["RI"] = referrersIdFix[parameterNode.InnerText].ToString();
-													}
-													else if (parameterNode.Name.ToLower() == "alterevent")
-													{
-														if (referrersIdFix[parameterNode.InnerText] == null)
-															LogService.WriteToLog(this.ServiceId, "Error while fixing alter event Ids", true);
-														else											
-															eventParams["AlterEvent"] = referrersIdFix[parameterNode.InnerText].ToString();
-													}
-													else
-														eventParams.Add(parameterNode.Name, parameterNode.InnerText);
-
-												}
-
-												currentId = eventParams["EventLogId"].ToString();
-												if (m_StatusVerbose)
-													LogService.WriteToLog(this.ServiceId, "After processing event id " + currentId);
-
-												//Insert Event to DB
-												string error;
-												EventLog el = HandleEvent.HandleLog(eventParams, out error);
-
-												if (m_StatusVerbose)
-													LogService.WriteToLog(this.ServiceId, "After inserting event id " + currentId);
-
-												if (error == "")
-												{
-													referrersIdFix.Add(currentId, el.Id);
-													eventLogHashTable.Add(currentId.ToString(), el.Id);
-												}
-												else if (m_Verbose)
-													LogService.WriteToLog(this.ServiceId, "Failed to handle event id " + currentId + " , Error: " + error, true);
-												
-											}
-											
-											//Calculate Min and Max id from offsite
-											if (m_StatusVerbose)
-												LogService.WriteToLog(this.ServiceId, "Processing events hashtable");
-											
-											foreach(string key in eventLogHashTable.Keys)
-											{
-												long eventId = Convert.ToInt64(key);
-												if (minIdFromOffsite > eventId)
-													minIdFromOffsite = eventId;
-												if (maxIdFromOffsite < eventId)
-													maxIdFromOffsite = eventId;
-											}
-
-
-											if (m_Verbose)
-												LogService.WriteToLog(this.ServiceId, "Events from " + localFrom + " to " + localTo + " transfered successfully, deleting from Offsite event id from " + minIdFromOffsite + " to " + maxIdFromOffsite);
-											//Delete events from offsite
-											LoadFromUrl(doc, strArr[cnt] + "?requestType=received&from=" + minIdFromOffsite.ToString() + "&to=" + maxIdFromOffsite.ToString());
-
-											if (m_Verbose && doc["status"].InnerText != "success")
-												LogService.WriteToLog(this.ServiceId, "Deleting from Offsite failed");
-
-											if (m_StatusVerbose)
-												LogService.WriteToLog(this.ServiceId, "Events " + minIdFromOffsite.ToString() + " to " + maxIdFromOffsite.ToString() + " deleted");
-										}
-										eventLogHashTable.Clear();
-									}
-									catch(Exception exp)
-									{
-										LogService.WriteToLog(this.ServiceId, exp.Message.ToString(), true);
-										LogService.WriteToLog(this.ServiceId, "Failed to transfer events from " + localFrom + " to " + localTo, true);
-									}
-								}
-								if (m_Verbose)
-									LogService.WriteToLog(this.ServiceId, "Done.");
-							}
-							else if (m_Verbose)
-								LogService.WriteToLog(this.ServiceId, "No events to transfer.");
-						}
-					}
-					GlobalSettings customMessage = new GlobalSettings("OffsiteAgent","LastRun");
-					customMessage.Value = System.DateTime.Now.ToString("s");
-					customMessage.Update();
-					
-				}
-				else if (m_Verbose)
-					LogService.WriteToLog(this.ServiceId, "Parameter offsiteUrl is missing");
+				TransferEvents(doc);
 			}
 			catch(Exception exp)
 			{
@@ -228,6 +64,179 @@ namespace CardioLog.Services.SystemServices
                 catch //try to clip, if it fails continue
                 { }                
             }
+		}
+
+		/// <summary>
+		/// The run behind the licence check: the events waiting at each offsite collector, in blocks of its bulk size,
+		/// each block stored and then deleted at the collector; then LastRun.
+		/// </summary>
+		private void TransferEvents(XmlDocument doc)
+		{
+			if (m_StatusVerbose)
+				LogService.WriteToLog(this.ServiceId , "In extended logs mode");
+
+			if (m_OffsiteUrl != "")
+			{
+				string[] strArr = m_OffsiteUrl.Split(C_SEPERATOR);
+				string[] strBulkSizeArr = m_BulkSize.ToString().Split(C_SEPERATOR);
+				for (int cnt = 0; cnt < strArr.Length; cnt++)
+				{
+					if (strArr[cnt] != "")
+					{
+						if (m_Verbose)
+							LogService.WriteToLog(this.ServiceId, "Offsite url is " + strArr[cnt] + " and bulk size is " + strBulkSizeArr[cnt]);
+
+						//Get count
+						LoadFromUrl(doc, strArr[cnt] + "?requestType=count");
+						int count = Convert.ToInt32(doc["offsite"]["count"].InnerText);
+
+						if (m_Verbose)
+							LogService.WriteToLog(this.ServiceId, "Offsite count is " + count.ToString());
+
+						//check if there's new events
+						if (count > 0)
+						{
+							int minId = Convert.ToInt32(doc["offsite"]["min"].InnerText);
+							if (m_Verbose)
+								LogService.WriteToLog(this.ServiceId, "Starting event transfer...");
+
+							//initialize referrers fixing hashTable
+							Hashtable referrersIdFix = new Hashtable();
+							string currentId = "";
+
+							if (Convert.ToInt32(strBulkSizeArr[cnt]) <= 0)
+								strBulkSizeArr[cnt] = "1";
+							
+							for (int i = 0; i <= (int)(Math.Round(Convert.ToDouble(count) / Convert.ToDouble(Convert.ToInt32(strBulkSizeArr[cnt])),0)); i++)
+							{
+								string from, to;
+
+								string localFrom = (i * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
+								string localTo = ((i+1) * Convert.ToInt32(strBulkSizeArr[cnt])).ToString(); 
+
+								from = (minId + i * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
+								to = (minId + (i+1) * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
+
+								long minIdFromOffsite = Int32.MaxValue;
+								long maxIdFromOffsite = Int32.MinValue;
+
+								Hashtable eventLogHashTable = new Hashtable();
+
+								try
+								{
+									//Request Events
+									if (m_StatusVerbose)
+										LogService.WriteToLog(this.ServiceId, "Requesting events...");
+									HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strArr[cnt] + "?requestType=retrieve&from=" + from + "&to=" + to);
+
+									request.Credentials = CredentialCache.DefaultCredentials;
+									request.Accept = "text/xml";
+
+									HttpWebResponse response = (HttpWebResponse) request.GetResponse();
+									StreamReader breader = new StreamReader(response.GetResponseStream());
+
+									//Load Events XML
+									if (m_StatusVerbose)
+										LogService.WriteToLog(this.ServiceId, "Loading events xml...");
+									doc.LoadXml(HttpUtility.HtmlDecode(breader.ReadToEnd()));
+									response.Close();
+									if (m_StatusVerbose)
+										LogService.WriteToLog(this.ServiceId, "Events " + from + " to " + to + " retrieved");
+
+									if (doc["offsite"].ChildNodes != null && doc["offsite"].InnerXml != "")
+									{
+										foreach(XmlNode node in doc["offsite"])
+										{
+											NameValueCollection eventParams = new NameValueCollection();
+											foreach (XmlNode parameterNode in node)
+											{
+												if (parameterNode.Name.ToLower() == "ri")
+												{
+													if (referrersIdFix[parameterNode.InnerText] == null)
+														LogService.WriteToLog(this.ServiceId, "Error while fixing referrer event Ids", true);
+													else											
+														eventParams["RI"] = referrersIdFix[parameterNode.InnerText].ToString();
+												}
+												else if (parameterNode.Name.ToLower() == "alterevent")
+												{
+													if (referrersIdFix[parameterNode.InnerText] == null)
+														LogService.WriteToLog(this.ServiceId, "Error while fixing alter event Ids", true);
+													else											
+														eventParams["AlterEvent"] = referrersIdFix[parameterNode.InnerText].ToString();
+												}
+												else
+													eventParams.Add(parameterNode.Name, parameterNode.InnerText);
+
+											}
+
+											currentId = eventParams["EventLogId"].ToString();
+											if (m_StatusVerbose)
+												LogService.WriteToLog(this.ServiceId, "After processing event id " + currentId);
+
+											//Insert Event to DB
+											string error;
+											EventLog el = HandleEvent.HandleLog(eventParams, out error);
+
+											if (m_StatusVerbose)
+												LogService.WriteToLog(this.ServiceId, "After inserting event id " + currentId);
+
+											if (error == "")
+											{
+												referrersIdFix.Add(currentId, el.Id);
+												eventLogHashTable.Add(currentId.ToString(), el.Id);
+											}
+											else if (m_Verbose)
+												LogService.WriteToLog(this.ServiceId, "Failed to handle event id " + currentId + " , Error: " + error, true);
+											
+										}
+										
+										//Calculate Min and Max id from offsite
+										if (m_StatusVerbose)
+											LogService.WriteToLog(this.ServiceId, "Processing events hashtable");
+										
+										foreach(string key in eventLogHashTable.Keys)
+										{
+											long eventId = Convert.ToInt64(key);
+											if (minIdFromOffsite > eventId)
+												minIdFromOffsite = eventId;
+											if (maxIdFromOffsite < eventId)
+												maxIdFromOffsite = eventId;
+										}
+
+
+										if (m_Verbose)
+											LogService.WriteToLog(this.ServiceId, "Events from " + localFrom + " to " + localTo + " transfered successfully, deleting from Offsite event id from " + minIdFromOffsite + " to " + maxIdFromOffsite);
+										//Delete events from offsite
+										LoadFromUrl(doc, strArr[cnt] + "?requestType=received&from=" + minIdFromOffsite.ToString() + "&to=" + maxIdFromOffsite.ToString());
+
+										if (m_Verbose && doc["status"].InnerText != "success")
+											LogService.WriteToLog(this.ServiceId, "Deleting from Offsite failed");
+
+										if (m_StatusVerbose)
+											LogService.WriteToLog(this.ServiceId, "Events " + minIdFromOffsite.ToString() + " to " + maxIdFromOffsite.ToString() + " deleted");
+									}
+									eventLogHashTable.Clear();
+								}
+								catch(Exception exp)
+								{
+									LogService.WriteToLog(this.ServiceId, exp.Message.ToString(), true);
+									LogService.WriteToLog(this.ServiceId, "Failed to transfer events from " + localFrom + " to " + localTo, true);
+								}
+							}
+							if (m_Verbose)
+								LogService.WriteToLog(this.ServiceId, "Done.");
+						}
+						else if (m_Verbose)
+							LogService.WriteToLog(this.ServiceId, "No events to transfer.");
+					}
+				}
+				GlobalSettings customMessage = new GlobalSettings("OffsiteAgent","LastRun");
+				customMessage.Value = System.DateTime.Now.ToString("s");
+				customMessage.Update();
+				
+			}
+			else if (m_Verbose)
+				LogService.WriteToLog(this.ServiceId, "Parameter offsiteUrl is missing");
 		}
 
 		private static void LoadFromUrl(XmlDocument doc, string url)

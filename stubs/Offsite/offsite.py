@@ -89,6 +89,10 @@ def error(message):
 
 
 class Handler(BaseHTTPRequestHandler):
+	# as the collector's web server: the connection kept for the next request, each answer's headers and body sent together
+	protocol_version = 'HTTP/1.1'
+	wbufsize = -1
+
 	def handle_request(self, body):
 		q = dict(parse_qsl(urlsplit(self.path).query, keep_blank_values=True))
 		q.update(parse_qsl(body, keep_blank_values=True))

@@ -49,65 +49,74 @@ namespace DalteRel
                     throw new Exception("Your product license does not support the 'Send Event' API web method.");
                 }
                                                 
-                string eventCollectorUrl = System.Configuration.ConfigurationSettings.AppSettings["EventCollectorUrl"].ToString();				
-				if (userName == "")
-				{
-					userName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
-				}
-				if (sessionId == "")
-				{
-					throw new ApplicationException("missing session id");
-				}
-					string eventsValue = "<events><event><![CDATA[t=-2";
-					if (eventType != "")
-					{
-						eventsValue = eventsValue + "&et=" + eventType;
-					}					
-					if (eventType == "0") //page navigation, parms must be a reportId and seId
-					{
-						if (param1 != "" && Util.IsNumeric(param1))
-						{
-							eventsValue = eventsValue + "&RI=" + param1;
-						}
-						if (param2 != "")
-						{
-							eventsValue = eventsValue + "&X=" + param2;
-						}						
-					}					
-					else
-					{
-						if (param1 != "")
-						{
-							eventsValue = eventsValue + "&X=" + param1;
-						}
-						if (param2 != "")
-						{
-							eventsValue = eventsValue + "&Y=" + param2;
-						}						
-					}
-					if (url != "")
-					{
-						eventsValue = eventsValue + "&u=" + url;                                                                        
-					}
-                    eventsValue += "&]]></event></events>";                                        					
-
-				string paramlist = "?browserType="+ userAgent + "&session=" + sessionId + "&username=" + userName +"&ip="+clientIP+"&events=" + HttpUtility.UrlEncode(eventsValue);								
-				
-				HttpWebRequest req2 = (HttpWebRequest)WebRequest.Create(eventCollectorUrl + paramlist);
-								
-				req2.Credentials = System.Net.CredentialCache.DefaultCredentials;
-				HttpWebResponse httpResponse2 = (HttpWebResponse)req2.GetResponse();
-				StreamReader responseStream2 = new StreamReader(httpResponse2.GetResponseStream());
-				string responseString2 = responseStream2.ReadToEnd();					
-				httpResponse2.Close();
-									      
-				return responseString2;   						
+                return SendToCollector(userName, sessionId, eventType, url, param1, param2, userAgent, clientIP);
 			}
 
 			catch (Exception e)
 			{
 				return "<log><status id='-1'><![CDATA[" + e.Message + "]]></status></log>";			
 			}
+		}
+
+		/// <summary>
+		/// The call behind the licence check: the event, as the browser agent writes one, sent to the event collector;
+		/// returns the collector's answer.
+		/// </summary>
+		private string SendToCollector(string userName, string sessionId, string eventType, string url, string param1, string param2, string userAgent, string clientIP)
+		{
+            string eventCollectorUrl = System.Configuration.ConfigurationSettings.AppSettings["EventCollectorUrl"].ToString();				
+			if (userName == "")
+			{
+				userName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+			}
+			if (sessionId == "")
+			{
+				throw new ApplicationException("missing session id");
+			}
+				string eventsValue = "<events><event><![CDATA[t=-2";
+				if (eventType != "")
+				{
+					eventsValue = eventsValue + "&et=" + eventType;
+				}					
+				if (eventType == "0") //page navigation, parms must be a reportId and seId
+				{
+					if (param1 != "" && Util.IsNumeric(param1))
+					{
+						eventsValue = eventsValue + "&RI=" + param1;
+					}
+					if (param2 != "")
+					{
+						eventsValue = eventsValue + "&X=" + param2;
+					}						
+				}					
+				else
+				{
+					if (param1 != "")
+					{
+						eventsValue = eventsValue + "&X=" + param1;
+					}
+					if (param2 != "")
+					{
+						eventsValue = eventsValue + "&Y=" + param2;
+					}						
+				}
+				if (url != "")
+				{
+					eventsValue = eventsValue + "&u=" + url;                                                                        
+				}
+                eventsValue += "&]]></event></events>";                                        					
+
+			string paramlist = "?browserType="+ userAgent + "&session=" + sessionId + "&username=" + userName +"&ip="+clientIP+"&events=" + HttpUtility.UrlEncode(eventsValue);								
+			
+			HttpWebRequest req2 = (HttpWebRequest)WebRequest.Create(eventCollectorUrl + paramlist);
+							
+			req2.Credentials = System.Net.CredentialCache.DefaultCredentials;
+			HttpWebResponse httpResponse2 = (HttpWebResponse)req2.GetResponse();
+			StreamReader responseStream2 = new StreamReader(httpResponse2.GetResponseStream());
+			string responseString2 = responseStream2.ReadToEnd();					
+			httpResponse2.Close();
+								      
+			return responseString2;   						
 		}
 
         private void setSendEventLicenseStatus()
