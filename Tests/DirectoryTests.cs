@@ -67,13 +67,17 @@ namespace Tests
 			parameters["userAlias"] = "sAMAccountName";
 			agent.InitParameters(parameters);
 			string file = Path.Combine(Path.GetTempPath(), "DirectoryTests.xml");
-			XmlTextWriter writer = new XmlTextWriter(file, Encoding.UTF8);
-			typeof(ADAgent).GetField("xmlWriter", Private).SetValue(agent, writer);
-			writer.WriteStartElement("ad");
-			// Mono's LDAP client now and then fails a search with a NullReferenceException of its own: up to 3 tries
+			XmlTextWriter writer;
+			// Mono's LDAP client now and then fails a search with a NullReferenceException of its own: up to 3 tries, each
+			// into the file afresh (a failed try leaves its tree open)
 			for (int i = 0; ; i++)
+			{
+				writer = new XmlTextWriter(file, Encoding.UTF8);
+				typeof(ADAgent).GetField("xmlWriter", Private).SetValue(agent, writer);
+				writer.WriteStartElement("ad");
 				try { Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", "sAMAccountName", ldapOUs); break; }
-				catch (NullReferenceException) { if (i == 2) throw; }
+				catch (NullReferenceException) { writer.Close(); if (i == 2) throw; }
+			}
 			if (pageOUs != null)
 				Call(agent, "buildXml", Site.Root + "ADTree/default.aspx", "corp.example", "CORP", "administrator", "passw0rd", pageOUs);
 			writer.WriteEndElement();
