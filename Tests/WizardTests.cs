@@ -105,14 +105,25 @@ namespace Tests
 		[Fact]
 		public void Step2MarksAgentConfiguredOnceEventsArrive()
 		{
-			Sql("DELETE FROM tab_temp_event_log");
-			Sql("DELETE FROM tab_event_log");
-			GlobalSettings.Set("Wizard", "AgentConfigured", "0");
-			string page = Site.Get("CardioLogLite/Configuration/Step2.aspx");
-			string manual = PostBack("CardioLogLite/Configuration/Step2.aspx", page, Fields("TxtSharePointServerName", Environment.MachineName,
-				"TxtDomainName", "127.0.0.1", "radioAddTrackingCode", "0", "btnNext", "Next"));
-			Assert.Contains("Testing the Tracking Agent", manual);
-			Assert.Contains("Warning: no events collected!", PostBack("CardioLogLite/Configuration/Step2.aspx", manual, Fields("__EVENTTARGET", "A1")));
+			// the CPU Usage Service writes an event on its first run after each start of the scheduling service (Step4, Step5)
+			string scheduler = Util.GetSchedulingServiceName();
+			Assert.True(CardioLog.API.SystemSettings.WinService.StopService(scheduler));
+			string manual;
+			try
+			{
+				Sql("DELETE FROM tab_temp_event_log");
+				Sql("DELETE FROM tab_event_log");
+				GlobalSettings.Set("Wizard", "AgentConfigured", "0");
+				string page = Site.Get("CardioLogLite/Configuration/Step2.aspx");
+				manual = PostBack("CardioLogLite/Configuration/Step2.aspx", page, Fields("TxtSharePointServerName", Environment.MachineName,
+					"TxtDomainName", "127.0.0.1", "radioAddTrackingCode", "0", "btnNext", "Next"));
+				Assert.Contains("Testing the Tracking Agent", manual);
+				Assert.Contains("Warning: no events collected!", PostBack("CardioLogLite/Configuration/Step2.aspx", manual, Fields("__EVENTTARGET", "A1")));
+			}
+			finally
+			{
+				Assert.True(CardioLog.API.SystemSettings.WinService.StartService(scheduler));
+			}
 			Assert.Equal("0", GlobalSettings.Get("Wizard", "AgentConfigured"));
 
 			// a page view sent as the agent (AgentEmbed.aspx) sends it, through its tunnel to the event collector
