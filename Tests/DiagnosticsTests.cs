@@ -13,6 +13,7 @@ using CardioLog.API.ErrorLoggers;
 using CardioLog.API.SystemSettings;
 using CardioLog.Services;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -31,18 +32,13 @@ namespace Tests
 			get { return GlobalSettings.Get("Maintenance", "LogFilesPath"); }
 		}
 
-		static void Sql(string text, params System.Data.SqlClient.SqlParameter[] parameters)
-		{
-			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, text, parameters);
-		}
-
 		public DiagnosticsTests()
 		{
 			Clear();
 			MonitoredSources.New(SourceUrl, "HR", 5);
 			for (int i = 1; i <= 2; i++)
 				Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url) VALUES (@id, @now, 0, @url)",
-					Util.Param("@id", 900000000 + i), Util.Param("@now", DateTime.Now), Util.Param("@url", SourceUrl + "/default.aspx"));
+					"@id", 900000000 + i, "@now", DateTime.Now, "@url", SourceUrl + "/default.aspx");
 			Ran(1, "Starting", null);
 			Ran(3, "Offsite url is http://offsite.example/", "The offsite collector did not answer");
 			HandlersInstances.New(4, 3, 0);

@@ -10,6 +10,7 @@ using System.Xml;
 using CardioLog.API;
 using CardioLog.Services.SystemServices;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -25,19 +26,6 @@ namespace Tests
 		/// The collected events with a page (the running scheduling service adds CPU events of its own).
 		/// </summary>
 		const string UsageEvents = "SELECT id FROM tab_temp_event_log WHERE url IS NOT NULL";
-
-		static void Sql(string text, params object[] nameValues)
-		{
-			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[nameValues.Length / 2];
-			for (int i = 0; i < parameters.Length; i++)
-				parameters[i] = Util.Param((string)nameValues[2 * i], nameValues[2 * i + 1]);
-			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, text, parameters);
-		}
-
-		static DataRowCollection Rows(string text)
-		{
-			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, text).Tables[0].Rows;
-		}
 
 		static void ResetEvents()
 		{

@@ -11,6 +11,7 @@ using System.Xml;
 using CardioLog.API;
 using CardioLog.Services.SystemServices;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -48,14 +49,6 @@ namespace Tests
 		static string CategoriesFile
 		{
 			get { return GlobalSettings.Get("Maintenance", "LogFilesPath") + GlobalSettings.Get("CategoryAgent", "XmlTreeFileName"); }
-		}
-
-		static DataRowCollection Rows(string sql, params object[] nameValues)
-		{
-			List<System.Data.SqlClient.SqlParameter> parameters = new List<System.Data.SqlClient.SqlParameter>();
-			for (int i = 0; i < nameValues.Length; i += 2)
-				parameters.Add(Util.Param((string)nameValues[i], nameValues[i + 1]));
-			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, sql, parameters.ToArray()).Tables[0].Rows;
 		}
 
 		/// <summary>

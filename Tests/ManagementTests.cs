@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using CardioLog.API;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -59,19 +60,6 @@ namespace Tests
 				Match match = Regex.Match(Page, "name=\"([^\"]*\\$)?" + id + "\"");
 				return match.Success ? match.Groups[1].Value + id : id;
 			}
-		}
-
-		static DataRowCollection Rows(string sql, params object[] args)
-		{
-			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[args.Length / 2];
-			for (int i = 0; i < parameters.Length; i++)
-				parameters[i] = Util.Param((string)args[2 * i], args[2 * i + 1]);
-			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, sql, parameters).Tables[0].Rows;
-		}
-
-		static void Sql(string sql, params object[] args)
-		{
-			Rows(sql + "; SELECT 1", args);
 		}
 
 		/// <summary>

@@ -12,6 +12,7 @@ using System.Xml;
 using CardioLog.API;
 using CardioLog.Services.SystemServices;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -31,22 +32,6 @@ namespace Tests
 		const string SiteUrl = "http://portal.example.com/sites/reports";
 		const string Template = "5a1e0000-0000-0000-0000-000000000001";
 		static readonly DateTime Day = DateTime.Today.AddDays(-2);
-
-		static void Sql(string sql, params object[] args)
-		{
-			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[args.Length / 2];
-			for (int i = 0; i < parameters.Length; i++)
-				parameters[i] = Util.Param((string)args[2 * i], args[2 * i + 1]);
-			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, sql, parameters);
-		}
-
-		static DataRowCollection Rows(string sql, params object[] args)
-		{
-			System.Data.SqlClient.SqlParameter[] parameters = new System.Data.SqlClient.SqlParameter[args.Length / 2];
-			for (int i = 0; i < parameters.Length; i++)
-				parameters[i] = Util.Param((string)args[2 * i], args[2 * i + 1]);
-			return Util.ExecuteDataSet(Util.ConnectionString, CommandType.Text, sql, parameters).Tables[0].Rows;
-		}
 
 		static object Call(object target, string method, params object[] args)
 		{

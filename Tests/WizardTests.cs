@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using CardioLog.API;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -39,11 +40,6 @@ namespace Tests
 			for (int i = 0; i < pairs.Length; i += 2)
 				fields[pairs[i]] = pairs[i + 1];
 			return fields;
-		}
-
-		static void Sql(string text)
-		{
-			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, text);
 		}
 
 		static void ResetCoreJs()
