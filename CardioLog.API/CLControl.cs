@@ -142,8 +142,9 @@ namespace CardioLog.API
 		/// <summary>
 		/// One DataSet per active rule, in order: the rule's events in its window (StartTime..EndTime) counted per bucket
 		/// of its timeInterval, Tables[0] with columns startTime (DateTime) and count (int), filtered by the rule's event
-		/// type, entity info and user filter and by the entities (URLs at or under them, or the URLs themselves for entity
-		/// log method 1; ids when no URL is known), discarded entities left out.
+		/// type, entity info and users filter (directory users and groups by id, a group by its members) and by the
+		/// entities (URLs at or under them, or the URLs themselves for entity log method 1; ids when no URL is known),
+		/// discarded entities left out.
 		/// </summary>
 		public ArrayList ResultDatasets(Rule[] rules, string username, NavigatorType navType, Guid[] entityIds, string[] entityUrls,
 			Guid[] discardedEntityIds, string[] unknown)
@@ -188,12 +189,23 @@ namespace CardioLog.API
 					sql.Append(" AND (entityId IS NULL OR entityId <> @discarded" + i + ")");
 					parameters.Add(Util.Param("@discarded" + i, discardedEntityIds[i]));
 				}
-				string adUser = Regex.Match(rule.UserInfo, "adusers:([^;]*);").Groups[1].Value;
-				if (!adUser.Equals(string.Empty))
-				{
-					sql.Append(" AND username = @adUser");
-					parameters.Add(Util.Param("@adUser", adUser));
-				}
+				// the users filter: the chosen directory users and the members of the chosen groups (their tab_users and
+				// tab_groups ids, comma-separated), each one counted; "static" (a report without the filter) is no id
+				string members = string.Empty;
+				string[] filters = { "adusers", "adgroups" };
+				string[] conditions = { "userId = {0}", "userId IN (SELECT userId FROM tab_users_groups WHERE groupId = {0})" };
+				for (int f = 0; f < filters.Length; f++)
+					foreach (string value in Regex.Match(rule.UserInfo, filters[f] + ":([^;]*);").Groups[1].Value.Split(','))
+					{
+						int id;
+						if (!int.TryParse(value, out id))
+							continue;
+						string name = "@member" + parameters.Count;
+						members += (members.Length > 0 ? " OR " : string.Empty) + string.Format(conditions[f], name);
+						parameters.Add(Util.Param(name, id));
+					}
+				if (members.Length > 0)
+					sql.Append(" AND username IN (SELECT userAccountName FROM tab_users WHERE " + members + ")");
 				string categories = Regex.Match(rule.UserInfo, "categories:([^;]*);").Groups[1].Value;
 				if (!categories.Equals(string.Empty))
 				{

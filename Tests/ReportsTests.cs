@@ -233,6 +233,59 @@ namespace Tests
 			Assert.Contains("LicenseExpired", GetFinalUrl("CardioLogLite/ReportCenter/index.aspx?entityId=" + report));
 		}
 
+		/// <summary>
+		/// A filter change posts the page's prefs (here a date range and a group, then a user and the group): the page's
+		/// context copy counts only the page views inside the range and of the group's members, and of the user too.
+		/// </summary>
+		[Fact]
+		public void ReportCenter_CountsTheChosenDateRangeAndUsersOrGroups()
+		{
+			Reset();
+			foreach (string table in new string[] { "tab_users_groups", "tab_groups", "tab_users" })
+				Sql("DELETE FROM " + table);
+			foreach (string user in new string[] { "alice", "bob", "carol" })
+				Sql("INSERT INTO tab_users (userAccountName) VALUES (@account)", "@account", "CORP\\" + user);
+			Sql("INSERT INTO tab_groups (groupName) VALUES ('CORP\\Sales')");
+			Sql("INSERT INTO tab_users_groups (userId, groupId) SELECT userId, groupId FROM tab_users, tab_groups WHERE userAccountName = 'CORP\\alice'");
+			// on Day alice viewed the site twice, bob and carol once each; the day before alice and bob once each
+			Sql("INSERT INTO tab_event_log (id, timestamp, eventtype, url, splocation) VALUES (6, @time, 0, @url, @url)", "@time", Day.AddHours(10), "@url", SiteUrl + "/default.aspx");
+			string[] viewers = { "alice", "alice", "bob", "alice", "bob", "carol" };
+			for (int i = 0; i < viewers.Length; i++)
+				Sql("UPDATE tab_event_log SET username = @user WHERE id = @id", "@user", "CORP\\" + viewers[i], "@id", i + 1);
+			string bob = Rows("SELECT userId FROM tab_users WHERE userAccountName = 'CORP\\bob'")[0][0].ToString();
+			string sales = Rows("SELECT groupId FROM tab_groups")[0][0].ToString();
+			Guid report = NewReport("Filtered");
+
+			Assert.Equal("2", FilteredPageViews(report, string.Empty, string.Empty, sales, "CORP\\Sales"));
+			Assert.Equal("3", FilteredPageViews(report, bob, "CORP\\bob", sales, "CORP\\Sales"));
+		}
+
+		/// <summary>
+		/// The page views of Day that the Report Center's page class, behind its licence check, counts in its context copy
+		/// of the report for the prefs that its filter row posts: the range Day to the next day, the site chosen in the
+		/// tree, and the users and groups.
+		/// </summary>
+		static string FilteredPageViews(Guid report, string users, string userNames, string groups, string groupNames)
+		{
+			string start = Day.ToString("dd/MM/yyyy"), end = Day.AddDays(1).ToString("dd/MM/yyyy");
+			string prefs = "<prefs><timeframe>0</timeframe><timeinterval>864000000000</timeinterval><timeframe_START>" + start + "</timeframe_START>" +
+				"<timeframe_END>" + end + "</timeframe_END><timeframe_TITLE>" + start + " - " + end + "</timeframe_TITLE><entityname>Reports Site</entityname>" +
+				"<entityid>0:" + PortalSite + "</entityid><entitytree>0</entitytree><entityurl>http://</entityurl><customparam0>-1</customparam0>" +
+				"<aduser>" + users + "</aduser><adusername>" + userNames + "</adusername><adgroup>" + groups + "</adgroup><adgroupname>" + groupNames + "</adgroupname></prefs>";
+			ReportCenter_index page = (ReportCenter_index)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ReportCenter_index));
+			HtmlTextArea posted = new HtmlTextArea();
+			posted.InnerText = prefs;
+			object[] fields = { "currentPreferences", posted, "RootId", PortalRoot.ToString(), "ReportId", report.ToString(), "ReportName", "Filtered",
+				"Report", new CardioLog.API.CLPage(report, "CARDIOLOG_REPORTS", EntityType.Report), "vtReportsTree", Util.VTManager("CARDIOLOG_REPORTS", true) };
+			for (int i = 0; i < fields.Length; i += 2)
+				typeof(ReportCenter_index).GetField((string)fields[i], Any).SetValue(page, fields[i + 1]);
+			Call(page, "readPreferences");
+			Call(page, "createReport");
+			XmlDocument data = new XmlDocument();
+			data.LoadXml((string)typeof(ReportCenter_index).GetField("ReportData", Any).GetValue(page));
+			return data.SelectSingleNode("//call[@controlType='Chart']//set/@value").Value;
+		}
+
 		static string GetFinalUrl(string path)
 		{
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Site.Root + path);

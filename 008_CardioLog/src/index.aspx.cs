@@ -169,70 +169,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             }
             else
             {
-                if (currentPreferences.InnerText != "")
-                {
-                    ReportPrefs = currentPreferences.InnerText;
-                }
-                else if (Session["pp"] != null)
-                {
-                    ReportPrefs = Session["pp"].ToString();
-                }
-
-                if (ReportPrefs != string.Empty)
-                {
-                    TimeFramePref = getPref(ReportPrefs, "timeframe", "0");
-                    TimeInterval = getPref(ReportPrefs, "timeinterval", "864000000000");
-                    TimeFrameStart = getPref(ReportPrefs, "timeframe_START", "30d");
-                    TimeFrameEnd = getPref(ReportPrefs, "timeframe_END", "today");
-                    TimeFrameTitle = getPref(ReportPrefs, "timeframe_TITLE", "Last 30 days");
-                    if (!IsTrialReport)
-                    {
-                        if (TimeFrameStart == "7d")
-                        {
-                            TimeFrameStart = "30d";
-                        }
-
-                        if (TimeFrameTitle == "Last 7 days")
-                        {
-                            TimeFrameTitle = "Last 30 days";
-                        }
-                    }
-                    
-                    SourceId = getPref(ReportPrefs, "entityid", "0:" + RootId);
-                    if (!ShowUrlFilter && SourceId.ToLower() == ("static"))
-                    {
-                        SourceId = "0:" + RootId;
-                    }
-                    SourceName = encodeJSForServer(getPref(ReportPrefs, "entityname", "All")); 
-                    SourceTree = getPref(ReportPrefs, "entitytree", "0");
-                    SourceUrl = getPref(ReportPrefs, "entityurl", "http://");
-                    SourceType = getCustomPref(ReportPrefs, "customparam0", "-1");
-                    ADUserId = encodeJSForServer(getPref(ReportPrefs, "aduser", ""));
-                    ADUserName = encodeJSForServer(getPref(ReportPrefs, "adusername", "")); // the AD username is sent (optional)
-                    ADGroupId = getPref(ReportPrefs, "adgroup", "");
-                    if (!HideADFilter && ADGroupId.ToLower() == ("static"))
-                    {
-                        ADGroupId = "";
-                    }
-                    ADGroupName = encodeJSForServer(getPref(ReportPrefs, "adgroupname", ""));
-                }
-                else
-                {
-                    TimeFramePref = "0";
-                    TimeInterval = "864000000000";
-                    TimeFrameStart = "30d";
-                    TimeFrameEnd = "today";
-                    TimeFrameTitle = "Last 30 days";
-                    SourceName = "All";
-                    SourceId = "0:"+RootId;
-                    SourceTree = "0";
-                    SourceUrl = "http://";
-                    SourceType = "-1";
-                    ADUserId = "";
-                    ADUserName = ""; 
-                    ADGroupId = "";
-                    ADGroupName = "";
-                }
+                readPreferences();
             }
 
             //------ trial version ------
@@ -389,6 +326,78 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
         catch (Exception ex)
         {
             showError(ex);
+        }
+    }
+
+    /// <summary>
+    /// The filters from the prefs posted in currentPreferences (a filter change writes them there), else from the
+    /// session's last ones, else the defaults.
+    /// </summary>
+    private void readPreferences()
+    {
+        if (currentPreferences.InnerText != "")
+        {
+            ReportPrefs = currentPreferences.InnerText;
+        }
+        else if (Session["pp"] != null)
+        {
+            ReportPrefs = Session["pp"].ToString();
+        }
+
+        if (ReportPrefs != string.Empty)
+        {
+            TimeFramePref = getPref(ReportPrefs, "timeframe", "0");
+            TimeInterval = getPref(ReportPrefs, "timeinterval", "864000000000");
+            TimeFrameStart = getPref(ReportPrefs, "timeframe_START", "30d");
+            TimeFrameEnd = getPref(ReportPrefs, "timeframe_END", "today");
+            TimeFrameTitle = getPref(ReportPrefs, "timeframe_TITLE", "Last 30 days");
+            if (!IsTrialReport)
+            {
+                if (TimeFrameStart == "7d")
+                {
+                    TimeFrameStart = "30d";
+                }
+
+                if (TimeFrameTitle == "Last 7 days")
+                {
+                    TimeFrameTitle = "Last 30 days";
+                }
+            }
+            
+            SourceId = getPref(ReportPrefs, "entityid", "0:" + RootId);
+            if (!ShowUrlFilter && SourceId.ToLower() == ("static"))
+            {
+                SourceId = "0:" + RootId;
+            }
+            SourceName = encodeJSForServer(getPref(ReportPrefs, "entityname", "All")); 
+            SourceTree = getPref(ReportPrefs, "entitytree", "0");
+            SourceUrl = getPref(ReportPrefs, "entityurl", "http://");
+            SourceType = getCustomPref(ReportPrefs, "customparam0", "-1");
+            ADUserId = encodeJSForServer(getPref(ReportPrefs, "aduser", ""));
+            ADUserName = encodeJSForServer(getPref(ReportPrefs, "adusername", "")); // the AD username is sent (optional)
+            ADGroupId = getPref(ReportPrefs, "adgroup", "");
+            if (!HideADFilter && ADGroupId.ToLower() == ("static"))
+            {
+                ADGroupId = "";
+            }
+            ADGroupName = encodeJSForServer(getPref(ReportPrefs, "adgroupname", ""));
+        }
+        else
+        {
+            TimeFramePref = "0";
+            TimeInterval = "864000000000";
+            TimeFrameStart = "30d";
+            TimeFrameEnd = "today";
+            TimeFrameTitle = "Last 30 days";
+            SourceName = "All";
+            SourceId = "0:"+RootId;
+            SourceTree = "0";
+            SourceUrl = "http://";
+            SourceType = "-1";
+            ADUserId = "";
+            ADUserName = ""; 
+            ADGroupId = "";
+            ADGroupName = "";
         }
     }
 
