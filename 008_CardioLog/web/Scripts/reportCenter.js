@@ -54,7 +54,7 @@ function initFilters() {
 	timeFrame.value = range ? 'range' : filters.timeframe_START;
 	timeFrame.setAttribute('current', timeFrame.value);
 	initChoice('sourceSelect', filters.entityid != '0:' + rootId);
-	initChoice('groupSelect', filters.aduser != '' || (filters.adgroup != '' && filters.adgroup != 'static'));
+	initChoice('groupSelect', filters.aduser != '' || filters.adgroup != '');
 	var url = document.getElementById('sourceUrlInput');
 	if (url)
 		url.value = filters.entityurl;
