@@ -214,6 +214,30 @@ namespace Tests
 
 			GetIgnoringError("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=x&mappingsIds=" + Uri.EscapeDataString("/sites/hr"));
 			Assert.DoesNotContain("/sites/hr", Site.Get(list));
+
+			// a pattern and action with a url's query characters reach the collector whole
+			string search = "/search.aspx?q=hr&page=2#top";
+			add = new Form("CardioLogLite/Management/UrlMappings/AddUrlMapping.aspx" + query);
+			Assert.Contains("Please perform IISRESET", add.Post("btnSave", "txtPattern", search, "txtAction", "Search & find", "lstOrder", "0"));
+			edit = new Form("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=" + Uri.EscapeDataString(search));
+			Assert.Contains("value=\"Search &amp; find\"", edit.Page);
+			Assert.Contains("dialogArguments.callback(0)", edit.Post("btnSave", "txtPattern", search, "txtAction", "Search?", "lstOrder", "0"));
+			Assert.Contains("new Map('" + search + "', 'Search?', '0', '0', 0);", Site.Get(list));
+			GetIgnoringError("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx" + query + "&itemId=x&mappingsIds=" + Uri.EscapeDataString(search));
+			Assert.DoesNotContain("/search.aspx", Site.Get(list));
+		}
+
+		[Fact]
+		public void UrlMappingPagesCallOnlyTheOffsiteAgentsCollectors()
+		{
+			using (Listener other = new Listener("<urlgroups count=\"0\"></urlgroups>"))
+			{
+				string id = Uri.EscapeDataString(other.Url + "offsite.aspx");
+				GetIgnoringError("CardioLogLite/Management/UrlMappings/UrlMappings.aspx?selectedItem=" + id);
+				GetIgnoringError("CardioLogLite/Management/UrlMappings/AddUrlMapping.aspx?id=" + id);
+				GetIgnoringError("CardioLogLite/Management/UrlMappings/EditUrlMapping.aspx?id=" + id + "&itemId=x&mappingsIds=x");
+				Assert.Empty(other.Queries);
+			}
 		}
 
 		[Fact]

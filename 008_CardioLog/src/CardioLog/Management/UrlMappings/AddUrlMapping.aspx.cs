@@ -21,6 +21,7 @@ namespace CardioLog.Management.UrlMappings
 			id = Request.Params["id"].ToString();
 			if (id != "" && id != "1001")
 			{
+				UrlMappings.CheckOffsiteUrl(id);
 				offsite = true;
 			}
 			 
@@ -65,8 +66,8 @@ namespace CardioLog.Management.UrlMappings
 							allowContinue = "true";
 						else
 							allowContinue = "false";
-						using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_new&pattern=" + txtPattern.Text + "&action=" + 
-							txtAction.Text + "&allowContinue=" + allowContinue + "&order=" + lstOrder.SelectedItem.Text + "&default=false"))
+						using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_new&pattern=" + HttpUtility.UrlEncode(txtPattern.Text) + "&action=" + 
+							HttpUtility.UrlEncode(txtAction.Text) + "&allowContinue=" + allowContinue + "&order=" + lstOrder.SelectedItem.Text + "&default=false"))
 						{
 							xml.Load(reader);
 						}

@@ -22,6 +22,7 @@ namespace CardioLog.Management.UrlMappings
 			
 			if (id != "" && id != "1001")
 			{
+				UrlMappings.CheckOffsiteUrl(id);
 				offsite = true;
 			}
 			 
@@ -43,7 +44,7 @@ namespace CardioLog.Management.UrlMappings
 				if (offsite) 
 				{
 					XmlDocument xml = new XmlDocument();
-					using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_get&pattern=" + pattern))
+					using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_get&pattern=" + HttpUtility.UrlEncode(pattern)))
 					{
 						xml.Load(reader);
 					}
@@ -101,8 +102,8 @@ namespace CardioLog.Management.UrlMappings
 							allowContinue = "true";
 						else
 							allowContinue = "false";
-						using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_update&pattern=" + txtPattern.Text + "&action=" + 
-							txtAction.Text + "&allowContinue=" + allowContinue + "&order=" + lstOrder.SelectedItem.Text + "&default=false"))
+						using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_update&pattern=" + HttpUtility.UrlEncode(txtPattern.Text) + "&action=" + 
+							HttpUtility.UrlEncode(txtAction.Text) + "&allowContinue=" + allowContinue + "&order=" + lstOrder.SelectedItem.Text + "&default=false"))
 						{
 							xml.Load(reader);
 						}
@@ -169,7 +170,7 @@ namespace CardioLog.Management.UrlMappings
 						if (mappingsId != null && mappingsId != "") 
 						{
                             XmlDocument xml = new XmlDocument();
-                            using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_delete&pattern=" + mappingsId))
+                            using (XmlReader reader = XmlReader.Create(id + "?requestType=urlgroups_delete&pattern=" + HttpUtility.UrlEncode(mappingsId)))
                             {
                                 xml.Load(reader);
                             }

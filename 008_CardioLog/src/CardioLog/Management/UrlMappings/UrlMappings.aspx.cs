@@ -21,6 +21,7 @@ namespace CardioLog.Management.UrlMappings
 			id = Request.Params["selectedItem"];
 			if (id != "" && id != "1001")
 			{
+				CheckOffsiteUrl(id);
 				offsite = true;
 			}
 			 
@@ -49,6 +50,17 @@ namespace CardioLog.Management.UrlMappings
 		/// </summary>
 		private void InitializeComponent()
 		{    
+		}
+
+		/// <summary>
+		/// Throws unless the address is one of the offsite collectors that the OffsiteAgent service's offsiteUrl
+		/// parameter lists (the ones the console's tree offers), so that the url-mapping pages call no other address.
+		/// </summary>
+		public static void CheckOffsiteUrl(string offsiteUrl)
+		{
+			string offsiteUrls = HandlersParams.Get(Handlers.GetHandlerIDByName("OffsiteAgent"), "offsiteUrl");
+			if (offsiteUrls == null || Array.IndexOf(offsiteUrls.Split('*'), offsiteUrl) < 0)
+				throw new ApplicationException("Unknown offsite collector");
 		}
 
 		// This is used to bind only local host data
@@ -111,11 +123,11 @@ namespace CardioLog.Management.UrlMappings
 						temp = "0";
 					string defaultVal = temp;
 					strBld.AppendFormat("new Map('{0}', '{1}', '{2}', '{3}', {4});\n", 
-						Util.encodeJS(data["pattern"].ToString()), 
-						Util.encodeJS(data["action"].ToString()),
-						allowContinue,
-						order,
-						defaultVal);
+						HttpUtility.JavaScriptStringEncode(data["pattern"].ToString()), 
+						HttpUtility.JavaScriptStringEncode(data["action"].ToString()),
+						HttpUtility.JavaScriptStringEncode(allowContinue),
+						HttpUtility.JavaScriptStringEncode(order),
+						Convert.ToInt32(defaultVal));
 				}
 
 				// Send the array to client side
