@@ -347,6 +347,8 @@ namespace Tests
 			xml = TreeData("action=editReport&entityId=" + empty + "&entityName=Weekly&numOfColumns=1&scheduleType=2");
 			Assert.Contains("<NAME><![CDATA[Weekly]]></NAME>", xml);
 			Assert.Equal(2, new CardioLog.API.CLReport(empty, "CARDIOLOG_REPORTS").GetScheduleType());
+			// a name with braces comes back in the tree
+			Assert.Contains("<NAME><![CDATA[Weekly {1}]]></NAME>", TreeData("action=edit&id=" + empty + "&entityUrl=&entityName=" + Uri.EscapeDataString("Weekly {1}")));
 
 			Guid usage = NewReport("Usage");
 			xml = TreeData("action=copyReport&reportId=" + usage + "&entityId=" + OtherSite + "&entityName=Other&location=" + ReportsRoot);
@@ -366,7 +368,19 @@ namespace Tests
 			Sql("DELETE FROM tab_vt_permissions WHERE entityId = @id", "@id", usage);
 			VirtualTreePermissions.New("CARDIOLOG_REPORTS", string.Empty, usage, true, false, false, false, false, false);
 			Assert.Contains("You are not authorized", TreeData("action=removeReport&entityId=" + usage));
+			// nor changing, and the root's alone no adding under it
+			Assert.Contains("You are not authorized", TreeData("action=editReport&entityId=" + usage + "&entityName=Renamed"));
+			Assert.Equal(0, Rows("SELECT id FROM tab_vt_items WHERE name = 'Renamed'").Count);
+			VirtualTreePermissions.New("CARDIOLOG_REPORTS", string.Empty, ReportsRoot, true, false, false, false, false, false);
+			Assert.Contains("You are not authorized", TreeData("action=addSilent&entityId=" + OtherSite));
+			Assert.Equal(0, Rows("SELECT id FROM tab_vt_items WHERE id = @id", "@id", OtherSite).Count);
 			Assert.Contains("unknown action", TreeData("action=nothing"));
+
+			// a template's name with a quote stays one string of the script that lists the templates
+			TreeData("action=createTemplate&entityType=Area&baseTemplateId=&templateName=" + Uri.EscapeDataString("Manager's view"));
+			string templates = TreeData("action=getTemplates&entityType=Area");
+			Sql("DELETE FROM tab_pages WHERE owner = 'DEFAULT' AND entityType = 3");
+			Assert.Contains("', 'Manager\\u0027s view');", templates);
 		}
 
 		[Fact]

@@ -291,6 +291,12 @@ namespace Tests
 			Assert.Contains("<file>", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=clear"));
 			Assert.Empty(Directory.GetFiles(cache));
 			Assert.Contains("Team lists", Site.Get("CardioLogLite/Tree/TreeWF.aspx?action=get&treeType=0&id=" + team));
+
+			// the root's name is shown as text
+			tree.Root.Rename("Sales & Marketing");
+			new OMLoader().UpdateTree();
+			Assert.Contains("Sales &amp; Marketing", Site.Get("CardioLogLite/Tree/TreeViewer.aspx"));
+			Assert.Contains("Sales &amp; Marketing", Site.Get("CardioLogLite/Tree/treesChooser.aspx"));
 		}
 
 		[Fact]
@@ -305,6 +311,14 @@ namespace Tests
 			Assert.Contains(tree["http://portal.example.com/team/Lists/Announcements/DispForm.aspx?ID=1"], found.ToArray());
 			Assert.Single(tree.Search("team site", true, "friendlyname", true, false));
 			Assert.Single(tree.Search("http://portal.example.com/team/about.aspx", true, "url", true, false));
+
+			// TreeData renames an item only where the tree allows its update
+			Guid team = tree["http://portal.example.com/team/default.aspx"].Id;
+			VirtualTreePermissions.New("alice", string.Empty, team, true, false, false, false, false, false);
+			string refused = Site.Get("CardioLogLite/Tree/TreeData.aspx?action=rename&treeType=0&userName=alice&id=" + team + "&name=Theirs");
+			Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "DELETE FROM tab_vt_permissions WHERE treeName = 'alice'");
+			Assert.Contains("You are not authorized", refused);
+			Assert.Equal("Team Site", new SPManagerBase()["http://portal.example.com/team/default.aspx"].FriendlyName);
 
 			tree["http://portal.example.com/team/default.aspx"].Rename("Our Team");
 			SPManagerBase reloaded = new SPManagerBase();

@@ -153,7 +153,7 @@ namespace CardioLog.Tree
 			DataRow[] templates	= CLPage.GetAvailableTemplates(entityType).Select();
 			for (int i = 0; i < templates.Length; i++)
 			{
-				xml.AppendFormat("createBaseTemplate('{0}', '{1}');\n",	templates[i]["EntityId"], getTemplateName(templates[i]["Prefs"].ToString()));
+				xml.AppendFormat("createBaseTemplate('{0}', '{1}');\n",	templates[i]["EntityId"], HttpUtility.JavaScriptStringEncode(getTemplateName(templates[i]["Prefs"].ToString())));
 			}
 			
 			return xml.ToString();
@@ -224,7 +224,7 @@ namespace CardioLog.Tree
 				{
 					xml.AppendFormat("<status id='-1'>" + de.Message + "</status>");
 				}
-				xml.AppendFormat(getServicesXML());
+				xml.Append(getServicesXML());
 				return xml.ToString();
 			}
 			catch (Exception e)
@@ -265,7 +265,7 @@ namespace CardioLog.Tree
 				{
 					xml.AppendFormat("<status id='-1'>" + de.Message + "</status>");
 				}
-				xml.AppendFormat(getServicesXML());
+				xml.Append(getServicesXML());
 				return xml.ToString();
 			}
 			catch (Exception e)
@@ -314,14 +314,14 @@ namespace CardioLog.Tree
 					handlerParam.Val	= verbose;
 					handlerParam.Update();
 
-					xml.AppendFormat(getServicesXML());
+					xml.Append(getServicesXML());
 					return xml.ToString();
 				}
 				catch(Exception de)
 				{
 					xml.AppendFormat("<status id='-1'>" + de.Message + "</status>");
 				}
-				xml.AppendFormat(getServicesXML());
+				xml.Append(getServicesXML());
 				return xml.ToString();
 			}
 			catch (Exception e)
@@ -362,7 +362,7 @@ namespace CardioLog.Tree
 				{
 					xml.AppendFormat("<status id='-1'>" + de.Message + "</status>");
 				}
-				xml.AppendFormat(getTemplatesXML(entityType));
+				xml.Append(getTemplatesXML(entityType));
 				return xml.ToString();
 			}
 			catch (Exception e)
@@ -409,7 +409,7 @@ namespace CardioLog.Tree
 				{
 					xml.AppendFormat("<status id='-1'>" + de.Message + "</status>");
 				}
-				xml.AppendFormat(getTemplatesXML(entityType));
+				xml.Append(getTemplatesXML(entityType));
 				return xml.ToString();
 			}
 			catch (Exception e)
@@ -447,7 +447,7 @@ namespace CardioLog.Tree
 				{
 					xml.AppendFormat("<status id='-1'>" + de.Message + "</status>");
 				}
-				xml.AppendFormat(getTemplatesXML(entityType));
+				xml.Append(getTemplatesXML(entityType));
 				return xml.ToString();
 			}
 			catch (Exception e)
@@ -492,7 +492,7 @@ namespace CardioLog.Tree
 					parentItem	= vtManager[item.ParentId];
 					vtManager.Delete(item);
 				}
-				xml.AppendFormat(getTree(parentItem.Id.ToString()));
+				xml.Append(getTree(parentItem.Id.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -538,7 +538,7 @@ namespace CardioLog.Tree
 
 				SharePointItem parent = vtManager[item.ParentId];
 
-				xml.AppendFormat(getTree(parent.Id.ToString(), entityId));
+				xml.Append(getTree(parent.Id.ToString(), entityId));
 			}
 			catch (Exception e)
 			{
@@ -550,7 +550,7 @@ namespace CardioLog.Tree
 		public string addNodeSilent()
 		{
 			StringBuilder xml	= new StringBuilder();
-			VTManager vtManager	= Util.VTManager(username);
+			VTManager vtManager	= Util.VTManager(username, connectedUsername);
 
 			try
 			{
@@ -570,6 +570,11 @@ namespace CardioLog.Tree
 					throw new Exception("You cannot have more than one instance of the same page");
 				}
 
+				if (!parent.InsertPermission)
+				{
+					throw new Exception("You are not authorized to perform this action.");
+				}
+
 				newNode			= vtManager.New(entityId, entity.Type, entity.Url, entity.FriendlyName, parent);
 				Guid templateId	= Request.Params["templateId"] != null ? new Guid(Request.Params["templateId"].ToString()) : Guid.Empty;
 				if (templateId != Guid.Empty)
@@ -578,7 +583,7 @@ namespace CardioLog.Tree
 					newPage.RestoreToDefault(templateId);
 				}
 				vtManager		= Util.Refresh(username);
-				xml.AppendFormat(getTree(parent.Id.ToString(), entityId.ToString()));
+				xml.Append(getTree(parent.Id.ToString(), entityId.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -652,7 +657,7 @@ namespace CardioLog.Tree
 
 				vtManager	= Util.Refresh(connectedUsername);
 
-				xml.AppendFormat(getTree(parent.Id.ToString(), entityId.ToString()));
+				xml.Append(getTree(parent.Id.ToString(), entityId.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -848,7 +853,7 @@ namespace CardioLog.Tree
 				SharePointItem newNode	= vtManager.NewReport(entityId, entityDescription, entityName, noOfColumns, scheduleType, parent);
 				setInitialPermissions(connectedUsername, newNode.Id);
 
-				xml.AppendFormat(getTree(parent.Id.ToString(), entityId.ToString()));
+				xml.Append(getTree(parent.Id.ToString(), entityId.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -905,7 +910,7 @@ namespace CardioLog.Tree
 				SharePointItem newItem				= vtManager.CopyTemplate("DEFAULT", "CARDIOLOG_REPORTS", new Guid(basedOnTemplateId), entityDescription, entityName, scheduleType, entityItem, string.Empty, string.Empty, parent, vtManager);
 				setInitialPermissions(connectedUsername, newItem.Id);
 				
-				xml.AppendFormat(getTree(parent.Id.ToString(), newItem.Id.ToString()));
+				xml.Append(getTree(parent.Id.ToString(), newItem.Id.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -958,7 +963,7 @@ namespace CardioLog.Tree
 				SharePointItem newItem				= vtManager.CopyItem(entityItem, connectedUsername, entityDescription, entityName, scheduleType, parent, vtManager);
 				setInitialPermissions(connectedUsername, newItem.Id);
 
-				xml.AppendFormat(getTree(parent.Id.ToString(), newItem.Id.ToString()));
+				xml.Append(getTree(parent.Id.ToString(), newItem.Id.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -989,9 +994,15 @@ namespace CardioLog.Tree
 				int noOfColumns				= Request.Params["numOfColumns"] != null ? Convert.ToInt32(Request.Params["numOfColumns"].ToString()) : 2;
 				int scheduleType			= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"].ToString()) : 0;
 
+				VirtualTreePermissions itemPermissions	= new VirtualTreePermissions(username, connectedUsername, new Guid(entityId));
+				if(!itemPermissions.AllowUpdate)
+				{
+					throw new Exception("You are not authorized to perform this action.");
+				}
+
 				SharePointItem node		= vtManager.EditReport(new Guid(entityId), entityDescription, entityName, noOfColumns, scheduleType);
 
-				xml.AppendFormat(getTree(node.ParentId.ToString(), entityId.ToString()));
+				xml.Append(getTree(node.ParentId.ToString(), entityId.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -1062,7 +1073,7 @@ namespace CardioLog.Tree
 					setInitialPermissions(connectedUsername, newReportItem.Id);
 				}
 
-				xml.AppendFormat(getTree(parentItem.Id.ToString()));
+				xml.Append(getTree(parentItem.Id.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -1104,7 +1115,7 @@ namespace CardioLog.Tree
 
 				CLReport.DeleteHistory(new Guid(entityId), username);
 
-				xml.AppendFormat(getTree(entityId));
+				xml.Append(getTree(entityId));
 			}
 			catch (Exception e)
 			{
@@ -1134,7 +1145,7 @@ namespace CardioLog.Tree
 
 				SharePointItem parent	= removeReport(vtManager, new Guid(entityId));
 
-				xml.AppendFormat(getTree(parent.Id.ToString()));
+				xml.Append(getTree(parent.Id.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -1172,6 +1183,12 @@ namespace CardioLog.Tree
 
 				string nodeId					= Request.Params["id"].ToString();
 				string name						= Request.Params["name"].ToString();
+				VirtualTreePermissions itemPermissions	= new VirtualTreePermissions(username, connectedUsername, new Guid(nodeId));
+				if(!itemPermissions.AllowUpdate)
+				{
+					throw new Exception("You are not authorized to perform this action.");
+				}
+
 				SharePointItem node				= Util.SPManager.Object(new Guid(nodeId));
 
 				node.Rename(name);
@@ -1179,7 +1196,7 @@ namespace CardioLog.Tree
 				TreeWS tree						= new TreeWS();
 				tree.Invalidate();
 
-				xml.AppendFormat(getTree(node.ParentId.ToString()));
+				xml.Append(getTree(node.ParentId.ToString()));
 			}
 			catch (Exception e)
 			{
@@ -1199,7 +1216,7 @@ namespace CardioLog.Tree
 
 				Util.Refresh(connectedUsername);
 
-				xml.AppendFormat(getTree(rootItem.Id.ToString()));
+				xml.Append(getTree(rootItem.Id.ToString()));
 			}
 			catch (Exception e)
 			{

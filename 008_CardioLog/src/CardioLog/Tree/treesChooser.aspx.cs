@@ -76,7 +76,7 @@ namespace CardioLog.Tree
 			string displayPath = item.DisplayPath(Util.SPManager.Root);
 
             returnVal += String.Format("<li><nobr ttype='root' type='{0}' oid='{1}' id='a{2}{1}' onclick='c()' oncontextmenu='cm()' state='0'><img onclick='tl(this.parentElement, \"{1}\");' src='/CardioLogLite/images/tree/expand.gif' align='absmiddle'> <img onclick='ic()' src='/CardioLogLite/images/tree/{3}.gif' align='absmiddle'> {4}{5}</nobr>",
-                                            item.Type.ToString(), item.Id, (int)treeType, icon, item.FriendlyName,
+                                            item.Type.ToString(), item.Id, (int)treeType, icon, HttpUtility.HtmlEncode(item.FriendlyName),
                                             (item.Children.Count > 0 ? " &#8206(" + item.Children.Count + ")" : ""));
 
             returnVal += String.Format("<ul style='display:none;' id='ul{0}{1}'><li><nobr><img src='/CardioLogLite/images/tree/empty.gif' align='absmiddle'> <img src='/CardioLogLite/images/tree/wait.gif' align='absmiddle'> Please wait...</nobr></li></ul></li>", (int)treeType, item.Id);
