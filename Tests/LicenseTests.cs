@@ -305,6 +305,20 @@ namespace Tests
 
 			page = Send("CardioLogLite/CheckUpdates.aspx?c=0", "http://127.0.0.1:9/elsewhere/")[2];
 			Assert.Contains("<script type=\"text/javascript\"></script>", page);
+
+			// the vendor's answer, from its update page, sends its session to the updates page and stays that session's
+			string updatePath = GlobalSettings.Get("CardioLog", "ProductUpdatePath");
+			GlobalSettings.Set("CardioLog", "ProductUpdatePath", "http://www.vendor.example/updates/checkupdates.asp");
+			try
+			{
+				page = Send("CardioLogLite/CheckUpdates.aspx?lv=2.2&lr=l32&la=l64&ev=1.0&er=e32&ea=e64&c=1", "http://www.vendor.example/updates/checkupdates.asp?rid=1")[2];
+				Assert.Contains("InstallUpdates.aspx?c=1&e=CardioLog Lite&v=2.0.0.0&uv=2.2&p32=l32&p64=l64&r=0", page);
+				Assert.Equal("--", Site.CacheProbe("008_CardioLog", "CardioLogLite", string.Empty, "uv,p32"));
+			}
+			finally
+			{
+				GlobalSettings.Set("CardioLog", "ProductUpdatePath", updatePath);
+			}
 		}
 
 		[Fact]

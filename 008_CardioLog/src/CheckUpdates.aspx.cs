@@ -81,14 +81,14 @@ public class CheckUpdates : System.Web.UI.Page
             pUpdates.CheckAvailableUpdates(name, version);
 
             // Cache check results
-            this.Context.Cache["cud"] = System.DateTime.Now.ToString("s");
-            this.Context.Cache["cu"] = pUpdates.IsUpdateAvailable.ToString();
-            this.Context.Cache["uv"] = pUpdates.LatestVersion;
-            this.Context.Cache["p32"] = pUpdates.UpgradePathx32;
-            this.Context.Cache["p64"] = pUpdates.UpgradePathx64;
-            this.Context.Cache["r"] = pUpdates.IsRequired ? "1" : "0";
-            this.Context.Cache["c"] = pUpdates.IsConnected ? "1" : "0";
-            this.Context.Cache["a"] = pUpdates.Alert ? "1" : "0";
+            this.Session["cud"] = System.DateTime.Now.ToString("s");
+            this.Session["cu"] = pUpdates.IsUpdateAvailable.ToString();
+            this.Session["uv"] = pUpdates.LatestVersion;
+            this.Session["p32"] = pUpdates.UpgradePathx32;
+            this.Session["p64"] = pUpdates.UpgradePathx64;
+            this.Session["r"] = pUpdates.IsRequired ? "1" : "0";
+            this.Session["c"] = pUpdates.IsConnected ? "1" : "0";
+            this.Session["a"] = pUpdates.Alert ? "1" : "0";
 
             // Update found?
             if (pUpdates.IsUpdateAvailable == true)
@@ -107,7 +107,7 @@ public class CheckUpdates : System.Web.UI.Page
                     }
 
                     // Go to Install Updates Page
-                    Redir = "top.location.href='InstallUpdates.aspx?c=" + this.Context.Cache["c"].ToString() + "&e=" + name + "&v=" + version + "&uv=" + this.Context.Cache["uv"].ToString() + "&p32=" + this.Context.Cache["p32"].ToString() + "&p64=" + this.Context.Cache["p64"].ToString() + "&r=" + this.Context.Cache["r"].ToString() + "'";
+                    Redir = "top.location.href='InstallUpdates.aspx?c=" + this.Session["c"].ToString() + "&e=" + name + "&v=" + version + "&uv=" + this.Session["uv"].ToString() + "&p32=" + this.Session["p32"].ToString() + "&p64=" + this.Session["p64"].ToString() + "&r=" + this.Session["r"].ToString() + "'";
                 }
             }
         }

@@ -103,8 +103,8 @@ public class InstallUpdates : System.Web.UI.Page
                 }
                 else
                 {
-                    Context.Cache["cud"] = DateTime.Now.ToString("s");
-                    Context.Cache["cu"] = false;
+                    Session["cud"] = DateTime.Now.ToString("s");
+                    Session["cu"] = false;
                     Response.Redirect("index.aspx");
                 }
             }

@@ -97,38 +97,38 @@ namespace CardioLog
                     edition = GlobalSettings.Get("License", "ProductName");
                     currentVersion = GlobalSettings.Get("CardioLog", "Version");
                     bool isConnected = true;
-                    if (Context.Cache["a"] != null && Context.Cache["a"].ToString() == "0")
+                    if (Session["a"] != null && Session["a"].ToString() == "0")
                     {
                         // Unable to connect.
                         isConnected = false;
                     }
 
                     // Has this program already checked within 24 hrs?
-                    if (Context.Cache["cu"] != null && Context.Cache["cud"] != null)
+                    if (Session["cu"] != null && Session["cud"] != null)
                     {
-                        DateTime checkDate = Convert.ToDateTime(Context.Cache["cud"]);
+                        DateTime checkDate = Convert.ToDateTime(Session["cud"]);
                         DateTime checkDateFloor = checkDate.Date;
 
                         if (checkDateFloor.CompareTo(DateTime.Now.Date) == 0)
                         {
                             // Same day - don't bother - use the information from the last check in the session cache.
-                            if (Context.Cache["cu"].ToString() == "True" && Context.Cache["uv"] != null && Context.Cache["p32"] != null && Context.Cache["p64"] != null && Context.Cache["r"] != null)
+                            if (Session["cu"].ToString() == "True" && Session["uv"] != null && Session["p32"] != null && Session["p64"] != null && Session["r"] != null)
                             {
-                                if (currentVersion != Context.Cache["uv"].ToString() && isConnected)
+                                if (currentVersion != Session["uv"].ToString() && isConnected)
                                 {
                                     if (ErrorLog.LogTypes.Contains(ErrorLog.LogLevelTypes.Debug))
                                     {
                                         Util.WriteLog("Cache redirect to InstallUpdates.");
                                     }
-                                    Response.Redirect("InstallUpdates.aspx?c=" + Context.Cache["c"].ToString() + "&e=" + edition + "&v=" + currentVersion + "&uv=" + Context.Cache["uv"].ToString() + "&p32=" + Context.Cache["p32"].ToString() + "&p64=" + Context.Cache["p64"].ToString() + "&r=" + Context.Cache["r"].ToString());
+                                    Response.Redirect("InstallUpdates.aspx?c=" + Session["c"].ToString() + "&e=" + edition + "&v=" + currentVersion + "&uv=" + Session["uv"].ToString() + "&p32=" + Session["p32"].ToString() + "&p64=" + Session["p64"].ToString() + "&r=" + Session["r"].ToString());
                                 }
                             }
                             else
                             {
                                 // Unable to connect this session
-                                if (Context.Cache["c"] != null && Context.Cache["c"].ToString() == "0" && isConnected)
+                                if (Session["c"] != null && Session["c"].ToString() == "0" && isConnected)
                                 {
-                                    Response.Redirect("InstallUpdates.aspx?c=" + Context.Cache["c"].ToString() + "&e=" + edition + "&v=" + currentVersion + "&uv=" + Context.Cache["uv"].ToString() + "&p32=" + Context.Cache["p32"].ToString() + "&p64=" + Context.Cache["p64"].ToString() + "&r=" + Context.Cache["r"].ToString());
+                                    Response.Redirect("InstallUpdates.aspx?c=" + Session["c"].ToString() + "&e=" + edition + "&v=" + currentVersion + "&uv=" + Session["uv"] + "&p32=" + Session["p32"] + "&p64=" + Session["p64"] + "&r=" + Session["r"]);
                                 }
                             }
                         }
