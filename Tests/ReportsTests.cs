@@ -374,10 +374,12 @@ namespace Tests
 		{
 			Reset();
 			NewReport("Usage");
+			NewReport("Bob's Usage");
 			CardioLog.index home = (CardioLog.index)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(CardioLog.index));
 			typeof(CardioLog.index).GetField("vtReportsTree", Any).SetValue(home, Util.VTManager("CARDIOLOG_REPORTS", true));
 			string reports = home.drawReportsTree();
 			Assert.Contains("callFromTree('Report','" + ReportId("Usage") + "','Usage', this);\">Usage</a>", reports);
+			Assert.Contains("callFromTree('Report','" + ReportId("Bob's Usage") + "','Bob\\u0027s Usage', this);\">Bob&#39;s Usage</a>", reports);
 			string administration = home.drawAdministrationTree();
 			Assert.Contains("Product License", administration);
 			Assert.Contains("Reporting Data", administration);

@@ -398,16 +398,16 @@ namespace CardioLog
                     {
                         // If this is the FirstReportId, then provide the appropriate element id to determine when the treeControl has finish loading. (For page loading.)
                         newTreeHtml.Append("<li class='" + cssClass + "'>");
-                        newTreeHtml.Append("<a id='firstReport' class=treeLink href='javascript:void 0;' onclick=\"event.cancelBubble=true;callFromTree('" + type + "', '" + item.Id + "', '" + item.Title.ToString() + "' , this);\">");
-                        newTreeHtml.Append(fName);
+                        newTreeHtml.Append("<a id='firstReport' class=treeLink href='javascript:void 0;' onclick=\"event.cancelBubble=true;callFromTree('" + type + "', '" + item.Id + "', '" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(item.Title.ToString())) + "' , this);\">");
+                        newTreeHtml.Append(HttpUtility.HtmlEncode(fName));
                         newTreeHtml.Append("</a>");
                         newTreeHtml.Append("</li>");
                     }
                     else
                     {
                         newTreeHtml.Append("<li class='" + cssClass + "'>");
-                        newTreeHtml.Append("<a class=treeLink href='javascript:void 0;' onclick=\"event.cancelBubble=true;callFromTree('" + type + "','" + item.Id.ToString() + "','" + item.Title.ToString() + "', this);\">");
-                        newTreeHtml.Append(fName);
+                        newTreeHtml.Append("<a class=treeLink href='javascript:void 0;' onclick=\"event.cancelBubble=true;callFromTree('" + type + "','" + item.Id.ToString() + "','" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(item.Title.ToString())) + "', this);\">");
+                        newTreeHtml.Append(HttpUtility.HtmlEncode(fName));
                         newTreeHtml.Append("</a>");
                         newTreeHtml.Append("</li>");
                     }
@@ -415,7 +415,7 @@ namespace CardioLog
                 case "Folder":
                     if (item.FriendlyName != "Reports")
                     {
-                        newTreeHtml.Append("<li class='folderMinus' onclick=\"toggleFolder('" + item.FriendlyName + "');\">&nbsp&nbsp&nbsp&nbsp&nbsp" + item.FriendlyName + "</li>");
+                        newTreeHtml.Append("<li class='folderMinus' onclick=\"toggleFolder('" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(item.FriendlyName)) + "');\">&nbsp&nbsp&nbsp&nbsp&nbsp" + HttpUtility.HtmlEncode(item.FriendlyName) + "</li>");
                     }
                     break;
             }
@@ -428,7 +428,7 @@ namespace CardioLog
                 }
                 else
                 {
-                    newTreeHtml.Append("<ul id='" + item.FriendlyName + "'>");
+                    newTreeHtml.Append("<ul id='" + HttpUtility.HtmlAttributeEncode(item.FriendlyName) + "'>");
                 }
                 SharePointItem[] childrenItems = item.ChildrenByField(new NameComparer());
                 foreach (SharePointItem child in childrenItems)
