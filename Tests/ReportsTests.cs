@@ -211,6 +211,8 @@ namespace Tests
 		{
 			Reset();
 			Guid report = NewReport("Tables");
+			Sql("UPDATE tab_controls_instances SET prefs = replace(prefs, '<ctitle>Page views</ctitle>', '<ctitle>Page views \"today\"</ctitle>') " +
+				"WHERE controlInstanceId IN (SELECT controlInstanceId FROM tab_pages_controls WHERE entityId = @id)", "@id", report);
 			XmlDocument data = new XmlDocument();
 			data.LoadXml(Site.Get("CardioLogLite/data/GenerateReports.aspx?reportId=" + report + "&reportDate=" + Day.Ticks));
 
@@ -228,9 +230,28 @@ namespace Tests
 			Assert.Contains("class='regText'", tables[1]);
 			Assert.DoesNotContain("class='regText'", tables[2]);
 			Assert.Contains("width='100%'><div>3</div>", tables[2]);
+			Assert.Contains(", \"Chart\", \"Page views \\\"today\\\"\", \"", typeof(ReportCenter_index).GetField("js", Any).GetValue(page).ToString());
 
-			// at run time the Report Center ends at the licence page
+			// at run time the Report Center ends at the licence page; a control's web part is framed unless asked otherwise
 			Assert.Contains("LicenseExpired", GetFinalUrl("CardioLogLite/ReportCenter/index.aspx?entityId=" + report));
+			Assert.Contains("<FrameType>Default</FrameType>", Site.Get("CardioLogLite/ReportCenter/exportWP.aspx?entityId=" + report + "&controlId=2&controlType=Chart&title=Views"));
+		}
+
+		/// <summary>
+		/// A report whose first control is inactive (no prefs to read) or is a table (its prefs name no item or group)
+		/// offers the items and the users and groups filters.
+		/// </summary>
+		[Fact]
+		public void ReportCenter_OffersTheFiltersWithoutTheFirstControlsPrefs()
+		{
+			ReportCenter_index page = (ReportCenter_index)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(ReportCenter_index));
+			XmlDocument table = new XmlDocument();
+			table.LoadXml("<prefs><ctitle>Page views by hour</ctitle><columns><column id='count' title='Page views' width='100%' type='number'/></columns></prefs>");
+			foreach (XmlDocument prefs in new XmlDocument[] { new XmlDocument(), table })
+			{
+				Assert.False((bool)Call(page, "IsNoADFilterReport", prefs));
+				Assert.False((bool)Call(page, "IsByUrlReport", prefs));
+			}
 		}
 
 		/// <summary>

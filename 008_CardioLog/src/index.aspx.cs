@@ -108,7 +108,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             IsWebPartPage = Request.Params["wpmode"] != null ? Convert.ToInt32(Request.Params["wpmode"].ToString()) : 0;
             WebPartControlId = Request.Params["wpid"] != null && !Request.Params["wpid"].Equals(string.Empty) ? Request.Params["wpid"].ToString() : string.Empty;
             ConnectedUserName = Request.ServerVariables["LOGON_USER"].ToString();
-            UserName = Request.Params["username"] != null && !Request.Params["username"].Equals(string.Empty) ? Request.Params["username"].ToString() : ConnectedUserName;
+            UserName = Request.Params["username"] != null && !Request.Params["username"].Equals(string.Empty) && (ConnectedUserName == string.Empty || string.Compare(Request.Params["username"], ConnectedUserName, true) == 0) ? Request.Params["username"].ToString() : ConnectedUserName;
             ReportId = Request.Params["entityId"] != null && !Request.Params["entityId"].Equals(string.Empty) ? Request.Params["entityId"] : getRootId();
             BasedOnReportId = ReportId;
             EncodedUserName = Util.ToJavaScript(UserName);
@@ -534,7 +534,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             {
                 throw new ApplicationException(errorNode.InnerText);
             }
-            js.AppendFormat("new Control({0}, {1}, \"{2}\", \"{3}\", \"{4}\");\n", realId.ToString(), id.ToString(), "Chart", title, encodeJS(controlDataNode.OuterXml));
+            js.AppendFormat("new Control({0}, {1}, \"{2}\", \"{3}\", \"{4}\");\n", realId.ToString(), id.ToString(), "Chart", HttpUtility.JavaScriptStringEncode(title), HttpUtility.JavaScriptStringEncode(controlDataNode.OuterXml));
             string flashString = @"<table width='100%' height='200' style='table-layout:fixed;'><tr><td><object classid='clsid:D27CDB6E-AE6D-11cf-96B8-444553540000'
 			            id='FlexChart_" + id.ToString() + @"' width='100%' height='100%'
 			            codebase='http://fpdownload.macromedia.com/get/flashplayer/current/swflash.cab'>
@@ -593,7 +593,7 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             {
                 throw new ApplicationException(errorNode.InnerText);
             }
-            js.AppendFormat("new Control({0}, {1}, \"{2}\", \"{3}\", \"{4}\");\n", realId.ToString(), id.ToString(), "Report", title, encodeJS(controlDataNode.OuterXml));
+            js.AppendFormat("new Control({0}, {1}, \"{2}\", \"{3}\", \"{4}\");\n", realId.ToString(), id.ToString(), "Report", HttpUtility.JavaScriptStringEncode(title), HttpUtility.JavaScriptStringEncode(controlDataNode.OuterXml));
             XmlNode dataNode = controlDataNode.SelectSingleNode("data");
             XmlDocument parsedDoc = new XmlDocument();
             parsedDoc.LoadXml(dataNode.InnerText);
@@ -673,20 +673,20 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
                         string spurl = resultTR.ChildNodes[urlIndex].InnerText;
                         if (fIndex == 0)
                         {
-                            td = "<td width='" + tdWidth + "'><div>" + resultNumber.ToString() + "<a class='regLink' href='javascript:void 0;' title='" + resultTD.InnerText + "\r\n" + spurl + @"' onclick=""window.open('" + spurl + @"', '_blank', '');"">" + resultTD.InnerText + "</a></div></td>";
+                            td = "<td width='" + tdWidth + "'><div>" + resultNumber.ToString() + "<a class='regLink' href='javascript:void 0;' title='" + encodeHtml(resultTD.InnerText + "\r\n" + spurl) + @"' onclick=""window.open('" + encodeHtml(HttpUtility.JavaScriptStringEncode(spurl)) + @"', '_blank', '');"">" + encodeHtml(resultTD.InnerText) + "</a></div></td>";
                         }
                         else
                         {
-                            td = "<td class='text_wrapper' width='" + tdWidth + "'><div><a class='regLink' href='javascript:void 0;' title='" + spurl + "' onclick=\"window.open('" + spurl + @"', '_blank', '');"">" + resultTD.InnerText + "</a></div></td>";
+                            td = "<td class='text_wrapper' width='" + tdWidth + "'><div><a class='regLink' href='javascript:void 0;' title='" + encodeHtml(spurl) + "' onclick=\"window.open('" + encodeHtml(HttpUtility.JavaScriptStringEncode(spurl)) + @"', '_blank', '');"">" + encodeHtml(resultTD.InnerText) + "</a></div></td>";
                         }
                     }
                     else if (fIndex == 0)
                     {
-                        td = "<td width='" + tdWidth + "'><table class='regText' cellpadding='0' cellspacing='0' border='0'><tr><td width='25' valign='top' align='right'>" + resultNumber.ToString() + ".</td><td valign='top'>" + resultTD.InnerText + "</td></tr></table></td>";
+                        td = "<td width='" + tdWidth + "'><table class='regText' cellpadding='0' cellspacing='0' border='0'><tr><td width='25' valign='top' align='right'>" + resultNumber.ToString() + ".</td><td valign='top'>" + encodeHtml(resultTD.InnerText) + "</td></tr></table></td>";
                     }
                     else
                     {
-                        td = "<td width='" + tdWidth + "'><div>" + resultTD.InnerText + "</div></td>";
+                        td = "<td width='" + tdWidth + "'><div>" + encodeHtml(resultTD.InnerText) + "</div></td>";
                     }
                 }
                 ret.Append(td);
@@ -1075,14 +1075,14 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
 
     private bool IsByUrlReport(XmlDocument originalPrefs)
     {
-      if (originalPrefs != null)
+      if (originalPrefs != null && originalPrefs.DocumentElement != null)
       {
         XmlDocument emulOriginalPrefs = new XmlDocument();
         emulOriginalPrefs.InnerXml = originalPrefs.InnerXml.ToLower();
 
         XmlNode rootNode = emulOriginalPrefs.DocumentElement;
         XmlNode entityidParam = rootNode.SelectSingleNode("//entityid");
-        if (entityidParam.InnerText == "static")
+        if (entityidParam != null && entityidParam.InnerText == "static")
         {
           return true;
         }
@@ -1094,14 +1094,14 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
 
     private bool IsNoADFilterReport(XmlDocument originalPrefs)
     {
-        if (originalPrefs != null)
+        if (originalPrefs != null && originalPrefs.DocumentElement != null)
         {
             XmlDocument emulOriginalPrefs = new XmlDocument();
             emulOriginalPrefs.InnerXml = originalPrefs.InnerXml.ToLower();
 
             XmlNode rootNode = emulOriginalPrefs.DocumentElement;
             XmlNode adgroupParam = rootNode.SelectSingleNode("//adgroup");
-            if (adgroupParam.InnerText == "static")
+            if (adgroupParam != null && adgroupParam.InnerText == "static")
             {
                 return true;
             }

@@ -63,7 +63,7 @@ namespace CardioLog.ReportCenter
                 else if (ControlType=="Report"){
                     Height="360px";
                 }
-                Frameless=Request.Params["frameless"].ToString()=="true"?true:false;
+                Frameless=Request.Params["frameless"]=="true"?true:false;
                 ConnectedUserName=Request.ServerVariables["LOGON_USER"].ToString();
                 ControlName=Request.Params["title"];
                 FileName=getCurrentDate()+ControlName+"-"+ControlType+"_WP.dwp";
