@@ -143,6 +143,7 @@ namespace Tests
 			string recipients = HandlersParams.Get(4, "SMTPRecipients");
 			KeepingFile(config, delegate
 			{
+				Assert.Contains("callback('Missing Service Id')", Site.Get("CardioLogLite/Management/Services/serviceParams.aspx"));
 				Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=4");
 				Assert.Contains("value=\"127.0.0.1:2525\"", form.Page);
 				Assert.Contains("Recipient email address is not valid", form.Post(string.Empty, "txtEmail", "not a mail", "btnAdd.x", "1"));
@@ -315,7 +316,7 @@ namespace Tests
 		public void ErrorAndFramePagesShowTheirContent()
 		{
 			Assert.Contains("&lt;b&gt;ReportIsMissing", Site.Get("CardioLogLite/generalError.aspx?error=%3Cb%3EReportIsMissing"));
-			Assert.Contains("Error: <i>login failed</i>", Site.Get("CardioLogLite/CustomError.aspx?err=appPoolCannotAccessSQL&message=%3Ci%3Elogin%20failed%3C/i%3E"));
+			Assert.Contains("Error: &lt;i&gt;login failed&lt;/i&gt;", Site.Get("CardioLogLite/CustomError.aspx?err=appPoolCannotAccessSQL&message=%3Ci%3Elogin%20failed%3C/i%3E"));
 			Assert.Contains("Reporting Data is Unavailable", Site.Get("CardioLogLite/CustomError.aspx?err=SP2007AdaptorNotConfigured"));
 			double serverTime = double.Parse(Regex.Match(Site.Get("CardioLogLite/test.aspx"), "var serverTime = ([0-9]+);").Groups[1].Value);
 			Assert.InRange(serverTime, (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds - 60000, (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds + 60000);

@@ -74,8 +74,9 @@ public partial class Management_Monitor_MonitoredSourcesMain : System.Web.UI.Pag
 			period.Value = txtPeriod.Text;
 			period.Update();
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
+			Response.Write("<script>alert('" + HttpUtility.JavaScriptStringEncode(ex.Message) + "');</script>");
 		}
 	}
 

@@ -112,8 +112,9 @@ namespace CardioLog.Management.Services
             }
         }
 
-        catch(Exception)
+        catch(Exception ex)
         {
+            Response.Write("<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('" + HttpUtility.JavaScriptStringEncode(ex.Message) + "');</script>");
         }
 			
 
@@ -154,7 +155,7 @@ namespace CardioLog.Management.Services
 			}
 			catch (Exception e)
 			{
-				string s  = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+e.Message+"');</script>";
+				string s  = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+HttpUtility.JavaScriptStringEncode(e.Message)+"');</script>";
 				Response.Write(s);
 			}
 		}
