@@ -239,6 +239,10 @@ namespace Tests
 			string log = Site.Get("CardioLogLite/Management/Services/default.aspx?action=openLogFile&id=3");
 			Assert.Contains("Message : Offsite url is http://offsite.example/<br />", log);
 			Assert.Contains("Error   : The offsite collector did not answer", log);
+			// and the site no longer holds the log open
+			string fastcgi = File.ReadAllText(Path.Combine(Site.Repository, ".run", "fastcgi.pid")).Trim();
+			using (System.Diagnostics.Process ls = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls", "-l /proc/" + fastcgi + "/fd") { RedirectStandardOutput = true, UseShellExecute = false }))
+				Assert.DoesNotContain(new Handlers(3).LogFile, ls.StandardOutput.ReadToEnd());
 		}
 
 		[Fact]

@@ -127,8 +127,8 @@ public partial class Management_Services_default: System.Web.UI.Page
 				if (System.IO.File.Exists(fileName))
 				{
 					System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
-					System.IO.StreamReader sr = fileInfo.OpenText();
-					return "<html><div style='font-family:verdana;font-size:10pt'>" + sr.ReadToEnd().Replace(Environment.NewLine,"<br />") + "</div></html>";
+					using (System.IO.StreamReader sr = fileInfo.OpenText())
+						return "<html><div style='font-family:verdana;font-size:10pt'>" + sr.ReadToEnd().Replace(Environment.NewLine,"<br />") + "</div></html>";
 				}
 				else
 				{
