@@ -120,6 +120,9 @@ namespace Tests
 			Assert.Equal("CORP\\Domain Guests;CORP\\Sales Team", dave["memberOf"].InnerText);
 			// a user in no group keeps his primary group
 			Assert.Equal("CORP\\Domain Users", all.SelectSingleNode("//user[accountName='CORP\\administrator']/memberOf").InnerText);
+			// a wrong password answers the error alone, not the tree begun before it
+			Assert.Equal("<log><status id='-1'><![CDATA[Invalid Credentials]]></status></log>",
+				Site.Get("ADTree/default.aspx?connstr=corp.example&d=CORP&u=administrator&p=wrong&dn=Sales"));
 		}
 
 		[Fact]

@@ -95,11 +95,11 @@ namespace ADTree
                     try
                     {
                         Test(connStr, userDomain, userName, userPassword);
-                        Response.Write("<log><status id='0'><![CDATA[Test connection for " + connStr + " finished successfully.]]></status></log>");
+                        Response.Write("<log><status id='0'><![CDATA[Test connection for " + connStr.Replace("]]>", "]]]]><![CDATA[>") + " finished successfully.]]></status></log>");
                     }
                     catch (Exception ex)
                     { 
-                        Response.Write("<log><status id='-1'><![CDATA[" + ex.Message + "]]></status></log>");
+                        Response.Write("<log><status id='-1'><![CDATA[" + ex.Message.Replace("]]>", "]]]]><![CDATA[>") + "]]></status></log>");
                     }
                 }
                 else
@@ -118,8 +118,14 @@ namespace ADTree
                 }
                 catch { }
                 
+                // the tree written so far goes out before the response is cleared, not after the error
+                if (xml_writer != null)
+                {
+                    xml_writer.Close();
+                    xml_writer = null;
+                }
                 Response.Clear();
-                Response.Write("<log><status id='-1'><![CDATA[" + ex.Message + "]]></status></log>");
+                Response.Write("<log><status id='-1'><![CDATA[" + ex.Message.Replace("]]>", "]]]]><![CDATA[>") + "]]></status></log>");
             }
             finally
             {
