@@ -57,9 +57,10 @@ namespace Tests
 		/// <summary>
 		/// The agent's steps behind its licence check: the users of the OUs ldapOUs (Engineering; none: the whole directory)
 		/// straight over LDAP and those of the OUs pageOUs (Sales; null: none) through the ADTree page, into one users file,
-		/// validated, loaded into tab_users_load and persisted (into emptied tables when reset).
+		/// validated, loaded into tab_users_load and persisted (into emptied tables when reset), the page called with
+		/// pagePassword.
 		/// </summary>
-		static void Import(bool reset, string ldapOUs = "Engineering", string pageOUs = "Sales")
+		static void Import(bool reset, string ldapOUs = "Engineering", string pageOUs = "Sales", string pagePassword = "passw0rd")
 		{
 			ADAgent agent = new ADAgent();
 			NameValueCollection parameters = new NameValueCollection();
@@ -79,7 +80,7 @@ namespace Tests
 				catch (NullReferenceException) { writer.Close(); if (i == 2) throw; }
 			}
 			if (pageOUs != null)
-				Call(agent, "buildXml", Site.Root + "ADTree/default.aspx", "corp.example", "CORP", "administrator", "passw0rd", pageOUs);
+				Call(agent, "buildXml", Site.Root + "ADTree/default.aspx", "corp.example", "CORP", "administrator", pagePassword, pageOUs);
 			writer.WriteEndElement();
 			writer.Close();
 
@@ -144,12 +145,12 @@ namespace Tests
 				"SELECT userAccountName, userName, userAlias, userMail FROM tab_users ORDER BY userAccountName").Tables[0];
 			Assert.Equal(4, users.Rows.Count);
 			Assert.Equal(new object[] { "CORP\\alice", "Alice Archer", "alice", "alice@corp.example" }, users.Rows[0].ItemArray);
-			// through the ADTree page, whose URL the agent lower-cases (the domain too)
-			Assert.Equal(new object[] { "corp\\carol", "Carol Clark", "carol", "carol@corp.example" }, users.Rows[2].ItemArray);
-			DataTable daves = Groups("corp\\dave");
+			// through the ADTree page, which gets the values as they are (the agent lower-cases only the page's URL)
+			Assert.Equal(new object[] { "CORP\\carol", "Carol Clark", "carol", "carol@corp.example" }, users.Rows[2].ItemArray);
+			DataTable daves = Groups("CORP\\dave");
 			Assert.Equal(2, daves.Rows.Count);
-			Assert.Equal("corp\\Domain Guests", daves.Rows[0][0]);
-			Assert.Equal("corp\\Sales Team", daves.Rows[1][0]);
+			Assert.Equal("CORP\\Domain Guests", daves.Rows[0][0]);
+			Assert.Equal("CORP\\Sales Team", daves.Rows[1][0]);
 
 			// a second run updates the users in place and adds no membership twice
 			Import(false);
@@ -169,6 +170,18 @@ namespace Tests
 			File.WriteAllText(file, "<ad><log><status id='-1'><![CDATA[Test connection failed]]></status></log></ad>");
 			ApplicationException error = Assert.Throws<ApplicationException>(() => Call(NewLoader(), "Load", file));
 			Assert.Equal("Loading AD xml failed with error:Test connection failed", error.Message);
+			// the agent sends the page the password in the body: a listener sees the other values alone, as given; the page
+			// refuses a wrong one
+			using (Listener listener = new Listener("<tree />"))
+			{
+				ADAgent sender = new ADAgent();
+				sender.InitParameters(new NameValueCollection { { "verbose", "0" }, { "userAlias", "sAMAccountName" } });
+				typeof(ADAgent).GetField("xmlWriter", Private).SetValue(sender, new XmlTextWriter(new StringWriter()));
+				Call(sender, "buildXml", listener.Url + "ADTree/default.aspx", "corp.example", "CORP", "administrator", "passw0rd", "Sales");
+				Assert.Equal("?connstr=corp.example&d=CORP&u=administrator&alias=sAMAccountName&dn=Sales", listener.Queries[0]);
+			}
+			error = Assert.Throws<ApplicationException>(() => Import(false, pagePassword: "wrong"));
+			Assert.Equal("Loading AD xml failed with error:Invalid Credentials", error.Message);
 
 			// the licensing stand-in holds no licence: the run stops at the check and logs it as an error
 			Logged log = new Logged();

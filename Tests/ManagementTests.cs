@@ -23,17 +23,19 @@ namespace Tests
 
 		/// <summary>
 		/// A page and its postbacks: each post sends the page's hidden state with the fields (short control ids, matched
-		/// to the names the page renders; "x.x" posts an image button's click) and keeps the answer for the next post.
+		/// to the names the page renders; "x.x" posts an image button's click) and keeps the answer for the next post,
+		/// and the session's cookie, as a browser does.
 		/// </summary>
 		sealed class Form
 		{
 			readonly string m_Path;
+			string m_Cookie = string.Empty;
 			public string Page;
 
 			public Form(string path)
 			{
 				m_Path = path;
-				Page = Site.Get(path);
+				Page = Send(null);
 			}
 
 			public string Post(string eventTarget, params string[] fields)
@@ -50,9 +52,18 @@ namespace Tests
 					if (parts.Length > 1)
 						values[Name(parts[0]) + ".y"] = fields[i + 1];
 				}
+				return Page = Send(values);
+			}
+
+			string Send(NameValueCollection values)
+			{
 				using (WebClient client = new WebClient())
-					Page = Encoding.UTF8.GetString(client.UploadValues(Site.Root + m_Path, values));
-				return Page;
+				{
+					client.Headers[HttpRequestHeader.Cookie] = m_Cookie;
+					byte[] page = values == null ? client.DownloadData(Site.Root + m_Path) : client.UploadValues(Site.Root + m_Path, values);
+					m_Cookie = (client.ResponseHeaders[HttpResponseHeader.SetCookie] ?? m_Cookie).Split(';')[0];
+					return Encoding.UTF8.GetString(page);
+				}
 			}
 
 			string Name(string id)
@@ -192,6 +203,44 @@ namespace Tests
 				foreach (HandlersParams param in seeded)
 					param.Update();
 			}
+		}
+
+		[Fact]
+		public void ADAgentControlKeepsPasswordsOutOfThePage()
+		{
+			// the AD sources' passwords stay in the session: neither an added nor a loaded one is in the page, a test sends
+			// it in the body (a listener as ADTree sees the other values alone; ADTree itself refuses a wrong one), and a
+			// save stores them; adding a source with a password turns ADTree's impersonation on, so its config is put back
+			string first = "corp.example**" + Site.Root + "ADTree/default.aspx*CORP*administrator*";
+			KeepingFile(Path.Combine(Site.Repository, "007_ADTree/web/web.config"), delegate
+			{
+				using (Listener listener = new Listener("<log><status id='0' /></log>"))
+				{
+					string second = "listener.example**" + listener.Url + "ADTree/default.aspx*CORP*administrator*";
+					try
+					{
+						Form form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=7");
+						form.Post(string.Empty, "txtADConnStr", "corp.example", "txtWebServiceUrl", Site.Root + "ADTree/default.aspx", "txtDomainName", "CORP",
+							"txtUserName", "administrator", "txtPassword", "wrong", "txtPassword2", "wrong", "btnAdd.x", "1");
+						form.Post(string.Empty, "txtADConnStr", "listener.example", "txtWebServiceUrl", listener.Url + "ADTree/default.aspx", "txtDomainName", "CORP",
+							"txtUserName", "administrator", "txtPassword", "passw0rd", "txtPassword2", "passw0rd", "btnAdd.x", "1");
+						Assert.DoesNotContain("passw0rd", form.Page);
+						Assert.Contains("Test finished successfully", form.Post("btnTest", "lstSelected", second));
+						Assert.Equal("?mode=test&connstr=listener.example&d=CORP&u=administrator&dn=CORP", listener.Queries[0]);
+						Assert.Contains("callback(0)", form.Post("btnSave", "lstSelected", second));
+						Assert.Equal("wrong*passw0rd*", HandlersParams.Get(7, "ADUserPassword"));
+
+						form = new Form("CardioLogLite/Management/Services/serviceParams.aspx?serviceId=7");
+						Assert.DoesNotContain("passw0rd", form.Page);
+						Assert.Contains("Invalid Credentials", form.Post("btnTest", "lstSelected", first));
+					}
+					finally
+					{
+						foreach (string name in new string[] { "activeDirectoryConnectionString", "ADDomainName", "ADUserName", "ADUserPassword", "usersDN", "ADWebServiceUrl", "userAlias" })
+							HandlersParams.Delete(7, name);
+					}
+				}
+			});
 		}
 
 		[Theory]

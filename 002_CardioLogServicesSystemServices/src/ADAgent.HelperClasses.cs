@@ -228,10 +228,11 @@ namespace CardioLog.Services.SystemServices
             m_LoadFromXml = true;
             for (int i = 1; i < 4; i++)
             {
-                string strParams = "connstr=" + connStr + "&d=" + userDomain + "&u=" + userName + "&p=" + userPassword +
-                       "&alias=" + m_userAlias + "&dn=" + usersDNs;
+                // the password goes in the body (out of the URL and its logs); only the page's own URL is lower-cased
+                string strParams = "connstr=" + System.Web.HttpUtility.UrlEncode(connStr) + "&d=" + System.Web.HttpUtility.UrlEncode(userDomain) + "&u=" + System.Web.HttpUtility.UrlEncode(userName) +
+                       "&alias=" + System.Web.HttpUtility.UrlEncode(m_userAlias) + "&dn=" + System.Web.HttpUtility.UrlEncode(usersDNs);
 
-                string fullURL = webServiceUrl;
+                string fullURL = webServiceUrl.ToLower();
                 if (fullURL.Contains("?"))
                 {
                     fullURL = fullURL + '&' + strParams;
@@ -240,13 +241,18 @@ namespace CardioLog.Services.SystemServices
                 {
                     fullURL = fullURL + '?' + strParams;
                 }
-                fullURL = fullURL.ToLower();
                 System.Net.HttpWebRequest myRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(fullURL);
                 myRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
                 myRequest.Accept = "text/xml";
                 myRequest.Timeout = m_WebRequestTimeout;
+                myRequest.Method = "POST";
+                myRequest.ContentType = "application/x-www-form-urlencoded";
                 try
                 {
+                    using (System.IO.StreamWriter body = new System.IO.StreamWriter(myRequest.GetRequestStream()))
+                    {
+                        body.Write("p=" + System.Web.HttpUtility.UrlEncode(userPassword));
+                    }
                     if (myRequest.RequestUri.ToString().IndexOf("output=file") < 0)
                     {
                         using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)myRequest.GetResponse())

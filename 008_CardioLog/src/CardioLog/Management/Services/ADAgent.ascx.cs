@@ -98,7 +98,9 @@ namespace CardioLog.Management.Services  {
 						{
 							if (itemADConnStrings[i] != "" && lstSelected.Items.FindByText(itemADConnStrings[i]) == null)
 							{
-								ListItem item = new ListItem(itemADConnStrings[i], itemADConnStrings[i] + C_SEPERATOR + itemUsersDNs[i] + C_SEPERATOR + itemWebServiceUrls[i] + C_SEPERATOR + itemUserDomains[i] + C_SEPERATOR + itemUserNames[i] + C_SEPERATOR + itemUserPasswords[i]);
+								// the password stays in the session: an item's value is rendered into the page
+								Session["ADAgentPassword" + itemADConnStrings[i]] = itemUserPasswords[i];
+								ListItem item = new ListItem(itemADConnStrings[i], itemADConnStrings[i] + C_SEPERATOR + itemUsersDNs[i] + C_SEPERATOR + itemWebServiceUrls[i] + C_SEPERATOR + itemUserDomains[i] + C_SEPERATOR + itemUserNames[i] + C_SEPERATOR);
 								lstSelected.Items.Add(item);
 
 								if (i == 0)
@@ -148,7 +150,7 @@ namespace CardioLog.Management.Services  {
 						strWebServUrl	+= items[2] + C_SEPERATOR;
 						strUserDomain	+= items[3] + C_SEPERATOR;
 						strUserName		+= items[4] + C_SEPERATOR;
-						strUserPassw	+= items[5] + C_SEPERATOR;
+						strUserPassw	+= Session["ADAgentPassword" + items[0]].ToString() + C_SEPERATOR;
 					}
 
 					saveADParams(strConnString, strUserDomain, strUserName, strUserPassw, strUsersDN, strWebServUrl);
@@ -284,7 +286,8 @@ namespace CardioLog.Management.Services  {
 						}
 					}
 				
-					ListItem item = new ListItem(txtADConnStr.Text, txtADConnStr.Text + C_SEPERATOR + txtUsersDN.Text + C_SEPERATOR + txtWebServiceUrl.Text + C_SEPERATOR + txtDomainName.Text + C_SEPERATOR + txtUserName.Text + C_SEPERATOR + txtPassword.Text);
+					Session["ADAgentPassword" + txtADConnStr.Text] = txtPassword.Text;
+					ListItem item = new ListItem(txtADConnStr.Text, txtADConnStr.Text + C_SEPERATOR + txtUsersDN.Text + C_SEPERATOR + txtWebServiceUrl.Text + C_SEPERATOR + txtDomainName.Text + C_SEPERATOR + txtUserName.Text + C_SEPERATOR);
 					lstSelected.Items.Add(item);
 				}
 				else
@@ -351,14 +354,14 @@ namespace CardioLog.Management.Services  {
 				strSelectedUrl 				= tmpADConnStrings[2];
 				strADDomain 				= tmpADConnStrings[3];
 				strADUsername 				= tmpADConnStrings[4];
-				strADPassword 				= tmpADConnStrings[5];
+				strADPassword 				= Session["ADAgentPassword" + connectionString].ToString();
 
 				if (strSelectedUrl != "")
 				{
 					// domain test case
 					if (strSelectedUrl.ToLower().Contains(@"adtree/default.aspx"))
 					{
-						string strParams = "?mode=test&connstr="+ HttpUtility.UrlEncode(connectionString)+"&d="+ HttpUtility.UrlEncode(strADDomain)+"&u=" + HttpUtility.UrlEncode(strADUsername) + "&p=" + HttpUtility.UrlEncode(strADPassword) + "&dn=" + HttpUtility.UrlEncode(strADDomain);
+						string strParams = "?mode=test&connstr="+ HttpUtility.UrlEncode(connectionString)+"&d="+ HttpUtility.UrlEncode(strADDomain)+"&u=" + HttpUtility.UrlEncode(strADUsername) + "&dn=" + HttpUtility.UrlEncode(strADDomain);
 					
 						string strUrl = strSelectedUrl;
 						if (strSelectedUrl.Contains("?"))
@@ -370,6 +373,13 @@ namespace CardioLog.Management.Services  {
 						System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strUrl);
 						request.Credentials = System.Net.CredentialCache.DefaultCredentials; 
 						request.Accept = "text/xml"; // XML format
+						// the password goes in the body, out of the URL and its logs
+						request.Method = "POST";
+						request.ContentType = "application/x-www-form-urlencoded";
+						using (System.IO.StreamWriter body = new System.IO.StreamWriter(request.GetRequestStream()))
+						{
+							body.Write("p=" + HttpUtility.UrlEncode(strADPassword));
+						}
 						System.Xml.XmlDocument document = new System.Xml.XmlDocument();
 						document.XmlResolver = null;
 						using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
