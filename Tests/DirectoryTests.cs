@@ -58,14 +58,14 @@ namespace Tests
 		/// The agent's steps behind its licence check: the users of the OUs ldapOUs (Engineering; none: the whole directory)
 		/// straight over LDAP and those of the OUs pageOUs (Sales; null: none) through the ADTree page, into one users file,
 		/// validated, loaded into tab_users_load and persisted (into emptied tables when reset), the page called with
-		/// pagePassword.
+		/// pagePassword and the users' alias the property alias (null: the parameter not set).
 		/// </summary>
-		static void Import(bool reset, string ldapOUs = "Engineering", string pageOUs = "Sales", string pagePassword = "passw0rd")
+		static void Import(bool reset, string ldapOUs = "Engineering", string pageOUs = "Sales", string pagePassword = "passw0rd", string alias = "sAMAccountName")
 		{
 			ADAgent agent = new ADAgent();
 			NameValueCollection parameters = new NameValueCollection();
 			parameters["verbose"] = "0";
-			parameters["userAlias"] = "sAMAccountName";
+			parameters["userAlias"] = alias;
 			agent.InitParameters(parameters);
 			string file = Path.Combine(Path.GetTempPath(), "DirectoryTests.xml");
 			XmlTextWriter writer;
@@ -76,7 +76,7 @@ namespace Tests
 				writer = new XmlTextWriter(file, Encoding.UTF8);
 				typeof(ADAgent).GetField("xmlWriter", Private).SetValue(agent, writer);
 				writer.WriteStartElement("ad");
-				try { Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", "sAMAccountName", ldapOUs); break; }
+				try { Call(agent, "createTree", "corp.example", "CORP", "administrator", "passw0rd", alias, ldapOUs); break; }
 				catch (NullReferenceException) { writer.Close(); if (i == 2) throw; }
 			}
 			if (pageOUs != null)
@@ -157,9 +157,10 @@ namespace Tests
 			Assert.Equal("4", Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT count(*) FROM tab_users"));
 			Assert.Equal("10", Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT count(*) FROM tab_users_groups"));
 
-			// the whole directory over LDAP: a user in no group keeps his primary group
-			Import(false, string.Empty, null);
+			// the whole directory over LDAP, with no alias parameter: a user in no group keeps his primary group, none an alias
+			Import(false, string.Empty, null, alias: null);
 			Assert.Equal("CORP\\Domain Users", Groups("CORP\\administrator").Rows[0][0]);
+			Assert.Equal("0", Util.ExecuteScalar(Util.ConnectionString, CommandType.Text, "SELECT count(*) FROM tab_users WHERE userAlias <> ''"));
 		}
 
 		[Fact]

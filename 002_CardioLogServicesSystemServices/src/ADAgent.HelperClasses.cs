@@ -574,7 +574,7 @@ namespace CardioLog.Services.SystemServices
 
                                     //Getting user alias
                                     string alias = "";
-                                    if (resultEntry.Properties[userAlias].Value != null)
+                                    if (userAlias != null && resultEntry.Properties[userAlias].Value != null)
                                     {
                                         alias = resultEntry.Properties[userAlias].Value.ToString();
                                     }
