@@ -145,12 +145,14 @@ namespace Tests
 
 		/// <summary>
 		/// On an Interval schedule the service's timer polls the feed at each tick, the third time and later too: each
-		/// poll gives its connection back (Mono keeps two a host).
+		/// poll gives its connection back (Mono keeps two a host), also when the answer is not the feed's XML.
 		/// </summary>
-		[Fact]
-		public void DiagnosticsServicePollsOnItsInterval()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void DiagnosticsServicePollsOnItsInterval(bool feedAnswers)
 		{
-			using (Listener feed = new Listener(Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx")))
+			using (Listener feed = new Listener(feedAnswers ? Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx") : "Service Unavailable"))
 			{
 				CardioLogMonitoringServices diagnostics = Diagnostics(feed.Url);
 				// as the service's start joins them

@@ -287,8 +287,14 @@ namespace CardioLog.Services
 				xmlResponse.XmlResolver = null;
 				// The body is HTML-decoded before parsing, so XML returned in escaped form
 				// (&lt;root&gt;) becomes markup.
-				xmlResponse.LoadXml(WebUtility.HtmlDecode(reader.ReadToEnd()));
-				webResponse.Close();
+				try
+				{
+					xmlResponse.LoadXml(WebUtility.HtmlDecode(reader.ReadToEnd()));
+				}
+				finally
+				{
+					webResponse.Close();
+				}
 				XmlNode xmlRoot = xmlResponse.DocumentElement;
 
 				try
