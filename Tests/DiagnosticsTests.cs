@@ -166,6 +166,25 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// On a yearly schedule 4294967 seconds past new year the wait is longer than a timer takes (4294967294 ms, about
+		/// 49.7 days) on any date: the service's timer waits it out in parts, and a wake before its end does not poll.
+		/// </summary>
+		[Fact]
+		public void DiagnosticsServiceWaitsOutAYearInParts()
+		{
+			using (Listener feed = new Listener(Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx")))
+			{
+				CardioLogMonitoringServices diagnostics = Diagnostics(feed.Url);
+				Timer timer = (Timer)typeof(CardioLogMonitoringServices).GetMethod("CreateNewTimer", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { 5, 4294967000L, new TimerCallback(diagnostics.TimerElapsed), diagnostics });
+				typeof(CardioLogMonitoringServices).GetField("m_Timer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnostics, timer);
+				diagnostics.TimerElapsed(null);
+				diagnostics.Dispose();
+				Assert.Empty(feed.Queries);
+			}
+		}
+
 		[Fact]
 		public void DiagnosticsServiceMailsAnAlertForAStoppedSchedulingService()
 		{

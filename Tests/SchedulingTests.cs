@@ -105,6 +105,47 @@ namespace Tests
 			Assert.InRange(due, expected - 2000, expected + 2000);
 		}
 
+		/// <summary>
+		/// A handler that counts its runs.
+		/// </summary>
+		class Counted : Handler
+		{
+			public int Runs;
+			protected override void ActivateService() { Runs++; }
+			public override void InitParameters(NameValueCollection parametersList) { }
+		}
+
+		/// <summary>
+		/// A wait longer than a timer takes (4294967294 ms, about 49.7 days): a yearly run 4294967 seconds past new year (on
+		/// any date), an unknown schedule type. The service's first timer and a run's next one wait it out in parts, and a
+		/// wake before its end only waits on.
+		/// </summary>
+		[Theory]
+		[InlineData(TimerType.Yearly, 4294967000L)]
+		[InlineData((TimerType)6, 0)]
+		public void HandlerWaitsOutALongWaitInParts(TimerType type, long miliseconds)
+		{
+			Counted handler = new Counted();
+			handler.HandlerTimerType = type;
+			handler.TimerMiliseconds = miliseconds;
+			handler.HandlerTimer = (Timer)typeof(ScheduleCardiologServices).GetMethod("CreateNewTimer", BindingFlags.NonPublic | BindingFlags.Static)
+				.Invoke(null, new object[] { (int)type, miliseconds, new TimerCallback(handler.TimerElapsed), handler });
+			// the timer's wake after the first part
+			handler.TimerElapsed(null);
+			Assert.Equal(0, handler.Runs);
+			handler.HandlerTimer.Dispose();
+
+			// a run, and the wake after the first part of the wait for the next one
+			Counted ran = new Counted();
+			ran.HandlerTimerType = type;
+			ran.TimerMiliseconds = miliseconds;
+			ran.HandlerTimer = new Timer(ran.TimerElapsed, ran, Timeout.Infinite, Timeout.Infinite);
+			ran.TimerElapsed(null);
+			ran.TimerElapsed(null);
+			Assert.Equal(1, ran.Runs);
+			ran.HandlerTimer.Dispose();
+		}
+
 		[Fact]
 		public void CPUAgentStoresTheAverageAtOnceThenEveryTenMinutes()
 		{

@@ -343,7 +343,7 @@ namespace CardioLog.Services
 			long nextTimerInterval = 0;
 			long period = 0;
 
-			nextTimerInterval = CalculateNextTimeInterval(schType, miliseconds);
+			nextTimerInterval = ((Handler) handler).TimerWait(CalculateNextTimeInterval(schType, miliseconds));
 
 			// The same value is both the offset past the boundary and the repeat period. With
 			// EveryDay and 3600000, the first run is at 01:00 and then every hour after that.

@@ -16,6 +16,7 @@ namespace CardioLog.Services.SystemServices
         private string      m_LogFileFullPath;
         private TimerType   m_TimerType;
         private long        m_TimerMiliseconds;
+        private long        m_WaitLeft;
 
 		#endregion
         
@@ -79,6 +80,12 @@ namespace CardioLog.Services.SystemServices
             // The timer is stopped during a run so ticks cannot overlap; it is restarted in
             // finally even if the service throws.
             if(m_Timer != null) m_Timer.Change(-1, 0);
+            // A wake before the whole wait is over (see TimerWait) only waits on.
+            if (m_Timer != null && m_WaitLeft > 0)
+            {
+                m_Timer.Change(TimerWait(m_WaitLeft), m_TimerMiliseconds);
+                return;
+            }
             try
             {
                 ActivateService();
@@ -86,8 +93,18 @@ namespace CardioLog.Services.SystemServices
             finally
             {
                 if (m_Timer != null)
-                    m_Timer.Change(CalculateNextTimeInterval(), m_TimerMiliseconds);
+                    m_Timer.Change(TimerWait(CalculateNextTimeInterval()), m_TimerMiliseconds);
             }
+        }
+
+        /// <summary>
+        /// Returns the part of a wait that a timer takes, at most 4294967294 ms (about 49.7 days, less than a
+        /// yearly wait), and keeps the rest for the wakes after it.
+        /// </summary>
+        public long TimerWait(long wait)
+        {
+            m_WaitLeft = wait - Math.Min(wait, 4294967294);
+            return wait - m_WaitLeft;
         }
 
         /// <summary>

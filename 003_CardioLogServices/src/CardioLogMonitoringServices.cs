@@ -40,6 +40,7 @@ namespace CardioLog.Services
 		/// </summary>
 		private int m_ScheduleType = 2;
 		private long m_Miliseconds=30600000;
+		private long m_WaitLeft;
 		private string m_From = "CardioLog_Services@alerts.example"; 
 		private bool m_AlertServices = true;
 		private bool m_AlertEvents = true;
@@ -504,6 +505,12 @@ namespace CardioLog.Services
 			{
 				m_Timer.Change(System.Threading.Timeout.Infinite, 0);
 			}		
+			// A wake before the whole wait is over (see TimerWait) only waits on.
+			if (m_Timer != null && m_WaitLeft > 0)
+			{
+				m_Timer.Change(TimerWait(m_WaitLeft), m_Miliseconds);
+				return;
+			}
 			try
 			{
 				ActivateService();
@@ -515,9 +522,19 @@ namespace CardioLog.Services
 				if (m_Timer != null)
 				{
 					// execute the next ServiceStart in existing intervals
-					m_Timer.Change(m_ScheduleType == (int)TimerType.Interval ? m_Miliseconds : CalculateNextTimeInterval((TimerType) m_ScheduleType,  m_Miliseconds), m_Miliseconds);
+					m_Timer.Change(TimerWait(m_ScheduleType == (int)TimerType.Interval ? m_Miliseconds : CalculateNextTimeInterval((TimerType) m_ScheduleType,  m_Miliseconds)), m_Miliseconds);
 				}
 			}
+		}
+
+		/// <summary>
+		/// returns the part of a wait that a Timer takes, at most 4294967294 ms (about 49.7 days, less than a
+		/// yearly wait), and keeps the rest for the wakes after it
+		/// </summary>
+		private long TimerWait(long wait)
+		{
+			m_WaitLeft = wait - Math.Min(wait, 4294967294);
+			return wait - m_WaitLeft;
 		}
 
 		#endregion
@@ -535,7 +552,7 @@ namespace CardioLog.Services
 			TimerType timerType = (TimerType) scheduleType;
 			long dueTimeMilliseconds = 0;
 			long periodMilliseconds = 0;			
-			dueTimeMilliseconds = CalculateNextTimeInterval(timerType, miliseconds);
+			dueTimeMilliseconds = ((CardioLogMonitoringServices) handler).TimerWait(CalculateNextTimeInterval(timerType, miliseconds));
 			
 			periodMilliseconds = miliseconds;
 			System.Threading.Timer aTimer = new System.Threading.Timer(activateMethod, handler, dueTimeMilliseconds, periodMilliseconds);
@@ -598,8 +615,8 @@ namespace CardioLog.Services
 					nextYearlyTime = nextYearlyTime.AddMilliseconds(milliseconds);
 					return Convert.ToInt64(Math.Max((nextYearlyTime - nowTime).TotalMilliseconds, 0));
 				default:
-					// An unknown schedule type yields Int64.MaxValue, which Timer rejects as out
-					// of range, so no timer is created.
+					// An unknown schedule type yields Int64.MaxValue, which TimerWait waits out in
+					// parts, so the service never polls.
 					return Int64.MaxValue;
 			}
 		}
