@@ -143,10 +143,14 @@ namespace Tests
 			Assert.Equal(string.Empty, Store("http://portal/a.aspx", "u1", "1.1.1.1"));
 			Maintenance maintenance = new Maintenance();
 			maintenance.InitParameters(new NameValueCollection());
+			ImportTests.Logged log = new ImportTests.Logged();
+			maintenance.LogService = log;
 			typeof(Maintenance).GetMethod("ActivateService", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(maintenance, null);
 
 			Assert.Equal(string.Empty, GlobalSettings.Get("Maintenance", "LastRun"));
 			Assert.Equal(1, Rows(UsageEvents).Count);
+			// logged as an error with logging (verbose) off too
+			Assert.Equal("True Missing or invalid product license.\n", log.Text);
 		}
 
 		/// <summary>

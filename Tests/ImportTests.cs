@@ -26,7 +26,7 @@ namespace Tests
 		const string CategorySource = "http://127.0.0.1:8092/categories.aspx";
 		const string Offsite = "http://127.0.0.1:8091/offsite.aspx";
 
-		class Logged : IService
+		internal class Logged : IService
 		{
 			public string Text = string.Empty;
 			public void WriteToLog(int handlerId, string message, bool isError = false) { Text += isError + " " + message + "\n"; }

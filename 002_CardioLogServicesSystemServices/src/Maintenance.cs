@@ -117,8 +117,7 @@ namespace CardioLog.Services.SystemServices
 		{
 			try
 			{
-                // Without a valid license nothing runs; the message is logged only in verbose
-                // mode.
+                // Without a valid license nothing runs; the message is logged as an error.
                 if (!API.ProductLicense.ProductFeatures.IsValidProductLicense)
                 {
                     throw new Exception("Missing or invalid product license.");
@@ -220,12 +219,8 @@ namespace CardioLog.Services.SystemServices
 			}
 			catch(Exception ex)
 			{
-				// Errors are logged only in verbose mode, so failures are silent otherwise.
-				if (m_Verbose)
-				{
-					LogService.WriteToLog(ServiceId,ex.Message, true);
-				}
-
+				// Errors are logged in every mode, as the other handlers log theirs.
+				LogService.WriteToLog(ServiceId,ex.Message, true);
 			}
 			finally
 			{
