@@ -94,6 +94,8 @@ namespace Tests
 
 			WebServiceProxy service = new WebServiceProxy(Site.Root + "CardioLogAPI/Categories.asmx", "GetEmployees", 60000);
 			string employees = System.Web.HttpUtility.HtmlDecode((string)Call(service, "CallWebMethod", new object[] { new object[0] })).Replace("&", "&amp;");
+			// a void method's answer has no result element
+			Assert.Equal(string.Empty, Call(new WebServiceProxy(Site.Root + "CardioLogAPI/Sessions.asmx", "Kill", 60000), "CallWebMethod", new object[] { new object[0] }));
 			using (XmlTextWriter writer = new XmlTextWriter(CategoriesFile, Encoding.UTF8))
 			{
 				writer.WriteStartElement("categories");

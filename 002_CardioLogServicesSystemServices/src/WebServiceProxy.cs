@@ -84,9 +84,8 @@ namespace CardioLog.Services.SystemServices
 				document.XmlResolver = null;
 				document.LoadXml(responseString);
 				XmlNodeList returnNodes = document.GetElementsByTagName(m_webMethodName + "Result");
-				// Throws if the response has no "<method>Result" element; that exception is not a
-				// WebException and propagates unwrapped.
-				responseString = returnNodes[0].InnerXml;
+				// A void method's response has no "<method>Result" element; it returns an empty string.
+				responseString = returnNodes.Count > 0 ? returnNodes[0].InnerXml : string.Empty;
 				streamReader.Close();
 				
 			
