@@ -529,11 +529,12 @@ namespace CardioLog.Services
 
 		/// <summary>
 		/// returns the part of a wait that a Timer takes, at most 4294967294 ms (about 49.7 days, less than a
-		/// yearly wait), and keeps the rest for the wakes after it
+		/// yearly wait), and keeps the rest for the wakes after it; an unknown schedule type's Int64.MaxValue
+		/// is returned whole
 		/// </summary>
 		private long TimerWait(long wait)
 		{
-			m_WaitLeft = wait - Math.Min(wait, 4294967294);
+			m_WaitLeft = wait == Int64.MaxValue ? 0 : wait - Math.Min(wait, 4294967294);
 			return wait - m_WaitLeft;
 		}
 
@@ -615,8 +616,8 @@ namespace CardioLog.Services
 					nextYearlyTime = nextYearlyTime.AddMilliseconds(milliseconds);
 					return Convert.ToInt64(Math.Max((nextYearlyTime - nowTime).TotalMilliseconds, 0));
 				default:
-					// An unknown schedule type yields Int64.MaxValue, which TimerWait waits out in
-					// parts, so the service never polls.
+					// An unknown schedule type yields Int64.MaxValue, which Timer rejects as out
+					// of range, so no timer is created.
 					return Int64.MaxValue;
 			}
 		}
