@@ -145,12 +145,14 @@ namespace Tests
 
 		/// <summary>
 		/// On an Interval schedule the service's timer polls the feed at each tick, the third time and later too: each
-		/// poll gives its connection back (Mono keeps two a host).
+		/// poll gives its connection back (Mono keeps two a host), also when the answer is not the feed's XML.
 		/// </summary>
-		[Fact]
-		public void DiagnosticsServicePollsOnItsInterval()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void DiagnosticsServicePollsOnItsInterval(bool feedAnswers)
 		{
-			using (Listener feed = new Listener(Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx")))
+			using (Listener feed = new Listener(feedAnswers ? Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx") : "Service Unavailable"))
 			{
 				CardioLogMonitoringServices diagnostics = Diagnostics(feed.Url);
 				// as the service's start joins them
@@ -161,6 +163,25 @@ namespace Tests
 					Thread.Sleep(250);
 				diagnostics.Dispose();
 				Assert.True(feed.Queries.Count >= 3, feed.Queries.Count + " polls");
+			}
+		}
+
+		/// <summary>
+		/// On a yearly schedule 4294967 seconds past new year the wait is longer than a timer takes (4294967294 ms, about
+		/// 49.7 days) on any date: the service's timer waits it out in parts, and a wake before its end does not poll.
+		/// </summary>
+		[Fact]
+		public void DiagnosticsServiceWaitsOutAYearInParts()
+		{
+			using (Listener feed = new Listener(Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx")))
+			{
+				CardioLogMonitoringServices diagnostics = Diagnostics(feed.Url);
+				Timer timer = (Timer)typeof(CardioLogMonitoringServices).GetMethod("CreateNewTimer", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { 5, 4294967000L, new TimerCallback(diagnostics.TimerElapsed), diagnostics });
+				typeof(CardioLogMonitoringServices).GetField("m_Timer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(diagnostics, timer);
+				diagnostics.TimerElapsed(null);
+				diagnostics.Dispose();
+				Assert.Empty(feed.Queries);
 			}
 		}
 

@@ -40,6 +40,7 @@ namespace CardioLog.Services
 		/// </summary>
 		private int m_ScheduleType = 2;
 		private long m_Miliseconds=30600000;
+		private long m_WaitLeft;
 		private string m_From = "CardioLog_Services@alerts.example"; 
 		private bool m_AlertServices = true;
 		private bool m_AlertEvents = true;
@@ -287,8 +288,14 @@ namespace CardioLog.Services
 				xmlResponse.XmlResolver = null;
 				// The body is HTML-decoded before parsing, so XML returned in escaped form
 				// (&lt;root&gt;) becomes markup.
-				xmlResponse.LoadXml(WebUtility.HtmlDecode(reader.ReadToEnd()));
-				webResponse.Close();
+				try
+				{
+					xmlResponse.LoadXml(WebUtility.HtmlDecode(reader.ReadToEnd()));
+				}
+				finally
+				{
+					webResponse.Close();
+				}
 				XmlNode xmlRoot = xmlResponse.DocumentElement;
 
 				try
@@ -498,6 +505,12 @@ namespace CardioLog.Services
 			{
 				m_Timer.Change(System.Threading.Timeout.Infinite, 0);
 			}		
+			// A wake before the whole wait is over (see TimerWait) only waits on.
+			if (m_Timer != null && m_WaitLeft > 0)
+			{
+				m_Timer.Change(TimerWait(m_WaitLeft), m_Miliseconds);
+				return;
+			}
 			try
 			{
 				ActivateService();
@@ -509,9 +522,20 @@ namespace CardioLog.Services
 				if (m_Timer != null)
 				{
 					// execute the next ServiceStart in existing intervals
-					m_Timer.Change(m_ScheduleType == (int)TimerType.Interval ? m_Miliseconds : CalculateNextTimeInterval((TimerType) m_ScheduleType,  m_Miliseconds), m_Miliseconds);
+					m_Timer.Change(TimerWait(m_ScheduleType == (int)TimerType.Interval ? m_Miliseconds : CalculateNextTimeInterval((TimerType) m_ScheduleType,  m_Miliseconds)), m_Miliseconds);
 				}
 			}
+		}
+
+		/// <summary>
+		/// returns the part of a wait that a Timer takes, at most 4294967294 ms (about 49.7 days, less than a
+		/// yearly wait), and keeps the rest for the wakes after it; an unknown schedule type's Int64.MaxValue
+		/// is returned whole
+		/// </summary>
+		private long TimerWait(long wait)
+		{
+			m_WaitLeft = wait == Int64.MaxValue ? 0 : wait - Math.Min(wait, 4294967294);
+			return wait - m_WaitLeft;
 		}
 
 		#endregion
@@ -529,7 +553,7 @@ namespace CardioLog.Services
 			TimerType timerType = (TimerType) scheduleType;
 			long dueTimeMilliseconds = 0;
 			long periodMilliseconds = 0;			
-			dueTimeMilliseconds = CalculateNextTimeInterval(timerType, miliseconds);
+			dueTimeMilliseconds = ((CardioLogMonitoringServices) handler).TimerWait(CalculateNextTimeInterval(timerType, miliseconds));
 			
 			periodMilliseconds = miliseconds;
 			System.Threading.Timer aTimer = new System.Threading.Timer(activateMethod, handler, dueTimeMilliseconds, periodMilliseconds);
