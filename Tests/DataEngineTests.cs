@@ -78,13 +78,15 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A catalogue control of the type with one page-view rule over the window, placed once; returns the instance id.
+		/// A catalogue control of the type with a page-view rule over the window for each title (one "Views" if none is
+		/// given), placed once; returns the instance id.
 		/// </summary>
-		static int NewControl(string type, string prefs, int timeFrame, int timeInterval)
+		static int NewControl(string type, string prefs, int timeFrame, int timeInterval, params string[] rules)
 		{
 			CatalogControl control = CatalogControl.New("Test " + type, 0, 1, type, "Chart", "", prefs, "<prefs/>", false, true);
-			CatalogRule.New("Views", 0, control.Id, 0, 0, 0, 0, "", "<prefs><timeFrame>" + timeFrame + "</timeFrame>" +
-				(timeInterval == 0 ? "" : "<timeInterval>" + timeInterval + "</timeInterval>") + "</prefs>", true);
+			foreach (string rule in rules.Length == 0 ? new[] { "Views" } : rules)
+				CatalogRule.New(rule, 0, control.Id, 0, 0, 0, 0, "", "<prefs><timeFrame>" + timeFrame + "</timeFrame>" +
+					(timeInterval == 0 ? "" : "<timeInterval>" + timeInterval + "</timeInterval>") + "</prefs>", true);
 			return Convert.ToInt32(Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
 				"INSERT INTO tab_controls_instances (controlId) VALUES (@id); SELECT SCOPE_IDENTITY()", Util.Param("@id", control.Id)));
 		}
@@ -108,10 +110,15 @@ namespace Tests
 
 		static string Sets(XmlDocument doc, int id)
 		{
-			StringBuilder sets = new StringBuilder();
-			foreach (XmlNode set in doc.SelectNodes("//call[@controlId='" + id + "']/data/dataset/set/@value"))
-				sets.Append(set.Value).Append(',');
-			return sets.ToString();
+			return Values(doc, "//call[@controlId='" + id + "']/data/dataset/set/@value");
+		}
+
+		static string Values(XmlDocument doc, string xpath)
+		{
+			StringBuilder values = new StringBuilder();
+			foreach (XmlNode node in doc.SelectNodes(xpath))
+				values.Append(node.Value).Append(',');
+			return values.ToString();
 		}
 
 		static string Expected(int count, params int[] at)
@@ -155,6 +162,28 @@ namespace Tests
 			Assert.Equal(LastHour.AddMinutes(5).ToString("yyyyMMddHHmmss") + " 2|" + LastHour.AddMinutes(30).ToString("yyyyMMddHHmmss") + " 1|",
 				string.Concat(Array.ConvertAll(new XmlNode[] { report.SelectNodes("//tr")[0], report.SelectNodes("//tr")[1] }, tr => tr.ChildNodes[0].InnerText + " " + tr.ChildNodes[1].InnerText + "|")));
 			Assert.Equal(LastHour.ToString(), report.SelectSingleNode("//startTime").InnerText);
+		}
+
+		/// <summary>
+		/// Charts of two rules, one titled with an apostrophe, braces and an ampersand: by rule (the titles are the
+		/// categories) in Chart's and FlexChart's form, and over time (the titles name the series) in Chart's.
+		/// </summary>
+		[Fact]
+		public void ChartsTakeRuleTitlesAsTheyAre()
+		{
+			InsertEvents();
+			string title = "Partners' views {EMEA} & more", byRule = "<prefs><grouping><option selected='true' value='rule'/></grouping></prefs>";
+			int chart = NewControl("graph", byRule, -1, 8, title, "Views");
+			int flexChart = NewControl("graph", byRule, -1, 8, title, "Views");
+			int series = NewControl("graph", "<prefs/>", -1, 8, title, "Views");
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(Post("Data.aspx", "<calls>" + Call(chart, "Chart", "get", "<prefs/>") + Call(flexChart, "FlexChart", "get", "<prefs/>") +
+				Call(series, "Chart", "get", "<prefs/>") + "</calls>"));
+			Assert.Equal(title + ",Views,", Values(doc, "//call[@controlId='" + chart + "']/data/graph/categories/category/@name"));
+			Assert.Equal("3,3,", Values(doc, "//call[@controlId='" + chart + "']/data/graph/dataset/set/@value"));
+			Assert.Equal(title + ",Views,", Values(doc, "//call[@controlId='" + flexChart + "']/data/categories/category/@name"));
+			Assert.Equal("3,3,", Sets(doc, flexChart));
+			Assert.Equal(title + ",Views,", Values(doc, "//call[@controlId='" + series + "']/data/graph/dataset/@seriesname"));
 		}
 
 		[Fact]

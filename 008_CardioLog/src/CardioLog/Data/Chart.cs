@@ -84,7 +84,7 @@ namespace CardioLog.Data
 
 			for (int j = 0; j < result.Count; j++)
 			{
-				xml.AppendFormat(","+RulesInQuery[j].Title);
+				xml.Append(","+FlexChart.csvField(seriesTitle(j)));
 			}
 
 			xml.AppendFormat("\n");
@@ -94,7 +94,7 @@ namespace CardioLog.Data
 			{
 				for (int j = 0; j < categories_.Columns.Count; j++)
 				{				
-					xml.AppendFormat((j!=0?",":"")+rows[i][categories_.Columns[j].ColumnName]);
+					xml.Append((j!=0?",":"")+FlexChart.csvField(Convert.ToString(rows[i][categories_.Columns[j].ColumnName])));
 				}
 				xml.AppendFormat("\n");
 			}
@@ -123,16 +123,16 @@ namespace CardioLog.Data
                         RulesInQuery[0].Title);
 
                     xml.AppendFormat("<dataset ruleId='" + RulesInQuery[0].RuleId + "' " +
-                                "seriesname='" + seriesname + "' " +
-                                "type='" + RulesInQuery[0].SeriesType + "'" + (RulesInQuery[0].Dual ? " yaxis='Secondary'" : "") + ">\n{0}</dataset>\n", result[j]);
+                                "seriesname='{1}' " +
+                                "type='" + RulesInQuery[0].SeriesType + "'" + (RulesInQuery[0].Dual ? " yaxis='Secondary'" : "") + ">\n{0}</dataset>\n", result[j], seriesname);
                 }
                 else
                 {
                     string seriesname = SecurityElement.Escape(TimestampGrouping ? RulesInQuery[j].Title : Title);
 
                     xml.AppendFormat("<dataset ruleId='" + RulesInQuery[j].RuleId + "' " +
-                                "seriesname='" + seriesname + "' " +
-                                "type='" + RulesInQuery[j].SeriesType + "'" + (RulesInQuery[j].Dual ? " yaxis='Secondary'" : "") + ">\n{0}</dataset>\n", result[j]);
+                                "seriesname='{1}' " +
+                                "type='" + RulesInQuery[j].SeriesType + "'" + (RulesInQuery[j].Dual ? " yaxis='Secondary'" : "") + ">\n{0}</dataset>\n", result[j], seriesname);
                 }
 			}
 			if (parseType == CardioLog.Data.Call.ParseType.XML)
@@ -163,7 +163,7 @@ namespace CardioLog.Data
 			xml.Append("\t\t<Cell ss:StyleID='s31'><Data ss:Type='String'></Data></Cell>\n");
 			for (int j = 0; j < result.Count; j++)
 			{
-				xml.AppendFormat("\t\t<Cell ss:StyleID='s31'><Data ss:Type='String'>"+RulesInQuery[j].Title+"</Data></Cell>\n");
+				xml.Append("\t\t<Cell ss:StyleID='s31'><Data ss:Type='String'>"+SecurityElement.Escape(seriesTitle(j))+"</Data></Cell>\n");
 			}
 			xml.Append("\t</Row>\n");
 			
@@ -174,11 +174,11 @@ namespace CardioLog.Data
 				for (int j = 0; j < categories_.Columns.Count; j++)
 				{
 					
-					string type = getXlsType(rows[i][categories_.Columns[j].ColumnName].ToString());
+					string type = getXlsType(rows[i][categories_.Columns[j].ColumnName].ToString(), j == 0);
 					
 					string StyleID = (type == "DateTime") ? "s34" : "s32";
 
-					string value = formatValue(rows[i][categories_.Columns[j].ColumnName].ToString(),type);
+					string value = SecurityElement.Escape(formatValue(rows[i][categories_.Columns[j].ColumnName].ToString(),type));
 					
 					xml.AppendFormat("\t\t<Cell ss:StyleID='{0}'><Data ss:Type='{1}'>{2}</Data></Cell>\n",StyleID,type,value);
 				}
@@ -199,9 +199,12 @@ namespace CardioLog.Data
 			return value;
 		}
 
-		private string getXlsType(string value)
+		/// <summary>
+		/// Only a category (the first column) of eight digits is a day; counts and hours (ten digits) are numbers.
+		/// </summary>
+		private string getXlsType(string value, bool category)
 		{
-			if (System.Text.RegularExpressions.Regex.Match(value,"[0-9]{8}").Success)
+			if (category && System.Text.RegularExpressions.Regex.Match(value,"^[0-9]{8}$").Success)
 			{
 				return "DateTime";
 			}
@@ -210,6 +213,17 @@ namespace CardioLog.Data
 				return "String";
 			}
 			return "Number";
+		}
+
+		/// <summary>
+		/// The name of series j as toXML gives it: with one rule returning several tables over time, the table's name
+		/// (Table1 takes the rule's title); else rule j's title.
+		/// </summary>
+		private string seriesTitle(int j)
+		{
+			if (multipleTablesInRule && TimestampGrouping && !((DataSet)Datasets[0]).Tables[j].TableName.Equals("Table1"))
+				return ((DataSet)Datasets[0]).Tables[j].TableName;
+			return RulesInQuery[multipleTablesInRule ? 0 : j].Title;
 		}
 
          /// <summary>
@@ -789,7 +803,7 @@ namespace CardioLog.Data
 				DataRowCollection rows = categories_.Rows;
 				for (int i=0; i < rows.Count; i++)
 				{
-					xml.AppendFormat("\t<category name='" + rows[i]["category"] + "'/>\n");
+					xml.Append("\t<category name='" + SecurityElement.Escape(Convert.ToString(rows[i]["category"])) + "'/>\n");
 				}
 				xml.AppendFormat("</categories>\n");
 			}

@@ -87,17 +87,21 @@ namespace CardioLog.Data {
 			res.Append(Categories);
 			ArrayList datasets = getDatasets();
 			for (int i = 0; i < datasets.Count; i++) {
-				// Assumes RulesInQuery has at least as many entries as getDatasets returns series.
-				res.Append("," + xmlEscape(RulesInQuery[i].Title));
+				// Each series is named as in toXML: with one rule returning several tables over time,
+				// by its table (Table1 by the rule's title).
+				string key = (multipleTablesInRule && TimestampGrouping && ((DataSet)Datasets[0]).Tables[i].TableName.Equals("Table1") == false) ?
+					((DataSet)Datasets[0]).Tables[i].TableName : RulesInQuery[multipleTablesInRule ? 0 : i].Title;
+				res.Append("," + xmlEscape(csvField(key)));
 			}
 			res.AppendFormat("\n");
 			DataRowCollection rows = categories.Rows;
 			for (int i = 0; i < rows.Count; i++) {
 				for (int j = 0; j < categories.Columns.Count; j++) {
-					res.Append((j != 0 ? "," : "") + xmlEscape(rows[i][categories.Columns[j].ColumnName].ToString()));
+					res.Append((j != 0 ? "," : "") + xmlEscape(csvField(rows[i][categories.Columns[j].ColumnName].ToString())));
 				}
 				res.AppendFormat("\n");
 			}
+			res.Append(Footer);
 			response = res.ToString();
 			return response;
 		}
@@ -201,7 +205,7 @@ namespace CardioLog.Data {
 						DataRowCollection rows = ((DataSet)Datasets[0]).Tables[dstbl].Rows;
 						for (int i = 0; i < rows.Count; i++) {
 							string category = ((DataSet)Datasets[0]).Tables[dstbl].TableName;
-							DataRow[] d = categories.Select("category='" + category + "'");
+							DataRow[] d = categories.Select("category='" + (category ?? string.Empty).Replace("'", "''") + "'");
 							if (d.Length > 0) {
 								int num = Convert.ToInt32(d[0]["value"].ToString());
 								if (rows[i]["count"].ToString().Equals(string.Empty)) {
@@ -222,7 +226,7 @@ namespace CardioLog.Data {
 						DataRowCollection rows = ((DataSet)Datasets[dst]).Tables[0].Rows;
 						for (int i = 0; i < rows.Count; i++) {
 							string category = RulesInQuery[dst].Title;
-							DataRow[] d = categories.Select("category='" + category + "'");
+							DataRow[] d = categories.Select("category='" + (category ?? string.Empty).Replace("'", "''") + "'");
 							if (d.Length > 0) {
 								int num = Convert.ToInt32(d[0]["value"].ToString());
 								if (rows[i]["count"].ToString().Equals(string.Empty)) {
@@ -305,6 +309,13 @@ namespace CardioLog.Data {
 
 		private static string xmlEscape(string value) {
 			return value == null ? string.Empty : SecurityElement.Escape(value);
+		}
+
+		/// <summary>
+		/// A CSV field: in quotes, its quotes doubled, when it holds a comma, a quote or a line break.
+		/// </summary>
+		internal static string csvField(string value) {
+			return value == null || value.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
 		}
 
 		/// <summary>
