@@ -217,6 +217,35 @@ namespace Tests
 			Assert.Equal("1", rows[4].ChildNodes[1].InnerText);
 		}
 
+		/// <summary>
+		/// A workbook of a chart by the hour over last week and one by rule, both with a rule titled with braces and an
+		/// ampersand, and of a table and a meter whose titles hold an ampersand: each sheet's title and cells as they are,
+		/// the hours as their labels.
+		/// </summary>
+		[Fact]
+		public void ExportWritesTitlesAndCategoriesAsTheyAre()
+		{
+			string title = "Sales & Support {EMEA}", prefs = "<prefs><ctitle>Q&amp;A</ctitle></prefs>";
+			int hourly = NewControl("graph", "<prefs/>", -3, 1, title);
+			int byRule = NewControl("graph", "<prefs/>", -1, 8, title, "Views");
+			int table = NewControl("report", "<prefs/>", -1, 8);
+			int meter = NewControl("meter", "<prefs/>", -2, 0);
+			XmlDocument book = new XmlDocument();
+			book.LoadXml(Post("Export.aspx", "<calls>" + Call(hourly, "FlexChart", "get", prefs) +
+				Call(byRule, "FlexChart", "get", prefs.Replace("</prefs>", "<grouping><option selected='true' value='rule'/></grouping></prefs>")) +
+				Call(table, "Report", "get", prefs) + Call(meter, "Meter", "get", prefs) + "</calls>"));
+			XmlNamespaceManager ns = new XmlNamespaceManager(book.NameTable);
+			ns.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
+			XmlNodeList sheets = book.SelectNodes("//ss:Worksheet/ss:Table", ns);
+			string[] controls = { "graph", "graph", "report", "meter" };
+			for (int i = 0; i < controls.Length; i++)
+				Assert.Equal("Test " + controls[i] + " - Q&A", sheets[i].SelectSingleNode("ss:Row", ns).InnerText);
+			DateTime lastWeek = DateTime.Today.AddDays(-7 - (int)DateTime.Today.DayOfWeek);
+			Assert.Equal(title, sheets[0].SelectNodes("ss:Row", ns)[2].ChildNodes[1].InnerText);
+			Assert.Equal(lastWeek.ToString("yyyyMMdd") + "00", sheets[0].SelectNodes("ss:Row", ns)[3].ChildNodes[0].InnerText);
+			Assert.Equal(title, sheets[1].SelectNodes("ss:Row", ns)[3].ChildNodes[0].InnerText);
+		}
+
 		[Fact]
 		public void DataRequestRecordsItsSqlSessionWhileItRuns()
 		{

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Data;
 using System.Collections;
+using System.Security;
 using System.Text.RegularExpressions;
 using CardioLog.API;
 
@@ -209,8 +210,8 @@ namespace CardioLog.Data
 									{
 										val = Regex.Replace(val, "\\%", "");
 									}
-									// replace &'s
-									row.Append(Regex.Replace(val, "&", "&amp;"));
+									// escape the value for XML
+									row.Append(SecurityElement.Escape(val));
 								} 
 								catch(Exception e1) 
 								{
@@ -281,7 +282,7 @@ namespace CardioLog.Data
 			{
 				row.Append("<Table>\n");
 				row.Append("\t<Row>\n");
-				row.Append("\t\t<Cell ss:MergeAcross='10' ss:StyleID='s30'><Data ss:Type='String'>" + this.FullTitle + "</Data></Cell>\n");
+				row.Append("\t\t<Cell ss:MergeAcross='10' ss:StyleID='s30'><Data ss:Type='String'>" + SecurityElement.Escape(this.FullTitle) + "</Data></Cell>\n");
 				row.Append("\t</Row>\n");
 				row.Append("\t<Row>\n");
 				row.Append("\t\t<Cell ss:StyleID='s33'><Data ss:Type='String'></Data></Cell>\n");

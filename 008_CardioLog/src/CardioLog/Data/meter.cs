@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Security;
 using System.Text;
 using CardioLog.API;
 
@@ -99,7 +100,7 @@ namespace CardioLog.Data {
 					sumType = (((DataSet)this.Datasets[0]).Tables[0].Columns["count"].DataType.FullName.Equals("System.Double"));
 					if (sumType)
 					{
-						response = (Convert.ToDouble(response) + Convert.ToDouble(rows[meter]["count"].ToString())).ToString();
+						response = (Convert.ToDouble(response) + Convert.ToDouble((rows[meter]["count"].ToString().Equals(string.Empty)) ? "0" : rows[meter]["count"].ToString())).ToString();
 					}
 					else 
 					{
@@ -147,7 +148,7 @@ namespace CardioLog.Data {
 				StringBuilder header = new StringBuilder(string.Empty);
 				header.Append("<Table>\n");
 				header.Append("	<Row>\n");
-				header.Append("		<Cell ss:MergeAcross='10' ss:StyleID='s30'><Data ss:Type='String'>"+this.FullTitle+"</Data></Cell>\n");
+				header.Append("		<Cell ss:MergeAcross='10' ss:StyleID='s30'><Data ss:Type='String'>"+SecurityElement.Escape(this.FullTitle)+"</Data></Cell>\n");
 				header.Append("	</Row>\n");
 				this.header = header.ToString();
 			}
