@@ -277,7 +277,7 @@ namespace Tests
 				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parentId, @url, @title, 1)",
 					Util.Param("@id", item[0]), Util.Param("@parentId", item[1]), Util.Param("@url", item[2]), Util.Param("@title", item[3]));
 			GlobalSettings.Set("OMAgent", "TreeUpdated", DateTime.Now.Ticks.ToString());
-			Assert.Equal("HR > Forms\nHR\n", Site.Get("CardioLogLite/Data/getPath.aspx?ids=" + page + "," + site + ",bad"));
+			Assert.Equal("HR > Forms\n\nHR\n", Site.Get("CardioLogLite/Data/getPath.aspx?ids=" + page + ",bad," + site));
 		}
 	}
 }

@@ -27,7 +27,7 @@ namespace CardioLog.Data {
                         path += ancestors[j];
                     }
                     Response.Write(path + "\n");
-                }catch(Exception){}
+                }catch(Exception){ Response.Write("\n"); }
             }
         }
 
