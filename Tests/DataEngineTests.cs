@@ -78,13 +78,15 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A catalogue control of the type with one page-view rule over the window, placed once; returns the instance id.
+		/// A catalogue control of the type with a page-view rule over the window for each title (one "Views" if none is
+		/// given), placed once; returns the instance id.
 		/// </summary>
-		static int NewControl(string type, string prefs, int timeFrame, int timeInterval)
+		static int NewControl(string type, string prefs, int timeFrame, int timeInterval, params string[] rules)
 		{
 			CatalogControl control = CatalogControl.New("Test " + type, 0, 1, type, "Chart", "", prefs, "<prefs/>", false, true);
-			CatalogRule.New("Views", 0, control.Id, 0, 0, 0, 0, "", "<prefs><timeFrame>" + timeFrame + "</timeFrame>" +
-				(timeInterval == 0 ? "" : "<timeInterval>" + timeInterval + "</timeInterval>") + "</prefs>", true);
+			foreach (string rule in rules.Length == 0 ? new[] { "Views" } : rules)
+				CatalogRule.New(rule, 0, control.Id, 0, 0, 0, 0, "", "<prefs><timeFrame>" + timeFrame + "</timeFrame>" +
+					(timeInterval == 0 ? "" : "<timeInterval>" + timeInterval + "</timeInterval>") + "</prefs>", true);
 			return Convert.ToInt32(Util.ExecuteScalar(Util.ConnectionString, CommandType.Text,
 				"INSERT INTO tab_controls_instances (controlId) VALUES (@id); SELECT SCOPE_IDENTITY()", Util.Param("@id", control.Id)));
 		}
@@ -108,10 +110,15 @@ namespace Tests
 
 		static string Sets(XmlDocument doc, int id)
 		{
-			StringBuilder sets = new StringBuilder();
-			foreach (XmlNode set in doc.SelectNodes("//call[@controlId='" + id + "']/data/dataset/set/@value"))
-				sets.Append(set.Value).Append(',');
-			return sets.ToString();
+			return Values(doc, "//call[@controlId='" + id + "']/data/dataset/set/@value");
+		}
+
+		static string Values(XmlDocument doc, string xpath)
+		{
+			StringBuilder values = new StringBuilder();
+			foreach (XmlNode node in doc.SelectNodes(xpath))
+				values.Append(node.Value).Append(',');
+			return values.ToString();
 		}
 
 		static string Expected(int count, params int[] at)
@@ -157,6 +164,28 @@ namespace Tests
 			Assert.Equal(LastHour.ToString(), report.SelectSingleNode("//startTime").InnerText);
 		}
 
+		/// <summary>
+		/// Charts of two rules, one titled with an apostrophe, braces and an ampersand: by rule (the titles are the
+		/// categories) in Chart's and FlexChart's form, and over time (the titles name the series) in Chart's.
+		/// </summary>
+		[Fact]
+		public void ChartsTakeRuleTitlesAsTheyAre()
+		{
+			InsertEvents();
+			string title = "Partners' views {EMEA} & more", byRule = "<prefs><grouping><option selected='true' value='rule'/></grouping></prefs>";
+			int chart = NewControl("graph", byRule, -1, 8, title, "Views");
+			int flexChart = NewControl("graph", byRule, -1, 8, title, "Views");
+			int series = NewControl("graph", "<prefs/>", -1, 8, title, "Views");
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(Post("Data.aspx", "<calls>" + Call(chart, "Chart", "get", "<prefs/>") + Call(flexChart, "FlexChart", "get", "<prefs/>") +
+				Call(series, "Chart", "get", "<prefs/>") + "</calls>"));
+			Assert.Equal(title + ",Views,", Values(doc, "//call[@controlId='" + chart + "']/data/graph/categories/category/@name"));
+			Assert.Equal("3,3,", Values(doc, "//call[@controlId='" + chart + "']/data/graph/dataset/set/@value"));
+			Assert.Equal(title + ",Views,", Values(doc, "//call[@controlId='" + flexChart + "']/data/categories/category/@name"));
+			Assert.Equal("3,3,", Sets(doc, flexChart));
+			Assert.Equal(title + ",Views,", Values(doc, "//call[@controlId='" + series + "']/data/graph/dataset/@seriesname"));
+		}
+
 		[Fact]
 		public void DataFeedSavesPrefsOnceAndPagesTablesPerDataset()
 		{
@@ -186,6 +215,35 @@ namespace Tests
 			Assert.Equal("Start timePage views", rows[2].InnerText);
 			Assert.Equal("2", rows[3].ChildNodes[1].InnerText);
 			Assert.Equal("1", rows[4].ChildNodes[1].InnerText);
+		}
+
+		/// <summary>
+		/// A workbook of a chart by the hour over last week and one by rule, both with a rule titled with braces and an
+		/// ampersand, and of a table and a meter whose titles hold an ampersand: each sheet's title and cells as they are,
+		/// the hours as their labels.
+		/// </summary>
+		[Fact]
+		public void ExportWritesTitlesAndCategoriesAsTheyAre()
+		{
+			string title = "Sales & Support {EMEA}", prefs = "<prefs><ctitle>Q&amp;A</ctitle></prefs>";
+			int hourly = NewControl("graph", "<prefs/>", -3, 1, title);
+			int byRule = NewControl("graph", "<prefs/>", -1, 8, title, "Views");
+			int table = NewControl("report", "<prefs/>", -1, 8);
+			int meter = NewControl("meter", "<prefs/>", -2, 0);
+			XmlDocument book = new XmlDocument();
+			book.LoadXml(Post("Export.aspx", "<calls>" + Call(hourly, "FlexChart", "get", prefs) +
+				Call(byRule, "FlexChart", "get", prefs.Replace("</prefs>", "<grouping><option selected='true' value='rule'/></grouping></prefs>")) +
+				Call(table, "Report", "get", prefs) + Call(meter, "Meter", "get", prefs) + "</calls>"));
+			XmlNamespaceManager ns = new XmlNamespaceManager(book.NameTable);
+			ns.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
+			XmlNodeList sheets = book.SelectNodes("//ss:Worksheet/ss:Table", ns);
+			string[] controls = { "graph", "graph", "report", "meter" };
+			for (int i = 0; i < controls.Length; i++)
+				Assert.Equal("Test " + controls[i] + " - Q&A", sheets[i].SelectSingleNode("ss:Row", ns).InnerText);
+			DateTime lastWeek = DateTime.Today.AddDays(-7 - (int)DateTime.Today.DayOfWeek);
+			Assert.Equal(title, sheets[0].SelectNodes("ss:Row", ns)[2].ChildNodes[1].InnerText);
+			Assert.Equal(lastWeek.ToString("yyyyMMdd") + "00", sheets[0].SelectNodes("ss:Row", ns)[3].ChildNodes[0].InnerText);
+			Assert.Equal(title, sheets[1].SelectNodes("ss:Row", ns)[3].ChildNodes[0].InnerText);
 		}
 
 		[Fact]
@@ -219,7 +277,7 @@ namespace Tests
 				Util.ExecuteNonQuery(Util.ConnectionString, CommandType.Text, "INSERT INTO tab_sharepoint_tree (id, parentId, url, title, entityType) VALUES (@id, @parentId, @url, @title, 1)",
 					Util.Param("@id", item[0]), Util.Param("@parentId", item[1]), Util.Param("@url", item[2]), Util.Param("@title", item[3]));
 			GlobalSettings.Set("OMAgent", "TreeUpdated", DateTime.Now.Ticks.ToString());
-			Assert.Equal("HR > Forms\nHR\n", Site.Get("CardioLogLite/Data/getPath.aspx?ids=" + page + "," + site + ",bad"));
+			Assert.Equal("HR > Forms\n\nHR\n", Site.Get("CardioLogLite/Data/getPath.aspx?ids=" + page + ",bad," + site));
 		}
 	}
 }
