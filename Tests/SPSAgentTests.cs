@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -11,10 +13,32 @@ namespace Tests
 	{
 		const string CollectorAnswer = "<log><status id='0'>OK</status><event id='42'/></log>";
 
+		/// <summary>
+		/// The agent's script (AgentEmbed.aspx, where the tunnel reads its event collector) naming the address as its
+		/// element.EventCollectorPath, until disposed.
+		/// </summary>
+		sealed class AgentCollector : IDisposable
+		{
+			static readonly string Agent = Path.Combine(Site.Repository, "004_SPSAgent", "web", "AgentEmbed.aspx");
+			readonly string m_Saved = File.ReadAllText(Agent);
+
+			public AgentCollector(string url)
+			{
+				File.WriteAllText(Agent, Regex.Replace(m_Saved, "element.EventCollectorPath = \"[^\"]*\"", "element.EventCollectorPath = \"" + url + "\""));
+			}
+
+			public void Dispose()
+			{
+				File.WriteAllText(Agent, m_Saved);
+			}
+		}
+
 		[Fact]
 		public void TunnelForwardsEventsToCollector()
 		{
 			using (Listener collector = new Listener(CollectorAnswer))
+			using (Listener other = new Listener(CollectorAnswer))
+			using (new AgentCollector(collector.Url + "monitor.aspx"))
 			{
 				string events = "<event><t>1</t></event>";
 				string answer = Site.Get("ValvaRo/tunnel.aspx?u=" + WebUtility.UrlEncode(collector.Url + "monitor.aspx") +
@@ -25,17 +49,37 @@ namespace Tests
 
 				string js = Site.Get("ValvaRo/tunnel.aspx?format=JS&u=" + WebUtility.UrlEncode(collector.Url + "monitor.aspx") + "&events=x");
 				Assert.Equal("element.document.currentResponse = {statusId:0, statusText:\"OK\", eventId:42}", js);
+
+				// u naming another server: the events still go to the collector the agent's script names
+				Assert.Equal(CollectorAnswer, Site.Get("ValvaRo/tunnel.aspx?u=" + WebUtility.UrlEncode(other.Url + "monitor.aspx") + "&events=x"));
+				Assert.Empty(other.Queries);
+				Assert.Equal(3, collector.Queries.Count);
 			}
+		}
+
+		/// <summary>
+		/// The collector's text, a Windows path and a second line, reaches the agent's script as the same string.
+		/// </summary>
+		[Fact]
+		public void TunnelWritesCollectorTextAsScriptString()
+		{
+			using (Listener collector = new Listener("<log><status id='-1'><![CDATA[Could not find file \"C:\\Logs\\events.log\".\nLine 2]]></status></log>"))
+			using (new AgentCollector(collector.Url + "monitor.aspx"))
+				Assert.Equal("element.document.currentResponse = {statusId:-1, statusText:\"Could not find file \\\"C:\\\\Logs\\\\events.log\\\".\\nLine 2\"}",
+					Site.Get("ValvaRo/tunnel.aspx?format=JS&u=" + WebUtility.UrlEncode(collector.Url + "monitor.aspx") + "&events=x"));
 		}
 
 		[Fact]
 		public void TunnelStopsCallingCollectorThatDidNotAnswer()
 		{
 			string u = WebUtility.UrlEncode("http://127.0.0.1:1/monitor.aspx");
-			string first = Site.Get("ValvaRo/tunnel.aspx?u=" + u + "&events=x");
-			Assert.StartsWith("<xml><status id='-1'><![CDATA[Error catched in Tunnel: ", first);
-			string second = Site.Get("ValvaRo/tunnel.aspx?u=" + u + "&events=x");
-			Assert.Contains("is not responding, next attempt to connect will be on", second);
+			using (new AgentCollector("http://127.0.0.1:1/monitor.aspx"))
+			{
+				string first = Site.Get("ValvaRo/tunnel.aspx?u=" + u + "&events=x");
+				Assert.StartsWith("<xml><status id='-1'><![CDATA[Error catched in Tunnel: ", first);
+				string second = Site.Get("ValvaRo/tunnel.aspx?u=" + u + "&events=x");
+				Assert.Contains("is not responding, next attempt to connect will be on", second);
+			}
 		}
 
 		[Fact]

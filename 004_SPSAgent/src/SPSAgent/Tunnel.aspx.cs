@@ -12,6 +12,7 @@ using System.Collections;
 using System.IO;
 using System.Xml;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Security.Principal;
 
 namespace SPSAgent
@@ -37,7 +38,8 @@ namespace SPSAgent
 
             DateTime curTime = DateTime.Now;
             DateTime responseTime = DateTime.MaxValue;
-            String serverAddr = (String)Request.Params["u"];
+            // the event collector the agent's script names (the wizard writes it there), which the script passes as u
+            String serverAddr = Regex.Match(File.ReadAllText(Server.MapPath("AgentEmbed.aspx")), "element.EventCollectorPath = \"([^\"]*)\"").Groups[1].Value;
             
             int requestTimeOut = Convert.ToInt32(ConfigurationSettings.AppSettings["requestTimeOut"]);
             long serverResponseTimeOut = Convert.ToInt64(ConfigurationSettings.AppSettings["serverResponseTimeOut"]);
@@ -158,14 +160,14 @@ namespace SPSAgent
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(result);
             String statusId = xmlDoc.SelectSingleNode("//status/@id").Value;
-            String statusText = xmlDoc.SelectSingleNode("//status").InnerText.Replace("\"", "\\\"");
+            String statusText = HttpUtility.JavaScriptStringEncode(xmlDoc.SelectSingleNode("//status").InnerText);
             if (xmlDoc.SelectSingleNode("//event/@id") != null)
                 eventIdStr = xmlDoc.SelectSingleNode("//event/@id").Value;
 
-            String jsMessage = "element.document.currentResponse = {statusId:" + statusId +
+            String jsMessage = "element.document.currentResponse = {statusId:" + Convert.ToInt64(statusId) +
                 ", statusText:\"" + statusText + "\"";
             if (eventIdStr != null)
-                jsMessage += ", eventId:" + eventIdStr;
+                jsMessage += ", eventId:" + Convert.ToInt64(eventIdStr);
 
             jsMessage += "}";
 
