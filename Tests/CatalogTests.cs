@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml;
 using CardioLog.API;
 using Xunit;
+using static Tests.Database;
 
 namespace Tests
 {
@@ -65,6 +66,8 @@ namespace Tests
 			DataRowCollection rules = Catalog.GetControlRules(controlId).Tables[0].Rows;
 			Assert.Equal(new[] { r1 + ":5", r2 + ":6" }, new[] { rules[0]["ruleId"] + ":" + rules[0]["order"], rules[1]["ruleId"] + ":" + rules[1]["order"] });
 			Assert.Contains("Renamed control", Soap(asmx, "GetControlsByRuleId", "id", r2).InnerXml);
+			XmlElement got = Soap(asmx, "GetControl", "id", controlId);
+			Assert.Equal(new object[] { "Renamed control", 2 }, new object[] { Field(got, "Title"), got["Rules", "http://tempuri.org/"].ChildNodes.Count });
 
 			Soap(asmx, "UpdateRule", "id", r2, "title", "R2b", "type", 1, "eventType", 0, "userLogMethod", 1, "entityLogMethod", 1, "entityInfo", "http://x/", "prefs", "%3Cp%2F%3E");
 			CatalogRule rule = new CatalogRule(r2);
@@ -74,6 +77,7 @@ namespace Tests
 			Assert.Equal("0", Field(Soap(asmx, "DeleteRule", "id", r2), "ErrorCode"));
 			Assert.Equal(0, Catalog.GetControlRules(controlId).Tables[0].Rows.Count);
 			Assert.Equal("-1", Field(Soap(asmx, "DeleteRule", "id", r2), "ErrorCode"));
+			Assert.Equal("-1", Field(Soap(asmx, "DeleteRules", "id", r1 + "," + r2), "ErrorCode"));
 
 			Soap(asmx, "MoveToDirectory", "ids", controlId.ToString(), "directoryId", other, "orgDirectoryId", folder.ToString(), "order", 9);
 			Assert.Equal(9, new CatalogControl(controlId, other).Order);
@@ -91,6 +95,17 @@ namespace Tests
 			Assert.Contains("CPU Usage", Soap(asmx, "GetEventTypes").InnerXml);
 			Assert.Equal(3, Soap(asmx, "GetRuleTypes").ChildNodes.Count);
 			Assert.Contains("Top users", Soap(asmx, "GetSpecialReports").InnerXml);
+			DataRowCollection reports = Rows("SELECT specialReportId, description FROM tab_special_reports");
+			Sql("DELETE FROM tab_special_reports");
+			try
+			{
+				Assert.Empty(Soap(asmx, "GetSpecialReports").ChildNodes);
+			}
+			finally
+			{
+				foreach (DataRow report in reports)
+					Sql("INSERT INTO tab_special_reports (specialReportId, description) VALUES (@id, @description)", "@id", report[0], "@description", report[1]);
+			}
 			CatalogControl bad = CatalogControl.New("Bad prefs", 0, 1, "graph", "Chart", "", "<prefs>", "<prefs/>", false, true);
 			try
 			{

@@ -102,6 +102,7 @@ namespace Tests
 		[Fact]
 		public void StatusFeedReportsHandlersAndSources()
 		{
+			MonitoredSources.New(SourceUrl + "/default.aspx?a=1&b=2", "HR home", 1);
 			XmlDocument feed = new XmlDocument();
 			feed.LoadXml(Site.Get("CardioLogAPI/Monitor/Logs/monitor.aspx"));
 			XmlNode maintenance = feed.SelectSingleNode("//service[@id='Maintenance']");
@@ -117,6 +118,7 @@ namespace Tests
 			Assert.Equal("ERROR", source.Attributes["status"].Value);
 			Assert.Equal("2", source.SelectSingleNode("processedEvents/@count").Value);
 			Assert.Contains("processed (2) in the last 24 hours on " + SourceUrl + " is less than the threshold (5)", source.SelectSingleNode("error").InnerText);
+			Assert.NotNull(feed.SelectSingleNode("//source[@url='" + SourceUrl + "/default.aspx?a=1&b=2']"));
 
 			// the web service answers the same document
 			using (WebClient client = new WebClient())

@@ -186,6 +186,26 @@ namespace Tests
 			Assert.Contains("Identity impersonation for the SP2007Tree web application should be set to 'true'", test.SelectSingleNode("/test/errors/error[2]").InnerText);
 			Assert.Null(test.SelectSingleNode("/test/successes"));
 
+			// without those checks (a mode other than test) the page calls the adaptor the settings name, whatever adaptorurl names
+			string seeded = (string)Rows("SELECT url FROM tab_management WHERE componentType = 3")[0]["url"];
+			using (Listener adaptor = new Listener("<test/>"))
+			using (Listener other = new Listener("<test/>"))
+			{
+				Sql("UPDATE tab_management SET url = @url WHERE componentType = 3", "@url", adaptor.Url + "default.aspx");
+				try
+				{
+					test.LoadXml(Site.Get("CardioLogAPI/Monitor/Test/TestSP2007Adaptor.aspx?mode=check&adaptorurl=" + Uri.EscapeDataString(other.Url + "default.aspx") +
+						"&adaptordir=" + Uri.EscapeDataString(Path.Combine(Site.Repository, "009_part", "web")) + "&dbname=SharePoint_Config"));
+					Assert.Equal("The SP2007 adaptor runs successfully.", test.SelectSingleNode("/test/successes/success").InnerText);
+					Assert.Empty(other.Queries);
+					Assert.StartsWith("?mode=test&dbserver=&dbname=SharePoint_Config&", adaptor.Queries[0]);
+				}
+				finally
+				{
+					Sql("UPDATE tab_management SET url = @url WHERE componentType = 3", "@url", seeded);
+				}
+			}
+
 			// the adaptor's set-up page tests through it and shows its errors
 			string page = Site.Get("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx");
 			string tested = PostBack("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx", page, Fields("txtSharePointServerName", Environment.MachineName,

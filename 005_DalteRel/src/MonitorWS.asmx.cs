@@ -185,7 +185,7 @@ public class MonitorWS : System.Web.Services.WebService
 
          processedEvents.Append("<lostEvents count=\"" + count + "\"></lostEvents>");
 
-         source.Append("<source url=\"" + url + "\" status=\"" + status + "\">");
+         source.Append("<source url=\"" + System.Security.SecurityElement.Escape(url) + "\" status=\"" + status + "\">");
 
          if (errorMessage != string.Empty)
             source.Append("<error><![CDATA[" + errorMessage + "]]></error>");
@@ -204,7 +204,7 @@ public class MonitorWS : System.Web.Services.WebService
          if (source.Length > 0)
             source.Remove(0, source.Length);
          
-         source.Append("<source url=\"" + url + "\" status=\"ERROR\">");
+         source.Append("<source url=\"" + System.Security.SecurityElement.Escape(url) + "\" status=\"ERROR\">");
          source.Append("<error><![CDATA[Internal error in getting source events count: " + e.Message + "]]></error>");
          source.Append("</source>");
          

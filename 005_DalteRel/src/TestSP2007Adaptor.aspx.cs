@@ -38,7 +38,7 @@ public partial class Monitor_Test_TestSP2007Adaptor : System.Web.UI.Page
         string serviceAccountName = string.Empty;
 
         //Get input parameters
-        this.adaptorUrl = Server.UrlDecode(Request.Params["adaptorurl"]);
+        this.adaptorUrl = SystemSettings.Management.Get(SystemSettings.Management.ComponentType.SP2007Adaptor)[0].Url;   // the installed adaptor, whose url the callers pass as adaptorurl
         this.adaptorDir = Server.UrlDecode(Request.Params["adaptordir"]);
         this.dbServer = Server.UrlDecode(Request.Params["dbserver"]);
         this.dbName = Server.UrlDecode(Request.Params["dbname"]);

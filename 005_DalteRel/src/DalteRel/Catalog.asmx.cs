@@ -109,7 +109,8 @@ namespace DalteRel
       {
          SpecialReports[] srepTypes = SpecialReports.GetAllSpecialReports();
          FlatSpecialReport[] sreps = new FlatSpecialReport[srepTypes.Length];
-         sreps[0] = new FlatSpecialReport(0, srepTypes.Length.ToString());
+         if (srepTypes.Length > 0)
+            sreps[0] = new FlatSpecialReport(0, srepTypes.Length.ToString());
          for (int j = 0; j < srepTypes.Length; j++)
              sreps[j] = new FlatSpecialReport((int)srepTypes[j].Id, srepTypes[j].Description);
 
@@ -211,7 +212,11 @@ namespace DalteRel
               string[] ids = id.Split(",".ToCharArray());
               for (int j = 0; j < ids.Length; j++)
               {
-                  DeleteRule(Convert.ToInt32(ids[j]));
+                  Status s = DeleteRule(Convert.ToInt32(ids[j]));
+                  if (s.ErrorCode == -1)
+                  {
+                      throw new Exception(s.Reason);
+                  }
               }
               return new Status(0, string.Empty);
           }

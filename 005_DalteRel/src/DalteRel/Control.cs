@@ -35,7 +35,8 @@ namespace DalteRel
 		
 		public Control(int id)
 		{
-			init(id, new DataTable().NewRow());																																																																																																															
+			// by its id alone a control has no place in the directory: parentId, order and hide are 0, as Control() leaves them
+			init(id, new DataTable { Columns = { "parentId", "order", "hide" } }.Rows.Add(0, 0, 0));
 		}
 
 		public Control(int id, DataRow controlRow)
