@@ -174,6 +174,67 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Runs the steps with the adaptor's web.config naming this config database connection, and puts the file back.
+		/// </summary>
+		static void WithConfigDB(string connectionString, Action steps)
+		{
+			string saved = File.ReadAllText(AdaptorConfig);
+			try
+			{
+				File.WriteAllText(AdaptorConfig, Regex.Replace(saved, "(name=\"configDB\" connectionString=\")[^\"]*", "$1" + connectionString));
+				steps();
+			}
+			finally
+			{
+				File.WriteAllText(AdaptorConfig, saved);
+			}
+		}
+
+		[Fact]
+		public void AdaptorPagesKeepTheSavedPasswordOutOfThePage()
+		{
+			// a saved SQL login (its string ends with a semicolon, as one typed by hand may)
+			WithConfigDB("Data Source=127.0.0.1,1433;Initial Catalog=SharePoint_Config;User ID=cardiolog;Password=Sh4rePoint;", () =>
+			{
+				string adaptorPage = Site.Get("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx");
+				Assert.Contains("value=\"SharePoint_Config\"", Regex.Match(adaptorPage, "<input[^>]*TxtSharePointConfigDBName[^>]*>").Value);
+				string page = Site.Get("CardioLogLite/Configuration/Step3.aspx");
+				foreach (string shown in new string[] { adaptorPage, page })
+				{
+					Assert.DoesNotContain("Sh4rePoint", shown);
+					Assert.DoesNotContain("Sh4rePoint", Encoding.UTF8.GetString(Convert.FromBase64String(WebUtility.HtmlDecode(Regex.Match(shown, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value))));
+				}
+
+				// the password field left empty keeps the saved password
+				GlobalSettings.Set("Wizard", "TreeConfigured", "0");
+				string urls = PostBack("CardioLogLite/Configuration/Step3.aspx", page, Fields("txtAdaptorSharePointServerName", Environment.MachineName,
+					"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
+					"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "", "btnNext", "Next"));
+				string confirm = PostBack("CardioLogLite/Configuration/Step3.aspx", urls, Fields("listboxSharePointPublicUrls", "http://portal.example.com", "btnSaveNext", "Save"));
+				Assert.Contains("The portal structure settings were saved successfully!", PostBack("CardioLogLite/Configuration/Step3.aspx", confirm,
+					Fields("listboxSharePointPublicUrls", "http://portal.example.com", "btnConfirmSave", "Save")));
+				XmlDocument config = new XmlDocument();
+				config.Load(AdaptorConfig);
+				Assert.Equal("Password=Sh4rePoint;Persist Security Info=True;User ID=cardiolog;Initial Catalog=SharePoint_Config;Data Source=127.0.0.1,1433",
+					config.SelectSingleNode("//connectionStrings/add[@name='configDB']/@connectionString").Value);
+			});
+		}
+
+		[Fact]
+		public void Step3TriedAgainTestsTheSettingsTyped()
+		{
+			// saved: Windows authentication; the user tries again (Step3.aspx?reload=true) with an SQL login
+			WithConfigDB("Data Source=127.0.0.1,1433;Initial Catalog=SharePoint_Config;Integrated Security=SSPI", () =>
+			{
+				string page = Site.Get("CardioLogLite/Configuration/Step3.aspx?reload=true");
+				string urls = PostBack("CardioLogLite/Configuration/Step3.aspx?reload=true", page, Fields("txtAdaptorSharePointServerName", Environment.MachineName,
+					"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
+					"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "cardiolog", "btnNext", "Next"));
+				Assert.Contains("<option selected=\"selected\" value=\"http://portal.example.com\">http://portal.example.com</option>", urls);
+			});
+		}
+
 		[Fact]
 		public void AdaptorSelfTestAnswersItsChecks()
 		{
@@ -191,7 +252,8 @@ namespace Tests
 			string tested = PostBack("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx", page, Fields("txtSharePointServerName", Environment.MachineName,
 				"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
 				"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "cardiolog", "btnTest", "Test"));
-			Assert.Contains("should be 'Integrated Windows authentication'", tested);
+			Assert.Contains("should be 'Integrated Windows authentication'.</div>", tested);
+			Assert.Contains("<div>Identity impersonation for the SP2007Tree web application should be set to 'true'.</div>", tested);
 		}
 
 		[Fact]

@@ -35,6 +35,13 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
             this.LblWarning.Text = string.Empty;
 
             TxtSharePointConfigDBSqlPassword.Attributes.Add("value", TxtSharePointConfigDBSqlPassword.Text);
+            // an empty password field keeps the saved password, which the page does not send to the browser
+            if (TxtSharePointConfigDBSqlPassword.Text == string.Empty)
+            {
+                object savedPass;
+                new DbConnectionStringBuilder { ConnectionString = new WebConfig(LblAdaptorDirectory.Text + "\\Web.config").GetConnectionStrings()["configDB"] }.TryGetValue("Password", out savedPass);
+                TxtSharePointConfigDBSqlPassword.Text = Convert.ToString(savedPass);
+            }
         }
         else
         {
@@ -229,12 +236,12 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
 
         if (conns["configDB"].Length > 0)
         {
-            string[] strConns = conns["configDB"].Split(SEMICOLON_SEPARATOR);
-            Dictionary<string, string> arrConns = new Dictionary<string, string>();
-            foreach (string str in strConns)
+            DbConnectionStringBuilder strConns = new DbConnectionStringBuilder();
+            strConns.ConnectionString = conns["configDB"];
+            Dictionary<string, string> arrConns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string str in strConns.Keys)
             {
-                string[] conn = str.Split(EQUAL_SEPARATOR);
-                arrConns.Add(conn[0], conn[1]);
+                arrConns.Add(str, strConns[str].ToString());
             }
             this.TxtSharePointConfigDBName.Text = arrConns["Initial Catalog"];
             this.TxtSharePointConfigDBServer.Text = arrConns["Data Source"];
@@ -260,7 +267,6 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
                     {
                         l.Selected = true;
                         TxtSharePointConfigDBSqlAccount.Text = arrConns["User ID"];
-                        TxtSharePointConfigDBSqlPassword.Attributes.Add("value", arrConns["Password"]);
                     }
                     else
                     {
@@ -359,7 +365,7 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
             if (document.SelectSingleNode("//error") != null)
             {
                 StringBuilder strBuilderError = new StringBuilder();
-                XmlNodeList error = document.SelectNodes("//errors");
+                XmlNodeList error = document.SelectNodes("//error");
                 foreach (XmlNode xmlNode in error)
                 {
                     strBuilderError.Append("<div>" + xmlNode.InnerText + "</div>");

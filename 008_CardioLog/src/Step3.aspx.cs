@@ -74,7 +74,7 @@ public class Configuration_Step3 : System.Web.UI.Page
             btnSkip.Style["display"] = "none";
         }
         displayStatusDiv("none");
-        if(Request.Params["reload"] != null && Request.Params["reload"].ToString() == "true")
+        if(!this.IsPostBack && Request.Params["reload"] != null && Request.Params["reload"].ToString() == "true")
         {
             ReloadStep3ConfigureTree();
         }
@@ -206,6 +206,13 @@ public class Configuration_Step3 : System.Web.UI.Page
         if (RadioSharePointConfigDBServerAuthentication.SelectedValue == "sql")
         {
             string pass = TxtSharePointConfigDBSqlPassword.Text != string.Empty ? TxtSharePointConfigDBSqlPassword.Text : this.ViewState["pass"].ToString();
+            // an empty password field keeps the saved password, which the page does not send to the browser
+            if (pass == string.Empty)
+            {
+                object savedPass;
+                new DbConnectionStringBuilder { ConnectionString = new WebConfig(LblAdaptorDirectory.Text + "\\Web.config").GetConnectionStrings()["configDB"] }.TryGetValue("Password", out savedPass);
+                pass = Convert.ToString(savedPass);
+            }
             DbConnectionStringBuilder.AppendKeyValuePair(connString, "Password", pass);
             connString.Append(";Persist Security Info=True;");
             DbConnectionStringBuilder.AppendKeyValuePair(connString, "User ID", TxtSharePointConfigDBSqlAccount.Text);
@@ -379,7 +386,6 @@ public class Configuration_Step3 : System.Web.UI.Page
                 {
                     item.Selected = true;
                     TxtSharePointConfigDBSqlAccount.Text = lstPropsConn["User ID"];
-                    TxtSharePointConfigDBSqlPassword.Attributes.Add("value", lstPropsConn["Password"]);
                 }
                 else
                 {
