@@ -76,6 +76,14 @@ namespace Tests
 			NameValueCollection form = Fields("TxtSharePointServerName", Environment.MachineName, "TxtDomainName", "127.0.0.1", "TxtPort", "8080",
 				"radioAddTrackingCode", "1", "btnNext", "Next");
 
+			// a host name the agent cannot have stops there: no file changes, the error stays
+			NameValueCollection badHost = new NameValueCollection(form);
+			badHost["TxtDomainName"] = "portal server";
+			string refused = PostBack("CardioLogLite/Configuration/Step2.aspx", page, badHost);
+			Assert.Contains("The server name is not a valid host name or IP address.", refused);
+			Assert.DoesNotContain("The tracking code was added succesfully", refused);
+			Assert.Equal(original, File.ReadAllText(Path.Combine(Layouts, "1033", "CORE.JS")));
+
 			string added = PostBack("CardioLogLite/Configuration/Step2.aspx", page, form);
 			Assert.Contains("The tracking code was added succesfully", added);
 			foreach (string lcid in new string[] { "1033", "1036" })

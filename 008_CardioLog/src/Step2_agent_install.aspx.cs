@@ -102,9 +102,9 @@ public class Configuration_Step2 : System.Web.UI.Page
         TxtTrackingCode.Text = "<script  type=\"text/javascript\">" + Environment.NewLine + code + Environment.NewLine + "</script>";
     }
 
-    private void updateDomainName()
+    private bool updateDomainName()
     {
-        if (!Page.IsValid) return;
+        if (!Page.IsValid) return false;
 
         try
         {
@@ -155,14 +155,14 @@ public class Configuration_Step2 : System.Web.UI.Page
 
             showTrackingCode();
 
-            return;
+            return true;
 
         }
         catch (Exception ex)
         {
             displayStatusDiv("error");
             LblError.InnerHtml = ex.Message;
-            return;
+            return false;
         }
     }
 
@@ -179,7 +179,7 @@ public class Configuration_Step2 : System.Web.UI.Page
         {
             case "1":
                 if (!Page.IsValid) return;
-                updateDomainName();
+                if (!updateDomainName()) break;
                 try
                 {
                     StringBuilder sbSuccessMsg = new StringBuilder();
