@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Specialized;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using CardioLog.API;
 using Xunit;
@@ -297,6 +300,73 @@ namespace Tests
 			finally
 			{
 				Sql("DELETE FROM tab_event_log WHERE id = 900000100");
+			}
+		}
+		[Fact]
+		public void Steps4And5ReadALogEntryWithoutSeparatorOrTime()
+		{
+			string log = Path.Combine(GlobalSettings.Get("Maintenance", "LogFilesPath"), "WizardTests.log");
+			File.WriteAllText(log, "Message : Started" + Environment.NewLine);
+			try
+			{
+				foreach (object page in new object[] { new configuration_step4(), new Configuration_Step5() })
+					page.GetType().GetMethod("checkServiceLog", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { "WizardTests.log" });
+			}
+			finally
+			{
+				File.Delete(log);
+			}
+		}
+
+		[Fact]
+		public void Steps4And5EndTheirWaitForARunInTime()
+		{
+			// the service's runs write another log and set no LastRun; the step's log ends with an entry that is no error
+			string scheduler = Util.GetSchedulingServiceName();
+			try
+			{
+				foreach (string[] step in new string[][] { new string[] { "4", "OMAgent" }, new string[] { "5", "Maintenance" } })
+				{
+					Sql("UPDATE tab_handlers SET logFile = 'WizardTests.log' WHERE handlerName = @name", "@name", step[1]);
+					File.WriteAllText(Path.Combine(GlobalSettings.Get("Maintenance", "LogFilesPath"), step[1] + ".log"), "_____________________________________" + Environment.NewLine +
+						"Time    : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine + "Message : Finished" + Environment.NewLine);
+					string answer = Site.Get("CardioLogLite/Configuration/Step" + step[0] + ".aspx");
+					Assert.Contains("parent.showerror(" + step[0] + ", ", answer);
+					Assert.Contains("The service did not finish a run in time.", answer);
+				}
+			}
+			finally
+			{
+				foreach (string handler in new string[] { "OMAgent", "Maintenance" })
+					Sql("UPDATE tab_handlers SET logFile = @log WHERE handlerName = @name", "@log", handler + ".log", "@name", handler);
+				File.Delete(Path.Combine(GlobalSettings.Get("Maintenance", "LogFilesPath"), "WizardTests.log"));
+				Assert.True(CardioLog.API.SystemSettings.WinService.StopService(scheduler));
+				Assert.True(CardioLog.API.SystemSettings.WinService.StartService(scheduler));
+			}
+		}
+
+		[Fact]
+		public void Steps4And5ReportAServiceThatDoesNotStop()
+		{
+			string scheduler = Util.GetSchedulingServiceName();
+			string pid = File.ReadAllText(Path.Combine(Site.Repository, ".run", "scheduler.pid")).Trim();
+			// the service hangs: a stop request reaches it only once the test lets it go on
+			Process.Start("kill", "-STOP " + pid).WaitForExit();
+			try
+			{
+				foreach (object page in new object[] { new configuration_step4(), new Configuration_Step5() })
+				{
+					TargetInvocationException failed = Assert.Throws<TargetInvocationException>(() =>
+						page.GetType().GetMethod("restartService", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { scheduler }));
+					Assert.Contains("The service did not stop.", failed.InnerException.Message);
+				}
+			}
+			finally
+			{
+				Process.Start("kill", "-CONT " + pid).WaitForExit();
+				for (int waited = 0; waited < 30000 && CardioLog.API.SystemSettings.WinService.IsRunning(scheduler); waited += 250)
+					Thread.Sleep(250);
+				Assert.True(CardioLog.API.SystemSettings.WinService.StartService(scheduler));
 			}
 		}
 	}

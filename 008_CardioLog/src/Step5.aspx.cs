@@ -388,6 +388,11 @@ using System.Threading;
                 {
                     result = SystemSettings.WinService.StartService(serviceName);
                 }
+                // A stop or start that does not happen is reported, as the job would never run.
+                if (!stopped || !result)
+                {
+                    throw new ApplicationException("The service did not " + (stopped ? "start." : "stop."));
+                }
             }
             catch(Exception ex)
             {
@@ -419,9 +424,8 @@ using System.Threading;
 			        if(logData != String.Empty)
 			        {
 				        int Index = logData.LastIndexOf(m_LogPrefix);
-				        // LastIndexOf returns -1 when the prefix is absent, which makes Substring
-				        // throw; the log must contain at least one entry.
-				        string Line = logData.Substring(Index);
+				        // LastIndexOf returns -1 when the prefix is absent; such a log is read whole.
+				        string Line = logData.Substring(Math.Max(Index, 0));
 
 				        int locTime = Line.IndexOf(m_LogTime);
 				        int locMessage = Line.IndexOf(m_LogMessage);
@@ -437,7 +441,8 @@ using System.Threading;
 				        // The time lies between the end of the Time label and the start of the
 				        // message label.
 				        int timeLen = locMessage - (locTime + m_LogTime.Length);
-				        string serviceTime = Line.Substring(locTime + m_LogTime.Length, timeLen).Trim();
+				        // an entry without the time label before its message has no time
+				        string serviceTime = (locTime == -1 || timeLen < 0) ? string.Empty : Line.Substring(locTime + m_LogTime.Length, timeLen).Trim();
 				        // Uses the Message label length for both labels; the two labels have the
 				        // same length, so this works for error entries too.
 				        serviceError = Line.Substring(locMessage + m_LogMessage.Length);
@@ -488,13 +493,18 @@ using System.Threading;
 	        try
 	        {
 		        bool isFinished = CheckServiceLastRun(serviceComponentName);
-		        // Polls every two seconds with no time limit; it ends only when LastRun is set or
-		        // the service log reports an error.
+		        // Polls every two seconds; it ends when LastRun is set or the service log reports an
+		        // error, and fails a minute before the request's time (executionTimeout) is up, which
+		        // the restart that follows may take (a stop and a start).
 		        while(!isFinished)
 		        {
 			        checkServiceLog(serviceComponentName + ".log");
 			        isFinished = CheckServiceLastRun(serviceComponentName);
 			        System.Threading.Thread.Sleep(2000);
+			        if(!isFinished && DateTime.Now.AddMinutes(1) > Context.Timestamp.AddSeconds(Server.ScriptTimeout))
+			        {
+				        throw new ApplicationException("The service did not finish a run in time.");
+			        }
 		        }
 	        }
 	        catch(Exception ex)

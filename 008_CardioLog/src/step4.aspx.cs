@@ -45,7 +45,7 @@ public partial class configuration_step4 : System.Web.UI.Page
             {
                 // A request with done=true only shows the status tree. Any other first request
                 // runs the whole reschedule-and-restart sequence on the request thread, and the
-                // request does not finish until the service has reported a run.
+                // request does not finish until the service has reported a run or its time is up.
                 if (Request.Params["done"] != null && Request.Params["done"].ToString() == "true")
                 {
                     done();
@@ -218,6 +218,10 @@ public partial class configuration_step4 : System.Web.UI.Page
             {
                 bRestart = WinService.StartService(serviceName);
             }	
+            if (bStarted == false || bRestart == false)
+            {
+                throw new System.ApplicationException("The service did not " + (bStarted ? "start." : "stop."));
+            }
         }
         catch (System.Exception ex)
         {
@@ -312,7 +316,8 @@ public partial class configuration_step4 : System.Web.UI.Page
                 if (fullContents != String.Empty)
                 {
                     int startPos = fullContents.LastIndexOf(this.m_LogPrefix);
-                    string tempStr = fullContents.Substring(startPos);
+                    // a log without the separator line is read whole
+                    string tempStr = fullContents.Substring(Math.Max(startPos, 0));
 
                     int timePos = tempStr.IndexOf(this.m_LogTime);
                     int msgPos = tempStr.IndexOf(this.m_LogMessage);
@@ -324,7 +329,8 @@ public partial class configuration_step4 : System.Web.UI.Page
                     }
 
                     int msgContLen = (msgPos - (timePos + m_LogTime.Length));
-                    string logTimeString = tempStr.Substring(timePos + m_LogTime.Length, msgContLen).Trim();
+                    // an entry without the time label before its message has no time
+                    string logTimeString = (timePos == -1 || msgContLen < 0) ? string.Empty : tempStr.Substring(timePos + m_LogTime.Length, msgContLen).Trim();
 
                     // The offset uses m_LogMessage.Length even when msgPos points to "Error   : ".
                     // Both labels are 10 characters, so the text after either label is taken.
@@ -369,8 +375,9 @@ public partial class configuration_step4 : System.Web.UI.Page
     }
 
     /// <summary>
-    /// Polls every 2 seconds with no time limit. The loop ends only when a new LastRun appears or
-    /// the component log's last entry is an error, which is thrown.
+    /// Polls every 2 seconds. The loop ends when a new LastRun appears or the component log's last
+    /// entry is an error, which is thrown, and fails a minute before the request's time
+    /// (executionTimeout) is up, which the restart that follows may take (a stop and a start).
     /// </summary>
     private void CheckServiceComponentStatus(String serviceComponentName, DateTime startDate)
     {
@@ -383,6 +390,10 @@ public partial class configuration_step4 : System.Web.UI.Page
                 checkServiceLog(serviceComponentName + ".log");
 			    bDone = CheckServiceLastRun(serviceComponentName, startDate);
 			    Thread.Sleep(2000);
+                if (bDone == false && DateTime.Now.AddMinutes(1) > Context.Timestamp.AddSeconds(Server.ScriptTimeout))
+                {
+                    throw new ApplicationException("The service did not finish a run in time.");
+                }
 		    }
 	    }
 		    catch(Exception e)
