@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Specialized;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using CardioLog.API;
 using Xunit;
@@ -75,6 +78,14 @@ namespace Tests
 			Assert.Contains("value=\"" + Environment.MachineName + "\"", Regex.Match(page, "<input[^>]*TxtSharePointServerName[^>]*>").Value);
 			NameValueCollection form = Fields("TxtSharePointServerName", Environment.MachineName, "TxtDomainName", "127.0.0.1", "TxtPort", "8080",
 				"radioAddTrackingCode", "1", "btnNext", "Next");
+
+			// a host name the agent cannot have stops there: no file changes, the error stays
+			NameValueCollection badHost = new NameValueCollection(form);
+			badHost["TxtDomainName"] = "portal server";
+			string refused = PostBack("CardioLogLite/Configuration/Step2.aspx", page, badHost);
+			Assert.Contains("The server name is not a valid host name or IP address.", refused);
+			Assert.DoesNotContain("The tracking code was added succesfully", refused);
+			Assert.Equal(original, File.ReadAllText(Path.Combine(Layouts, "1033", "CORE.JS")));
 
 			string added = PostBack("CardioLogLite/Configuration/Step2.aspx", page, form);
 			Assert.Contains("The tracking code was added succesfully", added);
@@ -174,6 +185,67 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Runs the steps with the adaptor's web.config naming this config database connection, and puts the file back.
+		/// </summary>
+		static void WithConfigDB(string connectionString, Action steps)
+		{
+			string saved = File.ReadAllText(AdaptorConfig);
+			try
+			{
+				File.WriteAllText(AdaptorConfig, Regex.Replace(saved, "(name=\"configDB\" connectionString=\")[^\"]*", "$1" + connectionString));
+				steps();
+			}
+			finally
+			{
+				File.WriteAllText(AdaptorConfig, saved);
+			}
+		}
+
+		[Fact]
+		public void AdaptorPagesKeepTheSavedPasswordOutOfThePage()
+		{
+			// a saved SQL login (its string ends with a semicolon, as one typed by hand may)
+			WithConfigDB("Data Source=127.0.0.1,1433;Initial Catalog=SharePoint_Config;User ID=cardiolog;Password=Sh4rePoint;", () =>
+			{
+				string adaptorPage = Site.Get("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx");
+				Assert.Contains("value=\"SharePoint_Config\"", Regex.Match(adaptorPage, "<input[^>]*TxtSharePointConfigDBName[^>]*>").Value);
+				string page = Site.Get("CardioLogLite/Configuration/Step3.aspx");
+				foreach (string shown in new string[] { adaptorPage, page })
+				{
+					Assert.DoesNotContain("Sh4rePoint", shown);
+					Assert.DoesNotContain("Sh4rePoint", Encoding.UTF8.GetString(Convert.FromBase64String(WebUtility.HtmlDecode(Regex.Match(shown, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value))));
+				}
+
+				// the password field left empty keeps the saved password
+				GlobalSettings.Set("Wizard", "TreeConfigured", "0");
+				string urls = PostBack("CardioLogLite/Configuration/Step3.aspx", page, Fields("txtAdaptorSharePointServerName", Environment.MachineName,
+					"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
+					"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "", "btnNext", "Next"));
+				string confirm = PostBack("CardioLogLite/Configuration/Step3.aspx", urls, Fields("listboxSharePointPublicUrls", "http://portal.example.com", "btnSaveNext", "Save"));
+				Assert.Contains("The portal structure settings were saved successfully!", PostBack("CardioLogLite/Configuration/Step3.aspx", confirm,
+					Fields("listboxSharePointPublicUrls", "http://portal.example.com", "btnConfirmSave", "Save")));
+				XmlDocument config = new XmlDocument();
+				config.Load(AdaptorConfig);
+				Assert.Equal("Password=Sh4rePoint;Persist Security Info=True;User ID=cardiolog;Initial Catalog=SharePoint_Config;Data Source=127.0.0.1,1433",
+					config.SelectSingleNode("//connectionStrings/add[@name='configDB']/@connectionString").Value);
+			});
+		}
+
+		[Fact]
+		public void Step3TriedAgainTestsTheSettingsTyped()
+		{
+			// saved: Windows authentication; the user tries again (Step3.aspx?reload=true) with an SQL login
+			WithConfigDB("Data Source=127.0.0.1,1433;Initial Catalog=SharePoint_Config;Integrated Security=SSPI", () =>
+			{
+				string page = Site.Get("CardioLogLite/Configuration/Step3.aspx?reload=true");
+				string urls = PostBack("CardioLogLite/Configuration/Step3.aspx?reload=true", page, Fields("txtAdaptorSharePointServerName", Environment.MachineName,
+					"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
+					"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "cardiolog", "btnNext", "Next"));
+				Assert.Contains("<option selected=\"selected\" value=\"http://portal.example.com\">http://portal.example.com</option>", urls);
+			});
+		}
+
 		[Fact]
 		public void AdaptorSelfTestAnswersItsChecks()
 		{
@@ -211,7 +283,8 @@ namespace Tests
 			string tested = PostBack("CardioLogLite/Management/Adaptors/SP2007Adaptor.aspx", page, Fields("txtSharePointServerName", Environment.MachineName,
 				"TxtSharePointConfigDBServer", "127.0.0.1,1433", "TxtSharePointConfigDBName", "SharePoint_Config", "RadioSharePointConfigDBServerAuthentication", "sql",
 				"TxtSharePointConfigDBSqlAccount", "cardiolog", "TxtSharePointConfigDBSqlPassword", "cardiolog", "btnTest", "Test"));
-			Assert.Contains("should be 'Integrated Windows authentication'", tested);
+			Assert.Contains("should be 'Integrated Windows authentication'.</div>", tested);
+			Assert.Contains("<div>Identity impersonation for the SP2007Tree web application should be set to 'true'.</div>", tested);
 		}
 
 		[Fact]
@@ -247,6 +320,73 @@ namespace Tests
 			finally
 			{
 				Sql("DELETE FROM tab_event_log WHERE id = 900000100");
+			}
+		}
+		[Fact]
+		public void Steps4And5ReadALogEntryWithoutSeparatorOrTime()
+		{
+			string log = Path.Combine(GlobalSettings.Get("Maintenance", "LogFilesPath"), "WizardTests.log");
+			File.WriteAllText(log, "Message : Started" + Environment.NewLine);
+			try
+			{
+				foreach (object page in new object[] { new configuration_step4(), new Configuration_Step5() })
+					page.GetType().GetMethod("checkServiceLog", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { "WizardTests.log" });
+			}
+			finally
+			{
+				File.Delete(log);
+			}
+		}
+
+		[Fact]
+		public void Steps4And5EndTheirWaitForARunInTime()
+		{
+			// the service's runs write another log and set no LastRun; the step's log ends with an entry that is no error
+			string scheduler = Util.GetSchedulingServiceName();
+			try
+			{
+				foreach (string[] step in new string[][] { new string[] { "4", "OMAgent" }, new string[] { "5", "Maintenance" } })
+				{
+					Sql("UPDATE tab_handlers SET logFile = 'WizardTests.log' WHERE handlerName = @name", "@name", step[1]);
+					File.WriteAllText(Path.Combine(GlobalSettings.Get("Maintenance", "LogFilesPath"), step[1] + ".log"), "_____________________________________" + Environment.NewLine +
+						"Time    : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine + "Message : Finished" + Environment.NewLine);
+					string answer = Site.Get("CardioLogLite/Configuration/Step" + step[0] + ".aspx");
+					Assert.Contains("parent.showerror(" + step[0] + ", ", answer);
+					Assert.Contains("The service did not finish a run in time.", answer);
+				}
+			}
+			finally
+			{
+				foreach (string handler in new string[] { "OMAgent", "Maintenance" })
+					Sql("UPDATE tab_handlers SET logFile = @log WHERE handlerName = @name", "@log", handler + ".log", "@name", handler);
+				File.Delete(Path.Combine(GlobalSettings.Get("Maintenance", "LogFilesPath"), "WizardTests.log"));
+				Assert.True(CardioLog.API.SystemSettings.WinService.StopService(scheduler));
+				Assert.True(CardioLog.API.SystemSettings.WinService.StartService(scheduler));
+			}
+		}
+
+		[Fact]
+		public void Steps4And5ReportAServiceThatDoesNotStop()
+		{
+			string scheduler = Util.GetSchedulingServiceName();
+			string pid = File.ReadAllText(Path.Combine(Site.Repository, ".run", "scheduler.pid")).Trim();
+			// the service hangs: a stop request reaches it only once the test lets it go on
+			Process.Start("kill", "-STOP " + pid).WaitForExit();
+			try
+			{
+				foreach (object page in new object[] { new configuration_step4(), new Configuration_Step5() })
+				{
+					TargetInvocationException failed = Assert.Throws<TargetInvocationException>(() =>
+						page.GetType().GetMethod("restartService", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { scheduler }));
+					Assert.Contains("The service did not stop.", failed.InnerException.Message);
+				}
+			}
+			finally
+			{
+				Process.Start("kill", "-CONT " + pid).WaitForExit();
+				for (int waited = 0; waited < 30000 && CardioLog.API.SystemSettings.WinService.IsRunning(scheduler); waited += 250)
+					Thread.Sleep(250);
+				Assert.True(CardioLog.API.SystemSettings.WinService.StartService(scheduler));
 			}
 		}
 	}
