@@ -38,9 +38,7 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
             // an empty password field keeps the saved password, which the page does not send to the browser
             if (TxtSharePointConfigDBSqlPassword.Text == string.Empty)
             {
-                object savedPass;
-                new DbConnectionStringBuilder { ConnectionString = new WebConfig(LblAdaptorDirectory.Text + "\\Web.config").GetConnectionStrings()["configDB"] }.TryGetValue("Password", out savedPass);
-                TxtSharePointConfigDBSqlPassword.Text = Convert.ToString(savedPass);
+                TxtSharePointConfigDBSqlPassword.Text = new WebConfig(LblAdaptorDirectory.Text + "\\Web.config").GetConnectionStringValue("configDB", "Password");
             }
         }
         else

@@ -209,9 +209,7 @@ public class Configuration_Step3 : System.Web.UI.Page
             // an empty password field keeps the saved password, which the page does not send to the browser
             if (pass == string.Empty)
             {
-                object savedPass;
-                new DbConnectionStringBuilder { ConnectionString = new WebConfig(LblAdaptorDirectory.Text + "\\Web.config").GetConnectionStrings()["configDB"] }.TryGetValue("Password", out savedPass);
-                pass = Convert.ToString(savedPass);
+                pass = new WebConfig(LblAdaptorDirectory.Text + "\\Web.config").GetConnectionStringValue("configDB", "Password");
             }
             DbConnectionStringBuilder.AppendKeyValuePair(connString, "Password", pass);
             connString.Append(";Persist Security Info=True;");

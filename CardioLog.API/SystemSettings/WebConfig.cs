@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
 using System.Xml;
 
@@ -69,6 +70,16 @@ namespace CardioLog.API.SystemSettings
 		public Dictionary<string, string> GetConnectionStrings()
 		{
 			return Get("connectionStrings", "name", "connectionString");
+		}
+
+		/// <summary>
+		/// One value (e.g. Password) of one of the file's connection strings, or an empty string.
+		/// </summary>
+		public string GetConnectionStringValue(string name, string key)
+		{
+			object value;
+			new DbConnectionStringBuilder { ConnectionString = GetConnectionStrings()[name] }.TryGetValue(key, out value);
+			return Convert.ToString(value);
 		}
 
 		/// <summary>

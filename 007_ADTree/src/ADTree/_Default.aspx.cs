@@ -95,11 +95,11 @@ namespace ADTree
                     try
                     {
                         Test(connStr, userDomain, userName, userPassword);
-                        Response.Write("<log><status id='0'><![CDATA[Test connection for " + connStr.Replace("]]>", "]]]]><![CDATA[>") + " finished successfully.]]></status></log>");
+                        Response.Write("<log><status id='0'><![CDATA[Test connection for " + cdata(connStr) + " finished successfully.]]></status></log>");
                     }
                     catch (Exception ex)
                     { 
-                        Response.Write("<log><status id='-1'><![CDATA[" + ex.Message.Replace("]]>", "]]]]><![CDATA[>") + "]]></status></log>");
+                        Response.Write("<log><status id='-1'><![CDATA[" + cdata(ex.Message) + "]]></status></log>");
                     }
                 }
                 else
@@ -125,7 +125,7 @@ namespace ADTree
                     xml_writer = null;
                 }
                 Response.Clear();
-                Response.Write("<log><status id='-1'><![CDATA[" + ex.Message.Replace("]]>", "]]]]><![CDATA[>") + "]]></status></log>");
+                Response.Write("<log><status id='-1'><![CDATA[" + cdata(ex.Message) + "]]></status></log>");
             }
             finally
             {
@@ -319,6 +319,12 @@ namespace ADTree
                 }
             }
             return escaped.ToString();
+        }
+
+        // text for a CDATA section: a "]]>" in it is split across two sections
+        private static string cdata(string text)
+        {
+            return text.Replace("]]>", "]]]]><![CDATA[>");
         }
         private string GetDomainName(string connStr, string domainName, string userName,
                                 string password)
