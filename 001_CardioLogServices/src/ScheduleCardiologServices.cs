@@ -385,14 +385,14 @@ namespace CardioLog.Services
 					return Convert.ToInt64(Math.Max((nextDayTime - currentDate).TotalMilliseconds, 0));
 				//	every week on Sunday Midnight plus miliseconds
 				case TimerType.Weekly:
-					DateTime nexWeekTime = currentDate.AddDays(7);
-					nexWeekTime = nexWeekTime.Date;
+					DateTime nextWeekTime = currentDate.AddDays(7);
+					nextWeekTime = nextWeekTime.Date;
 					// Steps back to the Sunday on or before the date a week ahead, so the run
 					// falls 1 to 7 days out. From a Wednesday, +7 days is next Wednesday, minus 3
 					// is the coming Sunday. From a Sunday, the result is the following Sunday.
-					nexWeekTime = nexWeekTime.AddDays(-1 * (int)nexWeekTime.DayOfWeek).Date;
-					nexWeekTime = nexWeekTime.AddMilliseconds(miliseconds);
-					return Convert.ToInt64(Math.Max((nexWeekTime - currentDate).TotalMilliseconds, 0));
+					nextWeekTime = nextWeekTime.AddDays(-1 * (int)nextWeekTime.DayOfWeek).Date;
+					nextWeekTime = nextWeekTime.AddMilliseconds(miliseconds);
+					return Convert.ToInt64(Math.Max((nextWeekTime - currentDate).TotalMilliseconds, 0));
 				//	every month on first day Midnight plus miliseconds
 				case TimerType.Monthly:
 					DateTime nextMonthTime = currentDate.AddMonths(1);
