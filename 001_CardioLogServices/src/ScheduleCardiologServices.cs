@@ -297,13 +297,13 @@ namespace CardioLog.Services
 				{
 					Handlers handler = new Handlers(handlerInstance.HandlerId);
 
-					object handlerType = Activator.CreateInstanceFrom(handler.HandlerDLLName, handler.ClassName).Unwrap();
+					object handlerObject = Activator.CreateInstanceFrom(handler.HandlerDLLName, handler.ClassName).Unwrap();
 
-					if (handlerType is Handler)
+					if (handlerObject is Handler)
 					{
-						m_HandlersList[i] = (Handler) handlerType;
+						m_HandlersList[i] = (Handler) handlerObject;
 
-						if (handlerType != null && handlerType is Handler)
+						if (handlerObject != null && handlerObject is Handler)
 						{
 							m_HandlersList[i].InitParameters(handler.Parameters);
 							m_HandlersList[i].InstanceId = handlerInstance.Id;
@@ -313,7 +313,7 @@ namespace CardioLog.Services
 							m_HandlersList[i].HandlerTimerType = (TimerType) handlerInstance.ScheduleType;
 							m_HandlersList[i].TimerMiliseconds = handlerInstance.Miliseconds;
 							// The handler itself is passed as the timer state; the timer is made last, as an Interval timer runs it at once.
-							m_HandlersList[i].HandlerTimer = CreateNewTimer(handlerInstance.ScheduleType, handlerInstance.Miliseconds, new TimerCallback(((Handler)handlerType).TimerElapsed), handlerType);
+							m_HandlersList[i].HandlerTimer = CreateNewTimer(handlerInstance.ScheduleType, handlerInstance.Miliseconds, new TimerCallback(((Handler)handlerObject).TimerElapsed), handlerObject);
 						}
 
 						i++;
