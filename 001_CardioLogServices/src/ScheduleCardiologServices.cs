@@ -137,22 +137,22 @@ namespace CardioLog.Services
 			{
 				if (ConfigurationSettings.AppSettings["SMTPMailServer"]!=null)
 				{
-					m_SMTPMailServer = ConfigurationSettings.AppSettings["SMTPMailServer"].ToString();
+					m_SMTPMailServer = ConfigurationSettings.AppSettings["SMTPMailServer"];
 				}
 
 				if (ConfigurationSettings.AppSettings["SMTPUser"]!=null)
 				{
-					m_SMTPUser = ConfigurationSettings.AppSettings["SMTPUser"].ToString();
+					m_SMTPUser = ConfigurationSettings.AppSettings["SMTPUser"];
 				}
 
 				if (ConfigurationSettings.AppSettings["SMTPPassword"]!=null)
 				{
-					m_SMTPPassword = ConfigurationSettings.AppSettings["SMTPPassword"].ToString();
+					m_SMTPPassword = ConfigurationSettings.AppSettings["SMTPPassword"];
 				}
 
 				if (ConfigurationSettings.AppSettings["SMTPRecipients"]!=null)
 				{
-					m_SMTPRecipients = ConfigurationSettings.AppSettings["SMTPRecipients"].ToString();
+					m_SMTPRecipients = ConfigurationSettings.AppSettings["SMTPRecipients"];
 				}
 
 				string configFile = path + @"\Settings.config";
