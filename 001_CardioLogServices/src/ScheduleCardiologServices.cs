@@ -308,7 +308,7 @@ namespace CardioLog.Services
 							m_HandlersList[i].InitParameters(handler.Parameters);
 							m_HandlersList[i].InstanceId = handlerInstance.Id;
 							m_HandlersList[i].ServiceId = handlerInstance.HandlerId;
-							m_HandlersList[i].LogService = (IService) this;
+							m_HandlersList[i].LogService = this;
 							m_HandlersList[i].LogFileFullPath = Path.Combine(m_LogFilesDirectory, handler.LogFile);
 							m_HandlersList[i].HandlerTimerType = (TimerType) handlerInstance.ScheduleType;
 							m_HandlersList[i].TimerMiliseconds = handlerInstance.Miliseconds;
