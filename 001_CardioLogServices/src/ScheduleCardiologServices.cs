@@ -349,9 +349,7 @@ namespace CardioLog.Services
 			// EveryDay and 3600000, the first run is at 01:00 and then every hour after that.
 			period = miliseconds;
 
-			System.Threading.Timer newTimer = new System.Threading.Timer(activateMethod, handler, nextTimerInterval, period);
-			
-			return newTimer;
+			return new System.Threading.Timer(activateMethod, handler, nextTimerInterval, period);
 		}
 
 		/// <summary>
