@@ -346,7 +346,7 @@ namespace CardioLog.Services
 			nextTimerInterval = ((Handler) handler).TimerWait(CalculateNextTimeInterval(schType, miliseconds));
 
 			// The same value is both the offset past the boundary and the repeat period. With
-			// EveryDay and 3600000, the first run is at 01:00 and then every hour after that.
+			// Daily and 3600000, the first run is at 01:00 and then every hour after that.
 			period = miliseconds;
 
 			return new System.Threading.Timer(activateMethod, handler, nextTimerInterval, period);
