@@ -324,7 +324,7 @@ namespace CardioLog.Services
 					// A missing cardiologServices node or status attribute throws here and ends
 					// the run through the outer catch.
 					XmlNode xmlServices = xmlRoot.SelectSingleNode("cardiologServices");
-					string cardioLogDiagnosticsServiceStatus = xmlServices.Attributes["status"].Value.ToString();
+					string cardioLogDiagnosticsServiceStatus = xmlServices.Attributes["status"].Value;
 					if (cardioLogDiagnosticsServiceStatus!="OK")
 					{
 						XmlNode xmlNodeCardioLogDiagnosticsServiceErr = xmlServices.SelectSingleNode("error");
@@ -389,7 +389,7 @@ namespace CardioLog.Services
 					// is absent, the cardiologServices error is reported instead.
 					if (xmlNodeAllEvents!=null)
 					{
-						string allEventsStatus = xmlNodeAllEvents.Attributes["status"].Value.ToString();
+						string allEventsStatus = xmlNodeAllEvents.Attributes["status"].Value;
 						if (allEventsStatus!="OK")
 						{
 							XmlNode xmlNodeAllEventsErr = xmlNodeAllEvents.SelectSingleNode("error");
@@ -397,9 +397,9 @@ namespace CardioLog.Services
 							{
 								// All three count nodes are required once the aggregate source
 								// reports an error.
-								string processedCount = xmlNodeAllEvents.SelectSingleNode("processedEvents").Attributes["count"].Value.ToString();
-								string tempCount = xmlNodeAllEvents.SelectSingleNode("tempEvents").Attributes["count"].Value.ToString();
-								string lostCount = xmlNodeAllEvents.SelectSingleNode("lostEvents").Attributes["count"].Value.ToString();
+								string processedCount = xmlNodeAllEvents.SelectSingleNode("processedEvents").Attributes["count"].Value;
+								string tempCount = xmlNodeAllEvents.SelectSingleNode("tempEvents").Attributes["count"].Value;
+								string lostCount = xmlNodeAllEvents.SelectSingleNode("lostEvents").Attributes["count"].Value;
 
 								// Create a custom email message            
 								bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>");
@@ -433,7 +433,7 @@ namespace CardioLog.Services
 					foreach (MonitoredSources monitoredSource in all)
 					{
 						XmlNode xmlNodeMonitored = xmlRoot.SelectSingleNode("//source[@url=\"" + monitoredSource.Url + "\"]");
-						string status = xmlNodeMonitored.Attributes["status"].Value.ToString();
+						string status = xmlNodeMonitored.Attributes["status"].Value;
 						if (status!="OK")
 						{
 							XmlNode xmlNodeErr = xmlNodeMonitored.SelectSingleNode("error");
