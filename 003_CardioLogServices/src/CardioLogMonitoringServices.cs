@@ -324,18 +324,18 @@ namespace CardioLog.Services
 					// A missing cardiologServices node or status attribute throws here and ends
 					// the run through the outer catch.
 					XmlNode xmlServices = xmlRoot.SelectSingleNode("cardiologServices");
-					string cardioLogDiagnosticsServiceStatus = xmlServices.Attributes["status"].Value;
-					if (cardioLogDiagnosticsServiceStatus!="OK")
+					string cardioLogServicesStatus = xmlServices.Attributes["status"].Value;
+					if (cardioLogServicesStatus!="OK")
 					{
-						XmlNode xmlNodeCardioLogDiagnosticsServiceErr = xmlServices.SelectSingleNode("error");
+						XmlNode xmlNodeServiceErr = xmlServices.SelectSingleNode("error");
 						// Component errors are examined only when the overall status is not OK and
 						// an error element is present.
-						if (xmlNodeCardioLogDiagnosticsServiceErr!=null)
+						if (xmlNodeServiceErr!=null)
 						{
 							// Create a custom email message
-							bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>" + xmlNodeCardioLogDiagnosticsServiceErr.InnerText + "<br />");
+							bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>" + xmlNodeServiceErr.InnerText + "<br />");
 							bodyAlertSites.Append("--------------------</div/><br/>");
-							messageAlertSites.AppendLine(xmlNodeCardioLogDiagnosticsServiceErr.InnerText);
+							messageAlertSites.AppendLine(xmlNodeServiceErr.InnerText);
 						
 							// Check the services component
 							HandlersInstances [] myHandlerInstances = HandlersInstances.All();
@@ -349,12 +349,12 @@ namespace CardioLog.Services
 
 								if(xmlNodeService!=null)
 								{
-									xmlNodeCardioLogDiagnosticsServiceErr = xmlNodeService.SelectSingleNode("error");
-									if (xmlNodeCardioLogDiagnosticsServiceErr!=null)
+									xmlNodeServiceErr = xmlNodeService.SelectSingleNode("error");
+									if (xmlNodeServiceErr!=null)
 									{
-										bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>Service component '" + serviceFriendlyName + "' failed with error message: <br /><i>" + xmlNodeCardioLogDiagnosticsServiceErr.InnerText + "</i><br/>");
+										bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>Service component '" + serviceFriendlyName + "' failed with error message: <br /><i>" + xmlNodeServiceErr.InnerText + "</i><br/>");
 										bodyAlertSites.Append("--------------------</div/><br/>");
-										messageAlertSites.AppendLine("Service component " + serviceFriendlyName + " failed with error message: " + xmlNodeCardioLogDiagnosticsServiceErr.InnerText);
+										messageAlertSites.AppendLine("Service component " + serviceFriendlyName + " failed with error message: " + xmlNodeServiceErr.InnerText);
 									}
 								}
 							}
