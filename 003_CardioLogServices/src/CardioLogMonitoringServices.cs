@@ -184,10 +184,10 @@ namespace CardioLog.Services
 					if(m_SMTPRecipients==null || m_SMTPRecipients=="")
 						throw new ApplicationException("SMTP administrator e-mail address is not configured");
 
-					string tString = HandlersParams.Get(schedulerHandlerID, "webRequestTimeout");
+					string timeoutValue = HandlersParams.Get(schedulerHandlerID, "webRequestTimeout");
 					// A missing value falls back to 14400000 ms (4 hours). An empty string makes
 					// Convert.ToInt32 throw, which aborts start-up.
-					m_Timeout = Convert.ToInt32(tString==null ? "14400000" : tString);
+					m_Timeout = Convert.ToInt32(timeoutValue==null ? "14400000" : timeoutValue);
 	
 					// App settings replace the defaults only when present and non-empty.
 					if (System.Configuration.ConfigurationSettings.AppSettings["scheduleType"]!=null && System.Configuration.ConfigurationSettings.AppSettings["scheduleType"]!="")
