@@ -583,16 +583,14 @@ namespace CardioLog.Services
 					DateTime nextHourlyTime = nowTime.AddHours(1);					
 					nextHourlyTime = new DateTime(nextHourlyTime.Year, nextHourlyTime.Month, nextHourlyTime.Day, nextHourlyTime.Hour, 0, 0, 0);
 					nextHourlyTime = nextHourlyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts1=nextHourlyTime-nowTime;
 					 // Clamped so a negative due time, which Timer rejects apart from -1, is never
 					 // returned.
-					 return Convert.ToInt64(Math.Max(ts1.TotalMilliseconds, 0));
+					 return Convert.ToInt64(Math.Max((nextHourlyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Daily:
 					DateTime nextDailyTime = nowTime.AddDays(1);
 					nextDailyTime = nextDailyTime.Date;
 					nextDailyTime = nextDailyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts2=nextDailyTime-nowTime;
-					return Convert.ToInt64(Math.Max(ts2.TotalMilliseconds, 0));
+					return Convert.ToInt64(Math.Max((nextDailyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Weekly:
 					DateTime nextWeeklyTime = nowTime.AddDays(7);
 					// Seven days ahead, then back to that week's Sunday, since DayOfWeek counts
@@ -600,16 +598,14 @@ namespace CardioLog.Services
 					// Sunday it is 7 days later.
 					nextWeeklyTime = nextWeeklyTime.Date.AddDays(-1 * (int) nextWeeklyTime.DayOfWeek).Date;
 					nextWeeklyTime = nextWeeklyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts3=nextWeeklyTime-nowTime;
-					return Convert.ToInt64(Math.Max(ts3.TotalMilliseconds, 0));
+					return Convert.ToInt64(Math.Max((nextWeeklyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Monthly:
 					DateTime nextMonthlyTime = nowTime.AddMonths(1);					
 					// From 31 January, AddMonths gives the end of February, and this line still
 					// yields 1 February.
 					nextMonthlyTime = new DateTime(nextMonthlyTime.Year, nextMonthlyTime.Month, 1);
 					nextMonthlyTime = nextMonthlyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts4=nextMonthlyTime-nowTime;
-					return Convert.ToInt64(Math.Max(ts4.TotalMilliseconds, 0));
+					return Convert.ToInt64(Math.Max((nextMonthlyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Yearly:
 					DateTime nextYearlyTime = nowTime.AddYears(1);
 					nextYearlyTime = new DateTime(nextYearlyTime.Year, 1, 1);
