@@ -556,8 +556,7 @@ namespace CardioLog.Services
 			dueTimeMilliseconds = ((CardioLogMonitoringServices) handler).TimerWait(CalculateNextTimeInterval(timerType, miliseconds));
 			
 			periodMilliseconds = miliseconds;
-			System.Threading.Timer aTimer = new System.Threading.Timer(activateMethod, handler, dueTimeMilliseconds, periodMilliseconds);
-			return aTimer; 
+			return new System.Threading.Timer(activateMethod, handler, dueTimeMilliseconds, periodMilliseconds);
 		}
 		#endregion
 
