@@ -38,7 +38,7 @@ namespace CardioLog.Services
 		/// Cast to TimerType, so 2 is Daily. With the default 30600000 ms (8.5 hours), runs fall at
 		/// 08:30 each day.
 		/// </summary>
-		private int m_ScheduleType = 2;
+		private int m_ScheduleType = (int)TimerType.Daily;
 		private long m_Miliseconds=30600000;
 		private long m_WaitLeft;
 		private string m_From = "CardioLog_Services@alerts.example"; 
