@@ -34,7 +34,7 @@ public partial class RemoveCache : System.Web.UI.Page
         }
         else
         {
-            String key = Request.Params["key"].ToString();
+            String key = Request.Params["key"];
             Cache.Remove(key);
         }
     }
