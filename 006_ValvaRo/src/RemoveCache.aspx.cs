@@ -50,7 +50,7 @@ using System.Xml.Linq;
             }
             else
             {
-                string key = Request.Params["key"].ToString();
+                string key = Request.Params["key"];
                 Cache.Remove(key);
             }
         }
