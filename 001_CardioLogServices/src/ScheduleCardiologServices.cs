@@ -137,22 +137,22 @@ namespace CardioLog.Services
 			{
 				if (ConfigurationSettings.AppSettings["SMTPMailServer"]!=null)
 				{
-					m_SMTPMailServer = ConfigurationSettings.AppSettings["SMTPMailServer"].ToString();
+					m_SMTPMailServer = ConfigurationSettings.AppSettings["SMTPMailServer"];
 				}
 
 				if (ConfigurationSettings.AppSettings["SMTPUser"]!=null)
 				{
-					m_SMTPUser = ConfigurationSettings.AppSettings["SMTPUser"].ToString();
+					m_SMTPUser = ConfigurationSettings.AppSettings["SMTPUser"];
 				}
 
 				if (ConfigurationSettings.AppSettings["SMTPPassword"]!=null)
 				{
-					m_SMTPPassword = ConfigurationSettings.AppSettings["SMTPPassword"].ToString();
+					m_SMTPPassword = ConfigurationSettings.AppSettings["SMTPPassword"];
 				}
 
 				if (ConfigurationSettings.AppSettings["SMTPRecipients"]!=null)
 				{
-					m_SMTPRecipients = ConfigurationSettings.AppSettings["SMTPRecipients"].ToString();
+					m_SMTPRecipients = ConfigurationSettings.AppSettings["SMTPRecipients"];
 				}
 
 				string configFile = path + @"\Settings.config";
@@ -297,23 +297,23 @@ namespace CardioLog.Services
 				{
 					Handlers handler = new Handlers(handlerInstance.HandlerId);
 
-					object handlerType = Activator.CreateInstanceFrom(handler.HandlerDLLName, handler.ClassName).Unwrap();
+					object handlerObject = Activator.CreateInstanceFrom(handler.HandlerDLLName, handler.ClassName).Unwrap();
 
-					if (handlerType is Handler)
+					if (handlerObject is Handler)
 					{
-						m_HandlersList[i] = (Handler) handlerType;
+						m_HandlersList[i] = (Handler) handlerObject;
 
-						if (handlerType != null && handlerType is Handler)
+						if (handlerObject != null && handlerObject is Handler)
 						{
 							m_HandlersList[i].InitParameters(handler.Parameters);
 							m_HandlersList[i].InstanceId = handlerInstance.Id;
 							m_HandlersList[i].ServiceId = handlerInstance.HandlerId;
-							m_HandlersList[i].LogService = (IService) this;
+							m_HandlersList[i].LogService = this;
 							m_HandlersList[i].LogFileFullPath = Path.Combine(m_LogFilesDirectory, handler.LogFile);
 							m_HandlersList[i].HandlerTimerType = (TimerType) handlerInstance.ScheduleType;
 							m_HandlersList[i].TimerMiliseconds = handlerInstance.Miliseconds;
 							// The handler itself is passed as the timer state; the timer is made last, as an Interval timer runs it at once.
-							m_HandlersList[i].HandlerTimer = CreateNewTimer(handlerInstance.ScheduleType, handlerInstance.Miliseconds, new TimerCallback(((Handler)handlerType).TimerElapsed), handlerType);
+							m_HandlersList[i].HandlerTimer = CreateNewTimer(handlerInstance.ScheduleType, handlerInstance.Miliseconds, new TimerCallback(((Handler)handlerObject).TimerElapsed), handlerObject);
 						}
 
 						i++;
@@ -346,12 +346,10 @@ namespace CardioLog.Services
 			nextTimerInterval = ((Handler) handler).TimerWait(CalculateNextTimeInterval(schType, miliseconds));
 
 			// The same value is both the offset past the boundary and the repeat period. With
-			// EveryDay and 3600000, the first run is at 01:00 and then every hour after that.
+			// Daily and 3600000, the first run is at 01:00 and then every hour after that.
 			period = miliseconds;
 
-			System.Threading.Timer newTimer = new System.Threading.Timer(activateMethod, handler, nextTimerInterval, period);
-			
-			return newTimer;
+			return new System.Threading.Timer(activateMethod, handler, nextTimerInterval, period);
 		}
 
 		/// <summary>
@@ -385,14 +383,14 @@ namespace CardioLog.Services
 					return Convert.ToInt64(Math.Max((nextDayTime - currentDate).TotalMilliseconds, 0));
 				//	every week on Sunday Midnight plus miliseconds
 				case TimerType.Weekly:
-					DateTime nexWeekTime = currentDate.AddDays(7);
-					nexWeekTime = nexWeekTime.Date;
+					DateTime nextWeekTime = currentDate.AddDays(7);
+					nextWeekTime = nextWeekTime.Date;
 					// Steps back to the Sunday on or before the date a week ahead, so the run
 					// falls 1 to 7 days out. From a Wednesday, +7 days is next Wednesday, minus 3
 					// is the coming Sunday. From a Sunday, the result is the following Sunday.
-					nexWeekTime = nexWeekTime.AddDays(-1 * (int)nexWeekTime.DayOfWeek).Date;
-					nexWeekTime = nexWeekTime.AddMilliseconds(miliseconds);
-					return Convert.ToInt64(Math.Max((nexWeekTime - currentDate).TotalMilliseconds, 0));
+					nextWeekTime = nextWeekTime.AddDays(-1 * (int)nextWeekTime.DayOfWeek).Date;
+					nextWeekTime = nextWeekTime.AddMilliseconds(miliseconds);
+					return Convert.ToInt64(Math.Max((nextWeekTime - currentDate).TotalMilliseconds, 0));
 				//	every month on first day Midnight plus miliseconds
 				case TimerType.Monthly:
 					DateTime nextMonthTime = currentDate.AddMonths(1);

@@ -38,7 +38,7 @@ namespace CardioLog.Services
 		/// Cast to TimerType, so 2 is Daily. With the default 30600000 ms (8.5 hours), runs fall at
 		/// 08:30 each day.
 		/// </summary>
-		private int m_ScheduleType = 2;
+		private int m_ScheduleType = (int)TimerType.Daily;
 		private long m_Miliseconds=30600000;
 		private long m_WaitLeft;
 		private string m_From = "CardioLog_Services@alerts.example"; 
@@ -184,10 +184,10 @@ namespace CardioLog.Services
 					if(m_SMTPRecipients==null || m_SMTPRecipients=="")
 						throw new ApplicationException("SMTP administrator e-mail address is not configured");
 
-					string tString = HandlersParams.Get(schedulerHandlerID, "webRequestTimeout");
+					string timeoutValue = HandlersParams.Get(schedulerHandlerID, "webRequestTimeout");
 					// A missing value falls back to 14400000 ms (4 hours). An empty string makes
 					// Convert.ToInt32 throw, which aborts start-up.
-					m_Timeout = Convert.ToInt32(tString==null ? "14400000" : tString);
+					m_Timeout = Convert.ToInt32(timeoutValue==null ? "14400000" : timeoutValue);
 	
 					// App settings replace the defaults only when present and non-empty.
 					if (System.Configuration.ConfigurationSettings.AppSettings["scheduleType"]!=null && System.Configuration.ConfigurationSettings.AppSettings["scheduleType"]!="")
@@ -324,18 +324,18 @@ namespace CardioLog.Services
 					// A missing cardiologServices node or status attribute throws here and ends
 					// the run through the outer catch.
 					XmlNode xmlServices = xmlRoot.SelectSingleNode("cardiologServices");
-					string cardioLogDiagnosticsServiceStatus = xmlServices.Attributes["status"].Value.ToString();
-					if (cardioLogDiagnosticsServiceStatus!="OK")
+					string cardioLogServicesStatus = xmlServices.Attributes["status"].Value;
+					if (cardioLogServicesStatus!="OK")
 					{
-						XmlNode xmlNodeCardioLogDiagnosticsServiceErr = xmlServices.SelectSingleNode("error");
+						XmlNode xmlNodeServiceErr = xmlServices.SelectSingleNode("error");
 						// Component errors are examined only when the overall status is not OK and
 						// an error element is present.
-						if (xmlNodeCardioLogDiagnosticsServiceErr!=null)
+						if (xmlNodeServiceErr!=null)
 						{
 							// Create a custom email message
-							bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>" + xmlNodeCardioLogDiagnosticsServiceErr.InnerText + "<br />");
+							bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>" + xmlNodeServiceErr.InnerText + "<br />");
 							bodyAlertSites.Append("--------------------</div/><br/>");
-							messageAlertSites.AppendLine(xmlNodeCardioLogDiagnosticsServiceErr.InnerText);
+							messageAlertSites.AppendLine(xmlNodeServiceErr.InnerText);
 						
 							// Check the services component
 							HandlersInstances [] myHandlerInstances = HandlersInstances.All();
@@ -349,12 +349,12 @@ namespace CardioLog.Services
 
 								if(xmlNodeService!=null)
 								{
-									xmlNodeCardioLogDiagnosticsServiceErr = xmlNodeService.SelectSingleNode("error");
-									if (xmlNodeCardioLogDiagnosticsServiceErr!=null)
+									xmlNodeServiceErr = xmlNodeService.SelectSingleNode("error");
+									if (xmlNodeServiceErr!=null)
 									{
-										bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>Service component '" + serviceFriendlyName + "' failed with error message: <br /><i>" + xmlNodeCardioLogDiagnosticsServiceErr.InnerText + "</i><br/>");
+										bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>Service component '" + serviceFriendlyName + "' failed with error message: <br /><i>" + xmlNodeServiceErr.InnerText + "</i><br/>");
 										bodyAlertSites.Append("--------------------</div/><br/>");
-										messageAlertSites.AppendLine("Service component " + serviceFriendlyName + " failed with error message: " + xmlNodeCardioLogDiagnosticsServiceErr.InnerText);
+										messageAlertSites.AppendLine("Service component " + serviceFriendlyName + " failed with error message: " + xmlNodeServiceErr.InnerText);
 									}
 								}
 							}
@@ -389,7 +389,7 @@ namespace CardioLog.Services
 					// is absent, the cardiologServices error is reported instead.
 					if (xmlNodeAllEvents!=null)
 					{
-						string allEventsStatus = xmlNodeAllEvents.Attributes["status"].Value.ToString();
+						string allEventsStatus = xmlNodeAllEvents.Attributes["status"].Value;
 						if (allEventsStatus!="OK")
 						{
 							XmlNode xmlNodeAllEventsErr = xmlNodeAllEvents.SelectSingleNode("error");
@@ -397,9 +397,9 @@ namespace CardioLog.Services
 							{
 								// All three count nodes are required once the aggregate source
 								// reports an error.
-								string processedCount = xmlNodeAllEvents.SelectSingleNode("processedEvents").Attributes["count"].Value.ToString();
-								string tempCount = xmlNodeAllEvents.SelectSingleNode("tempEvents").Attributes["count"].Value.ToString();
-								string lostCount = xmlNodeAllEvents.SelectSingleNode("lostEvents").Attributes["count"].Value.ToString();
+								string processedCount = xmlNodeAllEvents.SelectSingleNode("processedEvents").Attributes["count"].Value;
+								string tempCount = xmlNodeAllEvents.SelectSingleNode("tempEvents").Attributes["count"].Value;
+								string lostCount = xmlNodeAllEvents.SelectSingleNode("lostEvents").Attributes["count"].Value;
 
 								// Create a custom email message            
 								bodyAlertSites.Append("<div style='font-family:verdana;font-size:10pt'>");
@@ -433,7 +433,7 @@ namespace CardioLog.Services
 					foreach (MonitoredSources monitoredSource in all)
 					{
 						XmlNode xmlNodeMonitored = xmlRoot.SelectSingleNode("//source[@url=\"" + monitoredSource.Url + "\"]");
-						string status = xmlNodeMonitored.Attributes["status"].Value.ToString();
+						string status = xmlNodeMonitored.Attributes["status"].Value;
 						if (status!="OK")
 						{
 							XmlNode xmlNodeErr = xmlNodeMonitored.SelectSingleNode("error");
@@ -556,8 +556,7 @@ namespace CardioLog.Services
 			dueTimeMilliseconds = ((CardioLogMonitoringServices) handler).TimerWait(CalculateNextTimeInterval(timerType, miliseconds));
 			
 			periodMilliseconds = miliseconds;
-			System.Threading.Timer aTimer = new System.Threading.Timer(activateMethod, handler, dueTimeMilliseconds, periodMilliseconds);
-			return aTimer; 
+			return new System.Threading.Timer(activateMethod, handler, dueTimeMilliseconds, periodMilliseconds);
 		}
 		#endregion
 
@@ -583,16 +582,14 @@ namespace CardioLog.Services
 					DateTime nextHourlyTime = nowTime.AddHours(1);					
 					nextHourlyTime = new DateTime(nextHourlyTime.Year, nextHourlyTime.Month, nextHourlyTime.Day, nextHourlyTime.Hour, 0, 0, 0);
 					nextHourlyTime = nextHourlyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts1=nextHourlyTime-nowTime;
 					 // Clamped so a negative due time, which Timer rejects apart from -1, is never
 					 // returned.
-					 return Convert.ToInt64(Math.Max(ts1.TotalMilliseconds, 0));
+					 return Convert.ToInt64(Math.Max((nextHourlyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Daily:
 					DateTime nextDailyTime = nowTime.AddDays(1);
 					nextDailyTime = nextDailyTime.Date;
 					nextDailyTime = nextDailyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts2=nextDailyTime-nowTime;
-					return Convert.ToInt64(Math.Max(ts2.TotalMilliseconds, 0));
+					return Convert.ToInt64(Math.Max((nextDailyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Weekly:
 					DateTime nextWeeklyTime = nowTime.AddDays(7);
 					// Seven days ahead, then back to that week's Sunday, since DayOfWeek counts
@@ -600,16 +597,14 @@ namespace CardioLog.Services
 					// Sunday it is 7 days later.
 					nextWeeklyTime = nextWeeklyTime.Date.AddDays(-1 * (int) nextWeeklyTime.DayOfWeek).Date;
 					nextWeeklyTime = nextWeeklyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts3=nextWeeklyTime-nowTime;
-					return Convert.ToInt64(Math.Max(ts3.TotalMilliseconds, 0));
+					return Convert.ToInt64(Math.Max((nextWeeklyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Monthly:
 					DateTime nextMonthlyTime = nowTime.AddMonths(1);					
 					// From 31 January, AddMonths gives the end of February, and this line still
 					// yields 1 February.
 					nextMonthlyTime = new DateTime(nextMonthlyTime.Year, nextMonthlyTime.Month, 1);
 					nextMonthlyTime = nextMonthlyTime.AddMilliseconds(milliseconds);
-					TimeSpan ts4=nextMonthlyTime-nowTime;
-					return Convert.ToInt64(Math.Max(ts4.TotalMilliseconds, 0));
+					return Convert.ToInt64(Math.Max((nextMonthlyTime - nowTime).TotalMilliseconds, 0));
 				case TimerType.Yearly:
 					DateTime nextYearlyTime = nowTime.AddYears(1);
 					nextYearlyTime = new DateTime(nextYearlyTime.Year, 1, 1);
