@@ -77,17 +77,17 @@ namespace CardioLog.Services.SystemServices
 
 			if (m_OffsiteUrl != "")
 			{
-				string[] strArr = m_OffsiteUrl.Split(C_SEPERATOR);
-				string[] strBulkSizeArr = m_BulkSize.ToString().Split(C_SEPERATOR);
-				for (int cnt = 0; cnt < strArr.Length; cnt++)
+				string[] offsiteUrls = m_OffsiteUrl.Split(C_SEPERATOR);
+				string[] bulkSizes = m_BulkSize.ToString().Split(C_SEPERATOR);
+				for (int cnt = 0; cnt < offsiteUrls.Length; cnt++)
 				{
-					if (strArr[cnt] != "")
+					if (offsiteUrls[cnt] != "")
 					{
 						if (m_Verbose)
-							LogService.WriteToLog(this.ServiceId, "Offsite url is " + strArr[cnt] + " and bulk size is " + strBulkSizeArr[cnt]);
+							LogService.WriteToLog(this.ServiceId, "Offsite url is " + offsiteUrls[cnt] + " and bulk size is " + bulkSizes[cnt]);
 
 						//Get count
-						LoadFromUrl(doc, strArr[cnt] + "?requestType=count");
+						LoadFromUrl(doc, offsiteUrls[cnt] + "?requestType=count");
 						int count = Convert.ToInt32(doc["offsite"]["count"].InnerText);
 
 						if (m_Verbose)
@@ -104,18 +104,18 @@ namespace CardioLog.Services.SystemServices
 							Hashtable referrersIdFix = new Hashtable();
 							string currentId = "";
 
-							if (Convert.ToInt32(strBulkSizeArr[cnt]) <= 0)
-								strBulkSizeArr[cnt] = "1";
+							if (Convert.ToInt32(bulkSizes[cnt]) <= 0)
+								bulkSizes[cnt] = "1";
 							
-							for (int i = 0; i <= (int)(Math.Round(Convert.ToDouble(count) / Convert.ToDouble(Convert.ToInt32(strBulkSizeArr[cnt])),0)); i++)
+							for (int i = 0; i <= (int)(Math.Round(Convert.ToDouble(count) / Convert.ToDouble(Convert.ToInt32(bulkSizes[cnt])),0)); i++)
 							{
 								string from, to;
 
-								string localFrom = (i * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
-								string localTo = ((i+1) * Convert.ToInt32(strBulkSizeArr[cnt])).ToString(); 
+								string localFrom = (i * Convert.ToInt32(bulkSizes[cnt])).ToString();
+								string localTo = ((i+1) * Convert.ToInt32(bulkSizes[cnt])).ToString(); 
 
-								from = (minId + i * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
-								to = (minId + (i+1) * Convert.ToInt32(strBulkSizeArr[cnt])).ToString();
+								from = (minId + i * Convert.ToInt32(bulkSizes[cnt])).ToString();
+								to = (minId + (i+1) * Convert.ToInt32(bulkSizes[cnt])).ToString();
 
 								long minIdFromOffsite = Int32.MaxValue;
 								long maxIdFromOffsite = Int32.MinValue;
@@ -127,7 +127,7 @@ namespace CardioLog.Services.SystemServices
 									//Request Events
 									if (m_StatusVerbose)
 										LogService.WriteToLog(this.ServiceId, "Requesting events...");
-									HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strArr[cnt] + "?requestType=retrieve&from=" + from + "&to=" + to);
+									HttpWebRequest request = (HttpWebRequest)WebRequest.Create(offsiteUrls[cnt] + "?requestType=retrieve&from=" + from + "&to=" + to);
 
 									request.Credentials = CredentialCache.DefaultCredentials;
 									request.Accept = "text/xml";
@@ -207,7 +207,7 @@ namespace CardioLog.Services.SystemServices
 										if (m_Verbose)
 											LogService.WriteToLog(this.ServiceId, "Events from " + localFrom + " to " + localTo + " transfered successfully, deleting from Offsite event id from " + minIdFromOffsite + " to " + maxIdFromOffsite);
 										//Delete events from offsite
-										LoadFromUrl(doc, strArr[cnt] + "?requestType=received&from=" + minIdFromOffsite.ToString() + "&to=" + maxIdFromOffsite.ToString());
+										LoadFromUrl(doc, offsiteUrls[cnt] + "?requestType=received&from=" + minIdFromOffsite.ToString() + "&to=" + maxIdFromOffsite.ToString());
 
 										if (m_Verbose && doc["status"].InnerText != "success")
 											LogService.WriteToLog(this.ServiceId, "Deleting from Offsite failed");
