@@ -230,9 +230,9 @@ namespace CardioLog.Services.SystemServices
 							LogService.WriteToLog(this.ServiceId, "No events to transfer.");
 					}
 				}
-				GlobalSettings customMessage = new GlobalSettings("OffsiteAgent","LastRun");
-				customMessage.Value = System.DateTime.Now.ToString("s");
-				customMessage.Update();
+				GlobalSettings offsiteAgentGS = new GlobalSettings("OffsiteAgent","LastRun");
+				offsiteAgentGS.Value = System.DateTime.Now.ToString("s");
+				offsiteAgentGS.Update();
 				
 			}
 			else if (m_Verbose)
