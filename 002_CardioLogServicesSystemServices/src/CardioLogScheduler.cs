@@ -114,11 +114,11 @@ namespace CardioLog.Services.SystemServices
 
 				// Returns error text rather than throwing; an empty string means the cache was
 				// cleared without errors.
-				string errorsOnDeletingTempImages = API.Util.DeleteControlsCache();
+				string errorsOnDeletingControlsCache = API.Util.DeleteControlsCache();
 
-				if (m_Verbose && errorsOnDeletingTempImages != string.Empty)
+				if (m_Verbose && errorsOnDeletingControlsCache != string.Empty)
 				{
-					LogService.WriteToLog(ServiceId,"Error Deleting Controls Cache: " + errorsOnDeletingTempImages ,true);
+					LogService.WriteToLog(ServiceId,"Error Deleting Controls Cache: " + errorsOnDeletingControlsCache ,true);
 				}
 
 				if (m_Verbose)
