@@ -76,9 +76,9 @@ namespace CardioLog.Services.SystemServices
 				{
 					LogService.WriteToLog(ServiceId,"Updating last run global setting");
 				}
-				GlobalSettings schedulerGS = new GlobalSettings("CategoryAgent", "LastRun");
-				schedulerGS.Value = System.DateTime.Now.ToString("s");
-				schedulerGS.Update();
+				GlobalSettings categoryAgentGS = new GlobalSettings("CategoryAgent", "LastRun");
+				categoryAgentGS.Value = System.DateTime.Now.ToString("s");
+				categoryAgentGS.Update();
 
 
 				if (m_Verbose && returnedMessage != "")
