@@ -107,11 +107,11 @@ namespace CardioLog.Services.SystemServices
 
 		private void GetXml()
 		{
-			GlobalSettings fileNameGS = new GlobalSettings("Maintenance", "LogFilesPath");
-			GlobalSettings txtFileNameGS = new GlobalSettings("CategoryAgent", "XmlTreeFileName");
+			GlobalSettings logFilesPathGS = new GlobalSettings("Maintenance", "LogFilesPath");
+			GlobalSettings xmlTreeFileNameGS = new GlobalSettings("CategoryAgent", "XmlTreeFileName");
 			// File path is the plain concatenation of the two settings, so "LogFilesPath" must end
 			// with a path separator.
-			XmlTextWriter writer = new XmlTextWriter(fileNameGS.Value.Trim() + txtFileNameGS.Value.Trim(), Encoding.UTF8);
+			XmlTextWriter writer = new XmlTextWriter(logFilesPathGS.Value.Trim() + xmlTreeFileNameGS.Value.Trim(), Encoding.UTF8);
 			
 			try
 			{
