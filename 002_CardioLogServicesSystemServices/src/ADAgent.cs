@@ -86,15 +86,15 @@ namespace CardioLog.Services.SystemServices
 
                 xmlWriter = new XmlTextWriter(logFilesPath, System.Text.Encoding.UTF8);
 
-                string[] As = null;
+                string[] webServiceUrls = null;
               
                 if (m_Params["activeDirectoryConnectionString"] != "")
                 {
 
                     string strConn = m_Params["activeDirectoryConnectionString"].ToString();
-                    string[] ss = strConn.Split(C_SEPERATOR);
+                    string[] connectionStrings = strConn.Split(C_SEPERATOR);
                     string strUserDN = m_Params["usersDN"].ToString();
-                    string[] groups = strUserDN.Split(C_SEPERATOR);
+                    string[] usersDNs = strUserDN.Split(C_SEPERATOR);
 
                     string[] strUsers = null;
                     if (m_Params["ADUserName"] != null)
@@ -118,28 +118,28 @@ namespace CardioLog.Services.SystemServices
                     if (m_ADWebServiceUrl != "")
                     {
                         string strWSUrl = m_ADWebServiceUrl;
-                        As = strWSUrl.Split(C_SEPERATOR);
+                        webServiceUrls = strWSUrl.Split(C_SEPERATOR);
                     }
                     xmlWriter.WriteStartElement("ad");
-                    for (int i = 0; i < ss.Length; i++)
+                    for (int i = 0; i < connectionStrings.Length; i++)
                     {
-                        if (ss[i] != "")
+                        if (connectionStrings[i] != "")
                         {
                             if (m_Verbose)
                             {
-                                LogService.WriteToLog(ServiceId, "Loading directory: " + ss[i]);
+                                LogService.WriteToLog(ServiceId, "Loading directory: " + connectionStrings[i]);
                             }
-                            if (As != null && As.Length > i && As[i] != "")
+                            if (webServiceUrls != null && webServiceUrls.Length > i && webServiceUrls[i] != "")
                             {
                                 if (m_Verbose)
                                 {
-                                    LogService.WriteToLog(ServiceId, "Loading from web service: " + As[i]);
+                                    LogService.WriteToLog(ServiceId, "Loading from web service: " + webServiceUrls[i]);
                                 }
-                                buildXml(As[i], ss[i], strDomainNames[i], strUsers[i], strPWDs[i], groups[i]);
+                                buildXml(webServiceUrls[i], connectionStrings[i], strDomainNames[i], strUsers[i], strPWDs[i], usersDNs[i]);
                             }
                             else
                             {
-                                createTree(ss[i], strDomainNames[i], strUsers[i], strPWDs[i], m_userAlias, groups[i]);
+                                createTree(connectionStrings[i], strDomainNames[i], strUsers[i], strPWDs[i], m_userAlias, usersDNs[i]);
                             }
                         }
                     }
