@@ -73,7 +73,7 @@ namespace CardioLog.Services.SystemServices
         /// </summary>
         protected override void ActivateService()
         {
-            string logFilesPath = string.Empty;
+            string xmlFilePath = string.Empty;
             try
             {
                 if (!API.ProductLicense.ProductFeatures.IsValidProductLicense)
@@ -82,9 +82,9 @@ namespace CardioLog.Services.SystemServices
                 }
                 GlobalSettings Settings = new GlobalSettings("Maintenance", "LogFilesPath");
                 GlobalSettings moduleSettings = new GlobalSettings("ADAgent","XmlTreeFileName");
-                logFilesPath = Settings.Value.Trim() + moduleSettings.Value.Trim();
+                xmlFilePath = Settings.Value.Trim() + moduleSettings.Value.Trim();
 
-                xmlWriter = new XmlTextWriter(logFilesPath, System.Text.Encoding.UTF8);
+                xmlWriter = new XmlTextWriter(xmlFilePath, System.Text.Encoding.UTF8);
 
                 string[] webServiceUrls = null;
               
@@ -151,7 +151,7 @@ namespace CardioLog.Services.SystemServices
                         LogService.WriteToLog(ServiceId, "Loading Xml to db...");
                     }
                     ADLoader loader = new ADLoader();
-                    loader.Load(logFilesPath);
+                    loader.Load(xmlFilePath);
                     if (m_Verbose)
                     {
                         LogService.WriteToLog(ServiceId, "Load Xml to DB: Success");
