@@ -117,8 +117,7 @@ namespace CardioLog.Services.SystemServices
                     }
                     if (m_ADWebServiceUrl != "")
                     {
-                        string strWSUrl = m_ADWebServiceUrl;
-                        webServiceUrls = strWSUrl.Split(C_SEPERATOR);
+                        webServiceUrls = m_ADWebServiceUrl.Split(C_SEPERATOR);
                     }
                     xmlWriter.WriteStartElement("ad");
                     for (int i = 0; i < connectionStrings.Length; i++)

@@ -47,9 +47,7 @@ namespace CardioLog.Services.SystemServices
 		{
 			string requestTemplateString = "<soap:Envelope xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + m_webMethodName + " xmlns=\"http://tempuri.org/\" /></soap:Body></soap:Envelope>"; 
 
-			string uri = m_webServiceURI;
-      
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_webServiceURI);
 			request.Headers.Add("SOAPAction", "http://tempuri.org/" + m_webMethodName);
       
 			request.Method = "POST";
