@@ -56,11 +56,11 @@ namespace CardioLog.Services.SystemServices
             }
             if (m_Params["userAlias"] != null)
             {
-                m_userAlias = m_Params["userAlias"].ToString();
+                m_userAlias = m_Params["userAlias"];
             }
             if (m_Params["ADWebServiceUrl"] != null)
             {
-                m_ADWebServiceUrl = m_Params["ADWebServiceUrl"].ToString();
+                m_ADWebServiceUrl = m_Params["ADWebServiceUrl"];
             }
             if (m_Params["webRequestTimeout"] != null)
             {
@@ -99,20 +99,20 @@ namespace CardioLog.Services.SystemServices
                     string[] strUsers = null;
                     if (m_Params["ADUserName"] != null)
                     {
-                        string strUser = m_Params["ADUserName"].ToString();
+                        string strUser = m_Params["ADUserName"];
                         strUsers = strUser.Split(C_SEPERATOR);
                     }
 
                     string[] strPWDs = null;
                     if (m_Params["ADUserPassword"] != null)
                     {
-                        string strPwd = m_Params["ADUserPassword"].ToString();
+                        string strPwd = m_Params["ADUserPassword"];
                         strPWDs = strPwd.Split(C_SEPERATOR);
                     }
                     string[] strDomainNames = null;
                     if (m_Params["ADDomainName"] != null)
                     {
-                        string strDNs = m_Params["ADDomainName"].ToString();
+                        string strDNs = m_Params["ADDomainName"];
                         strDomainNames = strDNs.Split(C_SEPERATOR);
                     }
                     if (m_ADWebServiceUrl != "")

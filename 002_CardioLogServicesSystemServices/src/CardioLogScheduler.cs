@@ -37,41 +37,41 @@ namespace CardioLog.Services.SystemServices
 			// exactly 1; a non-numeric value throws here.
 			m_Verbose = ( Convert.ToInt32(parametersList["verbose"]) == 1 ) ? true : false;
 
-            if (parametersList["SMTPMailServer"] != null && parametersList["SMTPMailServer"].ToString() != "")
+            if (parametersList["SMTPMailServer"] != null && parametersList["SMTPMailServer"] != "")
             {
-                m_SMTPMailServer = m_Params["SMTPMailServer"].ToString();
+                m_SMTPMailServer = m_Params["SMTPMailServer"];
             }
-            if (parametersList["SMTPUser"] != null && parametersList["SMTPUser"].ToString() != "")
+            if (parametersList["SMTPUser"] != null && parametersList["SMTPUser"] != "")
             {
-                m_SMTPUser = m_Params["SMTPUser"].ToString();
+                m_SMTPUser = m_Params["SMTPUser"];
             }
-            if (parametersList["SMTPPassword"] != null && parametersList["SMTPPassword"].ToString() != "")
+            if (parametersList["SMTPPassword"] != null && parametersList["SMTPPassword"] != "")
             {
-                m_SMTPPassword = m_Params["SMTPPassword"].ToString();
+                m_SMTPPassword = m_Params["SMTPPassword"];
             }
-            if (parametersList["SMTPMailSubject"] != null && parametersList["SMTPMailSubject"].ToString() != "")
+            if (parametersList["SMTPMailSubject"] != null && parametersList["SMTPMailSubject"] != "")
             {
-                m_SMTPMailSubject = m_Params["SMTPMailSubject"].ToString();
+                m_SMTPMailSubject = m_Params["SMTPMailSubject"];
             }
             else
             {
                 m_SMTPMailSubject = "You've recieved a new report from CardioLog";
             }
-            if (parametersList["SMTPMailFrom"] != null && parametersList["SMTPMailFrom"].ToString() != "")
+            if (parametersList["SMTPMailFrom"] != null && parametersList["SMTPMailFrom"] != "")
             {
-                m_SMTPMailFrom = m_Params["SMTPMailFrom"].ToString();
+                m_SMTPMailFrom = m_Params["SMTPMailFrom"];
             }
             else
             {
                 m_SMTPMailFrom = "CardioLog_Reports@mail.example";
             }
-            if (parametersList["SMTPPort"] != null && parametersList["SMTPPort"].ToString() != "")
+            if (parametersList["SMTPPort"] != null && parametersList["SMTPPort"] != "")
             {
                 // A non-numeric "SMTPPort" throws a FormatException and leaves the remaining
                 // settings unread.
-                m_SMTPPort = Convert.ToInt32(m_Params["SMTPPort"].ToString());
+                m_SMTPPort = Convert.ToInt32(m_Params["SMTPPort"]);
             }
-            if (parametersList["SMTPUseSSL"] != null && parametersList["SMTPUseSSL"].ToString() != "")
+            if (parametersList["SMTPUseSSL"] != null && parametersList["SMTPUseSSL"] != "")
             {
                 m_SMTPUseSSL = (Convert.ToInt32(parametersList["SMTPUseSSL"]) == 1) ? true : false;
             }
@@ -173,7 +173,7 @@ namespace CardioLog.Services.SystemServices
 					}
 					catch(Exception ex)
 					{
-						LogService.WriteToLog(ServiceId,"Report Id: " + id.ToString() + " failed. Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace.ToString(),true);
+						LogService.WriteToLog(ServiceId,"Report Id: " + id.ToString() + " failed. Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace,true);
 					}
 				}
 				// update last run
@@ -196,7 +196,7 @@ namespace CardioLog.Services.SystemServices
 			}
 			catch(Exception ex)
 			{
-				LogService.WriteToLog(ServiceId,"Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace.ToString(),true);
+				LogService.WriteToLog(ServiceId,"Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace,true);
 			}
 			finally
 			{
@@ -300,7 +300,7 @@ namespace CardioLog.Services.SystemServices
             }
             catch(Exception ex)
             {
-                LogService.WriteToLog(ServiceId,"Send Mail Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace.ToString(), true);
+                LogService.WriteToLog(ServiceId,"Send Mail Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace, true);
             }
         }        
 	}

@@ -56,12 +56,12 @@ namespace CardioLog.Services.SystemServices
 
             if (parametersList["treeWebServiceUrl"] != null)
             {
-                m_treeWebServiceUrl = m_Params["treeWebServiceUrl"].ToString();
+                m_treeWebServiceUrl = m_Params["treeWebServiceUrl"];
             }
 
             if (parametersList["customTreeXmlPath"] != null)
             {
-                m_customTreeXmlPath = m_Params["customTreeXmlPath"].ToString();
+                m_customTreeXmlPath = m_Params["customTreeXmlPath"];
             }
 
             if (m_Params["webRequestTimeout"] != null)
@@ -256,7 +256,7 @@ namespace CardioLog.Services.SystemServices
 			{
                 // Any failure before this point skips the LastRun update, so the next run covers
                 // the longer period again.
-                LogService.WriteToLog(ServiceId, "Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace.ToString(), true);
+                LogService.WriteToLog(ServiceId, "Exception: " + ex.Message + ", Stack Trace: " + ex.StackTrace, true);
 			}
 			finally
 			{
@@ -580,9 +580,9 @@ namespace CardioLog.Services.SystemServices
                                     API.SystemSettings.WebConfig wf = new API.SystemSettings.WebConfig(webconfigPath);
                                     Dictionary<string, string> webConfigValues = wf.GetAppSettings();
 
-                                    string apiExeFilePath = webConfigValues["ApiConsolePath"].ToString();
-                                    string includedWebApps = webConfigValues[profile + "includedWebApps"].ToString();
-                                    string apiOutputDir = webConfigValues["ApiOutputDir"].ToString();
+                                    string apiExeFilePath = webConfigValues["ApiConsolePath"];
+                                    string includedWebApps = webConfigValues[profile + "includedWebApps"];
+                                    string apiOutputDir = webConfigValues["ApiOutputDir"];
                                     string apiArgs = includedWebApps + " " + apiOutputDir;
 
                                     try

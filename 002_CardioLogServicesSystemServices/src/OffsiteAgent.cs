@@ -55,7 +55,7 @@ namespace CardioLog.Services.SystemServices
 			{
 				if (doc != null && doc["log"] != null)
 					LogService.WriteToLog(this.ServiceId, doc["log"]["status"].InnerText, true);
-				else LogService.WriteToLog(this.ServiceId, "Exception: " + exp.Message + ", Stack Trace: " + exp.StackTrace.ToString(), true);
+				else LogService.WriteToLog(this.ServiceId, "Exception: " + exp.Message + ", Stack Trace: " + exp.StackTrace, true);
 			}
             finally
             {                
@@ -78,7 +78,7 @@ namespace CardioLog.Services.SystemServices
 			if (m_OffsiteUrl != "")
 			{
 				string[] offsiteUrls = m_OffsiteUrl.Split(C_SEPERATOR);
-				string[] bulkSizes = m_BulkSize.ToString().Split(C_SEPERATOR);
+				string[] bulkSizes = m_BulkSize.Split(C_SEPERATOR);
 				for (int cnt = 0; cnt < offsiteUrls.Length; cnt++)
 				{
 					if (offsiteUrls[cnt] != "")
@@ -183,7 +183,7 @@ namespace CardioLog.Services.SystemServices
 											if (error == "")
 											{
 												referrersIdFix.Add(currentId, el.Id);
-												eventLogHashTable.Add(currentId.ToString(), el.Id);
+												eventLogHashTable.Add(currentId, el.Id);
 											}
 											else if (m_Verbose)
 												LogService.WriteToLog(this.ServiceId, "Failed to handle event id " + currentId + " , Error: " + error, true);
@@ -219,7 +219,7 @@ namespace CardioLog.Services.SystemServices
 								}
 								catch(Exception exp)
 								{
-									LogService.WriteToLog(this.ServiceId, exp.Message.ToString(), true);
+									LogService.WriteToLog(this.ServiceId, exp.Message, true);
 									LogService.WriteToLog(this.ServiceId, "Failed to transfer events from " + localFrom + " to " + localTo, true);
 								}
 							}
