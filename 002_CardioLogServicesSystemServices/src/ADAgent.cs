@@ -292,8 +292,8 @@ namespace CardioLog.Services.SystemServices
                             if (myRequest.RequestUri.ToString().IndexOf("outputfilename") > -1)
                             {
                                 string strURI = myRequest.RequestUri.ToString();
-                                int pdex = strURI.IndexOf("outputfilename=");
-                                string strFileName = strURI.Substring(pdex + "outputfilename=".Length);
+                                int fileNameIndex = strURI.IndexOf("outputfilename=");
+                                string strFileName = strURI.Substring(fileNameIndex + "outputfilename=".Length);
                                 strFileName = strFileName.Substring(0, strFileName.IndexOf("&"));
                                 strURI = strURI.Substring(0, strURI.IndexOf("?"));
                                 strURI = strURI.Replace("default.aspx", strFileName);
