@@ -56,11 +56,11 @@ namespace CardioLog.Services.SystemServices
             }
             if (m_Params["userAlias"] != null)
             {
-                m_userAlias = m_Params["userAlias"].ToString();
+                m_userAlias = m_Params["userAlias"];
             }
             if (m_Params["ADWebServiceUrl"] != null)
             {
-                m_ADWebServiceUrl = m_Params["ADWebServiceUrl"].ToString();
+                m_ADWebServiceUrl = m_Params["ADWebServiceUrl"];
             }
             if (m_Params["webRequestTimeout"] != null)
             {
@@ -73,7 +73,7 @@ namespace CardioLog.Services.SystemServices
         /// </summary>
         protected override void ActivateService()
         {
-            string logFilesPath = string.Empty;
+            string xmlFilePath = string.Empty;
             try
             {
                 if (!API.ProductLicense.ProductFeatures.IsValidProductLicense)
@@ -82,64 +82,63 @@ namespace CardioLog.Services.SystemServices
                 }
                 GlobalSettings Settings = new GlobalSettings("Maintenance", "LogFilesPath");
                 GlobalSettings moduleSettings = new GlobalSettings("ADAgent","XmlTreeFileName");
-                logFilesPath = Settings.Value.Trim() + moduleSettings.Value.Trim();
+                xmlFilePath = Settings.Value.Trim() + moduleSettings.Value.Trim();
 
-                xmlWriter = new XmlTextWriter(logFilesPath, System.Text.Encoding.UTF8);
+                xmlWriter = new XmlTextWriter(xmlFilePath, System.Text.Encoding.UTF8);
 
-                string[] As = null;
+                string[] webServiceUrls = null;
               
                 if (m_Params["activeDirectoryConnectionString"] != "")
                 {
 
                     string strConn = m_Params["activeDirectoryConnectionString"].ToString();
-                    string[] ss = strConn.Split(C_SEPERATOR);
+                    string[] connectionStrings = strConn.Split(C_SEPERATOR);
                     string strUserDN = m_Params["usersDN"].ToString();
-                    string[] groups = strUserDN.Split(C_SEPERATOR);
+                    string[] usersDNs = strUserDN.Split(C_SEPERATOR);
 
                     string[] strUsers = null;
                     if (m_Params["ADUserName"] != null)
                     {
-                        string strUser = m_Params["ADUserName"].ToString();
+                        string strUser = m_Params["ADUserName"];
                         strUsers = strUser.Split(C_SEPERATOR);
                     }
 
                     string[] strPWDs = null;
                     if (m_Params["ADUserPassword"] != null)
                     {
-                        string strPwd = m_Params["ADUserPassword"].ToString();
+                        string strPwd = m_Params["ADUserPassword"];
                         strPWDs = strPwd.Split(C_SEPERATOR);
                     }
                     string[] strDomainNames = null;
                     if (m_Params["ADDomainName"] != null)
                     {
-                        string strDNs = m_Params["ADDomainName"].ToString();
+                        string strDNs = m_Params["ADDomainName"];
                         strDomainNames = strDNs.Split(C_SEPERATOR);
                     }
                     if (m_ADWebServiceUrl != "")
                     {
-                        string strWSUrl = m_ADWebServiceUrl;
-                        As = strWSUrl.Split(C_SEPERATOR);
+                        webServiceUrls = m_ADWebServiceUrl.Split(C_SEPERATOR);
                     }
                     xmlWriter.WriteStartElement("ad");
-                    for (int i = 0; i < ss.Length; i++)
+                    for (int i = 0; i < connectionStrings.Length; i++)
                     {
-                        if (ss[i] != "")
+                        if (connectionStrings[i] != "")
                         {
                             if (m_Verbose)
                             {
-                                LogService.WriteToLog(ServiceId, "Loading directory: " + ss[i]);
+                                LogService.WriteToLog(ServiceId, "Loading directory: " + connectionStrings[i]);
                             }
-                            if (As != null && As.Length > i && As[i] != "")
+                            if (webServiceUrls != null && webServiceUrls.Length > i && webServiceUrls[i] != "")
                             {
                                 if (m_Verbose)
                                 {
-                                    LogService.WriteToLog(ServiceId, "Loading from web service: " + As[i]);
+                                    LogService.WriteToLog(ServiceId, "Loading from web service: " + webServiceUrls[i]);
                                 }
-                                buildXml(As[i], ss[i], strDomainNames[i], strUsers[i], strPWDs[i], groups[i]);
+                                buildXml(webServiceUrls[i], connectionStrings[i], strDomainNames[i], strUsers[i], strPWDs[i], usersDNs[i]);
                             }
                             else
                             {
-                                createTree(ss[i], strDomainNames[i], strUsers[i], strPWDs[i], m_userAlias, groups[i]);
+                                createTree(connectionStrings[i], strDomainNames[i], strUsers[i], strPWDs[i], m_userAlias, usersDNs[i]);
                             }
                         }
                     }
@@ -151,7 +150,7 @@ namespace CardioLog.Services.SystemServices
                         LogService.WriteToLog(ServiceId, "Loading Xml to db...");
                     }
                     ADLoader loader = new ADLoader();
-                    loader.Load(logFilesPath);
+                    loader.Load(xmlFilePath);
                     if (m_Verbose)
                     {
                         LogService.WriteToLog(ServiceId, "Load Xml to DB: Success");
@@ -293,8 +292,8 @@ namespace CardioLog.Services.SystemServices
                             if (myRequest.RequestUri.ToString().IndexOf("outputfilename") > -1)
                             {
                                 string strURI = myRequest.RequestUri.ToString();
-                                int pdex = strURI.IndexOf("outputfilename=");
-                                string strFileName = strURI.Substring(pdex + "outputfilename=".Length);
+                                int fileNameIndex = strURI.IndexOf("outputfilename=");
+                                string strFileName = strURI.Substring(fileNameIndex + "outputfilename=".Length);
                                 strFileName = strFileName.Substring(0, strFileName.IndexOf("&"));
                                 strURI = strURI.Substring(0, strURI.IndexOf("?"));
                                 strURI = strURI.Replace("default.aspx", strFileName);
