@@ -11,7 +11,7 @@ public partial class CancelConnection : System.Web.UI.Page
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        string sid = Request.Params["sid"] != null ? Request.Params["sid"].ToString() : Session.SessionID.ToString();
+        string sid = Request.Params["sid"] != null ? Request.Params["sid"] : Session.SessionID;
         SQLSessionManager.Kill(sid);
     }
 }

@@ -32,7 +32,7 @@ public partial class RemoveCache : System.Web.UI.Page
         }
         else
         {
-            string key = Request.Params["key"].ToString();
+            string key = Request.Params["key"];
             Cache.Remove(key);
         }
     }

@@ -48,7 +48,7 @@ public partial class Monitor_Test_TestSP2007Adaptor : System.Web.UI.Page
         this.spTemplateDir = Server.UrlDecode(Request.Params["sptemplatedir"]);
         this.publicUrls = Server.UrlDecode(Request.Params["publicurls"]);
 
-        string webServerAccountName = WindowsIdentity.GetCurrent().Name.ToString();
+        string webServerAccountName = WindowsIdentity.GetCurrent().Name;
         try {
             serviceAccountName = SystemSettings.WinService.GetServiceStartName(Util.GetSchedulingServiceName());
         } catch {

@@ -58,7 +58,7 @@ namespace DalteRel
              }
              catch (Exception err)
              {
-                 return "Exception catched on report " + id.ToString() + " : " + err.Message + ", Stack Trace: " + err.StackTrace.ToString();
+                 return "Exception catched on report " + id.ToString() + " : " + err.Message + ", Stack Trace: " + err.StackTrace;
              }
              
          }
@@ -160,7 +160,7 @@ namespace DalteRel
             string[] t = ids.Split(",".ToCharArray());
             foreach (string ti in t)
             {               
-               DataLayer.Catalog.DeleteFolder(Convert.ToInt32(ti.ToString()), deleteInstances);
+               DataLayer.Catalog.DeleteFolder(Convert.ToInt32(ti), deleteInstances);
             }               
             
             return new Status(0, string.Empty);
@@ -193,7 +193,7 @@ namespace DalteRel
             string[] t = ids.Split(",".ToCharArray());
             foreach (string ti in t)
             {
-               DataLayer.Catalog.DeleteControl(Convert.ToInt32(ti.ToString()), deleteInstances);
+               DataLayer.Catalog.DeleteControl(Convert.ToInt32(ti), deleteInstances);
             }
 
             return new Status(0, string.Empty);
@@ -330,7 +330,7 @@ namespace DalteRel
 
             for (int j = 0; j < tlen; j++)
             {
-                    DataLayer.Catalog.MoveToFolder(Convert.ToInt32(t[j].ToString()), directoryId, Convert.ToInt32(orgIds[j].ToString()), order);
+                    DataLayer.Catalog.MoveToFolder(Convert.ToInt32(t[j]), directoryId, Convert.ToInt32(orgIds[j]), order);
             }
 
             return new Status(0, string.Empty);

@@ -67,7 +67,7 @@ namespace DalteRel
             string eventCollectorUrl = System.Configuration.ConfigurationSettings.AppSettings["EventCollectorUrl"].ToString();				
 			if (userName == "")
 			{
-				userName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+				userName = System.Web.HttpContext.Current.User.Identity.Name;
 			}
 			if (sessionId == "")
 			{
