@@ -87,7 +87,7 @@ namespace DalteRel
          EventType[] eventTypes = DataLayer.EventType.GetTypes();
          FlatEventType[] fevt = new FlatEventType[eventTypes.Length];
          for (int j = 0; j < eventTypes.Length ; j++)
-             fevt[j] = new FlatEventType((int)eventTypes[j].Id, eventTypes[j].Description);
+             fevt[j] = new FlatEventType(eventTypes[j].Id, eventTypes[j].Description);
          
          return fevt;
       }
@@ -112,7 +112,7 @@ namespace DalteRel
          if (srepTypes.Length > 0)
             sreps[0] = new FlatSpecialReport(0, srepTypes.Length.ToString());
          for (int j = 0; j < srepTypes.Length; j++)
-             sreps[j] = new FlatSpecialReport((int)srepTypes[j].Id, srepTypes[j].Description);
+             sreps[j] = new FlatSpecialReport(srepTypes[j].Id, srepTypes[j].Description);
 
          return sreps;
       }
