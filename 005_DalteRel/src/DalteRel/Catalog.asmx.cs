@@ -69,16 +69,14 @@ namespace DalteRel
       [WebMethod]
       public DataSet GetDirectory()
       {
-         DataSet ds = DataLayer.Catalog.Dataset();
-         return ds;
+         return DataLayer.Catalog.Dataset();
       }
 
 
       [WebMethod]
       public Control GetControl(int id)
       {
-         Control ca = new Control(id);
-         return ca;
+         return new Control(id);
       }
       
       [WebMethod]
@@ -269,8 +267,7 @@ namespace DalteRel
          DataLayer.CatalogRule[] crs = new DataLayer.CatalogRule[drs.Length];
          for (int i = 0; i < drs.Length; i++)
          {
-            DataLayer.CatalogRule c = new DataLayer.CatalogRule(drs[i]);
-            crs[i] = c;
+            crs[i] = new DataLayer.CatalogRule(drs[i]);
          }
 
          return crs;
@@ -356,8 +353,7 @@ namespace DalteRel
       [WebMethod]
       public DataLayer.CatalogDirectory CreateDirectory(string title, int order, int parentId, bool hide)
       {
-         DataLayer.CatalogDirectory d = DataLayer.CatalogDirectory.New(title, order, parentId, hide);
-         return d;
+         return DataLayer.CatalogDirectory.New(title, order, parentId, hide);
       }
 
 
@@ -396,16 +392,14 @@ namespace DalteRel
       [WebMethod]
       public DataLayer.CatalogRule AddRule(int id, int parentId, string title, int order, int type, int eventType, int userLogMethod, int entityLogMethod, string entityInfo, string prefs)
       {
-         DataLayer.CatalogRule c = DataLayer.CatalogRule.Add(id, title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs));
-         return c;
+         return DataLayer.CatalogRule.Add(id, title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs));
       }
 
 
       [WebMethod]
       public DataLayer.CatalogRule CreateRule(int parentId, string title, int order, int type, int eventType, int userLogMethod, int entityLogMethod, string entityInfo, string prefs, bool custom)
       {
-         DataLayer.CatalogRule c = DataLayer.CatalogRule.New(title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs), custom);
-         return c;
+         return DataLayer.CatalogRule.New(title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs), custom);
       }
 
       [WebMethod]
@@ -417,8 +411,7 @@ namespace DalteRel
          DataLayer.CatalogControl[] cc = new DataLayer.CatalogControl[drs.Length];
          for (int i = 0; i < drs.Length; i++)
          {
-            DataLayer.CatalogControl cd = new DataLayer.CatalogControl(drs[i]);
-            cc[i] = cd;
+            cc[i] = new DataLayer.CatalogControl(drs[i]);
          }
          return cc;
       }
@@ -428,11 +421,10 @@ namespace DalteRel
                                                     string description, string prefs, string reportPrefs, bool hide, 
                                                     bool custom)
       {
-         DataLayer.CatalogControl c = DataLayer.CatalogControl.New(title, order, parentId, type, viewerType, 
+         return DataLayer.CatalogControl.New(title, order, parentId, type, viewerType, 
                                                                    description, HttpUtility.UrlDecode(prefs), 
                                                                    HttpUtility.UrlDecode(reportPrefs),
                                                                    hide, custom);
-         return c;
       }
 
       [WebMethod]

@@ -40,8 +40,7 @@ namespace DalteRel
 		[WebMethod]
 		public DataSet GetLastEvents(bool temp, int numberOfRows)
 		{
-			DataSet ds = new DataSet();            
-            return ds;
+			return new DataSet();
 		}
 
 		[WebMethod]
