@@ -444,17 +444,17 @@ namespace DalteRel
       [WebMethod]
       public ArrayList ValidateControls()
       {
-        ArrayList ruleIds = new ArrayList(); 
+        ArrayList invalidControls = new ArrayList(); 
         Control[] controls = GetFullDirectory();
         for (int i = 0; i < controls.Length; i++)
         {
             if (!controls[i].ValidatePrefs())
             {
-                ruleIds.Add(controls[i]);
+                invalidControls.Add(controls[i]);
             }
         }
 
-        return ruleIds;
+        return invalidControls;
 
       }
    }
