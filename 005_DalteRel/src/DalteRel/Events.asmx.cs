@@ -108,15 +108,15 @@ namespace DalteRel
 
 			string paramlist = "?browserType="+ userAgent + "&session=" + sessionId + "&username=" + userName +"&ip="+clientIP+"&events=" + HttpUtility.UrlEncode(eventsValue);								
 			
-			HttpWebRequest req2 = (HttpWebRequest)WebRequest.Create(eventCollectorUrl + paramlist);
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(eventCollectorUrl + paramlist);
 							
-			req2.Credentials = System.Net.CredentialCache.DefaultCredentials;
-			HttpWebResponse httpResponse2 = (HttpWebResponse)req2.GetResponse();
-			StreamReader responseStream2 = new StreamReader(httpResponse2.GetResponseStream());
-			string responseString2 = responseStream2.ReadToEnd();					
-			httpResponse2.Close();
+			request.Credentials = System.Net.CredentialCache.DefaultCredentials;
+			HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse();
+			StreamReader responseReader = new StreamReader(httpResponse.GetResponseStream());
+			string responseString = responseReader.ReadToEnd();					
+			httpResponse.Close();
 								      
-			return responseString2;   						
+			return responseString;   						
 		}
 
         private void setSendEventLicenseStatus()
