@@ -391,8 +391,8 @@ public class MonitorWS : System.Web.Services.WebService
                firstLogError = true;
             }
             
-            int logReader = logMessageIndex - (logTimeIndex + m_LogTime.Length);
-            string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, logReader).Trim();
+            int lastRunEndLength = logMessageIndex - (logTimeIndex + m_LogTime.Length);
+            string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, lastRunEndLength).Trim();
             warningMessage = logBuffer.Substring(logMessageIndex + m_LogMessage.Length);
 
             if (firstLogError)
@@ -472,8 +472,8 @@ public class MonitorWS : System.Web.Services.WebService
                   firstLogError = true;
               }
 
-              int logReader = logMessageIndex - (logTimeIndex + m_LogTime.Length);
-              string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, logReader).Trim();
+              int lastRunEndLength = logMessageIndex - (logTimeIndex + m_LogTime.Length);
+              string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, lastRunEndLength).Trim();
               logMessage = logBuffer.Substring(logMessageIndex + m_LogMessage.Length);
 
               if (firstLogError)
