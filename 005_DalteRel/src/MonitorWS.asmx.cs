@@ -73,9 +73,9 @@ public class MonitorWS : System.Web.Services.WebService
 
          CardioLog.API.SystemSettings.MonitoredSources[] sourceArray = CardioLog.API.SystemSettings.MonitoredSources.All();
 
-         foreach (CardioLog.API.SystemSettings.MonitoredSources url in sourceArray)
+         foreach (CardioLog.API.SystemSettings.MonitoredSources monitoredSource in sourceArray)
          {
-            sources.Append(GetSourceStatus(url.Url,url.Threshold,hours));            
+            sources.Append(GetSourceStatus(monitoredSource.Url,monitoredSource.Threshold,hours));            
          }
 
          string status;
