@@ -328,22 +328,22 @@ public class MonitorWS : System.Web.Services.WebService
       {
          switch (scheduleType)
          {
-            case 0:
+            case (int)CardioLog.API.Handlers.enScheduleType.Interval:
                schdType = "Interval";
                break;
-            case 1:
+            case (int)CardioLog.API.Handlers.enScheduleType.Hour:
                schdType = "Hourly";
                break;
-            case 2:
+            case (int)CardioLog.API.Handlers.enScheduleType.Day:
                schdType = "Daily";
                break;
-            case 3:
+            case (int)CardioLog.API.Handlers.enScheduleType.Week:
                schdType = "Weekly";
                break;
-            case 4:
+            case (int)CardioLog.API.Handlers.enScheduleType.Month:
                schdType = "Monthly";
                break;
-            case 5:
+            case (int)CardioLog.API.Handlers.enScheduleType.Year:
                schdType = "Yearly";
                break;
          }
