@@ -224,7 +224,7 @@ namespace ADTree
 
             //Fills the path with ou=XXX and dc=XXX
             //loops through sections of the Ldap connection string
-            foreach (string ou in directory.Split('.'))
+            foreach (string dc in directory.Split('.'))
             {
                 //Lose the starting comma (,)
                 if (isFirst)
@@ -236,7 +236,7 @@ namespace ADTree
                 {
                     path.Append(",");
                 }
-                path.AppendFormat("dc={0}", ou);
+                path.AppendFormat("dc={0}", dc);
             }
             return path.ToString();
         }
@@ -261,7 +261,7 @@ namespace ADTree
             
             //Fills the path with ou=XXX and dc=XXX
             //loops through sections of the Ldap connection string
-            foreach (string ou in directory.Split('.'))
+            foreach (string dc in directory.Split('.'))
             {
                 //Lose the starting comma (,)
                 if (isFirst)
@@ -273,7 +273,7 @@ namespace ADTree
                 {
                     path.Append(",");
                 }
-                path.AppendFormat("dc={0}", ou);
+                path.AppendFormat("dc={0}", dc);
             }
             return path.ToString();
         }
@@ -284,7 +284,7 @@ namespace ADTree
 
             //Fills the path with dc=XXX
             //loops through sections of the Ldap connection string
-            foreach (string ou in directory.Split('.'))
+            foreach (string dc in directory.Split('.'))
             {
                 //Lose the starting comma (,)
                 if (isFirst)
@@ -296,7 +296,7 @@ namespace ADTree
                 {
                     path.Append(",");
                 }
-                path.AppendFormat("dc={0}", ou);
+                path.AppendFormat("dc={0}", dc);
             }
 
             
