@@ -30,7 +30,7 @@ public partial class RemoveCache : System.Web.UI.Page
         }
         else
         {
-            string cache_key = Request.Params["key"].ToString();
+            string cache_key = Request.Params["key"];
             Cache.Remove(cache_key);
         }
     }

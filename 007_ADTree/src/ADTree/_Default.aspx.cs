@@ -655,7 +655,7 @@ namespace ADTree
                                 }
                                 ldapEntryReport += "\n\n" + ex.ToString();
                                 throw new ApplicationException(ldapEntryReport
-                                    + Environment.NewLine + " Stack Trace: " + ex.StackTrace.ToString());
+                                    + Environment.NewLine + " Stack Trace: " + ex.StackTrace);
                             }
                             finally
                             {
