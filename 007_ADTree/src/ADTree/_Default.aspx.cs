@@ -575,8 +575,7 @@ namespace ADTree
                                 //groups that the users is member of
                                 if (entryResult.Properties["memberOf"] != null)
                                 {
-                                    int totalCount = 0;
-                                    totalCount = entryResult.Properties["memberOf"].Count;                                    
+                                    int totalCount = entryResult.Properties["memberOf"].Count;                                    
                                     for (int x = 0; x < totalCount; x++)
                                     {
                                         string group = (string)entryResult.Properties["memberOf"][x];
