@@ -73,9 +73,9 @@ public class MonitorWS : System.Web.Services.WebService
 
          CardioLog.API.SystemSettings.MonitoredSources[] sourceArray = CardioLog.API.SystemSettings.MonitoredSources.All();
 
-         foreach (CardioLog.API.SystemSettings.MonitoredSources url in sourceArray)
+         foreach (CardioLog.API.SystemSettings.MonitoredSources monitoredSource in sourceArray)
          {
-            sources.Append(GetSourceStatus(url.Url,url.Threshold,hours));            
+            sources.Append(GetSourceStatus(monitoredSource.Url,monitoredSource.Threshold,hours));            
          }
 
          string status;
@@ -328,22 +328,22 @@ public class MonitorWS : System.Web.Services.WebService
       {
          switch (scheduleType)
          {
-            case 0:
+            case (int)CardioLog.API.Handlers.enScheduleType.Interval:
                schdType = "Interval";
                break;
-            case 1:
+            case (int)CardioLog.API.Handlers.enScheduleType.Hour:
                schdType = "Hourly";
                break;
-            case 2:
+            case (int)CardioLog.API.Handlers.enScheduleType.Day:
                schdType = "Daily";
                break;
-            case 3:
+            case (int)CardioLog.API.Handlers.enScheduleType.Week:
                schdType = "Weekly";
                break;
-            case 4:
+            case (int)CardioLog.API.Handlers.enScheduleType.Month:
                schdType = "Monthly";
                break;
-            case 5:
+            case (int)CardioLog.API.Handlers.enScheduleType.Year:
                schdType = "Yearly";
                break;
          }
@@ -391,8 +391,8 @@ public class MonitorWS : System.Web.Services.WebService
                firstLogError = true;
             }
             
-            int logReader = logMessageIndex - (logTimeIndex + m_LogTime.Length);
-            string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, logReader).Trim();
+            int lastRunEndLength = logMessageIndex - (logTimeIndex + m_LogTime.Length);
+            string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, lastRunEndLength).Trim();
             warningMessage = logBuffer.Substring(logMessageIndex + m_LogMessage.Length);
 
             if (firstLogError)
@@ -472,8 +472,8 @@ public class MonitorWS : System.Web.Services.WebService
                   firstLogError = true;
               }
 
-              int logReader = logMessageIndex - (logTimeIndex + m_LogTime.Length);
-              string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, logReader).Trim();
+              int lastRunEndLength = logMessageIndex - (logTimeIndex + m_LogTime.Length);
+              string lastRunEnd = logBuffer.Substring(logTimeIndex + m_LogTime.Length, lastRunEndLength).Trim();
               logMessage = logBuffer.Substring(logMessageIndex + m_LogMessage.Length);
 
               if (firstLogError)

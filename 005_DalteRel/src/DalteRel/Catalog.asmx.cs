@@ -58,7 +58,7 @@ namespace DalteRel
              }
              catch (Exception err)
              {
-                 return "Exception catched on report " + id.ToString() + " : " + err.Message + ", Stack Trace: " + err.StackTrace.ToString();
+                 return "Exception catched on report " + id.ToString() + " : " + err.Message + ", Stack Trace: " + err.StackTrace;
              }
              
          }
@@ -69,16 +69,14 @@ namespace DalteRel
       [WebMethod]
       public DataSet GetDirectory()
       {
-         DataSet ds = DataLayer.Catalog.Dataset();
-         return ds;
+         return DataLayer.Catalog.Dataset();
       }
 
 
       [WebMethod]
       public Control GetControl(int id)
       {
-         Control ca = new Control(id);
-         return ca;
+         return new Control(id);
       }
       
       [WebMethod]
@@ -87,7 +85,7 @@ namespace DalteRel
          EventType[] eventTypes = DataLayer.EventType.GetTypes();
          FlatEventType[] fevt = new FlatEventType[eventTypes.Length];
          for (int j = 0; j < eventTypes.Length ; j++)
-             fevt[j] = new FlatEventType((int)eventTypes[j].Id, eventTypes[j].Description);
+             fevt[j] = new FlatEventType(eventTypes[j].Id, eventTypes[j].Description);
          
          return fevt;
       }
@@ -112,7 +110,7 @@ namespace DalteRel
          if (srepTypes.Length > 0)
             sreps[0] = new FlatSpecialReport(0, srepTypes.Length.ToString());
          for (int j = 0; j < srepTypes.Length; j++)
-             sreps[j] = new FlatSpecialReport((int)srepTypes[j].Id, srepTypes[j].Description);
+             sreps[j] = new FlatSpecialReport(srepTypes[j].Id, srepTypes[j].Description);
 
          return sreps;
       }
@@ -160,7 +158,7 @@ namespace DalteRel
             string[] t = ids.Split(",".ToCharArray());
             foreach (string ti in t)
             {               
-               DataLayer.Catalog.DeleteFolder(Convert.ToInt32(ti.ToString()), deleteInstances);
+               DataLayer.Catalog.DeleteFolder(Convert.ToInt32(ti), deleteInstances);
             }               
             
             return new Status(0, string.Empty);
@@ -193,7 +191,7 @@ namespace DalteRel
             string[] t = ids.Split(",".ToCharArray());
             foreach (string ti in t)
             {
-               DataLayer.Catalog.DeleteControl(Convert.ToInt32(ti.ToString()), deleteInstances);
+               DataLayer.Catalog.DeleteControl(Convert.ToInt32(ti), deleteInstances);
             }
 
             return new Status(0, string.Empty);
@@ -269,8 +267,7 @@ namespace DalteRel
          DataLayer.CatalogRule[] crs = new DataLayer.CatalogRule[drs.Length];
          for (int i = 0; i < drs.Length; i++)
          {
-            DataLayer.CatalogRule c = new DataLayer.CatalogRule(drs[i]);
-            crs[i] = c;
+            crs[i] = new DataLayer.CatalogRule(drs[i]);
          }
 
          return crs;
@@ -330,7 +327,7 @@ namespace DalteRel
 
             for (int j = 0; j < tlen; j++)
             {
-                    DataLayer.Catalog.MoveToFolder(Convert.ToInt32(t[j].ToString()), directoryId, Convert.ToInt32(orgIds[j].ToString()), order);
+                    DataLayer.Catalog.MoveToFolder(Convert.ToInt32(t[j]), directoryId, Convert.ToInt32(orgIds[j]), order);
             }
 
             return new Status(0, string.Empty);
@@ -356,8 +353,7 @@ namespace DalteRel
       [WebMethod]
       public DataLayer.CatalogDirectory CreateDirectory(string title, int order, int parentId, bool hide)
       {
-         DataLayer.CatalogDirectory d = DataLayer.CatalogDirectory.New(title, order, parentId, hide);
-         return d;
+         return DataLayer.CatalogDirectory.New(title, order, parentId, hide);
       }
 
 
@@ -396,16 +392,14 @@ namespace DalteRel
       [WebMethod]
       public DataLayer.CatalogRule AddRule(int id, int parentId, string title, int order, int type, int eventType, int userLogMethod, int entityLogMethod, string entityInfo, string prefs)
       {
-         DataLayer.CatalogRule c = DataLayer.CatalogRule.Add(id, title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs));
-         return c;
+         return DataLayer.CatalogRule.Add(id, title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs));
       }
 
 
       [WebMethod]
       public DataLayer.CatalogRule CreateRule(int parentId, string title, int order, int type, int eventType, int userLogMethod, int entityLogMethod, string entityInfo, string prefs, bool custom)
       {
-         DataLayer.CatalogRule c = DataLayer.CatalogRule.New(title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs), custom);
-         return c;
+         return DataLayer.CatalogRule.New(title, order, parentId, type, eventType, userLogMethod, entityLogMethod, entityInfo, HttpUtility.UrlDecode(prefs), custom);
       }
 
       [WebMethod]
@@ -417,8 +411,7 @@ namespace DalteRel
          DataLayer.CatalogControl[] cc = new DataLayer.CatalogControl[drs.Length];
          for (int i = 0; i < drs.Length; i++)
          {
-            DataLayer.CatalogControl cd = new DataLayer.CatalogControl(drs[i]);
-            cc[i] = cd;
+            cc[i] = new DataLayer.CatalogControl(drs[i]);
          }
          return cc;
       }
@@ -428,11 +421,10 @@ namespace DalteRel
                                                     string description, string prefs, string reportPrefs, bool hide, 
                                                     bool custom)
       {
-         DataLayer.CatalogControl c = DataLayer.CatalogControl.New(title, order, parentId, type, viewerType, 
+         return DataLayer.CatalogControl.New(title, order, parentId, type, viewerType, 
                                                                    description, HttpUtility.UrlDecode(prefs), 
                                                                    HttpUtility.UrlDecode(reportPrefs),
                                                                    hide, custom);
-         return c;
       }
 
       [WebMethod]
@@ -452,17 +444,17 @@ namespace DalteRel
       [WebMethod]
       public ArrayList ValidateControls()
       {
-        ArrayList ruleIds = new ArrayList(); 
+        ArrayList invalidControls = new ArrayList(); 
         Control[] controls = GetFullDirectory();
         for (int i = 0; i < controls.Length; i++)
         {
             if (!controls[i].ValidatePrefs())
             {
-                ruleIds.Add(controls[i]);
+                invalidControls.Add(controls[i]);
             }
         }
 
-        return ruleIds;
+        return invalidControls;
 
       }
    }

@@ -224,7 +224,7 @@ namespace ADTree
 
             //Fills the path with ou=XXX and dc=XXX
             //loops through sections of the Ldap connection string
-            foreach (string ou in directory.Split('.'))
+            foreach (string dc in directory.Split('.'))
             {
                 //Lose the starting comma (,)
                 if (isFirst)
@@ -236,7 +236,7 @@ namespace ADTree
                 {
                     path.Append(",");
                 }
-                path.AppendFormat("dc={0}", ou);
+                path.AppendFormat("dc={0}", dc);
             }
             return path.ToString();
         }
@@ -261,7 +261,7 @@ namespace ADTree
             
             //Fills the path with ou=XXX and dc=XXX
             //loops through sections of the Ldap connection string
-            foreach (string ou in directory.Split('.'))
+            foreach (string dc in directory.Split('.'))
             {
                 //Lose the starting comma (,)
                 if (isFirst)
@@ -273,7 +273,7 @@ namespace ADTree
                 {
                     path.Append(",");
                 }
-                path.AppendFormat("dc={0}", ou);
+                path.AppendFormat("dc={0}", dc);
             }
             return path.ToString();
         }
@@ -284,7 +284,7 @@ namespace ADTree
 
             //Fills the path with dc=XXX
             //loops through sections of the Ldap connection string
-            foreach (string ou in directory.Split('.'))
+            foreach (string dc in directory.Split('.'))
             {
                 //Lose the starting comma (,)
                 if (isFirst)
@@ -296,7 +296,7 @@ namespace ADTree
                 {
                     path.Append(",");
                 }
-                path.AppendFormat("dc={0}", ou);
+                path.AppendFormat("dc={0}", dc);
             }
 
             
@@ -575,8 +575,7 @@ namespace ADTree
                                 //groups that the users is member of
                                 if (entryResult.Properties["memberOf"] != null)
                                 {
-                                    int totalCount = 0;
-                                    totalCount = entryResult.Properties["memberOf"].Count;                                    
+                                    int totalCount = entryResult.Properties["memberOf"].Count;                                    
                                     for (int x = 0; x < totalCount; x++)
                                     {
                                         string group = (string)entryResult.Properties["memberOf"][x];
@@ -655,7 +654,7 @@ namespace ADTree
                                 }
                                 ldapEntryReport += "\n\n" + ex.ToString();
                                 throw new ApplicationException(ldapEntryReport
-                                    + Environment.NewLine + " Stack Trace: " + ex.StackTrace.ToString());
+                                    + Environment.NewLine + " Stack Trace: " + ex.StackTrace);
                             }
                             finally
                             {
