@@ -29,10 +29,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("sitemap");
+            string customSqlBatch = getCustomSQLBatch("sitemap");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
                 
             return C_SQL_SITE_MAP_DEFAULT;
         }
@@ -42,10 +42,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("listitems");
+            string customSqlBatch = getCustomSQLBatch("listitems");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_LISTITEMS_DEFAULT;
         }
@@ -55,10 +55,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("sites");
+            string customSqlBatch = getCustomSQLBatch("sites");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
 
             return C_SQL_SITES_DEFAULT;
@@ -69,10 +69,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("webs");
+            string customSqlBatch = getCustomSQLBatch("webs");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_WEBS_DEFAULT;
         }
@@ -82,10 +82,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("lists");
+            string customSqlBatch = getCustomSQLBatch("lists");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_LISTS_DEFAULT;
         }
@@ -95,10 +95,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("pages");
+            string customSqlBatch = getCustomSQLBatch("pages");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_DOCS_AND_PAGES_DEFAULT;
         }
@@ -108,10 +108,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("listitems_versions");
+            string customSqlBatch = getCustomSQLBatch("listitems_versions");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_LISTITEMS_VERSIONS_DEFAULT;
         }
@@ -121,10 +121,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("pages_versions");
+            string customSqlBatch = getCustomSQLBatch("pages_versions");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_DOCS_AND_PAGES_VERSIONS_DEFAULT;
         }
