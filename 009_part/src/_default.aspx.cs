@@ -135,7 +135,7 @@ public partial class _default : System.Web.UI.Page
     private const string CTYPE_GROUP_LIST = "LIST";
     private const string DEFAULT_PAGE = "default.aspx";
     private const char SEPARATOR = '*';
-    private const int CTYPE_PESONAL_SPACE = 21;
+    private const int CTYPE_PERSONAL_SPACE = 21;
     private const int CTYPE_FOLDER = -1;
     private const int CTYPE_LISTITEM = -4;
     private const int CTYPE_DOCUMENT = -2;
@@ -1290,9 +1290,9 @@ public partial class _default : System.Web.UI.Page
     private void getWebs(object[] filter, bool isPersonalSpace)
     {
         if (isPersonalSpace)
-            view_webs.RowFilter = @"WebTemplate = " + _default.CTYPE_PESONAL_SPACE;
+            view_webs.RowFilter = @"WebTemplate = " + _default.CTYPE_PERSONAL_SPACE;
         else
-            view_webs.RowFilter = @"WebTemplate <> " + _default.CTYPE_PESONAL_SPACE;
+            view_webs.RowFilter = @"WebTemplate <> " + _default.CTYPE_PERSONAL_SPACE;
 
         DataRowView[] records = view_webs.FindRows(filter);
 
