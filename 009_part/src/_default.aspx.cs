@@ -1903,11 +1903,11 @@ public partial class _default : System.Web.UI.Page
         }
     }
 
-    private string getDefaultUrl(string urlCollectionObectID)
+    private string getDefaultUrl(string urlCollectionObjectID)
     {
         try
         {
-            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObectID));
+            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObjectID));
 
             String urlCollXmlField = CardioLog.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
 
@@ -1927,11 +1927,11 @@ public partial class _default : System.Web.UI.Page
         }
     }
 
-    private ArrayList getResponseUrls(string urlCollectionObectID)
+    private ArrayList getResponseUrls(string urlCollectionObjectID)
     {
         try
         {
-            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObectID));
+            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObjectID));
 
             String urlCollXmlField = CardioLog.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
 
