@@ -1208,8 +1208,8 @@ public partial class _default : System.Web.UI.Page
 
                 // first, write out the my sites folder if any
                 xml_writer.WriteStartElement("item");
-                string tdqPersonalSpace = hash_webAppsUrl[WebAppInfo.Key].ToString()+"/PersonalSpaces";
-                xml_writer.WriteElementString("url", tdqPersonalSpace);
+                string personalSpacesUrl = hash_webAppsUrl[WebAppInfo.Key].ToString()+"/PersonalSpaces";
+                xml_writer.WriteElementString("url", personalSpacesUrl);
                 xml_writer.WriteElementString("title", "Personal Spaces");
                 xml_writer.WriteElementString("entitytype", ENTITY_TYPE_FOLDER.ToString());
                 xml_writer.WriteElementString("owner", string.Empty);
@@ -1709,7 +1709,7 @@ public partial class _default : System.Web.UI.Page
                 {
                     // get the properties from the map record
                     string webAppId = sitemapDR["ApplicationId"].ToString();
-                    string tdqPath = sitemapDR["Path"].ToString();
+                    string sitePath = sitemapDR["Path"].ToString();
                     string contentDBId = sitemapDR["DatabaseId"].ToString();
                     string contentDBName = sitemapDR["DatabaseName"].ToString();
                     string dbInstanceName = sitemapDR["DbInstanceName"].ToString();
@@ -1793,7 +1793,7 @@ public partial class _default : System.Web.UI.Page
 
                             if (hostHeaderSiteName)
                             {
-                                siteUrl = tdqPath;
+                                siteUrl = sitePath;
 
                                 if (!siteUrl.ToLower().StartsWith(@"http"))
                                 {
