@@ -1624,7 +1624,7 @@ public partial class _default : System.Web.UI.Page
     {
         hash_userInfo = new Hashtable();
 
-        DataSet temds = new DataSet();
+        DataSet userInfoDS = new DataSet();
 
         try
         {
@@ -1637,25 +1637,25 @@ public partial class _default : System.Web.UI.Page
                     string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
                     DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
-                    temds.Merge(tempDS);
+                    userInfoDS.Merge(tempDS);
                     tempDS.Dispose();
                 }
             }
             else
             {
-                temds.Tables.Add();
-                temds.Tables[0].Columns.Add("tp_SiteID", typeof(string));
-                temds.Tables[0].Columns.Add("tp_ID", typeof(int));
-                temds.Tables[0].Columns.Add("tp_Login", typeof(string));
+                userInfoDS.Tables.Add();
+                userInfoDS.Tables[0].Columns.Add("tp_SiteID", typeof(string));
+                userInfoDS.Tables[0].Columns.Add("tp_ID", typeof(int));
+                userInfoDS.Tables[0].Columns.Add("tp_Login", typeof(string));
 
 
                 string line;
                 using (StreamReader sr = new StreamReader(apiOutputDir + _default.USERS))
                     while ((line = sr.ReadLine()) != null)
-                        temds.Tables[0].Rows.Add(line.Split(_default.TAB.ToCharArray()));               
+                        userInfoDS.Tables[0].Rows.Add(line.Split(_default.TAB.ToCharArray()));               
             }
 
-            foreach (DataRow r in temds.Tables[0].Rows)
+            foreach (DataRow r in userInfoDS.Tables[0].Rows)
             {
                 string tp_SiteID = r["tp_SiteID"].ToString();
                 if (hash_userInfo[tp_SiteID] == null)
@@ -1681,7 +1681,7 @@ public partial class _default : System.Web.UI.Page
         }
         finally
         {
-            temds.Dispose();
+            userInfoDS.Dispose();
         }
     }
 
