@@ -1079,13 +1079,13 @@ public partial class _default : System.Web.UI.Page
                             }
                             catch (Exception)
                             {
-                                string[] lines = line.Split(_default.TAB.ToCharArray());
-                                for (int i = 0; i < lines.Length; i++)
+                                string[] values = line.Split(_default.TAB.ToCharArray());
+                                for (int i = 0; i < values.Length; i++)
                                 {
-                                    if (listItemNulls.Contains(i) && lines[i] == "")
+                                    if (listItemNulls.Contains(i) && values[i] == "")
                                         listItemValues[i] = System.DBNull.Value;
                                     else
-                                        listItemValues[i] = lines[i];
+                                        listItemValues[i] = values[i];
                                 }
 
                                 try
@@ -1135,13 +1135,13 @@ public partial class _default : System.Web.UI.Page
                             }
                             catch (Exception)
                             {
-                                string[] lines = line.Split(_default.TAB.ToCharArray());
-                                for (int i = 0; i < lines.Length; i++)
+                                string[] values = line.Split(_default.TAB.ToCharArray());
+                                for (int i = 0; i < values.Length; i++)
                                 {
-                                    if (listItemNulls.Contains(i) && lines[i] == "")
+                                    if (listItemNulls.Contains(i) && values[i] == "")
                                         listItemValues[i] = System.DBNull.Value;
                                     else
-                                        listItemValues[i] = lines[i];
+                                        listItemValues[i] = values[i];
                                 }
 
                                 try
