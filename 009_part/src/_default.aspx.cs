@@ -1778,14 +1778,14 @@ public partial class _default : System.Web.UI.Page
 
 
                         string dbInstance = dbInstanceName == string.Empty ? @"" : @"\" + dbInstanceName;
-                        string completeConnectionString = dbServerName + dbInstance;
+                        string contentDbServer = dbServerName + dbInstance;
 
                         if (!hash_contentDbServers.ContainsKey(contentDBId))
                         {
                             if (Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
-                                Util.WriteLog("Add Content DB: " + completeConnectionString + @":" + contentDBName, Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
+                                Util.WriteLog("Add Content DB: " + contentDbServer + @":" + contentDBName, Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
 
-                            hash_contentDbServers.Add(contentDBId, completeConnectionString);
+                            hash_contentDbServers.Add(contentDBId, contentDbServer);
                         }
                         if (hash_sites[thisSiteID] == null)
                         {
