@@ -1913,9 +1913,7 @@ public partial class _default : System.Web.UI.Page
 
             string defaultRequestURIPath = "//fld[@name='m_Urls']/fld/object[fld[@name='m_Zone'][text()='Default']]/sFld[@name='m_RequestUri']";
 
-            string defaultRequestURI = Util.GetTextNode(urlCollXmlField, defaultRequestURIPath);
-
-            return defaultRequestURI;
+            return Util.GetTextNode(urlCollXmlField, defaultRequestURIPath);
         }
 
         catch (Exception ex)
@@ -1937,9 +1935,7 @@ public partial class _default : System.Web.UI.Page
 
             string responseURIPath = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
 
-            ArrayList httpUrls = CardioLog.API.Util.GetTextNodes(urlCollXmlField, responseURIPath);
-
-            return httpUrls;
+            return CardioLog.API.Util.GetTextNodes(urlCollXmlField, responseURIPath);
         }
 
         catch (Exception ex)
