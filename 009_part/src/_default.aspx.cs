@@ -555,7 +555,7 @@ public partial class _default : System.Web.UI.Page
 
         getDocumentVersions = false;
 
-        if (Request.Params["docVersions"] != null && Request.Params["docVersions"].ToString().ToLower() == "true")
+        if (Request.Params["docVersions"] != null && Request.Params["docVersions"].ToLower() == "true")
             getDocumentVersions = true;
 
         try
