@@ -1394,17 +1394,17 @@ public partial class _default : System.Web.UI.Page
 
             foreach (DataRowView currentList in records)
             {
-                string listParentId;
+                string listUrl;
 
                 if (!useSharePointAPI)
                 {
                     remoteUrl = (string)hash_sites[s_siteIDHolder] + @"/" + currentList["DirName"].ToString() + @"/" + currentList["LeafName"].ToString();
-                    listParentId = (string)hash_sites[s_siteIDHolder] + @"/" + currentList["DirName"].ToString();
+                    listUrl = (string)hash_sites[s_siteIDHolder] + @"/" + currentList["DirName"].ToString();
                 }
                 else
                 {
                     remoteUrl = (string)hash_sites[s_siteIDHolder] + currentList["LeafName"].ToString();
-                    listParentId = string.Empty;
+                    listUrl = string.Empty;
                 }
 
                 // only write this list if no duplicate was found
@@ -1450,7 +1450,7 @@ public partial class _default : System.Web.UI.Page
                         getListItems(currentList["tp_RootFolder"].ToString(), false, true, remoteUrl, null, ref listItemUrls, null);
 
                     else
-                        getListItems(currentList["tp_RootFolder"].ToString(), true, false, remoteUrl, null, ref listItemUrls, listParentId);
+                        getListItems(currentList["tp_RootFolder"].ToString(), true, false, remoteUrl, null, ref listItemUrls, listUrl);
 
                     // close off the list
                     xml_writer.WriteEndElement();
