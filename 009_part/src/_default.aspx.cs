@@ -29,10 +29,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("sitemap");
+            string customSqlBatch = getCustomSQLBatch("sitemap");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
                 
             return C_SQL_SITE_MAP_DEFAULT;
         }
@@ -42,10 +42,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("listitems");
+            string customSqlBatch = getCustomSQLBatch("listitems");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_LISTITEMS_DEFAULT;
         }
@@ -55,10 +55,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("sites");
+            string customSqlBatch = getCustomSQLBatch("sites");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
 
             return C_SQL_SITES_DEFAULT;
@@ -69,10 +69,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("webs");
+            string customSqlBatch = getCustomSQLBatch("webs");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_WEBS_DEFAULT;
         }
@@ -82,10 +82,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("lists");
+            string customSqlBatch = getCustomSQLBatch("lists");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_LISTS_DEFAULT;
         }
@@ -95,10 +95,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("pages");
+            string customSqlBatch = getCustomSQLBatch("pages");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_DOCS_AND_PAGES_DEFAULT;
         }
@@ -108,10 +108,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("listitems_versions");
+            string customSqlBatch = getCustomSQLBatch("listitems_versions");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_LISTITEMS_VERSIONS_DEFAULT;
         }
@@ -121,10 +121,10 @@ public partial class _default : System.Web.UI.Page
     {
         get
         {
-            string cuscustomSqlBatch = getCustomSQLBatch("pages_versions");
+            string customSqlBatch = getCustomSQLBatch("pages_versions");
 
-            if (!string.IsNullOrEmpty(cuscustomSqlBatch))
-                return cuscustomSqlBatch;
+            if (!string.IsNullOrEmpty(customSqlBatch))
+                return customSqlBatch;
 
             return C_SQL_DOCS_AND_PAGES_VERSIONS_DEFAULT;
         }
@@ -135,7 +135,7 @@ public partial class _default : System.Web.UI.Page
     private const string CTYPE_GROUP_LIST = "LIST";
     private const string DEFAULT_PAGE = "default.aspx";
     private const char SEPARATOR = '*';
-    private const int CTYPE_PESONAL_SPACE = 21;
+    private const int CTYPE_PERSONAL_SPACE = 21;
     private const int CTYPE_FOLDER = -1;
     private const int CTYPE_LISTITEM = -4;
     private const int CTYPE_DOCUMENT = -2;
@@ -555,7 +555,7 @@ public partial class _default : System.Web.UI.Page
 
         getDocumentVersions = false;
 
-        if (Request.Params["docVersions"] != null && Request.Params["docVersions"].ToString().ToLower() == "true")
+        if (Request.Params["docVersions"] != null && Request.Params["docVersions"].ToLower() == "true")
             getDocumentVersions = true;
 
         try
@@ -1079,13 +1079,13 @@ public partial class _default : System.Web.UI.Page
                             }
                             catch (Exception)
                             {
-                                string[] lines = line.Split(_default.TAB.ToCharArray());
-                                for (int i = 0; i < lines.Length; i++)
+                                string[] values = line.Split(_default.TAB.ToCharArray());
+                                for (int i = 0; i < values.Length; i++)
                                 {
-                                    if (listItemNulls.Contains(i) && lines[i] == "")
+                                    if (listItemNulls.Contains(i) && values[i] == "")
                                         listItemValues[i] = System.DBNull.Value;
                                     else
-                                        listItemValues[i] = lines[i];
+                                        listItemValues[i] = values[i];
                                 }
 
                                 try
@@ -1135,13 +1135,13 @@ public partial class _default : System.Web.UI.Page
                             }
                             catch (Exception)
                             {
-                                string[] lines = line.Split(_default.TAB.ToCharArray());
-                                for (int i = 0; i < lines.Length; i++)
+                                string[] values = line.Split(_default.TAB.ToCharArray());
+                                for (int i = 0; i < values.Length; i++)
                                 {
-                                    if (listItemNulls.Contains(i) && lines[i] == "")
+                                    if (listItemNulls.Contains(i) && values[i] == "")
                                         listItemValues[i] = System.DBNull.Value;
                                     else
-                                        listItemValues[i] = lines[i];
+                                        listItemValues[i] = values[i];
                                 }
 
                                 try
@@ -1208,8 +1208,8 @@ public partial class _default : System.Web.UI.Page
 
                 // first, write out the my sites folder if any
                 xml_writer.WriteStartElement("item");
-                string tdqPersonalSpace = hash_webAppsUrl[WebAppInfo.Key].ToString()+"/PersonalSpaces";
-                xml_writer.WriteElementString("url", tdqPersonalSpace);
+                string personalSpacesUrl = hash_webAppsUrl[WebAppInfo.Key].ToString()+"/PersonalSpaces";
+                xml_writer.WriteElementString("url", personalSpacesUrl);
                 xml_writer.WriteElementString("title", "Personal Spaces");
                 xml_writer.WriteElementString("entitytype", ENTITY_TYPE_FOLDER.ToString());
                 xml_writer.WriteElementString("owner", string.Empty);
@@ -1290,9 +1290,9 @@ public partial class _default : System.Web.UI.Page
     private void getWebs(object[] filter, bool isPersonalSpace)
     {
         if (isPersonalSpace)
-            view_webs.RowFilter = @"WebTemplate = " + _default.CTYPE_PESONAL_SPACE;
+            view_webs.RowFilter = @"WebTemplate = " + _default.CTYPE_PERSONAL_SPACE;
         else
-            view_webs.RowFilter = @"WebTemplate <> " + _default.CTYPE_PESONAL_SPACE;
+            view_webs.RowFilter = @"WebTemplate <> " + _default.CTYPE_PERSONAL_SPACE;
 
         DataRowView[] records = view_webs.FindRows(filter);
 
@@ -1394,17 +1394,17 @@ public partial class _default : System.Web.UI.Page
 
             foreach (DataRowView currentList in records)
             {
-                string listParentId;
+                string listUrl;
 
                 if (!useSharePointAPI)
                 {
                     remoteUrl = (string)hash_sites[s_siteIDHolder] + @"/" + currentList["DirName"].ToString() + @"/" + currentList["LeafName"].ToString();
-                    listParentId = (string)hash_sites[s_siteIDHolder] + @"/" + currentList["DirName"].ToString();
+                    listUrl = (string)hash_sites[s_siteIDHolder] + @"/" + currentList["DirName"].ToString();
                 }
                 else
                 {
                     remoteUrl = (string)hash_sites[s_siteIDHolder] + currentList["LeafName"].ToString();
-                    listParentId = string.Empty;
+                    listUrl = string.Empty;
                 }
 
                 // only write this list if no duplicate was found
@@ -1450,7 +1450,7 @@ public partial class _default : System.Web.UI.Page
                         getListItems(currentList["tp_RootFolder"].ToString(), false, true, remoteUrl, null, ref listItemUrls, null);
 
                     else
-                        getListItems(currentList["tp_RootFolder"].ToString(), true, false, remoteUrl, null, ref listItemUrls, listParentId);
+                        getListItems(currentList["tp_RootFolder"].ToString(), true, false, remoteUrl, null, ref listItemUrls, listUrl);
 
                     // close off the list
                     xml_writer.WriteEndElement();
@@ -1624,7 +1624,7 @@ public partial class _default : System.Web.UI.Page
     {
         hash_userInfo = new Hashtable();
 
-        DataSet temds = new DataSet();
+        DataSet userInfoDS = new DataSet();
 
         try
         {
@@ -1637,25 +1637,25 @@ public partial class _default : System.Web.UI.Page
                     string contentDB = getContentDBConnectionString(OneContentDB.Key.ToString());
 
                     DataSet tempDS = CardioLog.API.Util.ExecuteDataSet(contentDB, System.Data.CommandType.Text, databaseQuery);
-                    temds.Merge(tempDS);
+                    userInfoDS.Merge(tempDS);
                     tempDS.Dispose();
                 }
             }
             else
             {
-                temds.Tables.Add();
-                temds.Tables[0].Columns.Add("tp_SiteID", typeof(string));
-                temds.Tables[0].Columns.Add("tp_ID", typeof(int));
-                temds.Tables[0].Columns.Add("tp_Login", typeof(string));
+                userInfoDS.Tables.Add();
+                userInfoDS.Tables[0].Columns.Add("tp_SiteID", typeof(string));
+                userInfoDS.Tables[0].Columns.Add("tp_ID", typeof(int));
+                userInfoDS.Tables[0].Columns.Add("tp_Login", typeof(string));
 
 
                 string line;
                 using (StreamReader sr = new StreamReader(apiOutputDir + _default.USERS))
                     while ((line = sr.ReadLine()) != null)
-                        temds.Tables[0].Rows.Add(line.Split(_default.TAB.ToCharArray()));               
+                        userInfoDS.Tables[0].Rows.Add(line.Split(_default.TAB.ToCharArray()));               
             }
 
-            foreach (DataRow r in temds.Tables[0].Rows)
+            foreach (DataRow r in userInfoDS.Tables[0].Rows)
             {
                 string tp_SiteID = r["tp_SiteID"].ToString();
                 if (hash_userInfo[tp_SiteID] == null)
@@ -1681,7 +1681,7 @@ public partial class _default : System.Web.UI.Page
         }
         finally
         {
-            temds.Dispose();
+            userInfoDS.Dispose();
         }
     }
 
@@ -1709,7 +1709,7 @@ public partial class _default : System.Web.UI.Page
                 {
                     // get the properties from the map record
                     string webAppId = sitemapDR["ApplicationId"].ToString();
-                    string tdqPath = sitemapDR["Path"].ToString();
+                    string sitePath = sitemapDR["Path"].ToString();
                     string contentDBId = sitemapDR["DatabaseId"].ToString();
                     string contentDBName = sitemapDR["DatabaseName"].ToString();
                     string dbInstanceName = sitemapDR["DbInstanceName"].ToString();
@@ -1778,14 +1778,14 @@ public partial class _default : System.Web.UI.Page
 
 
                         string dbInstance = dbInstanceName == string.Empty ? @"" : @"\" + dbInstanceName;
-                        string completeConnectionString = dbServerName + dbInstance;
+                        string contentDbServer = dbServerName + dbInstance;
 
                         if (!hash_contentDbServers.ContainsKey(contentDBId))
                         {
                             if (Log.LogTypes.Contains(Log.LogLevelTypes.Verbose))
-                                Util.WriteLog("Add Content DB: " + completeConnectionString + @":" + contentDBName, Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
+                                Util.WriteLog("Add Content DB: " + contentDbServer + @":" + contentDBName, Log.LogLevelTypes.Verbose, Log.LogStatusTypes.Info, null);
 
-                            hash_contentDbServers.Add(contentDBId, completeConnectionString);
+                            hash_contentDbServers.Add(contentDBId, contentDbServer);
                         }
                         if (hash_sites[thisSiteID] == null)
                         {
@@ -1793,7 +1793,7 @@ public partial class _default : System.Web.UI.Page
 
                             if (hostHeaderSiteName)
                             {
-                                siteUrl = tdqPath;
+                                siteUrl = sitePath;
 
                                 if (!siteUrl.ToLower().StartsWith(@"http"))
                                 {
@@ -1903,19 +1903,17 @@ public partial class _default : System.Web.UI.Page
         }
     }
 
-    private string getDefaultUrl(string urlCollectionObectID)
+    private string getDefaultUrl(string urlCollectionObjectID)
     {
         try
         {
-            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObectID));
+            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObjectID));
 
             String urlCollXmlField = CardioLog.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
 
             string defaultRequestURIPath = "//fld[@name='m_Urls']/fld/object[fld[@name='m_Zone'][text()='Default']]/sFld[@name='m_RequestUri']";
 
-            string defaultRequestURI = Util.GetTextNode(urlCollXmlField, defaultRequestURIPath);
-
-            return defaultRequestURI;
+            return Util.GetTextNode(urlCollXmlField, defaultRequestURIPath);
         }
 
         catch (Exception ex)
@@ -1927,19 +1925,17 @@ public partial class _default : System.Web.UI.Page
         }
     }
 
-    private ArrayList getResponseUrls(string urlCollectionObectID)
+    private ArrayList getResponseUrls(string urlCollectionObjectID)
     {
         try
         {
-            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObectID));
+            string sqlAltURLCollection = String.Format(C_SQL_ALTERNATE_URL_COLLECTION, escapeSqlLiteral(urlCollectionObjectID));
 
             String urlCollXmlField = CardioLog.API.Util.ExecuteScalar(s_configDBCon, System.Data.CommandType.Text, sqlAltURLCollection);
 
             string responseURIPath = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
 
-            ArrayList httpUrls = CardioLog.API.Util.GetTextNodes(urlCollXmlField, responseURIPath);
-
-            return httpUrls;
+            return CardioLog.API.Util.GetTextNodes(urlCollXmlField, responseURIPath);
         }
 
         catch (Exception ex)
