@@ -408,7 +408,7 @@ namespace CardioLog.CLReport
                     cntxRptId = contextBasedReportItem.ReportId.ToString();
                     if (Log.LogTypes.Contains(Log.LogLevelTypes.Info))
                         Util.WriteLog("Generating Report...", Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
-                    if (DueContextBesedReportItem(contextBasedReportItem.ReportId, Convert.ToInt64(timeframe)))
+                    if (DueContextBasedReportItem(contextBasedReportItem.ReportId, Convert.ToInt64(timeframe)))
                         generateContextBasedReport(contextBasedReportItem.ReportId);
                 }
                 else
@@ -738,7 +738,7 @@ namespace CardioLog.CLReport
 
         #region "Context Based Reports public methods"
 
-        private bool DueContextBesedReportItem(System.Guid reportId, long timeframe)
+        private bool DueContextBasedReportItem(System.Guid reportId, long timeframe)
         {
             bool dueItem = true;
             return dueItem;
