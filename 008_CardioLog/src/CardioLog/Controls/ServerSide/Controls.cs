@@ -13,7 +13,7 @@ namespace CardioLog.Controls.ServerSide
     public class ServerControlClass
     {
         private int m_Id;
-        private string m_StylesPage;
+        private string m_StylesPath;
         private string m_ImagesPath;
         private string m_Call;
         private int m_Freq;
@@ -58,8 +58,8 @@ namespace CardioLog.Controls.ServerSide
         }
         public string StylesPath
         {
-            get { return m_StylesPage; }
-            set { m_StylesPage = value; }
+            get { return m_StylesPath; }
+            set { m_StylesPath = value; }
         }
         public string Call
         {
