@@ -111,7 +111,7 @@ namespace CardioLog.Data {
 			return combinedResponse+((stripped) ? response.ToString() : "<value>"+response+"</value>\n");
 		}
 
-		string toXSL() {
+		string toXLS() {
 			StringBuilder output = new StringBuilder();
 
 			output.Append(this.Header);
@@ -178,7 +178,7 @@ namespace CardioLog.Data {
 			get {
 				switch (this.parseType) {
 					case Call.ParseType.XLS:
-						return this.toXSL();
+						return this.toXLS();
 					default:
 						return this.toXML();
 				}
