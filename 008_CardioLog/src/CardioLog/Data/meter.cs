@@ -94,17 +94,17 @@ namespace CardioLog.Data {
 
 			DataRowCollection rows = ((DataSet)this.Datasets[0]).Tables[0].Rows;
 			
-			for (int meter=0; meter<rows.Count; meter++) {
-				string currentPeriodKey = this.getPeriod(DateTime.Parse(Convert.ToString(rows[meter]["startTime"])));
+			for (int i=0; i<rows.Count; i++) {
+				string currentPeriodKey = this.getPeriod(DateTime.Parse(Convert.ToString(rows[i]["startTime"])));
 				if (periodKey == currentPeriodKey) {
 					sumType = (((DataSet)this.Datasets[0]).Tables[0].Columns["count"].DataType.FullName.Equals("System.Double"));
 					if (sumType)
 					{
-						response = (Convert.ToDouble(response) + Convert.ToDouble((rows[meter]["count"].ToString().Equals(string.Empty)) ? "0" : rows[meter]["count"].ToString())).ToString();
+						response = (Convert.ToDouble(response) + Convert.ToDouble((rows[i]["count"].ToString().Equals(string.Empty)) ? "0" : rows[i]["count"].ToString())).ToString();
 					}
 					else 
 					{
-						response = (((rows[meter]["count"].ToString().Equals(string.Empty)) ? "0" : rows[meter]["count"].ToString()));
+						response = (((rows[i]["count"].ToString().Equals(string.Empty)) ? "0" : rows[i]["count"].ToString()));
 					}
 				}
 			}
