@@ -1344,12 +1344,12 @@ namespace CardioLog.Data
 		private ArrayList getDiscardedEntities()
 		{
 			ArrayList entities = new ArrayList();
-			string tmp = GetParam("discardedEntities","");
-			if(!tmp.Equals(string.Empty))
+			string discardedEntitiesValue = GetParam("discardedEntities","");
+			if(!discardedEntitiesValue.Equals(string.Empty))
 			{
-				if(Regex.Match(tmp, "^[0-9]*:").Success)
+				if(Regex.Match(discardedEntitiesValue, "^[0-9]*:").Success)
 				{
-					string[] list = tmp.Split(",".ToCharArray());
+					string[] list = discardedEntitiesValue.Split(",".ToCharArray());
 					for (int i = 0; i < list.Length; i++)
 					{
 						if (list[i].Equals(""))
