@@ -746,8 +746,8 @@ namespace CardioLog.CLReport
 
         private string getTemplateName(string prefs)
         {
-            string tmp = Regex.Replace(prefs, @"^.*<title>([^<]*)<\/title>.*$", "$1", RegexOptions.IgnoreCase);
-            return Localization.getText(tmp);
+            string title = Regex.Replace(prefs, @"^.*<title>([^<]*)<\/title>.*$", "$1", RegexOptions.IgnoreCase);
+            return Localization.getText(title);
         }
 
         private string FormatDescription(string desc)
