@@ -73,13 +73,13 @@ namespace CardioLog.Data
 		[WebMethod]
 		public ArrayList GenerateReports(string username, string password, int days, string reportId)
 		{
-			ArrayList a = new ArrayList();
-			DateTime t = DateTime.Now;
+			ArrayList results = new ArrayList();
+			DateTime now = DateTime.Now;
 			for (int i = 0; i < days; i++)
 			{
-				a.Add(GenerateReport(username, password, t.AddDays(-i).Ticks, reportId));
+				results.Add(GenerateReport(username, password, now.AddDays(-i).Ticks, reportId));
 			}
-			return a;
+			return results;
 		}
 
 		[WebMethod]
