@@ -18,8 +18,8 @@ namespace CardioLog.Data {
             string[] ids = Request.Params["ids"].Split(",".ToCharArray());
             for (int i = 0; i < ids.Length; i++) {
                 try {
-                    SharePointItem spitem = ((SPManagerBase)Util.SPManager).Object(new Guid(ids[i]));
-                    string[] ancestors = spitem.Path(((SPManagerBase)Util.SPManager).Root);
+                    SharePointItem spitem = Util.SPManager.Object(new Guid(ids[i]));
+                    string[] ancestors = spitem.Path(Util.SPManager.Root);
                     string path = "";
                     for (int j = 0; j < ancestors.Length; j++) {
                         if (j > 0)
