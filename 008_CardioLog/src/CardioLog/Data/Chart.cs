@@ -364,7 +364,7 @@ namespace CardioLog.Data
                     {                        
                         for (int t = 0; t < ((DataSet)Datasets[0]).Tables.Count; t++)
                         {
-                            ((ArrayList)set)[iSet] = ((ArrayList)set)[iSet] + "\t<set value='" + rows_values[i][((DataSet)Datasets[0]).Tables[t].TableName] + "' />\n";
+                            set[iSet] = set[iSet] + "\t<set value='" + rows_values[i][((DataSet)Datasets[0]).Tables[t].TableName] + "' />\n";
                             iSet++;
                         }
                     }
@@ -378,7 +378,7 @@ namespace CardioLog.Data
                                 {
                                     return set;
                                 }
-                                ((ArrayList)set)[iSet] = ((ArrayList)set)[iSet] + "\t<set value='" + rows_values[i][Rules[j].RuleId.ToString()] + "' />\n";
+                                set[iSet] = set[iSet] + "\t<set value='" + rows_values[i][Rules[j].RuleId.ToString()] + "' />\n";
                                 iSet++;
                             }
                         }
@@ -386,7 +386,7 @@ namespace CardioLog.Data
                 }
                 else
                 {
-                    ((ArrayList)set)[0] = ((ArrayList)set)[0] + "\t<set value='" + rows_values[i]["value"] + "' />\n";
+                    set[0] = set[0] + "\t<set value='" + rows_values[i]["value"] + "' />\n";
                 }
 			}
 
