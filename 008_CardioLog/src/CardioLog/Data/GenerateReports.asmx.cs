@@ -47,7 +47,7 @@ namespace CardioLog.Data
 		[WebMethod]
 		public string GenerateReport(string username, string password, long executionDate, string reportId)
 		{
-			string url = (string)ConfigurationSettings.AppSettings["CardioLogRoot"] + "data/GenerateReports.aspx?reportDate=" +executionDate +(!reportId.Equals("")? "&reportId=" + HttpUtility.UrlEncode(reportId) : "");
+			string url = ConfigurationSettings.AppSettings["CardioLogRoot"] + "data/GenerateReports.aspx?reportDate=" +executionDate +(!reportId.Equals("")? "&reportId=" + HttpUtility.UrlEncode(reportId) : "");
 			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
 			webRequest.Credentials = CredentialCache.DefaultCredentials;
 			try
