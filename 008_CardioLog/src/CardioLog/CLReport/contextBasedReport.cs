@@ -52,7 +52,7 @@ namespace CardioLog.CLReport
         {
             get
             {
-                return ((System.Web.HttpApplication)(this.Context.ApplicationInstance));
+                return this.Context.ApplicationInstance;
             }
         }
         protected void Page_Load(object sender, EventArgs e)
