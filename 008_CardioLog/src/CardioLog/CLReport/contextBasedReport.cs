@@ -322,8 +322,8 @@ namespace CardioLog.CLReport
             }
             catch (Exception err)
             {
-                Util.WriteLog("Could not get context based report. Server response: " + err.Message + ", Stack Trace: " + err.StackTrace.ToString(), Log.LogLevelTypes.Error, Log.LogStatusTypes.Error, null);
-                Response.Write(HttpUtility.HtmlEncode("Could not get context based report. Server response: " + err.Message + ", Stack Trace: " + err.StackTrace.ToString()));
+                Util.WriteLog("Could not get context based report. Server response: " + err.Message + ", Stack Trace: " + err.StackTrace, Log.LogLevelTypes.Error, Log.LogStatusTypes.Error, null);
+                Response.Write(HttpUtility.HtmlEncode("Could not get context based report. Server response: " + err.Message + ", Stack Trace: " + err.StackTrace));
             }
         }
 
@@ -632,7 +632,7 @@ namespace CardioLog.CLReport
             }
             catch (Exception err)
             {
-                throw new System.ApplicationException("Could not create context based report. Error: " + err.Message + ", Stack Trace: " + err.StackTrace.ToString());
+                throw new System.ApplicationException("Could not create context based report. Error: " + err.Message + ", Stack Trace: " + err.StackTrace);
             }
         }
 
@@ -690,7 +690,7 @@ namespace CardioLog.CLReport
             }
             catch (Exception err)
             {
-                throw new System.ApplicationException("Could not create context based report. Error: " + err.Message + ", Stack Trace: " + err.StackTrace.ToString());
+                throw new System.ApplicationException("Could not create context based report. Error: " + err.Message + ", Stack Trace: " + err.StackTrace);
             }
         }
 
@@ -732,7 +732,7 @@ namespace CardioLog.CLReport
             }
             catch (Exception err)
             {
-                throw new System.ApplicationException("Could not generate context based report. Error: " + err.Message + ", Stack Trace: " + err.StackTrace.ToString());
+                throw new System.ApplicationException("Could not generate context based report. Error: " + err.Message + ", Stack Trace: " + err.StackTrace);
             }
         }
 

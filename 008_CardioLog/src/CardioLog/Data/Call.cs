@@ -122,7 +122,7 @@ namespace CardioLog.Data
 
 			if(control.Rules.Length > 0)
 			{
-				isAggregated = control.Rules[0].Pref("isAggregated").ToString().Equals("true") ? true : false;
+				isAggregated = control.Rules[0].Pref("isAggregated").Equals("true") ? true : false;
 
 				realPeriod       = CardioLog.API.Types.GetPeriodType(Convert.ToInt64(control.Rules[0].Pref("timeFrame")));
 				period           = CardioLog.API.Types.GetPeriodType(Math.Abs(Convert.ToInt64(control.Rules[0].Pref("timeFrame"))));

@@ -740,9 +740,9 @@ namespace CardioLog.Data
                             for (int i = 0; i < 4; i++)
                             {
                                 string[] value = { 
-									lpad(StartTime.AddMonths(i*3).Month.ToString().ToString()),
+									lpad(StartTime.AddMonths(i*3).Month.ToString()),
 									"-",
-									lpad(StartTime.AddMonths(i*3+2).Month.ToString().ToString()),
+									lpad(StartTime.AddMonths(i*3+2).Month.ToString()),
 									"/",
 									StartTime.Year+""
 									};

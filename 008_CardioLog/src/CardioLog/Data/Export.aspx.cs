@@ -66,14 +66,14 @@ namespace CardioLog.Data {
             XmlNodeList calls = doc.SelectNodes("//call");
             for (int i = 0; i < calls.Count; i++) {
                 XmlNode call = calls[i];
-                string controlType = (call.Attributes["controlType"] != null) ? call.Attributes["controlType"].Value.ToString() : String.Empty;                
+                string controlType = (call.Attributes["controlType"] != null) ? call.Attributes["controlType"].Value : String.Empty;                
                 if (controlType != String.Empty) {                                        
                     if (controlType == "Report" && call.SelectSingleNode(".//maxrows") != null) {
                         call.SelectSingleNode(".//maxrows").InnerText = "100";
                     }
                 }
                 
-                string actionParam = call.Attributes["action"] != null ? call.Attributes["action"].Value.ToString() : String.Empty ;
+                string actionParam = call.Attributes["action"] != null ? call.Attributes["action"].Value : String.Empty ;
                 if (actionParam != String.Empty) {
                     call.Attributes["action"].Value = "export";
                 }

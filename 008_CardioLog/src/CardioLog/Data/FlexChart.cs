@@ -545,8 +545,8 @@ namespace CardioLog.Data {
 						if (Type == PeriodType.YEAR) {
 							for (int i = 0; i < 4; i++) {
 								addCategory(
-									lpad((StartTime.AddMonths(i * 3)).Month.ToString().ToString()) + "-" +
-									lpad((StartTime.AddMonths((i * 3) + 2)).Month.ToString().ToString()) + "/" +
+									lpad((StartTime.AddMonths(i * 3)).Month.ToString()) + "-" +
+									lpad((StartTime.AddMonths((i * 3) + 2)).Month.ToString()) + "/" +
 									(StartTime.Year));
 							}
 						} else {

@@ -108,7 +108,7 @@ namespace CardioLog.Data {
 					}
 				}
 			}
-			return combinedResponse+((stripped) ? response.ToString() : "<value>"+response+"</value>\n");
+			return combinedResponse+((stripped) ? response : "<value>"+response+"</value>\n");
 		}
 
 		string toXLS() {
