@@ -72,12 +72,12 @@ namespace CardioLog.CLReport
                         if (Log.LogTypes.Contains(Log.LogLevelTypes.Info))
                             Util.WriteLog("Handle 'Set Date Range'", Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
 
-                        this.basedOnReportId = Request.Params["reportId"].ToString();
+                        this.basedOnReportId = Request.Params["reportId"];
                         this.entityId = System.Guid.Empty.ToString();
                         this.timeframe = "0";
-                        this.startDate = Request.Params["startDate"].ToString();
-                        this.endDate = Request.Params["endDate"].ToString();
-                        this.timeInterval = Request.Params["timeInterval"].ToString();
+                        this.startDate = Request.Params["startDate"];
+                        this.endDate = Request.Params["endDate"];
+                        this.timeInterval = Request.Params["timeInterval"];
 
                         ContextBasedReports contextBasedReportItem = ContextBasedReports.GetById(new System.Guid(this.basedOnReportId));
                         if (contextBasedReportItem != null)
@@ -110,7 +110,7 @@ namespace CardioLog.CLReport
 
                         if (Request.Params["entityId"] == null)
                         {
-                            ivalue = (!Request.Params["url"].ToString().Equals(string.Empty) ? Request.Params["url"].ToString() : string.Empty);
+                            ivalue = (!Request.Params["url"].Equals(string.Empty) ? Request.Params["url"] : string.Empty);
                             if (ivalue != string.Empty)
                                 this.url = ivalue.Substring(0, ivalue.IndexOf(","));
                         }
@@ -120,7 +120,7 @@ namespace CardioLog.CLReport
 
                         if (Request.Params["userName"] != null)
                         {
-                            ivalue = (!Request.Params["userName"].ToString().Equals(string.Empty) ? Request.Params["userName"].ToString() : string.Empty);
+                            ivalue = (!Request.Params["userName"].Equals(string.Empty) ? Request.Params["userName"] : string.Empty);
                             if (ivalue != string.Empty)
                                 this.userName = ivalue;
 
@@ -131,7 +131,7 @@ namespace CardioLog.CLReport
                         {
                             if (Request.Params["uid"] != null)
                             {
-                                ivalue = (!Request.Params["uid"].ToString().Equals(string.Empty) ? Request.Params["uid"].ToString() : string.Empty);
+                                ivalue = (!Request.Params["uid"].Equals(string.Empty) ? Request.Params["uid"] : string.Empty);
                                 if (ivalue != string.Empty)
                                 {
                                     this.ADUserId = ivalue;
@@ -142,7 +142,7 @@ namespace CardioLog.CLReport
 
                             if (Request.Params["un"] != null)
                             {
-                                ivalue = (!Request.Params["un"].ToString().Equals(string.Empty) ? Request.Params["un"].ToString() : string.Empty);
+                                ivalue = (!Request.Params["un"].Equals(string.Empty) ? Request.Params["un"] : string.Empty);
                                 if (ivalue != string.Empty)
                                 {
                                     this.ADUserName = ivalue;
@@ -153,7 +153,7 @@ namespace CardioLog.CLReport
 
                             if (Request.Params["gid"] != null)
                             {
-                                ivalue = (!Request.Params["gid"].ToString().Equals(string.Empty) ? Request.Params["gid"].ToString() : string.Empty);
+                                ivalue = (!Request.Params["gid"].Equals(string.Empty) ? Request.Params["gid"] : string.Empty);
                                 if (ivalue != string.Empty)
                                 {
                                     this.ADGroupId = ivalue;
@@ -164,7 +164,7 @@ namespace CardioLog.CLReport
 
                             if (Request.Params["gn"] != null)
                             {
-                                ivalue = (!Request.Params["gn"].ToString().Equals(string.Empty) ? Request.Params["gn"].ToString() : string.Empty);
+                                ivalue = (!Request.Params["gn"].Equals(string.Empty) ? Request.Params["gn"] : string.Empty);
                                 if (ivalue != string.Empty)
                                 {
                                     this.ADGroupName = ivalue;
@@ -176,7 +176,7 @@ namespace CardioLog.CLReport
 
                         if (Request.Params["categoryId"] != null)
                         {
-                            ivalue = (!Request.Params["categoryId"].ToString().Equals(string.Empty) ? Request.Params["categoryId"].ToString() : string.Empty);
+                            ivalue = (!Request.Params["categoryId"].Equals(string.Empty) ? Request.Params["categoryId"] : string.Empty);
                             if (ivalue != string.Empty)
                                 this.categoryId = ivalue;
                             if (Log.LogTypes.Contains(Log.LogLevelTypes.Info) && this.categoryId != string.Empty)
@@ -188,7 +188,7 @@ namespace CardioLog.CLReport
                             if (Log.LogTypes.Contains(Log.LogLevelTypes.Info) && this.categoryId != string.Empty)
                                 Util.WriteLog("Getting category value", Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
 
-                            ivalue = (!Request.Params["categoryValue"].ToString().Equals(string.Empty) ? Request.Params["categoryValue"].ToString() : string.Empty);
+                            ivalue = (!Request.Params["categoryValue"].Equals(string.Empty) ? Request.Params["categoryValue"] : string.Empty);
                             if (ivalue != string.Empty)
                             {
                                 this.categoryValue = ivalue;
@@ -205,14 +205,14 @@ namespace CardioLog.CLReport
                             }
                         }
 
-                        this.templateId = (!Request.Params["templateId"].ToString().Equals(string.Empty) ? Request.Params["templateId"].ToString() : string.Empty);
+                        this.templateId = (!Request.Params["templateId"].Equals(string.Empty) ? Request.Params["templateId"] : string.Empty);
                         if (Log.LogTypes.Contains(Log.LogLevelTypes.Info))
                             Util.WriteLog("Template ID - " + this.templateId, Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
 
                         SharePointItem sourceItem = null;
                         if (Request.Params["entityId"] != null)
                         {
-                            this.entityId = Request.Params["entityId"].ToString();
+                            this.entityId = Request.Params["entityId"];
                             if (!entityId.Contains(","))
                             {
                                 sourceItem = Util.SPManager.Object(new System.Guid(this.entityId));
@@ -251,7 +251,7 @@ namespace CardioLog.CLReport
 
                         if (Request.Params["timeframe"] != null)
                         {
-                            ivalue = (!Request.Params["timeframe"].ToString().Equals(string.Empty) ? Request.Params["timeframe"].ToString() : string.Empty);
+                            ivalue = (!Request.Params["timeframe"].Equals(string.Empty) ? Request.Params["timeframe"] : string.Empty);
                             if (ivalue != string.Empty)
                                 this.timeframe = ivalue;
                         }
@@ -272,7 +272,7 @@ namespace CardioLog.CLReport
 
                         if (Request.Params["timeInterval"] != null)
                         {
-                            ivalue = (!Request.Params["timeInterval"].ToString().Equals(string.Empty) ? Request.Params["timeInterval"].ToString() : string.Empty);
+                            ivalue = (!Request.Params["timeInterval"].Equals(string.Empty) ? Request.Params["timeInterval"] : string.Empty);
                             if (ivalue != string.Empty)
                                 this.timeInterval = ivalue;
                             else
@@ -288,8 +288,8 @@ namespace CardioLog.CLReport
 
                         if (this.timeframe == "0" && Request.Params["startDate"] != null && Request.Params["endDate"] != null)
                         {
-                            this.startDate = Request.Params["startDate"].ToString();
-                            this.endDate = Request.Params["endDate"].ToString();
+                            this.startDate = Request.Params["startDate"];
+                            this.endDate = Request.Params["endDate"];
 
                             if (Log.LogTypes.Contains(Log.LogLevelTypes.Info))
                                 Util.WriteLog("Start Date - " + this.startDate, Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
@@ -309,7 +309,7 @@ namespace CardioLog.CLReport
                         Util.WriteLog("Displaying Report...", Log.LogLevelTypes.Info, Log.LogStatusTypes.Info, null);
 
                     if (Request.Params["reportDate"] != null && reportId != String.Empty)
-                        displayReport(reportId, Request.Params["reportDate"].ToString());
+                        displayReport(reportId, Request.Params["reportDate"]);
                     else if (reportId != String.Empty)
                         displayReport(reportId, String.Empty);
 

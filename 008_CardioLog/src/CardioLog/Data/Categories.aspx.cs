@@ -21,7 +21,7 @@ namespace CardioLog.Data {
         
         protected void Page_Load(object sender, System.EventArgs e)
         {
-            action = Request.Params["action"] == null || Request.Params["action"].ToString().Equals(String.Empty) ? "getCategories" : Request.Params["action"].ToString();
+            action = Request.Params["action"] == null || Request.Params["action"].Equals(String.Empty) ? "getCategories" : Request.Params["action"];
             try {
                 handleAction();
             }catch (Exception ex) {
@@ -45,11 +45,11 @@ namespace CardioLog.Data {
                     }
                     break;
                 case "getCategoryValues":
-                    if (Request.Params["id"] == null || Regex.Match(Request.Params["id"].ToString(), "[^0-9]").Success) {
+                    if (Request.Params["id"] == null || Regex.Match(Request.Params["id"], "[^0-9]").Success) {
                         throw new Exception("Invalid category ID");
                     } else {
-                        string term = Request.Params["term"] != null ? Request.Params["term"].ToString() : "";
-                        CategoryCategories category = CategoryCategories.CategoryById(Convert.ToInt32(Request.Params["id"].ToString()));
+                        string term = Request.Params["term"] != null ? Request.Params["term"] : "";
+                        CategoryCategories category = CategoryCategories.CategoryById(Convert.ToInt32(Request.Params["id"]));
                         CategoryValues[] values = category.Search(term);
                         for (int i = 0; i < values.Length; i++) {
                             HtmlGenericControl valueCtl = new HtmlGenericControl("value");

@@ -36,7 +36,7 @@ namespace CardioLog.Data {
         protected void Page_Load(object sender, System.EventArgs e) {
             if (!IsPostBack) {
                 root.Attributes.Add("d", new DateTime(2006, 2, 8, 8, 38, 7).ToString("dd/MM/yyyy"));
-                if (Request.Params["debugMode"] != null && Request.Params["debugMode"].ToString() == "true") {
+                if (Request.Params["debugMode"] != null && Request.Params["debugMode"] == "true") {
                     Util.DebugMode = true;
                 } else {
                     Util.DebugMode = false;
@@ -44,12 +44,12 @@ namespace CardioLog.Data {
                 
                 xml = Request.Params["xml"];
                 username = Request.Params["username"];
-                entityId = Request.Params["entityId"] != null ? new Guid(Request.Params["entityId"].ToString()) : Guid.Empty;
-                treeType = Request.Params["treeType"] != null ? Convert.ToInt32(Request.Params["treeType"].ToString()) : Int32.MinValue;
-                if (Request.Params["hideError"] != null && Request.Params["hideError"].ToString() == "true")
+                entityId = Request.Params["entityId"] != null ? new Guid(Request.Params["entityId"]) : Guid.Empty;
+                treeType = Request.Params["treeType"] != null ? Convert.ToInt32(Request.Params["treeType"]) : Int32.MinValue;
+                if (Request.Params["hideError"] != null && Request.Params["hideError"] == "true")
                     hideError = true;   
 
-                if (Request.Params["ignoreQuery"] != null && Request.Params["ignoreQuery"].ToString() == "true") {
+                if (Request.Params["ignoreQuery"] != null && Request.Params["ignoreQuery"] == "true") {
                     ignoreQuery = true;
                 }
                             
@@ -64,7 +64,7 @@ namespace CardioLog.Data {
         }
 
         private void handleRequest() {
-            RequestHandler rh = new RequestHandler(xml, username, entityId, treeType, Request.Params["catchErrors"] == null || Request.Params["catchErrors"].ToString() == "true");
+            RequestHandler rh = new RequestHandler(xml, username, entityId, treeType, Request.Params["catchErrors"] == null || Request.Params["catchErrors"] == "true");
             rh.Type = RequestHandler.RequestType.Export;
             for (int i = 0; i < rh.Calls.Count; i++) {
                 Call currentCall = (Call)rh.Calls[i];

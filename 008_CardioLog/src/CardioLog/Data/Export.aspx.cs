@@ -46,15 +46,15 @@ namespace CardioLog.Data {
 
             if (!IsPostBack) {
                          
-                Format = (Request.Params["format"] != null) ? Request.Params["format"].ToString() : "xml";
+                Format = (Request.Params["format"] != null) ? Request.Params["format"] : "xml";
                                                 
                 xml = Request.Params["xml"];
                 xml = exportMaxResults(xml);                
                 
                 username = Request.Params["username"];
-                entityId = Request.Params["entityId"] != null ? new Guid(Request.Params["entityId"].ToString()) : Guid.Empty;
-                treeType = Request.Params["treeType"] != null ? Convert.ToInt32(Request.Params["treeType"].ToString()) : Int32.MinValue;
-                title = Request.Params["exportTitle"] != null ? Request.Params["exportTitle"].ToString() : "";
+                entityId = Request.Params["entityId"] != null ? new Guid(Request.Params["entityId"]) : Guid.Empty;
+                treeType = Request.Params["treeType"] != null ? Convert.ToInt32(Request.Params["treeType"]) : Int32.MinValue;
+                title = Request.Params["exportTitle"] != null ? Request.Params["exportTitle"] : "";
                 handleRequest();
             }
         }
@@ -102,7 +102,7 @@ namespace CardioLog.Data {
         }
 
         private void handleRequest() {     
-            RequestHandler rh = new RequestHandler(xml, username, entityId, treeType, Request.Params["catchErrors"] == null || Request.Params["catchErrors"].ToString() == "true");
+            RequestHandler rh = new RequestHandler(xml, username, entityId, treeType, Request.Params["catchErrors"] == null || Request.Params["catchErrors"] == "true");
             rh.Type = RequestHandler.RequestType.Export;
             company.InnerText = "Dordalio";
             root.Attributes.Add("xmlns:o", "urn:schemas-microsoft-com:office:office");

@@ -33,7 +33,7 @@ namespace CardioLog.Data {
         }
 
         public string DoQuery() {
-            QueryType type = (Request.Params["type"] == null ? QueryType.Groups : (QueryType)Convert.ToInt32(Request.Params["type"].ToString()));
+            QueryType type = (Request.Params["type"] == null ? QueryType.Groups : (QueryType)Convert.ToInt32(Request.Params["type"]));
             string term = Request.Params["term"].ToString();
             StringBuilder results = new StringBuilder();
 
