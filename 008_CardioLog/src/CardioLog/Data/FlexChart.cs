@@ -351,7 +351,7 @@ namespace CardioLog.Data {
 					} else {
 						// 36000000000 ticks is one hour; spans of up to 24 hours use HH:00, longer
 						// ones need the date as well to stay unique.
-						if (EndTime.Subtract(StartTime).Ticks / 36000000000 <= 24) {
+						if (EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerHour <= 24) {
 							return value.ToString("HH:00");
 						} else {
 							return value.ToString("yyyyMMddHH");
@@ -439,7 +439,7 @@ namespace CardioLog.Data {
 							}
 							// 600000000 ticks is one minute; the last partial minute before
 							// EndTime gets no bucket.
-							for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / 600000000; i++) {
+							for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerMinute; i++) {
 								DateTime dt = StartTime.AddMinutes(i);
 								addCategory(dt.ToString("HH:mm"));
 							}
@@ -451,13 +451,13 @@ namespace CardioLog.Data {
 								addCategory(lpad(i.ToString()) + ":00");
 							}
 						} else {
-							if (EndTime.Subtract(StartTime).Ticks / 36000000000 <= 24) {
-								for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / 36000000000; i++) {
+							if (EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerHour <= 24) {
+								for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerHour; i++) {
 									DateTime dt = StartTime.AddHours(i);
 									addCategory(dt.ToString("HH:00"));
 								}
 							} else {
-								for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / 36000000000; i++) {
+								for (int i = 0; i < EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerHour; i++) {
 									DateTime dt = StartTime.AddHours(i);
 									addCategory(dt.ToString("yyyyMMddHH"));
 								}
@@ -468,7 +468,7 @@ namespace CardioLog.Data {
 						if (Type == PeriodType.DAY) {
 							// 864000000000 ticks is one day; the end day is included by the <=
 							// bound.
-							for (int i = 0; i <= EndTime.Subtract(StartTime).Ticks / 864000000000; i++) {
+							for (int i = 0; i <= EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerDay; i++) {
 								DateTime dt = StartTime.AddDays(i);
 								addCategory(dt.ToString("yyyyMMdd"));
 							}
@@ -484,7 +484,7 @@ namespace CardioLog.Data {
 								addCategory(r.ToString("yyyyMMdd"));
 							}
 						} else {
-							for (int i = 0; i <= EndTime.Subtract(StartTime).Ticks / 864000000000; i++) {
+							for (int i = 0; i <= EndTime.Subtract(StartTime).Ticks / TimeSpan.TicksPerDay; i++) {
 								DateTime dt = StartTime.AddDays(i);
 								addCategory(dt.ToString("yyyyMMdd"));
 							}
