@@ -740,8 +740,7 @@ namespace CardioLog.CLReport
 
         private bool DueContextBasedReportItem(System.Guid reportId, long timeframe)
         {
-            bool dueItem = true;
-            return dueItem;
+            return true;
         }
 
         private string getTemplateName(string prefs)
