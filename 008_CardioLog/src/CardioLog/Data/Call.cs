@@ -122,7 +122,7 @@ namespace CardioLog.Data
 
 			if(control.Rules.Length > 0)
 			{
-				isAggregated = control.Rules[0].Pref("isAggregated").ToString().Equals("true") ? true : false;
+				isAggregated = control.Rules[0].Pref("isAggregated").Equals("true") ? true : false;
 
 				realPeriod       = CardioLog.API.Types.GetPeriodType(Convert.ToInt64(control.Rules[0].Pref("timeFrame")));
 				period           = CardioLog.API.Types.GetPeriodType(Math.Abs(Convert.ToInt64(control.Rules[0].Pref("timeFrame"))));
@@ -1344,12 +1344,12 @@ namespace CardioLog.Data
 		private ArrayList getDiscardedEntities()
 		{
 			ArrayList entities = new ArrayList();
-			string tmp = GetParam("discardedEntities","");
-			if(!tmp.Equals(string.Empty))
+			string discardedEntitiesValue = GetParam("discardedEntities","");
+			if(!discardedEntitiesValue.Equals(string.Empty))
 			{
-				if(Regex.Match(tmp, "^[0-9]*:").Success)
+				if(Regex.Match(discardedEntitiesValue, "^[0-9]*:").Success)
 				{
-					string[] list = tmp.Split(",".ToCharArray());
+					string[] list = discardedEntitiesValue.Split(",".ToCharArray());
 					for (int i = 0; i < list.Length; i++)
 					{
 						if (list[i].Equals(""))

@@ -94,24 +94,24 @@ namespace CardioLog.Data {
 
 			DataRowCollection rows = ((DataSet)this.Datasets[0]).Tables[0].Rows;
 			
-			for (int meter=0; meter<rows.Count; meter++) {
-				string currentPeriodKey = this.getPeriod(DateTime.Parse(Convert.ToString(rows[meter]["startTime"])));
+			for (int i=0; i<rows.Count; i++) {
+				string currentPeriodKey = this.getPeriod(DateTime.Parse(Convert.ToString(rows[i]["startTime"])));
 				if (periodKey == currentPeriodKey) {
 					sumType = (((DataSet)this.Datasets[0]).Tables[0].Columns["count"].DataType.FullName.Equals("System.Double"));
 					if (sumType)
 					{
-						response = (Convert.ToDouble(response) + Convert.ToDouble((rows[meter]["count"].ToString().Equals(string.Empty)) ? "0" : rows[meter]["count"].ToString())).ToString();
+						response = (Convert.ToDouble(response) + Convert.ToDouble((rows[i]["count"].ToString().Equals(string.Empty)) ? "0" : rows[i]["count"].ToString())).ToString();
 					}
 					else 
 					{
-						response = (((rows[meter]["count"].ToString().Equals(string.Empty)) ? "0" : rows[meter]["count"].ToString()));
+						response = (((rows[i]["count"].ToString().Equals(string.Empty)) ? "0" : rows[i]["count"].ToString()));
 					}
 				}
 			}
-			return combinedResponse+((stripped) ? response.ToString() : "<value>"+response+"</value>\n");
+			return combinedResponse+((stripped) ? response : "<value>"+response+"</value>\n");
 		}
 
-		string toXSL() {
+		string toXLS() {
 			StringBuilder output = new StringBuilder();
 
 			output.Append(this.Header);
@@ -178,7 +178,7 @@ namespace CardioLog.Data {
 			get {
 				switch (this.parseType) {
 					case Call.ParseType.XLS:
-						return this.toXSL();
+						return this.toXLS();
 					default:
 						return this.toXML();
 				}
