@@ -99,11 +99,11 @@ namespace CardioLog.Management.Services
                     currControl = SchedulerControl;
                     break;
 				case "OffsiteAgent":
-                    OffsiteAgent OffsiteAgent;
-					OffsiteAgent = (OffsiteAgent)Page.LoadControl("OffsiteAgent.ascx");
-					ControlsPlaceHolder.Controls.Add(OffsiteAgent);
-					OffsiteAgent.Visible = true;
-					currControl = OffsiteAgent;
+                    OffsiteAgent OffsiteAgentControl;
+					OffsiteAgentControl = (OffsiteAgent)Page.LoadControl("OffsiteAgent.ascx");
+					ControlsPlaceHolder.Controls.Add(OffsiteAgentControl);
+					OffsiteAgentControl.Visible = true;
+					currControl = OffsiteAgentControl;
 					break;
 
                 default:
