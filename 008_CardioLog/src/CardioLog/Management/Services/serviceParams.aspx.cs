@@ -124,30 +124,30 @@ namespace CardioLog.Management.Services
 		{
 			try
 			{
-				bool test = true;
+				bool updated = true;
 				switch (serviceName)
 				{
 					case "OMAgent":
 						
-						test = ((OMAgent)currControl).updateParams();
+						updated = ((OMAgent)currControl).updateParams();
 						break;
 					case "ADAgent":
-						test = ((ADAgent)currControl).updateParams();
+						updated = ((ADAgent)currControl).updateParams();
 						break;
 					case "CategoryAgent":
-						test = ((CategoryAgent)currControl).updateParams();
+						updated = ((CategoryAgent)currControl).updateParams();
 						break;
                     case "CardioLogScheduler":
-						test= ((Scheduler)currControl).updateParams();
+						updated= ((Scheduler)currControl).updateParams();
 						break;
 					case "OffsiteAgent":
-						test = ((OffsiteAgent)currControl).updateParams();
+						updated = ((OffsiteAgent)currControl).updateParams();
 						break;
 					default:
                         Response.Write("<script>self.close();</script>");
 						break;
 				}
-				if (test)
+				if (updated)
 				{
 					string s = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback(0);</script>";
 					Response.Write(s);
