@@ -82,9 +82,7 @@ namespace CardioLog.Management.Services  {
 			}
 			catch (Exception ex)
 			{
-				string msgEx = ex.Message;
-
-				Response.Write("<script>alert('Error: " + CardioLog.API.Util.encodeJS(msgEx) + "');</script>");
+				Response.Write("<script>alert('Error: " + CardioLog.API.Util.encodeJS(ex.Message) + "');</script>");
 			}
 		}
 		#endregion

@@ -275,8 +275,7 @@ namespace CardioLog.Management.Services
 			}
 			else 
 			{
-				string jscript = @"<script>alert('Time offset in seconds is not valid, please enter numeric value');</script>";
-				Response.Write(jscript);
+				Response.Write(@"<script>alert('Time offset in seconds is not valid, please enter numeric value');</script>");
 			}
 		}
 	}

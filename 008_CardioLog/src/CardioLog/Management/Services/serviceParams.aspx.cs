@@ -149,14 +149,12 @@ namespace CardioLog.Management.Services
 				}
 				if (updated)
 				{
-					string s = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback(0);</script>";
-					Response.Write(s);
+					Response.Write("<script>self.close(); if (dialogArguments.callback) dialogArguments.callback(0);</script>");
 				}	
 			}
 			catch (Exception e)
 			{
-				string s  = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+HttpUtility.JavaScriptStringEncode(e.Message)+"');</script>";
-				Response.Write(s);
+				Response.Write("<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+HttpUtility.JavaScriptStringEncode(e.Message)+"');</script>");
 			}
 		}
 
@@ -186,19 +184,16 @@ namespace CardioLog.Management.Services
 				
 				if (res != "") 
 				{
-					string s = "<script>alert('"+res+"');</script>";
-					Response.Write(s);
+					Response.Write("<script>alert('"+res+"');</script>");
 				} 
 				else 
 				{
-					string s = "<script>alert('Test finished successfully.');</script>";
-					Response.Write(s);
+					Response.Write("<script>alert('Test finished successfully.');</script>");
 				}
 			}
 			catch (Exception e)
 			{
-				string s = "<script>alert('"+CardioLog.API.Util.encodeJS(e.Message)+"');</script>";
-				Response.Write(s);
+				Response.Write("<script>alert('"+CardioLog.API.Util.encodeJS(e.Message)+"');</script>");
 			}
 		}
 
