@@ -164,19 +164,19 @@ namespace CardioLog.Management.Services
 
 				if (isNumeric(txtSeconds.Text)) 
 				{
-                    long inputMiliseconds = Convert.ToInt64(txtSeconds.Text);                    
+                    long inputSeconds = Convert.ToInt64(txtSeconds.Text);                    
 
 					switch (scheduleType.ToString())
 					{
 						case "0":
-							if (inputMiliseconds < 60) 
+							if (inputSeconds < 60) 
 							{
 								jscript = @"<script>alert('Time offset in seconds is not valid, please enter a value larger than 60 seconds');</script>";
                                 retval = false;
 							}
 							break;
 						default:
-				            if (inputMiliseconds == 0)
+				            if (inputSeconds == 0)
                             {
                                 jscript = @"<script>alert('Time offset in seconds is not valid, please enter a value larger than 0 seconds');</script>";
                                 retval = false;
@@ -184,7 +184,7 @@ namespace CardioLog.Management.Services
 							break;
 					}
 	                
-					miliseconds = inputMiliseconds * 1000;
+					miliseconds = inputSeconds * 1000;
 				}
 				else
 				{
