@@ -125,15 +125,15 @@ namespace CardioLog.Management.Services  {
 				{
 					string[] items = item.Value.Split(C_SEPERATOR);
 
-					webServiceUrl 	+= items[0].ToString() + C_SEPERATOR;
-					webMethodName 	+= items[1].ToString() + C_SEPERATOR;
+					webServiceUrl 	+= items[0] + C_SEPERATOR;
+					webMethodName 	+= items[1] + C_SEPERATOR;
 				}
 			}
 			else
 			{
 				string[] items = webServices[0].Value.Split(C_SEPERATOR);
-				webServiceUrl 	= items[0].ToString();
-				webMethodName 	= items[1].ToString();
+				webServiceUrl 	= items[0];
+				webMethodName 	= items[1];
 			}	
 
 			saveWebServiceParams(webServiceUrl, webMethodName);

@@ -101,9 +101,9 @@ namespace CardioLog.Management.Services
 					WebConfig c = new WebConfig(configFile);
 
 					Dictionary<string, string> parameters = c.GetAppSettings();
-					scheduleType = Convert.ToInt32(parameters["scheduleType"].ToString());
+					scheduleType = Convert.ToInt32(parameters["scheduleType"]);
 					rbScheduleList.SelectedIndex = scheduleType;
-					miliseconds = Convert.ToInt64(parameters["miliseconds"].ToString());
+					miliseconds = Convert.ToInt64(parameters["miliseconds"]);
 					txtSeconds.Text = (miliseconds/1000).ToString();
 					lblNextRunTime.Text = "Service next runtime is at " +
 						Util.CalculateNextRuntime(scheduleType, miliseconds/1000);
