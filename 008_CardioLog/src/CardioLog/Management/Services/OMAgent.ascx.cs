@@ -259,9 +259,8 @@ namespace CardioLog.Management.Services  {
 			{
 				txtWebServiceUrl.Text = lstWebServices.SelectedItem.Text;
 
-				string[] tmp = lstWebServices.SelectedItem.Value.Split(C_SEPERATOR);
-				string tmp2 = tmp[1].ToString();
-				txtWebMethod.Text = tmp2;
+				string[] items = lstWebServices.SelectedItem.Value.Split(C_SEPERATOR);
+				txtWebMethod.Text = items[1];
 			}
 		}
 		#endregion
