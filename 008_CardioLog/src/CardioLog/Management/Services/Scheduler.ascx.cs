@@ -266,8 +266,8 @@ namespace CardioLog.Management.Services  {
 			if (email != null)
 			{
 				string 		strRegex 		= @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$";
-				System.Text.RegularExpressions.Regex objNotNaturalPattern = new System.Text.RegularExpressions.Regex(strRegex);
-				if (objNotNaturalPattern.IsMatch(email))
+				System.Text.RegularExpressions.Regex emailPattern = new System.Text.RegularExpressions.Regex(strRegex);
+				if (emailPattern.IsMatch(email))
 				{
 					return true;
 				}
