@@ -45,7 +45,7 @@ namespace CardioLog.Management.Services  {
 				
 				errorDiv.InnerText = "";
 
-				txtEmailId = ((TextBox)this.FindControl("txtEmail")).ClientID;
+				txtEmailId = this.FindControl("txtEmail").ClientID;
 
 				if (!IsPostBack)
 				{
