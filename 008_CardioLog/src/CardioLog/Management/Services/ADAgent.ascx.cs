@@ -106,13 +106,13 @@ namespace CardioLog.Management.Services  {
 								if (i == 0)
 								{
 									item.Selected = true;
-									string[] tmpADConnStrings = item.Value.Split(C_SEPERATOR);
-									txtADConnStr.Text = tmpADConnStrings[0];
-									txtUsersDN.Text = tmpADConnStrings[1];
-									txtWebServiceUrl.Text = tmpADConnStrings[2];
-									txtDomainName.Text = tmpADConnStrings[3];
-									txtUserName.Text = tmpADConnStrings[4];
-									txtPassword.Text = tmpADConnStrings[5];
+									string[] itemValues = item.Value.Split(C_SEPERATOR);
+									txtADConnStr.Text = itemValues[0];
+									txtUsersDN.Text = itemValues[1];
+									txtWebServiceUrl.Text = itemValues[2];
+									txtDomainName.Text = itemValues[3];
+									txtUserName.Text = itemValues[4];
+									txtPassword.Text = itemValues[5];
 								}
 							}
 						}
@@ -327,13 +327,13 @@ namespace CardioLog.Management.Services  {
 		{
 			if (lstSelected.SelectedItem.Text != "")
 			{
-				string[] tmpADConnStrings 	= lstSelected.SelectedItem.Value.Split(C_SEPERATOR);
-				txtADConnStr.Text 			= tmpADConnStrings[0];
-				txtUsersDN.Text 			= tmpADConnStrings[1];
-				txtWebServiceUrl.Text 		= tmpADConnStrings[2];
-				txtDomainName.Text 			= tmpADConnStrings[3];
-				txtUserName.Text 			= tmpADConnStrings[4];
-				txtPassword.Text 			= tmpADConnStrings[5];
+				string[] itemValues 	= lstSelected.SelectedItem.Value.Split(C_SEPERATOR);
+				txtADConnStr.Text 			= itemValues[0];
+				txtUsersDN.Text 			= itemValues[1];
+				txtWebServiceUrl.Text 		= itemValues[2];
+				txtDomainName.Text 			= itemValues[3];
+				txtUserName.Text 			= itemValues[4];
+				txtPassword.Text 			= itemValues[5];
 			}
 		}
 
@@ -349,11 +349,11 @@ namespace CardioLog.Management.Services  {
 				string 	strADUsername 		= "";
 				string 	strADPassword 		= "";
 
-				string[] tmpADConnStrings 	= lstSelected.SelectedItem.Value.Split(C_SEPERATOR);
-				connectionString 			= tmpADConnStrings[0];
-				strSelectedUrl 				= tmpADConnStrings[2];
-				strADDomain 				= tmpADConnStrings[3];
-				strADUsername 				= tmpADConnStrings[4];
+				string[] itemValues 	= lstSelected.SelectedItem.Value.Split(C_SEPERATOR);
+				connectionString 			= itemValues[0];
+				strSelectedUrl 				= itemValues[2];
+				strADDomain 				= itemValues[3];
+				strADUsername 				= itemValues[4];
 				strADPassword 				= Session["ADAgentPassword" + connectionString].ToString();
 
 				if (strSelectedUrl != "")
