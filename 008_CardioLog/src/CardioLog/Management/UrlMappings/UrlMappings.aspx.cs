@@ -99,9 +99,9 @@ namespace CardioLog.Management.UrlMappings
 				{
 					NameValueCollection data = new NameValueCollection();
 					// the item values
-					foreach (XmlNode temp1 in item) 
+					foreach (XmlNode field in item) 
 					{
-						data.Add(temp1.Name, temp1.InnerText);
+						data.Add(field.Name, field.InnerText);
 					}
 
 					// convert 'false' into '0' and 'true' into '1'
