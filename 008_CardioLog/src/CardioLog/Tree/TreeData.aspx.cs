@@ -30,19 +30,19 @@ namespace CardioLog.Tree
 		
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
-			showAreas		= System.Configuration.ConfigurationSettings.AppSettings["TreeShowArea"] == null ? showAreas : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowArea"].ToString());
-			showSites		= System.Configuration.ConfigurationSettings.AppSettings["TreeShowSites"] == null ? showSites : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowSites"].ToString());
-			showLists		= System.Configuration.ConfigurationSettings.AppSettings["TreeShowLists"] == null ? showLists : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowLists"].ToString());
-			showListItems	= System.Configuration.ConfigurationSettings.AppSettings["TreeShowListItems"] == null ? showListItems : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowListItems"].ToString());
+			showAreas		= System.Configuration.ConfigurationSettings.AppSettings["TreeShowArea"] == null ? showAreas : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowArea"]);
+			showSites		= System.Configuration.ConfigurationSettings.AppSettings["TreeShowSites"] == null ? showSites : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowSites"]);
+			showLists		= System.Configuration.ConfigurationSettings.AppSettings["TreeShowLists"] == null ? showLists : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowLists"]);
+			showListItems	= System.Configuration.ConfigurationSettings.AppSettings["TreeShowListItems"] == null ? showListItems : Convert.ToBoolean(System.Configuration.ConfigurationSettings.AppSettings["TreeShowListItems"]);
 		
-			action = Request.Params["action"] != null ? Request.Params["action"].ToString() : "get";
+			action = Request.Params["action"] != null ? Request.Params["action"] : "get";
 			connectedUsername = Request.ServerVariables["LOGON_USER"].ToString();
-			username = Request.Params["userName"] != null && !Request.Params["username"].ToString().Equals(string.Empty) ? Request.Params["username"].ToString() : connectedUsername;
+			username = Request.Params["userName"] != null && !Request.Params["username"].Equals(string.Empty) ? Request.Params["username"] : connectedUsername;
 			treeType = (CardioLog.API.NavigatorType) Convert.ToInt16(Request.Params["treeType"]);
 
 			if (action == "getTemplates")
 			{
-				entityType = Request.Params["entityType"] != null ? Request.Params["entityType"].ToString() : EntityType.Area.ToString();
+				entityType = Request.Params["entityType"] != null ? Request.Params["entityType"] : EntityType.Area.ToString();
 			}
 		}
 
@@ -104,9 +104,9 @@ namespace CardioLog.Tree
 			if (CardioLog.API.ProductLicense.ProductFeatures.IsValidAnalysisCenter)
 			{
 				StringBuilder xml = new StringBuilder("<call>");
-				string searchOn	= Request.Params["searchon"] != null ? Request.Params["searchOn"].ToString() : "friendlyname";
-				bool exact		= Request.Params["exact"] != null && Request.Params["exact"].ToString() == "true";
-				bool deleted	= Request.Params["deleted"] != null && Request.Params["deleted"].ToString() == "true";
+				string searchOn	= Request.Params["searchon"] != null ? Request.Params["searchOn"] : "friendlyname";
+				bool exact		= Request.Params["exact"] != null && Request.Params["exact"] == "true";
+				bool deleted	= Request.Params["deleted"] != null && Request.Params["deleted"] == "true";
 				ArrayList results;
 
 				try
@@ -214,7 +214,7 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Service Id");
 				}
 
-				string serviceId	= Request.Params["serviceId"].ToString();
+				string serviceId	= Request.Params["serviceId"];
 				try
 				{
 					HandlersInstances.Delete(Convert.ToInt32(serviceId));
@@ -300,7 +300,7 @@ namespace CardioLog.Tree
 				int serviceId		= Convert.ToInt32(Request.Params["serviceId"]);
 				int scheduleType	= Convert.ToInt32(Request.Params["scheduleType"]);
 				long miliseconds	= Convert.ToInt64(Request.Params["miliseconds"]);
-				string verbose		= Request.Params["verbose"].ToString();
+				string verbose		= Request.Params["verbose"];
 
 				try
 				{
@@ -345,8 +345,8 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Template Id");
 				}
 
-				EntityType entityType	= EntityType.Get(Request.Params["entityType"].ToString());
-				string templateId		= Request.Params["templateId"].ToString();
+				EntityType entityType	= EntityType.Get(Request.Params["entityType"]);
+				string templateId		= Request.Params["templateId"];
 
 				if (templateId == Guid.Empty.ToString())
 				{
@@ -386,8 +386,8 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Template Id");
 				}
 
-				EntityType entityType	= EntityType.Get(Request.Params["entityType"].ToString());
-				string templateId		= Request.Params["templateId"].ToString();
+				EntityType entityType	= EntityType.Get(Request.Params["entityType"]);
+				string templateId		= Request.Params["templateId"];
 
 				if (templateId == Guid.Empty.ToString())
 				{
@@ -433,11 +433,11 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Template Name");
 				}
 
-				EntityType entityType	= EntityType.Get(Request.Params["entityType"].ToString());
-				string templateName	    = Request.Params["templateName"].ToString();
+				EntityType entityType	= EntityType.Get(Request.Params["entityType"]);
+				string templateName	    = Request.Params["templateName"];
 				string baseTemplateId	= Request.Params["baseTemplateId"].ToString();
 
-				int noOfColumns		= Request.Params["numOfColumns"] == null ? 2 : Convert.ToInt32(Request.Params["numOfColumns"].ToString());
+				int noOfColumns		= Request.Params["numOfColumns"] == null ? 2 : Convert.ToInt32(Request.Params["numOfColumns"]);
 
 				try
 				{
@@ -468,7 +468,7 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Entity Id");
 				}
 
-				string entityId	= Request.Params["entityId"].ToString();
+				string entityId	= Request.Params["entityId"];
 
 				SharePointItem item	= vtManager[new Guid(entityId)];
 				if (!item.DeletePermission)
@@ -521,9 +521,9 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Entity Id");
 				}
 
-				string entityUrl		= Request.Params["entityUrl"].ToString();
-				string entityName		= Request.Params["entityName"].ToString();
-				string entityId			= Request.Params["id"].ToString();
+				string entityUrl		= Request.Params["entityUrl"];
+				string entityName		= Request.Params["entityName"];
+				string entityId			= Request.Params["id"];
 
 				SharePointItem item	= vtManager[new Guid(entityId)];
 
@@ -559,7 +559,7 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Id");
 				}
 
-				Guid entityId		= new Guid(Request.Params["entityId"].ToString());
+				Guid entityId		= new Guid(Request.Params["entityId"]);
 
 				SharePointItem entity	= Util.SPManager.Object(entityId);
 				SharePointItem parent	= vtManager.Root;
@@ -576,7 +576,7 @@ namespace CardioLog.Tree
 				}
 
 				newNode			= vtManager.New(entityId, entity.Type, entity.Url, entity.FriendlyName, parent);
-				Guid templateId	= Request.Params["templateId"] != null ? new Guid(Request.Params["templateId"].ToString()) : Guid.Empty;
+				Guid templateId	= Request.Params["templateId"] != null ? new Guid(Request.Params["templateId"]) : Guid.Empty;
 				if (templateId != Guid.Empty)
 				{
 					CLPage newPage	= new CLPage(newNode.Id, username, newNode.Type, templateId);
@@ -617,11 +617,11 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Parent");
 				}
 
-				EntityType entityType= Regex.Match(Request.Params["entityType"].ToString(), @"[a-z]", RegexOptions.IgnoreCase).Success ? EntityType.Get(Request.Params["entityType"].ToString()) : EntityType.Get(Convert.ToInt16(Request.Params["entityType"].ToString()));
+				EntityType entityType= Regex.Match(Request.Params["entityType"], @"[a-z]", RegexOptions.IgnoreCase).Success ? EntityType.Get(Request.Params["entityType"]) : EntityType.Get(Convert.ToInt16(Request.Params["entityType"]));
 
-				string entityUrl		= Request.Params["entityUrl"].ToString();
-				string entityName		= Request.Params["entityName"].ToString();
-				string entityParentId	= Request.Params["entityParentId"].ToString();
+				string entityUrl		= Request.Params["entityUrl"];
+				string entityName		= Request.Params["entityName"];
+				string entityParentId	= Request.Params["entityParentId"];
 				Guid entityId			= Guid.Empty;
 
 				if (entityType == EntityType.Area || entityType == EntityType.List || entityType == EntityType.ListItem || entityType == EntityType.Site)
@@ -833,11 +833,11 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Parent");
 				}
 
-				string entityDescription		= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"].ToString() : " ";
-				string entityName		= Request.Params["entityName"].ToString();
-				string entityParentId	= Request.Params["entityParentId"].ToString();
-				int noOfColumns			= Request.Params["numOfColumns"] != null ? Convert.ToInt32(Request.Params["numOfColumns"].ToString()) : 2;
-				int scheduleType		= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"].ToString()) : 0;
+				string entityDescription		= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"] : " ";
+				string entityName		= Request.Params["entityName"];
+				string entityParentId	= Request.Params["entityParentId"];
+				int noOfColumns			= Request.Params["numOfColumns"] != null ? Convert.ToInt32(Request.Params["numOfColumns"]) : 2;
+				int scheduleType		= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"]) : 0;
 				Guid entityId			= Guid.Empty;
 
 				entityId				= Guid.NewGuid();
@@ -886,18 +886,18 @@ namespace CardioLog.Tree
 					throw new Exception("Missing template to base this report on");
 				}
 
-				string tempItem						= Request.Params["basedOnId"].ToString();
+				string tempItem						= Request.Params["basedOnId"];
 				SharePointItem entityItem			= Util.SPManager.Object(new Guid(tempItem));
 				if (entityItem == null)
 				{
 					throw new Exception("Could not find based on item");
 				}
 
-				string basedOnTemplateId			= Request.Params["basedOnTemplateId"].ToString();
-				string entityDescription			= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"].ToString() : " ";
-				string entityName					= Request.Params["entityName"].ToString();
-				string entityParentId				= Request.Params["entityParentId"].ToString();
-				int scheduleType					= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"].ToString()) : 0;
+				string basedOnTemplateId			= Request.Params["basedOnTemplateId"];
+				string entityDescription			= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"] : " ";
+				string entityName					= Request.Params["entityName"];
+				string entityParentId				= Request.Params["entityParentId"];
+				int scheduleType					= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"]) : 0;
 
 				SharePointItem parent				= vtManager[new Guid(entityParentId)];
 
@@ -939,7 +939,7 @@ namespace CardioLog.Tree
 					throw new Exception("Missing item to base this report on");
 				}
 
-				string tempItem						= Request.Params["basedOnId"].ToString();
+				string tempItem						= Request.Params["basedOnId"];
 				VTManager vtManagerAdmin			= Util.VTManager(connectedUsername);
 				SharePointItem entityItem			= vtManagerAdmin[new Guid(tempItem)];
 				if (entityItem == null)
@@ -947,10 +947,10 @@ namespace CardioLog.Tree
 					throw new Exception("Could not find item in managed tree");
 				}
 
-				string entityDescription			= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"].ToString() : " ";
-				string entityName					= Request.Params["entityName"].ToString();
-				string entityParentId				= Request.Params["entityParentId"].ToString();
-				int scheduleType					= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"].ToString()) : 0;
+				string entityDescription			= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"] : " ";
+				string entityName					= Request.Params["entityName"];
+				string entityParentId				= Request.Params["entityParentId"];
+				int scheduleType					= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"]) : 0;
 
 				SharePointItem parent				= vtManager[new Guid(entityParentId)];
 
@@ -988,11 +988,11 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Entity Name");
 				}
 
-				string entityDescription	= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"].ToString() : " ";
-				string entityName			= Request.Params["entityName"].ToString();
-				string entityId				= Request.Params["entityId"].ToString();
-				int noOfColumns				= Request.Params["numOfColumns"] != null ? Convert.ToInt32(Request.Params["numOfColumns"].ToString()) : 2;
-				int scheduleType			= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"].ToString()) : 0;
+				string entityDescription	= Request.Params["entityDescription"] != null ? Request.Params["entityDescription"] : " ";
+				string entityName			= Request.Params["entityName"];
+				string entityId				= Request.Params["entityId"];
+				int noOfColumns				= Request.Params["numOfColumns"] != null ? Convert.ToInt32(Request.Params["numOfColumns"]) : 2;
+				int scheduleType			= Request.Params["scheduleType"] != null ? Convert.ToInt32(Request.Params["scheduleType"]) : 0;
 
 				VirtualTreePermissions itemPermissions	= new VirtualTreePermissions(username, connectedUsername, new Guid(entityId));
 				if(!itemPermissions.AllowUpdate)
@@ -1035,8 +1035,8 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Location");
 				}
 
-				string location							= Request.Params["location"].ToString();
-				string reportId							= Request.Params["reportId"].ToString();
+				string location							= Request.Params["location"];
+				string reportId							= Request.Params["reportId"];
 				SharePointItem parentItem				= vtManager[new Guid(location)];
 				if (parentItem == null)
 				{
@@ -1106,7 +1106,7 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Id");
 				}
 
-				string entityId			= Request.Params["entityId"].ToString();
+				string entityId			= Request.Params["entityId"];
 				VirtualTreePermissions itemPermissions	= new VirtualTreePermissions(username, connectedUsername, new Guid(entityId));
 				if(!itemPermissions.AllowDelete)
 				{
@@ -1136,7 +1136,7 @@ namespace CardioLog.Tree
 					throw new Exception("Missing Id");
 				}
 
-				string entityId			= Request.Params["entityId"].ToString();
+				string entityId			= Request.Params["entityId"];
 				VirtualTreePermissions itemPermissions	= new VirtualTreePermissions(username, connectedUsername, new Guid(entityId));
 				if(!itemPermissions.AllowDelete)
 				{
@@ -1181,8 +1181,8 @@ namespace CardioLog.Tree
 					throw new Exception("Missing node name");
 				}
 
-				string nodeId					= Request.Params["id"].ToString();
-				string name						= Request.Params["name"].ToString();
+				string nodeId					= Request.Params["id"];
+				string name						= Request.Params["name"];
 				VirtualTreePermissions itemPermissions	= new VirtualTreePermissions(username, connectedUsername, new Guid(nodeId));
 				if(!itemPermissions.AllowUpdate)
 				{
