@@ -886,8 +886,8 @@ namespace CardioLog.Tree
 					throw new Exception("Missing template to base this report on");
 				}
 
-				string tempItem						= Request.Params["basedOnId"];
-				SharePointItem entityItem			= Util.SPManager.Object(new Guid(tempItem));
+				string basedOnId						= Request.Params["basedOnId"];
+				SharePointItem entityItem			= Util.SPManager.Object(new Guid(basedOnId));
 				if (entityItem == null)
 				{
 					throw new Exception("Could not find based on item");
@@ -939,9 +939,9 @@ namespace CardioLog.Tree
 					throw new Exception("Missing item to base this report on");
 				}
 
-				string tempItem						= Request.Params["basedOnId"];
+				string basedOnId						= Request.Params["basedOnId"];
 				VTManager vtManagerAdmin			= Util.VTManager(connectedUsername);
-				SharePointItem entityItem			= vtManagerAdmin[new Guid(tempItem)];
+				SharePointItem entityItem			= vtManagerAdmin[new Guid(basedOnId)];
 				if (entityItem == null)
 				{
 					throw new Exception("Could not find item in managed tree");
