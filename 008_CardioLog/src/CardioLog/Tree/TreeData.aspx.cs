@@ -1002,7 +1002,7 @@ namespace CardioLog.Tree
 
 				SharePointItem node		= vtManager.EditReport(new Guid(entityId), entityDescription, entityName, noOfColumns, scheduleType);
 
-				xml.Append(getTree(node.ParentId.ToString(), entityId.ToString()));
+				xml.Append(getTree(node.ParentId.ToString(), entityId));
 			}
 			catch (Exception e)
 			{
