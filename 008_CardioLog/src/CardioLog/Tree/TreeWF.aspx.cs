@@ -44,11 +44,11 @@ namespace CardioLog.Tree
 		/// </summary>
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
-            this.action = Request.Params["action"] != null ? Request.Params["action"].ToString() : "get";
+            this.action = Request.Params["action"] != null ? Request.Params["action"] : "get";
             this.connectedUsername = Request.ServerVariables["LOGON_USER"].ToString();
-            this.username = Request.Params["userName"] != null && !Request.Params["username"].ToString().Equals(string.Empty) ? Request.Params["username"].ToString() : connectedUsername;
+            this.username = Request.Params["userName"] != null && !Request.Params["username"].Equals(string.Empty) ? Request.Params["username"] : connectedUsername;
             this.treeType = (NavigatorType) System.Convert.ToInt16(Request.Params["treeType"]);
-            this.cached = ( Request.Params["cached"] != null && Request.Params["cached"].ToString() == "false" ? false : true );
+            this.cached = ( Request.Params["cached"] != null && Request.Params["cached"] == "false" ? false : true );
 		}
 
 		/// <summary>
@@ -86,7 +86,7 @@ namespace CardioLog.Tree
 		/// </summary>
 		private string getTree()
 		{
-            string id = Request.Params["id"] != null ? Request.Params["id"].ToString() : string.Empty;
+            string id = Request.Params["id"] != null ? Request.Params["id"] : string.Empty;
 			if (id.Equals(string.Empty))
 				throw new Exception("Id is null");
             Tree tree = new Tree(new System.Guid(id), username, connectedUsername, treeType, cached);
