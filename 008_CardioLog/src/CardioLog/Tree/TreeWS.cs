@@ -20,7 +20,7 @@ namespace CardioLog.Tree {
 		public bool Invalidate()
 		{
 			try {
-				string cacheDirectory = ConfigurationSettings.AppSettings["cacheDirectory"] as string;
+				string cacheDirectory = ConfigurationSettings.AppSettings["cacheDirectory"];
 				if (!cacheDirectory.EndsWith("\\")) cacheDirectory += "\\";
 				string[] files = Directory.GetFiles(cacheDirectory.TrimEnd('\\'));
 				foreach (string file in files) {
@@ -36,7 +36,7 @@ namespace CardioLog.Tree {
 		public bool InvalidateUser(string username)
 		{
 			try {
-				string cacheDirectory = ConfigurationSettings.AppSettings["cacheDirectory"] as string;
+				string cacheDirectory = ConfigurationSettings.AppSettings["cacheDirectory"];
 				if (!cacheDirectory.EndsWith("\\")) cacheDirectory += "\\";
 				string[] files = Directory.GetFiles(cacheDirectory.TrimEnd('\\'));
 				for (int i=0; i<files.Length; i++) {
