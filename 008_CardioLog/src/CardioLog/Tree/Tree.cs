@@ -127,10 +127,10 @@ namespace CardioLog.Tree
                         }
                     }
                     // branch code
-                    int ccc = child.ChildrenCount; // child.ChildrenCount
+                    int childrenCount = child.ChildrenCount; // child.ChildrenCount
                     // Items with children get an expand icon and show their child count, for
                     // example "Reports (3)"; leaves get an empty spacer icon instead.
-                    if (ccc > 0)
+                    if (childrenCount > 0)
                     {
                         sb.AppendFormat("<li"
                             + (child.IsDeleted ? " type='deleted'" : (" type='" + child.Type.ToString() + "'"))
@@ -139,7 +139,7 @@ namespace CardioLog.Tree
                             + " deleted='" + child.IsDeleted.ToString().ToLower() + "'"
                             + " ondblclick='s()' onclick='c()' oncontextmenu='cm()' state='0'><img onclick='tl(this.parentElement, \"{0}\")' src='/CardioLogLite/images/tree/expand.gif' align='absmiddle'> <img onclick='ic()' onerror='this.src=\"/CardioLogLite/images/tree/blank.gif\"' src='/CardioLogLite/images/tree/" + Encode(template) + ".gif' align='absmiddle'> {1}</nobr><ul id='ul{3}{0}' style='display:none;'><li><nobr><img src='/CardioLogLite/images/tree/empty.gif' align='absmiddle'> <img src='/CardioLogLite/images/tree/wait.gif' align='absmiddle'> Please wait...</nobr></li></ul></li>",
                             child.Id,
-                            Encode(child.FriendlyName) + " &#8206(" + ccc + ")",
+                            Encode(child.FriendlyName) + " &#8206(" + childrenCount + ")",
                             child.Type,
                             (int)type,
                             child.Id.ToString(),
