@@ -40,12 +40,12 @@ namespace CardioLog
             if (!IsPostBack)
             {
 
-                string tempVar = Request.Params["error"] != null ? Request.Params["error"].ToString() : "";
+                string errorMessage = Request.Params["error"] != null ? Request.Params["error"].ToString() : "";
 
 
-                if (tempVar != "")
+                if (errorMessage != "")
                 {
-                    errorText.Text = HttpUtility.HtmlEncode(tempVar);
+                    errorText.Text = HttpUtility.HtmlEncode(errorMessage);
                 }
 
 
