@@ -40,7 +40,7 @@ namespace CardioLog
             if (!IsPostBack)
             {
 
-                string errorMessage = Request.Params["error"] != null ? Request.Params["error"].ToString() : "";
+                string errorMessage = Request.Params["error"] != null ? Request.Params["error"] : "";
 
 
                 if (errorMessage != "")

@@ -24,7 +24,7 @@ namespace CardioLog.ReportCenter {
             this.UserName = Request.ServerVariables["LOGON_USER"].ToString();            
             this.Type = Request.Params["type"] != null ? Request.Params["type"] : String.Empty;
             this.EntityId = Request.Params["entityId"] != null && !Request.Params["entityId"].Equals(String.Empty) ? Request.Params["entityId"] : Guid.Empty.ToString();
-            this.EntityType = Request.Params["entityType"] != null && !Request.Params["entityType"].Equals(String.Empty) ? EntityType.Get(Request.Params["entityType"].ToString()) : EntityType.Folder;
+            this.EntityType = Request.Params["entityType"] != null && !Request.Params["entityType"].Equals(String.Empty) ? EntityType.Get(Request.Params["entityType"]) : EntityType.Folder;
         }
 
         #region Web Form Designer generated code

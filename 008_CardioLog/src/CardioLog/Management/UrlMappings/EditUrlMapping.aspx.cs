@@ -38,7 +38,7 @@ namespace CardioLog.Management.UrlMappings
 					throw new Exception("Missing item id");
 				}
             
-				string pattern = Request.Params["itemId"].ToString();
+				string pattern = Request.Params["itemId"];
 				int order = 0;
 				
 				if (offsite) 
