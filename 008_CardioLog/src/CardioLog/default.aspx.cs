@@ -248,7 +248,7 @@ namespace CardioLog
                 if (launchWizard || Request.Params["wiz"] == "1")
                 {
 
-                    int treeSize = ((SPManagerBase)Util.SPManager).Root.ChildrenCount;
+                    int treeSize = Util.SPManager.Root.ChildrenCount;
 
                     // Check if tree is configured
                     if (treeSize == 0)
