@@ -82,9 +82,7 @@ namespace CardioLog.Management.Services  {
 			}
 			catch (Exception ex)
 			{
-				string msgEx = ex.Message;
-
-				Response.Write("<script>alert('Error: " + CardioLog.API.Util.encodeJS(msgEx) + "');</script>");
+				Response.Write("<script>alert('Error: " + CardioLog.API.Util.encodeJS(ex.Message) + "');</script>");
 			}
 		}
 		#endregion
@@ -127,15 +125,15 @@ namespace CardioLog.Management.Services  {
 				{
 					string[] items = item.Value.Split(C_SEPERATOR);
 
-					webServiceUrl 	+= items[0].ToString() + C_SEPERATOR;
-					webMethodName 	+= items[1].ToString() + C_SEPERATOR;
+					webServiceUrl 	+= items[0] + C_SEPERATOR;
+					webMethodName 	+= items[1] + C_SEPERATOR;
 				}
 			}
 			else
 			{
 				string[] items = webServices[0].Value.Split(C_SEPERATOR);
-				webServiceUrl 	= items[0].ToString();
-				webMethodName 	= items[1].ToString();
+				webServiceUrl 	= items[0];
+				webMethodName 	= items[1];
 			}	
 
 			saveWebServiceParams(webServiceUrl, webMethodName);
@@ -261,9 +259,8 @@ namespace CardioLog.Management.Services  {
 			{
 				txtWebServiceUrl.Text = lstWebServices.SelectedItem.Text;
 
-				string[] tmp = lstWebServices.SelectedItem.Value.Split(C_SEPERATOR);
-				string tmp2 = tmp[1].ToString();
-				txtWebMethod.Text = tmp2;
+				string[] items = lstWebServices.SelectedItem.Value.Split(C_SEPERATOR);
+				txtWebMethod.Text = items[1];
 			}
 		}
 		#endregion

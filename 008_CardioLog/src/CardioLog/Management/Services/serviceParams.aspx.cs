@@ -99,11 +99,11 @@ namespace CardioLog.Management.Services
                     currControl = SchedulerControl;
                     break;
 				case "OffsiteAgent":
-                    OffsiteAgent OffsiteAgent;
-					OffsiteAgent = (OffsiteAgent)Page.LoadControl("OffsiteAgent.ascx");
-					ControlsPlaceHolder.Controls.Add(OffsiteAgent);
-					OffsiteAgent.Visible = true;
-					currControl = OffsiteAgent;
+                    OffsiteAgent OffsiteAgentControl;
+					OffsiteAgentControl = (OffsiteAgent)Page.LoadControl("OffsiteAgent.ascx");
+					ControlsPlaceHolder.Controls.Add(OffsiteAgentControl);
+					OffsiteAgentControl.Visible = true;
+					currControl = OffsiteAgentControl;
 					break;
 
                 default:
@@ -124,39 +124,37 @@ namespace CardioLog.Management.Services
 		{
 			try
 			{
-				bool test = true;
+				bool updated = true;
 				switch (serviceName)
 				{
 					case "OMAgent":
 						
-						test = ((OMAgent)currControl).updateParams();
+						updated = ((OMAgent)currControl).updateParams();
 						break;
 					case "ADAgent":
-						test = ((ADAgent)currControl).updateParams();
+						updated = ((ADAgent)currControl).updateParams();
 						break;
 					case "CategoryAgent":
-						test = ((CategoryAgent)currControl).updateParams();
+						updated = ((CategoryAgent)currControl).updateParams();
 						break;
                     case "CardioLogScheduler":
-						test= ((Scheduler)currControl).updateParams();
+						updated= ((Scheduler)currControl).updateParams();
 						break;
 					case "OffsiteAgent":
-						test = ((OffsiteAgent)currControl).updateParams();
+						updated = ((OffsiteAgent)currControl).updateParams();
 						break;
 					default:
                         Response.Write("<script>self.close();</script>");
 						break;
 				}
-				if (test)
+				if (updated)
 				{
-					string s = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback(0);</script>";
-					Response.Write(s);
+					Response.Write("<script>self.close(); if (dialogArguments.callback) dialogArguments.callback(0);</script>");
 				}	
 			}
 			catch (Exception e)
 			{
-				string s  = "<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+HttpUtility.JavaScriptStringEncode(e.Message)+"');</script>";
-				Response.Write(s);
+				Response.Write("<script>self.close(); if (dialogArguments.callback) dialogArguments.callback('"+HttpUtility.JavaScriptStringEncode(e.Message)+"');</script>");
 			}
 		}
 
@@ -186,19 +184,16 @@ namespace CardioLog.Management.Services
 				
 				if (res != "") 
 				{
-					string s = "<script>alert('"+res+"');</script>";
-					Response.Write(s);
+					Response.Write("<script>alert('"+res+"');</script>");
 				} 
 				else 
 				{
-					string s = "<script>alert('Test finished successfully.');</script>";
-					Response.Write(s);
+					Response.Write("<script>alert('Test finished successfully.');</script>");
 				}
 			}
 			catch (Exception e)
 			{
-				string s = "<script>alert('"+CardioLog.API.Util.encodeJS(e.Message)+"');</script>";
-				Response.Write(s);
+				Response.Write("<script>alert('"+CardioLog.API.Util.encodeJS(e.Message)+"');</script>");
 			}
 		}
 
