@@ -43,7 +43,7 @@ public class CheckUpdates : System.Web.UI.Page
         var version = GlobalSettings.Get("CardioLog", "Version");
 
         // If this is a request ot enabled the option
-        if (Request.Params["c"] != null && Request.Params["c"].ToString() == "0")
+        if (Request.Params["c"] != null && Request.Params["c"] == "0")
         {
             Redir = "top.location.href='InstallUpdates.aspx?c=0&e=" + name + "&v=" + version + "'";
             return;
@@ -59,13 +59,13 @@ public class CheckUpdates : System.Web.UI.Page
             Request.Params["c"] != null
             )
         {
-            string latestVersion = Request.Params["lv"].ToString();
-            string latestUrl32 = Request.Params["lr"].ToString();
-            string latestUrl64 = Request.Params["la"].ToString();
-            string errorVersion = Request.Params["ev"].ToString();
-            string errorUrl32 = Request.Params["er"].ToString();
-            string errorUrl64 = Request.Params["ea"].ToString();
-            string checkupdates = Request.Params["c"].ToString();
+            string latestVersion = Request.Params["lv"];
+            string latestUrl32 = Request.Params["lr"];
+            string latestUrl64 = Request.Params["la"];
+            string errorVersion = Request.Params["ev"];
+            string errorUrl32 = Request.Params["er"];
+            string errorUrl64 = Request.Params["ea"];
+            string checkupdates = Request.Params["c"];
 
             if (Log.LogTypes.Contains(Log.LogLevelTypes.Debug))
                 Util.WriteLog("Initializing ProductUpdates: " +

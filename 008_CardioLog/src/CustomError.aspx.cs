@@ -20,7 +20,7 @@ public class CustomError : System.Web.UI.Page
             phAppPoolCannotAccessSQL.Visible = true;
             if (Request.QueryString["message"] != null)
             {
-            	LblError.Text = "Error: " + HttpUtility.HtmlEncode(Request.QueryString["message"].ToString());
+            	LblError.Text = "Error: " + HttpUtility.HtmlEncode(Request.QueryString["message"]);
             }
         }
         else if (Request.QueryString["err"] == "SP2007AdaptorNotConfigured")

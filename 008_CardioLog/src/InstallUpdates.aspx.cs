@@ -50,19 +50,19 @@ public class InstallUpdates : System.Web.UI.Page
 
         protected void Page_Load(object sender, System.EventArgs e)
         {
-            IsConnected = Request.Params["c"] != null ? Request.Params["c"].ToString() == "1" ? true : false : false;
-            Edition = Request.Params["e"] != null ? Request.Params["e"].ToString() : "";
-            CurrentVersion = Request.Params["v"] != null ? Request.Params["v"].ToString() : "";
-            AvailableVersion = (Request.Params["uv"] != null && Request.Params["uv"].ToString() != "" ? Request.Params["uv"].ToString() : "Unavailable");
-            Pathx32 = Request.Params["p32"] != null ? Request.Params["p32"].ToString() : "";
-            Pathx64 = Request.Params["p64"] != null ? Request.Params["p64"].ToString() : "";
+            IsConnected = Request.Params["c"] != null ? Request.Params["c"] == "1" ? true : false : false;
+            Edition = Request.Params["e"] != null ? Request.Params["e"] : "";
+            CurrentVersion = Request.Params["v"] != null ? Request.Params["v"] : "";
+            AvailableVersion = (Request.Params["uv"] != null && Request.Params["uv"] != "" ? Request.Params["uv"] : "Unavailable");
+            Pathx32 = Request.Params["p32"] != null ? Request.Params["p32"] : "";
+            Pathx64 = Request.Params["p64"] != null ? Request.Params["p64"] : "";
             Pathx32FileName = Pathx32.Substring(Pathx32.LastIndexOf("/") + 1);
             Pathx64FileName = Pathx64.Substring(Pathx64.LastIndexOf("/") + 1);
             string updatesPagePath = GlobalSettings.Get("CardioLog", "ProductEditionsPath");
             updatesPagePath = updatesPagePath.ToLower().Replace("cardiologeditions.xml", "updates.asp");
             UpdatesPagePath = updatesPagePath + "?e=" + Edition;
 
-            IsRequired = Request.Params["r"] != null ? Request.Params["r"].ToString() == "1" ? true : false : false;
+            IsRequired = Request.Params["r"] != null ? Request.Params["r"] == "1" ? true : false : false;
 
             if (!IsPostBack) 
             {

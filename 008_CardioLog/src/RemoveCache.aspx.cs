@@ -14,7 +14,7 @@ public class RemoveCache : System.Web.UI.Page, System.Web.SessionState.IRequires
 			}
 		}
 		else {
-			string key = Request.Params["key"].ToString();
+			string key = Request.Params["key"];
 			Cache.Remove(key);
 		}
 	}

@@ -74,7 +74,7 @@ public class Configuration_Step3 : System.Web.UI.Page
             btnSkip.Style["display"] = "none";
         }
         displayStatusDiv("none");
-        if(!this.IsPostBack && Request.Params["reload"] != null && Request.Params["reload"].ToString() == "true")
+        if(!this.IsPostBack && Request.Params["reload"] != null && Request.Params["reload"] == "true")
         {
             ReloadStep3ConfigureTree();
         }

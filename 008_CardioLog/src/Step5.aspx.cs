@@ -68,7 +68,7 @@ using System.Threading;
 
                 if(!this.Page.IsPostBack)
                 {
-                    if(Request.Params["done"] != null && Request.Params["done"].ToString() == "true")
+                    if(Request.Params["done"] != null && Request.Params["done"] == "true")
                     {
                         done();
                     }
@@ -85,7 +85,7 @@ using System.Threading;
             {
                 // The done request only shows the final page and never touches the schedule or
                 // service, so there is nothing to restore or report.
-                if(!(Request.Params["done"] != null && Request.Params["done"].ToString() == "true"))
+                if(!(Request.Params["done"] != null && Request.Params["done"] == "true"))
                 {
                     try
                     {

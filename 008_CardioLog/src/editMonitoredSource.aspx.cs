@@ -38,7 +38,7 @@ public partial class Management_Monitor_editMonitoredSource : System.Web.UI.Page
 				throw new Exception("Missing item id");
 			}
 
-			string url = Request.Params["itemId"].ToString();
+			string url = Request.Params["itemId"];
 			SystemSettings.MonitoredSources source = new SystemSettings.MonitoredSources(url);
 
 			txtUrl.Text = url;

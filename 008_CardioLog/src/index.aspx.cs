@@ -105,10 +105,10 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
             {
                 Response.Redirect("/CardioLogLite/LicenseExpired.aspx");
             }
-            IsWebPartPage = Request.Params["wpmode"] != null ? Convert.ToInt32(Request.Params["wpmode"].ToString()) : 0;
-            WebPartControlId = Request.Params["wpid"] != null && !Request.Params["wpid"].Equals(string.Empty) ? Request.Params["wpid"].ToString() : string.Empty;
+            IsWebPartPage = Request.Params["wpmode"] != null ? Convert.ToInt32(Request.Params["wpmode"]) : 0;
+            WebPartControlId = Request.Params["wpid"] != null && !Request.Params["wpid"].Equals(string.Empty) ? Request.Params["wpid"] : string.Empty;
             ConnectedUserName = Request.ServerVariables["LOGON_USER"].ToString();
-            UserName = Request.Params["username"] != null && !Request.Params["username"].Equals(string.Empty) && (ConnectedUserName == string.Empty || string.Compare(Request.Params["username"], ConnectedUserName, true) == 0) ? Request.Params["username"].ToString() : ConnectedUserName;
+            UserName = Request.Params["username"] != null && !Request.Params["username"].Equals(string.Empty) && (ConnectedUserName == string.Empty || string.Compare(Request.Params["username"], ConnectedUserName, true) == 0) ? Request.Params["username"] : ConnectedUserName;
             ReportId = Request.Params["entityId"] != null && !Request.Params["entityId"].Equals(string.Empty) ? Request.Params["entityId"] : getRootId();
             BasedOnReportId = ReportId;
             EncodedUserName = Util.ToJavaScript(UserName);
@@ -142,30 +142,30 @@ public class ReportCenter_index : System.Web.UI.Page, IRequiresSessionState
 
             if (IsWebPartPage == 1)
             {
-                TimeFramePref = Request.Params["t"] != null && !Request.Params["t"].Equals(string.Empty) ? Request.Params["t"].ToString() : "0";
-                TimeInterval = Request.Params["ti"] != null && !Request.Params["ti"].Equals(string.Empty) ? Request.Params["ti"].ToString() : "864000000000";
-                TimeFrameStart = Request.Params["ts"] != null && !Request.Params["ts"].Equals(string.Empty) ? Request.Params["ts"].ToString() : "30d";
-                TimeFrameEnd = Request.Params["te"] != null && !Request.Params["te"].Equals(string.Empty) ? Request.Params["te"].ToString() : "today";
-                TimeFrameTitle = Request.Params["tt"] != null && !Request.Params["tt"].Equals(string.Empty) ? Request.Params["tt"].ToString() : "Last 30 days";
-                SourceName = Request.Params["en"] != null && !Request.Params["en"].Equals(string.Empty) ? Request.Params["en"].ToString() : "All";
+                TimeFramePref = Request.Params["t"] != null && !Request.Params["t"].Equals(string.Empty) ? Request.Params["t"] : "0";
+                TimeInterval = Request.Params["ti"] != null && !Request.Params["ti"].Equals(string.Empty) ? Request.Params["ti"] : "864000000000";
+                TimeFrameStart = Request.Params["ts"] != null && !Request.Params["ts"].Equals(string.Empty) ? Request.Params["ts"] : "30d";
+                TimeFrameEnd = Request.Params["te"] != null && !Request.Params["te"].Equals(string.Empty) ? Request.Params["te"] : "today";
+                TimeFrameTitle = Request.Params["tt"] != null && !Request.Params["tt"].Equals(string.Empty) ? Request.Params["tt"] : "Last 30 days";
+                SourceName = Request.Params["en"] != null && !Request.Params["en"].Equals(string.Empty) ? Request.Params["en"] : "All";
                 
-                SourceId = Request.Params["ei"] != null && !Request.Params["ei"].Equals(string.Empty) ? Request.Params["ei"].ToString() : "0:" + RootId;
+                SourceId = Request.Params["ei"] != null && !Request.Params["ei"].Equals(string.Empty) ? Request.Params["ei"] : "0:" + RootId;
                 if (!ShowUrlFilter && SourceId.ToLower() == ("static"))
                 {
                     SourceId = "0:" + RootId;
                 }
 
-                SourceTree = Request.Params["et"] != null && !Request.Params["et"].Equals(string.Empty) ? Request.Params["et"].ToString() : "0";
-                SourceUrl = Request.Params["eu"] != null && !Request.Params["eu"].Equals(string.Empty) ? Request.Params["eu"].ToString() : "http://";
-                SourceType = Request.Params["st"] != null && !Request.Params["st"].Equals(string.Empty) ? Request.Params["st"].ToString() : "-1";
-                ADUserId = Request.Params["u"] != null && !Request.Params["u"].Equals(string.Empty) ? Request.Params["u"].ToString() : "";
-                ADUserName =  Request.Params["un"] != null && !Request.Params["un"].Equals(string.Empty) ? Request.Params["un"].ToString() : "";
-                ADGroupId = Request.Params["g"] != null && !Request.Params["g"].Equals(string.Empty) ? Request.Params["g"].ToString() : "";
+                SourceTree = Request.Params["et"] != null && !Request.Params["et"].Equals(string.Empty) ? Request.Params["et"] : "0";
+                SourceUrl = Request.Params["eu"] != null && !Request.Params["eu"].Equals(string.Empty) ? Request.Params["eu"] : "http://";
+                SourceType = Request.Params["st"] != null && !Request.Params["st"].Equals(string.Empty) ? Request.Params["st"] : "-1";
+                ADUserId = Request.Params["u"] != null && !Request.Params["u"].Equals(string.Empty) ? Request.Params["u"] : "";
+                ADUserName =  Request.Params["un"] != null && !Request.Params["un"].Equals(string.Empty) ? Request.Params["un"] : "";
+                ADGroupId = Request.Params["g"] != null && !Request.Params["g"].Equals(string.Empty) ? Request.Params["g"] : "";
                 if (!HideADFilter && ADGroupId.ToLower() == ("static"))
                 {
                     ADGroupId = "";
                 }
-                ADGroupName = Request.Params["gn"] != null && !Request.Params["gn"].Equals(string.Empty) ? Request.Params["gn"].ToString() : "";
+                ADGroupName = Request.Params["gn"] != null && !Request.Params["gn"].Equals(string.Empty) ? Request.Params["gn"] : "";
             }
             else
             {

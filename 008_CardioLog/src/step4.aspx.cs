@@ -46,11 +46,11 @@ public partial class configuration_step4 : System.Web.UI.Page
                 // A request with done=true only shows the status tree. Any other first request
                 // runs the whole reschedule-and-restart sequence on the request thread, and the
                 // request does not finish until the service has reported a run or its time is up.
-                if (Request.Params["done"] != null && Request.Params["done"].ToString() == "true")
+                if (Request.Params["done"] != null && Request.Params["done"] == "true")
                 {
                     done();
 
-                    if (Request.Params["skip"] != null && Request.Params["skip"].ToString() == "true")
+                    if (Request.Params["skip"] != null && Request.Params["skip"] == "true")
                     {
                         gotoNextStep = "gotoNextStep()";
                     }
