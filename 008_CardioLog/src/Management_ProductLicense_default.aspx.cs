@@ -51,7 +51,7 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
                 }
                 catch (Exception e)
                 {
-                    LblError.Text = "ERROR: " + e.Message.ToString();
+                    LblError.Text = "ERROR: " + e.Message;
                 }
             }
             else
@@ -121,7 +121,7 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
                         imgBuff = "<td>";
 
                     sb.Append("<tr>"
-                        + imgBuff + feature.ToString() + "</td>"
+                        + imgBuff + feature + "</td>"
                         + imgBuff + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");
                         
                     num++;
@@ -151,7 +151,7 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
                         imgBuff = "<td>";
 
                     sb.Append("<tr>"
-                        + imgBuff + bundle.ToString().Replace("Bundles - ", "") + "</td>"
+                        + imgBuff + bundle.Replace("Bundles - ", "") + "</td>"
                         + imgBuff + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");                    
                     
                     num++;
@@ -181,7 +181,7 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
                         imgBuff = "<td>";
 
                     sb.Append("<tr>"
-                        + imgBuff + report.ToString().Replace("Reports - ", "") + "</td>"
+                        + imgBuff + report.Replace("Reports - ", "") + "</td>"
                         + imgBuff + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");                    
                     
                     num++;

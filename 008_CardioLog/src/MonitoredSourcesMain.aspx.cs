@@ -119,11 +119,11 @@ public partial class Management_Monitor_MonitoredSourcesMain : System.Web.UI.Pag
             XmlNode root = xmlResult.DocumentElement;
             XmlNode sourceNode = root.SelectSingleNode("//source[@url='']");
 
-            string status = sourceNode.Attributes["status"].Value.ToString();
+            string status = sourceNode.Attributes["status"].Value;
 
-			lblProcessedEvents.Text = sourceNode.SelectSingleNode("processedEvents").Attributes["count"].Value.ToString();
-			lblTempEvents.Text = sourceNode.SelectSingleNode("tempEvents").Attributes["count"].Value.ToString();
-            lblLostEvents.Text = sourceNode.SelectSingleNode("lostEvents").Attributes["count"].Value.ToString();
+			lblProcessedEvents.Text = sourceNode.SelectSingleNode("processedEvents").Attributes["count"].Value;
+			lblTempEvents.Text = sourceNode.SelectSingleNode("tempEvents").Attributes["count"].Value;
+            lblLostEvents.Text = sourceNode.SelectSingleNode("lostEvents").Attributes["count"].Value;
 			
 			if (status != "OK")
             {

@@ -89,7 +89,7 @@ public partial class Management_Monitor_ServiceMain : System.Web.UI.Page
 
             XmlNode root = xmlResult.DocumentElement;
             XmlNode mainNode = root.SelectSingleNode("cardiologServices");
-            string status = mainNode.Attributes["status"].Value.ToString();
+            string status = mainNode.Attributes["status"].Value;
 
             if (status != "OK")
             {

@@ -237,7 +237,7 @@ public class Configuration_Step3 : System.Web.UI.Page
         {
             WebConfig webConfigObj = new WebConfig(LblAdaptorDirectory.Text + @"\Web.Config");
             Dictionary<string, string> appSettings = webConfigObj.GetAppSettings();
-            if (appSettings["includedWebApps"].ToString() != string.Empty && (appSettings["includedWebApps"].ToString() != ConvertToString(listboxSharePointPublicUrls)))
+            if (appSettings["includedWebApps"] != string.Empty && (appSettings["includedWebApps"] != ConvertToString(listboxSharePointPublicUrls)))
             {
                 ClientScriptManager cs = this.Page.ClientScript;
                 cs.RegisterStartupScript(this.GetType(), "ConfirmSave", "ConfirmSave()", true);
