@@ -68,15 +68,15 @@ public partial class configuration_step4 : System.Web.UI.Page
         }
         catch (Exception exp)
         {
-            string LocalMachineName;
+            string serviceName;
             // Best-effort rollback to the original schedule and a restart. Failures here are
             // swallowed so the original exception is the one shown to the user.
             try
             {
                 /* Restore previous schedule type */
                 ChangeServiceScheduleType("OMAgent", this.m_OrigScheduleType, this.m_OrigMiliseconds);
-                LocalMachineName = Util.GetSchedulingServiceName();
-                restartService(LocalMachineName);
+                serviceName = Util.GetSchedulingServiceName();
+                restartService(serviceName);
             }
             catch (Exception)
             {
@@ -139,14 +139,14 @@ public partial class configuration_step4 : System.Web.UI.Page
         sw.WriteLine("update(4, 'Starting the CardioLog Lite Scheduling Service...');");
         sw.Close();
 
-        string LocalMachineName = Util.GetSchedulingServiceName();
+        string serviceName = Util.GetSchedulingServiceName();
 
         // Taken before the restart. A LastRun at or after this time can only come from the run
         // triggered by this restart.
         DateTime StartDateTime = DateTime.Now;
 
         Thread.Sleep(2000);
-        restartService(LocalMachineName);
+        restartService(serviceName);
         Thread.Sleep(2000);
 
         /* check service status: successful uses the log file */
@@ -172,7 +172,7 @@ public partial class configuration_step4 : System.Web.UI.Page
         sw.WriteLine("update(4, 'Restarting the CardioLog Lite Scheduling Service...');");
         sw.Close();
 
-        restartService(LocalMachineName);
+        restartService(serviceName);
         Thread.Sleep(2000);
     }
 
