@@ -112,14 +112,14 @@ public class Configuration_Step2 : System.Web.UI.Page
             Management[] management = Management.Get(Management.ComponentType.Agent);
             string srvname = TxtDomainName.Text;
             string srvoldname = management[0].ServerName;
-            string srvportOld = TxtPort.Text;
-            string srvport = getPort();
+            string srvport = TxtPort.Text;
+            string srvoldport = getPort();
 
             if (Uri.CheckHostName(srvname) == UriHostNameType.Unknown)
             {
                 throw new Exception("The server name is not a valid host name or IP address.");
             }
-            if (srvportOld != string.Empty && !Regex.IsMatch(srvportOld, @"^[0-9]{1,5}$"))
+            if (srvport != string.Empty && !Regex.IsMatch(srvport, @"^[0-9]{1,5}$"))
             {
                 throw new Exception("The port must be a number.");
             }
@@ -133,9 +133,9 @@ public class Configuration_Step2 : System.Web.UI.Page
                 portname = portname + "s";
             }
             string baseurl = portname + "://" + srvname;
-            if (srvportOld != string.Empty)
+            if (srvport != string.Empty)
             {
-                baseurl = baseurl + ":" + srvportOld + "/";
+                baseurl = baseurl + ":" + srvport + "/";
             }
             else
             {
