@@ -150,8 +150,8 @@ public class Configuration_Step2 : System.Web.UI.Page
             CardioLog.API.Util.UpdateFile(agentfile, aginstallDir, baseurl);
 
             Management[] eventCollector = Management.Get(Management.ComponentType.EventCollector);
-            string hostname = eventCollector[0].Url + "/monitor.aspx";
-            CardioLog.API.Util.UpdateFile(agentfile, "element.EventCollectorPath = \"" + baseurl + "EventCollector/monitor.aspx\"", "element.EventCollectorPath = \"" + hostname + "\"");
+            string eventCollectorPath = eventCollector[0].Url + "/monitor.aspx";
+            CardioLog.API.Util.UpdateFile(agentfile, "element.EventCollectorPath = \"" + baseurl + "EventCollector/monitor.aspx\"", "element.EventCollectorPath = \"" + eventCollectorPath + "\"");
 
             showTrackingCode();
 
