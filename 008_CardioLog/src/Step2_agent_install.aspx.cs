@@ -228,8 +228,7 @@ public class Configuration_Step2 : System.Web.UI.Page
         try
         {
             Management[] management = Management.Get(CardioLog.API.SystemSettings.Management.ComponentType.Agent);
-            string url = management[0].ServerName;
-            return url;
+            return management[0].ServerName;
         }
         catch (Exception ex)
         {
