@@ -406,7 +406,7 @@ using System.Threading;
         private void checkServiceLog(string logFileName)
         {
             string serviceError = "";
-            bool returnResult = false;
+            bool isError = false;
 	        string logData = String.Empty;
 
             string logFilesPath = new GlobalSettings("Maintenance", "LogFilesPath").Value.Trim();
@@ -435,7 +435,7 @@ using System.Threading;
 				        if(locMessage == -1)
 				        {
 					        locMessage = Line.IndexOf(m_LogError);
-					        returnResult = true;
+					        isError = true;
 				        }
 
 				        // The time lies between the end of the Time label and the start of the
@@ -448,7 +448,7 @@ using System.Threading;
 				        serviceError = Line.Substring(locMessage + m_LogMessage.Length);
                         
 
-				        if(returnResult)
+				        if(isError)
 				        {
 					        throw new ApplicationException(serviceError);
 				        }
