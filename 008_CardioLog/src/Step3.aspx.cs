@@ -175,8 +175,8 @@ public class Configuration_Step3 : System.Web.UI.Page
                 xmlDocument.Append(dr[0].ToString());
             }
             xmlDocument.Append("</Root>");
-            string REGEX_SP2010_PUBLIC_URLS = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
-            ArrayList urlList = Util.GetTextNodes(xmlDocument.ToString(), REGEX_SP2010_PUBLIC_URLS);
+            string xPathUrl = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
+            ArrayList urlList = Util.GetTextNodes(xmlDocument.ToString(), xPathUrl);
             listboxSharePointPublicUrls.DataSource = urlList;
             listboxSharePointPublicUrls.DataBind();
 
