@@ -142,7 +142,7 @@ using System.Threading;
             sw.Close();
 
             // Change the schedule type of the Maintenance job to interval
-            ChangeServiceScheduleType("Maintenance", 0, 3600000);
+            ChangeServiceScheduleType("Maintenance", (int)Handlers.enScheduleType.Interval, 3600000);
             // These pauses give the polling wizard time to read each status message before it is
             // overwritten.
             System.Threading.Thread.Sleep(2000);

@@ -131,7 +131,7 @@ public partial class configuration_step4 : System.Web.UI.Page
 
         // Schedule type 0 with 3600000 ms, which is one hour, so the service picks up OMAgent as
         // an interval job once it restarts.
-        ChangeServiceScheduleType("OMAgent", 0, 3600000);
+        ChangeServiceScheduleType("OMAgent", (int)Handlers.enScheduleType.Interval, 3600000);
 
         Thread.Sleep(2000);
 
