@@ -18,25 +18,25 @@ public partial class Management_ProductLicense_LicenseConfigurePermissions : Sys
     protected void Page_Load(object sender, EventArgs e)
     {
         /* called as non-SP (non-STSADM) process if called from default.aspx */
-        bool isPostBack = (Request.Params["redir"] != null);
+        bool redirect = (Request.Params["redir"] != null);
 
         try
         {
             CardioLog.API.ProductLicense.SLPLicense.ConfigureLicenses();
 
-            if (!isPostBack)
+            if (!redirect)
                 Response.Write("Success");
         }
         catch (Exception ex)
         {
-            if (isPostBack)
+            if (redirect)
                 Util.WriteEventLogEntry("CardioLog", ex, EventLogEntryType.Error);
             else
                 Response.Write(ex.Message + "<br />" + ex.StackTrace);
         }
         finally
         {
-            if (isPostBack)
+            if (redirect)
                 Response.Redirect("/CardioLogLite/index.aspx?runonce=1");
         }
     }
