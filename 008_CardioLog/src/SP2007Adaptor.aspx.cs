@@ -281,17 +281,17 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
         if (this.txtTemplatesDir.Text.Length == 0)
         {
             string templatePath = string.Empty;
-            bool isExcep = false;
+            bool valid2007Path = false;
             try
             {
                 templatePath = SharePoint.GetSharePoint2007TemplatePath(machineName);
-                isExcep = true;
+                valid2007Path = true;
             }
             catch
             {
-                isExcep = false;
+                valid2007Path = false;
             }
-            if (!isExcep)
+            if (!valid2007Path)
             {
                 try
                 {
