@@ -87,8 +87,8 @@ public partial class Management_Adaptors_SP2007Adaptor : System.Web.UI.Page,IReq
             }
             sbXml.Append("</Root>");
             string xPathUrl = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
-            ArrayList List = Util.GetTextNodes(sbXml.ToString(), xPathUrl);
-            this.listboxSharePointPublicUrls.DataSource = List;
+            ArrayList urlList = Util.GetTextNodes(sbXml.ToString(), xPathUrl);
+            this.listboxSharePointPublicUrls.DataSource = urlList;
             this.listboxSharePointPublicUrls.DataBind();
             foreach (ListItem l in this.listboxSharePointPublicUrls.Items)
             {
