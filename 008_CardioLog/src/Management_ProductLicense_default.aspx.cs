@@ -108,21 +108,21 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
             else
             {
                 sb = new StringBuilder();
-                String imgBuff;
+                String cellTag;
 
                 int num = 1;
                 int numFeatures = licenseInfo.ValidFeatures.Count;
                 foreach (String feature in licenseInfo.ValidFeatures.Keys)
                 {                    
-                    imgBuff = "<td class='data'>";
+                    cellTag = "<td class='data'>";
                     // The last row uses a plain <td>, without the 'data' class, so it is styled
                     // differently from the rows above it.
                     if (num == numFeatures)
-                        imgBuff = "<td>";
+                        cellTag = "<td>";
 
                     sb.Append("<tr>"
-                        + imgBuff + feature + "</td>"
-                        + imgBuff + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");
+                        + cellTag + feature + "</td>"
+                        + cellTag + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");
                         
                     num++;
                 }
@@ -141,18 +141,18 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
                 // falls back to "Unavailable".
                 licenseInfo.ValidBundles.Add("SharePoint Basic Analytics", null);
                 sb = new StringBuilder();
-                String imgBuff;
+                String cellTag;
                 int num = 1;
                 int numBundles = licenseInfo.ValidBundles.Count;
                 foreach (String bundle in licenseInfo.ValidBundles.Keys)
                 {
-                    imgBuff = "<td class='data'>";
+                    cellTag = "<td class='data'>";
                     if (num == numBundles)
-                        imgBuff = "<td>";
+                        cellTag = "<td>";
 
                     sb.Append("<tr>"
-                        + imgBuff + bundle.Replace("Bundles - ", "") + "</td>"
-                        + imgBuff + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");                    
+                        + cellTag + bundle.Replace("Bundles - ", "") + "</td>"
+                        + cellTag + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");                    
                     
                     num++;
                 }
@@ -176,13 +176,13 @@ public partial class Management_ProductLicense_default : System.Web.UI.Page
                 reportList.Sort();
                 foreach (String report in reportList)
                 {
-                    imgBuff = "<td class='data'>";
+                    cellTag = "<td class='data'>";
                     if (num == numBundles)
-                        imgBuff = "<td>";
+                        cellTag = "<td>";
 
                     sb.Append("<tr>"
-                        + imgBuff + report.Replace("Reports - ", "") + "</td>"
-                        + imgBuff + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");                    
+                        + cellTag + report.Replace("Reports - ", "") + "</td>"
+                        + cellTag + "<img src='/CardioLogLite/images/tree/StatusOk.gif' /></td></tr>");                    
                     
                     num++;
                 }
