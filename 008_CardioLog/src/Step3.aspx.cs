@@ -74,7 +74,7 @@ public class Configuration_Step3 : System.Web.UI.Page
             btnSkip.Style["display"] = "none";
         }
         displayStatusDiv("none");
-        if(!this.IsPostBack && Request.Params["reload"] != null && Request.Params["reload"].ToString() == "true")
+        if(!this.IsPostBack && Request.Params["reload"] != null && Request.Params["reload"] == "true")
         {
             ReloadStep3ConfigureTree();
         }
@@ -175,8 +175,8 @@ public class Configuration_Step3 : System.Web.UI.Page
                 xmlDocument.Append(dr[0].ToString());
             }
             xmlDocument.Append("</Root>");
-            string REGEX_SP2010_PUBLIC_URLS = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
-            ArrayList urlList = Util.GetTextNodes(xmlDocument.ToString(), REGEX_SP2010_PUBLIC_URLS);
+            string xPathUrl = "//fld[@name='m_ResponseUrls']//sFld[@type='Uri'][@name='m_RequestUri']";
+            ArrayList urlList = Util.GetTextNodes(xmlDocument.ToString(), xPathUrl);
             listboxSharePointPublicUrls.DataSource = urlList;
             listboxSharePointPublicUrls.DataBind();
 
@@ -237,7 +237,7 @@ public class Configuration_Step3 : System.Web.UI.Page
         {
             WebConfig webConfigObj = new WebConfig(LblAdaptorDirectory.Text + @"\Web.Config");
             Dictionary<string, string> appSettings = webConfigObj.GetAppSettings();
-            if (appSettings["includedWebApps"].ToString() != string.Empty && (appSettings["includedWebApps"].ToString() != ConvertToString(listboxSharePointPublicUrls)))
+            if (appSettings["includedWebApps"] != string.Empty && (appSettings["includedWebApps"] != ConvertToString(listboxSharePointPublicUrls)))
             {
                 ClientScriptManager cs = this.Page.ClientScript;
                 cs.RegisterStartupScript(this.GetType(), "ConfirmSave", "ConfirmSave()", true);

@@ -68,7 +68,7 @@ using System.Threading;
 
                 if(!this.Page.IsPostBack)
                 {
-                    if(Request.Params["done"] != null && Request.Params["done"].ToString() == "true")
+                    if(Request.Params["done"] != null && Request.Params["done"] == "true")
                     {
                         done();
                     }
@@ -85,7 +85,7 @@ using System.Threading;
             {
                 // The done request only shows the final page and never touches the schedule or
                 // service, so there is nothing to restore or report.
-                if(!(Request.Params["done"] != null && Request.Params["done"].ToString() == "true"))
+                if(!(Request.Params["done"] != null && Request.Params["done"] == "true"))
                 {
                     try
                     {
@@ -142,7 +142,7 @@ using System.Threading;
             sw.Close();
 
             // Change the schedule type of the Maintenance job to interval
-            ChangeServiceScheduleType("Maintenance", 0, 3600000);
+            ChangeServiceScheduleType("Maintenance", (int)Handlers.enScheduleType.Interval, 3600000);
             // These pauses give the polling wizard time to read each status message before it is
             // overwritten.
             System.Threading.Thread.Sleep(2000);
@@ -406,7 +406,7 @@ using System.Threading;
         private void checkServiceLog(string logFileName)
         {
             string serviceError = "";
-            bool returnResult = false;
+            bool isError = false;
 	        string logData = String.Empty;
 
             string logFilesPath = new GlobalSettings("Maintenance", "LogFilesPath").Value.Trim();
@@ -435,7 +435,7 @@ using System.Threading;
 				        if(locMessage == -1)
 				        {
 					        locMessage = Line.IndexOf(m_LogError);
-					        returnResult = true;
+					        isError = true;
 				        }
 
 				        // The time lies between the end of the Time label and the start of the
@@ -448,7 +448,7 @@ using System.Threading;
 				        serviceError = Line.Substring(locMessage + m_LogMessage.Length);
                         
 
-				        if(returnResult)
+				        if(isError)
 				        {
 					        throw new ApplicationException(serviceError);
 				        }
