@@ -150,7 +150,7 @@ namespace Tests
 		[Fact]
 		public void SchedulerStoresSmtpSettingsOnlyWhenTheServerAnswers()
 		{
-			string config = Path.Combine(Site.Repository, "001_CardioLogServices/bin/CardioLog.Services.exe.config");
+			string config = Path.Combine(Site.Repository, "CardioLog.Services/bin/CardioLog.Services.exe.config");
 			string recipients = HandlersParams.Get(4, "SMTPRecipients");
 			KeepingFile(config, delegate
 			{
