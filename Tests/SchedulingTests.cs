@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// 001/002: the scheduling service that start.sh runs, the handlers' schedule rule and the CPU sampling handler.
+	/// CardioLog.Services and CardioLog.Services.SystemServices: the scheduling service that start.sh runs, the handlers' schedule rule and the CPU sampling handler.
 	/// </summary>
 	public class SchedulingTests
 	{
