@@ -116,7 +116,7 @@ mkdir -p "$RUN/TreeCache"
 SHAREPOINT_SQL="$ROOT/stubs/SharePoint" csharp -r:System.Data "$ROOT/stubs/SharePoint/Load.cs"
 echo "loaded: SharePoint stand-in databases"
 
-# the scheduling service (001) and the diagnostics service (003), started as stubs/sc starts them: under mono-service,
+# the scheduling service (CardioLog.Services) and the diagnostics service (CardioLog.System.Monitoring.Services), started as stubs/sc starts them: under mono-service,
 # working directory their bin folders (the handlers' DLL path is relative to it), lock files and output in .run/
 # (scheduler.*, diagnostics.*). Their log folder, setting Maintenance/LogFilesPath, is .run/Logs/ (the handlers and the
 # console read the same setting); the diagnostics service polls the status feed on the schedule of its

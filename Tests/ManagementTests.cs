@@ -136,7 +136,7 @@ namespace Tests
 				HandlersParams.Delete(7, "verbose");
 			}
 
-			string config = Path.Combine(Site.Repository, "003_CardioLogServices/bin/CardioLog.System.Monitoring.Services.exe.config");
+			string config = Path.Combine(Site.Repository, "CardioLog.System.Monitoring.Services/bin/CardioLog.System.Monitoring.Services.exe.config");
 			KeepingFile(config, delegate
 			{
 				form = new Form("CardioLogLite/Management/Services/editService.aspx?serviceId=1010");
