@@ -83,7 +83,7 @@ SP_LOCATION="..$(echo "$RUN/SharePoint/12/" | tr / '\\')"
 csharp -e "var wss = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\12.0\"); wss.SetValue(\"SharePoint\", \"Installed\"); wss.SetValue(\"Version\", \"12.0.0.6421\"); wss.SetValue(\"Location\", @\"$SP_LOCATION\"); wss.CreateSubKey(@\"Secure\ConfigDb\").SetValue(\"dsn\", \"Data Source=127.0.0.1,1433;Initial Catalog=SharePoint_Config;Integrated Security=True;Enlist=False\"); Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\Microsoft\Office Server\12.0\").SetValue(\"InstallPath\", @\"C:\Program Files\Microsoft Office Servers\12.0\");"
 
 # web applications: virtual path -> site root
-APPS="/ValvaRo:$ROOT/004_SPSAgent/web"
+APPS="/ValvaRo:$ROOT/SPSAgent/web"
 APPS="$APPS,/CardioLogAPI:$ROOT/005_DalteRel/web"
 APPS="$APPS,/EventCollector:$ROOT/006_ValvaRo/web"
 APPS="$APPS,/ADTree:$ROOT/007_ADTree/web"

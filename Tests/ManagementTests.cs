@@ -369,7 +369,7 @@ namespace Tests
 		public void CachePagesEmptyTheirApplicationsCache()
 		{
 			string[][] pages = {
-				new[] { "004_SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "005_DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
+				new[] { "SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "005_DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
 				new[] { "006_ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "007_ADTree", "ADTree", "RemoveCache.aspx" },
 				new[] { "008_CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "008_CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
 			foreach (string[] page in pages)

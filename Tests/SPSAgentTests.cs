@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// 004_SPSAgent: the agent's tunnel page and its cache page.
+	/// SPSAgent: the agent's tunnel page and its cache page.
 	/// </summary>
 	public class SPSAgentTests
 	{
@@ -19,7 +19,7 @@ namespace Tests
 		/// </summary>
 		sealed class AgentCollector : IDisposable
 		{
-			static readonly string Agent = Path.Combine(Site.Repository, "004_SPSAgent", "web", "AgentEmbed.aspx");
+			static readonly string Agent = Path.Combine(Site.Repository, "SPSAgent", "web", "AgentEmbed.aspx");
 			readonly string m_Saved = File.ReadAllText(Agent);
 
 			public AgentCollector(string url)
@@ -85,11 +85,11 @@ namespace Tests
 		[Fact]
 		public void RemoveCacheRemovesOneKeyOrAll()
 		{
-			Assert.Equal("ab", Site.CacheProbe("004_SPSAgent", "ValvaRo", "a,b", "a,b"));
+			Assert.Equal("ab", Site.CacheProbe("SPSAgent", "ValvaRo", "a,b", "a,b"));
 			Site.Get("ValvaRo/RemoveCache.aspx?key=a");
-			Assert.Equal("-b", Site.CacheProbe("004_SPSAgent", "ValvaRo", "", "a,b"));
+			Assert.Equal("-b", Site.CacheProbe("SPSAgent", "ValvaRo", "", "a,b"));
 			Site.Get("ValvaRo/RemoveCache.aspx");
-			Assert.Equal("--", Site.CacheProbe("004_SPSAgent", "ValvaRo", "", "a,b"));
+			Assert.Equal("--", Site.CacheProbe("SPSAgent", "ValvaRo", "", "a,b"));
 		}
 	}
 }

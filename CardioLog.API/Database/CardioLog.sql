@@ -739,7 +739,7 @@ GO
 -- collector's URLs), the event collector (006) and the API web services (005, DalteRel, which tests the adaptor).
 -- OMAgent's schedule: daily at 01:00 (type 2 = Day, 3600000 ms after midnight); wizard step 4 runs it once.
 
-INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (1, 'ValvaRo', 'SharePoint 2007 tracking agent', 'http://127.0.0.1:8080/ValvaRo', '127.0.0.1', '../../004_SPSAgent/web')
+INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (1, 'ValvaRo', 'SharePoint 2007 tracking agent', 'http://127.0.0.1:8080/ValvaRo', '127.0.0.1', '../../SPSAgent/web')
 INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (2, 'EventCollector', 'Event collector', 'http://127.0.0.1:8080/EventCollector', '127.0.0.1', '../../006_ValvaRo/web')
 INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (4, 'DalteRel', 'API web services', 'http://127.0.0.1:8080/CardioLogAPI', '127.0.0.1', '../../005_DalteRel/web')
 INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (6, 2, 3600000)
