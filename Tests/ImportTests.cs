@@ -16,7 +16,7 @@ using static Tests.Database;
 namespace Tests
 {
 	/// <summary>
-	/// 002's import handlers: user categories (CategoryAgent, from 005's Categories.asmx and the category source
+	/// The import handlers: user categories (CategoryAgent, from DalteRel's Categories.asmx and the category source
 	/// stand-in, persisted by CategoryManagerXml for the console's Categories lookup) and offsite events (OffsiteAgent,
 	/// from the offsite collector stand-in). No licence passes, so their steps are called from behind the checks.
 	/// </summary>

@@ -203,7 +203,7 @@ namespace Tests
 
 		#endregion
 
-		#region Quota (J4, 005 J7)
+		#region Quota (J4, DalteRel J7)
 
 		[Fact]
 		public void PageViewsQuotaAlert()
@@ -243,7 +243,7 @@ namespace Tests
 		public void PageViewsQuotaWebService()
 		{
 			SeedEvents(3);
-			string probe = Path.Combine(Site.Repository, "005_DalteRel", "web", "clearquota.aspx");
+			string probe = Path.Combine(Site.Repository, "DalteRel", "web", "clearquota.aspx");
 			File.WriteAllText(probe, "<%@ Page Language=\"C#\" %><% Cache.Remove(\"PageViewsByMonth\"); Cache.Remove(\"DateNow\"); %>");
 			try { Site.Get("CardioLogAPI/clearquota.aspx"); }
 			finally { File.Delete(probe); }

@@ -13,7 +13,7 @@ namespace Tests
 {
 	/// <summary>
 	/// The management console's dialogs (service schedule and parameters, URL mappings, reporting data), the cache
-	/// pages of every web part, 005's SQL session services and the error and frame pages, over HTTP.
+	/// pages of every web part, DalteRel's SQL session services and the error and frame pages, over HTTP.
 	/// </summary>
 	public class ManagementTests
 	{
@@ -369,7 +369,7 @@ namespace Tests
 		public void CachePagesEmptyTheirApplicationsCache()
 		{
 			string[][] pages = {
-				new[] { "SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "005_DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
+				new[] { "SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
 				new[] { "006_ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "007_ADTree", "ADTree", "RemoveCache.aspx" },
 				new[] { "008_CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "008_CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
 			foreach (string[] page in pages)

@@ -14,7 +14,7 @@ namespace Tests
 {
 	/// <summary>
 	/// The portal tree: the SP2007Tree adaptor over the SharePoint stand-in, OMAgent's handshake and the tree load
-	/// (OMLoader), the console's tree pages and their cache, search and rename, and 005's template import.
+	/// (OMLoader), the console's tree pages and their cache, search and rename, and DalteRel's template import.
 	/// </summary>
 	public class TreeTests
 	{
