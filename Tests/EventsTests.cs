@@ -15,8 +15,8 @@ using static Tests.Database;
 namespace Tests
 {
 	/// <summary>
-	/// Usage events end to end: the collector (006), the tunnel (004) joined to it, SendEvent (005) and the Maintenance
-	/// handler (002) with the API it calls.
+	/// Usage events end to end: the collector (ValvaRo), the tunnel (SPSAgent) joined to it, SendEvent (DalteRel) and the
+	/// Maintenance handler with the API it calls.
 	/// </summary>
 	public class EventsTests
 	{

@@ -370,7 +370,7 @@ namespace Tests
 		{
 			string[][] pages = {
 				new[] { "SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
-				new[] { "006_ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "007_ADTree", "ADTree", "RemoveCache.aspx" },
+				new[] { "ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "007_ADTree", "ADTree", "RemoveCache.aspx" },
 				new[] { "008_CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "008_CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
 			foreach (string[] page in pages)
 			{

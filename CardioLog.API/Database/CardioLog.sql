@@ -740,7 +740,7 @@ GO
 -- OMAgent's schedule: daily at 01:00 (type 2 = Day, 3600000 ms after midnight); wizard step 4 runs it once.
 
 INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (1, 'ValvaRo', 'SharePoint 2007 tracking agent', 'http://127.0.0.1:8080/ValvaRo', '127.0.0.1', '../../SPSAgent/web')
-INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (2, 'EventCollector', 'Event collector', 'http://127.0.0.1:8080/EventCollector', '127.0.0.1', '../../006_ValvaRo/web')
+INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (2, 'EventCollector', 'Event collector', 'http://127.0.0.1:8080/EventCollector', '127.0.0.1', '../../ValvaRo/web')
 INSERT INTO tab_management (componentType, name, description, url, serverName, directory) VALUES (4, 'DalteRel', 'API web services', 'http://127.0.0.1:8080/CardioLogAPI', '127.0.0.1', '../../DalteRel/web')
 INSERT INTO tab_handlers_instances (handlerId, scheduleType, miliseconds) VALUES (6, 2, 3600000)
 GO
