@@ -86,11 +86,11 @@ csharp -e "var wss = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTW
 APPS="/ValvaRo:$ROOT/SPSAgent/web"
 APPS="$APPS,/CardioLogAPI:$ROOT/DalteRel/web"
 APPS="$APPS,/EventCollector:$ROOT/ValvaRo/web"
-APPS="$APPS,/ADTree:$ROOT/007_ADTree/web"
-APPS="$APPS,/adtree:$ROOT/007_ADTree/web"    # IIS ignores case in paths; the AD agent asks for its URL lower-cased
+APPS="$APPS,/ADTree:$ROOT/ADTree/web"
+APPS="$APPS,/adtree:$ROOT/ADTree/web"    # IIS ignores case in paths; the AD agent asks for its URL lower-cased
 APPS="$APPS,/CardioLogLite:$ROOT/008_CardioLog/web"
 APPS="$APPS,/SP2007Tree:$ROOT/009_part/web"
-for d in DalteRel ValvaRo 007_ADTree 008_CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
+for d in DalteRel ValvaRo ADTree 008_CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
 
 # fastcgi-mono-server4 runs from a copy whose config keeps the process up when a thread throws, as .NET's legacy
 # policy does: Mono's LDAP client throws on its reader thread when a directory connection is closed.

@@ -213,7 +213,7 @@ namespace Tests
 			// it in the body (a listener as ADTree sees the other values alone; ADTree itself refuses a wrong one), and a
 			// save stores them; adding a source with a password turns ADTree's impersonation on, so its config is put back
 			string first = "corp.example**" + Site.Root + "ADTree/default.aspx*CORP*administrator*";
-			KeepingFile(Path.Combine(Site.Repository, "007_ADTree/web/web.config"), delegate
+			KeepingFile(Path.Combine(Site.Repository, "ADTree/web/web.config"), delegate
 			{
 				using (Listener listener = new Listener("<log><status id='0' /></log>"))
 				{
@@ -370,7 +370,7 @@ namespace Tests
 		{
 			string[][] pages = {
 				new[] { "SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
-				new[] { "ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "007_ADTree", "ADTree", "RemoveCache.aspx" },
+				new[] { "ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "ADTree", "ADTree", "RemoveCache.aspx" },
 				new[] { "008_CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "008_CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
 			foreach (string[] page in pages)
 			{

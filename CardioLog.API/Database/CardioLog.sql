@@ -683,7 +683,7 @@ CREATE TABLE tab_url_groups (
 GO
 
 -- the console's AD agent dialog takes the AD export (ADTree) for its web component
-INSERT INTO tab_management (componentType, name, url, directory) VALUES (0, 'ADTree', 'http://127.0.0.1:8080/ADTree', '../../007_ADTree/web')
+INSERT INTO tab_management (componentType, name, url, directory) VALUES (0, 'ADTree', 'http://127.0.0.1:8080/ADTree', '../../ADTree/web')
 GO
 
 -- Import handlers: user categories (CategoryAgent) and offsite events (OffsiteAgent) ----
