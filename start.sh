@@ -88,9 +88,9 @@ APPS="$APPS,/CardioLogAPI:$ROOT/DalteRel/web"
 APPS="$APPS,/EventCollector:$ROOT/ValvaRo/web"
 APPS="$APPS,/ADTree:$ROOT/ADTree/web"
 APPS="$APPS,/adtree:$ROOT/ADTree/web"    # IIS ignores case in paths; the AD agent asks for its URL lower-cased
-APPS="$APPS,/CardioLogLite:$ROOT/008_CardioLog/web"
+APPS="$APPS,/CardioLogLite:$ROOT/CardioLog/web"
 APPS="$APPS,/SP2007Tree:$ROOT/009_part/web"
-for d in DalteRel ValvaRo ADTree 008_CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
+for d in DalteRel ValvaRo ADTree CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
 
 # fastcgi-mono-server4 runs from a copy whose config keeps the process up when a thread throws, as .NET's legacy
 # policy does: Mono's LDAP client throws on its reader thread when a directory connection is closed.
@@ -121,8 +121,8 @@ echo "loaded: SharePoint stand-in databases"
 # (scheduler.*, diagnostics.*). Their log folder, setting Maintenance/LogFilesPath, is .run/Logs/ (the handlers and the
 # console read the same setting); the diagnostics service polls the status feed on the schedule of its
 # CardioLog.System.Monitoring.Services.exe.config. The report scheduler's temp images folder (its seeded tempImagesDir)
-# is 008_CardioLog/web/TempImages/.
-mkdir -p "$RUN/Logs" "$ROOT/008_CardioLog/web/TempImages"
+# is CardioLog/web/TempImages/.
+mkdir -p "$RUN/Logs" "$ROOT/CardioLog/web/TempImages"
 csharp -r:System.Data -e "using (var c = new System.Data.SqlClient.SqlConnection(\"Data Source=127.0.0.1,1433;Initial Catalog=CardioLog;User ID=cardiolog;Password=cardiolog\")) { c.Open(); var s = new System.Data.SqlClient.SqlCommand(\"stp_settings_set\", c); s.CommandType = System.Data.CommandType.StoredProcedure; s.Parameters.AddWithValue(\"@section\", \"Maintenance\"); s.Parameters.AddWithValue(\"@key\", \"LogFilesPath\"); s.Parameters.AddWithValue(\"@value\", \"$RUN/Logs/\"); s.ExecuteNonQuery(); }"
 sc start "CardioLog Lite Scheduling Service" > /dev/null
 echo "started: SMTP 127.0.0.1:2525, scheduling service"

@@ -10,7 +10,7 @@ using static Tests.Database;
 namespace Tests
 {
 	/// <summary>
-	/// The report-control catalogue: 005 Catalog.asmx (SOAP) and 008 Data/Catalog.asmx.
+	/// The report-control catalogue: DalteRel's Catalog.asmx (SOAP) and the console's Data/Catalog.asmx.
 	/// </summary>
 	public class CatalogTests
 	{

@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// 008's data engine: Data.aspx, Export.aspx, Categories.aspx and getPath.aspx over events the tests insert.
+	/// The console's data engine: Data.aspx, Export.aspx, Categories.aspx and getPath.aspx over events the tests insert.
 	/// </summary>
 	public class DataEngineTests
 	{

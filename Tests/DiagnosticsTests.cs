@@ -18,8 +18,8 @@ using static Tests.Database;
 namespace Tests
 {
 	/// <summary>
-	/// The diagnostics: the status feed (005), the diagnostics service (003), the console's diagnostics, service-control
-	/// and events pages (008). Each test starts from: the Maintenance handler ran and logged no error, the OffsiteAgent
+	/// The diagnostics: the status feed (DalteRel), the diagnostics service, the console's diagnostics, service-control
+	/// and events pages. Each test starts from: the Maintenance handler ran and logged no error, the OffsiteAgent
 	/// handler ran and its last log entry is an error, the report scheduler is scheduled (weekly, logging off), one monitored
 	/// source with 2 processed events under its threshold 5.
 	/// </summary>

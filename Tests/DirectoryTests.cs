@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Active Directory: the ADTree export page (007), the AD agent's import (002) and the console's lookup (008), against
+	/// Active Directory: the ADTree export page, the AD agent's import and the console's lookup, against
 	/// the directory stand-in (domain corp.example, NetBIOS name CORP, every password "passw0rd").
 	/// </summary>
 	public class DirectoryTests

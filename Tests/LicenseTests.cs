@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// 008 licence, registration, quota and update pages; 005 PageViewsQuota.asmx; the ProductLicense library.
+	/// The console's licence, registration, quota and update pages; DalteRel's PageViewsQuota.asmx; the ProductLicense library.
 	/// </summary>
 	public class LicenseTests
 	{
@@ -66,7 +66,7 @@ namespace Tests
 		/// </summary>
 		static string InSite(string code)
 		{
-			return Site.InSite("008_CardioLog", "CardioLogLite", "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"System.Reflection\" %><%@ Import Namespace=\"System.Web.UI.WebControls\" %>" +
+			return Site.InSite("CardioLog", "CardioLogLite", "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"System.Reflection\" %><%@ Import Namespace=\"System.Web.UI.WebControls\" %>" +
 				"<script runat=\"server\">" + ProbeHelpers + "</script><% " + code + " %>", string.Empty);
 		}
 
@@ -173,7 +173,7 @@ namespace Tests
 			Assert.Contains("ERROR: The licence file was refused by the licensing runtime.", page);
 			Assert.DoesNotContain("License installed successfuly.", page);
 			// stored in the install's Setup Files\LicenseKeys\ before the runtime refused it
-			string stored = Path.Combine(Site.Repository, "008_CardioLog", "Setup Files", "LicenseKeys", "CardioLog.lic");
+			string stored = Path.Combine(Site.Repository, "CardioLog", "Setup Files", "LicenseKeys", "CardioLog.lic");
 			Assert.Equal("LICENCE", File.ReadAllText(stored));
 			File.Delete(stored);
 
@@ -313,7 +313,7 @@ namespace Tests
 			{
 				page = Send("CardioLogLite/CheckUpdates.aspx?lv=2.2&lr=l32&la=l64&ev=1.0&er=e32&ea=e64&c=1", "http://www.vendor.example/updates/checkupdates.asp?rid=1")[2];
 				Assert.Contains("InstallUpdates.aspx?c=1&e=CardioLog Lite&v=2.0.0.0&uv=2.2&p32=l32&p64=l64&r=0", page);
-				Assert.Equal("--", Site.CacheProbe("008_CardioLog", "CardioLogLite", string.Empty, "uv,p32"));
+				Assert.Equal("--", Site.CacheProbe("CardioLog", "CardioLogLite", string.Empty, "uv,p32"));
 			}
 			finally
 			{

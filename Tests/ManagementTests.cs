@@ -371,7 +371,7 @@ namespace Tests
 			string[][] pages = {
 				new[] { "SPSAgent", "ValvaRo", "RemoveCache.aspx" }, new[] { "DalteRel", "CardioLogAPI", "RemoveCache.aspx" },
 				new[] { "ValvaRo", "EventCollector", "RemoveCache.aspx" }, new[] { "ADTree", "ADTree", "RemoveCache.aspx" },
-				new[] { "008_CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "008_CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
+				new[] { "CardioLog", "CardioLogLite", "RemoveCache.aspx" }, new[] { "CardioLog", "CardioLogLite", "Management/ClearAppCache.aspx" } };
 			foreach (string[] page in pages)
 			{
 				Assert.Equal("m12am12b", Site.CacheProbe(page[0], page[1], "m12a,m12b", "m12a,m12b"));

@@ -17,8 +17,8 @@ using static Tests.Database;
 namespace Tests
 {
 	/// <summary>
-	/// Reports: snapshots generated and stored (008 GenerateReports), scheduled reports and their mail (002
-	/// CardioLogScheduler, behind its licence check), the Report Center's tables and a context report, the report actions
+	/// Reports: snapshots generated and stored (the console's GenerateReports), scheduled reports and their mail
+	/// (CardioLogScheduler, behind its licence check), the Report Center's tables and a context report, the report actions
 	/// of TreeData, and the console home's trees (behind its licence check).
 	/// </summary>
 	public class ReportsTests

@@ -16,8 +16,8 @@ using static Tests.Database;
 namespace Tests
 {
 	/// <summary>
-	/// The configuration wizard (008 Configuration/Step1..5), the agent and adaptor set-up pages and the adaptor self-test
-	/// (005), against the SharePoint server stand-in (start.sh: registry, TEMPLATE folder) and its databases.
+	/// The configuration wizard (the console's Configuration/Step1..5), the agent and adaptor set-up pages and the adaptor self-test
+	/// (DalteRel), against the SharePoint server stand-in (start.sh: registry, TEMPLATE folder) and its databases.
 	/// </summary>
 	public class WizardTests
 	{
@@ -298,7 +298,7 @@ namespace Tests
 			Assert.Equal(2, schedule.ScheduleType);
 			Assert.Equal(3600000L, schedule.Miliseconds);
 			Assert.True(CardioLog.API.SystemSettings.WinService.IsRunning(Util.GetSchedulingServiceName()));
-			Assert.False(File.Exists(Path.Combine(Site.Repository, "008_CardioLog", "web", "Configuration", "status_step4.js")));
+			Assert.False(File.Exists(Path.Combine(Site.Repository, "CardioLog", "web", "Configuration", "status_step4.js")));
 		}
 
 		[Fact]

@@ -659,7 +659,7 @@ INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [o
 INSERT INTO tab_pages_controls (entityId, owner, controlInstanceId, [column], [order]) SELECT '5a1e0000-0000-0000-0000-000000000001', 'DEFAULT', max(controlInstanceId), 0, 2 FROM tab_controls_instances
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'reportWebService', 'http://127.0.0.1:8080/CardioLogLite/data/GenerateReports.aspx')
 INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'webRequestTimeout', '14400000')
-INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'tempImagesDir', '../../008_CardioLog/web/TempImages/')
+INSERT INTO tab_handlers_params (handlerId, paramName, paramValue) VALUES (4, 'tempImagesDir', '../../CardioLog/web/TempImages/')
 INSERT INTO tab_settings (section, [key], value) VALUES ('CardioLogScheduler', 'LastRun', '')
 GO
 
