@@ -89,8 +89,8 @@ APPS="$APPS,/EventCollector:$ROOT/ValvaRo/web"
 APPS="$APPS,/ADTree:$ROOT/ADTree/web"
 APPS="$APPS,/adtree:$ROOT/ADTree/web"    # IIS ignores case in paths; the AD agent asks for its URL lower-cased
 APPS="$APPS,/CardioLogLite:$ROOT/CardioLog/web"
-APPS="$APPS,/SP2007Tree:$ROOT/009_part/web"
-for d in DalteRel ValvaRo ADTree CardioLog 009_part; do mkdir -p "$ROOT/$d/web"; done
+APPS="$APPS,/SP2007Tree:$ROOT/SP2007Tree/web"
+for d in DalteRel ValvaRo ADTree CardioLog SP2007Tree; do mkdir -p "$ROOT/$d/web"; done
 
 # fastcgi-mono-server4 runs from a copy whose config keeps the process up when a thread throws, as .NET's legacy
 # policy does: Mono's LDAP client throws on its reader thread when a directory connection is closed.
@@ -111,7 +111,7 @@ wait_port 2525
 
 # SharePoint stand-in: the farm's config database and two content databases in the SQL stand-in, holding a made-up
 # portal (stubs/SharePoint/*.sql, loaded by stubs/SharePoint/Load.cs when they have no tables yet); the SP2007Tree
-# adaptor (009) reads them.
+# adaptor (SP2007Tree) reads them.
 mkdir -p "$RUN/TreeCache"
 SHAREPOINT_SQL="$ROOT/stubs/SharePoint" csharp -r:System.Data "$ROOT/stubs/SharePoint/Load.cs"
 echo "loaded: SharePoint stand-in databases"

@@ -48,7 +48,7 @@ namespace Tests
 			Set(page, "s_configDBCon", Database("SharePoint_Config"));
 			Set(page, "s_contentDBCon", Database("{0}"));
 			Set(page, "publicUrls", "http://portal.example.com");
-			string map = Path.Combine(Site.Repository, "009_part/web/resources/cTypesMap.xml");
+			string map = Path.Combine(Site.Repository, "SP2007Tree/web/resources/cTypesMap.xml");
 			Set(page, "hash_ctypesEntities", Util.GetHashtable(map, "//ctype", "id", "entityTypeID"));
 			Set(page, "hash_ctypesTemplates", Util.GetHashtable(map, "//ctype", "id", "template"));
 			Call(page, "getIncludedWebApps");

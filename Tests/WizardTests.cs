@@ -22,7 +22,7 @@ namespace Tests
 	public class WizardTests
 	{
 		static readonly string Layouts = Path.Combine(Site.Repository, ".run", "SharePoint", "12", "TEMPLATE", "LAYOUTS");
-		static readonly string AdaptorConfig = Path.Combine(Site.Repository, "009_part", "web", "web.config");
+		static readonly string AdaptorConfig = Path.Combine(Site.Repository, "SP2007Tree", "web", "web.config");
 
 		/// <summary>
 		/// Posts the form of the page (as the previous answer rendered it) back with the fields given; a button is a
@@ -251,7 +251,7 @@ namespace Tests
 		{
 			XmlDocument test = new XmlDocument();
 			test.LoadXml(Site.Get("CardioLogAPI/Monitor/Test/TestSP2007Adaptor.aspx?mode=test&adaptorurl=" + Uri.EscapeDataString("http://127.0.0.1:8080/SP2007Tree/default.aspx") +
-				"&adaptordir=" + Uri.EscapeDataString(Path.Combine(Site.Repository, "009_part", "web")) + "&dbserver=127.0.0.1%2C1433&dbname=SharePoint_Config&dbserverauth=sql"));
+				"&adaptordir=" + Uri.EscapeDataString(Path.Combine(Site.Repository, "SP2007Tree", "web")) + "&dbserver=127.0.0.1%2C1433&dbname=SharePoint_Config&dbserverauth=sql"));
 			// nginx serves SP2007Tree anonymously and its web.config does not impersonate: both are fatal, so the adaptor is not called
 			Assert.Equal(2, test.SelectNodes("/test/errors/error").Count);
 			Assert.Contains("should be 'Integrated Windows authentication'", test.SelectSingleNode("/test/errors/error[1]").InnerText);
@@ -267,7 +267,7 @@ namespace Tests
 				try
 				{
 					test.LoadXml(Site.Get("CardioLogAPI/Monitor/Test/TestSP2007Adaptor.aspx?mode=check&adaptorurl=" + Uri.EscapeDataString(other.Url + "default.aspx") +
-						"&adaptordir=" + Uri.EscapeDataString(Path.Combine(Site.Repository, "009_part", "web")) + "&dbname=SharePoint_Config"));
+						"&adaptordir=" + Uri.EscapeDataString(Path.Combine(Site.Repository, "SP2007Tree", "web")) + "&dbname=SharePoint_Config"));
 					Assert.Equal("The SP2007 adaptor runs successfully.", test.SelectSingleNode("/test/successes/success").InnerText);
 					Assert.Empty(other.Queries);
 					Assert.StartsWith("?mode=test&dbserver=&dbname=SharePoint_Config&", adaptor.Queries[0]);

@@ -306,9 +306,9 @@ CREATE TABLE tab_management (
 )
 GO
 
-INSERT INTO tab_management (componentType, name, url, directory) VALUES (3, 'SP2007Tree', 'http://127.0.0.1:8080/SP2007Tree/default.aspx', '../../009_part/web')
+INSERT INTO tab_management (componentType, name, url, directory) VALUES (3, 'SP2007Tree', 'http://127.0.0.1:8080/SP2007Tree/default.aspx', '../../SP2007Tree/web')
 GO
-INSERT INTO tab_management (componentType, name, url, directory) VALUES (5, 'SP2007Tree', 'http://127.0.0.1:8080/SP2007Tree/default.aspx', '../../009_part/web')
+INSERT INTO tab_management (componentType, name, url, directory) VALUES (5, 'SP2007Tree', 'http://127.0.0.1:8080/SP2007Tree/default.aspx', '../../SP2007Tree/web')
 GO
 INSERT INTO tab_settings (section, [key], value) VALUES ('OMAgent', 'XmlTreeFileName', 'OMTree.xml')
 GO

@@ -1,5 +1,5 @@
 -- SharePoint stand-in: the farm's configuration database (SharePoint_Config), with only the tables and columns the
--- SP2007Tree adaptor (009_part/src/_default.aspx.cs) reads, holding a made-up farm: one web application
+-- SP2007Tree adaptor (SP2007Tree/src/_default.aspx.cs) reads, holding a made-up farm: one web application
 -- (http://portal.example.com) with two site collections, "/" in WSS_Content and "/sites/hr" in WSS_Content_2.
 -- Objects: server > instance > content databases; the web application whose Properties name its alternate-url
 -- collection, which lists the response urls. Ids are text, as the adaptor compares them as text.
