@@ -84,7 +84,7 @@ namespace Tests
 
 		#endregion
 
-		#region Activation (J2)
+		#region Activation
 
 		[Fact]
 		public void LicenceActivation()
@@ -153,7 +153,7 @@ namespace Tests
 
 		#endregion
 
-		#region Licence information (J3)
+		#region Licence information
 
 		[Fact]
 		public void LicenceInformationAndLicenceFileInstall()
@@ -203,7 +203,7 @@ namespace Tests
 
 		#endregion
 
-		#region Quota (J4, DalteRel J7)
+		#region Quota
 
 		[Fact]
 		public void PageViewsQuotaAlert()
@@ -277,7 +277,7 @@ namespace Tests
 
 		#endregion
 
-		#region Updates (J5)
+		#region Updates
 
 		[Fact]
 		public void ProductUpdateCheck()
